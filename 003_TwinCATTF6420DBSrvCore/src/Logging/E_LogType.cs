@@ -1,0 +1,12 @@
+namespace TwinCAT.TF6420DBSrv.Core.Logging
+{
+    /// <summary>
+    /// Log categories: Info, Warning and Error.
+    /// </summary>
+    public enum E_LogType
+    {
+        Info,
+        Warning,
+        Error
+    }
+}

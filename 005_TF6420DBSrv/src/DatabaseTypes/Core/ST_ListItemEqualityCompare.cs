@@ -1,0 +1,3 @@
+namespace TF6420DBSrv.DatabaseTypes.Core
+{
+}

@@ -1,0 +1,596 @@
+namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using TF6420DBSrv.DBTypeDefinition;
+    using NpgsqlTypes;
+
+    public class SQLCommandBuilder_PostgreSQL : SQLCommandBuilder
+    {
+        #region SQL Parameter Functions
+        public override ICommandParameterType CreateCmdParameterType(ParameterType type, int length = 0)
+        {
+            switch (type)
+            {
+                case ParameterType.bit: return CreateCmdParameterType(type, "boolean", 0);
+                case ParameterType.i1: return CreateCmdParameterType(type, "smallint", 0);
+                case ParameterType.i1_ui: return CreateCmdParameterType(type, "smallint", 0);
+                case ParameterType.i2: return CreateCmdParameterType(type, "smallint", 0);
+                case ParameterType.i2_ui: return CreateCmdParameterType(type, "integer", 0);
+                case ParameterType.i4: return CreateCmdParameterType(type, "bigint", 0);
+                case ParameterType.i4_ui: return CreateCmdParameterType(type, "smallint", 0);
+                case ParameterType.i8: return CreateCmdParameterType(type, "integer", 0);
+                case ParameterType.i8_ui: return CreateCmdParameterType(type, "bigint", 0);
+                case ParameterType.date: return CreateCmdParameterType(type, "timestamp without time zone", 0);
+                case ParameterType.date_s: return CreateCmdParameterType(type, "timestamp without time zone", 0);
+                case ParameterType.real8: return CreateCmdParameterType(type, "double precision", 0);
+                case ParameterType.real4: return CreateCmdParameterType(type, "real", 0);
+                case ParameterType.byteArr: return CreateCmdParameterType(type, "bytea", length);
+                case ParameterType.byteArr1: return CreateCmdParameterType(type, "bytea", length);
+                case ParameterType.text1: return CreateCmdParameterType(type, "varchar", length);
+                case ParameterType.text: return CreateCmdParameterType(type, "text", length);
+                case ParameterType.char1: return CreateCmdParameterType(type, "character", length);
+                case ParameterType.char3: return CreateCmdParameterType(type, "varchar", length);
+                case ParameterType.struct8: return CreateCmdParameterType(type, "", length);
+                case ParameterType.pointer: return CreateCmdParameterType(type, "", 0);
+                default: return CreateCmdParameterType(type, "", length);
+            }
+        }
+        public override ICommandParameterType CreateCmdParameterType(ParameterType type, string columnType, int length)
+        {
+            switch (type)
+            {
+                case ParameterType.bit: return new CommandParameterType(typeof(bool).Name, NpgsqlDbType.Boolean, columnType, 0);
+                case ParameterType.i1: return new CommandParameterType(typeof(byte).Name, NpgsqlDbType.Bit, columnType, 0);
+                case ParameterType.i1_ui: return new CommandParameterType(typeof(sbyte).Name, NpgsqlDbType.Smallint, columnType, 0);
+                case ParameterType.i2: return new CommandParameterType(typeof(short).Name, NpgsqlDbType.Smallint, columnType, 0);
+                case ParameterType.i2_ui: return new CommandParameterType(typeof(int).Name, NpgsqlDbType.Integer, columnType, 0);
+                case ParameterType.i4: return new CommandParameterType(typeof(long).Name, NpgsqlDbType.Bigint, columnType, 0);
+                case ParameterType.i4_ui: return new CommandParameterType(typeof(ushort).Name, NpgsqlDbType.Smallint, columnType, 0);
+                case ParameterType.i8: return new CommandParameterType(typeof(uint).Name, NpgsqlDbType.Integer, columnType, 0);
+                case ParameterType.i8_ui: return new CommandParameterType(typeof(ulong).Name, NpgsqlDbType.Bigint, columnType, 0);
+                case ParameterType.date: return new CommandParameterType(typeof(DateTime).Name, NpgsqlDbType.Timestamp, columnType, 0);
+                case ParameterType.date_s: return new CommandParameterType(typeof(DateTime).Name, NpgsqlDbType.Timestamp, columnType, 0);
+                case ParameterType.real8: return new CommandParameterType(typeof(double).Name, NpgsqlDbType.Double, columnType, 0);
+                case ParameterType.real4: return new CommandParameterType(typeof(float).Name, NpgsqlDbType.Real, columnType, 0);
+                case ParameterType.byteArr: return new CommandParameterType(typeof(byte[]).Name, NpgsqlDbType.Bytea, columnType, length);
+                case ParameterType.byteArr1: return new CommandParameterType(typeof(byte[]).Name, NpgsqlDbType.Bytea, columnType, length);
+                case ParameterType.text1: return new CommandParameterType(typeof(string).Name, NpgsqlDbType.Varchar, columnType, length);
+                case ParameterType.text: return new CommandParameterType(typeof(string).Name, NpgsqlDbType.Text, columnType, length);
+                case ParameterType.char1: return new CommandParameterType(typeof(char).Name, NpgsqlDbType.Char, columnType, length);
+                case ParameterType.char3: return new CommandParameterType(typeof(string).Name, NpgsqlDbType.Varchar, columnType, length);
+                case ParameterType.struct8: return new CommandParameterType("Struct", NpgsqlDbType.Json, columnType, length);
+                case ParameterType.pointer: return new CommandParameterType("Pointer", NpgsqlDbType.Refcursor, columnType, 0);
+                default: return new CommandParameterType("", NpgsqlDbType.Unknown, columnType, 0);
+            }
+        }
+        #endregion SQL Parameter Functions
+
+        #region SQL Command Builder Funcitons - Advanced
+        public override ICommand CreateCommand_SELECT(string nameSpace, string table, string[] columns = null, string condition = null, string orderBy = null, string orderType = null, int maxRowCount = -1)
+        {
+            var _t = (this.TabStops) ? "\t" : "";
+            var _s = (this.LineBreaks) ? "\n" : "";
+            var sb = new System.Text.StringBuilder();
+            sb.Append("SELECT ");
+            sb.Append(_s);
+
+            if (columns != null && columns.Length > 0)
+            {
+                for (int i = 0; i < columns.Length; i++)
+                {
+                    sb.Append(_t);
+                    if ((i + 1) < columns.Length)
+                    {
+                        sb.AppendFormat("{0}, ", QuoteIdentifier(columns[i]));
+                    }
+                    else
+                    {
+                        sb.AppendFormat("{0} ", QuoteIdentifier(columns[i]));
+                    }
+                    sb.Append(_s);
+                }
+            }
+            else
+            {
+                sb.Append(_t);
+                sb.Append("* ");
+                sb.Append(_s);
+            }
+
+            sb.Append("FROM ");
+            sb.Append(_s);
+
+            sb.Append(_t);
+            if (!string.IsNullOrEmpty(nameSpace))
+            {
+                sb.AppendFormat("{0}.{1} ", QuoteIdentifier(nameSpace), QuoteIdentifier(table));
+            }
+            else
+            {
+                sb.AppendFormat("{0} ", QuoteIdentifier(table));
+            }
+            sb.Append(_s);
+
+            if (!string.IsNullOrEmpty(condition))
+            {
+                sb.Append(_t);
+                sb.Append(_t);
+                if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
+                {
+                    sb.AppendFormat(condition);
+                }
+                else
+                {
+                    sb.AppendFormat("WHERE {0} ", condition);
+                }
+            }
+
+            sb.Append(_s);
+            if (!string.IsNullOrEmpty(orderBy))
+            {
+                sb.Append(_t);
+                sb.Append(_t);
+                sb.Append(_t);
+                sb.AppendFormat(" ORDER BY {0} {1}", QuoteIdentifier(orderBy), orderType);
+            }
+            if (maxRowCount > -1)
+            {
+                sb.AppendFormat(" LIMIT {0}", maxRowCount.ToString());
+            }
+            return this.CreateCommand(sb.ToString());
+        }
+        #endregion SQL Command Builder Funcitons - Advanced
+
+        #region SQL Command Builder Functions - Simple
+        public override ICommand CreateCommand_SELECT(string nameSpace, string table, string[] columns, List<SQLConditionParameter> condition, string orderBy, string orderType, int maxRowCount)
+        {
+            var sb_command = new System.Text.StringBuilder();
+            if (condition != null && condition.Count() > 0)
+            {
+                CreateCondition("WHERE ", condition, sb_command);
+            }
+            return CreateCommand_SELECT(nameSpace, table, columns, sb_command.ToString(), orderBy, orderType, maxRowCount);
+        }
+
+        private void CreateCondition(string begin, List<SQLConditionParameter> conditions, System.Text.StringBuilder sb)
+        {
+            bool firstLine = true;
+            bool useClamps = conditions.Count > 1 || conditions.Any(c => c.SQLConditions.Any());
+            sb.Append(begin);
+            if (useClamps)
+            {
+                sb.Append("(");
+            }
+
+            foreach (var condition in conditions)
+            {
+                if (firstLine) { firstLine = false; }
+                else
+                {
+                    sb.Append(" OR ");
+                }
+
+                sb.Append(QuoteIdentifier(condition.Name));
+                switch (condition.Operator)
+                {
+                    case SQLConditionParameter.ConditionOperator.Greater: sb.Append(" > "); break;
+                    case SQLConditionParameter.ConditionOperator.Less: sb.Append(" < "); break;
+                    case SQLConditionParameter.ConditionOperator.Equal: sb.Append(" = "); break;
+                    case SQLConditionParameter.ConditionOperator.GreaterEquals: sb.Append(" >= "); break;
+                    case SQLConditionParameter.ConditionOperator.LessEquals: sb.Append(" <= "); break;
+                    case SQLConditionParameter.ConditionOperator.Like: sb.Append(" Like "); break;
+                }
+
+                switch (condition.TypeID)
+                {
+                    case (int)ParameterType.bit:
+                    case (int)ParameterType.i1:
+                    case (int)ParameterType.i1_ui:
+                    case (int)ParameterType.i2:
+                        sb.Append(QuoteLiteral(condition.Value?.ToString()));
+                        break;
+                    case (int)ParameterType.i2_ui:
+                    case (int)ParameterType.i4:
+                    case (int)ParameterType.i4_ui:
+                    case (int)ParameterType.i8:
+                        sb.Append(QuoteLiteral(condition.Value.ToString().Replace(",", ".")));
+                        break;
+                    case (int)ParameterType.i8_ui:
+                    case (int)ParameterType.date:
+                    case (int)ParameterType.date_s:
+                    case (int)ParameterType.real4:
+                    case (int)ParameterType.text1:
+                    case (int)ParameterType.text:
+                    case (int)ParameterType.char1:
+                        sb.Append($"'{condition.Value?.ToString().Replace("'", "''")}'");
+                        break;
+                }
+
+                if (condition.SQLConditions.Count > 0)
+                {
+                    CreateCondition(" AND ", condition.SQLConditions, sb);
+                }
+            }
+
+            if (useClamps)
+            {
+                sb.Append(")");
+            }
+        }
+
+        public override ICommand CreateCommand_INSERT(string nameSpace, string table, string[] columns = null, string[] values = null)
+        {
+            var _t = (this.TabStops) ? "\t" : "";
+            var _s = (this.LineBreaks) ? "\n" : "";
+            var sb = new System.Text.StringBuilder();
+
+            sb.Append("INSERT INTO ");
+            if (!string.IsNullOrEmpty(nameSpace))
+            {
+                sb.AppendFormat("{0}.{1} (", QuoteIdentifier(nameSpace), QuoteIdentifier(table));
+            }
+            else
+            {
+                sb.AppendFormat("{0} (", QuoteIdentifier(table));
+            }
+
+            sb.Append(_s);
+            if (columns != null && columns.Length > 0)
+            {
+                for (int i = 0; i < columns.Length; i++)
+                {
+                    sb.Append(_t);
+
+                    if ((i + 1) < columns.Length)
+                    {
+                        sb.AppendFormat("{0}, ", QuoteIdentifier(columns[i]));
+                    }
+                    else
+                    {
+                        sb.AppendFormat("{0}) ", QuoteIdentifier(columns[i]));
+                    }
+                    sb.Append(_s);
+                }
+            }
+
+            if (values != null && values.Length > 0)
+            {
+                sb.Append("VALUES (");
+                sb.Append(_s);
+
+                for (int i = 0; i < values.Length; i++)
+                {
+                    sb.Append(_t);
+                    if ((i + 1) < values.Length)
+                    {
+                        sb.AppendFormat("{0}, ", values[i]);
+                    }
+                    else
+                    {
+                        sb.AppendFormat("{0}) ", values[i]);
+                    }
+                    sb.Append(_s);
+                }
+
+
+            }
+            return this.CreateCommand(sb.ToString());
+        }
+        public override ICommand CreateCommand_INSERT(string nameSpace, string table, ICommandParameter[] columns = null)
+        {
+            this.GetColumnsAndValues(columns, out var cols, out var vals);
+            return this.CreateCommand_INSERT(nameSpace, table, cols, vals);
+        }
+        public override ICommand CreateCommand_UPDATE(string nameSpace, string table, string[] columns = null, string[] values = null, string condition = null)
+        {
+            var _t = (this.TabStops) ? "\t" : "";
+            var _s = (this.LineBreaks) ? "\n" : "";
+            var sb = new System.Text.StringBuilder();
+
+            sb.Append("UPDATE ");
+            if (!string.IsNullOrEmpty(nameSpace))
+            {
+                sb.AppendFormat("{0}.{1}", QuoteIdentifier(nameSpace), QuoteIdentifier(table));
+            }
+            else
+            {
+                sb.AppendFormat("{0}", QuoteIdentifier(table));
+            }
+            sb.Append(_s);
+
+            if (columns != null && columns.Length > 0)
+            {
+                sb.Append(_t);
+                sb.Append("SET ");
+                sb.Append(_s);
+
+                for (int i = 0; i < columns.Length; i++)
+                {
+                    sb.Append(_t);
+
+                    if ((i + 1) < columns.Length)
+                    {
+                        sb.AppendFormat("{0}={1}, ", QuoteIdentifier(columns[i]), values[i]);
+                    }
+                    else
+                    {
+                        sb.AppendFormat("{0}={1} ", QuoteIdentifier(columns[i]), values[i]);
+                    }
+                    sb.Append(_s);
+                }
+            }
+
+            if (!string.IsNullOrEmpty(condition))
+            {
+                sb.Append(_s);
+                sb.Append(_t);
+                if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
+                {
+                    sb.AppendFormat(condition);
+                }
+                else
+                {
+                    sb.AppendFormat("WHERE {0}", condition);
+                }
+            }
+            return this.CreateCommand(sb.ToString());
+        }
+        public override ICommand CreateCommand_UPDATE(string nameSpace, string table, ICommandParameter[] columns = null, string condition = null)
+        {
+            this.GetColumnsAndValues(columns, out var cols, out var vals);
+            return this.CreateCommand_UPDATE(nameSpace, table, cols, vals, condition);
+        }
+        public override ICommand CreateCommand_DELETE(string nameSpace, string table, string condition = null)
+        {
+            var _t = (this.TabStops) ? "\t" : "";
+            var _s = (this.LineBreaks) ? "\n" : "";
+            var sb = new System.Text.StringBuilder();
+
+            if (!string.IsNullOrEmpty(nameSpace))
+            {
+                sb.AppendFormat("DELETE FROM {0}.{1}", QuoteIdentifier(nameSpace), QuoteIdentifier(table));
+            }
+            else
+            {
+                sb.AppendFormat("DELETE FROM {0}", QuoteIdentifier(table));
+            }
+
+            if (!string.IsNullOrEmpty(condition))
+            {
+                sb.Append(_s);
+                sb.Append(_t);
+                if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
+                {
+                    sb.AppendFormat(condition);
+                }
+                else
+                {
+                    sb.AppendFormat(" WHERE {0}", condition);
+                }
+            }
+            return this.CreateCommand(sb.ToString());
+        }
+
+        public override ICommand CreateCommand_DROP_Table(string nameSpace, string table)
+        {
+            var sb = new System.Text.StringBuilder();
+            if (!string.IsNullOrEmpty(nameSpace))
+            {
+                sb.AppendFormat("DROP TABLE {0}.{1}", QuoteIdentifier(nameSpace), QuoteIdentifier(table));
+            }
+            else
+            {
+                sb.AppendFormat("DROP TABLE {0}", QuoteIdentifier(table));
+            }
+            return this.CreateCommand(sb.ToString());
+        }
+
+        public override ICommand CreateCommand_CREATE_DB(string database, string additionalConfig = null)
+        {
+            var _t = (this.TabStops) ? "\t" : "";
+            var _s = (this.LineBreaks) ? "\n" : "";
+            var sb = new System.Text.StringBuilder();
+
+            if (!string.IsNullOrEmpty(additionalConfig))
+            {
+                sb.AppendFormat("CREATE DATABASE {0} {2}{3}{1}", QuoteIdentifier(database), additionalConfig, _s, _t);
+            }
+            else
+            {
+                sb.AppendFormat("CREATE DATABASE {0}", QuoteIdentifier(database));
+            }
+
+            return this.CreateCommand(sb.ToString());
+        }
+        public override ICommand CreateCommand_DROP_DB(string database)
+        {
+            var sb = new System.Text.StringBuilder();
+            sb.AppendFormat("DROP DATABASE {0}", QuoteIdentifier(database));
+            return this.CreateCommand(sb.ToString());
+        }
+        public override ICommand CreateCommand_CREATE_TABLE(string nameSpace, string table, ICommandParameter[] parameters)
+        {
+            var _t = (this.TabStops) ? "\t" : "";
+            var _s = (this.LineBreaks) ? "\n" : "";
+            var sb = new System.Text.StringBuilder();
+
+            sb.Append("CREATE TABLE ");
+            if (string.IsNullOrEmpty(nameSpace))
+            {
+                sb.AppendFormat("{0} ", QuoteIdentifier(table));
+            }
+            else
+            {
+                sb.AppendFormat("{0}.{1} ", QuoteIdentifier(nameSpace), QuoteIdentifier(table));
+            }
+            sb.Append(_s);
+            sb.Append("(");
+
+            for (int i = 0; i < parameters.Length; i++)
+            {
+                var param = parameters[i];
+                if (i > 0) sb.Append(", ");
+                sb.Append(_s);
+                sb.Append(_t);
+
+                sb.AppendFormat(" {0} ", QuoteIdentifier(param.Name));
+                if (param.Type.DataLength == 0 || (param.Type.ColumnTypeName == "bytea"))
+                {
+                    if (!string.IsNullOrEmpty(param.Data?.ToString()) && ((string)param.Data).ToUpper().IndexOf("IDENTITY") > -1)
+                    {
+                        // Automatic Increment Value
+                        sb.Append("bigserial");
+                    }
+                    else
+                    {
+                        sb.Append(param.Type.ColumnTypeName);
+                    }
+                }
+                else
+                {
+                    sb.AppendFormat("{0}({1})", param.Type.ColumnTypeName, param.Type.DataLength);
+                }
+
+                if (!string.IsNullOrEmpty(param.Data?.ToString()) && ((string)param.Data).ToUpper().IndexOf("IDENTITY") < 0)
+                {
+                    sb.Append(" " + param.Data.ToString());
+                }
+            }
+
+            sb.Append(_s);
+            sb.Append(")");
+            return this.CreateCommand(sb.ToString());
+        }
+
+        public override string GetDateTimeString(DateTime dt)
+        {
+            return base.GetDateTimeString(dt);
+        }
+        public override SQLCmdSyntaxItems GetSyntaxItems()
+        {
+            return new SQLCmdSyntaxItems("\"", "\"", "", "decode('{0}','hex')");
+        }
+        #endregion SQL Command Builder Functions - Simple
+        protected override void GetColumnsAndValues(ICommandParameter[] parameter, out string[] columns, out string[] values)
+        {
+            var cList = new List<string>();
+            var vList = new List<string>();
+            foreach (var p in parameter)
+            {
+                cList.Add(p.Name);
+                string iType = p.Type.DataType;
+                switch (iType){
+                    case nameof(String):
+                        vList.Add("'" + (p.Data as string)?.Replace("'", "''") + "'");
+                        break;
+                    case nameof(DateTime):
+                        if ((p.Data.GetType() == typeof(string)))
+                        {
+                            if ((p.Data as string) != "CURRENT_TIMESTAMP" && (p.Data as string) != "CURRENT_DATE")
+                            {
+                                vList.Add("'" + (p.Data as string).Replace("'", "''") + "'");
+                            }
+                            else
+                            {
+                                vList.Add(p.Data as string);
+                            }
+                        }
+                        else if (p.Data is DateTime?)
+                        {
+                            vList.Add("'" + (p.Data as DateTime?).Value.ToString("yyyy-MM-dd HH:mm:ss") + "'");
+                        }
+                        break; 
+                    case (nameof(Byte) + "[]"):
+                        if ((p.Data.GetType() == typeof(string)))
+                        {
+                            if ((p.Data as string).Contains("-"))
+                            {
+                                var sH = string.Empty;
+                                var parts = (p.Data as string).Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
+                                for (var i = 0; i < parts.Length; i++)
+                                {
+                                    var part = parts[i];
+                                    if (part.Length == 2 && byte.TryParse(part, System.Globalization.NumberStyles.HexNumber, null, out _)) sH += part.Substring(0, 2);
+                                }
+
+                                vList.Add(string.Format("decode('{0}','hex')", (sH)));
+                            }
+                            else
+                            {
+                                if ((p.Data as string).Length >= 2 && byte.TryParse((p.Data as string).Substring(0, 2), System.Globalization.NumberStyles.HexNumber, null, out var val))
+                                {
+                                    vList.Add(string.Format("decode('{0}','hex')", val.ToString("X")));
+                                }
+                            }
+                        }
+                        else if (p.Data is byte[])
+                        {
+                            vList.Add("'" + BitConverter.ToString(p.Data as byte[]) + "'");
+                        }
+                        break;
+                    default:
+                        if (!string.IsNullOrEmpty(p.Data as string))
+                        {
+                            vList.Add(QuoteLiteral(p.Data.ToString()));
+                        }
+                        else
+                        {
+                            vList.Add("0");
+                        }
+                        break;
+                }
+                
+            }
+
+            columns = cList.ToArray();
+            values = vList.ToArray();
+        }
+
+        private static string QuoteIdentifier(string name)
+        {
+            return "\"" + name?.Replace("\"", "\"\"") + "\"";
+        }
+
+        private static string QuoteLiteral(string value)
+        {
+            return "'" + value?.Replace("'", "''") + "'";
+        }
+
+        public readonly System.Collections.Generic.List<string> ColumnTypes = new System.Collections.Generic.List<string>() 
+        { 
+            "bigint", "integer", "smallint", "smallint", "boolean", "money", "double precision", "real", "timestamp without time zone", "text", "character", "bytea", "varchar", "bytea", "bytea",
+            "text", "character", "character varying", "unknown", "refcursor", "float8", "float4", "int8", "int4", "int2", "bit"
+        };
+        public readonly NpgsqlDbType[] DBTypes = new NpgsqlDbType[]
+        {
+            NpgsqlDbType.Bigint,
+            NpgsqlDbType.Integer,
+            NpgsqlDbType.Smallint,
+            NpgsqlDbType.Smallint,
+            NpgsqlDbType.Boolean,
+            NpgsqlDbType.Money,
+            NpgsqlDbType.Double,
+            NpgsqlDbType.Real,
+            NpgsqlDbType.Timestamp,
+            NpgsqlDbType.Text,
+            NpgsqlDbType.Char,
+            NpgsqlDbType.Bytea,
+            NpgsqlDbType.Varchar,
+            NpgsqlDbType.Bytea,
+            NpgsqlDbType.Bytea,
+            NpgsqlDbType.Text,
+            NpgsqlDbType.Char,
+            NpgsqlDbType.Varchar,
+            NpgsqlDbType.Unknown,
+            NpgsqlDbType.Refcursor,
+            NpgsqlDbType.Double,
+            NpgsqlDbType.Real,
+            NpgsqlDbType.Bigint,
+            NpgsqlDbType.Integer,
+            NpgsqlDbType.Smallint,
+            NpgsqlDbType.Bit
+        };
+    }
+}

@@ -1,0 +1,526 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Odbc;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using TF6420DBSrv.DBTypeDefinition;
+
+namespace TF6420DBSrv.DBTypeExtension.ODBC
+{
+    /// <summary>
+    /// TF6420DBSrv.DBTypeExtension.ODBC.SQLCommandBuilder_Oracle_ODBC
+    /// </summary>
+    public class SQLCommandBuilder_Oracle_ODBC : SQLCommandBuilder_ODBC
+    {
+        public SQLCommandBuilder_Oracle_ODBC()
+            : base()
+        {
+            ColumnTypes[(int)DataType.Int64] = "NUMBER(19)";
+            ColumnTypes[(int)DataType.Int32] = "NUMBER(10)";
+            ColumnTypes[(int)DataType.Int16] = "NUMBER(5)";
+            ColumnTypes[(int)DataType.Byte] = "NUMBER(3)";
+            ColumnTypes[(int)DataType.Bool] = "CHAR(1)";
+            ColumnTypes[(int)DataType.Decimal] = "NUMBER(19, 4)";
+            ColumnTypes[(int)DataType.Double] = "FLOAT(126)";
+            ColumnTypes[(int)DataType.Float] = "FLOAT(53)";
+            ColumnTypes[(int)DataType.DateTime] = "DATE";
+            ColumnTypes[(int)DataType.String] = "VARCHAR2(255)";
+            ColumnTypes[(int)DataType.CharS] = "CHAR";
+            ColumnTypes[(int)DataType.Blob] = "BLOB";
+            ColumnTypes[(int)DataType.StringL] = "VARCHAR2";
+            ColumnTypes[(int)DataType.BlobL] = "BLOB";
+            ColumnTypes[(int)DataType.XML] = "BLOB";
+            ColumnTypes[(int)DataType.NString] = "NVARCHAR2(255)";
+            ColumnTypes[(int)DataType.NCharS] = "NCHAR";
+            ColumnTypes[(int)DataType.NStringL] = "NVARCHAR2";
+        }
+
+        public override ICommand CreateCommand_SELECT(string nameSpace, string table, string[] columns = null, string condition = null, string orderBy = null, string orderType = null, int maxRowCount = -1)
+        {
+            string tabs = this.TabStops ? "\t" : "";
+            string breaks = this.LineBreaks ? "\n" : "";
+
+            StringBuilder sb = new StringBuilder();
+            sb.Append($"SELECT {breaks}");
+            if (columns != null && columns.Length > 0)
+            {
+                for (int i = 0; i < columns.Length; i++)
+                {
+                    sb.Append(tabs);
+                    if (i + 1 < columns.Length)
+                        sb.Append($"{QuoteName(columns[i])}, ");
+                    else
+                        sb.Append($"{QuoteName(columns[i])} ");
+                    sb.Append(breaks);
+                }
+            }
+            else
+            {
+                sb.Append($"{tabs}* {breaks}");
+            }
+            sb.Append($"FROM {breaks}");
+            sb.Append(tabs);
+            if (!string.IsNullOrEmpty(nameSpace))
+                sb.Append($"{QuoteName(nameSpace)}.{QuoteName(table)} ");
+            else
+                sb.Append($"{QuoteName(table)} ");
+            sb.Append(breaks);
+            if (!string.IsNullOrEmpty(condition))
+            {
+                sb.Append($"{tabs}{tabs}");
+                if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
+                    sb.Append(condition);
+                else
+                    sb.Append($"WHERE {condition} ");
+                if (maxRowCount > -1)
+                    sb.Append($" AND ROWNUM <= {maxRowCount} ");
+            }
+            else if (maxRowCount > -1)
+                sb.Append($"WHERE ROWNUM <= {maxRowCount} ");
+            
+            sb.Append(breaks);
+            if (!string.IsNullOrEmpty(orderBy))
+            {
+                sb.Append($"{tabs}{tabs}{tabs}");
+                sb.Append($" ORDER BY {QuoteName(orderBy)} {orderType}");
+            }
+
+            return CreateCommand(sb.ToString());
+        }
+
+        public override ICommand CreateCommand_SELECT(string nameSpace, string table, string[] columns, List<SQLConditionParameter>? condition, string? orderBy, string? orderType, int maxRowCount)
+        {
+            StringBuilder sbCondition = new StringBuilder();
+
+            if (condition is not null && condition.Count > 0)
+                this.CreateCondition("WHERE ", condition, sbCondition);
+
+            return this.CreateCommand_SELECT(nameSpace, table, columns, sbCondition.ToString(), orderBy, orderType, maxRowCount);
+        }
+
+        private void CreateCondition(string begin, List<SQLConditionParameter> conditions, StringBuilder sb)
+        {
+            bool isFirst = true;
+            bool needCurlys = conditions.Count > 1 || conditions.Any(c => c.SQLConditions.Any());
+
+            sb.Append(begin);
+
+            if (needCurlys)
+                sb.Append("(");
+
+            foreach (var condition in conditions)
+            {
+                if (!isFirst)
+                    sb.Append(" OR ");
+                else
+                    isFirst = false;
+
+                sb.Append(QuoteName(condition.Name));
+
+                switch(condition.Operator)
+                {
+                    case SQLConditionParameter.ConditionOperator.GreaterThan:
+                        sb.Append(" > ");
+                        break;
+                    case SQLConditionParameter.ConditionOperator.LessThan:
+                        sb.Append(" < ");
+                        break;
+                    case SQLConditionParameter.ConditionOperator.Equal:
+                        sb.Append(" = ");
+                        break;
+                    case SQLConditionParameter.ConditionOperator.GreaterThanOrEqual:
+                        sb.Append(" >= ");
+                        break;
+                    case SQLConditionParameter.ConditionOperator.LessThanOrEqual:
+                        sb.Append(" <= ");
+                        break;
+                    case SQLConditionParameter.ConditionOperator.Like:
+                        sb.Append(" Like ");
+                        break;
+                }
+
+
+                switch (condition.TypeID)
+                {
+                    case (int)DataType.Byte:
+                    case (int)DataType.Int16:
+                    case (int)DataType.Int32:
+                    case (int)DataType.Int64:
+                        sb.Append(FormatIntegerValue(condition.Value));
+                        break;
+                    case (int)DataType.Bool:
+                    case (int)DataType.Float:
+                    case (int)DataType.Double:
+                    case (int)DataType.Decimal:
+                        sb.Append(FormatNumericValue(condition.Value));
+                        break;
+                    case (int)DataType.String:
+                    case (int)DataType.StringL:
+                    case (int)DataType.CharS:
+                    case (int)DataType.DateTime:
+                    case (int)DataType.NCharS:
+                    case (int)DataType.NString:
+                    case (int)DataType.NStringL:
+                        sb.Append($"'{condition.Value?.ToString()?.Replace("'", "''")}'");
+                        break;
+                }
+
+                if (condition.SQLConditions.Count > 0)
+                {
+                    CreateCondition(" AND ", condition.SQLConditions, sb);
+                }
+            }
+
+            if (needCurlys)
+                sb.Append(")");
+        }
+
+        private static string QuoteName(string? name) => $"\"{name?.Replace("\"", "\"\"")}\"";
+
+        private static string FormatIntegerValue(object? value)
+        {
+            string text = value?.ToString() ?? string.Empty;
+            if (text.Length == 0 || long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out _))
+                return text;
+            throw new ArgumentException($"Invalid integer value '{text}'.", nameof(value));
+        }
+
+        private static string FormatNumericValue(object value)
+        {
+            string text = value.ToString().Replace(",", ".");
+            if (text.Length == 0 || bool.TryParse(text, out _) || double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+                return text;
+            throw new ArgumentException($"Invalid numeric value '{text}'.", nameof(value));
+        }
+
+        public override ICommand CreateCommand_INSERT(string nameSpace, string table, string[] columns = null, string[] values = null)
+        {
+            string tabs = this.TabStops ? "\t" : "";
+            string breaks = this.LineBreaks ? "\n" : "";
+
+            StringBuilder sb = new StringBuilder();
+            sb.Append("INSERT INTO ");
+            if (!string.IsNullOrEmpty(nameSpace))
+                sb.Append($"{QuoteName(nameSpace)}.{QuoteName(table)} (");
+            else
+                sb.Append($"{QuoteName(table)} (");
+            sb.Append(breaks);
+            if (columns != null && columns.Length > 0)
+            {
+                for (int i = 0; i < columns.Length; i++)
+                {
+                    sb.Append(tabs);
+                    if (i + 1 < columns.Length)
+                        sb.Append($"{QuoteName(columns[i])}, ");
+                    else
+                        sb.Append($"{QuoteName(columns[i])}) ");
+                    sb.Append(breaks);
+                }
+            }
+            if (values != null && values.Length > 0)
+            {
+                sb.Append($"VALUES (");
+                sb.Append(breaks);
+                for (int i = 0; i < values.Length; i++)
+                {
+                    sb.Append(tabs);
+                    if (i + 1 < values.Length)
+                        sb.Append($"{values[i]}, ");
+                    else
+                        sb.Append($"{values[i]}) ");
+                    sb.Append(breaks);
+                }
+            }
+
+            return CreateCommand(sb.ToString());
+        }
+
+        public override ICommand CreateCommand_INSERT(string nameSpace, string table, ICommandParameter[] columns = null)
+        {
+            GetColumnsAndValues(columns, out var usedColumns, out var usedValues);
+
+            return CreateCommand_INSERT(nameSpace, table, usedColumns, usedValues);
+        }
+
+        public override ICommand CreateCommand_UPDATE(string nameSpace, string table, string[] columns = null, string[] values = null, string condition = null)
+        {
+            string tabs = this.TabStops ? "\t" : "";
+            string breaks = this.LineBreaks ? "\n" : "";
+
+            StringBuilder sb = new StringBuilder();
+            sb.Append("UPDATE ");
+            if (!string.IsNullOrEmpty(nameSpace))
+                sb.Append($"{QuoteName(nameSpace)}.{QuoteName(table)}");
+            else
+                sb.Append(QuoteName(table));
+            sb.Append(breaks);
+
+            if (columns != null && columns.Length > 0)
+            {
+                sb.Append(tabs);
+                sb.Append($"SET ");
+                sb.Append(breaks);
+                for (int i = 0; i < columns.Length; i++)
+                {
+                    sb.Append(tabs);
+                    if (i + 1 < columns.Length)
+                        sb.Append($"{QuoteName(columns[i])}={values[i]}, ");
+                    else
+                        sb.Append($"{QuoteName(columns[i])}={values[i]} ");
+                    sb.Append(breaks);
+                }
+            }
+
+            if (!string.IsNullOrEmpty(condition))
+            {
+                sb.Append(breaks);
+                sb.Append(tabs);
+                if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
+                    sb.Append(condition);
+                else
+                    sb.Append($"WHERE {condition}");
+            }
+
+            return CreateCommand(sb.ToString());
+        }
+
+        public override ICommand CreateCommand_UPDATE(string nameSpace, string table, ICommandParameter[] columns = null, string condition = null)
+        {
+            GetColumnsAndValues(columns, out var usedColumns, out var usedValues);
+
+            return CreateCommand_UPDATE(nameSpace, table, usedColumns, usedValues, condition);
+        }
+
+        public override ICommand CreateCommand_DELETE(string nameSpace, string table, string condition = null)
+        {
+            string tabs = this.TabStops ? "\t" : "";
+            string breaks = this.LineBreaks ? "\n" : "";
+
+            StringBuilder sb = new StringBuilder();
+            if (!string.IsNullOrEmpty(nameSpace))
+                sb.Append($"DELETE FROM {QuoteName(nameSpace)}.{QuoteName(table)}");
+            else
+                sb.Append($"DELETE FROM {QuoteName(table)}");
+            if (!string.IsNullOrEmpty(condition))
+            {
+                sb.Append(breaks);
+                sb.Append(tabs);
+                if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
+                    sb.Append(condition);
+                else
+                    sb.Append($" WHERE {condition}");
+            }
+
+            return CreateCommand(sb.ToString());        
+        }
+
+        public override ICommand CreateCommand_DROP_Table(string nameSpace, string table)
+        {
+            StringBuilder sb = new StringBuilder();
+            if (!string.IsNullOrEmpty(nameSpace))
+                sb.Append($"DROP TABLE {QuoteName(nameSpace)}.{QuoteName(table)}");
+            else
+                sb.Append($"DROP TABLE {QuoteName(table)}");
+
+            return CreateCommand(sb.ToString());
+        }
+
+        public override ICommand CreateCommand_CREATE_DB(string database, string? additionalConfig = null)
+        {
+            string tabs = this.TabStops ? "\t" : "";
+            string breaks = this.LineBreaks ? "\n" : "";
+
+            StringBuilder sb = new StringBuilder();
+            if (!string.IsNullOrEmpty(additionalConfig))
+                sb.Append($"CREATE DATABASE {QuoteName(database)} {breaks}{tabs}{additionalConfig}");
+            else
+                sb.Append($"CREATE DATABASE {QuoteName(database)}");
+
+            return CreateCommand(sb.ToString());
+        }
+
+        public override ICommand CreateCommand_DROP_DB(string database)
+        {
+            StringBuilder sb = new StringBuilder();
+            sb.Append($"DROP DATABASE {QuoteName(database)}");
+
+            return CreateCommand(sb.ToString());
+        }
+
+        public override ICommand CreateCommand_CREATE_TABLE(string? nameSpace, string table, ICommandParameter[] parameters)
+        {
+            string tabs = this.TabStops ? "\t" : "";
+            string breaks = this.LineBreaks ? "\n" : "";
+
+            StringBuilder sb = new StringBuilder();
+            sb.Append("CREATE TABLE ");
+            if (string.IsNullOrEmpty(nameSpace))
+                sb.Append($"{QuoteName(table)} ");
+            else
+                sb.Append($"{QuoteName(nameSpace)}.{QuoteName(table)} ");
+            sb.Append(breaks);
+            sb.Append("(");
+            for (int i = 0; i < parameters.Length; i++)
+            {
+                var param = parameters[i];
+
+                if (i > 0)
+                    sb.Append(", ");
+
+                sb.Append(breaks);
+                sb.Append(tabs);
+
+                if (!string.IsNullOrEmpty(param.Data?.ToString()) && ((string)param.Data).ToUpper().IndexOf("IDENTITY") > -1)
+                    return CreateCommand("[AUTOGENERATED SQL STATEMENT NOT SUPPORTED]", SQLCommandType.Util);
+
+                sb.Append($" {QuoteName(param.Name)} ");
+
+                if (param.Type.DataLength == 0 || param.Type.ColumnTypeName == "BLOB")
+                    sb.Append($"{param.Type.ColumnTypeName}");
+                else
+                    sb.Append($"{param.Type.ColumnTypeName}({param.Type.DataLength})");
+
+                if (!string.IsNullOrEmpty(param.Data?.ToString()))
+                    sb.Append(" " + param.Data.ToString());
+            }
+
+            sb.Append(breaks);
+            sb.AppendLine(")");
+
+            return CreateCommand(sb.ToString());
+        }
+
+        public override ICommand[] CreateCommand_CREATE_TABLE(string? nameSpace, string table, ICommandParameter[] parameters, bool multiCmds)
+        {
+            string tabs = this.TabStops ? "\t" : "";
+            string breaks = this.LineBreaks ? "\n" : "";
+            var rst = new List<ICommand>();
+
+            bool foundIdentity = false;
+            string identityCol = string.Empty;
+
+            StringBuilder sb = new StringBuilder();
+            sb.Append("CREATE TABLE ");
+            if (string.IsNullOrEmpty(nameSpace))
+                sb.Append($"{QuoteName(table)} ");
+            else
+                sb.Append($"{QuoteName(nameSpace)}.{QuoteName(table)} ");
+            sb.Append(breaks);
+            sb.Append("(");
+            for (int i = 0; i < parameters.Length; i++)
+            {
+                var param = parameters[i];
+
+                if (i > 0)
+                    sb.Append(", ");
+
+                sb.Append(breaks);
+                sb.Append(tabs);
+
+                if (!string.IsNullOrEmpty(param.Data?.ToString()) && ((string)param.Data).ToUpper().IndexOf("IDENTITY") > -1)
+                {
+                    sb.Append($"{QuoteName(param.Name)} {param.Type.ColumnTypeName} NOT NULL ENABLE");
+                    foundIdentity = true;
+                    identityCol = param.Name;
+                }
+                else
+                {
+                    sb.Append($" {QuoteName(param.Name)} ");
+
+                    if (param.Type.DataLength == 0 || param.Type.ColumnTypeName == "BLOB")
+                        sb.Append($"{param.Type.ColumnTypeName}");
+                    else
+                        sb.Append($"{param.Type.ColumnTypeName}({param.Type.DataLength})");
+
+                    if (!string.IsNullOrEmpty(param.Data?.ToString()))
+                        sb.Append(" " + param.Data.ToString());
+                }
+            }
+
+            sb.Append(breaks);
+            sb.AppendLine(")");
+
+            rst.Add(CreateCommand(sb.ToString()));
+
+            if (foundIdentity)
+            {
+                rst.Add(CreateCommand($"CREATE SEQUENCE {table.ToUpper()}_SEQ MINVALUE 1 MAXVALUE 9999999999999999999999999999 INCREMENT BY 1 START WITH 1 CACHE 20 NOORDER NOCYCLE"));
+
+                sb.Clear();
+                sb.AppendLine($"CREATE TRIGGER {table.ToUpper()}_{identityCol.ToUpper()}_TRG BEFORE INSERT ON {QuoteName(table)}");
+                sb.AppendLine($"{tabs}FOR EACH ROW ");
+                sb.AppendLine($"{tabs}BEGIN");
+                sb.Append($"{tabs}{tabs}");
+                sb.AppendLine($"SELECT {table.ToUpper()}_SEQ.NEXTVAL INTO :NEW.{identityCol.ToUpper()} FROM DUAL;");
+                sb.AppendLine($"{tabs}END;");
+
+                rst.Add(CreateCommand(sb.ToString()));
+            }
+
+            return rst.ToArray();
+        }
+
+        public override string GetDateTimeString(DateTime dt)
+        {
+            string rst = dt.ToString("yyyy-MM-dd HH:mm:ss");
+            rst = $"TIMESTAMP '{rst}'";
+            return rst;
+        }
+
+        public override SQLCmdSyntaxItems GetSyntaxItems()
+        {
+            return new SQLCmdSyntaxItems("\"", "\"", "", "'{0}'");
+        }
+
+        protected override void GetColumnsAndValues(ICommandParameter[] parameter, out string[] columns, out string[] values)
+        {
+            List<string> usedCol = new List<string>();
+            List<string> usedVal = new List<string>();
+
+            foreach (ICommandParameter param in parameter)
+            {
+                usedCol.Add(param.Name);
+                switch (param.Type.DataType)
+                {
+                    case "String":
+                        usedVal.Add("'" + (param.Data as string)?.Replace("'", "''") + "'");
+                        continue;
+                    case "DateTime":
+                        string dt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                        if (param.Data.GetType() == typeof(string))
+                        {
+                            if ((param.Data as string) != "CURRENT_TIMESTAMP" && (param.Data as string) != "CURRENT_DATE")
+                                dt = param.Data as string;
+                        }
+                        else if ((param.Data as DateTime?).HasValue)
+                            dt = (param.Data as DateTime?).Value.ToString("yyyy-MM-dd HH:mm:ss");
+
+                        usedVal.Add($"TIMESTAMP '{dt?.Replace("'", "''")}'");
+                        continue;
+                    case "Byte[]":
+                        if (param.Data.GetType() == typeof(string))
+                        {
+                            usedVal.Add($"'{(param.Data as string)?.Replace("'", "''")}'");
+                            continue;
+                        }
+                        else
+                        {
+                            if (param.Data is not null && param.Data is Byte[] bs)
+                                usedVal.Add("'" + BitConverter.ToString(param.Data as Byte[]) + "'");
+                            continue;
+                        }
+                    default:
+                        if (string.IsNullOrEmpty(param.Data as string))
+                            usedVal.Add("0");
+                        else
+                            usedVal.Add($"{param.Data.ToString()}");
+                        continue;
+                }
+            }
+
+            columns = usedCol.ToArray();
+            values = usedVal.ToArray();
+        }
+    }
+}
