@@ -5,8 +5,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Text;
 using System.Xml.Linq;
-using TF6420DBSrv.Common;
-using TF6420DBSrv.Common.Services;
 
 
 
@@ -48,7 +46,18 @@ namespace TF6420DBSrv.DBTypeDefinition
         /// </summary>
         public ConnectionStringBuilder(String script)
         {
+            this.script = script;
             this.ParseScript(script);
+        }
+
+        private readonly string script = "";
+
+        /// <summary>
+        /// Gibt das Skript zurück, aus dem der Builder erstellt wurde.
+        /// </summary>
+        public virtual string ToScript()
+        {
+            return this.script;
         }
 
         /// <summary>
@@ -869,7 +878,7 @@ namespace TF6420DBSrv.DBTypeDefinition
                         ConnStringScriptBindingType type = (ConnStringScriptBindingType)Enum.Parse(typeof(ConnStringScriptBindingType), attrType.Value, true);
 
                         ConnStrEntryBinding binding = null;
-                        if (type == ConnStringScriptBindingType.UpdateEntry)
+                        if (type == ConnStringScriptBindingType.EntryChange)
                         {
                             // A child named Entry starts a new binding. Condition children attach
                             // to the most recent Entry binding, and only the last binding created
@@ -965,7 +974,7 @@ namespace TF6420DBSrv.DBTypeDefinition
         {
             IConnectionStringEntry entry = (IConnectionStringEntry)sender;
 
-            ConnStrEntryBinding bind = this.bindings.FirstOrDefault(b => b.Type == ConnStringScriptBindingType.UpdateEntry &&
+            ConnStrEntryBinding bind = this.bindings.FirstOrDefault(b => b.Type == ConnStringScriptBindingType.EntryChange &&
                                        b.BindingEntry == entry.Key);
             if (bind != null)
             {

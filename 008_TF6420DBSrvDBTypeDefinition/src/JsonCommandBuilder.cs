@@ -23,6 +23,11 @@ namespace TF6420DBSrv.DBTypeDefinition
 			return new JsonCommand(cmd, type);
 		}
 
+		public virtual ICommand CreateCommand(object cmd)
+		{
+			return new JsonCommand(cmd, JsonCommandType.Unknown);
+		}
+
 		public virtual ICommandParameter CreateCmdParameter(string key, string name, ICommandParameterType type, object data)
 		{
 			return new CommandParameter(key:key, name:name, type:type, data:data);

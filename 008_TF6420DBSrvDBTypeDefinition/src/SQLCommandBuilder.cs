@@ -51,6 +51,14 @@ namespace TF6420DBSrv.DBTypeDefinition
         {
             return new SQLCommand(cmd, type);
         }
+
+        /// <summary>
+        /// This implements the command builder interface, wraps a prepared command object (IDbCommand or string).
+        /// </summary>
+        public virtual ICommand CreateCommand(object cmd)
+        {
+            return new SQLCommand(cmd, SQLCommandType.Unknown);
+        }
         #endregion
 
         #region ISQLCommandBuilder Members and more Functions

@@ -88,7 +88,7 @@ namespace TF6420DBSrv.Errors.Core
             }
             lock (locker)
             {
-                if (!string.IsNullOrEmpty(LogPath + @"\TcDBSrvErrorLog.log"))
+                if (!string.IsNullOrEmpty(Path.Combine(LogPath, "TcDBSrvErrorLog.log")))
                 {
                     if (LoggerBinary.BaseStream.Length == 0)
                     {
@@ -169,7 +169,7 @@ namespace TF6420DBSrv.Errors.Core
                 {
                     return;
                 }
-                LogBinaryStream = File.Open(_logPath + @"\TcDBSrvErrorLog.log", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                LogBinaryStream = File.Open(Path.Combine(_logPath, "TcDBSrvErrorLog.log"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
                 LoggerBinary = new BinaryWriter(LogBinaryStream);
                 LoggerBinary.Flush();
             }
@@ -200,7 +200,7 @@ namespace TF6420DBSrv.Errors.Core
 
             // A second handle scans the slots; both opens use FileShare.ReadWrite so they can
             // coexist.
-            using (BinaryReader LogReader = new(File.Open(LogPath + @"\TcDBSrvErrorLog.log", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite)))
+            using (BinaryReader LogReader = new(File.Open(Path.Combine(LogPath, "TcDBSrvErrorLog.log"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite)))
             {
                 LogReader.BaseStream.Position = LogBinaryStream.Position;
 
