@@ -147,14 +147,14 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
 
                     dbcmd.CommandText = sqlCmd;
                     using (MySqlDataReader dr = dbcmd.ExecuteReader(CommandBehavior.KeyInfo)) {             // Get the result dataset
-                        OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Success, "Executed SQL Query", sqlCmd);
+                        OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
                         schema = getTableSchema(dr);                                                        // Get table schema
                     }
                 }
                 return schema;
             }
             catch (MySqlException mex) {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
                 throw new DBTypeException(mex.Number, "mySql", mex.Message, mex);
             }
         }
@@ -163,7 +163,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                 using (MySqlCommand dbcmd = Conn!.CreateCommand()) {
 
                     dbcmd.CommandText = procedureName;
-                    dbcmd.CommandType = CommandType.StoredProcedure;
+                    dbcmd.CommandType = System.Data.CommandType.StoredProcedure;
                     dbcmd.CommandTimeout = CommandTimeout;
                     dbcmd.Parameters.Clear();
 
@@ -179,7 +179,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                         case SQLStoredProcedureParameter.ParameterType.InputOutput:
                             dbcmd.Parameters[i].Direction = System.Data.ParameterDirection.InputOutput;
                             break;
-                        case SQLStoredProcedureParameter.ParameterType.Return:
+                        case SQLStoredProcedureParameter.ParameterType.ReturnValue:
                             dbcmd.Parameters[i].Direction = System.Data.ParameterDirection.ReturnValue;
                             break;
                         }
@@ -233,11 +233,11 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                         dbcmd.ExecuteNonQuery();
                     // Success is reported only after the command has run, so a failed statement
                     // reports only the error status.
-                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Success, "Executed SQL Query", sqlCmd);
+                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
                 }
             }
             catch (MySqlException mex) {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
                 throw new DBTypeException(mex.Number, "mySql", mex.Message, mex);
             }
         }
@@ -255,7 +255,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                     dbcmd.CommandTimeout = CommandTimeout;
                     using (MySqlDataReader dr = dbcmd.ExecuteReader()) {                                // Create a data reader
 
-                        OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Success, "Executed SQL Query", sqlCmd);
+                        OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
                         var schema = getTableSchema(dr);                                                    // Get table schema
 
                         // TIME columns are rejected before any rows are read or any notification
@@ -310,7 +310,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                 }
             }
             catch (MySqlException mex) {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
                 throw new DBTypeException(mex.Number, "mySql", mex.Message, mex);
             }
         }
@@ -336,10 +336,9 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
         public void ExecuteQuery_Bulk(string connectionString, string tableName, DataTable data, int timeout, int batchSize, int notifyAfter) {
             string? csvFileName = null;
             try {
-                // The ticks suffix keeps file names distinct between calls. The TcDBSrv folder
-                // under Templates must already exist, or creating the file fails with an
-                // IOException, which is not wrapped.
-                csvFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Templates), "TcDBSrv", "MySql_Bulk" + DateTime.Now.Ticks.ToString() + ".csv");
+                // The ticks suffix keeps file names distinct between calls. The file lies in the
+                // system's temporary folder.
+                csvFileName = Path.Combine(Path.GetTempPath(), "MySql_Bulk" + DateTime.Now.Ticks.ToString() + ".csv");
                 if (!File.Exists(csvFileName)) {
                     FileStream temp = new FileStream(csvFileName, FileMode.Create, FileAccess.Write);
                     temp.Close();
@@ -348,14 +347,15 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                 CreateCSVfile(data, csvFileName);
 
                 // The load runs on a fresh connection built from connectionString, not on Conn.
-                // The timeout, batchSize and notifyAfter arguments play no part in it.
-                using (MySqlConnection con = new MySqlConnection(connectionString)) {
+                // The timeout, batchSize and notifyAfter arguments play no part in it. The loader
+                // sends the client's file (LOAD DATA LOCAL), which the connection must allow.
+                using (MySqlConnection con = new MySqlConnection(new MySqlConnectionStringBuilder(connectionString) { AllowLoadLocalInfile = true }.ConnectionString)) {
                     // The loader's separators must match CreateCSVfile: fields are split by ';'
-                    // and lines end in CRLF, which is StreamWriter's default NewLine on Windows.
+                    // and lines end in StreamWriter's default NewLine, which is the system's.
                     MySqlBulkLoader bulk = new MySqlBulkLoader(con) {
                         TableName = tableName,
                         FieldTerminator = ";",
-                        LineTerminator = "\r\n",
+                        LineTerminator = Environment.NewLine,
                         FileName = csvFileName,
                         NumberOfLinesToSkip = 0
                     };
@@ -418,7 +418,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                     using (MySqlCommand dbcmd = new MySqlCommand(procedureName, Conn)) {
 
                         dbcmd.CommandText = procedureName;
-                        dbcmd.CommandType = CommandType.StoredProcedure;
+                        dbcmd.CommandType = System.Data.CommandType.StoredProcedure;
                         dbcmd.CommandTimeout = CommandTimeout;
                         dbcmd.Parameters.Clear();                                   // Clear all command parameters
 
@@ -434,7 +434,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                             case SQLStoredProcedureParameter.ParameterType.InputOutput:
                                 dbcmd.Parameters[i].Direction = System.Data.ParameterDirection.InputOutput;
                                 break;
-                            case SQLStoredProcedureParameter.ParameterType.Return:
+                            case SQLStoredProcedureParameter.ParameterType.ReturnValue:
                                 dbcmd.Parameters[i].Direction = System.Data.ParameterDirection.ReturnValue;
                                 break;
                             }
@@ -495,31 +495,31 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                 if (para.TypeID < commandBuilder.DBTypes.Length)
                     dbType = commandBuilder.DBTypes[para.TypeID];
 
-                ParameterType cmdParaType = ParameterType.VarChar;
+                ParameterType cmdParaType = ParameterType.String;
                 switch (dbType) {
                 case MySqlDbType.UByte:
-                    cmdParaType = ParameterType.UTinyInt;
+                    cmdParaType = ParameterType.Byte;
                     break;
                 case MySqlDbType.Byte:
-                    cmdParaType = ParameterType.TinyInt;
+                    cmdParaType = ParameterType.SByte;
                     break;
                 case MySqlDbType.Int16:
-                    cmdParaType = ParameterType.SmallInt;
+                    cmdParaType = ParameterType.Int16;
                     break;
                 case MySqlDbType.Int32:
-                    cmdParaType = ParameterType.Int;
+                    cmdParaType = ParameterType.Int32;
                     break;
                 case MySqlDbType.Int64:
-                    cmdParaType = ParameterType.BigInt;
+                    cmdParaType = ParameterType.Int64;
                     break;
                 case MySqlDbType.Float:
-                    cmdParaType = ParameterType.Float;
+                    cmdParaType = ParameterType.Single32;
                     break;
                 case MySqlDbType.Decimal:
-                    cmdParaType = ParameterType.Double;
+                    cmdParaType = ParameterType.Double64;
                     break;
                 case MySqlDbType.Double:
-                    cmdParaType = ParameterType.Double;
+                    cmdParaType = ParameterType.Double64;
                     break;
                 case MySqlDbType.Bool:
                     cmdParaType = ParameterType.Boolean;
@@ -530,33 +530,33 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                 case MySqlDbType.Time:
                     // MySQL TIME values are not supported elsewhere in this class, so such columns
                     // are created as text.
-                    cmdParaType = ParameterType.VarChar;        // Non existexting datatype in MySQL --> use array of characters...
+                    cmdParaType = ParameterType.String;        // Non existexting datatype in MySQL --> use array of characters...
                     break;
                 case MySqlDbType.LongBlob:
-                    cmdParaType = ParameterType.VBinary;
+                    cmdParaType = ParameterType.VariableByteArray;
                     break;
                 case MySqlDbType.Blob:
                 case MySqlDbType.Binary:
-                    cmdParaType = ParameterType.VarChar;
+                    cmdParaType = ParameterType.String;
                     break;
                 case MySqlDbType.VarBinary:
-                    cmdParaType = ParameterType.VBinary;
+                    cmdParaType = ParameterType.VariableByteArray;
                     break;
                 case MySqlDbType.Text:
-                    cmdParaType = ParameterType.VWChar;
+                    cmdParaType = ParameterType.Text;
                     break;
                 case MySqlDbType.VarChar:
-                    cmdParaType = ParameterType.VWChar;
+                    cmdParaType = ParameterType.Text;
                     break;
                 default:
-                    cmdParaType = ParameterType.VarChar;
+                    cmdParaType = ParameterType.String;
                     break;
                 }
                 var cmdParaDataType = commandBuilder.CreateCmdParameterType(cmdParaType, commandBuilder.ColumnTypes[para.TypeID], para.ValueLength);
                 // Column type IDs from WChar upward are the wide-character types. Their columns
                 // are created as UTF-16, which is what the encoding lookup later reads back as
                 // WString.
-                if (para.TypeID >= (int)ColumnType.WChar) {
+                if (para.TypeID >= (int)ColumnType.Text_WStr) {
                     cmdParaDataType.AdditionalInfo = "CHARACTER SET 'utf16'";
                 }
                 cmdPara[i] = commandBuilder.CreateCmdParameter(para.Name, para.Name, cmdParaDataType, para.Value);
@@ -610,8 +610,8 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
         private void ValidateNoTimeSpanColumns(DataSchema schema) {
             for (int i = 0; i < schema.Count; i++) {
                 if (schema[i].TypeName == "TimeSpan") {
-                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Unsupported datatype", $"Column '{schema[i].ColumnName}' uses the MySQL TIME datatype which is not yet supported.");
-                    throw new DBTypeException(DBTypeException.ExceptionSource.MySql, 1000, $"Column '{schema[i].ColumnName}' uses the MySQL TIME datatype which is not yet supported.", null);
+                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Unsupported datatype", $"Column '{schema[i].ColumnName}' uses the MySQL TIME datatype which is not yet supported.");
+                    throw new DBTypeException(DBTypeException.ExceptionSource.DB, 1000, $"Column '{schema[i].ColumnName}' uses the MySQL TIME datatype which is not yet supported.", null);
                 }
             }
         }
@@ -641,33 +641,33 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                     // relative to the parameters.
                     switch (ParaList[i].Value.GetType().Name) {
                     case "Int64":
-                        paraValueList.Add(new ParameterValueInfo(System.BitConverter.GetBytes((Int64)ParaList[i].Value), ParameterValueInfo.ValueType.Integer));
+                        paraValueList.Add(new ParameterValueInfo(System.BitConverter.GetBytes((Int64)ParaList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                         break;
                     case "Int32":
-                        paraValueList.Add(new ParameterValueInfo(System.BitConverter.GetBytes((Int32)ParaList[i].Value), ParameterValueInfo.ValueType.Integer));
+                        paraValueList.Add(new ParameterValueInfo(System.BitConverter.GetBytes((Int32)ParaList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                         break;
                     case "Int16":
-                        paraValueList.Add(new ParameterValueInfo(System.BitConverter.GetBytes((Int16)ParaList[i].Value), ParameterValueInfo.ValueType.Integer));
+                        paraValueList.Add(new ParameterValueInfo(System.BitConverter.GetBytes((Int16)ParaList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                         break;
                     case "SByte":
                         // sbyte and byte inputs are returned as a single raw byte tagged as Bool,
                         // so -1 comes back as 0xFF.
-                        paraValueList.Add(new ParameterValueInfo(new byte[1] { (byte)(sbyte)ParaList[i].Value }, ParameterValueInfo.ValueType.Bool));
+                        paraValueList.Add(new ParameterValueInfo(new byte[1] { (byte)(sbyte)ParaList[i].Value }, ParameterValueInfo.ValueType.e_OneByteValue));
                         break;
                     case "Boolean":
-                        paraValueList.Add(new ParameterValueInfo(System.BitConverter.GetBytes((Boolean)ParaList[i].Value), ParameterValueInfo.ValueType.Bool));
+                        paraValueList.Add(new ParameterValueInfo(System.BitConverter.GetBytes((Boolean)ParaList[i].Value), ParameterValueInfo.ValueType.e_OneByteValue));
                         break;
                     case "Byte":
-                        paraValueList.Add(new ParameterValueInfo(new byte[1] { (byte)ParaList[i].Value }, ParameterValueInfo.ValueType.Bool));
+                        paraValueList.Add(new ParameterValueInfo(new byte[1] { (byte)ParaList[i].Value }, ParameterValueInfo.ValueType.e_OneByteValue));
                         break;
                     case "Double":
-                        paraValueList.Add(new ParameterValueInfo(System.BitConverter.GetBytes((Double)ParaList[i].Value), ParameterValueInfo.ValueType.Integer));
+                        paraValueList.Add(new ParameterValueInfo(System.BitConverter.GetBytes((Double)ParaList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                         break;
                     case "Single":
-                        paraValueList.Add(new ParameterValueInfo(System.BitConverter.GetBytes((Single)ParaList[i].Value), ParameterValueInfo.ValueType.Integer));
+                        paraValueList.Add(new ParameterValueInfo(System.BitConverter.GetBytes((Single)ParaList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                         break;
                     case "DateTime":
-                        paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(Utilities.GetTcDateTimeTicks((DateTime)ParaList[i].Value)), ParameterValueInfo.ValueType.Integer));    // Special Handling for TwinCAT "DateAndTime" datatype (see Utilities clas for details)
+                        paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(Utilities.GetTcDateTimeTicks((DateTime)ParaList[i].Value)), ParameterValueInfo.ValueType.e_StandardDatatype));    // Special Handling for TwinCAT "DateAndTime" datatype (see Utilities clas for details)
                         break;
                     case "String":
                         // For a declared Size of 10 and "abc" in a single-byte encoding, the
@@ -675,7 +675,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                         // bytes, and the last byte is forced to 0.
                         byte[] dbBytes = new byte[ParaList[i].Size];    // Array lenth must always be the max field length of the column (in the database --> independent from actual input string length)!
                         byte[]? dbCharBytes = null;
-                        if (parameter[i].DBParameterTypeID >= (int)ColumnType.WChar)
+                        if (parameter[i].DBParameterTypeID >= (int)ColumnType.Text_WStr)
                             dbCharBytes = Encoding.Unicode.GetBytes((string)ParaList[i].Value);
                         else
                             dbCharBytes = Encoding.Default.GetBytes((string)ParaList[i].Value);       // https://msdn.microsoft.com/en-us/library/system.text.encoding.getbytes(v=vs.110).aspx
@@ -687,9 +687,9 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                             dbBytes[dbBytes.Length - 1] = 0; // end of string
                         // A wide string needs a two-byte terminator, so both final bytes are
                         // cleared. A text that fills the buffer loses its last character.
-                        if (dbBytes.Length > 2 && parameter[i].DBParameterTypeID >= (int)ColumnType.WChar)
+                        if (dbBytes.Length > 2 && parameter[i].DBParameterTypeID >= (int)ColumnType.Text_WStr)
                             dbBytes[dbBytes.Length - 2] = 0; // end of string
-                        paraValueList.Add(new ParameterValueInfo(dbBytes, ParameterValueInfo.ValueType.String));
+                        paraValueList.Add(new ParameterValueInfo(dbBytes, ParameterValueInfo.ValueType.e_StringValue));
                         dbBytes = null;
                         break;
                     case "Byte[]":
@@ -699,7 +699,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                             blobValue.CopyTo(blobBytes, 0);
                         else
                             Array.Copy(blobValue, blobBytes, blobBytes.Length);
-                        paraValueList.Add(new ParameterValueInfo(blobBytes, ParameterValueInfo.ValueType.Custom));
+                        paraValueList.Add(new ParameterValueInfo(blobBytes, ParameterValueInfo.ValueType.e_ByteStreamValue));
                         blobBytes = null;
                         break;
                     }
@@ -713,7 +713,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                     // The buffer always has the parameter's declared Size. A NULL value leaves it
                     // all zeros, and a type not listed below also returns zeros.
                     byte[] bytes = new byte[ParaList[i].Size];
-                    ParameterValueInfo.ValueType valueType = ParameterValueInfo.ValueType.Integer;
+                    ParameterValueInfo.ValueType valueType = ParameterValueInfo.ValueType.e_StandardDatatype;
                     // When DBNull is not allowed, unboxing DBNull as Int64 throws
                     // InvalidCastException on purpose. That exception is not a MySqlException, so
                     // it passes through the caller's catch unwrapped.
@@ -736,12 +736,12 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                     case MySqlDbType.Byte:              /*  SByte  = AdsDataTypeId.         ADST_INT8   (16)    */
                         if (ParaList[i].Value.GetType() != typeof(System.DBNull))
                             bytes = new byte[1] { System.Convert.ToByte((SByte)ParaList[i].Value) };
-                        valueType = ParameterValueInfo.ValueType.Bool;
+                        valueType = ParameterValueInfo.ValueType.e_OneByteValue;
                         break;
                     case MySqlDbType.UByte:
                         if (ParaList[i].Value.GetType() != typeof(System.DBNull))
                             bytes = new byte[1] { (byte)ParaList[i].Value };
-                        valueType = ParameterValueInfo.ValueType.Bool;
+                        valueType = ParameterValueInfo.ValueType.e_OneByteValue;
                         break;
                     case MySqlDbType.Bit:               /*  Boolean= AdsDataTypeId.         ADST_BIT    (33)    */
                         if (ParaList[i].Value.GetType() != typeof(System.DBNull)) {
@@ -764,7 +764,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                             }
                             bytes = System.BitConverter.GetBytes(bitValue);
                         }
-                        valueType = ParameterValueInfo.ValueType.Bool;
+                        valueType = ParameterValueInfo.ValueType.e_OneByteValue;
                         break;
                     case MySqlDbType.Decimal:           /*  Decimal= AdsDataTypeId.         ADST_REAL80 (5)     */
                         if (ParaList[i].Value.GetType() != typeof(System.DBNull))
@@ -787,7 +787,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                     case MySqlDbType.Text:
                         if (ParaList[i].Value.GetType() != typeof(System.DBNull)) {
                             byte[]? dbCharBytes = null;
-                            if (parameter[i].DBParameterTypeID >= (int)ColumnType.WChar)
+                            if (parameter[i].DBParameterTypeID >= (int)ColumnType.Text_WStr)
                                 dbCharBytes = Encoding.Unicode.GetBytes((string)ParaList[i].Value);
                             else
                                 dbCharBytes = Encoding.Default.GetBytes((string)ParaList[i].Value);     // https://msdn.microsoft.com/en-us/library/system.text.encoding.getbytes(v=vs.110).aspx
@@ -797,10 +797,10 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                                 Array.Copy(dbCharBytes, bytes, bytes.Length);
                             if (bytes.Length > 1)
                                 bytes[bytes.Length - 1] = 0; // end of string
-                            if (bytes.Length > 2 && parameter[i].DBParameterTypeID >= (int)ColumnType.WChar)
+                            if (bytes.Length > 2 && parameter[i].DBParameterTypeID >= (int)ColumnType.Text_WStr)
                                 bytes[bytes.Length - 2] = 0; // end of string
                         }
-                        valueType = ParameterValueInfo.ValueType.String;
+                        valueType = ParameterValueInfo.ValueType.e_StringValue;
                         break;
                     case MySqlDbType.Blob:              /*  Binary data --> copied as is */
                     case MySqlDbType.Binary:
@@ -812,7 +812,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                             else
                                 Array.Copy(dbCharBytes, bytes, bytes.Length);
                         }
-                        valueType = ParameterValueInfo.ValueType.Custom;
+                        valueType = ParameterValueInfo.ValueType.e_ByteStreamValue;
                         break;
                     }
                     paraValueList.Add(new ParameterValueInfo(bytes, valueType));
@@ -823,7 +823,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                 #region "other" handling
 
                 else {                                                                                      // Neither 'input' nor 'output' parameter --> empty buffer of the parameter size
-                    paraValueList.Add(new ParameterValueInfo(new byte[ParaList[i].Size], ParameterValueInfo.ValueType.Custom));
+                    paraValueList.Add(new ParameterValueInfo(new byte[ParaList[i].Size], ParameterValueInfo.ValueType.e_ByteStreamValue));
                 }
                 #endregion
             }
@@ -857,19 +857,19 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
             case "uint64":
             case "int64": return ColumnType.BigInt;
             case "uint32":
-            case "int32": return ColumnType.Int;
+            case "int32": return ColumnType.Integer;
             case "int16": return ColumnType.SmallInt;
             case "sbyte":
             case "byte": return ColumnType.TinyInt;
-            case "boolean": return ColumnType.Boolean;
+            case "boolean": return ColumnType.Bit;
             case "single": return ColumnType.Float;
             case "double":
-            case "decimal": return ColumnType.Double;
+            case "decimal": return ColumnType.Float;
             case "datetime": return ColumnType.DateTime;
             // TIME values come back as TimeSpan and are classified as binary here, although
             // readers reject them earlier.
             case "timespan": return ColumnType.VarBinary;           // Work around known issue --> Store as binary... -->Take "VarBinary" (see CreateCmdParameter_DB_CHARSET)!!!
-            case "string": return ColumnType.String;
+            case "string": return ColumnType.NText;
             case "byte[]": return ColumnType.VarBinary;             // Work around known issue --> Latin1/UTF8 issue... -->Take "VarBinary" (see CreateCmdParameter_DB_CHARSET)!!!
             }
             // Default:
@@ -910,7 +910,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                     // Unknown and read-only columns are skipped without an error, so their values
                     // are never written.
                     if (schemaItem != null && !schemaItem.IsReadOnly) {
-                        if (writeMode == WriteMode.update) {
+                        if (writeMode == WriteMode.Update) {
                             // In update mode a column called "Name", compared without regard to
                             // case, becomes the WHERE key and is matched with LIKE. Its parameter
                             // is appended after all SET parameters because '?' placeholders are
@@ -934,7 +934,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                 if (wherePara != null)
                     paraList.Add(wherePara);
                 ICommand cmd;
-                if (writeMode == WriteMode.update)
+                if (writeMode == WriteMode.Update)
                     cmd = commandBuilder.CreateCommand_UPDATE("", tableName, cmdColumnList.ToArray(), cmdValueList.ToArray(), whereCondition);
                 else
                     cmd = commandBuilder.CreateCommand_INSERT("", tableName, cmdColumnList.ToArray(), cmdValueList.ToArray());
@@ -976,8 +976,8 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                     // example, {a} and {b} become @p1 and @p2.
                     string ParameterName = $"@p{index.ToString()}";
                     switch (para.ParameterType) {
-                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.Bool:
-                        newPara = new SQLCommandParameter(ParameterName, (int)ColumnType.Boolean, para.ParameterValue, 1);
+                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.Boolean:
+                        newPara = new SQLCommandParameter(ParameterName, (int)ColumnType.Bit, para.ParameterValue, 1);
                         break;
                     case PLCDBCmdParameterItem.PLCDBCmdParameterType.Byte:
                         newPara = new SQLCommandParameter(ParameterName, (int)ColumnType.TinyInt, para.ParameterValue, 1);
@@ -992,7 +992,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                         newPara = new SQLCommandParameter(ParameterName, (int)ColumnType.SmallInt, para.ParameterValue, 2);
                         break;
                     case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int32:
-                        newPara = new SQLCommandParameter(ParameterName, (int)ColumnType.Int, para.ParameterValue, 4);
+                        newPara = new SQLCommandParameter(ParameterName, (int)ColumnType.Integer, para.ParameterValue, 4);
                         break;
                     case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int64:
                         newPara = new SQLCommandParameter(ParameterName, (int)ColumnType.BigInt, para.ParameterValue, 8);
@@ -1001,36 +1001,36 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                         newPara = new SQLCommandParameter(ParameterName, (int)ColumnType.SmallInt, para.ParameterValue, 2);
                         break;
                     case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt32:
-                        newPara = new SQLCommandParameter(ParameterName, (int)ColumnType.Int, para.ParameterValue, 4);
+                        newPara = new SQLCommandParameter(ParameterName, (int)ColumnType.Integer, para.ParameterValue, 4);
                         break;
                     case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt64:
                         newPara = new SQLCommandParameter(ParameterName, (int)ColumnType.BigInt, para.ParameterValue, 8);
                         break;
-                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.ULONG:
+                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.Money:
                         newPara = new SQLCommandParameter(ParameterName, 5, para.ParameterValue, 8);
                         break;
-                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.Double:
-                        newPara = new SQLCommandParameter(ParameterName, (int)ColumnType.Double, para.ParameterValue, 8);
+                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.Double64:
+                        newPara = new SQLCommandParameter(ParameterName, (int)ColumnType.Float, para.ParameterValue, 8);
                         break;
-                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.Real:
+                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.Float32:
                         newPara = new SQLCommandParameter(ParameterName, (int)ColumnType.Float, para.ParameterValue, 4);
                         break;
-                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.WChar:
+                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.String:
                         newPara = new SQLCommandParameter(ParameterName, 9, para.ParameterValue, (int)para.ParameterSize);
                         break;
                     case PLCDBCmdParameterItem.PLCDBCmdParameterType.WString:
                         newPara = new SQLCommandParameter(ParameterName, 15, para.ParameterValue, (int)para.ParameterSize);
                         break;
-                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.Char:
+                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.ByteArray:
                         newPara = new SQLCommandParameter(ParameterName, 13, para.ParameterValue, (int)para.ParameterSize);
                         break;
                     // Unknown types create no parameter, so their placeholder is left in the
                     // expression as literal text.
-                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.Unknown:
+                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.NULL:
                         break;
                     }
                     if (newPara != null) {
-                        if (para.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.WChar || para.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.WString) {
+                        if (para.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.String || para.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.WString) {
                             // A quoted placeholder such as '{txt}' is replaced together with its
                             // quotes. The text then travels as a parameter, and quotes inside it
                             // cannot end the SQL string early.

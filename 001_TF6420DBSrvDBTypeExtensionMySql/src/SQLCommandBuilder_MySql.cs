@@ -62,67 +62,67 @@ namespace TF6420DBSrv.DBTypeExtension.MySql
         {
             switch (type)
             {
-                case ParameterType._PT_BOOLEAN:
+                case ParameterType.Boolean:
                     return CreateCmdParameterType(type, "TINYINT(1)");
 
-                case ParameterType._PT_BYTE:
+                case ParameterType.Byte:
                     return CreateCmdParameterType(type, "tinyint");
 
-                case ParameterType._PT_SBYTE:
+                case ParameterType.SByte:
                     return CreateCmdParameterType(type, "TINYINT");
 
-                case ParameterType._PT_INT16:
+                case ParameterType.Int16:
                     return CreateCmdParameterType(type, "SMALLINT");
 
-                case ParameterType._PT_INT32:
+                case ParameterType.Int32:
                     return CreateCmdParameterType(type, "INT");
 
-                case ParameterType._PT_INT64:
+                case ParameterType.Int64:
                     return CreateCmdParameterType(type, "BIGINT");
 
-                case ParameterType._PT_UINT16:
+                case ParameterType.UInt16:
                     return CreateCmdParameterType(type, "SMALLINT");
 
-                case ParameterType._PT_UINT32:
+                case ParameterType.UInt32:
                     return CreateCmdParameterType(type, "INT");
 
-                case ParameterType._PT_UINT64:
+                case ParameterType.UInt64:
                     return CreateCmdParameterType(type, "BIGINT");
 
-                case ParameterType._PT_DATE_TIME:
+                case ParameterType.DateTime:
                     return CreateCmdParameterType(type, "DATETIME");
 
-                case ParameterType._PT_DATE_TIME_ISO8601:
+                case ParameterType.DateTime2:
                     return CreateCmdParameterType(type, "DATETIME");
 
-                case ParameterType._PT_DOUBLE:
+                case ParameterType.Double64:
                     return CreateCmdParameterType(type, "DOUBLE");
 
-                case ParameterType._PT_FLOAT:
+                case ParameterType.Single32:
                     return CreateCmdParameterType(type, "FLOAT");
 
-                case ParameterType._PT_BUFFER:
+                case ParameterType.ByteArray:
                     return CreateCmdParameterType(type, "BINARY", length);
 
-                case ParameterType._PT_BUFFER_FIXED_LENGTH:
+                case ParameterType.VariableByteArray:
                     return CreateCmdParameterType(type, "VARBINARY", length);
 
-                case ParameterType._PT_STRING_UTF8:
+                case ParameterType.String:
                     return CreateCmdParameterType(type, "VARCHAR", length);
 
-                case ParameterType._PT_STRING_UTF16:
+                case ParameterType.Text:
                     return CreateCmdParameterType(type, "TEXT");
 
-                case ParameterType._PT_CHAR_UTF16:
+                case ParameterType.Char:
                     return CreateCmdParameterType(type, "CHAR");
 
-                case ParameterType._PT_CHAR_UTF8:
+                case ParameterType.WString:
                     return CreateCmdParameterType(type, "VARCHAR", length);
 
-                case ParameterType._PT_OBJECT:
+                case ParameterType.Structure:
                     return CreateCmdParameterType(type, "", length);
 
-                case ParameterType._PT_STRUCT:
+                case ParameterType.Pointer:
                     return CreateCmdParameterType(type, "", 0);
 
                 default:
@@ -133,28 +133,28 @@ namespace TF6420DBSrv.DBTypeExtension.MySql
         {
             switch (type)
             {
-                case ParameterType._PT_BOOLEAN: return new CommandParameterType(typeof(bool).Name, MySqlDbType.Bool, columntype);
-                case ParameterType._PT_BYTE: return new CommandParameterType(typeof(byte).Name, MySqlDbType.UByte, columntype);
-                case ParameterType._PT_SBYTE: return new CommandParameterType(typeof(sbyte).Name, MySqlDbType.Byte, columntype);
-                case ParameterType._PT_INT16: return new CommandParameterType(typeof(short).Name, MySqlDbType.Int16, columntype);
-                case ParameterType._PT_INT32: return new CommandParameterType(typeof(int).Name, MySqlDbType.Int32, columntype);
-                case ParameterType._PT_INT64: return new CommandParameterType(typeof(long).Name, MySqlDbType.Int64, columntype);
-                case ParameterType._PT_UINT16: return new CommandParameterType(typeof(ushort).Name, MySqlDbType.UInt16, columntype);
-                case ParameterType._PT_UINT32: return new CommandParameterType(typeof(uint).Name, MySqlDbType.UInt32, columntype);
-                case ParameterType._PT_UINT64: return new CommandParameterType(typeof(ulong).Name, MySqlDbType.UInt64, columntype);
-                case ParameterType._PT_DATE_TIME: return new CommandParameterType(typeof(DateTime).Name, MySqlDbType.DateTime, columntype);
-                case ParameterType._PT_DATE_TIME_ISO8601: return new CommandParameterType(typeof(DateTime).Name, MySqlDbType.Timestamp, columntype);
-                case ParameterType._PT_DOUBLE: return new CommandParameterType(typeof(double).Name, MySqlDbType.Double, columntype);
-                case ParameterType._PT_FLOAT: return new CommandParameterType(typeof(float).Name, MySqlDbType.Float, columntype);
-                case ParameterType._PT_BUFFER: return new CommandParameterType(typeof(byte[]).Name, MySqlDbType.LongBlob, columntype, length);
-                case ParameterType._PT_BUFFER_FIXED_LENGTH: return new CommandParameterType(typeof(byte[]).Name, MySqlDbType.VarBinary, columntype, length);
-                case ParameterType._PT_STRING_UTF8: return new CommandParameterType(typeof(string).Name, MySqlDbType.VarChar, columntype, length);
-                case ParameterType._PT_STRING_UTF16: return new CommandParameterType(typeof(string).Name, MySqlDbType.LongText, columntype, length);
-                case ParameterType._PT_CHAR_UTF16: return new CommandParameterType(typeof(char).Name, MySqlDbType.VarChar, columntype, length);
-                case ParameterType._PT_CHAR_UTF8: return new CommandParameterType(typeof(string).Name, MySqlDbType.VarString, columntype, length) { AdditionalInfo = "CHARACTER SET 'utf16'" };
+                case ParameterType.Boolean: return new CommandParameterType(typeof(bool).Name, MySqlDbType.Bool, columntype, 0);
+                case ParameterType.Byte: return new CommandParameterType(typeof(byte).Name, MySqlDbType.UByte, columntype, 0);
+                case ParameterType.SByte: return new CommandParameterType(typeof(sbyte).Name, MySqlDbType.Byte, columntype, 0);
+                case ParameterType.Int16: return new CommandParameterType(typeof(short).Name, MySqlDbType.Int16, columntype, 0);
+                case ParameterType.Int32: return new CommandParameterType(typeof(int).Name, MySqlDbType.Int32, columntype, 0);
+                case ParameterType.Int64: return new CommandParameterType(typeof(long).Name, MySqlDbType.Int64, columntype, 0);
+                case ParameterType.UInt16: return new CommandParameterType(typeof(ushort).Name, MySqlDbType.UInt16, columntype, 0);
+                case ParameterType.UInt32: return new CommandParameterType(typeof(uint).Name, MySqlDbType.UInt32, columntype, 0);
+                case ParameterType.UInt64: return new CommandParameterType(typeof(ulong).Name, MySqlDbType.UInt64, columntype, 0);
+                case ParameterType.DateTime: return new CommandParameterType(typeof(DateTime).Name, MySqlDbType.DateTime, columntype, 0);
+                case ParameterType.DateTime2: return new CommandParameterType(typeof(DateTime).Name, MySqlDbType.Timestamp, columntype, 0);
+                case ParameterType.Double64: return new CommandParameterType(typeof(double).Name, MySqlDbType.Double, columntype, 0);
+                case ParameterType.Single32: return new CommandParameterType(typeof(float).Name, MySqlDbType.Float, columntype, 0);
+                case ParameterType.ByteArray: return new CommandParameterType(typeof(byte[]).Name, MySqlDbType.LongBlob, columntype, length);
+                case ParameterType.VariableByteArray: return new CommandParameterType(typeof(byte[]).Name, MySqlDbType.VarBinary, columntype, length);
+                case ParameterType.String: return new CommandParameterType(typeof(string).Name, MySqlDbType.VarChar, columntype, length);
+                case ParameterType.Text: return new CommandParameterType(typeof(string).Name, MySqlDbType.LongText, columntype, length);
+                case ParameterType.Char: return new CommandParameterType(typeof(char).Name, MySqlDbType.VarChar, columntype, length);
+                case ParameterType.WString: return new CommandParameterType(typeof(string).Name, MySqlDbType.VarString, columntype, length) { AdditionalInfo = "CHARACTER SET 'utf16'" };
 
-                case ParameterType._PT_OBJECT: return new CommandParameterType("Struct", MySqlDbType.JSON, length);
-                case ParameterType._PT_STRUCT: return new CommandParameterType("Pointer", MySqlDbType.Set, 0);
+                case ParameterType.Structure: return new CommandParameterType("Struct", MySqlDbType.JSON, length);
+                case ParameterType.Pointer: return new CommandParameterType("Pointer", MySqlDbType.Set, 0);
 
                 default: return new CommandParameterType("", MySqlDbType.Null, 0);
             }
@@ -242,19 +242,19 @@ namespace TF6420DBSrv.DBTypeExtension.MySql
                 sb.Append($"`{c.Name}`");
                 switch (c.Operator)
                 {
-                    case SQLConditionParameter.ConditionOperator.Greater:
+                    case SQLConditionParameter.ConditionOperator.GT:
                         sb.Append(" > ");
                         break;
-                    case SQLConditionParameter.ConditionOperator.Less:
+                    case SQLConditionParameter.ConditionOperator.LT:
                         sb.Append(" < ");
                         break;
-                    case SQLConditionParameter.ConditionOperator.Equal:
+                    case SQLConditionParameter.ConditionOperator.EQ:
                         sb.Append(" = ");
                         break;
-                    case SQLConditionParameter.ConditionOperator.GreaterOrEqual:
+                    case SQLConditionParameter.ConditionOperator.GE:
                         sb.Append(" >= ");
                         break;
-                    case SQLConditionParameter.ConditionOperator.LessOrEqual:
+                    case SQLConditionParameter.ConditionOperator.LE:
                         sb.Append(" <= ");
                         break;
                     case SQLConditionParameter.ConditionOperator.Like:

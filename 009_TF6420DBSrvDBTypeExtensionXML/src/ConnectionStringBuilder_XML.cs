@@ -93,17 +93,17 @@ namespace TF6420DBSrv.DBTypeExtension.XML
 
 						new XElement("Entries",
 							new XElement("Entry",
-								new XAttribute("Type", ConnStringEntryType.File),
+								new XAttribute("Type", ConnStringEntryType.Browsable_File),
 								new XAttribute("Setting", "Connection_Server"),
 								new XAttribute("BrowserFilter", "XML files (*.xml)|*.xml|All files (*.*)|*.*"),
 								new XAttribute("Internal", true), "XML Database File"),
 							new XElement("Entry",
-								new XAttribute("Type", ConnStringEntryType.File),
+								new XAttribute("Type", ConnStringEntryType.Browsable_File),
 								new XAttribute("Setting", "Connection_Schema"),
 								new XAttribute("BrowserFilter", "XML schema files (*.xsd)|*.xsd|All files (*.*)|*.*"),
 								new XAttribute("Internal", true), "XML Schema File"),
 							new XElement("Entry",
-								new XAttribute("Type", ConnStringEntryType.Text),
+								new XAttribute("Type", ConnStringEntryType.Standard),
 								new XAttribute("Setting", "Connection_Database"),
 								new XAttribute("Internal", true), "Database")))).ToString();
 			}

@@ -151,9 +151,9 @@ using System.Collections;
             this.connStrBuilder = new ConnectionStringBuilder_XML();
 
             this.ClassNames = new ClassDictionary(
-                    new KeyValuePair<ClassType, string>(ClassType.DBType, this.GetType().Name),
+                    new KeyValuePair<ClassType, string>(ClassType.Connector, this.GetType().Name),
                     new KeyValuePair<ClassType, string>(ClassType.ConnectionStringBuilder, typeof(ConnectionStringBuilder_XML).Name),
-                    new KeyValuePair<ClassType, string>(ClassType.SQLCommandBuilder, typeof(SQLCommandBuilder_XML).Name)
+                    new KeyValuePair<ClassType, string>(ClassType.CommandBuilder, typeof(SQLCommandBuilder_XML).Name)
                 );
         }
 
@@ -191,7 +191,7 @@ using System.Collections;
         /// <summary>
         /// Interface(s) supported
         /// </summary>
-        public DBType_Interface InterfaceType => DBType_Interface.IF_TcDBSrvConnector | DBType_Interface.IF_IgnoreNewColumns;
+        public DBType_Interface InterfaceType => DBType_Interface.IDBConnector | DBType_Interface.ITcDBSrvConnector;
 
         /// <summary>
         /// Informs about a change of the extension state
@@ -226,7 +226,7 @@ using System.Collections;
                     this.NamespaceManager = getAllNamespaces(this.Conn);
                     if (string.IsNullOrEmpty(Settings.GetSetting<string>("Connection_Schema")))
                     {
-                        Settings.EditSetting("Connection_Schema", Settings.GetSetting<string>("Connection_Server").ToUpper().Replace(".XML", ".xsd"));
+                        Settings.EditSetting("Connection_Schema", Path.ChangeExtension(Settings.GetSetting<string>("Connection_Server"), ".xsd"));
                     }
                     ReloadSchema();
                 }
@@ -328,6 +328,14 @@ using System.Collections;
                 }
             }
             return schema;
+        }
+
+        /// <summary>
+        /// Stored procedures are not supported by the XML database
+        /// </summary>
+        public DataSchema GetSPTableSchema(string procedureName, List<SQLStoredProcedureParameter> paraList)
+        {
+            throw new NotSupportedException();
         }
 
         /// <summary>
@@ -525,16 +533,16 @@ using System.Collections;
                     }
                     rowCount = Convert.ToUInt32(data.Count);
                 }
-                this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.OK, "Executed SQL Query", sqlCmd);
+                this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
             }
             catch (DBTypeException)
             {
-                this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed SQL Query", sqlCmd);
+                this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
                 throw;
             }
             catch (Exception ex)
             {
-                this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed SQL Query", sqlCmd);
+                this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
                 throw new DBTypeException(4, "XML", "[Syntax Error]" + ex.Message, ex);
             }
         }
@@ -561,7 +569,7 @@ using System.Collections;
                     SQLDatabaseCmd cmd = new SQLDataBaseSELECTCommand(sqlCmd.TrimStart());
                     cmd.DBDatabase = Settings.GetSetting<string>("Connection_Database");
                     cmd.Schema = getTableSchema(XMLDataBase.TableColumnTypes(this.Schema, cmd.DBTable), null);
-                    this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.OK, "Executed SQL Query", sqlCmd);
+                    this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
 
                     startTicks = DateTime.Now.ToFileTime();
 
@@ -625,12 +633,12 @@ using System.Collections;
             }
             catch (DBTypeException)
             {
-                this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed SQL Query", sqlCmd);
+                this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
                 throw;
             }
             catch (Exception ex)
             {
-                this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed SQL Query", sqlCmd);
+                this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
                 this.OnExecuteQueryStatusNotification(statusNotification, 0, this.NotificationCts.Token.IsCancellationRequested, true, true);
                 throw new DBTypeException(4, "XML", "[Syntax Error]" + ex.Message, ex);
             }
@@ -674,6 +682,17 @@ using System.Collections;
         {
             this.ExecuteStoredProcedure(procedureName, paraList, true, true, out paraValueList, out schema, out data, out rowCount);
         }
+        private void ExecuteStoredProcedure(string procedureName, List<SQLStoredProcedureParameter> paraList, bool withReturnData, bool dbNullAllowed, out List<ParameterValueInfo> paraValueList, out DataSchema schema, out List<Object[]> data, out UInt32 rowCount)
+        {
+            throw new NotSupportedException();
+        }
+        /// <summary>
+        /// Bulk insert is not supported by the XML database
+        /// </summary>
+        public void ExecuteQuery_Bulk(string connectionString, string tableName, DataTable data, int timeout, int batchSize, int notifyAfter)
+        {
+            throw new NotSupportedException();
+        }
         /// <summary>
         /// Create database
         /// </summary>
@@ -683,6 +702,10 @@ using System.Collections;
         {
             try
             {
+                if (string.IsNullOrEmpty(Settings.GetSetting<string>("Connection_Schema")))
+                {
+                    Settings.EditSetting("Connection_Schema", Path.ChangeExtension(connectionString, ".xsd"));
+                }
                 XMLDataBase.CreateDB(connectionString, databaseName, Settings.GetSetting<string>("Connection_Schema"));
             }
             catch(DBTypeException)
@@ -702,7 +725,7 @@ using System.Collections;
         /// <param name="paraList"></param>
         public void CreateTable(string tableName, string nameSpace, List<SQLCommandParameter> paraList)
         {
-            if (XMLDataBase.CreateTable(Settings.GetSetting<string>("Connection_Server"), nameSpace, Settings.GetSetting<string>("Connection_Database"), tableName, paraList, XMLColumnTypes))
+            if (XMLDataBase.CreateTable(Settings.GetSetting<string>("Connection_Server"), Settings.GetSetting<string>("Connection_Schema"), Settings.GetSetting<string>("Connection_Database"), tableName, paraList, XMLColumnTypes))
             {
                 throw new DBTypeException(5, "XML", "Table could not be created", null);
             }
@@ -712,7 +735,7 @@ using System.Collections;
         {
             if (string.IsNullOrEmpty(Settings.GetSetting<string>("Connection_Schema")))
             {
-                Settings.EditSetting("Connection_Schema", Settings.GetSetting<string>("Connection_Server").ToUpper().Replace(".XML", ".xsd"));
+                Settings.EditSetting("Connection_Schema", Path.ChangeExtension(Settings.GetSetting<string>("Connection_Server"), ".xsd"));
             }
 
             try
@@ -1105,7 +1128,7 @@ using System.Collections;
                         sValue = BitConverter.ToString((Byte[])objValue).Replace("-", "");
                         break;
                     case "Boolean":
-                        sValue = ((Boolean)objValue).ToString();
+                        sValue = ((Boolean)objValue).ToString().ToLower();
                         break;
                     case "DateTime":
                         sValue = ((DateTime)objValue).ToString("s");
@@ -1215,7 +1238,7 @@ using System.Collections;
                 XmlNode newNode = null;
 
                 //First Execute select statement on table
-                if ((writeMode == WriteMode.UpdateLast) || (writeMode == WriteMode.UpdateByName))
+                if ((writeMode == WriteMode.Append) || (writeMode == WriteMode.Update))
                 {
                     Int32 indexTime = columnList.FindIndex(s => string.Compare(s, "Timestamp", false) == 0);
                     Int32 indexName = columnList.FindIndex(s => string.Compare(s, "Name", false) == 0);
@@ -1224,7 +1247,7 @@ using System.Collections;
                     XmlNode nodeLast = Conn.SelectSingleNode(string.Format("/{0}/{1}/row[last()]", Settings.GetSetting<string>("Connection_Database"), tableName));
                     if (nodeLast != null)
                     {
-                        if (writeMode == WriteMode.UpdateByName)
+                        if (writeMode == WriteMode.Update)
                         {
                             XmlNodeList nodes = Conn.SelectNodes(string.Format("/{0}/{1}/row[@Name]", Settings.GetSetting<string>("Connection_Database"), tableName));
                             if (nodes != null)
@@ -1447,44 +1470,44 @@ using System.Collections;
                     Int32 type = 0;
                     switch (item.ParameterType)
                     {
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Double:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Boolean:
                             type = 4;
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.USER_Int:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Byte:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.SByte:
                             type = 3;
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Float:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.USER_Float:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int16:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt16:
                             type = 2;
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Binary:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.USER_Binary:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int32:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt32:
                             type = 1;
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.String:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.USER_String:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int64:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt64:
                             type = 0;
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.WString:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.DateTime:
                             type = 8;
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.USER_WString:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Float32:
                             type = 7;
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.ByteArray:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Double64:
                             type = 6;
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.ByteArray_17:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.String:
                             type = 12;
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.StringWithSize:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.ByteArray:
                             type = 14;
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.USER_WStringWithSize:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.WString:
                             type = 17;
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UTC:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Money:
                             type = 5;
                             break;
                         default:
@@ -1552,7 +1575,7 @@ using System.Collections;
                                                         }
                                                         else
                                                         {
-                                                            schema.Add(new DataSchemaItem(attr.Name, "String", Settings.GetSetting<int>("Helper_MaxStringLength") - 1));
+                                                            schema.Add(new DataSchemaItem(attr.Name, "String", Settings.GetSetting<int>("Helper_MaxStringLength") - 1, 0, false, null, ColumnType.NVarChar));
                                                         }
                                                     }
                                                 }
@@ -1560,7 +1583,7 @@ using System.Collections;
                                                 {
                                                     foreach (var item in paraList)
                                                     {
-                                                        schema.Add(new DataSchemaItem(item.ParameterName, PLCDBCmdParameterItem.ParseCmdParameterType(item.ParameterType), (Int32)item.ParameterSize));
+                                                        schema.Add(new DataSchemaItem(item.ParameterName, PLCDBCmdParameterItem.ParseCmdParameterType(item.ParameterType), (Int32)item.ParameterSize, 0, false, null, ColumnType.Undefined));
                                                     }
                                                 }
                                                 data = new List<Object[]>();
@@ -1641,13 +1664,13 @@ using System.Collections;
                                                 {
                                                     if (paraList.Count == 1)
                                                     {
-                                                        schema.Add(new DataSchemaItem(nodes[0].Name, PLCDBCmdParameterItem.ParseCmdParameterType(paraList[0].ParameterType), (Int32)paraList[0].ParameterSize));
+                                                        schema.Add(new DataSchemaItem(nodes[0].Name, PLCDBCmdParameterItem.ParseCmdParameterType(paraList[0].ParameterType), (Int32)paraList[0].ParameterSize, 0, false, null, ColumnType.Undefined));
                                                     }
                                                     else
                                                     {
                                                         if (paraList.Count == 0)
                                                         {
-                                                            schema.Add(new DataSchemaItem(nodes[0].Name, "String", Settings.GetSetting<int>("Helper_MaxStringLength") - 1));
+                                                            schema.Add(new DataSchemaItem(nodes[0].Name, "String", Settings.GetSetting<int>("Helper_MaxStringLength") - 1, 0, false, null, ColumnType.NVarChar));
                                                         }
                                                     }
                                                 }
@@ -1733,13 +1756,13 @@ using System.Collections;
                                                         PLCDBCmdParameterItem foundItem = paraList.Find(para => para.ParameterName.ToUpper() == child.Name.ToUpper());
                                                         if(foundItem != null)
                                                         {
-                                                            schema.Add(new DataSchemaItem(child.Name, PLCDBCmdParameterItem.ParseCmdParameterType(foundItem.ParameterType), (Int32)foundItem.ParameterSize));
+                                                            schema.Add(new DataSchemaItem(child.Name, PLCDBCmdParameterItem.ParseCmdParameterType(foundItem.ParameterType), (Int32)foundItem.ParameterSize, 0, false, null, ColumnType.Undefined));
                                                         }
                                                         else
                                                         {
                                                             if(paraList.Count == 0)
                                                             {
-                                                                schema.Add(new DataSchemaItem(child.Name, "String", Settings.GetSetting<int>("Helper_MaxStringLength") - 1));
+                                                                schema.Add(new DataSchemaItem(child.Name, "String", Settings.GetSetting<int>("Helper_MaxStringLength") - 1, 0, false, null, ColumnType.NVarChar));
                                                             }
                                                         }
                                                     }
@@ -1891,6 +1914,17 @@ using System.Collections;
             this.ExecuteStoredProcedure(procedureName, paraList, true, dbNullAllowed, out paraValueList, out schema, out data, out rowCount);
         }
         /// <summary>
+        /// NoSQL queries are not supported by the XML database
+        /// </summary>
+        public void FB_NoSQLExecuteQuery(byte[] byteStream)
+        {
+            throw new NotSupportedException();
+        }
+        public void FB_NoSQLExecuteQuery(byte[] byteStream, out DataSchema schema, out List<Object[]> data, out UInt32 rowCount)
+        {
+            throw new NotSupportedException();
+        }
+        /// <summary>
         /// RIGN BUFFER: on Time span
         /// </summary>
         /// <param name="tableName"></param>
@@ -1994,18 +2028,19 @@ using System.Collections;
                 sb.Append(string.Format("@{0}", condition.Name));
                 switch (condition.Operator)
                 {
-                    case SQLConditionParameter.ConditionOperator.LargerThan:
+                    case SQLConditionParameter.ConditionOperator.GT:
                         sb.Append(" > "); break;
-                    case SQLConditionParameter.ConditionOperator.LessThan:
+                    case SQLConditionParameter.ConditionOperator.LT:
                         sb.Append(" < "); break;
-                    case SQLConditionParameter.ConditionOperator.Equal:
+                    case SQLConditionParameter.ConditionOperator.EQ:
                         sb.Append(" = "); break;
-                    case SQLConditionParameter.ConditionOperator.Larger:
+                    case SQLConditionParameter.ConditionOperator.GE:
                         sb.Append(" >= "); break;
-                    case SQLConditionParameter.ConditionOperator.Less:
+                    case SQLConditionParameter.ConditionOperator.LE:
                         sb.Append(" <= "); break;
                     case SQLConditionParameter.ConditionOperator.Like:
-                        sb.Append(" Like "); break;
+                        //XPath 1.0 has no LIKE operator, the value is compared as equal
+                        sb.Append(" = "); break;
                 }
                 switch (condition.TypeID)
                 {

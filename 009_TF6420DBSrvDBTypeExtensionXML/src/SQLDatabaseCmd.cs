@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 using System.Xml.XPath;
 
@@ -102,8 +103,9 @@ namespace TF6420DBSrv.DBTypeExtension.XML
                         foreach (string spr in comparations)
                             if (preprocessCondition.Contains(item.ColumnName + spr) || preprocessCondition.Contains(item.ColumnName + " " + spr))
                             {
-                                preprocessCondition = preprocessCondition.Replace(item.ColumnName + spr, "@" + item.ColumnName + spr);
-                                preprocessCondition = preprocessCondition.Replace(item.ColumnName + " " + spr, "@" + item.ColumnName + " " + spr);
+                                // A name already marked (or ending a longer name) is skipped, so "ID>=" does
+                                // not become "@@ID>=" when ">" is tried after ">=".
+                                preprocessCondition = Regex.Replace(preprocessCondition, "(?<![@\\w])" + Regex.Escape(item.ColumnName) + "(?= ?" + Regex.Escape(spr) + ")", "@" + item.ColumnName);
                             }
                     }
 

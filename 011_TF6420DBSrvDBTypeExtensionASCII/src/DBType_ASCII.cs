@@ -28,9 +28,9 @@ namespace TF6420DBSrv.DBTypeExtension.ASCII
         {
             connStrBuilder = new ConnectionStringBuilder_ASCII();
             ClassNames = new ClassDictionary(
-                new KeyValuePair<ClassType, string>(ClassType.TF6420DBSrv_DBType, GetType().Name),
+                new KeyValuePair<ClassType, string>(ClassType.Connector, GetType().Name),
                 new KeyValuePair<ClassType, string>(ClassType.ConnectionStringBuilder, typeof(ConnectionStringBuilder_ASCII).Name),
-                new KeyValuePair<ClassType, string>(ClassType.SQLCommandBuilder, typeof(SQLCommandBuilder_ASCII).Name));
+                new KeyValuePair<ClassType, string>(ClassType.CommandBuilder, typeof(SQLCommandBuilder_ASCII).Name));
 
             // Status events from either handler are re-raised through this object's
             // DBTypeExtensionStatus. The original sender is kept.
@@ -81,7 +81,7 @@ namespace TF6420DBSrv.DBTypeExtension.ASCII
         {
             get
             {
-                return DBType_Interface.SQL_Backend;
+                return DBType_Interface.IDBConnector | DBType_Interface.ITcDBSrvConnector;
             }
         }
 

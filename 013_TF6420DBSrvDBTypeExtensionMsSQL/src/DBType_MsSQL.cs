@@ -22,8 +22,8 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
         DBTypeSettings _Settings;
 
         /// <summary>
-        /// The class names registered here identify the type, connector and command builder classes
-        /// to the host under each ClassType.
+        /// The class names registered here identify the connector, connection string builder and
+        /// command builder classes to the host under each ClassType.
         /// </summary>
         public DBType_MsSQL()
         {
@@ -31,9 +31,9 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
             this.commandBuilder = new SQLCommandBuilder_MsSQL();
             this.ClassNames = new ClassDictionary(new KeyValuePair<ClassType, string>[] 
                 {
-                    new KeyValuePair<ClassType, string>(ClassType.DBType, GetType().Name),
-                    new KeyValuePair<ClassType, string>(ClassType.DBConnector, typeof(ConnectionStringBuilder_MsSQL).Name),
-                    new KeyValuePair<ClassType, string>(ClassType.ITcDBSrvConnector, typeof(SQLCommandBuilder_MsSQL).Name)
+                    new KeyValuePair<ClassType, string>(ClassType.Connector, GetType().Name),
+                    new KeyValuePair<ClassType, string>(ClassType.ConnectionStringBuilder, typeof(ConnectionStringBuilder_MsSQL).Name),
+                    new KeyValuePair<ClassType, string>(ClassType.CommandBuilder, typeof(SQLCommandBuilder_MsSQL).Name)
                 });
         }
 
@@ -64,7 +64,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
         #region IDBConnector
         public DBType_Interface InterfaceType
         {
-            get { return DBType_Interface.ClassType_SQLConnector; }
+            get { return DBType_Interface.IDBConnector | DBType_Interface.ITcDBSrvConnector; }
         }
 
         public event EventHandler<DBTypeExtensionStatusEventArgs> DBTypeExtensionStatus;
@@ -164,7 +164,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
 
                     using (var dr = comm.ExecuteReader(CommandBehavior.KeyInfo))
                     {
-                        this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Success, "Executed SQL Query", sqlCmd);
+                        this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
 
                         return getTableSchema(dr);
                     }
@@ -172,7 +172,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
             }
             catch (SqlException ex)
             {
-                this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed SQL Query", sqlCmd);
+                this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
 
                 throw new DBTypeException((int)ex.Number, ex.State.ToString(), ex.Message, ex);
             }
@@ -189,7 +189,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                 using (SqlCommand comm = this.Conn.CreateCommand())
                 {
                     comm.CommandText = procedureName;
-                    comm.CommandType = CommandType.StoredProcedure;
+                    comm.CommandType = System.Data.CommandType.StoredProcedure;
                     comm.CommandTimeout = this.CommandTimeout;
                     comm.Parameters.Clear();
 
@@ -198,13 +198,13 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                         comm.Parameters.Add(paraList[i].ParameterName, this.commandBuilder.DBTypes[paraList[i].DBParameterTypeID], paraList[i].ParameterValueSize);
                         switch (paraList[i].Type)
                         {
-                            case SQLStoredProcedureParameter.ParameterType.INPUT:
+                            case SQLStoredProcedureParameter.ParameterType.Input:
                                 comm.Parameters[i].Direction = ParameterDirection.Input; break;
-                            case SQLStoredProcedureParameter.ParameterType.OUTPUT:
+                            case SQLStoredProcedureParameter.ParameterType.Output:
                                 comm.Parameters[i].Direction = ParameterDirection.Output; break;
-                            case SQLStoredProcedureParameter.ParameterType.INPUT_OUTPUT:
+                            case SQLStoredProcedureParameter.ParameterType.InputOutput:
                                 comm.Parameters[i].Direction = ParameterDirection.InputOutput; break;
-                            case SQLStoredProcedureParameter.ParameterType.RETURN_VALUE:
+                            case SQLStoredProcedureParameter.ParameterType.ReturnValue:
                                 comm.Parameters[i].Direction = ParameterDirection.ReturnValue; break;
                         }
 
@@ -290,12 +290,12 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                         cmd.ExecuteNonQuery();
                     }
 
-                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Success, "Executed SQL Query", sqlCmd);
+                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
                 }
             }
             catch (SqlException ex)
             {
-                this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed SQL Query", sqlCmd);
+                this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
 
                 throw new DBTypeException((int)ex.Number, ex.State.ToString(), ex.Message, ex);
             }
@@ -331,7 +331,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
 
                     using (var dr = comm.ExecuteReader())
                     {
-                        this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Success, "Executed SQL Query", sqlCmd);
+                        this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
 
                         DataSchema schema = getTableSchema(dr);
                         List<Object[]> data = new List<object[]>();
@@ -391,7 +391,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
             }
             catch (SqlException ex)
             {
-                this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed SQL Query", sqlCmd);
+                this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
 
                 throw new DBTypeException((int)ex.Number, ex.State.ToString(), ex.Message, ex);
             }
@@ -521,7 +521,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                     // Define command
                     using (SqlCommand comm = new SqlCommand(procedureName, this.Conn))
                     {
-                        comm.CommandType = CommandType.StoredProcedure;
+                        comm.CommandType = System.Data.CommandType.StoredProcedure;
                         comm.CommandTimeout = this.CommandTimeout;
                         comm.Parameters.Clear();
 
@@ -531,13 +531,13 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                             comm.Parameters.Add(paraList[i].ParameterName, this.commandBuilder.DBTypes[paraList[i].DBParameterTypeID], paraList[i].ParameterValueSize);
                             switch (paraList[i].Type)
                             {
-                                case SQLStoredProcedureParameter.ParameterType.INPUT:
+                                case SQLStoredProcedureParameter.ParameterType.Input:
                                     comm.Parameters[i].Direction = ParameterDirection.Input; break;
-                                case SQLStoredProcedureParameter.ParameterType.OUTPUT:
+                                case SQLStoredProcedureParameter.ParameterType.Output:
                                     comm.Parameters[i].Direction = ParameterDirection.Output; break;
-                                case SQLStoredProcedureParameter.ParameterType.INPUT_OUTPUT:
+                                case SQLStoredProcedureParameter.ParameterType.InputOutput:
                                     comm.Parameters[i].Direction = ParameterDirection.InputOutput; break;
-                                case SQLStoredProcedureParameter.ParameterType.RETURN_VALUE:
+                                case SQLStoredProcedureParameter.ParameterType.ReturnValue:
                                     comm.Parameters[i].Direction = ParameterDirection.ReturnValue; break;
                             }
 
@@ -619,27 +619,27 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                     columnDBType = this.commandBuilder.DBTypes[para.TypeID];
                 }
 
-                ParameterType columnType = ParameterType.BINARY;
+                ParameterType columnType = ParameterType.ByteArray;
                 switch (columnDBType)
                 {
-                    case SqlDbType.BigInt: columnType = ParameterType.INT64; break;
-                    case SqlDbType.Int: columnType = ParameterType.INT32; break;
-                    case SqlDbType.SmallInt: columnType = ParameterType.INT16; break;
-                    case SqlDbType.TinyInt: columnType = ParameterType.INT8; break;
-                    case SqlDbType.Bit: columnType = ParameterType.BOOLEAN; break;
-                    case SqlDbType.Money: columnType = ParameterType.DOUBLE; break;
-                    case SqlDbType.Float: columnType = ParameterType.DOUBLE; break;
-                    case SqlDbType.Real: columnType = ParameterType.SINGLE; break;
+                    case SqlDbType.BigInt: columnType = ParameterType.Int64; break;
+                    case SqlDbType.Int: columnType = ParameterType.Int32; break;
+                    case SqlDbType.SmallInt: columnType = ParameterType.Int16; break;
+                    case SqlDbType.TinyInt: columnType = ParameterType.Byte; break;
+                    case SqlDbType.Bit: columnType = ParameterType.Boolean; break;
+                    case SqlDbType.Money: columnType = ParameterType.Double64; break;
+                    case SqlDbType.Float: columnType = ParameterType.Double64; break;
+                    case SqlDbType.Real: columnType = ParameterType.Single32; break;
                     case SqlDbType.Date:
                     // Date and DateTime both become DATE_AND_TIME. Types not listed stay BINARY.
-                    case SqlDbType.DateTime: columnType = ParameterType.DATE_AND_TIME; break;
+                    case SqlDbType.DateTime: columnType = ParameterType.DateTime; break;
                     case SqlDbType.Text:
-                    case SqlDbType.VarChar: columnType = ParameterType.varSTRING; break;
-                    case SqlDbType.Char: columnType = ParameterType.STRING; break;
-                    case SqlDbType.VarBinary: columnType = ParameterType.varBINARY; break;
-                    case SqlDbType.Binary: columnType = ParameterType.BINARY; break;
-                    case SqlDbType.NVarChar: columnType = ParameterType.WSTRING; break;
-                    case SqlDbType.NChar: columnType = ParameterType.WSTRING; break;
+                    case SqlDbType.VarChar: columnType = ParameterType.String; break;
+                    case SqlDbType.Char: columnType = ParameterType.Char; break;
+                    case SqlDbType.VarBinary: columnType = ParameterType.VariableByteArray; break;
+                    case SqlDbType.Binary: columnType = ParameterType.ByteArray; break;
+                    case SqlDbType.NVarChar: columnType = ParameterType.WString; break;
+                    case SqlDbType.NChar: columnType = ParameterType.WString; break;
                 }
 
                 ICommandParameterType cmdColumnType = this.commandBuilder.CreateCmdParameterType(columnType, this.commandBuilder.ColumnTypes[para.TypeID], para.ValueLength);
@@ -749,35 +749,35 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                     switch (objType)
                     {
                         case "Int64":
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int64)ParaList[i].Value), ParameterValueInfo.ValueType.NUMBER));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int64)ParaList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case "Int32":
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int32)ParaList[i].Value), ParameterValueInfo.ValueType.NUMBER));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int32)ParaList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case "Int16":
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int16)ParaList[i].Value), ParameterValueInfo.ValueType.NUMBER));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int16)ParaList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case "SByte":
-                            // SByte and Byte values are reported as one raw byte flagged BOOLEAN.
+                            // SByte and Byte values are reported as one raw byte flagged e_OneByteValue.
                             // This is the same flag that TinyInt outputs use below.
-                            paraValueList.Add(new ParameterValueInfo(new byte[] { (byte)(sbyte)ParaList[i].Value }, ParameterValueInfo.ValueType.BOOLEAN));
+                            paraValueList.Add(new ParameterValueInfo(new byte[] { (byte)(sbyte)ParaList[i].Value }, ParameterValueInfo.ValueType.e_OneByteValue));
                             break;
                         case "Boolean":
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Boolean)ParaList[i].Value), ParameterValueInfo.ValueType.BOOLEAN));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Boolean)ParaList[i].Value), ParameterValueInfo.ValueType.e_OneByteValue));
                             break;
                         case "Byte":
-                            paraValueList.Add(new ParameterValueInfo(new byte[] { (byte)ParaList[i].Value }, ParameterValueInfo.ValueType.BOOLEAN));
+                            paraValueList.Add(new ParameterValueInfo(new byte[] { (byte)ParaList[i].Value }, ParameterValueInfo.ValueType.e_OneByteValue));
                             break;
                         case "Double":
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Double)ParaList[i].Value), ParameterValueInfo.ValueType.NUMBER));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Double)ParaList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case "Single":
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Single)ParaList[i].Value), ParameterValueInfo.ValueType.NUMBER));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Single)ParaList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case "DateTime":
                             // DateTime is stored as controller ticks, not .NET ticks, through
                             // Utilities.GetTcDateTimeTicks.
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(Utilities.GetTcDateTimeTicks((DateTime)ParaList[i].Value)), ParameterValueInfo.ValueType.NUMBER));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(Utilities.GetTcDateTimeTicks((DateTime)ParaList[i].Value)), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case "String":
                             // The string is fixed to Size bytes. Longer text is cut off and the
@@ -815,7 +815,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                                 }
                             }
 
-                            paraValueList.Add(new ParameterValueInfo(strByteArray, ParameterValueInfo.ValueType.STRING));
+                            paraValueList.Add(new ParameterValueInfo(strByteArray, ParameterValueInfo.ValueType.e_StringValue));
                             strByteArray = null;
                             break;
                         case "Byte[]":
@@ -832,7 +832,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                                 Array.Copy(srcByteArray, dstByteArray, dstByteArray.Length);
                             }
 
-                            paraValueList.Add(new ParameterValueInfo(dstByteArray, ParameterValueInfo.ValueType.ARRAY));
+                            paraValueList.Add(new ParameterValueInfo(dstByteArray, ParameterValueInfo.ValueType.e_ByteStreamValue));
                             dstByteArray = null;
                             break;
                     }
@@ -842,7 +842,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                     // The buffer starts zero-filled at Size bytes. A DBNull result keeps it that
                     // way when dbNullAllowed is true.
                     byte[] value = new byte[ParaList[i].Size];
-                    ParameterValueInfo.ValueType valueType = ParameterValueInfo.ValueType.NUMBER;
+                    ParameterValueInfo.ValueType valueType = ParameterValueInfo.ValueType.e_StandardDatatype;
 
                     // With dbNullAllowed false, a DBNull value is unboxed as Int64 here, which
                     // throws instead of returning zeros.
@@ -884,7 +884,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                                     default: value = new byte[1]; break;
                                 }
                             }
-                            valueType = ParameterValueInfo.ValueType.BOOLEAN;
+                            valueType = ParameterValueInfo.ValueType.e_OneByteValue;
                             break;
                         case SqlDbType.Bit:
                             if (ParaList[i].Value.GetType() != typeof(DBNull))
@@ -892,7 +892,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                                 value = BitConverter.GetBytes((Boolean)ParaList[i].Value);
                             }
 
-                            valueType = ParameterValueInfo.ValueType.BOOLEAN;
+                            valueType = ParameterValueInfo.ValueType.e_OneByteValue;
                             break;
                         case SqlDbType.Money:
                             if (ParaList[i].Value.GetType() != typeof(DBNull))
@@ -939,7 +939,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                                 // Size-byte buffer. With Size 0 the buffer has no last byte.
                                 value[value.Length - 1] = 0x00;
                             }
-                            valueType = ParameterValueInfo.ValueType.STRING;
+                            valueType = ParameterValueInfo.ValueType.e_StringValue;
                             break;
                         case SqlDbType.NChar:
                         case SqlDbType.NText:
@@ -961,7 +961,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                                     value[value.Length - 2] = 0x00;
                                 }
                             }
-                            valueType = ParameterValueInfo.ValueType.STRING;
+                            valueType = ParameterValueInfo.ValueType.e_StringValue;
                             break;
                         case SqlDbType.Binary:
                         case SqlDbType.VarBinary:
@@ -977,7 +977,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                                     Array.Copy(dstArray, value, value.Length);
                                 }
                             }
-                            valueType = ParameterValueInfo.ValueType.ARRAY;
+                            valueType = ParameterValueInfo.ValueType.e_ByteStreamValue;
                             break;
                     }
 
@@ -994,33 +994,33 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
         {
             switch (dbType)
             {
-                case SqlDbType.BigInt: return ColumnType.INT64;
-                case SqlDbType.Int: return ColumnType.INT32;
-                case SqlDbType.SmallInt: return ColumnType.INT16;
-                case SqlDbType.TinyInt: return ColumnType.INT8;
-                case SqlDbType.Bit: return ColumnType.BOOL;
-                case SqlDbType.Money: return ColumnType.MONEY;
+                case SqlDbType.BigInt: return ColumnType.BigInt;
+                case SqlDbType.Int: return ColumnType.Integer;
+                case SqlDbType.SmallInt: return ColumnType.SmallInt;
+                case SqlDbType.TinyInt: return ColumnType.TinyInt;
+                case SqlDbType.Bit: return ColumnType.Bit;
+                case SqlDbType.Money: return ColumnType.Money;
                 case SqlDbType.Decimal:
-                case SqlDbType.Float: return ColumnType.DOUBLE;
+                case SqlDbType.Float: return ColumnType.Float;
                 case SqlDbType.Real:
-                case SqlDbType.SmallMoney: return ColumnType.SINGLE;
+                case SqlDbType.SmallMoney: return ColumnType.Real;
                 case SqlDbType.DateTime:
                 case SqlDbType.SmallDateTime:
                 case SqlDbType.Timestamp:
                 case SqlDbType.Date:
                 case SqlDbType.Time:
-                case SqlDbType.DateTime2: return ColumnType.DATE_AND_TIME;
-                case SqlDbType.Text: return ColumnType.varSTRING;
-                case SqlDbType.Char: return ColumnType.STRING;
-                // VarChar is reported as WSTRING here, while CreateTable maps VarChar to
-                // varSTRING.
-                case SqlDbType.VarChar: return ColumnType.WSTRING;
-                case SqlDbType.Image: return ColumnType.IMAGE;
-                case SqlDbType.Binary: return ColumnType.BINARY;
-                case SqlDbType.VarBinary: return ColumnType.varBINARY;
-                case SqlDbType.NText: return ColumnType.varSTRING;
-                case SqlDbType.NChar: return ColumnType.STRING;
-                case SqlDbType.NVarChar: return ColumnType.WSTRING;
+                case SqlDbType.DateTime2: return ColumnType.DateTime;
+                case SqlDbType.Text: return ColumnType.NText;
+                case SqlDbType.Char: return ColumnType.NChar;
+                // VarChar is reported as NVarChar here, while CreateTable maps VarChar to
+                // String.
+                case SqlDbType.VarChar: return ColumnType.NVarChar;
+                case SqlDbType.Image: return ColumnType.Image;
+                case SqlDbType.Binary: return ColumnType.Binary;
+                case SqlDbType.VarBinary: return ColumnType.VarBinary;
+                case SqlDbType.NText: return ColumnType.NText;
+                case SqlDbType.NChar: return ColumnType.NChar;
+                case SqlDbType.NVarChar: return ColumnType.NVarChar;
                 default: return (ColumnType)(-1);
             }
         }
@@ -1100,7 +1100,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
 
                     if(item != null && (item.IsReadOnly == false))
                     {
-                        if (writeMode == WriteMode.UPDATE)
+                        if (writeMode == WriteMode.Update)
                         {
                             // In UPDATE mode a column called Name (any case) is not written. It
                             // becomes the WHERE condition, matched with LIKE, so wildcards in the
@@ -1137,7 +1137,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                 }
 
                 ICommand cmd = null;
-                if (writeMode == WriteMode.UPDATE)
+                if (writeMode == WriteMode.Update)
                 {
                     cmd = commandBuilder.CreateCommand_UPDATE("", tableNameChecked, insertColumnList.ToArray(), cmdParaNameList.ToArray(), whereCondition);
                 }
@@ -1221,44 +1221,44 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                     SQLCommandParameter prm = null;
                     switch (item.ParameterType)
                     {
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.BOOLEAN:
-                            prm = new SQLCommandParameter("@p" + iCnt.ToString(), (int)ColumnType.BOOL, item.ParameterValue, 1);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Boolean:
+                            prm = new SQLCommandParameter("@p" + iCnt.ToString(), (int)ColumnType.Bit, item.ParameterValue, 1);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.BYTE:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.SINT:
-                            prm = new SQLCommandParameter("@p" + iCnt.ToString(), (int)ColumnType.INT8, item.ParameterValue, 1);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Byte:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.SByte:
+                            prm = new SQLCommandParameter("@p" + iCnt.ToString(), (int)ColumnType.TinyInt, item.ParameterValue, 1);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.DATE_AND_TIME:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.DateTime:
                             // The size values passed here are the byte widths of the controller
                             // types. DATE_AND_TIME uses 4.
-                            prm = new SQLCommandParameter("@p" + iCnt.ToString(), (int)ColumnType.DATE_AND_TIME, item.ParameterValue, 4);
+                            prm = new SQLCommandParameter("@p" + iCnt.ToString(), (int)ColumnType.DateTime, item.ParameterValue, 4);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.INT16:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UINT16:
-                            prm = new SQLCommandParameter("@p" + iCnt.ToString(), (int)ColumnType.INT16, item.ParameterValue, 2);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int16:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt16:
+                            prm = new SQLCommandParameter("@p" + iCnt.ToString(), (int)ColumnType.SmallInt, item.ParameterValue, 2);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.INT32:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UINT32:
-                            prm = new SQLCommandParameter("@p" + iCnt.ToString(), (int)ColumnType.INT32, item.ParameterValue, 4);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int32:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt32:
+                            prm = new SQLCommandParameter("@p" + iCnt.ToString(), (int)ColumnType.Integer, item.ParameterValue, 4);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.INT64:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UINT64:
-                            prm = new SQLCommandParameter("@p" + iCnt.ToString(), (int)ColumnType.INT64, item.ParameterValue, 8);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int64:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt64:
+                            prm = new SQLCommandParameter("@p" + iCnt.ToString(), (int)ColumnType.BigInt, item.ParameterValue, 8);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.LREAL:
-                            prm = new SQLCommandParameter("@p" + iCnt.ToString(), (int)ColumnType.DOUBLE, item.ParameterValue, 8);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Double64:
+                            prm = new SQLCommandParameter("@p" + iCnt.ToString(), (int)ColumnType.Float, item.ParameterValue, 8);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.REAL:
-                            prm = new SQLCommandParameter("@p" + iCnt.ToString(), (int)ColumnType.SINGLE, item.ParameterValue, 4);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Float32:
+                            prm = new SQLCommandParameter("@p" + iCnt.ToString(), (int)ColumnType.Real, item.ParameterValue, 4);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.STRING:
-                            prm = new SQLCommandParameter("@p" + iCnt.ToString(), (int)ColumnType.varSTRING, item.ParameterValue, (int)item.ParameterSize);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.String:
+                            prm = new SQLCommandParameter("@p" + iCnt.ToString(), (int)ColumnType.NText, item.ParameterValue, (int)item.ParameterSize);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.WSTRING:
-                            prm = new SQLCommandParameter("@p" + iCnt.ToString(), (int)ColumnType.varWSTRING, item.ParameterValue, (int)item.ParameterSize);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.WString:
+                            prm = new SQLCommandParameter("@p" + iCnt.ToString(), (int)ColumnType.VarChar_WStr, item.ParameterValue, (int)item.ParameterSize);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.ARRAY_OF_BYTE:
-                            prm = new SQLCommandParameter("@p" + iCnt.ToString(), (int)ColumnType.BINARY, item.ParameterValue, (int)item.ParameterSize);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.ByteArray:
+                            prm = new SQLCommandParameter("@p" + iCnt.ToString(), (int)ColumnType.Binary, item.ParameterValue, (int)item.ParameterSize);
                             break;
                     }
 
@@ -1266,7 +1266,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                     // in the text as written.
                     if (prm != null)
                     {
-                        if (item.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.STRING || item.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.WSTRING)
+                        if (item.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.String || item.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.WString)
                         {
                             // A string placeholder written in quotes, '{s}', is replaced together
                             // with the quotes. That way the parameter is not turned into a literal
@@ -1347,6 +1347,16 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
         public void FB_SQLStoredProcedure(string procedureName, List<SQLStoredProcedureParameter> paraList, bool dbNullAllowed, out List<ParameterValueInfo> paraValueList, out DataSchema schema, out List<object[]> data, out uint rowCount)
         {
             this.ExecuteStoredProcedure(procedureName, paraList, true, dbNullAllowed, out paraValueList, out schema, out data, out rowCount);
+        }
+
+        public void FB_NoSQLExecuteQuery(byte[] byteStream)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void FB_NoSQLExecuteQuery(byte[] byteStream, out DataSchema schema, out List<object[]> data, out uint rowCount)
+        {
+            throw new NotSupportedException();
         }
         #endregion JNT-Function Block (dbCommander.lib)
 

@@ -20,72 +20,77 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
         {
             switch (type)
             {
-                case ParameterType.Bool:
+                case ParameterType.Boolean:
                     return CreateCmdParameterType(type, "bit");
 
-                case ParameterType.UByte:
+                case ParameterType.Byte:
                     return CreateCmdParameterType(type, "tinyint");
 
-                case ParameterType.Char:
+                case ParameterType.SByte:
                     return CreateCmdParameterType(type, "tinyint");
 
-                case ParameterType.Short:
+                case ParameterType.Int16:
                     return CreateCmdParameterType(type, "smallint");
 
-                case ParameterType.Int:
+                case ParameterType.Int32:
                     return CreateCmdParameterType(type, "integer");
 
-                case ParameterType.Long:
+                case ParameterType.Int64:
                     return CreateCmdParameterType(type, "bigint");
 
-                case ParameterType.Word:
+                case ParameterType.UInt16:
                     return CreateCmdParameterType(type, "smallint");
 
-                case ParameterType.Dword:
+                case ParameterType.UInt32:
                     return CreateCmdParameterType(type, "integer");
 
-                case ParameterType.Lword:
+                case ParameterType.UInt64:
                     return CreateCmdParameterType(type, "bigint");
 
                 case ParameterType.DateTime:
                     return CreateCmdParameterType(type, "datetime");
 
-                case ParameterType.Time:
+                case ParameterType.DateTime2:
                     return CreateCmdParameterType(type, "datetime");
 
-                case ParameterType.Single:
+                case ParameterType.Double64:
                     return CreateCmdParameterType(type, "float");
 
-                case ParameterType.Double:
+                case ParameterType.Single32:
                     return CreateCmdParameterType(type, "real");
 
-                case ParameterType.ByteA:
+                case ParameterType.ByteArray:
                     return CreateCmdParameterType(type, "binary", length);
 
-                case ParameterType.ByteA_V:
+                case ParameterType.VariableByteArray:
                     return CreateCmdParameterType(type, "varbinary", length);
 
                 case ParameterType.String:
                     return CreateCmdParameterType(type, "varchar", length);
 
-                case ParameterType.Blob:
+                case ParameterType.Text:
                     return CreateCmdParameterType(type, "ntext");
 
-                case ParameterType.Text:
+                case ParameterType.Char:
                     return CreateCmdParameterType(type, "nchar");
 
-                case ParameterType.Text_V:
+                case ParameterType.WString:
                     return CreateCmdParameterType(type, "nvarchar", length);
 
-                case ParameterType.RAW:
+                case ParameterType.Pointer:
                     return CreateCmdParameterType(type, "", length);
 
-                case ParameterType.Unknown:
+                case ParameterType.Structure:
                     return CreateCmdParameterType(type, "");
 
                 default:
                     return CreateCmdParameterType(type, "");
             }
+        }
+
+        private ICommandParameterType CreateCmdParameterType(ParameterType type, string columnType)
+        {
+            return CreateCmdParameterType(type, columnType, 0);
         }
 
         public override ICommand CreateCommand_SELECT(string nameSpace, string table, string[] columns, string condition, string orderBy, string orderType, int maxRowCount)

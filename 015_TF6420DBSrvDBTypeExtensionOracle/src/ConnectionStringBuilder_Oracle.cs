@@ -82,25 +82,25 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                     ),
 
                     new XElement("Entries",
-                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.String), new XAttribute("Setting", "Connection_Server"), new XAttribute("Internal", true), "Host"),
-                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.String), new XAttribute("Setting", "Connection_Database"), new XAttribute("DisplayName", "Service Name"), new XAttribute("Internal", true), "ServiceName"),
-                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.String), new XAttribute("Setting", "Connection_Schema"), new XAttribute("Internal", true), "Schema"),
-                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.String), new XAttribute("Setting", "Connection_Protocol"), new XAttribute("Internal", true), "Protocol"),
-                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.String), new XAttribute("Setting", "Connection_Port"), new XAttribute("Internal", true), "Port"),
-                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.Bool), new XAttribute("Setting", "Authentication_Authentication"), new XAttribute("Internal", true), "Authentication"),
-                        new XElement("Entry", new XAttribute("Id", "1"), new XAttribute("Type", ConnStringEntryType.Login), new XAttribute("Setting", "Authentication_UserID"), new XAttribute("Visible", false), "User Id"),
-                        new XElement("Entry", new XAttribute("Id", "2"), new XAttribute("Type", ConnStringEntryType.Password), new XAttribute("Setting", "Authentication_Password"), new XAttribute("Visible", false), "Password")
+                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.Standard), new XAttribute("Setting", "Connection_Server"), new XAttribute("Internal", true), "Host"),
+                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.Standard), new XAttribute("Setting", "Connection_Database"), new XAttribute("DisplayName", "Service Name"), new XAttribute("Internal", true), "ServiceName"),
+                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.Standard), new XAttribute("Setting", "Connection_Schema"), new XAttribute("Internal", true), "Schema"),
+                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.Standard), new XAttribute("Setting", "Connection_Protocol"), new XAttribute("Internal", true), "Protocol"),
+                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.Standard), new XAttribute("Setting", "Connection_Port"), new XAttribute("Internal", true), "Port"),
+                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.Checked), new XAttribute("Setting", "Authentication_Authentication"), new XAttribute("Internal", true), "Authentication"),
+                        new XElement("Entry", new XAttribute("Id", "1"), new XAttribute("Type", ConnStringEntryType.Additional), new XAttribute("Setting", "Authentication_UserID"), new XAttribute("Visible", false), "User Id"),
+                        new XElement("Entry", new XAttribute("Id", "2"), new XAttribute("Type", ConnStringEntryType.Additional_Pwd), new XAttribute("Setting", "Authentication_Password"), new XAttribute("Visible", false), "Password")
                     ),
 
                     new XElement("Bindings",
-                        new XElement("Bind", new XAttribute("Type", ConnStringScriptBindingType.Condition),
+                        new XElement("Bind", new XAttribute("Type", ConnStringScriptBindingType.EntryChange),
                             new XElement("Entry", "Authentication_Authentication"),
-                            new XElement("Condition", new XAttribute("Type", ConnStringScriptConditionType.Value), new XAttribute("Value", true),
-                                new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.Show), "Authentication_UserID"),
-                                new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.Show), "Authentication_Password")),
-                            new XElement("Condition", new XAttribute("Type", ConnStringScriptConditionType.Value), new XAttribute("Value", false),
-                                new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.Hide), "Authentication_UserID"),
-                                new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.Hide), "Authentication_Password"))))
+                            new XElement("Condition", new XAttribute("Type", ConnStringScriptConditionType.Equals), new XAttribute("Value", true),
+                                new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.Add), "Authentication_UserID"),
+                                new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.Add), "Authentication_Password")),
+                            new XElement("Condition", new XAttribute("Type", ConnStringScriptConditionType.Equals), new XAttribute("Value", false),
+                                new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.Remove), "Authentication_UserID"),
+                                new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.Remove), "Authentication_Password"))))
                     )
             ).ToString();
     }

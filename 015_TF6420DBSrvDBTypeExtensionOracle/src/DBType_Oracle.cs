@@ -24,9 +24,9 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
             connStrBuilder = new ConnectionStringBuilder_Oracle();
             commandBuilder = new SQLCommandBuilder_Oracle();
 
-            ClassNames = new ClassDictionary(new KeyValuePair<ClassType, string>[] { new KeyValuePair<ClassType, string>(ClassType.DBType, GetType().Name),
+            ClassNames = new ClassDictionary(new KeyValuePair<ClassType, string>[] { new KeyValuePair<ClassType, string>(ClassType.Connector, GetType().Name),
                                                                                      new KeyValuePair<ClassType, string>(ClassType.ConnectionStringBuilder, typeof(ConnectionStringBuilder_Oracle).Name),
-                                                                                     new KeyValuePair<ClassType, string>(ClassType.SQLCommandBuilder, typeof(SQLCommandBuilder_Oracle).Name)});
+                                                                                     new KeyValuePair<ClassType, string>(ClassType.CommandBuilder, typeof(SQLCommandBuilder_Oracle).Name)});
         }
         public int DBTypeID
         {
@@ -49,7 +49,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
         public ClassDictionary ClassNames { get; private set; }
         public DBType_Interface InterfaceType
         {
-            get { return DBType_Interface.DBTypeExtension; }
+            get { return DBType_Interface.IDBConnector | DBType_Interface.ITcDBSrvConnector; }
         }
         public event EventHandler<DBTypeExtensionStatusEventArgs> DBTypeExtensionStatus;
 
@@ -148,7 +148,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                     // schema table read by getTableSchema.
                     using (OracleDataReader dr = cmd.ExecuteReader(CommandBehavior.KeyInfo))
                     {
-                        OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Info, "Executed SQL Query", sqlCmd);
+                        OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
 
                         schema = getTableSchema(dr);
                     }
@@ -156,7 +156,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
             }
             catch (OracleException dbException)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
 
                 throw new DBTypeException(dbException.Number, dbException.Errors[0].Number.ToString(), dbException.Message, dbException);
             }
@@ -177,34 +177,34 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                 {
                     cmd.CommandText = procedureName;
 
-                    cmd.CommandType = CommandType.StoredProcedure;
+                    cmd.CommandType = System.Data.CommandType.StoredProcedure;
                     cmd.CommandTimeout = CommandTimeout;
 
                     cmd.Parameters.Clear();
                     for (int p = 0; p < paraList.Count; p++)
                     {
-                        if (paraList[p].Type != SQLStoredProcedureParameter.ParameterType.CURSOR_OUTPUT)
+                        if (paraList[p].Type != SQLStoredProcedureParameter.ParameterType.OracleCursor)
                         {
                             cmd.Parameters.Add(paraList[p].ParameterName, commandBuilder.DBTypes[paraList[p].DBParameterTypeID], paraList[p].ParameterValueSize);
 
                             switch (paraList[p].Type)
                             {
-                                case SQLStoredProcedureParameter.ParameterType.INPUT:
+                                case SQLStoredProcedureParameter.ParameterType.Input:
                                     {
                                         cmd.Parameters[p].Direction = ParameterDirection.Input;
                                     }
                                     break;
-                                case SQLStoredProcedureParameter.ParameterType.OUTPUT:
+                                case SQLStoredProcedureParameter.ParameterType.Output:
                                     {
                                         cmd.Parameters[p].Direction = ParameterDirection.Output;
                                     }
                                     break;
-                                case SQLStoredProcedureParameter.ParameterType.INPUT_OUTPUT:
+                                case SQLStoredProcedureParameter.ParameterType.InputOutput:
                                     {
                                         cmd.Parameters[p].Direction = ParameterDirection.InputOutput;
                                     }
                                     break;
-                                case SQLStoredProcedureParameter.ParameterType.RETURN_VALUE:
+                                case SQLStoredProcedureParameter.ParameterType.ReturnValue:
                                     {
                                         cmd.Parameters[p].Direction = ParameterDirection.ReturnValue;
                                     }
@@ -296,12 +296,12 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                         cmd.ExecuteNonQuery();
                     }
 
-                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Info, "Executed SQL Query", sqlCmd);
+                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
                 }
             }
             catch (OracleException dbException)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
 
                 throw new DBTypeException(dbException.Number, dbException.Errors[0].Number.ToString(), dbException.Message, dbException);
             }
@@ -330,7 +330,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
 
                     using (OracleDataReader dr = cmd.ExecuteReader())
                     {
-                        OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Info, "Executed SQL Query", sqlCmd);
+                        OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
 
                         DataSchema schema = getTableSchema(dr);
 
@@ -392,7 +392,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
             }
             catch (OracleException dbException)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
 
                 throw new DBTypeException(dbException.Number, dbException.Errors[0].Number.ToString(), dbException.Message, dbException);
             }
@@ -468,7 +468,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                 if (paraList != null)
                 {
                     //Check if Parameter List uses Array or Struct "Mode"
-                    gotStructParameter = paraList.Any(p => p.Type == SQLStoredProcedureParameter.ParameterType.CURSOR_OUTPUT);
+                    gotStructParameter = paraList.Any(p => p.Type == SQLStoredProcedureParameter.ParameterType.OracleCursor);
                     // The array row count is taken from the first parameter only. Every other
                     // parameter array is expected to have at least that many elements.
                     if (paraList.Count > 0 && !gotStructParameter)
@@ -478,7 +478,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                 }
                 using (OracleCommand cmd = new OracleCommand(procedureName, Conn))
                 {
-                    cmd.CommandType = CommandType.StoredProcedure;
+                    cmd.CommandType = System.Data.CommandType.StoredProcedure;
                     cmd.CommandTimeout = CommandTimeout;
 
                     cmd.Parameters.Clear();
@@ -490,7 +490,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                     {
                         for (int p = 0; p < paraList.Count; p++)
                         {
-                            if (paraList[p].Type != SQLStoredProcedureParameter.ParameterType.CURSOR_OUTPUT)
+                            if (paraList[p].Type != SQLStoredProcedureParameter.ParameterType.OracleCursor)
                             {
                                 // Exactly one parameter is added per list entry, so
                                 // cmd.Parameters[p] always refers to the parameter that was just
@@ -499,22 +499,22 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
 
                                 switch (paraList[p].Type)
                                 {
-                                    case SQLStoredProcedureParameter.ParameterType.INPUT:
+                                    case SQLStoredProcedureParameter.ParameterType.Input:
                                         {
                                             cmd.Parameters[p].Direction = ParameterDirection.Input;
                                         }
                                         break;
-                                    case SQLStoredProcedureParameter.ParameterType.OUTPUT:
+                                    case SQLStoredProcedureParameter.ParameterType.Output:
                                         {
                                             cmd.Parameters[p].Direction = ParameterDirection.Output;
                                         }
                                         break;
-                                    case SQLStoredProcedureParameter.ParameterType.INPUT_OUTPUT:
+                                    case SQLStoredProcedureParameter.ParameterType.InputOutput:
                                         {
                                             cmd.Parameters[p].Direction = ParameterDirection.InputOutput;
                                         }
                                         break;
-                                    case SQLStoredProcedureParameter.ParameterType.RETURN_VALUE:
+                                    case SQLStoredProcedureParameter.ParameterType.ReturnValue:
                                         {
                                             cmd.Parameters[p].Direction = ParameterDirection.ReturnValue;
                                         }
@@ -617,7 +617,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
             for (int i = 0; i < parameters.Length; i++)
             {
                 SQLCommandParameter para = paraList[i];
-                ParameterType tempPTypeEnum = ParameterType.VAR_PBLOB;
+                ParameterType tempPTypeEnum = ParameterType.ByteArray;
                 // An index beyond the driver type table keeps the BLOB default. ColumnTypes is
                 // still indexed with the same TypeID, so that table must be at least as long.
                 if (para.TypeID < commandBuilder.DBTypes.Length)
@@ -626,50 +626,50 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                     switch (tempPTypeOracle)
                     {
                         case OracleDbType.Blob:
-                            tempPTypeEnum = ParameterType.VAR_PBLOB;
+                            tempPTypeEnum = ParameterType.ByteArray;
                             break;
                         case OracleDbType.Byte:
-                            tempPTypeEnum = ParameterType.VAR_PBYTE;
+                            tempPTypeEnum = ParameterType.Byte;
                             break;
                         case OracleDbType.Char:
                             if (para.ValueLength < 2)
                             {
-                                tempPTypeEnum = ParameterType.VAR_PBOOL;
+                                tempPTypeEnum = ParameterType.Boolean;
                             }
                             else
                             {
-                                tempPTypeEnum = ParameterType.VAR_PNCHAR;
+                                tempPTypeEnum = ParameterType.Char;
                             }
                             break;
                         case OracleDbType.Double:
-                            tempPTypeEnum = ParameterType.VAR_PDOUBLE;
+                            tempPTypeEnum = ParameterType.Double64;
                             break;
                         case OracleDbType.Single:
-                            tempPTypeEnum = ParameterType.VAR_PSINGLE;
+                            tempPTypeEnum = ParameterType.Single32;
                             break;
                         case OracleDbType.Int16:
-                            tempPTypeEnum = ParameterType.VAR_PSHORT;
+                            tempPTypeEnum = ParameterType.Int16;
                             break;
                         case OracleDbType.Int32:
-                            tempPTypeEnum = ParameterType.VAR_PINT;
+                            tempPTypeEnum = ParameterType.Int32;
                             break;
                         case OracleDbType.Int64:
-                            tempPTypeEnum = ParameterType.VAR_PLONG;
+                            tempPTypeEnum = ParameterType.Int64;
                             break;
                         case OracleDbType.Decimal:
-                            tempPTypeEnum = ParameterType.VAR_PDOUBLE;
+                            tempPTypeEnum = ParameterType.Double64;
                             break;
                         case OracleDbType.Date:
-                            tempPTypeEnum = ParameterType.VAR_PDATETIME;
+                            tempPTypeEnum = ParameterType.DateTime;
                             break;
                         case OracleDbType.Varchar2:
-                            tempPTypeEnum = ParameterType.VAR_PCHAR;
+                            tempPTypeEnum = ParameterType.String;
                             break;
                         case OracleDbType.NVarchar2:
-                            tempPTypeEnum = ParameterType.VAR_PWCHAR;
+                            tempPTypeEnum = ParameterType.WString;
                             break;
                         default:
-                            tempPTypeEnum = ParameterType.VAR_PBLOB;
+                            tempPTypeEnum = ParameterType.ByteArray;
                             break;
                     }
                 }
@@ -857,7 +857,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
 
         /// <summary>
         /// Maps a .NET type name, case-insensitively, onto the transport column type. Names not
-        /// listed, including byte arrays, fall back to DEFAULT.
+        /// listed, including byte arrays, fall back to Binary.
         /// </summary>
         private ColumnType TypeToColumnType(string type)
         {
@@ -865,38 +865,38 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
             {
                 case "uint64":
                 case "int64":
-                    return ColumnType.INT64;
+                    return ColumnType.BigInt;
 
                 case "uint32":
                 case "int32":
-                    return ColumnType.INT32;
+                    return ColumnType.Integer;
 
                 case "int16":
-                    return ColumnType.INT16;
+                    return ColumnType.SmallInt;
 
                 case "sbyte":
-                    return ColumnType.SINT8;
+                    return ColumnType.TinyInt;
 
                 case "boolean":
-                    return ColumnType.BOOLEAN;
+                    return ColumnType.Bit;
 
                 case "single":
-                    return ColumnType.SINGLE;
+                    return ColumnType.Real;
 
                 case "double":
                 case "decimal":
-                    return ColumnType.DOUBLE;
+                    return ColumnType.Float;
 
                 case "datetime":
                 case "timespan":
-                    return ColumnType.DATETIME;
+                    return ColumnType.DateTime;
 
                 case "string":
-                    return ColumnType.STRING;
+                    return ColumnType.NVarChar;
 
                 case "byte[]":
                 default:
-                    return ColumnType.DEFAULT;
+                    return ColumnType.Binary;
             }
         }
 
@@ -942,39 +942,39 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                             switch (ParaList[j].Value.GetType().Name)
                             {
                                 case "Int64[]":
-                                    paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(((Int64[])ParaList[j].Value)[i]), ParameterValueInfo.ValueType.Scalar));
+                                    paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(((Int64[])ParaList[j].Value)[i]), ParameterValueInfo.ValueType.e_StandardDatatype));
                                     break;
 
                                 case "Int32[]":
-                                    paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(((Int32[])ParaList[j].Value)[i]), ParameterValueInfo.ValueType.Scalar));
+                                    paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(((Int32[])ParaList[j].Value)[i]), ParameterValueInfo.ValueType.e_StandardDatatype));
                                     break;
 
                                 case "Int16[]":
-                                    paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(((Int16[])ParaList[j].Value)[i]), ParameterValueInfo.ValueType.Scalar));
+                                    paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(((Int16[])ParaList[j].Value)[i]), ParameterValueInfo.ValueType.e_StandardDatatype));
                                     break;
 
                                 case "SByte[]":
-                                    paraValueList.Add(new ParameterValueInfo(new byte[] { Convert.ToByte(((SByte[])ParaList[j].Value)[i]) }, ParameterValueInfo.ValueType.Byte));
+                                    paraValueList.Add(new ParameterValueInfo(new byte[] { Convert.ToByte(((SByte[])ParaList[j].Value)[i]) }, ParameterValueInfo.ValueType.e_OneByteValue));
                                     break;
 
                                 case "Byte[]":
-                                    paraValueList.Add(new ParameterValueInfo(new byte[] { ((Byte[])ParaList[j].Value)[i] }, ParameterValueInfo.ValueType.Byte));
+                                    paraValueList.Add(new ParameterValueInfo(new byte[] { ((Byte[])ParaList[j].Value)[i] }, ParameterValueInfo.ValueType.e_OneByteValue));
                                     break;
 
                                 case "Double[]":
-                                    paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(((Double[])ParaList[j].Value)[i]), ParameterValueInfo.ValueType.Scalar));
+                                    paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(((Double[])ParaList[j].Value)[i]), ParameterValueInfo.ValueType.e_StandardDatatype));
                                     break;
 
                                 case "Decimal[]":
-                                    paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(Convert.ToDouble(((Decimal[])ParaList[j].Value)[i])), ParameterValueInfo.ValueType.Scalar));
+                                    paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(Convert.ToDouble(((Decimal[])ParaList[j].Value)[i])), ParameterValueInfo.ValueType.e_StandardDatatype));
                                     break;
 
                                 case "Single[]":
-                                    paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(((Single[])ParaList[j].Value)[i]), ParameterValueInfo.ValueType.Scalar));
+                                    paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(((Single[])ParaList[j].Value)[i]), ParameterValueInfo.ValueType.e_StandardDatatype));
                                     break;
 
                                 case "DateTime[]":
-                                    paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(Utilities.GetTcDateTimeTicks(((DateTime[])ParaList[j].Value)[i])), ParameterValueInfo.ValueType.Scalar));
+                                    paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(Utilities.GetTcDateTimeTicks(((DateTime[])ParaList[j].Value)[i])), ParameterValueInfo.ValueType.e_StandardDatatype));
                                     break;
 
                                 case "String[]":
@@ -1016,7 +1016,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                                             }
                                         }
 
-                                        paraValueList.Add(new ParameterValueInfo(byteValue, ParameterValueInfo.ValueType.String));
+                                        paraValueList.Add(new ParameterValueInfo(byteValue, ParameterValueInfo.ValueType.e_StringValue));
                                     }
                                     break;
 
@@ -1035,7 +1035,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                                         {
                                             Array.Copy(temp, byteValue, byteValue.Length);
                                         }
-                                        paraValueList.Add(new ParameterValueInfo(byteValue, ParameterValueInfo.ValueType.ByteBlock));
+                                        paraValueList.Add(new ParameterValueInfo(byteValue, ParameterValueInfo.ValueType.e_ByteStreamValue));
                                     }
                                     break;
                             }
@@ -1046,7 +1046,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
 
                             byteValue = new byte[ParameterList[j].ParameterValueSize];
 
-                            ParameterValueInfo.ValueType valueType = ParameterValueInfo.ValueType.Scalar;//Default case
+                            ParameterValueInfo.ValueType valueType = ParameterValueInfo.ValueType.e_StandardDatatype;//Default case
 
                             // Only the side effect matters here. When dbNullAllowed is false,
                             // reading the value of a null Oracle value makes the provider throw,
@@ -1135,7 +1135,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                                         // ParameterValueSize.
                                         byteValue = ((OracleBinary[])ParaList[j].Value)[i].Value;
                                     }
-                                    valueType = ParameterValueInfo.ValueType.Byte;
+                                    valueType = ParameterValueInfo.ValueType.e_OneByteValue;
                                     break;
                                 case OracleDbType.Double:
                                     if (!((OracleDecimal[])ParaList[j].Value)[i].IsNull)
@@ -1180,7 +1180,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                                         // characters therefore loses its final character.
                                         byteValue[byteValue.Length - 1] = 0;
                                     }
-                                    valueType = ParameterValueInfo.ValueType.String;
+                                    valueType = ParameterValueInfo.ValueType.e_StringValue;
                                     break;
                                 case OracleDbType.NVarchar2:
                                 case OracleDbType.NChar:
@@ -1199,7 +1199,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                                         byteValue[byteValue.Length - 1] = 0;
                                         byteValue[byteValue.Length - 2] = 0;
                                     }
-                                    valueType = ParameterValueInfo.ValueType.String;
+                                    valueType = ParameterValueInfo.ValueType.e_StringValue;
                                     break;
                                 case OracleDbType.Blob:
                                 case OracleDbType.LongRaw:
@@ -1218,7 +1218,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                                             Array.Copy(temp, byteValue, byteValue.Length);
                                         }
                                     }
-                                    valueType = ParameterValueInfo.ValueType.ByteBlock;
+                                    valueType = ParameterValueInfo.ValueType.e_ByteStreamValue;
                                     break;
                             }
                             paraValueList.Add(new ParameterValueInfo(byteValue, valueType));
@@ -1235,39 +1235,39 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                         switch (ParaList[i].Value.GetType().Name)
                         {
                             case "Int64":
-                                paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int64)ParaList[i].Value), ParameterValueInfo.ValueType.Scalar));
+                                paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int64)ParaList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                                 break;
 
                             case "Int32":
-                                paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int32)ParaList[i].Value), ParameterValueInfo.ValueType.Scalar));
+                                paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int32)ParaList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                                 break;
 
                             case "Int16":
-                                paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int16)ParaList[i].Value), ParameterValueInfo.ValueType.Scalar));
+                                paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int16)ParaList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                                 break;
 
                             case "SByte":
-                                paraValueList.Add(new ParameterValueInfo(new byte[] { Convert.ToByte((SByte)ParaList[i].Value) }, ParameterValueInfo.ValueType.Byte));
+                                paraValueList.Add(new ParameterValueInfo(new byte[] { Convert.ToByte((SByte)ParaList[i].Value) }, ParameterValueInfo.ValueType.e_OneByteValue));
                                 break;
 
                             case "Byte":
-                                paraValueList.Add(new ParameterValueInfo(new byte[] { (Byte)ParaList[i].Value }, ParameterValueInfo.ValueType.Byte));
+                                paraValueList.Add(new ParameterValueInfo(new byte[] { (Byte)ParaList[i].Value }, ParameterValueInfo.ValueType.e_OneByteValue));
                                 break;
 
                             case "Double":
-                                paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Double)ParaList[i].Value), ParameterValueInfo.ValueType.Scalar));
+                                paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Double)ParaList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                                 break;
 
                             case "Decimal":
-                                paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(Convert.ToDouble((Decimal)ParaList[i].Value)), ParameterValueInfo.ValueType.Scalar));
+                                paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(Convert.ToDouble((Decimal)ParaList[i].Value)), ParameterValueInfo.ValueType.e_StandardDatatype));
                                 break;
 
                             case "Single":
-                                paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Single)ParaList[i].Value), ParameterValueInfo.ValueType.Scalar));
+                                paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Single)ParaList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                                 break;
 
                             case "DateTime":
-                                paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(Utilities.GetTcDateTimeTicks((DateTime)ParaList[i].Value)), ParameterValueInfo.ValueType.Scalar));
+                                paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(Utilities.GetTcDateTimeTicks((DateTime)ParaList[i].Value)), ParameterValueInfo.ValueType.e_StandardDatatype));
                                 break;
 
                             case "String":
@@ -1286,7 +1286,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                                     }
                                     byteValue[byteValue.Length - 1] = 0;
 
-                                    paraValueList.Add(new ParameterValueInfo(byteValue, ParameterValueInfo.ValueType.String));
+                                    paraValueList.Add(new ParameterValueInfo(byteValue, ParameterValueInfo.ValueType.e_StringValue));
                                 }
                                 break;
 
@@ -1305,7 +1305,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                                     {
                                         Array.Copy(temp, byteValue, byteValue.Length);
                                     }
-                                    paraValueList.Add(new ParameterValueInfo(byteValue, ParameterValueInfo.ValueType.ByteBlock));
+                                    paraValueList.Add(new ParameterValueInfo(byteValue, ParameterValueInfo.ValueType.e_ByteStreamValue));
                                 }
                                 break;
                         }
@@ -1316,7 +1316,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
 
                         byteValue = new byte[ParameterList[i].ParameterValueSize];
 
-                        ParameterValueInfo.ValueType valueType = ParameterValueInfo.ValueType.Scalar;
+                        ParameterValueInfo.ValueType valueType = ParameterValueInfo.ValueType.e_StandardDatatype;
 
                         switch (ParaList[i].OracleDbType)
                         {
@@ -1413,7 +1413,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                                 {
                                     byteValue = ((OracleBinary)ParaList[i].Value).Value;
                                 }
-                                valueType = ParameterValueInfo.ValueType.Byte;
+                                valueType = ParameterValueInfo.ValueType.e_OneByteValue;
                                 break;
                             case OracleDbType.Double:
                                 if (!((OracleDecimal)ParaList[i].Value).IsNull)
@@ -1455,7 +1455,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                                     }
                                     byteValue[byteValue.Length - 1] = 0;
                                 }
-                                valueType = ParameterValueInfo.ValueType.String;
+                                valueType = ParameterValueInfo.ValueType.e_StringValue;
                                 break;
                             case OracleDbType.NVarchar2:
                             case OracleDbType.NChar:
@@ -1474,7 +1474,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                                     byteValue[byteValue.Length - 1] = 0;
                                     byteValue[byteValue.Length - 2] = 0;
                                 }
-                                valueType = ParameterValueInfo.ValueType.String;
+                                valueType = ParameterValueInfo.ValueType.e_StringValue;
                                 break;
                             case OracleDbType.Blob:
                             case OracleDbType.LongRaw:
@@ -1509,7 +1509,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                                         Array.Copy(tempVal, byteValue, byteValue.Length);
                                     }
                                 }
-                                valueType = ParameterValueInfo.ValueType.ByteBlock;
+                                valueType = ParameterValueInfo.ValueType.e_ByteStreamValue;
                                 break;
                         }
                         paraValueList.Add(new ParameterValueInfo(byteValue, valueType));
@@ -1577,7 +1577,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                     DataSchemaItem item = schema.Find(s => s.ColumnName == columnList[i]);
                     if (item != null && !item.IsReadOnly)
                     {
-                        if (writeMode == WriteMode.UPDATE)
+                        if (writeMode == WriteMode.Update)
                         {
                             // In UPDATE mode a column named Name (in any case) becomes the WHERE
                             // filter, matched with LIKE. Its single quotes are doubled so it stays
@@ -1606,7 +1606,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                 }
 
                 ICommand command;
-                if (writeMode == WriteMode.UPDATE)
+                if (writeMode == WriteMode.Update)
                 {
                     command = commandBuilder.CreateCommand_UPDATE("", tableName_Checked, columns.ToArray(), values.ToArray(), where);
                 }
@@ -1684,54 +1684,51 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
 
                     switch (item.ParameterType)
                     {
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.BOOL:
-                            p = new SQLCommandParameter(name, (int)ColumnType.BOOLEAN, item.ParameterValue, 1);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Boolean:
+                            p = new SQLCommandParameter(name, (int)ColumnType.Bit, item.ParameterValue, 1);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.SINT8:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.STRING_1:
-                            p = new SQLCommandParameter(name, (int)ColumnType.SINT8, item.ParameterValue, 1);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.SByte:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Byte:
+                            p = new SQLCommandParameter(name, (int)ColumnType.TinyInt, item.ParameterValue, 1);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UINT16:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.INT16:
-                            p = new SQLCommandParameter(name, (int)ColumnType.INT16, item.ParameterValue, 2);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt16:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int16:
+                            p = new SQLCommandParameter(name, (int)ColumnType.SmallInt, item.ParameterValue, 2);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UINT32:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.INT32:
-                            p = new SQLCommandParameter(name, (int)ColumnType.INT32, item.ParameterValue, 4);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt32:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int32:
+                            p = new SQLCommandParameter(name, (int)ColumnType.Integer, item.ParameterValue, 4);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UINT64:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.INT64:
-                            p = new SQLCommandParameter(name, (int)ColumnType.INT64, item.ParameterValue, 8);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt64:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int64:
+                            p = new SQLCommandParameter(name, (int)ColumnType.BigInt, item.ParameterValue, 8);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.SINGLE:
-                            p = new SQLCommandParameter(name, (int)ColumnType.SINGLE, item.ParameterValue, 4);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Float32:
+                            p = new SQLCommandParameter(name, (int)ColumnType.Real, item.ParameterValue, 4);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.DOUBLE:
-                            p = new SQLCommandParameter(name, (int)ColumnType.DOUBLE, item.ParameterValue, 8);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Double64:
+                            p = new SQLCommandParameter(name, (int)ColumnType.Float, item.ParameterValue, 8);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.DATETIME:
-                            // DATETIME is declared with length 4, unlike TIMESPAN with 8.
-                            p = new SQLCommandParameter(name, (int)ColumnType.DATETIME, item.ParameterValue, 4);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.DateTime:
+                            // DATETIME is declared with length 4.
+                            p = new SQLCommandParameter(name, (int)ColumnType.DateTime, item.ParameterValue, 4);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.TIMESPAN:
-                            p = new SQLCommandParameter(name, (int)ColumnType.TIMESPAN, item.ParameterValue, 8);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.String:
+                            p = new SQLCommandParameter(name, (int)ColumnType.NText, item.ParameterValue, (int)item.ParameterSize);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.STRING:
-                            p = new SQLCommandParameter(name, (int)ColumnType.TEXT, item.ParameterValue, (int)item.ParameterSize);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.WString:
+                            p = new SQLCommandParameter(name, (int)ColumnType.Text_WStr, item.ParameterValue, (int)item.ParameterSize);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.WSTRING:
-                            p = new SQLCommandParameter(name, (int)ColumnType.WTEXT, item.ParameterValue, (int)item.ParameterSize);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.ByteArray:
+                            p = new SQLCommandParameter(name, (int)ColumnType.Image, item.ParameterValue, (int)item.ParameterSize);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.BLOB:
-                            p = new SQLCommandParameter(name, (int)ColumnType.BLOB, item.ParameterValue, (int)item.ParameterSize);
-                            break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.RAW:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Struct:
                             continue;
                         default:
                             continue;
                     }
 
-                    if (item.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.STRING || item.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.WSTRING)
+                    if (item.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.String || item.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.WString)
                     {
                         // A quoted '{Name}' is replaced including its quotes. Otherwise the bind
                         // variable would sit inside a string literal and be sent as text.
@@ -1969,7 +1966,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                     {
                         schema[i].TypeName = "WString";
                         schema[i].Length = schema[i].Length * 2;
-                        schema[i].TcDBSrvColumnType = ColumnType.WSTRING;
+                        schema[i].TcDBSrvColumnType = ColumnType.VarChar_WStr;
 
                         if (withSizeCheck)
                         {

@@ -37,47 +37,47 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
 		{
 			switch (type)
 			{
-				case ParameterType.BOOL:
+				case ParameterType.Boolean:
 					return CreateCmdParameterType(type, "CHAR(1)", length: 0);
-				case ParameterType.BYTE:
+				case ParameterType.Byte:
 					return CreateCmdParameterType(type, "NUMBER(3,0)", length: 0);
-				case ParameterType.SBYTE:
+				case ParameterType.SByte:
 					return CreateCmdParameterType(type, "NUMBER(3,0)", length: 0);
-				case ParameterType.SHORT:
+				case ParameterType.Int16:
 					return CreateCmdParameterType(type, "NUMBER(5,0)", length: 0);
-				case ParameterType.INT:
+				case ParameterType.Int32:
 					return CreateCmdParameterType(type, "NUMBER(10,0)", length: 0);
-				case ParameterType.LONG:
+				case ParameterType.Int64:
 					return CreateCmdParameterType(type, "NUMBER(19,0)", length: 0);
-				case ParameterType.USHORT:
+				case ParameterType.UInt16:
 					return CreateCmdParameterType(type, "NUMBER(5,0)", length: 0);
-				case ParameterType.UINT:
+				case ParameterType.UInt32:
 					return CreateCmdParameterType(type, "NUMBER(10,0)", length: 0);
-				case ParameterType.ULONG:
+				case ParameterType.UInt64:
 					return CreateCmdParameterType(type, "NUMBER(19,0)", length: 0);
-				case ParameterType.DATETIME:
+				case ParameterType.DateTime:
 					return CreateCmdParameterType(type, "DATE", length: 0);
-				case ParameterType.TIMESTAMP:
+				case ParameterType.DateTime2:
 					return CreateCmdParameterType(type, "DATE", length: 0);
-				case ParameterType.DOUBLE:
+				case ParameterType.Double64:
 					return CreateCmdParameterType(type, "FLOAT(126)", length: 0);
-				case ParameterType.FLOAT:
+				case ParameterType.Single32:
 					return CreateCmdParameterType(type, "FLOAT(53)", length: 0);
-				case ParameterType.RAW_BLOB:
+				case ParameterType.ByteArray:
 					return CreateCmdParameterType(type, "BLOB", length: length);
-				case ParameterType.RAW_MEDIUMBLOB:
+				case ParameterType.VariableByteArray:
 					return CreateCmdParameterType(type, "BLOB", length: length);
-				case ParameterType.RAW_VARCHAR:
+				case ParameterType.String:
 					return CreateCmdParameterType(type, "VARCHAR2", length: length);
-				case ParameterType.STRING:
+				case ParameterType.Text:
 					return CreateCmdParameterType(type, "VARCHAR2(255)", length: 0);
-				case ParameterType.STRING_FIXED:
+				case ParameterType.Char:
 					return CreateCmdParameterType(type, "CHAR", length: length);
-				case ParameterType.WSTRING:
+				case ParameterType.WString:
 					return CreateCmdParameterType(type, "NVARCHAR2", length: length);
-				case ParameterType.STRUCT:
+				case ParameterType.Structure:
 					return CreateCmdParameterType(type, "", length: length);
-				case ParameterType.POINTER:
+				case ParameterType.Pointer:
 					return CreateCmdParameterType(type, "", length: 0);
 				default:
 					return CreateCmdParameterType(type, "BLOB", length: length);
@@ -95,47 +95,47 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
 		{
 			switch (type)
 			{
-				case ParameterType.BOOL:
+				case ParameterType.Boolean:
 					return new CommandParameterType(typeof(bool).Name, OracleDbType.Byte, columnType, 0);
-				case ParameterType.BYTE:
+				case ParameterType.Byte:
 					return new CommandParameterType(typeof(byte).Name, OracleDbType.Byte, columnType, 0);
-				case ParameterType.SBYTE:
+				case ParameterType.SByte:
 					return new CommandParameterType(typeof(sbyte).Name, OracleDbType.Byte, columnType, 0);
-				case ParameterType.SHORT:
+				case ParameterType.Int16:
 					return new CommandParameterType(typeof(short).Name, OracleDbType.Int16, columnType, 0);
-				case ParameterType.INT:
+				case ParameterType.Int32:
 					return new CommandParameterType(typeof(int).Name, OracleDbType.Int32, columnType, 0);
-				case ParameterType.LONG:
+				case ParameterType.Int64:
 					return new CommandParameterType(typeof(long).Name, OracleDbType.Int64, columnType, 0);
-				case ParameterType.USHORT:
+				case ParameterType.UInt16:
 					return new CommandParameterType(typeof(ushort).Name, OracleDbType.Int16, columnType, 0);
-				case ParameterType.UINT:
+				case ParameterType.UInt32:
 					return new CommandParameterType(typeof(uint).Name, OracleDbType.Int32, columnType, 0);
-				case ParameterType.ULONG:
+				case ParameterType.UInt64:
 					return new CommandParameterType(typeof(ulong).Name, OracleDbType.Int64, columnType, 0);
-				case ParameterType.DATETIME:
+				case ParameterType.DateTime:
 					return new CommandParameterType(typeof(DateTime).Name, OracleDbType.Date, columnType, 0);
-				case ParameterType.TIMESTAMP:
+				case ParameterType.DateTime2:
 					return new CommandParameterType(typeof(DateTime).Name, OracleDbType.TimeStamp, columnType, 0);
-				case ParameterType.DOUBLE:
+				case ParameterType.Double64:
 					return new CommandParameterType(typeof(double).Name, OracleDbType.Double, columnType, 0);
-				case ParameterType.FLOAT:
+				case ParameterType.Single32:
 					return new CommandParameterType(typeof(float).Name, OracleDbType.Single, columnType, 0);
-				case ParameterType.RAW_BLOB:
+				case ParameterType.ByteArray:
 					return new CommandParameterType(typeof(byte[]).Name, OracleDbType.Blob, columnType, length);
-				case ParameterType.RAW_MEDIUMBLOB:
+				case ParameterType.VariableByteArray:
 					return new CommandParameterType(typeof(byte[]).Name, OracleDbType.Blob, columnType, length);
-				case ParameterType.RAW_VARCHAR:
+				case ParameterType.String:
 					return new CommandParameterType(typeof(string).Name, OracleDbType.Varchar2, columnType, length);
-				case ParameterType.STRING:
+				case ParameterType.Text:
 					return new CommandParameterType(typeof(string).Name, OracleDbType.Varchar2, columnType, length);
-				case ParameterType.STRING_FIXED:
+				case ParameterType.Char:
 					return new CommandParameterType(typeof(char).Name, OracleDbType.Char, columnType, length);
-				case ParameterType.WSTRING:
+				case ParameterType.WString:
 					return new CommandParameterType(typeof(string).Name, OracleDbType.NVarchar2, columnType, length);
-				case ParameterType.STRUCT:
+				case ParameterType.Structure:
 					return new CommandParameterType("Struct", OracleDbType.XmlType, columnType, length);
-				case ParameterType.POINTER:
+				case ParameterType.Pointer:
 					return new CommandParameterType("Pointer", OracleDbType.RefCursor, columnType, 0);
 				default:
 					return new CommandParameterType("", OracleDbType.Byte, columnType, 0);
@@ -263,11 +263,11 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
 				sb.Append($"\"{condition.Name}\"");
 				switch (condition.Operator)
 				{
-					case SQLConditionParameter.ConditionOperator.Greater: sb.Append(" > "); break;
-					case SQLConditionParameter.ConditionOperator.Less: sb.Append(" < "); break;
-					case SQLConditionParameter.ConditionOperator.Equal: sb.Append(" = "); break;
-					case SQLConditionParameter.ConditionOperator.GreaterOrEqual: sb.Append(" >= "); break;
-					case SQLConditionParameter.ConditionOperator.LessOrEqual: sb.Append(" <= "); break;
+					case SQLConditionParameter.ConditionOperator.GT: sb.Append(" > "); break;
+					case SQLConditionParameter.ConditionOperator.LT: sb.Append(" < "); break;
+					case SQLConditionParameter.ConditionOperator.EQ: sb.Append(" = "); break;
+					case SQLConditionParameter.ConditionOperator.GE: sb.Append(" >= "); break;
+					case SQLConditionParameter.ConditionOperator.LE: sb.Append(" <= "); break;
 					case SQLConditionParameter.ConditionOperator.Like: sb.Append(" Like "); break;
 				}
 				switch (condition.TypeID)
@@ -531,7 +531,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
 				sb.Append(tab);
 				if (!string.IsNullOrEmpty(parameter.Data?.ToString()) && ((string)parameter.Data).ToUpper().IndexOf("IDENTITY") > -1)
 				{
-					return CreateCommand("[AUTOGENERATED SQL STATEMENT NOT SUPPORTED]", SQLCommandType.RAW_COMMAND);
+					return CreateCommand("[AUTOGENERATED SQL STATEMENT NOT SUPPORTED]", SQLCommandType.Unknown);
 				}
 				sb.AppendFormat(" \"{0}\" ", parameter.Name);
 				if (parameter.Type.DataLength == 0 || parameter.Type.ColumnTypeName == "BLOB")

@@ -61,20 +61,20 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
 						),
 						new XElement("Entries",
 							new XElement("Entry",
-								new XAttribute("Type", ConnStringEntryType.FilePath),
+								new XAttribute("Type", ConnStringEntryType.Browsable_File),
 								new XAttribute("Setting", "Connection_Server"),
 								new XAttribute("DisplayName", "SQLite Database File"),
 								new XAttribute("BrowserFilter", "SQLite files (*.db)|*.db|All files (*.*)|*.*"),
 								"Data Source"
 							),
 							new XElement("Entry",
-								new XAttribute("Type", ConnStringEntryType.CheckBox),
+								new XAttribute("Type", ConnStringEntryType.Checked),
 								new XAttribute("Setting", "Authentication_Authentication"),
 								new XAttribute("Internal", true),
 								"Authentication"
 							),
 							new XElement("Entry",
-								new XAttribute("Type", ConnStringEntryType.Text),
+								new XAttribute("Type", ConnStringEntryType.Password),
 								new XAttribute("Setting", "Authentication_Password"),
 								new XAttribute("Visible", false),
 								"Password"
@@ -82,21 +82,21 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
 						),
 						new XElement("Bindings",
 							new XElement("Bind",
-								new XAttribute("Type", ConnStringScriptBindingType.VisibiltyOf),
+								new XAttribute("Type", ConnStringScriptBindingType.EntryChange),
 								new XElement("Entry", "Authentication_Authentication"),
 								new XElement("Condition",
-									new XAttribute("Type", ConnStringScriptConditionType.EntryOf),
+									new XAttribute("Type", ConnStringScriptConditionType.Equals),
 									new XAttribute("Value", true),
 									new XElement("Entry",
-										new XAttribute("Action", BindingAction.ActionType.SetVisible),
+										new XAttribute("Action", BindingAction.ActionType.Add),
 										"Authentication_Password"
 									)
 								),
 								new XElement("Condition",
-									new XAttribute("Type", ConnStringScriptConditionType.EntryOf),
+									new XAttribute("Type", ConnStringScriptConditionType.Equals),
 									new XAttribute("Value", false),
 									new XElement("Entry",
-										new XAttribute("Action", BindingAction.ActionType.SetInvisible),
+										new XAttribute("Action", BindingAction.ActionType.Remove),
 										"Authentication_Password"
 									)
 								)

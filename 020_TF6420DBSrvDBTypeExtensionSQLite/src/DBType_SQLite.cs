@@ -14,10 +14,10 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
         {
             connStrBuilder = new ConnectionStringBuilder_SQLite();
             commandBuilder = new SQLCommandBuilder_SQLite();
-            _classDict.Add(ClassType.DBType, this.GetType().Name);
-            _classDict.Add(ClassType.ConnectionstringBuilder, typeof(ConnectionStringBuilder_SQLite).Name);
-            _classDict.Add(ClassType.SQLCommandBuilder, typeof(SQLCommandBuilder_SQLite).Name);
-            _InterfaceType = DBType_Interface.TcDBSrv | DBType_Interface.IDBConnector;
+            _classDict.Add(ClassType.Connector, this.GetType().Name);
+            _classDict.Add(ClassType.ConnectionStringBuilder, typeof(ConnectionStringBuilder_SQLite).Name);
+            _classDict.Add(ClassType.CommandBuilder, typeof(SQLCommandBuilder_SQLite).Name);
+            _InterfaceType = DBType_Interface.ITcDBSrvConnector | DBType_Interface.IDBConnector;
         }
 
         #region IDBType
@@ -105,14 +105,14 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                     dbCmd.CommandText = sqlCmd;
                     using (Microsoft.Data.Sqlite.SqliteDataReader dataReader = dbCmd.ExecuteReader(System.Data.CommandBehavior.KeyInfo))
                     {
-                        OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Information, "Executed SQL Query", sqlCmd);
+                        OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
                         return getTableSchema(dataReader);
                     }
                 }
             }
             catch (Microsoft.Data.Sqlite.SqliteException ex)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
                 throw new DBTypeException(ex.ErrorCode, ex.HResult.ToString(), ex.Message, ex);
             }
         }
@@ -171,12 +171,12 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                     {
                         dbCmd.ExecuteNonQuery();
                     }
-                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Information, "Executed SQL Query", sqlCmd);
+                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
                 }
             }
             catch (Microsoft.Data.Sqlite.SqliteException ex)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
                 throw new DBTypeException(ex.ErrorCode, ex.HResult.ToString(), ex.Message, ex);
             }
         }
@@ -200,7 +200,7 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                     dbCmd.CommandTimeout = this.CommandTimeout;
                     using (Microsoft.Data.Sqlite.SqliteDataReader dataReader = dbCmd.ExecuteReader())
                     {
-                        OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Information, "Executed SQL Query", sqlCmd);
+                        OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
 
                         DataSchema schema = getTableSchema(dataReader);
                         List<object[]> data = new List<object[]>();
@@ -215,6 +215,7 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                         {
                             object[] values = new object[dataReader.FieldCount];
                             dataReader.GetValues(values);
+                            ConvertValues(dataReader, schema, values);
                             data.Add(values);
                             i++;
                             // A batch is sent only when exactly sampleCount rows are buffered.
@@ -255,13 +256,50 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
             }
             catch (Microsoft.Data.Sqlite.SqliteException ex)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
                 throw new DBTypeException(ex.ErrorCode, ex.HResult.ToString(), ex.Message, ex);
             }
         }
         public void ExecuteQuery_NotificationStop()
         {
             if (NotificationCts != null) NotificationCts.Cancel();
+        }
+        public void ExecuteQuery_Bulk(string connectionString, string tableName, DataTable data, int timeout, int batchSize, int notifyAfter)
+        {
+            try
+            {
+                // The rows go over a separate connection made from the given string, one
+                // parameterised INSERT per row inside a single transaction.
+                using (Microsoft.Data.Sqlite.SqliteConnection conn = new Microsoft.Data.Sqlite.SqliteConnection(connectionString))
+                {
+                    conn.Open();
+                    using (Microsoft.Data.Sqlite.SqliteTransaction transaction = conn.BeginTransaction())
+                    using (Microsoft.Data.Sqlite.SqliteCommand dbCmd = conn.CreateCommand())
+                    {
+                        string[] cols = new string[data.Columns.Count];
+                        string[] vals = new string[data.Columns.Count];
+                        for (int i = 0; i < cols.Length; i++)
+                        {
+                            cols[i] = "\"" + data.Columns[i].ColumnName.Replace("\"", "\"\"") + "\"";
+                            vals[i] = "@" + (i + 1).ToString();
+                            dbCmd.Parameters.Add(new Microsoft.Data.Sqlite.SqliteParameter(vals[i], null));
+                        }
+                        dbCmd.CommandText = commandBuilder.CreateCommand_INSERT("", "\"" + tableName?.Replace("\"", "\"\"") + "\"", cols, vals).CommandString;
+                        dbCmd.CommandTimeout = timeout;
+                        dbCmd.Transaction = transaction;
+                        foreach (DataRow row in data.Rows)
+                        {
+                            for (int i = 0; i < cols.Length; i++) dbCmd.Parameters[i].Value = row[i];
+                            dbCmd.ExecuteNonQuery();
+                        }
+                        transaction.Commit();
+                    }
+                }
+            }
+            catch (Microsoft.Data.Sqlite.SqliteException ex)
+            {
+                throw new DBTypeException(ex.ErrorCode, ex.HResult.ToString(), ex.Message, ex);
+            }
         }
 
         protected void OnExecuteQueryNotification(object notification, long startTicks, DataSchema schema, List<object[]> data)
@@ -284,6 +322,15 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
         public void ExecuteStoredProcedure(string procedureName, List<SQLStoredProcedureParameter> paraList, out List<ParameterValueInfo> paraValueList, out DataSchema schema, out List<object[]> data, out uint rowCount)
         {
             ExecuteStoredProcedure(procedureName, paraList, true, true, out paraValueList, out schema, out data, out rowCount);
+        }
+        // SQLite has no stored procedures.
+        private void ExecuteStoredProcedure(string procedureName, List<SQLStoredProcedureParameter> paraList, bool withReturnData, bool dbNullAllowed, out List<ParameterValueInfo> paraValueList, out DataSchema schema, out List<object[]> data, out uint rowCount)
+        {
+            throw new NotSupportedException();
+        }
+        public DataSchema GetSPTableSchema(string procedureName, List<SQLStoredProcedureParameter> paraList)
+        {
+            throw new NotSupportedException();
         }
         #endregion
 
@@ -363,16 +410,16 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                 switch (sqlLiteType)
                 {
                     case Microsoft.Data.Sqlite.SqliteType.Real:
-                        parameterType = ParameterType.DWord;
+                        parameterType = ParameterType.Double64;
                         break;
                     case Microsoft.Data.Sqlite.SqliteType.Blob:
                         parameterType = ParameterType.String;
                         break;
                     case Microsoft.Data.Sqlite.SqliteType.Text:
-                        parameterType = ParameterType.LReal;
+                        parameterType = ParameterType.String;
                         break;
                     case Microsoft.Data.Sqlite.SqliteType.Integer:
-                        parameterType = ParameterType.PLCString;
+                        parameterType = ParameterType.Int64;
                         break;
                 }
                 ICommandParameterType paraType = commandBuilder.CreateCmdParameterType(parameterType, commandBuilder.ColumnTypes[paraItem.TypeID], paraItem.ValueLength);
@@ -498,7 +545,7 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
             switch (driverType)
             {
                 case ColumnType.BigInt: return "Int64";
-                case ColumnType.Int: return "Int32";
+                case ColumnType.Integer: return "Int32";
                 case ColumnType.SmallInt: return "Int16";
                 case ColumnType.TinyInt: return "Byte";
                 case ColumnType.Bit: return "Boolean";
@@ -506,15 +553,15 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                 case ColumnType.Float: return "Double";
                 case ColumnType.Real: return "Single";
                 case ColumnType.DateTime: return "DateTime";
-                case ColumnType.Char: return "String";
-                case ColumnType.Text: return "String";
-                case ColumnType.nChar: return "String";
-                case ColumnType.nvarChar: return "String";
-                case ColumnType.nText: return "String";
-                case ColumnType.varChar: return "String";
-                case ColumnType.binary: return "Byte[]";
-                case ColumnType.image: return "Byte[]";
-                case ColumnType.varbinary: return "Byte[]";
+                case ColumnType.NChar: return "String";
+                case ColumnType.NText: return "String";
+                case ColumnType.Char_WStr: return "String";
+                case ColumnType.VarChar_WStr: return "String";
+                case ColumnType.Text_WStr: return "String";
+                case ColumnType.NVarChar: return "String";
+                case ColumnType.Binary: return "Byte[]";
+                case ColumnType.Image: return "Byte[]";
+                case ColumnType.VarBinary: return "Byte[]";
             }
             return "Undefined";
         }
@@ -524,9 +571,9 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
             schema = getTableSchema(dr);
             rowCount = 0;
             data = new List<object[]>();
-            // The column types are checked once per query, so rows without Real columns skip the
-            // per-field loop.
-            bool requiresConversion = schema.Any(s => s.TcDBSrvColumnType == ColumnType.Real);
+            // The column types are checked once per query, so rows without Real, Bit or DateTime
+            // columns skip the per-field loop.
+            bool requiresConversion = schema.Any(s => s.TcDBSrvColumnType == ColumnType.Real || s.TcDBSrvColumnType == ColumnType.Bit || s.TcDBSrvColumnType == ColumnType.DateTime);
 
             while (dr.Read())
             {
@@ -535,21 +582,31 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
 
                 if (requiresConversion)
                 {
-                    // Convert fields with TcDBSrvColumnType Real to float
-                    for (int ii = 0; ii < schema.Count; ii++)
-                    {
-                        if (schema[ii].TcDBSrvColumnType == ColumnType.Real)
-                        {
-                            // The provider returns Real values as double, so they are narrowed to
-                            // float to match the 4-byte length reported in the schema. A DBNull in
-                            // the column makes Convert.ToSingle throw.
-                            values[ii] = Convert.ToSingle(values[ii]);
-                        }
-                    }
+                    ConvertValues(dr, schema, values);
                 }
 
                 data.Add(values);
                 rowCount++;
+            }
+        }
+
+        private void ConvertValues(Microsoft.Data.Sqlite.SqliteDataReader dr, DataSchema schema, object[] values)
+        {
+            // Convert fields with TcDBSrvColumnType Real to float, Bit to bool and DateTime to
+            // DateTime; DBNull stays as it is.
+            for (int ii = 0; ii < schema.Count; ii++)
+            {
+                if (values[ii] == DBNull.Value) continue;
+                if (schema[ii].TcDBSrvColumnType == ColumnType.Real)
+                {
+                    // The provider returns Real values as double, so they are narrowed to
+                    // float to match the 4-byte length reported in the schema.
+                    values[ii] = Convert.ToSingle(values[ii]);
+                }
+                // SQLite keeps Bit as an integer and DateTime as text, so both are read back as
+                // the types the schema names.
+                else if (schema[ii].TcDBSrvColumnType == ColumnType.Bit) values[ii] = dr.GetBoolean(ii);
+                else if (schema[ii].TcDBSrvColumnType == ColumnType.DateTime) values[ii] = dr.GetDateTime(ii);
             }
         }
 
@@ -606,7 +663,7 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                 case "bigint":
                     return ColumnType.BigInt;
                 case "int":
-                    return ColumnType.Int;
+                    return ColumnType.Integer;
                 case "smallint":
                     return ColumnType.SmallInt;
                 case "tinyint":
@@ -622,24 +679,24 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                 case "datetime":
                     return ColumnType.DateTime;
                 case "varchar":
-                    return ColumnType.varChar;
+                    return ColumnType.NVarChar;
                 case "char":
-                    return ColumnType.Char;
+                    return ColumnType.NChar;
                 case "text":
-                    return ColumnType.Text;
+                    return ColumnType.NText;
                 case "nvarchar":
-                    return ColumnType.nvarChar;
+                    return ColumnType.VarChar_WStr;
                 case "nchar":
-                    return ColumnType.nChar;
+                    return ColumnType.Char_WStr;
                 case "ntext":
-                    return ColumnType.nText;
+                    return ColumnType.Text_WStr;
                 case "blob":
                 case "varbinary":
-                    return ColumnType.varbinary;
+                    return ColumnType.VarBinary;
                 case "image":
-                    return ColumnType.image;
+                    return ColumnType.Image;
                 case "binary":
-                    return ColumnType.binary;
+                    return ColumnType.Binary;
                 case "money":
                     return ColumnType.Money;
                 case "numeric":
@@ -689,7 +746,7 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                     if (dataSchemaItem != null && !dataSchemaItem.IsReadOnly)
                     {
 
-                        if (writeMode == WriteMode.UpdateData)
+                        if (writeMode == WriteMode.Update)
                         {
                             // In update mode a column named Name, compared case-insensitively,
                             // becomes the WHERE key and is matched with LIKE, so % and _ in the
@@ -724,7 +781,7 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                 }
 
                 ICommand sqlCmd;
-                if (writeMode == WriteMode.UpdateData)
+                if (writeMode == WriteMode.Update)
                 {
                     sqlCmd = commandBuilder.CreateCommand_UPDATE("", tableName, dbCommandCols.ToArray(), dbCommandColValues.ToArray(), whereCondition);
                 }
@@ -782,54 +839,55 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                     string paraName = "@" + i.ToString();
                     switch (paraItem.ParameterType)
                     {
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.PT_BOOL:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Boolean:
                             // The size values are byte widths: 1, 2, 4 or 8. Strings use the size
                             // sent by the controller.
                             sqlPara = new SQLCommandParameter(paraName, (int)ColumnType.Bit, paraItem.ParameterValue, ushort.MinValue + 1);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.PT_BYTE:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.PT_USINT:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Byte:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.SByte:
                             sqlPara = new SQLCommandParameter(paraName, (int)ColumnType.TinyInt, paraItem.ParameterValue, ushort.MinValue + 1);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.PT_DATE:
-                            sqlPara = new SQLCommandParameter(paraName, (int)ColumnType.DateTime, paraItem.ParameterValue, ushort.MinValue + 4);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.DateTime:
+                            // No size: the value is bound as text, which a size would cut short.
+                            sqlPara = new SQLCommandParameter(paraName, (int)ColumnType.DateTime, paraItem.ParameterValue, 0);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.PT_SHORT:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.PT_UINT:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int16:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt16:
                             sqlPara = new SQLCommandParameter(paraName, (int)ColumnType.SmallInt, paraItem.ParameterValue, ushort.MinValue + 2);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.PT_DINT:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.PT_UDINT:
-                            sqlPara = new SQLCommandParameter(paraName, (int)ColumnType.Int, paraItem.ParameterValue, ushort.MinValue + 4);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int32:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt32:
+                            sqlPara = new SQLCommandParameter(paraName, (int)ColumnType.Integer, paraItem.ParameterValue, ushort.MinValue + 4);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.PT_LINT:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.PT_ULINT:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int64:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt64:
                             sqlPara = new SQLCommandParameter(paraName, (int)ColumnType.BigInt, paraItem.ParameterValue, ushort.MinValue + 8);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.PT_LREAL:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Double64:
                             sqlPara = new SQLCommandParameter(paraName, (int)ColumnType.Float, paraItem.ParameterValue, ushort.MinValue + 8);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.PT_REAL:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Float32:
                             sqlPara = new SQLCommandParameter(paraName, (int)ColumnType.Real, paraItem.ParameterValue, ushort.MinValue + 4);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.PT_TIME:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Money:
                             sqlPara = new SQLCommandParameter(paraName, (int)ColumnType.Money, paraItem.ParameterValue, ushort.MinValue + 8);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.PT_String:
-                            sqlPara = new SQLCommandParameter(paraName, (int)ColumnType.Text, paraItem.ParameterValue, (int)paraItem.ParameterSize);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.String:
+                            sqlPara = new SQLCommandParameter(paraName, (int)ColumnType.NText, paraItem.ParameterValue, (int)paraItem.ParameterSize);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.PT_WString:
-                            sqlPara = new SQLCommandParameter(paraName, (int)ColumnType.nText, paraItem.ParameterValue, (int)paraItem.ParameterSize);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.WString:
+                            sqlPara = new SQLCommandParameter(paraName, (int)ColumnType.Text_WStr, paraItem.ParameterValue, (int)paraItem.ParameterSize);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.PT_StringArray:
-                            sqlPara = new SQLCommandParameter(paraName, (int)ColumnType.binary, paraItem.ParameterValue, (int)paraItem.ParameterSize);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.ByteArray:
+                            sqlPara = new SQLCommandParameter(paraName, (int)ColumnType.Binary, paraItem.ParameterValue, (int)paraItem.ParameterSize);
                             break;
                     }
                     // Parameter types that are not listed leave the placeholder in the text
                     // unchanged.
                     if (sqlPara != null)
                     {
-                        if (paraItem.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.PT_String || paraItem.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.PT_WString)
+                        if (paraItem.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.String || paraItem.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.WString)
                         {
                             // For string placeholders, any quotes around them are removed as well,
                             // so that '{x}' becomes @n instead of a quoted literal.
@@ -885,6 +943,14 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
         public void FB_SQLStoredProcedure(string procedureName, List<SQLStoredProcedureParameter> paraList, bool dbNullAllowed, out List<ParameterValueInfo> paraValueList, out DataSchema schema, out List<object[]> data, out uint rowCount)
         {
             ExecuteStoredProcedure(procedureName, paraList, true, dbNullAllowed, out paraValueList, out schema, out data, out rowCount);
+        }
+        public void FB_NoSQLExecuteQuery(byte[] byteStream)
+        {
+            throw new NotSupportedException();
+        }
+        public void FB_NoSQLExecuteQuery(byte[] byteStream, out DataSchema schema, out List<object[]> data, out uint rowCount)
+        {
+            throw new NotSupportedException();
         }
         #endregion
 

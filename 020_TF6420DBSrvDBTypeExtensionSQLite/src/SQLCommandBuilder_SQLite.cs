@@ -28,35 +28,35 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
         {
             switch (type)
             {
-                case ParameterType.BOOL: return CreateCmdParameterType(type, "BOOLEAN", 0);
+                case ParameterType.Boolean: return CreateCmdParameterType(type, "BOOLEAN", 0);
 
-                case ParameterType.CHAR: return CreateCmdParameterType(type, "TINYINT", 0);
-                case ParameterType.UCHAR: return CreateCmdParameterType(type, "TINYINT", 0);
+                case ParameterType.Byte: return CreateCmdParameterType(type, "TINYINT", 0);
+                case ParameterType.SByte: return CreateCmdParameterType(type, "TINYINT", 0);
 
-                case ParameterType.SHORT: return CreateCmdParameterType(type, "SMALLINT", 0);
-                case ParameterType.INT: return CreateCmdParameterType(type, "INT", 0);
-                case ParameterType.LONG: return CreateCmdParameterType(type, "INTEGER", 0);
+                case ParameterType.Int16: return CreateCmdParameterType(type, "SMALLINT", 0);
+                case ParameterType.Int32: return CreateCmdParameterType(type, "INT", 0);
+                case ParameterType.Int64: return CreateCmdParameterType(type, "INTEGER", 0);
 
-                case ParameterType.USHORT: return CreateCmdParameterType(type, "SMALLINT", 0);
-                case ParameterType.UINT: return CreateCmdParameterType(type, "INT", 0);
-                case ParameterType.ULONG: return CreateCmdParameterType(type, "INTEGER", 0);
+                case ParameterType.UInt16: return CreateCmdParameterType(type, "SMALLINT", 0);
+                case ParameterType.UInt32: return CreateCmdParameterType(type, "INT", 0);
+                case ParameterType.UInt64: return CreateCmdParameterType(type, "INTEGER", 0);
 
-                case ParameterType.TIME: return CreateCmdParameterType(type, "DATETIME", 0);
-                case ParameterType.DATETIME: return CreateCmdParameterType(type, "DATETIME", 0);
+                case ParameterType.DateTime: return CreateCmdParameterType(type, "DATETIME", 0);
+                case ParameterType.DateTime2: return CreateCmdParameterType(type, "DATETIME", 0);
 
-                case ParameterType.DOUBLE: return CreateCmdParameterType(type, "FLOAT", 0);
-                case ParameterType.FLOAT: return CreateCmdParameterType(type, "REAL", 0);
+                case ParameterType.Double64: return CreateCmdParameterType(type, "FLOAT", 0);
+                case ParameterType.Single32: return CreateCmdParameterType(type, "REAL", 0);
 
-                case ParameterType.TEXT: return CreateCmdParameterType(type, "BLOB", length);
-                case ParameterType.STREAM: return CreateCmdParameterType(type, "BLOB", length);
+                case ParameterType.ByteArray: return CreateCmdParameterType(type, "BLOB", length);
+                case ParameterType.VariableByteArray: return CreateCmdParameterType(type, "BLOB", length);
 
-                case ParameterType.VARCHAR: return CreateCmdParameterType(type, "VARCHAR", length);
-                case ParameterType.STRING: return CreateCmdParameterType(type, "VARCHAR", 0);
-                case ParameterType.CSTRING: return CreateCmdParameterType(type, "CHAR", 0);
+                case ParameterType.String: return CreateCmdParameterType(type, "VARCHAR", length);
+                case ParameterType.Text: return CreateCmdParameterType(type, "VARCHAR", 0);
+                case ParameterType.Char: return CreateCmdParameterType(type, "CHAR", 0);
 
-                case ParameterType.NVARCHAR: return CreateCmdParameterType(type, "NVARCHAR", length);
-                case ParameterType.STRUCT: return CreateCmdParameterType(type, "", length);
-                case ParameterType.POINTER: return CreateCmdParameterType(type, "", 0);
+                case ParameterType.WString: return CreateCmdParameterType(type, "NVARCHAR", length);
+                case ParameterType.Structure: return CreateCmdParameterType(type, "", length);
+                case ParameterType.Pointer: return CreateCmdParameterType(type, "", 0);
                 default: return CreateCmdParameterType(type, "", 0);
             }
         }
@@ -64,35 +64,35 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
         {
             switch (type)
             {
-                case ParameterType.BOOL: return new CommandParameterType(typeof(bool).Name, DbType.Boolean, columnType, 0);
+                case ParameterType.Boolean: return new CommandParameterType(typeof(bool).Name, DbType.Boolean, columnType, 0);
 
-                case ParameterType.CHAR: return new CommandParameterType(typeof(byte).Name, DbType.Byte, columnType, 0);
-                case ParameterType.UCHAR: return new CommandParameterType(typeof(sbyte).Name, DbType.SByte, columnType, 0);
+                case ParameterType.Byte: return new CommandParameterType(typeof(byte).Name, DbType.Byte, columnType, 0);
+                case ParameterType.SByte: return new CommandParameterType(typeof(sbyte).Name, DbType.SByte, columnType, 0);
 
-                case ParameterType.SHORT: return new CommandParameterType(typeof(short).Name, DbType.Int16, columnType, 0);
-                case ParameterType.INT: return new CommandParameterType(typeof(int).Name, DbType.Int32, columnType, 0);
-                case ParameterType.LONG: return new CommandParameterType(typeof(long).Name, DbType.Int64, columnType, 0);
+                case ParameterType.Int16: return new CommandParameterType(typeof(short).Name, DbType.Int16, columnType, 0);
+                case ParameterType.Int32: return new CommandParameterType(typeof(int).Name, DbType.Int32, columnType, 0);
+                case ParameterType.Int64: return new CommandParameterType(typeof(long).Name, DbType.Int64, columnType, 0);
 
-                case ParameterType.USHORT: return new CommandParameterType(typeof(ushort).Name, DbType.Int16, columnType, 0);
-                case ParameterType.UINT: return new CommandParameterType(typeof(uint).Name, DbType.Int32, columnType, 0);
-                case ParameterType.ULONG: return new CommandParameterType(typeof(ulong).Name, DbType.Int64, columnType, 0);
+                case ParameterType.UInt16: return new CommandParameterType(typeof(ushort).Name, DbType.Int16, columnType, 0);
+                case ParameterType.UInt32: return new CommandParameterType(typeof(uint).Name, DbType.Int32, columnType, 0);
+                case ParameterType.UInt64: return new CommandParameterType(typeof(ulong).Name, DbType.Int64, columnType, 0);
 
-                case ParameterType.TIME: return new CommandParameterType(typeof(DateTime).Name, DbType.DateTime, columnType, 0);
-                case ParameterType.DATETIME: return new CommandParameterType(typeof(DateTime).Name, DbType.DateTime2, columnType, 0);
+                case ParameterType.DateTime: return new CommandParameterType(typeof(DateTime).Name, DbType.DateTime, columnType, 0);
+                case ParameterType.DateTime2: return new CommandParameterType(typeof(DateTime).Name, DbType.DateTime2, columnType, 0);
 
-                case ParameterType.DOUBLE: return new CommandParameterType(typeof(double).Name, DbType.Double, columnType, 0);
-                case ParameterType.FLOAT: return new CommandParameterType(typeof(float).Name, DbType.Single, columnType, 0);
+                case ParameterType.Double64: return new CommandParameterType(typeof(double).Name, DbType.Double, columnType, 0);
+                case ParameterType.Single32: return new CommandParameterType(typeof(float).Name, DbType.Single, columnType, 0);
 
-                case ParameterType.TEXT: return new CommandParameterType(typeof(byte[]).Name, DbType.Binary, columnType, length);
-                case ParameterType.STREAM: return new CommandParameterType(typeof(byte[]).Name, DbType.Binary, columnType, length);
+                case ParameterType.ByteArray: return new CommandParameterType(typeof(byte[]).Name, DbType.Binary, columnType, length);
+                case ParameterType.VariableByteArray: return new CommandParameterType(typeof(byte[]).Name, DbType.Binary, columnType, length);
 
-                case ParameterType.VARCHAR: return new CommandParameterType(typeof(string).Name, DbType.AnsiString, columnType, length);
-                case ParameterType.STRING: return new CommandParameterType(typeof(string).Name, DbType.AnsiString, columnType, length);
-                case ParameterType.CSTRING: return new CommandParameterType(typeof(char).Name, DbType.AnsiString, columnType, length);
+                case ParameterType.String: return new CommandParameterType(typeof(string).Name, DbType.AnsiString, columnType, length);
+                case ParameterType.Text: return new CommandParameterType(typeof(string).Name, DbType.AnsiString, columnType, length);
+                case ParameterType.Char: return new CommandParameterType(typeof(char).Name, DbType.AnsiString, columnType, length);
 
-                case ParameterType.NVARCHAR: return new CommandParameterType(typeof(string).Name, DbType.String, columnType, length);
-                case ParameterType.STRUCT: return new CommandParameterType("Struct", DbType.Xml, columnType, length);
-                case ParameterType.POINTER: return new CommandParameterType("Pointer", DbType.Object, columnType, 0);
+                case ParameterType.WString: return new CommandParameterType(typeof(string).Name, DbType.String, columnType, length);
+                case ParameterType.Structure: return new CommandParameterType("Struct", DbType.Xml, columnType, length);
+                case ParameterType.Pointer: return new CommandParameterType("Pointer", DbType.Object, columnType, 0);
                 default: return new CommandParameterType("", DbType.Object, columnType, 0);
             }
         }
