@@ -77,7 +77,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                 , new XAttribute("Version", "1.0.0.1")
 
                 , new XElement("BuildFormat",
-                new XAttribute("Type", ConnStrBuildType.StandardString)
+                new XAttribute("Type", ConnStrBuildType.Conditional)
                 , new XElement("Condition"
                 , new XAttribute("Entry", "Authentication_AuthenticationMode")
                 , new XAttribute("Value", "None (not supported by driver)")
@@ -94,7 +94,6 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                 , new XAttribute("Entry", "Authentication_AuthenticationMode")
                 , new XAttribute("Value", "SSL/TLS")
                 , @"https://#" + "Connection_Server" + "#:#" + "Connection_Port" + "#/"))
-                )
 
                 , new XElement("Settings"
                 , new XElement("Setting", "Connection_Server")
@@ -109,14 +108,14 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
 
                  , new XElement("Entries"
                 , new XElement("Entry"
-                , new XAttribute("Type", ConnStringEntryType.String), new XAttribute("Setting", "Connection_Server"), "Server")
+                , new XAttribute("Type", ConnStringEntryType.Standard), new XAttribute("Setting", "Connection_Server"), "Server")
                 , new XElement("Entry"
-                , new XAttribute("Type", ConnStringEntryType.String), new XAttribute("Setting", "Connection_Port"), "Port")
+                , new XAttribute("Type", ConnStringEntryType.Standard), new XAttribute("Setting", "Connection_Port"), "Port")
                 , new XElement("Entry"
-                , new XAttribute("Type", ConnStringEntryType.String), new XAttribute("Setting", "Connection_Database"), new XAttribute("Internal", true), "Database")
+                , new XAttribute("Type", ConnStringEntryType.Standard), new XAttribute("Setting", "Connection_Database"), new XAttribute("Internal", true), "Database")
 
                 , new XElement("Entry"
-                , new XAttribute("Type", ConnStringEntryType.Enumeration)
+                , new XAttribute("Type", ConnStringEntryType.List)
                 , new XAttribute("Setting", "Authentication_AuthenticationMode")
                 , new XAttribute("Internal", true)
                 , new XAttribute("Items", "None (not supported by driver)|Username/Password|SSL/TLS|Integrated Security")
@@ -124,7 +123,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                 , "Authentication")
 
                 , new XElement("Entry"
-                , new XAttribute("Type", ConnStringEntryType.String)
+                , new XAttribute("Type", ConnStringEntryType.Standard)
                 , new XAttribute("Setting", "Authentication_UserID")
                 , new XAttribute("Internal", true)
                 , new XAttribute("Visible", true), "Username")
@@ -132,7 +131,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                 , new XAttribute("Type", ConnStringEntryType.Password), new XAttribute("Setting", "Authentication_Password"), new XAttribute("Internal", true), new XAttribute("Visible", true), "Password")
 
                 , new XElement("Entry"
-                , new XAttribute("Type", ConnStringEntryType.File), new XAttribute("Setting", "Authentication_SslCert")
+                , new XAttribute("Type", ConnStringEntryType.Browsable_File), new XAttribute("Setting", "Authentication_SslCert")
                 , new XAttribute("BrowserFilter", "Certificate Files|*.crt;*.pem;*.key|All Files|*.*")
                 , new XAttribute("Internal", true), new XAttribute("Visible", false), "Client Certificate")
                 , new XElement("Entry"
@@ -141,28 +140,29 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
 
                 , new XElement("Bindings"
                 , new XElement("Bind"
-                , new XAttribute("Type", ConnStringScriptBindingType.Enumerator), new XElement("Entry", "Authentication_AuthenticationMode")
-                , new XElement("Condition", new XAttribute("Type", ConnStringScriptConditionType.Match), new XAttribute("Value", "None (not supported by driver)"),
-                new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.HideOnly), "Authentication_UserID"),
-                new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.HideOnly), "Authentication_Password")
-                , new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.HideOnly), "Authentication_SslCert")
-                , new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.HideOnly), "Authentication_SslCertPassword"))
+                , new XAttribute("Type", ConnStringScriptBindingType.EntryChange), new XElement("Entry", "Authentication_AuthenticationMode")
+                , new XElement("Condition", new XAttribute("Type", ConnStringScriptConditionType.Equals), new XAttribute("Value", "None (not supported by driver)"),
+                new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.Remove), "Authentication_UserID"),
+                new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.Remove), "Authentication_Password")
+                , new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.Remove), "Authentication_SslCert")
+                , new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.Remove), "Authentication_SslCertPassword"))
 
-                , new XElement("Condition", new XAttribute("Type", ConnStringScriptConditionType.Match), new XAttribute("Value", "Username/Password"),
-                new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.EnableAndShow), "Authentication_UserID"),
-                new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.EnableAndShow), "Authentication_Password")
-                , new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.HideOnly), "Authentication_SslCert")
-                , new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.HideOnly), "Authentication_SslCertPassword"))
+                , new XElement("Condition", new XAttribute("Type", ConnStringScriptConditionType.Equals), new XAttribute("Value", "Username/Password"),
+                new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.Add), "Authentication_UserID"),
+                new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.Add), "Authentication_Password")
+                , new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.Remove), "Authentication_SslCert")
+                , new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.Remove), "Authentication_SslCertPassword"))
 
-                , new XElement("Condition", new XAttribute("Type", ConnStringScriptConditionType.Match), new XAttribute("Value", "SSL/TLS"),
-                new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.EnableAndShow), "Authentication_UserID"),
-                new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.EnableAndShow), "Authentication_Password"))
+                , new XElement("Condition", new XAttribute("Type", ConnStringScriptConditionType.Equals), new XAttribute("Value", "SSL/TLS"),
+                new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.Add), "Authentication_UserID"),
+                new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.Add), "Authentication_Password"))
 
-                , new XElement("Condition", new XAttribute("Type", ConnStringScriptConditionType.Match), new XAttribute("Value", "Integrated Security"),
-                new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.HideOnly), "Authentication_UserID")
-                , new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.HideOnly), "Authentication_Password")
-                , new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.HideOnly), "Authentication_SslCert")
-                , new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.HideOnly), "Authentication_SslCertPassword"))
+                , new XElement("Condition", new XAttribute("Type", ConnStringScriptConditionType.Equals), new XAttribute("Value", "Integrated Security"),
+                new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.Remove), "Authentication_UserID")
+                , new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.Remove), "Authentication_Password")
+                , new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.Remove), "Authentication_SslCert")
+                , new XElement("Entry", new XAttribute("Action", BindingAction.ActionType.Remove), "Authentication_SslCertPassword"))
+                )
                 )
                 )
                 );

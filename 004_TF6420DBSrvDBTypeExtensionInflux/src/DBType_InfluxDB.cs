@@ -77,9 +77,9 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
             _batching = false;
             _batchingInterval = 0;
             _batchingPointCount = 0;
-            ClassNames = new ClassDictionary(new KeyValuePair<ClassType, String>(ClassType.DBType, GetType().Name),
+            ClassNames = new ClassDictionary(new KeyValuePair<ClassType, String>(ClassType.Connector, GetType().Name),
                                              new KeyValuePair<ClassType, String>(ClassType.ConnectionStringBuilder, typeof(ConnectionStringBuilder_InfluxDB).Name),
-                                             new KeyValuePair<ClassType, String>(ClassType.SQLCommandBuilder, typeof(SQLCommandBuilder_InfluxDB).Name));
+                                             new KeyValuePair<ClassType, String>(ClassType.CommandBuilder, typeof(SQLCommandBuilder_InfluxDB).Name));
             _tcBaseTypesPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TcBaseTypes.tmc");
         }
 
@@ -110,7 +110,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
         {
             get
             {
-                return DBType_Interface.IDBConnector | DBType_Interface.IDBConnectorNoSQL;
+                return DBType_Interface.IDBConnector | DBType_Interface.IDBConnectorNoSQL | DBType_Interface.ITcDBSrvConnector;
             }
         }
 
@@ -221,16 +221,16 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
 
                 GetCmdSchema(queryResult, hasTime, out schema);
 
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ExecutedQuery, "Executed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
             }
             catch (DBTypeException)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ExecutedQueryFailed, "Failed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
                 throw;
             }
             catch (Exception e)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ExecutedQueryFailed, "Failed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
                 ThrowDBTypeException(e);
             }
             return schema;
@@ -336,11 +336,12 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                 #endregion
 
 
-                // Commands starting with INSERT, in any case, are posted as a write. Everything
-                // else goes through the query endpoint.
+                // Commands starting with INSERT, in any case, are posted as a write: the text after
+                // INSERT is line protocol. Everything else goes through the query endpoint.
                 if (sqlCmd.StartsWith("INSERT", StringComparison.InvariantCultureIgnoreCase) == true)
                 {
-                    _client.RequestClient.PostQueryAsync(sqlCmd, Settings.GetSetting<string>("Connection_Database"));
+                    var writeTask = _client.RequestClient.PostWriteAsync(sqlCmd.Substring("INSERT".Length).Trim(), Settings.GetSetting<string>("Connection_Database"));
+                    WaitForTaskResultOrTimeout(writeTask);
                 }
                 else
                 {
@@ -355,16 +356,16 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                     }
                 }
 
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ExecutedQuery, "Executed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
             }
             catch (DBTypeException)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ExecutedQueryFailed, "Failed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
                 throw;
             }
             catch (Exception e)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ExecutedQueryFailed, "Failed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
                 ThrowDBTypeException(e);
             }
         }
@@ -385,7 +386,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                 var queryTask = _client.Client.QueryAsync(sqlCmd, Settings.GetSetting<string>("Connection_Database"), _epochFormat);
                 WaitForTaskResultOrTimeout(queryTask);
                 IEnumerable<Serie> queryResult = queryTask.Result;
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ExecutedQuery, "Executed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
 
 
 
@@ -458,13 +459,13 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
             }
             catch (DBTypeException)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ExecutedQueryFailed, "Failed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
                 OnExecuteQueryStatusNotification(statusNotification, samples_total, NotificationCts.Token.IsCancellationRequested, true, true);
                 throw;
             }
             catch (Exception e)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ExecutedQueryFailed, "Failed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
                 OnExecuteQueryStatusNotification(statusNotification, samples_total, NotificationCts.Token.IsCancellationRequested, true, true);
                 ThrowDBTypeException(e);
             }
@@ -575,7 +576,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                 // time is skipped because a point's timestamp is not a field.
                 if (para.Name.ToLower() == "time")
                     continue;
-                else if(((string)para.Value).ToLower() == "tag" || para.TypeID == (int)ColumnType.TagColumn)
+                else if(((string)para.Value).ToLower() == "tag" || para.TypeID == (int)ColumnType.Tag)
                 {
                     var tagField = string.Format("{0}={1}", para.Name, influxTypeDefaults["tag"]);
                     // String.Join with an empty first element leaves a leading comma, e.g.
@@ -652,7 +653,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
             IEnumerable<FieldKey> fieldKeys = fieldKeysTask.Result;
 
             // time is always the first column
-            schema.Add(new DataSchemaItem("time", _timeColumnDataType, _timeColumnLength, -1, false, null, ColumnType.Unknown));
+            schema.Add(new DataSchemaItem("time", _timeColumnDataType, _timeColumnLength, -1, false, null, ColumnType.Undefined));
 
             // arrange datatype names
             foreach (var fk in fieldKeys)
@@ -660,30 +661,30 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                 // Float columns report 10 decimal places; all others report -1.
                 short decimalPlaces = fk.Type.ToLower() == "float" || fk.Type.ToLower() == "double" ? (short)10 : (short)-1;
                 int len = 0;
-                ColumnType tcDBSrv_API_ColType = ColumnType.Unknown;
+                ColumnType tcDBSrv_API_ColType = ColumnType.Undefined;
                 switch (fk.Type.ToLower())
                 {
                     case "int64":
                     case "integer":
                         len = 8;
                         fk.Type = "Int64";
-                        tcDBSrv_API_ColType = ColumnType.Int64;
+                        tcDBSrv_API_ColType = ColumnType.BigInt;
                         break;
                     case "double":
                     case "float":
                         len = 8;
                         fk.Type = "Double";
-                        tcDBSrv_API_ColType = ColumnType.Double;
+                        tcDBSrv_API_ColType = ColumnType.Float;
                         break;
                     case "boolean":
                         len = 1;
                         fk.Type = "Boolean";
-                        tcDBSrv_API_ColType = ColumnType.Boolean;
+                        tcDBSrv_API_ColType = ColumnType.Bit;
                         break;
                     case "string":
                         len = Settings.GetSetting<int>("Helper_MaxStringLength") + 1; //1 for null termination
                         fk.Type = "String";
-                        tcDBSrv_API_ColType = ColumnType.String_ANSI;
+                        tcDBSrv_API_ColType = ColumnType.NVarChar;
                         break;
                 }
 
@@ -697,7 +698,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
             {
                 // Tag columns come after time and all fields. Unlike string fields, their length
                 // has no extra byte for null termination.
-                schema.Add(new DataSchemaItem(tagKey, "tag", Settings.GetSetting<int>("Helper_MaxStringLength"), -1, false, null, ColumnType.TagColumn));
+                schema.Add(new DataSchemaItem(tagKey, "tag", Settings.GetSetting<int>("Helper_MaxStringLength"), -1, false, null, ColumnType.Tag));
             }
 
         }
@@ -744,24 +745,24 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                                 case "integer":
                                     schemaItem.TypeName = _timeColumnDataType;
                                     schemaItem.Length = _timeColumnLength;
-                                    schemaItem.TcDBSrvColumnType = ColumnType.Int64;
+                                    schemaItem.TcDBSrvColumnType = ColumnType.BigInt;
                                     break;
                                 case "double":
                                 case "float":
                                     schemaItem.TypeName = "Double";
                                     schemaItem.Length = _timeColumnLength;
                                     schemaItem.Decimalplaces = 10;
-                                    schemaItem.TcDBSrvColumnType = ColumnType.Double;
+                                    schemaItem.TcDBSrvColumnType = ColumnType.Float;
                                     break;
                                 case "boolean":
                                     schemaItem.TypeName = "Boolean";
                                     schemaItem.Length = 1;
-                                    schemaItem.TcDBSrvColumnType = ColumnType.Boolean;
+                                    schemaItem.TcDBSrvColumnType = ColumnType.Bit;
                                     break;
                                 case "string":
                                     schemaItem.TypeName = "String";
                                     schemaItem.Length = Settings.GetSetting<int>("Helper_MaxStringLength") + 1; //1 for null termination
-                                    schemaItem.TcDBSrvColumnType = ColumnType.String_ANSI;
+                                    schemaItem.TcDBSrvColumnType = ColumnType.NVarChar;
                                     break;
                             }
                         }
@@ -775,32 +776,32 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                             {
                                 schemaItem.TypeName = _timeColumnDataType;
                                 schemaItem.Length = _timeColumnLength;
-                                schemaItem.TcDBSrvColumnType = ColumnType.Int64;
+                                schemaItem.TcDBSrvColumnType = ColumnType.BigInt;
                             }
                             else if (influxColumnData is float || influxColumnData is double)
                             {
                                 schemaItem.TypeName = "Double";
                                 schemaItem.Length = _timeColumnLength;
                                 schemaItem.Decimalplaces = 10;
-                                schemaItem.TcDBSrvColumnType = ColumnType.Double;
+                                schemaItem.TcDBSrvColumnType = ColumnType.Float;
                             }
                             else if (influxColumnData is int || influxColumnData is long)
                             {
                                 schemaItem.TypeName = _timeColumnDataType;
                                 schemaItem.Length = _timeColumnLength;
-                                schemaItem.TcDBSrvColumnType = ColumnType.Int64;
+                                schemaItem.TcDBSrvColumnType = ColumnType.BigInt;
                             }
                             else if (influxColumnData is Boolean)
                             {
                                 schemaItem.TypeName = "Boolean";
                                 schemaItem.Length = (int)sizeof(Boolean);
-                                schemaItem.TcDBSrvColumnType = ColumnType.Boolean;
+                                schemaItem.TcDBSrvColumnType = ColumnType.Bit;
                             }
                             else if (influxColumnData is String)
                             {
                                 schemaItem.TypeName = "String";
                                 schemaItem.Length = Settings.GetSetting<int>("Helper_MaxStringLength") + 1; //1 for null termination
-                                schemaItem.TcDBSrvColumnType = ColumnType.String_ANSI;
+                                schemaItem.TcDBSrvColumnType = ColumnType.NVarChar;
                             }
                         }
 
@@ -816,7 +817,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                 {
                     foreach (var tagKey in tagKeys)
                     {
-                        schema.Add(new DataSchemaItem(tagKey, "tag", Settings.GetSetting<int>("Helper_MaxStringLength"), -1, false, null, ColumnType.TagColumn));
+                        schema.Add(new DataSchemaItem(tagKey, "tag", Settings.GetSetting<int>("Helper_MaxStringLength"), -1, false, null, ColumnType.Tag));
                     }
                 }
             }
@@ -896,9 +897,9 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                 IConvertible columnValue = (IConvertible)valuepoint[valueIndex];
                 if (columnValue != null)
                 {
-                    // The match is case sensitive. TypeNames not listed here pass the raw value
-                    // through unchanged.
-                    switch (schemaItem.TypeName)
+                    // The schema gives TypeNames such as "Int64" or "Double"; they are matched in
+                    // lower case. TypeNames not listed here pass the raw value through unchanged.
+                    switch (schemaItem.TypeName.ToLower())
                     {
                         case "int64":
                         case "int":
@@ -992,7 +993,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
 
                 switch (noSqlType)
                 {
-                    case NoSQLDBType.PlcStructRingBufferMemsafe:
+                    case NoSQLDBType.Binary:
                         {
                             // The name field is a fixed 256 bytes, cut at the first NUL.
                             TimeSeriesDbName = System.Text.Encoding.Default.GetString(reader.ReadBytes(256));
@@ -1026,7 +1027,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                         dbQueryType = (TimeSeriesDbQueryType)reader.ReadInt16();
                         switch (dbQueryType)
                         {
-                            case TimeSeriesDbQueryType.WriteDataTableMemsafe:
+                            case TimeSeriesDbQueryType.Insert:
                                 {
                                     // An Int16 between the query type and the name is read and
                                     // ignored.
@@ -1054,7 +1055,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                                     SymbolList.Dispose();
                                 }
                                 break;
-                            case TimeSeriesDbQueryType.SqlTQLCommand:
+                            case TimeSeriesDbQueryType.Select:
                                 // 4 is the two Int16 values already read. The rest of the stream
                                 // is the command text, cut at the first NUL.
                                 string queryString = System.Text.Encoding.Default.GetString(reader.ReadBytes(byteStream.Length - 4));
@@ -1097,7 +1098,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
             // At least one symbol is required, because the first one is the root whose sub symbols
             // become columns.
             if (SymbolInfo.Symbols.Count <= 0)
-                throw new DBTypeException(DBTypeException.ExceptionSource.DefaultCException, 26, "", null);
+                throw new DBTypeException(DBTypeException.ExceptionSource.Internal, 26, "", null);
 
             using var symbolEnumerator = SymbolInfo.Symbols.GetEnumerator();
             symbolEnumerator.MoveNext();
@@ -1224,7 +1225,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                     return tagValue;
                 default:
                     // Only string types can become tags; any other type raises code 40.
-                    throw new DBTypeException(DBTypeException.ExceptionSource.DefaultCException, 40, "", null);
+                    throw new DBTypeException(DBTypeException.ExceptionSource.Internal, 40, "", null);
             }
         }
 
@@ -1258,7 +1259,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                 case "BOOL":
                     return (bool)sample.GetValue<bool>(symbol);
                 default:
-                    throw new DBTypeException(DBTypeException.ExceptionSource.DefaultCException, 40, "", null);
+                    throw new DBTypeException(DBTypeException.ExceptionSource.Internal, 40, "", null);
             }
         }
 
@@ -1299,9 +1300,9 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                 DateTime timeStamp = DateTime.Now;
                 bool timeStampExists = false;
 
-                // In Add mode a Timestamp column is ignored. In the other modes it sets the point
+                // In Append mode a Timestamp column is ignored. In the other modes it sets the point
                 // time and must hold a DateTime.
-                if (writeMode == WriteMode.Add)
+                if (writeMode == WriteMode.Append)
                 {
                     for (int i = 0; i <= columnList.Count - 1; i++)
                     {
@@ -1368,13 +1369,14 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
 
 
                 // Write mode that delete's existing record before adding a new one
-                if (writeMode == WriteMode.Add_Overwrite)
+                if (writeMode == WriteMode.Update)
                 {
                     // Overwrite needs a column named exactly "Name". The series whose Name tag
                     // equals that value is dropped first. Without such a column, index is -1 and
-                    // valueList[-1] throws.
+                    // valueList[-1] throws. Name is a keyword, so it is quoted as an identifier; the
+                    // value is a string literal in single quotes.
                     int index = columnList.FindIndex(s => String.Compare(s, "Name", false) == 0);
-                    var deleteResult = _client.Serie.DropSeriesAsync(Settings.GetSetting<string>("Connection_Database"), tableName, new List<string>() { string.Format("Name = \"{0}\"", ((String)valueList[index])?.Replace("\\", "\\\\").Replace("\"", "\\\"")) });
+                    var deleteResult = _client.Serie.DropSeriesAsync(Settings.GetSetting<string>("Connection_Database"), tableName, new List<string>() { string.Format("\"Name\" = '{0}'", ((String)valueList[index])?.Replace("\\", "\\\\").Replace("'", "\\'")) });
                     WaitForTaskResultOrTimeout(deleteResult);
                 }
 
@@ -1474,37 +1476,33 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
             {
                 switch (plcdbParameter.ParameterType)
                 {
-                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.Bool:
+                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.Boolean:
                         // The TypeIDs given here select the literal format in ExecuteQuery and the
                         // type in InfluxDbColumnTypes.
                         csParaList.Add(new SQLCommandParameter(plcdbParameter.ParameterName, 4, plcdbParameter.ParameterValue, 1));
                         break;
-                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int8:
-                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.Sint:
+                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.SByte:
+                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.Byte:
                         csParaList.Add(new SQLCommandParameter(plcdbParameter.ParameterName, 3, plcdbParameter.ParameterValue, 1));
                         break;
                     case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt64:
                         csParaList.Add(new SQLCommandParameter(plcdbParameter.ParameterName, 8, plcdbParameter.ParameterValue, 4));
                         break;
                     case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int16:
-                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int:
+                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt16:
                         csParaList.Add(new SQLCommandParameter(plcdbParameter.ParameterName, 2, plcdbParameter.ParameterValue, 2));
                         break;
                     case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int32:
-                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.Dint:
+                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt32:
                         csParaList.Add(new SQLCommandParameter(plcdbParameter.ParameterName, 1, plcdbParameter.ParameterValue, 4));
                         break;
                     case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int64:
-                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.Lint:
                         csParaList.Add(new SQLCommandParameter(plcdbParameter.ParameterName, 0, plcdbParameter.ParameterValue, 8));
                         break;
-                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.Real:
-                        csParaList.Add(new SQLCommandParameter(plcdbParameter.ParameterName, 5, plcdbParameter.ParameterValue, 8));
-                        break;
-                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.LReal:
+                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.Double64:
                         csParaList.Add(new SQLCommandParameter(plcdbParameter.ParameterName, 6, plcdbParameter.ParameterValue, 8));
                         break;
-                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.Single:
+                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.Float32:
                         csParaList.Add(new SQLCommandParameter(plcdbParameter.ParameterName, 7, plcdbParameter.ParameterValue, 4));
                         break;
                     case PLCDBCmdParameterItem.PLCDBCmdParameterType.String:
@@ -1513,10 +1511,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                     case PLCDBCmdParameterItem.PLCDBCmdParameterType.WString:
                         csParaList.Add(new SQLCommandParameter(plcdbParameter.ParameterName, 15, plcdbParameter.ParameterValue, (int)plcdbParameter.ParameterSize));
                         break;
-                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.Enum:
-                        csParaList.Add(new SQLCommandParameter(plcdbParameter.ParameterName, 13, plcdbParameter.ParameterValue, (int)plcdbParameter.ParameterSize));
-                        break;
-                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.None:
+                    case PLCDBCmdParameterItem.PLCDBCmdParameterType.NULL:
                         // nothing to add
                         break;
                 }
@@ -1606,7 +1601,8 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
             try
             {
                 // The span is cut to whole seconds, e.g. 90.7 s becomes time < now() - 90s.
-                var deleteTask = _client.Serie.DropSeriesAsync(Settings.GetSetting<string>("Connection_Database"), tableName, new List<string>() { $"time < now() - {(int)timespan.TotalSeconds}s" });
+                // DROP SERIES takes no time condition, so the points are removed with DELETE.
+                var deleteTask = _client.Client.QueryAsync($"DELETE FROM {QuoteIdentifier(tableName)} WHERE time < now() - {(int)timespan.TotalSeconds}s", Settings.GetSetting<string>("Connection_Database"), _epochFormat);
                 WaitForTaskResultOrTimeout(deleteTask);
             }
             catch (DBTypeException)
@@ -1623,17 +1619,20 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
         {
             try
             {
-                // This reads the single row at position ringBuffPara, and older rows are then
-                // dropped. If the table has that many rows or fewer, First() throws and the error
-                // is mapped.
-                var queryTask = _client.Client.QueryAsync($"SELECT * FROM {QuoteIdentifier(tableName)} LIMIT 1 OFFSET {(int)ringBuffPara}", Settings.GetSetting<string>("Connection_Database"), _epochFormat);
+                // This reads the single row at position ringBuffPara counted from the newest; it
+                // and all older rows are then deleted, so the newest ringBuffPara rows stay. If
+                // the table has that many rows or fewer, nothing is deleted.
+                var queryTask = _client.Client.QueryAsync($"SELECT * FROM {QuoteIdentifier(tableName)} ORDER BY time DESC LIMIT 1 OFFSET {(int)ringBuffPara}", Settings.GetSetting<string>("Connection_Database"), _epochFormat);
                 WaitForTaskResultOrTimeout(queryTask);
                 IEnumerable<Serie> queryResult = queryTask.Result;
+                if (!queryResult.Any())
+                    return;
 
+                // The time cell is a nanosecond epoch (_epochFormat).
                 var indexOfTimeColumn = queryResult.First().Columns.IndexOf("time");
-                var timeColumnValue = (DateTime)queryResult.First().Values.First()[indexOfTimeColumn];
+                var timeColumnValue = (long)queryResult.First().Values.First()[indexOfTimeColumn];
 
-                var deleteTask = _client.Client.QueryAsync($"DROP SERIES FROM {QuoteIdentifier(tableName)} WHERE time < {timeColumnValue}", Settings.GetSetting<string>("Connection_Database"), _epochFormat);
+                var deleteTask = _client.Client.QueryAsync($"DELETE FROM {QuoteIdentifier(tableName)} WHERE time <= {timeColumnValue}", Settings.GetSetting<string>("Connection_Database"), _epochFormat);
                 WaitForTaskResultOrTimeout(deleteTask);
                 var deleteResult = deleteTask.Result;
 
@@ -1704,12 +1703,12 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
         /// </summary>
         private void ThrowDBTypeException(InfluxDataApiException ex)
         {
-            throw new DBTypeException(DBTypeException.ExceptionSource.DBServerException, (int)ex.StatusCode, ex.ResponseBody, ex);
+            throw new DBTypeException(DBTypeException.ExceptionSource.DB, (int)ex.StatusCode, ex.ResponseBody, ex);
         }
 
         private void ThrowDBTypeException(InfluxDataWarningException ex)
         {
-            throw new DBTypeException(DBTypeException.ExceptionSource.DBServerException, ex.HResult, ex.WarningMessage, ex);
+            throw new DBTypeException(DBTypeException.ExceptionSource.DB, ex.HResult, ex.WarningMessage, ex);
         }
 
         /// <summary>
@@ -1718,7 +1717,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
         private void ThrowDBTypeException(InfluxDataException ex)
         {
             var innerException = getInnermostException(ex);
-            throw new DBTypeException(DBTypeException.ExceptionSource.BatchWriterException, 67, innerException.Message, innerException);
+            throw new DBTypeException(DBTypeException.ExceptionSource.DB, 67, innerException.Message, innerException);
         }
 
         /// <summary>
@@ -1744,7 +1743,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                 }
             }
             var innerException = getInnermostException(ex);
-            throw new DBTypeException(DBTypeException.ExceptionSource.DefaultCException, 1000, innerException.Message, innerException);
+            throw new DBTypeException(DBTypeException.ExceptionSource.Internal, 1000, innerException.Message, innerException);
         }
 
         /// <summary>

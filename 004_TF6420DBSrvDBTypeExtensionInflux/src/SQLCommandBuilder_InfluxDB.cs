@@ -16,53 +16,53 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
             switch (type)
             {
                 case ParameterType.Boolean:
-                    return new CommandParameterType(typeof(Boolean).Name);
+                    return new CommandParameterType(typeof(Boolean).Name, null, 0);
                 case ParameterType.Byte:
-                    return new CommandParameterType(typeof(Byte).Name);
+                    return new CommandParameterType(typeof(Byte).Name, null, 0);
                 case ParameterType.SByte:
-                    return new CommandParameterType(typeof(SByte).Name);
+                    return new CommandParameterType(typeof(SByte).Name, null, 0);
                 case ParameterType.Int16:
-                    return new CommandParameterType(typeof(Int16).Name);
+                    return new CommandParameterType(typeof(Int16).Name, null, 0);
                 case ParameterType.Int32:
-                    return new CommandParameterType(typeof(Int32).Name);
+                    return new CommandParameterType(typeof(Int32).Name, null, 0);
                 case ParameterType.Int64:
-                    return new CommandParameterType(typeof(Int64).Name);
+                    return new CommandParameterType(typeof(Int64).Name, null, 0);
                 case ParameterType.UInt16:
-                    return new CommandParameterType(typeof(UInt16).Name);
+                    return new CommandParameterType(typeof(UInt16).Name, null, 0);
                 case ParameterType.UInt32:
-                    return new CommandParameterType(typeof(UInt32).Name);
+                    return new CommandParameterType(typeof(UInt32).Name, null, 0);
                 case ParameterType.UInt64:
-                    return new CommandParameterType(typeof(UInt64).Name);
+                    return new CommandParameterType(typeof(UInt64).Name, null, 0);
                 case ParameterType.DateTime:
-                    return new CommandParameterType(typeof(DateTime).Name);
-                case ParameterType.DT:
-                    return new CommandParameterType(typeof(DateTime).Name);
-                case ParameterType.Double:
-                    return new CommandParameterType(typeof(Double).Name);
-                case ParameterType.Single:
-                    return new CommandParameterType(typeof(Single).Name);
+                    return new CommandParameterType(typeof(DateTime).Name, null, 0);
+                case ParameterType.DateTime2:
+                    return new CommandParameterType(typeof(DateTime).Name, null, 0);
+                case ParameterType.Double64:
+                    return new CommandParameterType(typeof(Double).Name, null, 0);
+                case ParameterType.Single32:
+                    return new CommandParameterType(typeof(Single).Name, null, 0);
                 case ParameterType.ByteArray:
                     return new CommandParameterType(typeof(Byte[]).Name, null, length);
-                case ParameterType.OCTET_STRING:
+                case ParameterType.VariableByteArray:
                     return new CommandParameterType(typeof(Byte[]).Name, null, length);
                 case ParameterType.String:
                     return new CommandParameterType(typeof(String).Name, null, length);
-                case ParameterType.STRING:
+                case ParameterType.Text:
                     return new CommandParameterType(typeof(String).Name, null, length);
                 case ParameterType.Char:
                     return new CommandParameterType(typeof(Char).Name, null, length);
                 case ParameterType.WString:
                     return new CommandParameterType("WString", null, length);
-                case ParameterType.Struct:
+                case ParameterType.Structure:
                     return new CommandParameterType("Struct", null, length);
                 case ParameterType.Pointer:
-                    return new CommandParameterType("Pointer");
-                case ParameterType.Tag_String:
-                    return new CommandParameterType("Tag_String");
+                    return new CommandParameterType("Pointer", null, 0);
+                case ParameterType.Tag:
+                    return new CommandParameterType("Tag_String", null, 0);
                 default:
                     break;
             }
-            return new CommandParameterType("");
+            return new CommandParameterType("", null, 0);
         }
 
         public override ICommand CreateCommand_SELECT(string nameSpace, string table, string[] columns = null, string condition = null, string orderBy = null, string orderType = null, int maxRowCount = -1)
@@ -174,22 +174,22 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                 sb.Append($"\"{cond.Name}\"");
                 switch (cond.Operator)
                 {
-                    case SQLConditionParameter.ConditionOperator.BiggerThan:
+                    case SQLConditionParameter.ConditionOperator.GT:
                         sb.Append(" > ");
                         break;
-                    case SQLConditionParameter.ConditionOperator.LessThan:
+                    case SQLConditionParameter.ConditionOperator.LT:
                         sb.Append(" < ");
                         break;
-                    case SQLConditionParameter.ConditionOperator.Equals:
+                    case SQLConditionParameter.ConditionOperator.EQ:
                         sb.Append(" = ");
                         break;
-                    case SQLConditionParameter.ConditionOperator.BiggerThanOrEqual:
+                    case SQLConditionParameter.ConditionOperator.GE:
                         sb.Append(" >= ");
                         break;
-                    case SQLConditionParameter.ConditionOperator.LessThanOrEqual:
+                    case SQLConditionParameter.ConditionOperator.LE:
                         sb.Append(" <= ");
                         break;
-                    case SQLConditionParameter.ConditionOperator.Contains:
+                    case SQLConditionParameter.ConditionOperator.Like:
                         sb.Append(" Like ");
                         break;
                     default:
@@ -212,20 +212,20 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                         break;
                     case (int)ParameterType.UInt64:
                     case (int)ParameterType.DateTime:
-                    case (int)ParameterType.DT:
+                    case (int)ParameterType.DateTime2:
                     case (int)ParameterType.Char:
                     case (int)ParameterType.String:
-                    case (int)ParameterType.STRING:
-                    case (int)ParameterType.Single:
+                    case (int)ParameterType.Text:
+                    case (int)ParameterType.Single32:
                         sb.Append($"'{EscapeStringLiteral(Convert.ToString(cond.Value))}'");
                         break;
                     case (int)ParameterType.WString:
                         break;
                     case (int)ParameterType.Pointer:
                         break;
-                    case (int)ParameterType.Struct:
+                    case (int)ParameterType.Structure:
                         break;
-                    case (int)ParameterType.Tag_String:
+                    case (int)ParameterType.Tag:
                         break;
                     default:
                         break;

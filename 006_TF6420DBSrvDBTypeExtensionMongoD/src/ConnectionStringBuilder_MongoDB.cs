@@ -61,7 +61,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
             // Call method to generate (discover) connection string entries, bindings
             // depending on settigns that affect connection string building and depend
             // on dynamically changing conditions. 
-            ResetEntries();
+            ResetEntries(settings);
         }
         #endregion
 
@@ -117,7 +117,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                                 // Connection String Format: <BuildFormat>
                                 // 
                                 new XElement("BuildFormat",
-                                        new XAttribute("Type", TF6420DBSrv.DBTypeDefinition.ConnStrBuildType.RawPattern),  // raw connection string
+                                        new XAttribute("Type", TF6420DBSrv.DBTypeDefinition.ConnStrBuildType.Conditional),  // raw connection string
                                         new XAttribute("ParaSeparator", "&"),
                                         // Mongo shall support connection strind format mongodb://
                                         new XElement("Condition",
@@ -195,25 +195,25 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                                 new XElement("Entries",
                                         // Connection String Type
                                         new XElement("Entry",
-                                                new XAttribute("Type", ConnStringEntryType.SelectionList),
+                                                new XAttribute("Type", ConnStringEntryType.List),
                                                 new XAttribute("Setting", "ConnString_Type"), 
                                                 new XAttribute("Internal",true),
                                                 new XAttribute("Items", "Standard Connection String Format|DNS Seedlist Connection Format"),
                                                 "ConnectionString Type"),
                                         // Connection String Server
                                         new XElement("Entry",
-                                                new XAttribute("Type", ConnStringEntryType.String),
+                                                new XAttribute("Type", ConnStringEntryType.Standard),
                                                 new XAttribute("Setting", "Connection_Server"),
                                                 "Server"),
                                         // Connection String Database (must be internal because default definition from ConnString_Type must be taken)
                                         new XElement("Entry",
-                                                new XAttribute("Type", ConnStringEntryType.String),
+                                                new XAttribute("Type", ConnStringEntryType.Standard),
                                                 new XAttribute("Setting", "Connection_Database"),
                                                 new XAttribute("Internal", true),
                                                 "Database"),
                                         // Authentication Mode
                                         new XElement("Entry",
-                                                new XAttribute("Type", ConnStringEntryType.SelectionList),
+                                                new XAttribute("Type", ConnStringEntryType.List),
                                                 new XAttribute("Setting", "Authentication_AuthenticationMode"),
                                                 new XAttribute("Internal", true),
                                                 new XAttribute("Items", "None|Username/Password|x509 Certificate|GSSAPI/Kerberos|LDAP (PLAIN)"),
@@ -221,7 +221,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                                                 "Authentication"),
                                         // Internal because values depend on the Authentication Mode (not visible)
                                         new XElement("Entry",
-                                                new XAttribute("Type", ConnStringEntryType.String),
+                                                new XAttribute("Type", ConnStringEntryType.Standard),
                                                 new XAttribute("Setting", "Authentication_UserID"),
                                                 new XAttribute("Internal", true),
                                                 new XAttribute("Visible", false),
@@ -233,14 +233,14 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                                                 new XAttribute("Visible", false),
                                                 "Password"),
                                         new XElement("Entry",
-                                                new XAttribute("Type", ConnStringEntryType.File),
+                                                new XAttribute("Type", ConnStringEntryType.Browsable_File),
                                                 new XAttribute("Setting", "Authentication_SslCa"),
                                                 new XAttribute("BrowserFilter", "Certificate Files|*.crt;*.pem;*.key|All Files|*.*"),
                                                 new XAttribute("Internal", true),
                                                 new XAttribute("Visible", false),
                                                 "Certificate Authority"),
                                         new XElement("Entry",
-                                                new XAttribute("Type", ConnStringEntryType.File),
+                                                new XAttribute("Type", ConnStringEntryType.Browsable_File),
                                                 new XAttribute("Setting", "Authentication_SslCert"),
                                                 new XAttribute("BrowserFilter", "Certificate Files|*.crt;*.pem;*.key|All Files|*.*"),
                                                 new XAttribute("Internal", true),
@@ -258,125 +258,125 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                                 // 
                                 new XElement("Bindings",
                                         new XElement("Bind",
-                                                new XAttribute("Type", ConnStringScriptBindingType.Always),
+                                                new XAttribute("Type", ConnStringScriptBindingType.EntryChange),
                                                 new XElement("Entry", "Authentication_AuthenticationMode"),
                                                 // 
                                                 // No Authentication because value is default value of Authentication_AuthenticationMode
                                                 // 
                                                 new XElement("Condition",
-                                                        new XAttribute("Type", ConnStringScriptConditionType.Equal),
+                                                        new XAttribute("Type", ConnStringScriptConditionType.Equals),
                                                         new XAttribute("Value", "None"),
                                                         // No user ID, password and files from file open dialog
                                                         new XElement("Entry",
-                                                                new XAttribute("Action", BindingAction.ActionType.Readonly),
+                                                                new XAttribute("Action", BindingAction.ActionType.Remove),
                                                                 "Authentication_UserID"),
                                                         new XElement("Entry",
-                                                                new XAttribute("Action", BindingAction.ActionType.Readonly),
+                                                                new XAttribute("Action", BindingAction.ActionType.Remove),
                                                                 "Authentication_Password"),
                                                         new XElement("Entry",
-                                                                new XAttribute("Action", BindingAction.ActionType.Readonly),
+                                                                new XAttribute("Action", BindingAction.ActionType.Remove),
                                                                 "Authentication_SslCa"),
                                                         new XElement("Entry",
-                                                                new XAttribute("Action", BindingAction.ActionType.Readonly),
+                                                                new XAttribute("Action", BindingAction.ActionType.Remove),
                                                                 "Authentication_SslCert"),
                                                         new XElement("Entry",
-                                                                new XAttribute("Action", BindingAction.ActionType.Readonly),
+                                                                new XAttribute("Action", BindingAction.ActionType.Remove),
                                                                 "Authentication_SslCertPassword")
                                                 ),  // end of Condition
                                                 // 
                                                 // Username/Password authentication mode
                                                 // 
                                                 new XElement("Condition",
-                                                        new XAttribute("Type", ConnStringScriptConditionType.Equal),
+                                                        new XAttribute("Type", ConnStringScriptConditionType.Equals),
                                                         new XAttribute("Value", "Username/Password"),
                                                         // Allow to write user ID and password
                                                         new XElement("Entry",
-                                                                new XAttribute("Action", BindingAction.ActionType.Writeable),
+                                                                new XAttribute("Action", BindingAction.ActionType.Add),
                                                                 "Authentication_UserID"),
                                                         new XElement("Entry",
-                                                                new XAttribute("Action", BindingAction.ActionType.Writeable),
+                                                                new XAttribute("Action", BindingAction.ActionType.Add),
                                                                 "Authentication_Password"),
                                                         // No files from file open dialog
                                                         new XElement("Entry",
-                                                                new XAttribute("Action", BindingAction.ActionType.Readonly),
+                                                                new XAttribute("Action", BindingAction.ActionType.Remove),
                                                                 "Authentication_SslCa"),
                                                         new XElement("Entry",
-                                                                new XAttribute("Action", BindingAction.ActionType.Readonly),
+                                                                new XAttribute("Action", BindingAction.ActionType.Remove),
                                                                 "Authentication_SslCert"),
                                                         new XElement("Entry",
-                                                                new XAttribute("Action", BindingAction.ActionType.Readonly),
+                                                                new XAttribute("Action", BindingAction.ActionType.Remove),
                                                                 "Authentication_SslCertPassword")
                                                 ),  // end of Condition
                                                 // 
                                                 // x509 authentication mode
                                                 // 
                                                 new XElement("Condition",
-                                                        new XAttribute("Type", ConnStringScriptConditionType.Equal),
+                                                        new XAttribute("Type", ConnStringScriptConditionType.Equals),
                                                         new XAttribute("Value", "x509 Certificate"),
                                                         // Allow user ID (no password)
                                                         new XElement("Entry",
-                                                                new XAttribute("Action", BindingAction.ActionType.Writeable),
+                                                                new XAttribute("Action", BindingAction.ActionType.Add),
                                                                 "Authentication_UserID"),
                                                         new XElement("Entry",
-                                                                new XAttribute("Action", BindingAction.ActionType.Readonly),
+                                                                new XAttribute("Action", BindingAction.ActionType.Remove),
                                                                 "Authentication_Password"),
                                                         // Client certificate and its password from file open dialog (no CA file)
                                                         new XElement("Entry",
-                                                                new XAttribute("Action", BindingAction.ActionType.Readonly),
+                                                                new XAttribute("Action", BindingAction.ActionType.Remove),
                                                                 "Authentication_SslCa"),
                                                         new XElement("Entry",
-                                                                new XAttribute("Action", BindingAction.ActionType.Writeable),
+                                                                new XAttribute("Action", BindingAction.ActionType.Add),
                                                                 "Authentication_SslCert"),
                                                         new XElement("Entry",
-                                                                new XAttribute("Action", BindingAction.ActionType.Writeable),
+                                                                new XAttribute("Action", BindingAction.ActionType.Add),
                                                                 "Authentication_SslCertPassword")
                                                 ),  // end of Condition
                                                 // 
                                                 // GSSAPI/Kerberos authentication mode 
                                                 // 
                                                 new XElement("Condition",
-                                                        new XAttribute("Type", ConnStringScriptConditionType.Equal),
+                                                        new XAttribute("Type", ConnStringScriptConditionType.Equals),
                                                         new XAttribute("Value", "GSSAPI/Kerberos"),
                                                         // Allow to write user ID and password
                                                         new XElement("Entry",
-                                                                new XAttribute("Action", BindingAction.ActionType.Writeable),
+                                                                new XAttribute("Action", BindingAction.ActionType.Add),
                                                                 "Authentication_UserID"),
                                                         new XElement("Entry",
-                                                                new XAttribute("Action", BindingAction.ActionType.Writeable),
+                                                                new XAttribute("Action", BindingAction.ActionType.Add),
                                                                 "Authentication_Password"),
                                                         // No files from file open dialog
                                                         new XElement("Entry",
-                                                                new XAttribute("Action", BindingAction.ActionType.Readonly),
+                                                                new XAttribute("Action", BindingAction.ActionType.Remove),
                                                                 "Authentication_SslCa"),
                                                         new XElement("Entry",
-                                                                new XAttribute("Action", BindingAction.ActionType.Readonly),
+                                                                new XAttribute("Action", BindingAction.ActionType.Remove),
                                                                 "Authentication_SslCert"),
                                                         new XElement("Entry",
-                                                                new XAttribute("Action", BindingAction.ActionType.Readonly),
+                                                                new XAttribute("Action", BindingAction.ActionType.Remove),
                                                                 "Authentication_SslCertPassword")
                                                 ),  // end of Condition
                                                 // 
                                                 // LDAP authentication mode     
                                                 // 
                                                 new XElement("Condition",
-                                                    new XAttribute("Type", ConnStringScriptConditionType.Equal),
+                                                    new XAttribute("Type", ConnStringScriptConditionType.Equals),
                                                     new XAttribute("Value", "LDAP (PLAIN)"),
                                                     // Allow to write user ID and password
                                                     new XElement("Entry",
-                                                            new XAttribute("Action", BindingAction.ActionType.Writeable),
+                                                            new XAttribute("Action", BindingAction.ActionType.Add),
                                                             "Authentication_UserID"),
                                                     new XElement("Entry",
-                                                            new XAttribute("Action", BindingAction.ActionType.Writeable),
+                                                            new XAttribute("Action", BindingAction.ActionType.Add),
                                                             "Authentication_Password"),
                                                     // No files from file open dialog
                                                     new XElement("Entry",
-                                                            new XAttribute("Action", BindingAction.ActionType.Readonly),
+                                                            new XAttribute("Action", BindingAction.ActionType.Remove),
                                                             "Authentication_SslCa"),
                                                     new XElement("Entry",
-                                                            new XAttribute("Action", BindingAction.ActionType.Readonly),
+                                                            new XAttribute("Action", BindingAction.ActionType.Remove),
                                                             "Authentication_SslCert"),
                                                     new XElement("Entry",
-                                                            new XAttribute("Action", BindingAction.ActionType.Readonly),
+                                                            new XAttribute("Action", BindingAction.ActionType.Remove),
                                                             "Authentication_SslCertPassword")
                                                 )  // end of Condition
                                         ) // end of Bind

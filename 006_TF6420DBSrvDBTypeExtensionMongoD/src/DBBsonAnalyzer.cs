@@ -142,7 +142,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                         // A copy is stored so that marking it Invalid does not change the caller's
                         // schema item.
                         DataSchemaItem noDataItem = docSchema[i].Copy();
-                        noDataItem.ValidationState = ValidationResult.Invalid;
+                        noDataItem.ValidationState = ValidationResult.NotFound;
                         noDataForSchemaList.Add(noDataItem);
                         // A placeholder null keeps the value index equal to the schema index for a
                         // missing field.
@@ -729,7 +729,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                         docSchemaItem.ColumnName = schema[CountCounter].ColumnName;
 
                         DataSchemaItem comparedSchema;
-                        SchemaAnalyzer.CompareSchema(schema[CountCounter], docSchemaItem, SchemaAnalyzer.ValidationFlags.All, out comparedSchema);
+                        SchemaAnalyzer.CompareSchema(schema[CountCounter], docSchemaItem, SchemaAnalyzer.ValidationFlags.e_CheckForNull | SchemaAnalyzer.ValidationFlags.e_CheckForRemaining, out comparedSchema);
                         schemadDataSchema.Add(comparedSchema);
                     }
                 }
@@ -889,7 +889,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                         if (nestedNoDataForSchema.Count > 0)
                         {
                             noDataForSchema = elementsSchema.Copy();
-                            noDataForSchema.ValidationState = ValidationResult.Invalid;
+                            noDataForSchema.ValidationState = ValidationResult.NotFound;
                             noDataForSchema.DependentSchemaItems.Clear();
                             noDataForSchema.DependentSchemaItems.AddRange(nestedNoDataForSchema);
                         }
@@ -929,10 +929,10 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
 
                             // Only the last invalid element is kept. Each invalid element replaces
                             // the previous noDataForSchema.
-                            if (noDataForElement.ValidationState == ValidationResult.Invalid)
+                            if (noDataForElement.ValidationState == ValidationResult.NotFound)
                             {
                                 noDataForSchema = elementsSchema.Copy();
-                                noDataForSchema.ValidationState = ValidationResult.Invalid;
+                                noDataForSchema.ValidationState = ValidationResult.NotFound;
                                 noDataForSchema.DependentSchemaItems.Clear();
                                 noDataForSchema.DependentSchemaItems.Add(noDataForElement);
                             }
@@ -1029,43 +1029,43 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
             switch (SourceValue.BsonType)
             {
                 case BsonType.Binary:
-                    return ColumnType.BYTE;
+                    return ColumnType.Binary;
 
                 case BsonType.String:
-                    return ColumnType.STRING;
+                    return ColumnType.NText;
 
                 case BsonType.Document:
-                    return ColumnType.OBJECT;
+                    return ColumnType.Struct;
 
                 case BsonType.Int32:
-                    return ColumnType.DINT;
+                    return ColumnType.Integer;
 
                 case BsonType.Int64:
-                    return ColumnType.LINT;
+                    return ColumnType.BigInt;
 
                 case BsonType.Decimal128:
-                    return ColumnType.LREAL;
+                    return ColumnType.Float;
 
                 case BsonType.Double:
-                    return ColumnType.LREAL;
+                    return ColumnType.Float;
 
                 case BsonType.Boolean:
-                    return ColumnType.BOOL;
+                    return ColumnType.Bit;
 
                 case BsonType.DateTime:
                 case BsonType.Timestamp:
                     return ColumnType.DateTime;
 
-                // ObjectId has no column type of its own and is reported as NotSpecified. Its
+                // ObjectId has no column type of its own and is reported as Undefined. Its
                 // TypeName OBJECTID still gives it 12 bytes.
                 case BsonType.ObjectId:
-                    return ColumnType.NotSpecified;
+                    return ColumnType.Undefined;
 
                 case BsonType.Array:
-                    return ColumnType.ARRAY;
+                    return ColumnType.Array;
 
                 default:
-                    return ColumnType.NotSpecified;
+                    return ColumnType.Undefined;
             }
         }
 

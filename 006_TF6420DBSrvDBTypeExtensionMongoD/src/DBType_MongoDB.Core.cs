@@ -81,7 +81,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
         };
 
         private ConnectionStringBuilder_MongoDB connStrBuilder;
-        private StandardTableValueType _ValueType = StandardTableValueType.None;
+        private StandardTableValueType _ValueType = StandardTableValueType.NONE;
 
         private DBTypeSettings _Settings;
 
@@ -107,9 +107,9 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
             connStrBuilder = new ConnectionStringBuilder_MongoDB();
 
             ClassNames = new ClassDictionary(
-                new KeyValuePair<ClassType, string>(ClassType.DBType, GetType().Name),
+                new KeyValuePair<ClassType, string>(ClassType.Connector, GetType().Name),
                 new KeyValuePair<ClassType, string>(ClassType.ConnectionStringBuilder, typeof(ConnectionStringBuilder_MongoDB).Name),
-                new KeyValuePair<ClassType, string>(ClassType.SQLCommandBuilder, typeof(SQLCommandBuilder_MongoDB).Name));
+                new KeyValuePair<ClassType, string>(ClassType.CommandBuilder, typeof(SQLCommandBuilder_MongoDB).Name));
         }
 
         /// <summary>
@@ -215,7 +215,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
         /// <summary>
         /// Determins the connection interface type
         /// </summary>
-        public DBType_Interface InterfaceType { get { return DBType_Interface.ComposedString; } }
+        public DBType_Interface InterfaceType { get { return DBType_Interface.IDBConnector | DBType_Interface.IDBConnectorNoSQL | DBType_Interface.ITcDBSrvConnector; } }
 
 
         #region JsonWriterSetting
@@ -446,6 +446,16 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
             return GetTableSchema(tableName);
         }
 
+        public DataSchema GetCommandSchema(string sqlCmd)
+        {
+            throw new NotSupportedException();
+        }
+
+        public DataSchema GetSPTableSchema(string procedureName, List<SQLStoredProcedureParameter> paraList)
+        {
+            throw new NotSupportedException();
+        }
+
         /// <summary>
         /// Executes a database query.
         /// </summary>
@@ -496,7 +506,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
             {
                 schema = new DataSchema();
                 // Length 80 is used again as the truncation size in GetValues below.
-                schema.Add(new DataSchemaItem("tablename", "String", 80, 0, false, null, ColumnType.DSCT_UNKNOWN));
+                schema.Add(new DataSchemaItem("tablename", "String", 80, 0, false, null, ColumnType.Undefined));
                 data = new List<object[]>();
                 foreach (String name in GetCollectionsInMetadata())
                 {
@@ -507,7 +517,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
             else if (sqlCmd == "TABLE_NAME_ALL")
             {
                 schema = new DataSchema();
-                schema.Add(new DataSchemaItem("tablename", "String", 80, 0, false, null, ColumnType.DSCT_UNKNOWN));
+                schema.Add(new DataSchemaItem("tablename", "String", 80, 0, false, null, ColumnType.Undefined));
                 data = new List<object[]>();
                 // Only the first cursor batch is read. A database with more collections than one
                 // batch holds returns a partial list.
@@ -547,19 +557,16 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                             BsonValue limitNewTcDbSrv = null;
                             if (!sqlCommand.TryGetValue("filter", out filterNewTcDbSrv))
                             {
-                                // These defaults are BSON strings, not documents. ToBsonDocument
-                                // on a BsonString is expected to fail, so a find without filter,
-                                // sort or projection may raise here; only keys that are present
-                                // are reliably usable.
-                                filterNewTcDbSrv = BsonValue.Create("{ }");
+                                // An absent filter, sort or projection is an empty document.
+                                filterNewTcDbSrv = new BsonDocument();
                             }
                             if (!sqlCommand.TryGetValue("sort", out sortNewTcDbSrv))
                             {
-                                sortNewTcDbSrv = BsonValue.Create("{ }");
+                                sortNewTcDbSrv = new BsonDocument();
                             }
                             if (!sqlCommand.TryGetValue("projection", out projectionNewTcDbSrv))
                             {
-                                projectionNewTcDbSrv = BsonValue.Create("{ }");
+                                projectionNewTcDbSrv = new BsonDocument();
                             }
                             if (!sqlCommand.TryGetValue("skip", out skipNewTcDbSrv))
                             {
@@ -679,31 +686,31 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     }
 
                     // Done
-                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Event, "Executed MongoDB Query", sqlCmd);
+                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed MongoDB Query", sqlCmd);
                 }
                 catch (FormatException formatEx)
                 {
-                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed MongoDB Query", sqlCmd);
+                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed MongoDB Query", sqlCmd);
                     ThrowDBTypeException(E_MongodbErrorType.FormatException, formatEx);
                 }
                 catch (TimeoutException timeOutEx)
                 {
-                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed MongoDB Query", sqlCmd);
+                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed MongoDB Query", sqlCmd);
                     ThrowDBTypeException(E_MongodbErrorType.TimeoutException, timeOutEx);
                 }
                 catch (MongoException mEx)
                 {
-                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed MongoDB Query", sqlCmd);
+                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed MongoDB Query", sqlCmd);
                     ThrowDBTypeException(mEx);
                 }
                 catch (DBTypeException)
                 {
-                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed MongoDB Query", sqlCmd);
+                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed MongoDB Query", sqlCmd);
                     throw;
                 }
                 catch (Exception ex)
                 {
-                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed MongoDB Query", sqlCmd);
+                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed MongoDB Query", sqlCmd);
                     ThrowDBTypeException(E_MongodbErrorType.InternalTcDbSrv, ex);
                 }
             }
@@ -795,7 +802,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     List<string> keys = null;
                     DBBsonAnalyzer bsonAnalyzer = null;
 
-                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Event, "Executed MongoDB Query", sqlCmd);
+                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed MongoDB Query", sqlCmd);
                     OnExecuteQueryStatusNotification(statusNotification, sampleElement, false, false, false);
 
                     bsonAnalyzer = new DBBsonAnalyzer();
@@ -835,7 +842,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
             }
             catch (FormatException formatEx)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed MongoDB Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed MongoDB Query", sqlCmd);
                 // If Parse fails before the token source exists on the first call, NotificationCts
                 // is null and this line throws a NullReferenceException that replaces the original
                 // error.
@@ -844,25 +851,25 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
             }
             catch (TimeoutException timeOutEx)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed MongoDB Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed MongoDB Query", sqlCmd);
                 OnExecuteQueryStatusNotification(statusNotification, sampleElement, NotificationCts.Token.IsCancellationRequested, true, true);
                 ThrowDBTypeException(E_MongodbErrorType.TimeoutException, timeOutEx);
             }
             catch (MongoException mEx)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed MongoDB Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed MongoDB Query", sqlCmd);
                 OnExecuteQueryStatusNotification(statusNotification, sampleElement, NotificationCts.Token.IsCancellationRequested, true, true);
                 ThrowDBTypeException(mEx);
             }
             catch (DBTypeException)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed MongoDB Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed MongoDB Query", sqlCmd);
                 OnExecuteQueryStatusNotification(statusNotification, sampleElement, NotificationCts.Token.IsCancellationRequested, true, true);
                 throw;
             }
             catch (Exception ex)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed MongoDB Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed MongoDB Query", sqlCmd);
                 OnExecuteQueryStatusNotification(statusNotification, sampleElement, NotificationCts.Token.IsCancellationRequested, true, true);
                 ThrowDBTypeException(E_MongodbErrorType.InternalTcDbSrv, ex);
             }
@@ -889,6 +896,11 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
         }
 
 
+        public void ExecuteQuery_Bulk(string connectionString, string tableName, DataTable data, int timeout, int batchSize, int notifyAfter)
+        {
+            throw new NotSupportedException();
+        }
+
         // Missed Stored prodcedure interface in DBType.
         #region StoredProcedure
 
@@ -897,8 +909,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
             DataSchema outSchema = null;
             List<object[]> outData = null;
             uint outRowCount = 0;
-            // ExecuteStoredProcedure is defined outside this class part; these overloads only
-            // forward to it.
+            // These overloads only forward to the private ExecuteStoredProcedure below.
             ExecuteStoredProcedure(procedureName, paraList, false, true, out paraValueList, out outSchema, out outData, out outRowCount);
         }
 
@@ -907,7 +918,52 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
             ExecuteStoredProcedure(procedureName, paraList, true, true, out paraValueList, out schema, out data, out rowCount);
         }
 
+        private void ExecuteStoredProcedure(string procedureName, List<SQLStoredProcedureParameter> paraList, bool withReturnData, bool dbNullAllowed, out List<ParameterValueInfo> paraValueList, out DataSchema schema, out List<object[]> data, out uint rowCount)
+        {
+            // MongoDB has no stored procedures.
+            throw new NotSupportedException();
+        }
+
         #endregion
+
+        /// <summary>
+        /// Creates a database. MongoDB creates a database with its first collection, so the
+        /// metadata collection is created in it unless it exists already.
+        /// </summary>
+        /// <param name="connectionString">The connection string of the server.</param>
+        /// <param name="databaseName">The name of the database.</param>
+        public void CreateDatabase(string connectionString, string databaseName)
+        {
+            try
+            {
+                Connect(connectionString, CommandTimeout);
+                var database = _client.GetDatabase(databaseName);
+                if (!database.ListCollectionNames().ToList().Contains(TcDbSrvMetadataCollection))
+                {
+                    database.CreateCollection(TcDbSrvMetadataCollection);
+                }
+            }
+            catch (FormatException formatEx)
+            {
+                ThrowDBTypeException(E_MongodbErrorType.FormatException, formatEx);
+            }
+            catch (TimeoutException timeOutEx)
+            {
+                ThrowDBTypeException(E_MongodbErrorType.TimeoutException, timeOutEx);
+            }
+            catch (MongoException mEx)
+            {
+                ThrowDBTypeException(mEx);
+            }
+            catch (DBTypeException)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                ThrowDBTypeException(E_MongodbErrorType.InternalTcDbSrv, ex);
+            }
+        }
 
         /// <summary>
         /// Creates a new table to the database.
@@ -1114,13 +1170,13 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
 
                     switch (jsonColumInfo.eColumnType)
                     {
-                        case ColumnType.DSCT_STRING:
+                        case ColumnType.NText:
                             // String and binary lengths come from global settings, not from the
                             // stored column length. Strings get one extra slot, presumably for a
                             // terminator.
                             mdColumnDataItem.Length = Settings.GetSetting<int>("Helper_MaxStringLength") + 1;
                             break;
-                        case ColumnType.DSCT_BINARY:
+                        case ColumnType.Image:
                             mdColumnDataItem.Length = Settings.GetSetting<int>("Helper_MaxByteArrayLength");
                             break;
                         default:
@@ -1145,7 +1201,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
             else
             {
                 // No Metadata
-                throw new DBTypeException(DBTypeException.ExceptionSource.TcDBSrv, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_SCHEMA_NOT_AVAILABLE, "");
+                throw new DBTypeException(DBTypeException.ExceptionSource.Internal, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_SCHEMA_NOT_AVAILABLE, "", null);
             }
         }
 
@@ -1333,7 +1389,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                 NoSQLDBType documentType = (NoSQLDBType)binaryReader.ReadInt16();
                 switch (documentType)
                 {
-                    case NoSQLDBType.Query:
+                    case NoSQLDBType.DocumentDB:
                         {
                             // Query: Next data is DocumentDbQueryData
                             // As first parameter of DocumentDbQueryData messageType will be passed from FB client.
@@ -1453,14 +1509,14 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                                             rowCount = (uint)find.CountDocuments();
                                             schema = new DataSchema();
                                             // The result is not row data but the live find object
-                                            // in a single cell, marked DSCT_NOSQL_CURSOR, so the
+                                            // in a single cell, marked RefCursor, so the
                                             // caller can page through it later.
-                                            schema.Add(new DataSchemaItem(null, "FluentFind", 0, 0, false, null, ColumnType.DSCT_NOSQL_CURSOR));
+                                            schema.Add(new DataSchemaItem(null, "FluentFind", 0, 0, false, null, ColumnType.RefCursor));
                                             data = new List<object[]>();
                                             data.Add(new object[] { find });
                                         }
                                         break;
-                                    case DocumentDbQueryType.Aggregate:
+                                    case DocumentDbQueryType.Aggregation:
                                         {
                                             // The pipeline stages are appended in sequence.
                                             IEnumerable<BsonDocument> documents = CreateManyDocuments(queryFilter);
@@ -1502,7 +1558,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
 
 
                                             schema = new DataSchema();
-                                            schema.Add(new DataSchemaItem(null, "FluentAggregate", 0, 0, false, null, ColumnType.DSCT_NOSQL_CURSOR));
+                                            schema.Add(new DataSchemaItem(null, "FluentAggregate", 0, 0, false, null, ColumnType.RefCursor));
                                             data = new List<object[]>();
                                             data.Add(new object[] { fluent });
                                         }
@@ -1561,7 +1617,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                             break;
                         }
 
-                    case NoSQLDBType.Write:
+                    case NoSQLDBType.Binary:
                         {
                             collectionName = System.Text.Encoding.Default.GetString(binaryReader.ReadBytes(256));
                             if (collectionName.IndexOf('\0') >= 0)
@@ -1623,7 +1679,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                         }
 
                     default:
-                        throw new DBTypeException(DBTypeException.ExceptionSource.TcDBSrv, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_NOSQL_CON_ERROR, "");
+                        throw new DBTypeException(DBTypeException.ExceptionSource.Internal, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_NOSQL_CON_ERROR, "", null);
                 }
             }
             finally
@@ -1805,12 +1861,12 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                 }
                 else
                 {
-                    throw new DBTypeException(DBTypeException.ExceptionSource.TcDBSrv, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_DOCUMENT_DB_INVALID_PARSE, "");
+                    throw new DBTypeException(DBTypeException.ExceptionSource.Internal, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_DOCUMENT_DB_INVALID_PARSE, "", null);
                 }
             }
             else
             {
-                throw new DBTypeException(DBTypeException.ExceptionSource.TcDBSrv, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_DOCUMENT_DB_INVALID_ARGUMENT, "");
+                throw new DBTypeException(DBTypeException.ExceptionSource.Internal, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_DOCUMENT_DB_INVALID_ARGUMENT, "", null);
             }
         }
 
@@ -1825,12 +1881,12 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                 }
                 else
                 {
-                    throw new DBTypeException(DBTypeException.ExceptionSource.TcDBSrv, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_DOCUMENT_DB_INVALID_PARSE, "");
+                    throw new DBTypeException(DBTypeException.ExceptionSource.Internal, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_DOCUMENT_DB_INVALID_PARSE, "", null);
                 }
             }
             else
             {
-                throw new DBTypeException(DBTypeException.ExceptionSource.TcDBSrv, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_DOCUMENT_DB_INVALID_ARGUMENT, "");
+                throw new DBTypeException(DBTypeException.ExceptionSource.Internal, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_DOCUMENT_DB_INVALID_ARGUMENT, "", null);
             }
         }
 
@@ -1845,12 +1901,12 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                 }
                 else
                 {
-                    throw new DBTypeException(DBTypeException.ExceptionSource.TcDBSrv, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_DOCUMENT_DB_INVALID_PARSE, "");
+                    throw new DBTypeException(DBTypeException.ExceptionSource.Internal, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_DOCUMENT_DB_INVALID_PARSE, "", null);
                 }
             }
             else
             {
-                throw new DBTypeException(DBTypeException.ExceptionSource.TcDBSrv, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_DOCUMENT_DB_INVALID_ARGUMENT, "");
+                throw new DBTypeException(DBTypeException.ExceptionSource.Internal, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_DOCUMENT_DB_INVALID_ARGUMENT, "", null);
             }
         }
         private BsonDocument CreateSingleDocument(string json)
@@ -1864,12 +1920,12 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                 }
                 else
                 {
-                    throw new DBTypeException(DBTypeException.ExceptionSource.TcDBSrv, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_DOCUMENT_DB_INVALID_PARSE, "");
+                    throw new DBTypeException(DBTypeException.ExceptionSource.Internal, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_DOCUMENT_DB_INVALID_PARSE, "", null);
                 }
             }
             else
             {
-                throw new DBTypeException(DBTypeException.ExceptionSource.TcDBSrv, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_DOCUMENT_DB_INVALID_ARGUMENT, "");
+                throw new DBTypeException(DBTypeException.ExceptionSource.Internal, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_DOCUMENT_DB_INVALID_ARGUMENT, "", null);
             }
         }
 
@@ -1898,13 +1954,13 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     }
                     else
                     {
-                        throw new DBTypeException(DBTypeException.ExceptionSource.TcDBSrv, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_DOCUMENT_DB_INVALID_PARSE, "");
+                        throw new DBTypeException(DBTypeException.ExceptionSource.Internal, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_DOCUMENT_DB_INVALID_PARSE, "", null);
                     }
                 }
             }
             else
             {
-                throw new DBTypeException(DBTypeException.ExceptionSource.TcDBSrv, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_DOCUMENT_DB_INVALID_ARGUMENT, "");
+                throw new DBTypeException(DBTypeException.ExceptionSource.Internal, (int)TcDBSrvConfig.E_DatabaseProcessFailure.E_DOCUMENT_DB_INVALID_ARGUMENT, "", null);
             }
         }
 
@@ -1962,7 +2018,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
             {
                 // OverrideValue upserts by Name: every document with that name gets the new
                 // Timestamp and Value, and one is created if none exists.
-                if (writeMode == WriteMode.OverrideValue)          // Set single value
+                if (writeMode == WriteMode.Update)          // Set single value
                 {
                     // Uses the value type cached for the first table unless forceNew; a different
                     // table written later reuses that first result.
@@ -1986,7 +2042,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     String valueVALUEStr = objVALUE.ToString();
                     double valueVALUEDouble = 0.0;
 
-                    if (valueType == StandardTableValueType.BsonValue)
+                    if (valueType == StandardTableValueType.Alphanumeric)
                     {
                         if ((objVALUE.GetType().Name == "Double") || (objVALUE.GetType().Name == "Single"))
                         {
@@ -2005,7 +2061,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     }
 
                     BsonDocument update;
-                    if (valueType == StandardTableValueType.BsonValue)
+                    if (valueType == StandardTableValueType.Alphanumeric)
                     {
                         update = new BsonDocument
                         {
@@ -2028,7 +2084,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                 }
                 else    // Insert entire list
                 {
-                    if (writeMode == WriteMode.AutoIncrement)
+                    if (writeMode == WriteMode.Append)
                     {
                         // Collection Lookup for Primary Key/ID
                         if (!columnList.Contains("ID"))
@@ -2050,7 +2106,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
 
                     BsonDocument doc = new BsonDocument();
                     // Columns without a schema entry are skipped silently. The casts require the
-                    // exact CLR type: for example an int for a DSCT_INT64 column throws
+                    // exact CLR type: for example an int for a BigInt column throws
                     // InvalidCastException.
                     for (int j = 0; j < columnList.Count; j++)
                     {
@@ -2061,42 +2117,42 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                                 BsonElement element = default(BsonElement);
                                 switch ((ColumnType)checkNullableFields.TcDBSrvColumnType)     // C++ enum: eTcAdsSymbolDataType + eTcDBSrvColumnType
                                 {
-                                    case ColumnType.DSCT_INT64:
+                                    case ColumnType.BigInt:
                                         element = new BsonElement(columnList[j], (long)valueList[j]);
                                         break;
 
-                                    case ColumnType.DSCT_INT32:
-                                    case ColumnType.DSCT_INT16:
-                                    case ColumnType.DSCT_INT8:
+                                    case ColumnType.Integer:
+                                    case ColumnType.SmallInt:
+                                    case ColumnType.TinyInt:
                                         element = new BsonElement(columnList[j], (int)valueList[j]);
                                         break;
 
-                                    case ColumnType.DSCT_BOOL:
+                                    case ColumnType.Bit:
                                         element = new BsonElement(columnList[j], (bool)valueList[j]);
                                         break;
 
-                                    case ColumnType.DSCT_FLOAT64:
-                                    case ColumnType.DSCT_FLOAT32:
-                                    case ColumnType.DSCT_DECIMAL:
+                                    case ColumnType.Money:
+                                    case ColumnType.Float:
+                                    case ColumnType.Real:
                                         element = new BsonElement(columnList[j], (double)valueList[j]);
                                         break;
 
-                                    case ColumnType.DSCT_DATETIME:
+                                    case ColumnType.DateTime:
                                         element = new BsonElement(columnList[j], (DateTime)valueList[j]);
                                         break;
 
-                                    case ColumnType.DSCT_STRING:
-                                    case ColumnType.DSCT_TWINCAT_STRING:
-                                    case ColumnType.DSCT_XML:
-                                    case ColumnType.DSCT_TWINCAT_WSTRING:
-                                    case ColumnType.DSCT_TWINCAT_JSON:
-                                    case ColumnType.DSCT_TWINCAT_BSON:
+                                    case ColumnType.NText:
+                                    case ColumnType.NChar:
+                                    case ColumnType.NVarChar:
+                                    case ColumnType.Text_WStr:
+                                    case ColumnType.Char_WStr:
+                                    case ColumnType.VarChar_WStr:
                                         element = new BsonElement(columnList[j], (string)valueList[j]);
                                         break;
 
-                                    case ColumnType.DSCT_BINARY:
-                                    case ColumnType.DSCT_TWINCAT_POINTER:
-                                    case ColumnType.DSCT_TWINCAT_REFERENCE:
+                                    case ColumnType.Image:
+                                    case ColumnType.Binary:
+                                    case ColumnType.VarBinary:
                                         element = new BsonElement(columnList[j], (MongoDBHelper.ByteArrayToHexString((byte[])valueList[j])));
                                         break;
                                 }
@@ -2260,47 +2316,46 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                         switch (x.ParameterType)
                         {
 
-                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.TF6420DB_Bool:
+                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.Boolean:
                                 if ((bool)x.ParameterValue == true)
                                     tmpValue = "true";
                                 else
                                     tmpValue = "false";
                                 break;
                           
-                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.TF6420DB_Int8:
-                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.TF6420DB_Int16:
-                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.TF6420DB_Int32:
-                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.TF6420DB_Int64:
-                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.TF6420DB_UInt8:
-                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.TF6420DB_UInt16:
-                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.TF6420DB_UInt32:
-                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.TF6420DB_UInt64:
-                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.TF6420DB_Byte:
+                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.SByte:
+                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int16:
+                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int32:
+                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int64:
+                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt16:
+                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt32:
+                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt64:
+                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.Byte:
                                 tmpValue = x.ParameterValue.ToString();
                                 break;
-                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.TF6420DB_DT:
+                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.DateTime:
                                 tmpValue = ((System.DateTime)x.ParameterValue).ToString("s");
                                 break;
-                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.TF6420DB_Float32:
+                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.Float32:
                                 // ToString uses the current culture and the ',' is then swapped
                                 // for '.', but a culture with ',' as group separator would still
                                 // corrupt larger values.
                                 tmpValue = ((float)x.ParameterValue).ToString().Replace(",", ".");
                                 break;
-                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.TF6420DB_Float64:
-                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.TF6420DB_Decimal:
+                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.Double64:
+                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.Money:
                                 tmpValue = ((double)x.ParameterValue).ToString().Replace(",", ".");
                                 break;
-                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.TF6420DB_String:
-                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.TF6420DB_TwinCAT_String:
+                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.String:
+                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.WString:
                                 withApo = true;
                                 tmpValue = (string)x.ParameterValue;
                                 break;
-                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.TF6420DB_Binary:
+                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.ByteArray:
                                 // Decision TF6420DB_Binary conversion from byte[] to string => ByteArrayToStr
                                 tmpValue = MongoDBHelper.ByteArrayToHexString((byte[])x.ParameterValue);
                                 break;
-                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.TF6420DB_DataSchemaItem:
+                            case PLCDBCmdParameterItem.PLCDBCmdParameterType.Struct:
                                 tmpValue = ((object)x.ParameterValue).ToJson();
                                 break;
                         }
@@ -2341,15 +2396,15 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     BsonValue limitNewTcDbSrv = null;
                     if (!sqlCommand.TryGetValue("filter", out filterNewTcDbSrv))
                     {
-                        filterNewTcDbSrv = BsonValue.Create("{ }");
+                        filterNewTcDbSrv = new BsonDocument();
                     }
                     if (!sqlCommand.TryGetValue("sort", out sortNewTcDbSrv))
                     {
-                        sortNewTcDbSrv = BsonValue.Create("{ }");
+                        sortNewTcDbSrv = new BsonDocument();
                     }
                     if (!sqlCommand.TryGetValue("projection", out projectionNewTcDbSrv))
                     {
-                        projectionNewTcDbSrv = BsonValue.Create("{ }");
+                        projectionNewTcDbSrv = new BsonDocument();
                     }
                     if (!sqlCommand.TryGetValue("skip", out skipNewTcDbSrv))
                     {
@@ -2357,9 +2412,8 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     }
                     if (!sqlCommand.TryGetValue("limit", out limitNewTcDbSrv))
                     {
-                        // The limit default is the string "{ }", which ToInt32 cannot convert; a
-                        // find here needs an explicit limit.
-                        limitNewTcDbSrv = BsonValue.Create("{ }");
+                        // Limit 0 means no limit in MongoDB.
+                        limitNewTcDbSrv = BsonValue.Create("0");
                     }
 
 
@@ -2447,31 +2501,31 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     rowCount = (uint)data.Count;
                 }
 
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Event, "Executed MongoDB Query", tmpSQLCmdString);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed MongoDB Query", tmpSQLCmdString);
             }
             catch (FormatException formatEx)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed MongoDB Query", tmpSQLCmdString);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed MongoDB Query", tmpSQLCmdString);
                 ThrowDBTypeException(E_MongodbErrorType.FormatException, formatEx);
             }
             catch (TimeoutException timeOutEx)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed MongoDB Query", tmpSQLCmdString);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed MongoDB Query", tmpSQLCmdString);
                 ThrowDBTypeException(E_MongodbErrorType.TimeoutException, timeOutEx);
             }
             catch (MongoException mEx)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed MongoDB Query", tmpSQLCmdString);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed MongoDB Query", tmpSQLCmdString);
                 ThrowDBTypeException(mEx);
             }
             catch (DBTypeException)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed MongoDB Query", tmpSQLCmdString);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed MongoDB Query", tmpSQLCmdString);
                 throw;
             }
             catch (Exception ex)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed MongoDB Query", tmpSQLCmdString);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed MongoDB Query", tmpSQLCmdString);
                 ThrowDBTypeException(E_MongodbErrorType.InternalTcDbSrv, ex);
             }
         }
@@ -2676,7 +2730,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
         public StandardTableValueType GetValueType(string tableName, bool forceNew)
         {
             // nullable byte_array or bsonvalue cannot be mapped directly to a MongoDB collection. Value is not the primary key.
-            if ((_ValueType == StandardTableValueType.None) || (forceNew))
+            if ((_ValueType == StandardTableValueType.NONE) || (forceNew))
             {
                 try
                 {
@@ -2689,11 +2743,11 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                             // "Binary", so this always selects BsonValue.
                             if (attribute.TypeName == BsonType.Binary.ToString())
                             {
-                                _ValueType = StandardTableValueType.VarByte;
+                                _ValueType = StandardTableValueType.ByteStream;
                             }
                             else
                             {
-                                _ValueType = StandardTableValueType.BsonValue;
+                                _ValueType = StandardTableValueType.Alphanumeric;
                             }
                             break;
                         }
@@ -2751,25 +2805,25 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
 
                 switch (x.TypeID)
                 {
-                    case (UInt16)ColumnType.DSCT_INT64:
-                    case (UInt16)ColumnType.DSCT_INT32:
-                    case (UInt16)ColumnType.DSCT_INT16:
-                    case (UInt16)ColumnType.DSCT_INT8:
-                    case (UInt16)ColumnType.DSCT_BOOL:
+                    case (UInt16)ColumnType.BigInt:
+                    case (UInt16)ColumnType.Integer:
+                    case (UInt16)ColumnType.SmallInt:
+                    case (UInt16)ColumnType.TinyInt:
+                    case (UInt16)ColumnType.Bit:
                         Value = ((object)x.Value).ToString();
                         break;
-                    case (UInt16)ColumnType.DSCT_FLOAT64:
-                    case (UInt16)ColumnType.DSCT_FLOAT32:
-                    case (UInt16)ColumnType.DSCT_DECIMAL:
+                    case (UInt16)ColumnType.Money:
+                    case (UInt16)ColumnType.Float:
+                    case (UInt16)ColumnType.Real:
                         Value = ((object)x.Value).ToString().Replace(",", ".");
                         break;
-                    case (UInt16)ColumnType.DSCT_DATETIME:
-                    case (UInt16)ColumnType.DSCT_STRING:
-                    case (UInt16)ColumnType.DSCT_TWINCAT_STRING:
-                    case (UInt16)ColumnType.DSCT_XML:
-                    case (UInt16)ColumnType.DSCT_TWINCAT_WSTRING:
-                    case (UInt16)ColumnType.DSCT_TWINCAT_JSON:
-                    case (UInt16)ColumnType.DSCT_TWINCAT_BSON:
+                    case (UInt16)ColumnType.DateTime:
+                    case (UInt16)ColumnType.NText:
+                    case (UInt16)ColumnType.NChar:
+                    case (UInt16)ColumnType.NVarChar:
+                    case (UInt16)ColumnType.Text_WStr:
+                    case (UInt16)ColumnType.Char_WStr:
+                    case (UInt16)ColumnType.VarChar_WStr:
                         Value = ((object)x.Value).ToString();
                         break;
                 }
@@ -2778,20 +2832,19 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                 Value = "\"" + EscapeJsonString(Value) + "\"";
                 switch (x.Operator)
                 {
-                    case SQLConditionParameter.ConditionOperator.RelationalOperatorGT:
+                    case SQLConditionParameter.ConditionOperator.GT:
                         sb.Append($"{{$gt :{Value}}}");
                         break;
-                    case SQLConditionParameter.ConditionOperator.RelationalOperatorLT:
+                    case SQLConditionParameter.ConditionOperator.LT:
                         sb.Append($"{{$lt :{Value}}}");
                         break;
-                    case SQLConditionParameter.ConditionOperator.RelationalOperatorAND:
-                    case SQLConditionParameter.ConditionOperator.RelationalOperatorEQ:
+                    case SQLConditionParameter.ConditionOperator.EQ:
                         sb.Append($"{Value}");
                         break;
-                    case SQLConditionParameter.ConditionOperator.RelationalOperatorGTE:
+                    case SQLConditionParameter.ConditionOperator.GE:
                         sb.Append($"{{$gte :{Value}}}");
                         break;
-                    case SQLConditionParameter.ConditionOperator.RelationalOperatorLTE:
+                    case SQLConditionParameter.ConditionOperator.LE:
                         sb.Append($"{{$lte :{Value}}}");
                         break;
                 }
