@@ -53,17 +53,20 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
         /// </summary>
         public DBType_PostgreSQL()
         {
+            // UTC timestamps (Helper_TimestampMode 1) are written to "timestamp" columns, which
+            // Npgsql 6 and later accepts only with its legacy timestamp behavior.
+            AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
             // The builders are created here, so connStrBuilder exists before Settings is assigned
             // and calls ResetEntries.
             connStrBuilder = new ConnectionStringBuilder_PostgreSQL();
             commandBuilder = new SQLCommandBuilder_PostgreSQL();
-            _classDict.Add(ClassType.Type, GetType().Name);
+            _classDict.Add(ClassType.Connector, GetType().Name);
             _classDict.Add(ClassType.ConnectionStringBuilder, typeof(ConnectionStringBuilder_PostgreSQL).Name);
-            _classDict.Add(ClassType.SQLCommandBuilder, typeof(SQLCommandBuilder_PostgreSQL).Name);
+            _classDict.Add(ClassType.CommandBuilder, typeof(SQLCommandBuilder_PostgreSQL).Name);
 
             // The extension implements both the database connector and the PLC function-block
             // interfaces.
-            _InterfaceType = DBType_Interface.DBCon | DBType_Interface.DBPLC;
+            _InterfaceType = DBType_Interface.IDBConnector | DBType_Interface.ITcDBSrvConnector;
         }
 
         private static readonly Dictionary<string, string> AssemblyRedirects = new Dictionary<string, string>
@@ -238,7 +241,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                 // Mode 2 passes the client certificate to Npgsql before the connection opens.
                 if (Settings.GetSetting<int>("Authentication_AuthenticationMode") == 2)
                 {
-                    Conn.ProvideClientCertificatesCallback.Invoke(getClientCertificates());
+                    Conn.SslClientAuthenticationOptionsCallback = options => options.ClientCertificates = getClientCertificates();
                 }
                 // The command timeout is stored before opening, so every command created later
                 // uses it.
@@ -371,14 +374,14 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                     // copies into the schema.
                     using (Npgsql.NpgsqlDataReader dr = cmd.ExecuteReader(CommandBehavior.KeyInfo))
                     {
-                        OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Done, "Executed SQL Query", sqlCmd);
+                        OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
                         return getTableSchema(dr);
                     }
                 }
             }
             catch (Npgsql.NpgsqlException ex)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
                 if (ex is Npgsql.PostgresException)
                 {
                     Npgsql.PostgresException exPostgre = ex as Npgsql.PostgresException;
@@ -416,7 +419,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                             using (Npgsql.NpgsqlCommand rscmd = Conn.CreateCommand())
                             {
                                 rscmd.CommandText = string.Format("fetch all in \"{0}\";", refCursorName.Replace("\"", "\"\""));
-                                rscmd.CommandType = CommandType.Text;
+                                rscmd.CommandType = System.Data.CommandType.Text;
                                 rscmd.CommandTimeout = CommandTimeout;
 
                                 using (Npgsql.NpgsqlDataReader dr = rscmd.ExecuteReader(CommandBehavior.Default))
@@ -498,6 +501,11 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                             // Add Parameters to command
                             foreach (SQLCommandParameter para in paraList)
                             {
+                                // Npgsql writes no unsigned CLR types: PLC unsigned values go as Int64.
+                                if (para.Value is ushort || para.Value is uint || para.Value is ulong)
+                                {
+                                    para.Value = Convert.ToInt64(para.Value);
+                                }
                                 //Money Work-around.
                                 if (commandBuilder.DBTypes[para.TypeID] == NpgsqlTypes.NpgsqlDbType.Money)
                                 {
@@ -518,7 +526,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                         {
                             using (Npgsql.NpgsqlDataReader dataReader = cmd.ExecuteReader(CommandBehavior.Default))
                             {
-                                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Done, "Executed SQL Query", sqlCmd);
+                                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
                                 GetDataValues(dataReader, out schema, out data, out rowCount);
                             }
                             //Check for "refcursor"s
@@ -532,7 +540,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                                     // The cursor name is used as a quoted identifier, with inner
                                     // quotes doubled.
                                     rscmd.CommandText = string.Format("fetch all in \"{0}\";", refCursName?.ToString().Replace("\"", "\"\""));
-                                    rscmd.CommandType = CommandType.Text;
+                                    rscmd.CommandType = System.Data.CommandType.Text;
                                     rscmd.CommandTimeout = CommandTimeout;
 
                                     using (Npgsql.NpgsqlDataReader dr = rscmd.ExecuteReader(CommandBehavior.Default))
@@ -546,7 +554,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                         {
                             // ExecuteQuery
                             cmd.ExecuteNonQuery();
-                            OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Done, "Executed SQL Query", sqlCmd);
+                            OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
                         }
                     }
                     transaction.Commit();
@@ -554,7 +562,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
             }
             catch (Npgsql.NpgsqlException ex)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
                 if (ex is Npgsql.PostgresException)
                 {
                     Npgsql.PostgresException exPostgre = ex as Npgsql.PostgresException;
@@ -603,7 +611,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 
                     using (Npgsql.NpgsqlDataReader dataReader = cmd.ExecuteReader(CommandBehavior.Default))
                     {
-                        OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Done, "Executed SQL Query", sqlCmd);
+                        OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
                         DataSchema schema = getTableSchema(dataReader);
 
                         List<object[]> data = new List<object[]>();
@@ -657,7 +665,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
             }
             catch (Npgsql.NpgsqlException ex)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
                 if (ex is Npgsql.PostgresException)
                 {
                     Npgsql.PostgresException exPostgre = ex as Npgsql.PostgresException;
@@ -726,7 +734,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                 {
                     if (Settings.GetSetting<int>("Authentication_AuthenticationMode") == 2)
                     {
-                        conn.ProvideClientCertificatesCallback.Invoke(getClientCertificates());
+                        conn.SslClientAuthenticationOptionsCallback = options => options.ClientCertificates = getClientCertificates();
                     }
                     conn.Open();
                     // COPY in binary format needs each DataTable column to match the table column
@@ -739,15 +747,15 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                     // Removes the trailing ", " after the last column name.
                     sBulkCopyCmd = sBulkCopyCmd.Remove(sBulkCopyCmd.Length - 2, 2);
                     sBulkCopyCmd += ") FROM STDIN (FORMAT BINARY)";
+                    Type[] columnTypes = GetBulkColumnTypes(conn, tableName, data);
                     using (var writer = conn.BeginBinaryImport(sBulkCopyCmd))
                     {
                         try
                         {
-                            // writing table rows
+                            // writing table rows (WriteRow starts each row itself)
                             for (int iRow = 0; iRow < data.Rows.Count; iRow++)
                             {
-                                writer.StartRow();
-                                writer.WriteRow(data.Rows[iRow].ItemArray);
+                                writer.WriteRow(GetBulkRowValues(data.Rows[iRow], columnTypes));
                             }
                             // Complete commits the import. Disposing the importer without it
                             // cancels the whole COPY.
@@ -850,7 +858,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                                 using (Npgsql.NpgsqlCommand rscmd = Conn.CreateCommand())
                                 {
                                     rscmd.CommandText = string.Format("fetch all in \"{0}\";", refCursorName.Replace("\"", "\"\""));
-                                    rscmd.CommandType = CommandType.Text;
+                                    rscmd.CommandType = System.Data.CommandType.Text;
                                     rscmd.CommandTimeout = CommandTimeout;
 
                                     using (Npgsql.NpgsqlDataReader dr = rscmd.ExecuteReader(CommandBehavior.Default))
@@ -971,7 +979,12 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                         // consecutive (@1, @2, ...) even when columns are skipped.
                         SQLCommandParameter para = new SQLCommandParameter("@" + ((paraList.Count) + 1).ToString(), (int)schemaItem.TcDBSrvColumnType, valueList[i], schemaItem.Length);
                         paraList.Add(para);
-                        settParaName.Add(para.Name);
+                        // The Name filter of update mode is no SET target, so its placeholder is
+                        // not paired with a column.
+                        if (settColumns.Count > settParaName.Count)
+                        {
+                            settParaName.Add(para.Name);
+                        }
 
                         index++;
                     }
@@ -1065,51 +1078,50 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                     string paraName = "@" + ((col).ToString());
                     switch (plcPara.ParameterType)
                     {
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.BOOL:
-                            para = new SQLCommandParameter(paraName, (int)SQLCommandParameter.Type.BOOL, plcPara.ParameterValue, 1);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Boolean:
+                            para = new SQLCommandParameter(paraName, (int)ColumnType.Bit, plcPara.ParameterValue, 1);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.SINT:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.INT8:
-                            para = new SQLCommandParameter(paraName, (int)SQLCommandParameter.Type.INT8, plcPara.ParameterValue, 1);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.SByte:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Byte:
+                            para = new SQLCommandParameter(paraName, (int)ColumnType.TinyInt, plcPara.ParameterValue, 1);
                             break;
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.DateTime:
-                            para = new SQLCommandParameter(paraName, (int)SQLCommandParameter.Type.DATETIME, plcPara.ParameterValue, 4);
+                            para = new SQLCommandParameter(paraName, (int)ColumnType.DateTime, plcPara.ParameterValue, 4);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UINT16:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.INT16:
-                            para = new SQLCommandParameter(paraName, (int)SQLCommandParameter.Type.INT16, plcPara.ParameterValue, 2);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int16:
+                            para = new SQLCommandParameter(paraName, (int)ColumnType.SmallInt, plcPara.ParameterValue, 2);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UINT:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.INT32:
-                            para = new SQLCommandParameter(paraName, (int)SQLCommandParameter.Type.INT32, plcPara.ParameterValue, 4);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt16:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int32:
+                            para = new SQLCommandParameter(paraName, (int)ColumnType.Integer, plcPara.ParameterValue, 4);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UDINT:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.INT64:
-                            para = new SQLCommandParameter(paraName, (int)SQLCommandParameter.Type.INT64, plcPara.ParameterValue, 8);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt32:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int64:
+                            para = new SQLCommandParameter(paraName, (int)ColumnType.BigInt, plcPara.ParameterValue, 8);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.ULINT:
-                            // ULINT is passed as DECIMAL because its range is larger than a signed
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt64:
+                            // UInt64 is passed as Money (decimal) because its range is larger than a signed
                             // 64-bit integer.
-                            para = new SQLCommandParameter(paraName, (int)SQLCommandParameter.Type.DECIMAL, plcPara.ParameterValue, 8);
+                            para = new SQLCommandParameter(paraName, (int)ColumnType.Money, plcPara.ParameterValue, 8);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.LREAL:
-                            para = new SQLCommandParameter(paraName, (int)SQLCommandParameter.Type.DOUBLE, plcPara.ParameterValue, 8);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Double64:
+                            para = new SQLCommandParameter(paraName, (int)ColumnType.Float, plcPara.ParameterValue, 8);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.REAL:
-                            para = new SQLCommandParameter(paraName, (int)SQLCommandParameter.Type.FLOAT, plcPara.ParameterValue, 4);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Float32:
+                            para = new SQLCommandParameter(paraName, (int)ColumnType.Real, plcPara.ParameterValue, 4);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.STRING:
-                            para = new SQLCommandParameter(paraName, (int)SQLCommandParameter.Type.VARCHAR, plcPara.ParameterValue, (int)plcPara.ParameterSize);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.String:
+                            para = new SQLCommandParameter(paraName, (int)ColumnType.NVarChar, plcPara.ParameterValue, (int)plcPara.ParameterSize);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.WSTRING:
-                            para = new SQLCommandParameter(paraName, (int)SQLCommandParameter.Type.WVARCHAR, plcPara.ParameterValue, (int)plcPara.ParameterSize);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.WString:
+                            para = new SQLCommandParameter(paraName, (int)ColumnType.VarChar_WStr, plcPara.ParameterValue, (int)plcPara.ParameterSize);
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.RAWARRAY:
-                            para = new SQLCommandParameter(paraName, (int)SQLCommandParameter.Type.BINARY, plcPara.ParameterValue, (int)plcPara.ParameterSize);
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.ByteArray:
+                            para = new SQLCommandParameter(paraName, (int)ColumnType.Binary, plcPara.ParameterValue, (int)plcPara.ParameterSize);
                             break;
-                        // NONE and unknown types create no parameter, so their tokens stay in the
+                        // NULL and unknown types create no parameter, so their tokens stay in the
                         // expression unchanged.
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.NONE:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.NULL:
                         default:
                             break;
                     }
@@ -1117,7 +1129,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                     if (para is not null)
                     {
                         // Quoted string tokens of the expression are replaced including their quotes
-                        if ((plcPara.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.STRING) || (plcPara.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.WSTRING))
+                        if ((plcPara.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.String) || (plcPara.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.WString))
                         {
                             // For strings, a token already wrapped in single quotes is replaced
                             // together with its quotes. The parameter supplies the value as text,
@@ -1557,42 +1569,42 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
         }
 
         /// <summary>
-        /// Maps Npgsql types to TcDBSrv column types. varchar maps to WVARCHAR and money to
-        /// DECIMAL. Any type not listed here becomes NA.
+        /// Maps Npgsql types to TcDBSrv column types. varchar maps to NVarChar and money to
+        /// Money. Any type not listed here becomes Undefined.
         /// </summary>
         private protected static ColumnType TypeToColumnType(NpgsqlTypes.NpgsqlDbType type)
         {
             switch (type)
             {
                 case NpgsqlDbType.Bigint:
-                    return ColumnType.INT64;
+                    return ColumnType.BigInt;
                 case NpgsqlDbType.Integer:
-                    return ColumnType.INT32;
+                    return ColumnType.Integer;
                 case NpgsqlDbType.Smallint:
-                    return ColumnType.INT16;
+                    return ColumnType.SmallInt;
                 case NpgsqlDbType.Boolean:
-                    return ColumnType.BOOL;
+                    return ColumnType.Bit;
                 case NpgsqlDbType.Money:
-                    return ColumnType.DECIMAL;
+                    return ColumnType.Money;
                 case NpgsqlDbType.Double:
-                    return ColumnType.DOUBLE;
+                    return ColumnType.Float;
                 case NpgsqlDbType.Real:
-                    return ColumnType.FLOAT;
+                    return ColumnType.Real;
                 case NpgsqlDbType.Timestamp:
-                    return ColumnType.DATETIME;
+                    return ColumnType.DateTime;
                 case NpgsqlDbType.Text:
-                    return ColumnType.TEXT;
+                    return ColumnType.NText;
                 case NpgsqlDbType.Char:
-                    return ColumnType.CHAR;
+                    return ColumnType.NChar;
                 case NpgsqlDbType.Bytea:
-                    return ColumnType.BINARY;
+                    return ColumnType.Binary;
                 case NpgsqlDbType.Varchar:
-                    return ColumnType.WVARCHAR;
+                    return ColumnType.NVarChar;
                 case NpgsqlDbType.Refcursor:
-                    return ColumnType.REFCURSOR;
+                    return ColumnType.RefCursor;
                 case NpgsqlDbType.Unknown:
                 default:
-                    return ColumnType.NA;
+                    return ColumnType.Undefined;
             }
         }
 
@@ -1628,33 +1640,33 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                     switch (ParaList[i].Value.GetType().Name)
                     {
                         case "Int64":
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int64)ParaList[i].Value), ParameterValueInfo.ValueType.Numeric));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int64)ParaList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case "Int32":
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int32)ParaList[i].Value), ParameterValueInfo.ValueType.Numeric));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int32)ParaList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case "Int16":
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int16)ParaList[i].Value), ParameterValueInfo.ValueType.Numeric));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int16)ParaList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case "SByte":
                             // Signed bytes are reported with the Boolean value type.
                             // Convert.ToByte throws for negative values.
-                            paraValueList.Add(new ParameterValueInfo(new byte[] { System.Convert.ToByte((sbyte)ParaList[i].Value) }, ParameterValueInfo.ValueType.Boolean));
+                            paraValueList.Add(new ParameterValueInfo(new byte[] { System.Convert.ToByte((sbyte)ParaList[i].Value) }, ParameterValueInfo.ValueType.e_OneByteValue));
                             break;
                         case "Boolean":
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Boolean)ParaList[i].Value), ParameterValueInfo.ValueType.Boolean));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Boolean)ParaList[i].Value), ParameterValueInfo.ValueType.e_OneByteValue));
                             break;
                         case "Byte":
-                            paraValueList.Add(new ParameterValueInfo(new byte[] { (byte)ParaList[i].Value }, ParameterValueInfo.ValueType.Boolean));
+                            paraValueList.Add(new ParameterValueInfo(new byte[] { (byte)ParaList[i].Value }, ParameterValueInfo.ValueType.e_OneByteValue));
                             break;
                         case "Double":
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Double)ParaList[i].Value), ParameterValueInfo.ValueType.Numeric));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Double)ParaList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case "Single":
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Single)ParaList[i].Value), ParameterValueInfo.ValueType.Numeric));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Single)ParaList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case "DateTime":
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(Utilities.GetTcDateTimeTicks((DateTime)ParaList[i].Value)), ParameterValueInfo.ValueType.Numeric));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(Utilities.GetTcDateTimeTicks((DateTime)ParaList[i].Value)), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case "String":
                             byte[] bpValueString = new byte[ParaList[i].Size];
@@ -1677,7 +1689,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                             {
                                 bpValueString[bpValueString.Length - 1] = 0;
                             }
-                            paraValueList.Add(new ParameterValueInfo(bpValueString, ParameterValueInfo.ValueType.String));
+                            paraValueList.Add(new ParameterValueInfo(bpValueString, ParameterValueInfo.ValueType.e_StringValue));
                             bpValueString = null;
                             break;
                         case "Byte[]":
@@ -1693,7 +1705,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                                 Array.Copy(bArray, bpValueArray, bpValueArray.Length);
                             }
 
-                            paraValueList.Add(new ParameterValueInfo(bpValueArray, ParameterValueInfo.ValueType.Binary));
+                            paraValueList.Add(new ParameterValueInfo(bpValueArray, ParameterValueInfo.ValueType.e_ByteStreamValue));
                             bpValueArray = null;
                             break;
                         default:
@@ -1703,7 +1715,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                 else
                 {
                     byte[] bpValue = new byte[ParaList[i].Size];
-                    ParameterValueInfo.ValueType valueType = ParameterValueInfo.ValueType.Numeric;
+                    ParameterValueInfo.ValueType valueType = ParameterValueInfo.ValueType.e_StandardDatatype;
                     // A null output value with dbNullAllowed false becomes 8 zero bytes (Int64 0).
                     // With dbNullAllowed true it stays a zeroed buffer of the parameter size.
                     if ((ParaList[i].Value.GetType() == typeof(System.DBNull)) && !dbNullAllowed)
@@ -1736,7 +1748,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                             {
                                 bpValue = BitConverter.GetBytes((Boolean)ParaList[i].Value);
                             }
-                            valueType = ParameterValueInfo.ValueType.Boolean;
+                            valueType = ParameterValueInfo.ValueType.e_OneByteValue;
                             break;
                         case NpgsqlDbType.Money:
                             if (ParaList[i].Value.GetType() != typeof(System.DBNull))
@@ -1787,7 +1799,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                                 // Size - 1 bytes.
                                 bpValue[bpValue.Length - 1] = 0;
                             }
-                            valueType = ParameterValueInfo.ValueType.String;
+                            valueType = ParameterValueInfo.ValueType.e_StringValue;
                             break;
                         case NpgsqlDbType.Bytea:
                             if (ParaList[i].Value.GetType() != typeof(System.DBNull))
@@ -1803,12 +1815,41 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                                     Array.Copy(bCopy, bpValue, bpValue.Length);
                                 }
                             }
-                            valueType = ParameterValueInfo.ValueType.Binary;
+                            valueType = ParameterValueInfo.ValueType.e_ByteStreamValue;
                             break;
                     }
                     paraValueList.Add(new ParameterValueInfo(bpValue, valueType));
                 }
             }
+        }
+
+        /// <summary>
+        /// Binary COPY needs every value in the CLR type of its table column, while the server
+        /// hands bulk rows over as text columns. The types are read from an empty SELECT.
+        /// </summary>
+        private protected static Type[] GetBulkColumnTypes(Npgsql.NpgsqlConnection conn, string tableName, DataTable data)
+        {
+            Type[] columnTypes = new Type[data.Columns.Count];
+            using (Npgsql.NpgsqlCommand cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = string.Format("SELECT {0} FROM \"{1}\" LIMIT 0", string.Join(", ", data.Columns.Cast<DataColumn>().Select(c => "\"" + c.ColumnName.Replace("\"", "\"\"") + "\"")), TableNameCheck(tableName));
+                using (Npgsql.NpgsqlDataReader dr = cmd.ExecuteReader(CommandBehavior.SchemaOnly))
+                {
+                    for (int i = 0; i < columnTypes.Length; i++)
+                    {
+                        columnTypes[i] = dr.GetFieldType(i);
+                    }
+                }
+            }
+            return columnTypes;
+        }
+
+        /// <summary>
+        /// Converts the values of one bulk row to the column types, text by the table's locale.
+        /// </summary>
+        private protected static object[] GetBulkRowValues(DataRow row, Type[] columnTypes)
+        {
+            return row.ItemArray.Select((value, i) => (value is DBNull || value.GetType() == columnTypes[i]) ? value : Convert.ChangeType(value, columnTypes[i], row.Table.Locale)).ToArray();
         }
 
         private protected static string TableNameCheck(string tableName)
@@ -1883,19 +1924,20 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                 // Parameters are added in list order, so cmd.Parameters[i] below refers to the
                 // same entry as paraList[i].
                 cmd.Parameters.Add(paraList[i].ParameterName, commandBuilder.DBTypes[paraList[i].DBParameterTypeID], paraList[i].ParameterValueSize);
-                cmd.CommandText += "@" + paraList[i].ParameterName + ",";
+                // An out-only argument of CALL takes NULL; Npgsql fills the parameter from the result row.
+                cmd.CommandText += (paraList[i].Type == SQLStoredProcedureParameter.ParameterType.Output ? "NULL" : "@" + paraList[i].ParameterName) + ",";
                 switch (paraList[i].Type)
                 {
-                    case SQLStoredProcedureParameter.ParameterType.DbInput:
+                    case SQLStoredProcedureParameter.ParameterType.Input:
                         cmd.Parameters[i].Direction = ParameterDirection.Input;
                         break;
-                    case SQLStoredProcedureParameter.ParameterType.DbOutput:
+                    case SQLStoredProcedureParameter.ParameterType.Output:
                         cmd.Parameters[i].Direction = ParameterDirection.Output;
                         break;
-                    case SQLStoredProcedureParameter.ParameterType.DbInputOutput:
+                    case SQLStoredProcedureParameter.ParameterType.InputOutput:
                         cmd.Parameters[i].Direction = ParameterDirection.InputOutput;
                         break;
-                    case SQLStoredProcedureParameter.ParameterType.DbReturnValue:
+                    case SQLStoredProcedureParameter.ParameterType.ReturnValue:
                         cmd.Parameters[i].Direction = ParameterDirection.ReturnValue;
                         break;
                 }
@@ -1989,7 +2031,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                 {
                     if (Settings.GetSetting<int>("Authentication_AuthenticationMode") == 2)
                     {
-                        conn.ProvideClientCertificatesCallback.Invoke(getClientCertificates());
+                        conn.SslClientAuthenticationOptionsCallback = options => options.ClientCertificates = getClientCertificates();
                     }
                     conn.Open();
 
@@ -2050,13 +2092,13 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                         dbType = ParameterType.Int64;
                         break;
                     case NpgsqlDbType.Real:
-                        dbType = ParameterType.Single;
+                        dbType = ParameterType.Single32;
                         break;
                     case NpgsqlDbType.Money:
-                        dbType = ParameterType.Double;
+                        dbType = ParameterType.Double64;
                         break;
                     case NpgsqlDbType.Double:
-                        dbType = ParameterType.Double;
+                        dbType = ParameterType.Double64;
                         break;
                     case NpgsqlDbType.Date:
                     case NpgsqlDbType.Timestamp:

@@ -16,10 +16,10 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 		#region constructor
 		public DBType_PostgreSQL_Async() : base()
 		{
-			_classDict.Add(ClassType.DBType_PostgreSQL_Async, GetType().Name);
+			_classDict.Add(ClassType.ConnectorAsync, GetType().Name);
 
-			_InterfaceType |= DBType_Interface.DBConnectorAsync_If;
-			_InterfaceType |= DBType_Interface.DBTcDBSrvConnectorAsync_If;
+			_InterfaceType |= DBType_Interface.IDBConnectorAsync;
+			_InterfaceType |= DBType_Interface.ITcDBSrvConnectorAsync;
 		}
  		#endregion
  
@@ -38,9 +38,9 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 				}
 
 				//Certifikat-Authentifizierung
-				if (Settings.GetSetting<int>(nameof(IDBConnectorAsync.Authentication_AuthenticationMode)) == (int)TF6420DBSrv.DBTypeDefinition.AuthenticationMode.Client_Certificate)
+				if (Settings.GetSetting<int>(DBTypeSetting.cAuthenticationMode) == 2)
 				{
-					Conn.ProvideClientCertificatesCallback(getClientCertificates());
+					Conn.SslClientAuthenticationOptionsCallback = options => options.ClientCertificates = getClientCertificates();
 				}
 
 				// The timeout is stored for later commands, and the open itself is limited only by
@@ -157,7 +157,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 						using (NpgsqlCommand cmd2 = Conn.CreateCommand())
 						{
 							cmd2.CommandText = $"fetch all in \"{refCursorID}\";";
-							cmd2.CommandType = CommandType.Text;
+							cmd2.CommandType = System.Data.CommandType.Text;
 							cmd2.CommandTimeout = CommandTimeout;
 							using (NpgsqlDataReader dr = await cmd2.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
 							{
@@ -189,12 +189,12 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 			throw new NotSupportedException();
 		}
 
-		public async Task<(DataSchema Schema, List<object[]> Data, uint RowCount)> ExecuteQueryAsync(string sqlCmd, List<SQLCommandParameter> paraList, CancellationToken cancellationToken)
+		public async Task<(DataSchema schema, List<object[]> data, uint rowCount)> ExecuteQueryAsync(string sqlCmd, List<SQLCommandParameter> paraList, CancellationToken cancellationToken)
 		{
 			return await ExecuteQueryAsync(sqlCmd, paraList, true, cancellationToken).ConfigureAwait(false);
 		}
 
-		public async Task<(DataSchema Schema, List<object[]> Data, uint RowCount)> ExecuteQueryAsync(string sqlCmd, List<SQLCommandParameter> paraList, bool withReturnData, CancellationToken cancellationToken)
+		public async Task<(DataSchema schema, List<object[]> data, uint rowCount)> ExecuteQueryAsync(string sqlCmd, List<SQLCommandParameter> paraList, bool withReturnData, CancellationToken cancellationToken)
 		{
 			using (var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
 			{
@@ -214,6 +214,11 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 							{
 								foreach (var paramInfo in paraList)
 								{
+									// Npgsql writes no unsigned CLR types: PLC unsigned values go as Int64.
+									if (paramInfo.Value is ushort || paramInfo.Value is uint || paramInfo.Value is ulong)
+									{
+										paramInfo.Value = Convert.ToInt64(paramInfo.Value);
+									}
 									// Money parameters are always converted to decimal, because a
 									// value arriving as a double or string would not be accepted
 									// for that type. All other types pass the value through
@@ -245,7 +250,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 								// ends, so the fetch below must run before the commit.
 								using (var dr = await cmd.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
 								{
-									OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Info, "Executed SQL Query", sqlCmd);
+									OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
 
 									(schema, data, rowCount) = await GetDataValuesAsync(dr, cancellationToken).ConfigureAwait(false);
 								}
@@ -258,7 +263,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 									using (NpgsqlCommand cmd2 = Conn.CreateCommand())
 									{
 										cmd2.CommandText = $"fetch all in \"{refCursorID}\";";
-										cmd2.CommandType = CommandType.Text;
+										cmd2.CommandType = System.Data.CommandType.Text;
 										cmd2.CommandTimeout = CommandTimeout;
 										using (NpgsqlDataReader dr = await cmd2.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
 										{
@@ -270,7 +275,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 							else
 							{
 								await cmd.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
-								OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Info, "Executed SQL Query", sqlCmd);
+								OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
 							}
 						}
 						await tran.CommitAsync(cancellationToken).ConfigureAwait(false);
@@ -280,7 +285,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 				}
 				catch (NpgsqlException nex)
 				{
-					OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed SQL Query", sqlCmd);
+					OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
 					if (nex is PostgresException pgex)
 					{
 						throw new DBTypeException(pgex.ErrorCode, pgex.SqlState, pgex.Message, pgex);
@@ -313,7 +318,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 
 					using (var dr = await cmd.ExecuteReaderAsync(NotificationCts.Token).ConfigureAwait(false))
 					{
-						OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Info, "Executed SQL Query", sqlCmd);
+						OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
 
 						DataSchema schema = getTableSchema(dr);
 						List<object[]> data = new List<object[]>();
@@ -369,7 +374,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 			}
 			catch (NpgsqlException nex)
 			{
-				OnDBTypeExtensionStatus(DBTypeExtensionStatusType.Error, "Failed SQL Query", sqlCmd);
+				OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
 				if (nex is PostgresException pgex)
 				{
 					throw new DBTypeException(pgex.ErrorCode, pgex.SqlState, pgex.Message, pgex);
@@ -395,9 +400,9 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 				using (NpgsqlConnection conn = new NpgsqlConnection(connectionString))
 				{
 					//Certifikat-Authentifizierung
-					if (Settings.GetSetting<int>(nameof(IDBConnectorAsync.Authentication_AuthenticationMode)) == (int)TF6420DBSrv.DBTypeDefinition.AuthenticationMode.Client_Certificate)
+					if (Settings.GetSetting<int>(DBTypeSetting.cAuthenticationMode) == 2)
 					{
-						conn.ProvideClientCertificatesCallback(getClientCertificates());
+						conn.SslClientAuthenticationOptionsCallback = options => options.ClientCertificates = getClientCertificates();
 					}
 
 					await conn.OpenAsync(cancellationToken).ConfigureAwait(false);
@@ -415,14 +420,15 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 					cmdString = cmdString.Remove(cmdString.Length - 2, 2);
 					cmdString += ") FROM STDIN (FORMAT BINARY)";
 
+					Type[] columnTypes = GetBulkColumnTypes(conn, tableName, data);
 					using (var writer = conn.BeginBinaryImport(cmdString))
 					{
 						try
 						{
+							// WriteRowAsync starts each row itself.
 							for (int i = 0; i < data.Rows.Count; i++)
 							{
-								await writer.StartRowAsync(cancellationToken).ConfigureAwait(false);
-								await writer.WriteRowAsync(cancellationToken, data.Rows[i].ItemArray).ConfigureAwait(false);
+								await writer.WriteRowAsync(cancellationToken, GetBulkRowValues(data.Rows[i], columnTypes)).ConfigureAwait(false);
 							}
 							// Complete commits the imported rows. Disposing without it cancels the
 							// COPY, so rows are written only if this line is reached.
@@ -457,13 +463,13 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 			}
 		}
 
-		public async Task<(DataSchema Schema, List<object[]> Data, uint RowCount, List<ParameterValueInfo> ParaValueList)>
+		public async Task<(DataSchema schema, List<object[]> data, uint rowCount, List<ParameterValueInfo> paraValueList)>
 			ExecuteStoredProcedureAsync(string procedureName, List<SQLStoredProcedureParameter> paraList, CancellationToken cancellationToken)
 		{
 			return await ExecuteStoredProcedureAsync(procedureName, paraList, true, true, cancellationToken).ConfigureAwait(false);
 		}
 
-		public async Task<(DataSchema Schema, List<object[]> Data, uint RowCount, List<ParameterValueInfo> ParaValueList)>
+		public async Task<(DataSchema schema, List<object[]> data, uint rowCount, List<ParameterValueInfo> paraValueList)>
 			ExecuteStoredProcedureAsync(string procedureName, List<SQLStoredProcedureParameter> paraList, bool withReturnData, bool dbNullAllowed, CancellationToken cancellationToken)
 		{
 			try
@@ -497,7 +503,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 								using (NpgsqlCommand cmd2 = Conn.CreateCommand())
 								{
 									cmd2.CommandText = $"fetch all in \"{refCursorID}\";";
-									cmd2.CommandType = CommandType.Text;
+									cmd2.CommandType = System.Data.CommandType.Text;
 									cmd2.CommandTimeout = CommandTimeout;
 
 									using (NpgsqlDataReader dr = await cmd2.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
@@ -552,9 +558,9 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 				using (NpgsqlConnection connection = new NpgsqlConnection(connectionString))
 				{
 					//Certifikat-Authentifizierung
-					if (Settings.GetSetting<int>(nameof(IDBConnectorAsync.Authentication_AuthenticationMode)) == (int)TF6420DBSrv.DBTypeDefinition.AuthenticationMode.Client_Certificate)
+					if (Settings.GetSetting<int>(DBTypeSetting.cAuthenticationMode) == 2)
 					{
-						connection.ProvideClientCertificatesCallback(getClientCertificates());
+						connection.SslClientAuthenticationOptionsCallback = options => options.ClientCertificates = getClientCertificates();
 					}
 
 					await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
@@ -605,18 +611,18 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 						cmdType = ParameterType.Int16;
 						break;
 					case NpgsqlDbType.Boolean:
-						cmdType = ParameterType.Bool;
+						cmdType = ParameterType.Boolean;
 						break;
 					// Money is mapped to a double column type, matching the decimal conversion
 					// used when money values are bound.
 					case NpgsqlDbType.Money:
-						cmdType = ParameterType.Double;
+						cmdType = ParameterType.Double64;
 						break;
 					case NpgsqlDbType.Double:
-						cmdType = ParameterType.Double;
+						cmdType = ParameterType.Double64;
 						break;
 					case NpgsqlDbType.Real:
-						cmdType = ParameterType.Float;
+						cmdType = ParameterType.Single32;
 						break;
 					case NpgsqlDbType.Date:
 					case NpgsqlDbType.Timestamp:
@@ -744,7 +750,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 			}
 		}
 
-		public async Task<(DataSchema Schema, List<object[]> Data, uint RowCount)> FB_PLCDBReadAsync(string tableName, List<string> columnList, string orderBy, string orderType, List<SQLConditionParameter> filter, CancellationToken cancellationToken)
+		public async Task<(DataSchema schema, List<object[]> data, uint rowCount)> FB_PLCDBReadAsync(string tableName, List<string> columnList, string orderBy, string orderType, List<SQLConditionParameter> filter, CancellationToken cancellationToken)
 		{
 			try
 			{
@@ -753,9 +759,9 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 
 				var data = await ExecuteQueryAsync(cmd.CommandString, null, true, cancellationToken).ConfigureAwait(false);
 
-				var Schema = data.Schema;
-				var Data = data.Data;
-				uint rowCount = data.RowCount;
+				var Schema = data.schema;
+				var Data = data.data;
+				uint rowCount = data.rowCount;
 
 				return (Schema, Data, rowCount);
 			}
@@ -775,7 +781,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 			await CreateDatabaseAsync(connectionString, databaseName, cancellationToken).ConfigureAwait(false);
 		}
 
-		public async Task<(DataSchema Schema, List<object[]> Data, uint RowCount)> FB_PLCDBCmdAsync(string sExpression, PLCDBCmdParameterList paraList, CancellationToken cancellationToken)
+		public async Task<(DataSchema schema, List<object[]> data, uint rowCount)> FB_PLCDBCmdAsync(string sExpression, PLCDBCmdParameterList paraList, CancellationToken cancellationToken)
 		{
 			try
 			{
@@ -804,38 +810,32 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 								cmdPara = new SQLCommandParameter($"@{idx}", 4, plcPara.ParameterValue, 1);
 								break;
 							case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int16:
-							case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt16:
+							case PLCDBCmdParameterItem.PLCDBCmdParameterType.Byte:
 								cmdPara = new SQLCommandParameter($"@{idx}", 3, plcPara.ParameterValue, 1);
 								break;
 							case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int64:
-								cmdPara = new SQLCommandParameter($"@{idx}", 8, plcPara.ParameterValue, 4);
-								break;
-							case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int32:
 							case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt32:
-								cmdPara = new SQLCommandParameter($"@{idx}", 2, plcPara.ParameterValue, 2);
-								break;
-							case PLCDBCmdParameterItem.PLCDBCmdParameterType.Real:
-							case PLCDBCmdParameterItem.PLCDBCmdParameterType.Single:
-								cmdPara = new SQLCommandParameter($"@{idx}", 1, plcPara.ParameterValue, 4);
-								break;
-							case PLCDBCmdParameterItem.PLCDBCmdParameterType.LReal:
-							case PLCDBCmdParameterItem.PLCDBCmdParameterType.Double:
+							case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt64:
 								cmdPara = new SQLCommandParameter($"@{idx}", 0, plcPara.ParameterValue, 8);
 								break;
-							case PLCDBCmdParameterItem.PLCDBCmdParameterType.DateTime:
-								cmdPara = new SQLCommandParameter($"@{idx}", 5, plcPara.ParameterValue, 8);
+							case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int32:
+							case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt16:
+								cmdPara = new SQLCommandParameter($"@{idx}", 1, plcPara.ParameterValue, 4);
 								break;
-							case PLCDBCmdParameterItem.PLCDBCmdParameterType.String:
+							case PLCDBCmdParameterItem.PLCDBCmdParameterType.Float32:
+								cmdPara = new SQLCommandParameter($"@{idx}", 7, plcPara.ParameterValue, 4);
+								break;
+							case PLCDBCmdParameterItem.PLCDBCmdParameterType.Double64:
 								cmdPara = new SQLCommandParameter($"@{idx}", 6, plcPara.ParameterValue, 8);
 								break;
-							case PLCDBCmdParameterItem.PLCDBCmdParameterType.DT:
-								cmdPara = new SQLCommandParameter($"@{idx}", 7, plcPara.ParameterValue, 4);
+							case PLCDBCmdParameterItem.PLCDBCmdParameterType.DateTime:
+								cmdPara = new SQLCommandParameter($"@{idx}", 8, plcPara.ParameterValue, 8);
+								break;
+							case PLCDBCmdParameterItem.PLCDBCmdParameterType.String:
+								cmdPara = new SQLCommandParameter($"@{idx}", 12, plcPara.ParameterValue, (int)plcPara.ParameterSize);
 								break;
 							case PLCDBCmdParameterItem.PLCDBCmdParameterType.WString:
 								cmdPara = new SQLCommandParameter($"@{idx}", 9, plcPara.ParameterValue, (int)plcPara.ParameterSize);
-								break;
-							case PLCDBCmdParameterItem.PLCDBCmdParameterType.Char:
-								cmdPara = new SQLCommandParameter($"@{idx}", 15, plcPara.ParameterValue, (int)plcPara.ParameterSize);
 								break;
 							case PLCDBCmdParameterItem.PLCDBCmdParameterType.ByteArray:
 								cmdPara = new SQLCommandParameter($"@{idx}", 13, plcPara.ParameterValue, (int)plcPara.ParameterSize);
@@ -844,7 +844,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 						}
 						if (cmdPara != null)
 						{
-							if (plcPara.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.WString || plcPara.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.Char)
+							if (plcPara.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.WString || plcPara.ParameterType == PLCDBCmdParameterItem.PLCDBCmdParameterType.String)
 							{
 								// A quoted '{name}' placeholder for a string or char is replaced
 								// together with its quotes, so the bound value is not read as a
@@ -871,9 +871,9 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 
 				var dt = await ExecuteQueryAsync(sExpression, cmdParaList, cancellationToken).ConfigureAwait(false);
 
-				schema = dt.Schema;
-				data = dt.Data;
-				rowCount = dt.RowCount;
+				schema = dt.schema;
+				data = dt.data;
+				rowCount = dt.rowCount;
 
 				return (schema, data, rowCount);
 			}
@@ -893,12 +893,12 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 			await DisconnectAsync().ConfigureAwait(false);
 		}
 
-		public async Task<(DataSchema Schema, List<object[]> Data, uint RowCount)> FB_SQLCommandAsync(string sqlCmd, Boolean returnValuesExpected, CancellationToken cancellationToken)
+		public async Task<(DataSchema schema, List<object[]> data, uint rowCount)> FB_SQLCommandAsync(string sqlCmd, Boolean returnValuesExpected, CancellationToken cancellationToken)
 		{
 			return await ExecuteQueryAsync(sqlCmd, null, returnValuesExpected, cancellationToken).ConfigureAwait(false);
 		}
 
-		public async Task<(DataSchema Schema, List<object[]> Data, uint RowCount, List<ParameterValueInfo> ParaValueList)>
+		public async Task<(DataSchema schema, List<object[]> data, uint rowCount, List<ParameterValueInfo> paraValueList)>
 			FB_SQLStoredProcedureAsync(string procedureName, List<SQLStoredProcedureParameter> paraList, bool dbNullAllowed, Boolean withReturnValues = true, CancellationToken cancellationToken = default)
 		{
 			return await ExecuteStoredProcedureAsync(procedureName, paraList, true, dbNullAllowed, cancellationToken).ConfigureAwait(false);
@@ -907,10 +907,10 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 		public async Task<List<ParameterValueInfo>> FB_SQLStoredProcedureAsync(string procedureName, List<SQLStoredProcedureParameter> paraList, Boolean dbNullAllowed, CancellationToken cancellationToken = default)
 		{
 			var result = await ExecuteStoredProcedureAsync(procedureName, paraList, false, dbNullAllowed, cancellationToken).ConfigureAwait(false);
-			return result.ParaValueList;
+			return result.paraValueList;
 		}
 
-		public Task<(DataSchema Schema, List<object[]> Data, uint RowCount)> FB_NoSQLExecuteQueryAsync(byte[] byteStream, CancellationToken cancellationToken)
+		public Task<(DataSchema schema, List<object[]> data, uint rowCount)> FB_NoSQLExecuteQueryAsync(byte[] byteStream, CancellationToken cancellationToken)
 		{
 			throw new NotSupportedException();
 		}
@@ -927,7 +927,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 				// UTC time to match. For example, a 1-hour buffer at 12:00 deletes rows stamped
 				// before 11:00.
 				var dt = DateTime.Now.Subtract(ringBuffTime);
-				if (Settings.GetSetting<int>(nameof(IHelper.Helper_TimestampMode)) == (int)TimestampMode.Utc)
+				if (Settings.GetSetting<int>(DBTypeSetting.cTimestampMode) == 1)
 				{
 					dt = DateTime.UtcNow.Subtract(ringBuffTime);
 				}

@@ -13,27 +13,27 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
         {
             switch (type)
             {
-                case ParameterType.bit: return CreateCmdParameterType(type, "boolean", 0);
-                case ParameterType.i1: return CreateCmdParameterType(type, "smallint", 0);
-                case ParameterType.i1_ui: return CreateCmdParameterType(type, "smallint", 0);
-                case ParameterType.i2: return CreateCmdParameterType(type, "smallint", 0);
-                case ParameterType.i2_ui: return CreateCmdParameterType(type, "integer", 0);
-                case ParameterType.i4: return CreateCmdParameterType(type, "bigint", 0);
-                case ParameterType.i4_ui: return CreateCmdParameterType(type, "smallint", 0);
-                case ParameterType.i8: return CreateCmdParameterType(type, "integer", 0);
-                case ParameterType.i8_ui: return CreateCmdParameterType(type, "bigint", 0);
-                case ParameterType.date: return CreateCmdParameterType(type, "timestamp without time zone", 0);
-                case ParameterType.date_s: return CreateCmdParameterType(type, "timestamp without time zone", 0);
-                case ParameterType.real8: return CreateCmdParameterType(type, "double precision", 0);
-                case ParameterType.real4: return CreateCmdParameterType(type, "real", 0);
-                case ParameterType.byteArr: return CreateCmdParameterType(type, "bytea", length);
-                case ParameterType.byteArr1: return CreateCmdParameterType(type, "bytea", length);
-                case ParameterType.text1: return CreateCmdParameterType(type, "varchar", length);
-                case ParameterType.text: return CreateCmdParameterType(type, "text", length);
-                case ParameterType.char1: return CreateCmdParameterType(type, "character", length);
-                case ParameterType.char3: return CreateCmdParameterType(type, "varchar", length);
-                case ParameterType.struct8: return CreateCmdParameterType(type, "", length);
-                case ParameterType.pointer: return CreateCmdParameterType(type, "", 0);
+                case ParameterType.Boolean: return CreateCmdParameterType(type, "boolean", 0);
+                case ParameterType.Byte: return CreateCmdParameterType(type, "smallint", 0);
+                case ParameterType.SByte: return CreateCmdParameterType(type, "smallint", 0);
+                case ParameterType.Int16: return CreateCmdParameterType(type, "smallint", 0);
+                case ParameterType.Int32: return CreateCmdParameterType(type, "integer", 0);
+                case ParameterType.Int64: return CreateCmdParameterType(type, "bigint", 0);
+                case ParameterType.UInt16: return CreateCmdParameterType(type, "smallint", 0);
+                case ParameterType.UInt32: return CreateCmdParameterType(type, "integer", 0);
+                case ParameterType.UInt64: return CreateCmdParameterType(type, "bigint", 0);
+                case ParameterType.DateTime: return CreateCmdParameterType(type, "timestamp without time zone", 0);
+                case ParameterType.DateTime2: return CreateCmdParameterType(type, "timestamp without time zone", 0);
+                case ParameterType.Double64: return CreateCmdParameterType(type, "double precision", 0);
+                case ParameterType.Single32: return CreateCmdParameterType(type, "real", 0);
+                case ParameterType.ByteArray: return CreateCmdParameterType(type, "bytea", length);
+                case ParameterType.VariableByteArray: return CreateCmdParameterType(type, "bytea", length);
+                case ParameterType.String: return CreateCmdParameterType(type, "varchar", length);
+                case ParameterType.Text: return CreateCmdParameterType(type, "text", length);
+                case ParameterType.Char: return CreateCmdParameterType(type, "character", length);
+                case ParameterType.WString: return CreateCmdParameterType(type, "varchar", length);
+                case ParameterType.Structure: return CreateCmdParameterType(type, "", length);
+                case ParameterType.Pointer: return CreateCmdParameterType(type, "", 0);
                 default: return CreateCmdParameterType(type, "", length);
             }
         }
@@ -41,27 +41,27 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
         {
             switch (type)
             {
-                case ParameterType.bit: return new CommandParameterType(typeof(bool).Name, NpgsqlDbType.Boolean, columnType, 0);
-                case ParameterType.i1: return new CommandParameterType(typeof(byte).Name, NpgsqlDbType.Bit, columnType, 0);
-                case ParameterType.i1_ui: return new CommandParameterType(typeof(sbyte).Name, NpgsqlDbType.Smallint, columnType, 0);
-                case ParameterType.i2: return new CommandParameterType(typeof(short).Name, NpgsqlDbType.Smallint, columnType, 0);
-                case ParameterType.i2_ui: return new CommandParameterType(typeof(int).Name, NpgsqlDbType.Integer, columnType, 0);
-                case ParameterType.i4: return new CommandParameterType(typeof(long).Name, NpgsqlDbType.Bigint, columnType, 0);
-                case ParameterType.i4_ui: return new CommandParameterType(typeof(ushort).Name, NpgsqlDbType.Smallint, columnType, 0);
-                case ParameterType.i8: return new CommandParameterType(typeof(uint).Name, NpgsqlDbType.Integer, columnType, 0);
-                case ParameterType.i8_ui: return new CommandParameterType(typeof(ulong).Name, NpgsqlDbType.Bigint, columnType, 0);
-                case ParameterType.date: return new CommandParameterType(typeof(DateTime).Name, NpgsqlDbType.Timestamp, columnType, 0);
-                case ParameterType.date_s: return new CommandParameterType(typeof(DateTime).Name, NpgsqlDbType.Timestamp, columnType, 0);
-                case ParameterType.real8: return new CommandParameterType(typeof(double).Name, NpgsqlDbType.Double, columnType, 0);
-                case ParameterType.real4: return new CommandParameterType(typeof(float).Name, NpgsqlDbType.Real, columnType, 0);
-                case ParameterType.byteArr: return new CommandParameterType(typeof(byte[]).Name, NpgsqlDbType.Bytea, columnType, length);
-                case ParameterType.byteArr1: return new CommandParameterType(typeof(byte[]).Name, NpgsqlDbType.Bytea, columnType, length);
-                case ParameterType.text1: return new CommandParameterType(typeof(string).Name, NpgsqlDbType.Varchar, columnType, length);
-                case ParameterType.text: return new CommandParameterType(typeof(string).Name, NpgsqlDbType.Text, columnType, length);
-                case ParameterType.char1: return new CommandParameterType(typeof(char).Name, NpgsqlDbType.Char, columnType, length);
-                case ParameterType.char3: return new CommandParameterType(typeof(string).Name, NpgsqlDbType.Varchar, columnType, length);
-                case ParameterType.struct8: return new CommandParameterType("Struct", NpgsqlDbType.Json, columnType, length);
-                case ParameterType.pointer: return new CommandParameterType("Pointer", NpgsqlDbType.Refcursor, columnType, 0);
+                case ParameterType.Boolean: return new CommandParameterType(typeof(bool).Name, NpgsqlDbType.Boolean, columnType, 0);
+                case ParameterType.Byte: return new CommandParameterType(typeof(byte).Name, NpgsqlDbType.Bit, columnType, 0);
+                case ParameterType.SByte: return new CommandParameterType(typeof(sbyte).Name, NpgsqlDbType.Smallint, columnType, 0);
+                case ParameterType.Int16: return new CommandParameterType(typeof(short).Name, NpgsqlDbType.Smallint, columnType, 0);
+                case ParameterType.Int32: return new CommandParameterType(typeof(int).Name, NpgsqlDbType.Integer, columnType, 0);
+                case ParameterType.Int64: return new CommandParameterType(typeof(long).Name, NpgsqlDbType.Bigint, columnType, 0);
+                case ParameterType.UInt16: return new CommandParameterType(typeof(ushort).Name, NpgsqlDbType.Smallint, columnType, 0);
+                case ParameterType.UInt32: return new CommandParameterType(typeof(uint).Name, NpgsqlDbType.Integer, columnType, 0);
+                case ParameterType.UInt64: return new CommandParameterType(typeof(ulong).Name, NpgsqlDbType.Bigint, columnType, 0);
+                case ParameterType.DateTime: return new CommandParameterType(typeof(DateTime).Name, NpgsqlDbType.Timestamp, columnType, 0);
+                case ParameterType.DateTime2: return new CommandParameterType(typeof(DateTime).Name, NpgsqlDbType.Timestamp, columnType, 0);
+                case ParameterType.Double64: return new CommandParameterType(typeof(double).Name, NpgsqlDbType.Double, columnType, 0);
+                case ParameterType.Single32: return new CommandParameterType(typeof(float).Name, NpgsqlDbType.Real, columnType, 0);
+                case ParameterType.ByteArray: return new CommandParameterType(typeof(byte[]).Name, NpgsqlDbType.Bytea, columnType, length);
+                case ParameterType.VariableByteArray: return new CommandParameterType(typeof(byte[]).Name, NpgsqlDbType.Bytea, columnType, length);
+                case ParameterType.String: return new CommandParameterType(typeof(string).Name, NpgsqlDbType.Varchar, columnType, length);
+                case ParameterType.Text: return new CommandParameterType(typeof(string).Name, NpgsqlDbType.Text, columnType, length);
+                case ParameterType.Char: return new CommandParameterType(typeof(char).Name, NpgsqlDbType.Char, columnType, length);
+                case ParameterType.WString: return new CommandParameterType(typeof(string).Name, NpgsqlDbType.Varchar, columnType, length);
+                case ParameterType.Structure: return new CommandParameterType("Struct", NpgsqlDbType.Json, columnType, length);
+                case ParameterType.Pointer: return new CommandParameterType("Pointer", NpgsqlDbType.Refcursor, columnType, 0);
                 default: return new CommandParameterType("", NpgsqlDbType.Unknown, columnType, 0);
             }
         }
@@ -175,35 +175,35 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                 sb.Append(QuoteIdentifier(condition.Name));
                 switch (condition.Operator)
                 {
-                    case SQLConditionParameter.ConditionOperator.Greater: sb.Append(" > "); break;
-                    case SQLConditionParameter.ConditionOperator.Less: sb.Append(" < "); break;
-                    case SQLConditionParameter.ConditionOperator.Equal: sb.Append(" = "); break;
-                    case SQLConditionParameter.ConditionOperator.GreaterEquals: sb.Append(" >= "); break;
-                    case SQLConditionParameter.ConditionOperator.LessEquals: sb.Append(" <= "); break;
+                    case SQLConditionParameter.ConditionOperator.GT: sb.Append(" > "); break;
+                    case SQLConditionParameter.ConditionOperator.LT: sb.Append(" < "); break;
+                    case SQLConditionParameter.ConditionOperator.EQ: sb.Append(" = "); break;
+                    case SQLConditionParameter.ConditionOperator.GE: sb.Append(" >= "); break;
+                    case SQLConditionParameter.ConditionOperator.LE: sb.Append(" <= "); break;
                     case SQLConditionParameter.ConditionOperator.Like: sb.Append(" Like "); break;
                 }
 
                 switch (condition.TypeID)
                 {
-                    case (int)ParameterType.bit:
-                    case (int)ParameterType.i1:
-                    case (int)ParameterType.i1_ui:
-                    case (int)ParameterType.i2:
+                    case (int)ParameterType.Boolean:
+                    case (int)ParameterType.Byte:
+                    case (int)ParameterType.SByte:
+                    case (int)ParameterType.Int16:
                         sb.Append(QuoteLiteral(condition.Value?.ToString()));
                         break;
-                    case (int)ParameterType.i2_ui:
-                    case (int)ParameterType.i4:
-                    case (int)ParameterType.i4_ui:
-                    case (int)ParameterType.i8:
+                    case (int)ParameterType.Int32:
+                    case (int)ParameterType.Int64:
+                    case (int)ParameterType.UInt16:
+                    case (int)ParameterType.UInt32:
                         sb.Append(QuoteLiteral(condition.Value.ToString().Replace(",", ".")));
                         break;
-                    case (int)ParameterType.i8_ui:
-                    case (int)ParameterType.date:
-                    case (int)ParameterType.date_s:
-                    case (int)ParameterType.real4:
-                    case (int)ParameterType.text1:
-                    case (int)ParameterType.text:
-                    case (int)ParameterType.char1:
+                    case (int)ParameterType.UInt64:
+                    case (int)ParameterType.DateTime:
+                    case (int)ParameterType.DateTime2:
+                    case (int)ParameterType.Single32:
+                    case (int)ParameterType.String:
+                    case (int)ParameterType.Text:
+                    case (int)ParameterType.Char:
                         sb.Append($"'{condition.Value?.ToString().Replace("'", "''")}'");
                         break;
                 }

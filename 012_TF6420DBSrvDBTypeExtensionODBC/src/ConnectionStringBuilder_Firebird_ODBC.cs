@@ -88,15 +88,15 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                                 ),
                             // Verbindungszeichenfolge Einträge
                             new System.Xml.Linq.XElement("Entries", 
-                                new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Info), 
+                                new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Comment), 
                                     @"Attention: ODBC driver list contains all installed driver from target. Select a valid driver for Firebird/InterBase."),
-                                new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.ComboBox), new System.Xml.Linq.XAttribute("Setting", "Driver"),
+                                new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Driver_Odbc), new System.Xml.Linq.XAttribute("Setting", "Driver"),
                                     "Driver"),
-                                new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.File), new System.Xml.Linq.XAttribute("Setting", "Database"), new System.Xml.Linq.XAttribute("BrowserFilter", "Firebird database files (*.fdb)|*.fdb|Interbase database files (*.gdb)|*.gdb"),
+                                new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Browsable_File), new System.Xml.Linq.XAttribute("Setting", "Database"), new System.Xml.Linq.XAttribute("BrowserFilter", "Firebird database files (*.fdb)|*.fdb|Interbase database files (*.gdb)|*.gdb"),
                                     "Database"), 
-                                new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.File), new System.Xml.Linq.XAttribute("Setting", "Client"), new System.Xml.Linq.XAttribute("BrowserFilter", "fbclient.dll (*.dll)|*.dll"),
+                                new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Browsable_File), new System.Xml.Linq.XAttribute("Setting", "Client"), new System.Xml.Linq.XAttribute("BrowserFilter", OperatingSystem.IsWindows() ? "fbclient.dll (*.dll)|*.dll" : "libfbclient.so (libfbclient.so*)|libfbclient.so*"), // Linux: libfbclient.so.2 (libfbclient2)
                                     "Client"), 
-                                new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.File), new System.Xml.Linq.XAttribute("Setting", "Uid"),
+                                new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Browsable_File), new System.Xml.Linq.XAttribute("Setting", "Uid"),
                                     "Uid"), 
                                 new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Password), new System.Xml.Linq.XAttribute("Setting", "Pwd"), 
                                     "Pwd")

@@ -55,15 +55,15 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 							new System.Xml.Linq.XElement("Setting", new System.Xml.Linq.XAttribute("Default", "3"), "Option")
 						),
 						new System.Xml.Linq.XElement("Entries",
-							new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Information),
+							new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Comment),
 								"Attention: ODBC driver list contains all installed driver from target. Select a valid driver for MySQL."),
-							new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Driver), new System.Xml.Linq.XAttribute("Setting", "Driver"), "Driver"),
-							new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Normal), new System.Xml.Linq.XAttribute("Setting", "Server"), "Server"),
-							new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Normal), new System.Xml.Linq.XAttribute("Setting", "Database"), "Database"),
-							new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Normal), new System.Xml.Linq.XAttribute("Setting", "Port"), "Port"),
-							new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Normal), new System.Xml.Linq.XAttribute("Setting", "Uid"), "Uid"),
+							new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Driver_Odbc), new System.Xml.Linq.XAttribute("Setting", "Driver"), "Driver"),
+							new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Standard), new System.Xml.Linq.XAttribute("Setting", "Server"), "Server"),
+							new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Standard), new System.Xml.Linq.XAttribute("Setting", "Database"), "Database"),
+							new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Standard), new System.Xml.Linq.XAttribute("Setting", "Port"), "Port"),
+							new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Standard), new System.Xml.Linq.XAttribute("Setting", "Uid"), "Uid"),
 							new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Password), new System.Xml.Linq.XAttribute("Setting", "Pwd"), "Pwd"),
-							new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Normal), new System.Xml.Linq.XAttribute("Setting", "Option"), "Option")
+							new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Standard), new System.Xml.Linq.XAttribute("Setting", "Option"), "Option")
 						)
 					)
 				).ToString();

@@ -56,11 +56,11 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
         ),
         new XElement("Entries",
           new XElement("Entry",
-            new XAttribute("Type", ConnStringEntryType.cesRuntimeOnlyFlag),
+            new XAttribute("Type", ConnStringEntryType.Comment),
             "Attention: ODBC driver list contains all installed driver from target. It's possible, that some driver are not supported by the TwinCAT Database Server."
           ),
           new XElement("Entry",
-            new XAttribute("Type", ConnStringEntryType.cesInitByDBTypeFlag),
+            new XAttribute("Type", ConnStringEntryType.Driver_Odbc),
             new XAttribute("Setting", "Driver"),
             "Driver"
           )

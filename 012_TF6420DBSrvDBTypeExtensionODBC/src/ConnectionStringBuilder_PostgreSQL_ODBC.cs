@@ -43,17 +43,17 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                     ),
 
                     new XElement("Entries",
-                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.Info),
+                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.Comment),
                             "Attention: ODBC driver list contains all installed driver from target. Select a valid driver for PostgreSQL."),
 
-                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.Data), new XAttribute("Setting", "Driver"), "Driver"),
+                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.Driver_Odbc), new XAttribute("Setting", "Driver"), "Driver"),
 
-                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.Connection), new XAttribute("Setting", "Server"), "Server"),
-                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.Connection), new XAttribute("Setting", "Database"), "Database"),
-                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.Connection), new XAttribute("Setting", "Port"), "Port"),
+                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.Standard), new XAttribute("Setting", "Server"), "Server"),
+                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.Standard), new XAttribute("Setting", "Database"), "Database"),
+                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.Standard), new XAttribute("Setting", "Port"), "Port"),
 
-                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.Connection), new XAttribute("Setting", "Uid"), "Uid"),
-                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.Encrypt), new XAttribute("Setting", "Pwd"), "Pwd")
+                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.Standard), new XAttribute("Setting", "Uid"), "Uid"),
+                        new XElement("Entry", new XAttribute("Type", ConnStringEntryType.Password), new XAttribute("Setting", "Pwd"), "Pwd")
                     )
                 )
             ).ToString();

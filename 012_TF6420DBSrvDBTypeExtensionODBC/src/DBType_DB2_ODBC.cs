@@ -19,7 +19,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 
             SQLCmdCharSet = new OdbcCharSet('"', "LIKE", "FETCH FIRST 1 ROWS ONLY", true);
 
-            ClassNames = new ClassDictionary(new KeyValuePair<ClassType, string>(ClassType.DBType, GetType().Name),
+            ClassNames = new ClassDictionary(new KeyValuePair<ClassType, string>(ClassType.Connector, GetType().Name),
                                                    new KeyValuePair<ClassType, string>(ClassType.ConnectionStringBuilder, typeof(ConnectionStringBuilder_DB2_ODBC).Name),
                                                    new KeyValuePair<ClassType, string>(ClassType.CommandBuilder, typeof(SQLCommandBuilder_DB2_ODBC).Name));
         }

@@ -22,8 +22,8 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 
             this.ClassNames = new ClassDictionary(new KeyValuePair<ClassType, string>[]
             {   
-                new KeyValuePair<ClassType, string>(ClassType.Base, this.GetType().Name),
-                new KeyValuePair<ClassType, string>(ClassType.ConnStringBuilder, typeof(ConnectionStringBuilder_Firebird_ODBC).Name),
+                new KeyValuePair<ClassType, string>(ClassType.Connector, this.GetType().Name),
+                new KeyValuePair<ClassType, string>(ClassType.ConnectionStringBuilder, typeof(ConnectionStringBuilder_Firebird_ODBC).Name),
                 new KeyValuePair<ClassType, string>(ClassType.CommandBuilder, typeof(SQLCommandBuilder_Firebird_ODBC).Name)
             });
         }

@@ -26,8 +26,8 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 			SQLCmdCharSet = new OdbcCharSet('`', "LIKE", "LIMIT 10", true);
 			ClassNames = new ClassDictionary
 				(
-					new KeyValuePair<ClassType, String>(ClassType.DBType, this.GetType().Name),
-					new KeyValuePair<ClassType, String>(ClassType.ConnStrBuilder, typeof(ConnectionStringBuilder_MySQL_ODBC).Name),
+					new KeyValuePair<ClassType, String>(ClassType.Connector, this.GetType().Name),
+					new KeyValuePair<ClassType, String>(ClassType.ConnectionStringBuilder, typeof(ConnectionStringBuilder_MySQL_ODBC).Name),
 					new KeyValuePair<ClassType, String>(ClassType.CommandBuilder, typeof(SQLCommandBuilder_MySQL_ODBC).Name)
 				);
 		}

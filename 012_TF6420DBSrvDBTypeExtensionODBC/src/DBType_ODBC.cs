@@ -37,9 +37,9 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 
             ClassNames = new ClassDictionary(new KeyValuePair<ClassType, string>[]
             {
-                new(ClassType.DBTypeClass, GetType().Name),
-                new(ClassType.ConnStrBuilderClass, typeof(ConnectionStringBuilder_ODBC).Name),
-                new(ClassType.CmdBuilderClass, typeof(SQLCommandBuilder_ODBC).Name)
+                new(ClassType.Connector, GetType().Name),
+                new(ClassType.ConnectionStringBuilder, typeof(ConnectionStringBuilder_ODBC).Name),
+                new(ClassType.CommandBuilder, typeof(SQLCommandBuilder_ODBC).Name)
             });
         }
 
@@ -58,7 +58,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 
         public virtual ClassDictionary ClassNames { get; protected set; }
 
-        public virtual DBType_Interface InterfaceType => DBType_Interface.ADO_ODBC;
+        public virtual DBType_Interface InterfaceType => DBType_Interface.IDBConnector | DBType_Interface.ITcDBSrvConnector;
 
         public event EventHandler<DBTypeExtensionStatusEventArgs> DBTypeExtensionStatus;
 
@@ -189,14 +189,14 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 
                     using (OdbcDataReader dr = cmd.ExecuteReader(CommandBehavior.KeyInfo))
                     {
-                        OnDBTypeExtensionStatus(DBTypeExtensionStatusType.SQLQueryExecuted, "Executed SQL Query", sqlCmd);
+                        OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
                         return getTableSchema(dr);
                     }
                 }
             }
             catch (OdbcException ex)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.SQLQueryFailed, "Failed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
 
                 if (ex.Errors != null && ex.Errors.Count > 0)
                     throw new DBTypeException(ex.ErrorCode, ex.Errors[0].SQLState, ex.Message, ex);
@@ -228,13 +228,13 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 
                         switch (paraList[i].Type)
                         {
-                            case SQLStoredProcedureParameter.ParameterType.InParameter:
+                            case SQLStoredProcedureParameter.ParameterType.Input:
                                 cmd.Parameters[i].Direction = System.Data.ParameterDirection.Input;
                                 break;
-                            case SQLStoredProcedureParameter.ParameterType.OutParameter:
+                            case SQLStoredProcedureParameter.ParameterType.Output:
                                 cmd.Parameters[i].Direction = System.Data.ParameterDirection.Output;
                                 break;
-                            case SQLStoredProcedureParameter.ParameterType.InOutParameter:
+                            case SQLStoredProcedureParameter.ParameterType.InputOutput:
                                 cmd.Parameters[i].Direction = System.Data.ParameterDirection.InputOutput;
                                 break;
                             case SQLStoredProcedureParameter.ParameterType.ReturnValue:
@@ -262,7 +262,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
             }
             catch (Exception e)
             {
-                throw new DBTypeException(DBTypeException.ExceptionSource.ExtensionSource, 1, e.Message, e);
+                throw new DBTypeException(DBTypeException.ExceptionSource.Internal, 1, e.Message, e);
             }
         }
 
@@ -326,12 +326,12 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                         cmd.ExecuteNonQuery();
                     }
 
-                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.SQLQueryExecuted, "Executed SQL Query", sqlCmd);
+                    OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
                 }
             }
             catch (OdbcException ex)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.SQLQueryFailed, "Failed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
 
                 if (ex.Errors != null && ex.Errors.Count > 0)
                     throw new DBTypeException(ex.ErrorCode, ex.Errors[0].SQLState, ex.Message, ex);
@@ -340,8 +340,8 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
             }
             catch (Exception ex2)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.SQLQueryFailed, "Failed SQL Query", sqlCmd);
-                throw new DBTypeException(DBTypeException.ExceptionSource.ExtensionSource, 1, ex2.Message, ex2);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
+                throw new DBTypeException(DBTypeException.ExceptionSource.Internal, 1, ex2.Message, ex2);
             }
         }
 
@@ -370,7 +370,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 
                     using (OdbcDataReader dr = cmd.ExecuteReader())
                     {
-                        OnDBTypeExtensionStatus(DBTypeExtensionStatusType.SQLQueryExecuted, "Executed SQL Query", sqlCmd);
+                        OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
 
                         DataSchema schema = getTableSchema(dr);
 
@@ -423,7 +423,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
             }
             catch (OdbcException ex)
             {
-                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.SQLQueryFailed, "Failed SQL Query", sqlCmd);
+                OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
                 // The error status is reported before the exception is wrapped and rethrown, so
                 // listeners always see a done event.
                 OnExecuteQueryStatusNotification(statusNotification, rowCount_Step, NotificationCts.Token.IsCancellationRequested, true, true);
@@ -496,7 +496,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                     // parameters that are neither Output nor ReturnValue are added.
                     using (OdbcCommand cmd = new($"CALL {stmProcedure} (", Conn))
                     {
-                        cmd.CommandType = CommandType.StoredProcedure;
+                        cmd.CommandType = System.Data.CommandType.StoredProcedure;
                         cmd.CommandTimeout = CommandTimeout;
 
                         cmd.Parameters.Clear();
@@ -508,13 +508,13 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 
                             switch (paraList[i].Type)
                             {
-                                case SQLStoredProcedureParameter.ParameterType.InParameter:
+                                case SQLStoredProcedureParameter.ParameterType.Input:
                                     cmd.Parameters[i].Direction = System.Data.ParameterDirection.Input;
                                     break;
-                                case SQLStoredProcedureParameter.ParameterType.OutParameter:
+                                case SQLStoredProcedureParameter.ParameterType.Output:
                                     cmd.Parameters[i].Direction = System.Data.ParameterDirection.Output;
                                     break;
-                                case SQLStoredProcedureParameter.ParameterType.InOutParameter:
+                                case SQLStoredProcedureParameter.ParameterType.InputOutput:
                                     cmd.Parameters[i].Direction = System.Data.ParameterDirection.InputOutput;
                                     break;
                                 case SQLStoredProcedureParameter.ParameterType.ReturnValue:
@@ -573,8 +573,13 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
             }
             catch (Exception e)
             {
-                throw new DBTypeException(DBTypeException.ExceptionSource.ExtensionSource, 1, e.Message, e);
+                throw new DBTypeException(DBTypeException.ExceptionSource.Internal, 1, e.Message, e);
             }
+        }
+
+        public virtual void ExecuteQuery_Bulk(string connectionString, string tableName, DataTable data, int timeout, int batchSize, int notifyAfter)
+        {
+            throw new NotSupportedException();
         }
 
         public virtual void CreateDatabase(string connectionString, string databaseName)
@@ -601,53 +606,53 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                 {
                     cmdType = commandBuilder.DBTypes[p.TypeID];
                 }
-                ParameterType pType = ParameterType.XMLBinary;
+                ParameterType pType = ParameterType.ByteArray;
 
                 switch (cmdType)
                 {
                     case OdbcType.BigInt:
-                        pType = ParameterType.XMLInt64;
+                        pType = ParameterType.Int64;
                         break;
                     case OdbcType.Int:
-                        pType = ParameterType.XMLInt32;
+                        pType = ParameterType.Int32;
                         break;
                     case OdbcType.SmallInt:
-                        pType = ParameterType.XMLInt16;
+                        pType = ParameterType.Int16;
                         break;
                     case OdbcType.TinyInt:
-                        pType = ParameterType.XMLSByte;
+                        pType = ParameterType.SByte;
                         break;
                     case OdbcType.Bit:
-                        pType = ParameterType.XMLBool;
+                        pType = ParameterType.Boolean;
                         break;
                     // Decimal columns are described as double for table creation.
                     case OdbcType.Decimal:
-                        pType = ParameterType.XMLDouble;
+                        pType = ParameterType.Double64;
                         break;
                     case OdbcType.Double:
-                        pType = ParameterType.XMLDouble;
+                        pType = ParameterType.Double64;
                         break;
                     case OdbcType.Real:
-                        pType = ParameterType.XMLFloat;
+                        pType = ParameterType.Single32;
                         break;
                     case OdbcType.DateTime:
                     case OdbcType.Date:
-                        pType = ParameterType.XMLDate;
+                        pType = ParameterType.DateTime;
                         break;
                     case OdbcType.Char:
                     case OdbcType.Text:
                     case OdbcType.VarChar:
-                        pType = ParameterType.XMLString;
+                        pType = ParameterType.String;
                         break;
                     case OdbcType.Binary:
                     case OdbcType.Image:
                     case OdbcType.VarBinary:
-                        pType = ParameterType.XMLBinary;
+                        pType = ParameterType.ByteArray;
                         break;
                     case OdbcType.NChar:
                     case OdbcType.NText:
                     case OdbcType.NVarChar:
-                        pType = ParameterType.XMLWString;
+                        pType = ParameterType.WString;
                         break;
                 }
                 ICommandParameterType cmdParaType = commandBuilder.CreateCmdParameterType(pType, commandBuilder.ColumnTypes[p.TypeID], p.ValueLength);
@@ -710,7 +715,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                             if (item.TypeName == "Int16" && item.Length == 1)
                             {
                                 item.TypeName = "SByte";
-                                item.TcDBSrvColumnType = ColumnType.Int8;
+                                item.TcDBSrvColumnType = ColumnType.TinyInt;
                             }
 
                             schema.Add(item);
@@ -730,34 +735,34 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
             switch (dbType)
             {
                 case OdbcType.BigInt:
-                    return ColumnType.Int64;
+                    return ColumnType.BigInt;
                 case OdbcType.Int:
-                    return ColumnType.Int32;
+                    return ColumnType.Integer;
                 case OdbcType.SmallInt:
-                    return ColumnType.Int16;
+                    return ColumnType.SmallInt;
                 case OdbcType.TinyInt:
-                    return ColumnType.Int8;
+                    return ColumnType.TinyInt;
                 case OdbcType.Bit:
                     return ColumnType.Bit;
                 case OdbcType.Decimal:
                 case OdbcType.Numeric:
-                    return ColumnType.Decimal;
+                    return ColumnType.Money;
                 case OdbcType.Double:
-                    return ColumnType.Double;
+                    return ColumnType.Float;
                 case OdbcType.Real:
-                    return ColumnType.Single;
+                    return ColumnType.Real;
                 case OdbcType.DateTime:
                 case OdbcType.SmallDateTime:
                 case OdbcType.Timestamp:
                 case OdbcType.Date:
                 case OdbcType.Time:
-                    return ColumnType.Date;
+                    return ColumnType.DateTime;
                 case OdbcType.Char:
-                    return ColumnType.Char;
+                    return ColumnType.NChar;
                 case OdbcType.Text:
-                    return ColumnType.Text;
+                    return ColumnType.NText;
                 case OdbcType.VarChar:
-                    return ColumnType.VarChar;
+                    return ColumnType.NVarChar;
                 case OdbcType.Image:
                     return ColumnType.Image;
                 case OdbcType.VarBinary:
@@ -765,11 +770,11 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                 case OdbcType.Binary:
                     return ColumnType.Binary;
                 case OdbcType.NChar:
-                    return ColumnType.NChar;
+                    return ColumnType.Char_WStr;
                 case OdbcType.NText:
-                    return ColumnType.NText;
+                    return ColumnType.Text_WStr;
                 case OdbcType.NVarChar:
-                    return ColumnType.NVarChar;
+                    return ColumnType.VarChar_WStr;
             }
             // Sentinel value for an unmapped OdbcType. It is not a defined ColumnType member.
             return (ColumnType)(-1);
@@ -812,30 +817,30 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                     switch (paraList[i].Value.GetType().Name)
                     {
                         case "Int64":
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int64)paraList[i].Value), ParameterValueInfo.ValueType.intger));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int64)paraList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case "Int32":
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((int)paraList[i].Value), ParameterValueInfo.ValueType.intger));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((int)paraList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case "Int16":
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int16)paraList[i].Value), ParameterValueInfo.ValueType.intger));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int16)paraList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case "SByte":
                             // A signed byte goes through Convert.ToByte, which accepts only values
                             // from 0 to 127.
-                            paraValueList.Add(new ParameterValueInfo(new byte[] { Convert.ToByte((sbyte)paraList[i].Value) }, ParameterValueInfo.ValueType.unsignedIntger));
+                            paraValueList.Add(new ParameterValueInfo(new byte[] { Convert.ToByte((sbyte)paraList[i].Value) }, ParameterValueInfo.ValueType.e_OneByteValue));
                             break;
                         case "Byte":
-                            paraValueList.Add(new ParameterValueInfo(new byte[] { (byte)paraList[i].Value }, ParameterValueInfo.ValueType.unsignedIntger));
+                            paraValueList.Add(new ParameterValueInfo(new byte[] { (byte)paraList[i].Value }, ParameterValueInfo.ValueType.e_OneByteValue));
                             break;
                         case "Double":
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((double)paraList[i].Value), ParameterValueInfo.ValueType.intger));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((double)paraList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case "Single":
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Single)paraList[i].Value), ParameterValueInfo.ValueType.intger));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Single)paraList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case "DateTime":
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(Utilities.GetTcDateTimeTicks((DateTime)paraList[i].Value)), ParameterValueInfo.ValueType.intger));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(Utilities.GetTcDateTimeTicks((DateTime)paraList[i].Value)), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case "String":
                             // Strings are copied into a buffer of exactly the parameter's Size,
@@ -855,7 +860,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                             }
 
                             string_buffer[string_buffer.Length - 1] = 0;
-                            paraValueList.Add(new ParameterValueInfo(string_buffer, ParameterValueInfo.ValueType.utf8String));
+                            paraValueList.Add(new ParameterValueInfo(string_buffer, ParameterValueInfo.ValueType.e_StringValue));
                             string_buffer = null;
                             break;
                         case "Byte[]":
@@ -872,7 +877,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                                 Array.Copy(values, buffer, buffer.Length);
                             }
 
-                            paraValueList.Add(new ParameterValueInfo(buffer, ParameterValueInfo.ValueType.octetString));
+                            paraValueList.Add(new ParameterValueInfo(buffer, ParameterValueInfo.ValueType.e_ByteStreamValue));
                             buffer = null;
                             break;
                     }
@@ -882,32 +887,32 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                     switch (paraList[i].OdbcType)
                     {
                         case OdbcType.BigInt:
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int64)paraList[i].Value), ParameterValueInfo.ValueType.intger));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int64)paraList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case OdbcType.Int:
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((int)paraList[i].Value), ParameterValueInfo.ValueType.intger));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((int)paraList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case OdbcType.SmallInt:
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int16)paraList[i].Value), ParameterValueInfo.ValueType.intger));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int16)paraList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case OdbcType.TinyInt:
                             // A TinyInt output value is expected to arrive boxed as Int16 and is
                             // narrowed to a signed byte before the conversion.
-                            paraValueList.Add(new ParameterValueInfo(new byte[] { Convert.ToByte((sbyte)(Int16)paraList[i].Value) }, ParameterValueInfo.ValueType.unsignedIntger));
+                            paraValueList.Add(new ParameterValueInfo(new byte[] { Convert.ToByte((sbyte)(Int16)paraList[i].Value) }, ParameterValueInfo.ValueType.e_OneByteValue));
                             break;
                         case OdbcType.Decimal:
                             // A decimal is sent back as an 8-byte double, so precision beyond
                             // double is lost.
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((double)(decimal)paraList[i].Value), ParameterValueInfo.ValueType.intger));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((double)(decimal)paraList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case OdbcType.Double:
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((double)paraList[i].Value), ParameterValueInfo.ValueType.intger));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((double)paraList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case OdbcType.Real:
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Single)paraList[i].Value), ParameterValueInfo.ValueType.intger));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Single)paraList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case OdbcType.Date:
-                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(Utilities.GetTcDateTimeTicks((DateTime)paraList[i].Value)), ParameterValueInfo.ValueType.intger));
+                            paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes(Utilities.GetTcDateTimeTicks((DateTime)paraList[i].Value)), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case OdbcType.Char:
                         case OdbcType.VarChar:
@@ -924,7 +929,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                             }
 
                             string_buffer[string_buffer.Length - 1] = 0;
-                            paraValueList.Add(new ParameterValueInfo(string_buffer, ParameterValueInfo.ValueType.utf8String));
+                            paraValueList.Add(new ParameterValueInfo(string_buffer, ParameterValueInfo.ValueType.e_StringValue));
                             string_buffer = null;
                             break;
                         case OdbcType.Binary:
@@ -941,7 +946,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                                     Array.Copy(values, buffer, buffer.Length);
                                 }
 
-                                paraValueList.Add(new ParameterValueInfo(buffer, ParameterValueInfo.ValueType.octetString));
+                                paraValueList.Add(new ParameterValueInfo(buffer, ParameterValueInfo.ValueType.e_ByteStreamValue));
                                 buffer = null;
                             }
                             break;
@@ -1035,7 +1040,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                     DataSchemaItem column = schema.Find(s => s.ColumnName == columnList[i]);
                     if ((column != null) && !column.IsReadOnly)
                     {
-                        if (writeMode == WriteMode.UpdateColumns)
+                        if (writeMode == WriteMode.Update)
                         {
                             // In UpdateColumns mode the column named "Name" (case-insensitive)
                             // becomes the WHERE condition, Name LIKE the value with single quotes
@@ -1052,17 +1057,20 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                         else
                             colList.Add(columnList[i]);
 
-                        // A parameter and a marker are added for every accepted column, including
-                        // Name in update mode. The parameter's type is the column's ColumnType
-                        // value and its size is the column length.
-                        sqlParaList.Add(new SQLCommandParameter("?", (int)column.TcDBSrvColumnType, valueList[i], column.Length));
+                        // A parameter and a marker are added for every column taken into colList;
+                        // Name in update mode is in the condition already. The parameter's type is
+                        // the column's ColumnType value and its size is the column length.
+                        if (colList.Count > paraMarkList.Count)
+                        {
+                            sqlParaList.Add(new SQLCommandParameter("?", (int)column.TcDBSrvColumnType, valueList[i], column.Length));
 
-                        paraMarkList.Add("?");
+                            paraMarkList.Add("?");
+                        }
                     }
                 }
 
                 ICommand cmd;
-                if (writeMode == WriteMode.UpdateColumns)
+                if (writeMode == WriteMode.Update)
                     cmd = commandBuilder.CreateCommand_UPDATE("", tableName, colList.ToArray(), paraMarkList.ToArray(), condtition);
                 else
                     cmd = commandBuilder.CreateCommand_INSERT("", tableName, colList.ToArray(), paraMarkList.ToArray());
@@ -1130,62 +1138,62 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 
                     switch (pi.ParameterType)
                     {
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.BoolPointer:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.StructValue:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.ArrayValue:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.NULL:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Struct:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.XMLTAGName:
                             // These parameter kinds are not bound.
                             continue;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.BoolValue:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Boolean:
                             // The numbers in this switch are ColumnType values. They index
                             // commandBuilder.DBTypes when the statement runs.
                             paraType = 4; // Bit
                             paraLength = 1;
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.ByteValue:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.SByteValue:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Byte:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.SByte:
                             paraType = 3; // Int8
                             paraLength = 1;
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.DateTimeValue:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.DateTime:
                             paraType = 8; // Date
                             paraLength = 4;
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int16Value:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt16Value:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int16:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt16:
                             paraType = 2; // Int16
                             paraLength = 2;
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int32Value:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt32Value:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int32:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt32:
                             paraType = 1; // Int32
                             paraLength = 4;
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int64Value:
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt64Value:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int64:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt64:
                             paraType = 0; // Int64
                             paraLength = 8;
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.DecimalValue:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Money:
                             paraType = 5; // Decimal
                             paraLength = 8;
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.DoubleValue:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Double64:
                             paraType = 6; // Double
                             paraLength = 8;
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.FloatValue:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.Float32:
                             paraType = 7; // Single
                             paraLength = 4;
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.StringValue:
-                            paraType = (int)ColumnType.Text;
-                            paraLength = (int)pi.ParameterSize;
-                            break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.WStringValue:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.String:
                             paraType = (int)ColumnType.NText;
                             paraLength = (int)pi.ParameterSize;
                             break;
-                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.ByteArrayValue:
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.WString:
+                            paraType = (int)ColumnType.Text_WStr;
+                            paraLength = (int)pi.ParameterSize;
+                            break;
+                        case PLCDBCmdParameterItem.PLCDBCmdParameterType.ByteArray:
                             paraType = (int)ColumnType.Binary;
                             paraLength = (int)pi.ParameterSize;
                             break;
@@ -1269,6 +1277,17 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
              out List<ParameterValueInfo> paraValueList, out DataSchema schema, out List<object[]> data, out uint rowCount)
         {
             ExecuteStoredProcedure(procedureName, paraList, true, dbNullAllowed, out paraValueList, out schema, out data, out rowCount);
+        }
+
+        // NoSQL - not supported by ODBC
+        public void FB_NoSQLExecuteQuery(byte[] byteStream)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void FB_NoSQLExecuteQuery(byte[] byteStream, out DataSchema schema, out List<object[]> data, out uint rowCount)
+        {
+            throw new NotSupportedException();
         }
         #endregion
 

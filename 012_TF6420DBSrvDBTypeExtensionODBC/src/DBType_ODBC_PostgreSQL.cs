@@ -40,8 +40,8 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 
             ClassNames = new ClassDictionary(new[]
             {
-                        new KeyValuePair<ClassType, string>(ClassType.DBType, GetType().Name),
-                        new KeyValuePair<ClassType, string>(ClassType.ConnStrBuilder, typeof(ConnectionStringBuilder_PostgreSQL_ODBC).Name),
+                        new KeyValuePair<ClassType, string>(ClassType.Connector, GetType().Name),
+                        new KeyValuePair<ClassType, string>(ClassType.ConnectionStringBuilder, typeof(ConnectionStringBuilder_PostgreSQL_ODBC).Name),
                         new KeyValuePair<ClassType, string>(ClassType.CommandBuilder, typeof(SQLCommandBuilder_PostgreSQL_ODBC).Name)
                     });
         }
@@ -265,24 +265,24 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
         public SQLCommandBuilder_PostgreSQL_ODBC()
         {
 
-            ColumnTypes[(int)DBSrvColumnType.Int64] = "bigint";
-            ColumnTypes[(int)DBSrvColumnType.Int32] = "integer";
-            ColumnTypes[(int)DBSrvColumnType.Int16] = "smallint";
-            ColumnTypes[(int)DBSrvColumnType.SByte] = "smallint";
-            ColumnTypes[(int)DBSrvColumnType.Boolean] = "boolean";
-            ColumnTypes[(int)DBSrvColumnType.Decimal] = "money";
-            ColumnTypes[(int)DBSrvColumnType.Double] = "double precision";
-            ColumnTypes[(int)DBSrvColumnType.Single] = "real";
-            ColumnTypes[(int)DBSrvColumnType.DateTime] = "timestamp";
-            ColumnTypes[(int)DBSrvColumnType.String] = "text";
-            ColumnTypes[(int)DBSrvColumnType.Char] = "character";
-            ColumnTypes[(int)DBSrvColumnType.ByteArray] = "bytea";
-            ColumnTypes[(int)DBSrvColumnType.Volatile] = "character varying";
-            ColumnTypes[(int)DBSrvColumnType.Variant] = "bytea";
-            ColumnTypes[(int)DBSrvColumnType.Guid] = "bytea";
-            ColumnTypes[(int)DBSrvColumnType.WString] = "text";
-            ColumnTypes[(int)DBSrvColumnType.BufferString] = "character";
-            ColumnTypes[(int)DBSrvColumnType.WVolatile] = "character varying";
+            ColumnTypes[(int)ColumnType.BigInt] = "bigint";
+            ColumnTypes[(int)ColumnType.Integer] = "integer";
+            ColumnTypes[(int)ColumnType.SmallInt] = "smallint";
+            ColumnTypes[(int)ColumnType.TinyInt] = "smallint";
+            ColumnTypes[(int)ColumnType.Bit] = "boolean";
+            ColumnTypes[(int)ColumnType.Money] = "money";
+            ColumnTypes[(int)ColumnType.Float] = "double precision";
+            ColumnTypes[(int)ColumnType.Real] = "real";
+            ColumnTypes[(int)ColumnType.DateTime] = "timestamp";
+            ColumnTypes[(int)ColumnType.NText] = "text";
+            ColumnTypes[(int)ColumnType.NChar] = "character";
+            ColumnTypes[(int)ColumnType.Image] = "bytea";
+            ColumnTypes[(int)ColumnType.NVarChar] = "character varying";
+            ColumnTypes[(int)ColumnType.Binary] = "bytea";
+            ColumnTypes[(int)ColumnType.VarBinary] = "bytea";
+            ColumnTypes[(int)ColumnType.Text_WStr] = "text";
+            ColumnTypes[(int)ColumnType.Char_WStr] = "character";
+            ColumnTypes[(int)ColumnType.VarChar_WStr] = "character varying";
         }
 
 
@@ -412,19 +412,19 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                 sb.Append($"\"{EscapeIdentifier(cond.Name)}\"");
                 switch (cond.Operator)
                 {
-                    case SQLConditionParameter.ConditionOperator.Equals:
+                    case SQLConditionParameter.ConditionOperator.EQ:
                         sb.Append(" = ");
                         break;
-                    case SQLConditionParameter.ConditionOperator.Greater:
+                    case SQLConditionParameter.ConditionOperator.GT:
                         sb.Append(" > ");
                         break;
-                    case SQLConditionParameter.ConditionOperator.Less:
+                    case SQLConditionParameter.ConditionOperator.LT:
                         sb.Append(" < ");
                         break;
-                    case SQLConditionParameter.ConditionOperator.EqualsOrLess:
+                    case SQLConditionParameter.ConditionOperator.LE:
                         sb.Append(" <= ");
                         break;
-                    case SQLConditionParameter.ConditionOperator.EqualsOrGreater:
+                    case SQLConditionParameter.ConditionOperator.GE:
                         sb.Append(" >= ");
                         break;
                     case SQLConditionParameter.ConditionOperator.Like:
@@ -437,25 +437,25 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 
                 switch (cond.TypeID)
                 {
-                    case (int)DBSrvColumnType.Int64:
-                    case (int)DBSrvColumnType.Int32:
-                    case (int)DBSrvColumnType.Int16:
-                    case (int)DBSrvColumnType.SByte:
+                    case (int)ColumnType.BigInt:
+                    case (int)ColumnType.Integer:
+                    case (int)ColumnType.SmallInt:
+                    case (int)ColumnType.TinyInt:
                         sb.Append(FormatValueLiteral(cond.Value, cond.Value?.ToString()));
                         break;
-                    case (int)DBSrvColumnType.Boolean:
-                    case (int)DBSrvColumnType.Decimal:
-                    case (int)DBSrvColumnType.Double:
-                    case (int)DBSrvColumnType.Single:
+                    case (int)ColumnType.Bit:
+                    case (int)ColumnType.Money:
+                    case (int)ColumnType.Float:
+                    case (int)ColumnType.Real:
                         sb.Append(FormatValueLiteral(cond.Value, cond.Value.ToString().Replace(",", ".")));
                         break;
-                    case (int)DBSrvColumnType.DateTime:
-                    case (int)DBSrvColumnType.String:
-                    case (int)DBSrvColumnType.Char:
-                    case (int)DBSrvColumnType.WString:
-                    case (int)DBSrvColumnType.WVolatile:
-                    case (int)DBSrvColumnType.BufferString:
-                    case (int)DBSrvColumnType.Volatile:
+                    case (int)ColumnType.DateTime:
+                    case (int)ColumnType.NText:
+                    case (int)ColumnType.NChar:
+                    case (int)ColumnType.Text_WStr:
+                    case (int)ColumnType.VarChar_WStr:
+                    case (int)ColumnType.Char_WStr:
+                    case (int)ColumnType.NVarChar:
                         sb.Append($"'{cond.Value?.ToString().Replace("'", "''")}'");
                         break;
                     default:

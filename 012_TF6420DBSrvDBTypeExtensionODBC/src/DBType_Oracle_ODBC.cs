@@ -22,9 +22,9 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
             // Class names are stored by type name, so renaming these classes changes the stored
             // names.
             ClassNames = new ClassDictionary(
-                new KeyValuePair<ClassType, string>(ClassType.DBTypeExtension, this.GetType().Name),
+                new KeyValuePair<ClassType, string>(ClassType.Connector, this.GetType().Name),
                 new KeyValuePair<ClassType, string>(ClassType.ConnectionStringBuilder, typeof(ConnectionStringBuilder_Oracle_ODBC).Name),
-                new KeyValuePair<ClassType, string>(ClassType.SQLCommandBuilder, typeof(SQLCommandBuilder_Oracle_ODBC).Name));
+                new KeyValuePair<ClassType, string>(ClassType.CommandBuilder, typeof(SQLCommandBuilder_Oracle_ODBC).Name));
         }
 
         public override int DBTypeID { get { return 6; } }

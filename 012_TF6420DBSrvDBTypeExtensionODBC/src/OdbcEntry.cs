@@ -31,7 +31,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 		/// <returns></returns>
 		public static OdbcEntry DriverEntry(String para, String value)
 		{
-			return new OdbcEntry(ConnStringEntryType.Driver, para, value);
+			return new OdbcEntry(ConnStringEntryType.Driver_Odbc, para, value);
 		}
 
 		/// <summary>
@@ -43,7 +43,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 		/// <returns></returns>
 		public static OdbcEntry BrowsableEntry(String para, String value, String filter)
 		{
-			return new OdbcEntry(ConnStringEntryType.Normal, para, value) { UserData = filter };
+			return new OdbcEntry(ConnStringEntryType.Standard, para, value) { UserData = filter };
 		}
 
 		/// <summary>
@@ -78,7 +78,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 		/// <returns></returns>
 		public static OdbcEntry Entry(String para, String value)
 		{
-			return new OdbcEntry(ConnStringEntryType.Normal, para, value);
+			return new OdbcEntry(ConnStringEntryType.Standard, para, value);
 		}
 	}
 }

@@ -13,24 +13,24 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 		public SQLCommandBuilder_DB2_ODBC() : base()
 		{
 			// Column Types...
-			ColumnTypes[(int)ColumnType.Int64] = "BIGINT";
-			ColumnTypes[(int)ColumnType.Int32] = "INT";
-			ColumnTypes[(int)ColumnType.Int16] = "SMALLINT";
-			ColumnTypes[(int)ColumnType.UInt16] = "SMALLINT";
-			ColumnTypes[(int)ColumnType.Boolean] = "VARCHAR(1)";
-			ColumnTypes[(int)ColumnType.Double] = "DECIMAL(18, 4)";
-			ColumnTypes[(int)ColumnType.Real] = "DOUBLE PRECISION";
-			ColumnTypes[(int)ColumnType.Float] = "FLOAT";
+			ColumnTypes[(int)ColumnType.BigInt] = "BIGINT";
+			ColumnTypes[(int)ColumnType.Integer] = "INT";
+			ColumnTypes[(int)ColumnType.SmallInt] = "SMALLINT";
+			ColumnTypes[(int)ColumnType.TinyInt] = "SMALLINT";
+			ColumnTypes[(int)ColumnType.Bit] = "VARCHAR(1)";
+			ColumnTypes[(int)ColumnType.Money] = "DECIMAL(18, 4)";
+			ColumnTypes[(int)ColumnType.Float] = "DOUBLE PRECISION";
+			ColumnTypes[(int)ColumnType.Real] = "FLOAT";
 			ColumnTypes[(int)ColumnType.DateTime] = "TIMESTAMP";
-			ColumnTypes[(int)ColumnType.ClobString] = "LONG VARCHAR";
-			ColumnTypes[(int)ColumnType.Char] = "CHAR";
-			ColumnTypes[(int)ColumnType.ClobBinary] = "BLOB";
-			ColumnTypes[(int)ColumnType.BinaryData] = "VARCHAR";
-			ColumnTypes[(int)ColumnType.ByteArray] = "BLOB";
-			ColumnTypes[(int)ColumnType.Blob] = "BLOB";
-			ColumnTypes[(int)ColumnType.TabDelimited] = "LONG VARCHAR";
-			ColumnTypes[(int)ColumnType.String] = "CHAR";
-			ColumnTypes[(int)ColumnType.String2] = "VARCHAR";
+			ColumnTypes[(int)ColumnType.NText] = "LONG VARCHAR";
+			ColumnTypes[(int)ColumnType.NChar] = "CHAR";
+			ColumnTypes[(int)ColumnType.Image] = "BLOB";
+			ColumnTypes[(int)ColumnType.NVarChar] = "VARCHAR";
+			ColumnTypes[(int)ColumnType.Binary] = "BLOB";
+			ColumnTypes[(int)ColumnType.VarBinary] = "BLOB";
+			ColumnTypes[(int)ColumnType.Text_WStr] = "LONG VARCHAR";
+			ColumnTypes[(int)ColumnType.Char_WStr] = "CHAR";
+			ColumnTypes[(int)ColumnType.VarChar_WStr] = "VARCHAR";
 		}
 
 		// Methods...
@@ -147,11 +147,11 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 
 				switch (condition.Operator)
 				{
-					case SQLConditionParameter.ConditionOperator.BiggerThan: sb.Append(" > "); break;
-					case SQLConditionParameter.ConditionOperator.LesserThan: sb.Append(" < "); break;
-					case SQLConditionParameter.ConditionOperator.Equals: sb.Append(" = "); break;
-					case SQLConditionParameter.ConditionOperator.BiggerThanEquals: sb.Append(" >= "); break;
-					case SQLConditionParameter.ConditionOperator.LesserThanEquals: sb.Append(" <= "); break;
+					case SQLConditionParameter.ConditionOperator.GT: sb.Append(" > "); break;
+					case SQLConditionParameter.ConditionOperator.LT: sb.Append(" < "); break;
+					case SQLConditionParameter.ConditionOperator.EQ: sb.Append(" = "); break;
+					case SQLConditionParameter.ConditionOperator.GE: sb.Append(" >= "); break;
+					case SQLConditionParameter.ConditionOperator.LE: sb.Append(" <= "); break;
 					case SQLConditionParameter.ConditionOperator.Like: sb.Append(" Like "); break;
 					default: break;
 				}

@@ -139,11 +139,11 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 				sb.Append(String.Format("`{0}`", c.Name));
 				switch (c.Operator)
 				{
-					case SQLConditionParameter.ConditionOperator.Greater: sb.Append(" > "); break;
-					case SQLConditionParameter.ConditionOperator.Less: sb.Append(" < "); break;
-					case SQLConditionParameter.ConditionOperator.Equal: sb.Append(" = "); break;
-					case SQLConditionParameter.ConditionOperator.GreaterEqual: sb.Append(" >= "); break;
-					case SQLConditionParameter.ConditionOperator.LessEqual: sb.Append(" <= "); break;
+					case SQLConditionParameter.ConditionOperator.GT: sb.Append(" > "); break;
+					case SQLConditionParameter.ConditionOperator.LT: sb.Append(" < "); break;
+					case SQLConditionParameter.ConditionOperator.EQ: sb.Append(" = "); break;
+					case SQLConditionParameter.ConditionOperator.GE: sb.Append(" >= "); break;
+					case SQLConditionParameter.ConditionOperator.LE: sb.Append(" <= "); break;
 					case SQLConditionParameter.ConditionOperator.Like: sb.Append(" Like "); break;
 				}
 				switch (c.TypeID)

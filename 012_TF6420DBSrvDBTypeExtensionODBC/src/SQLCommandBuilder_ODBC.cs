@@ -12,7 +12,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
     {
         /// <summary>
         /// Picks the ColumnTypes slot for each parameter type; only byte arrays, strings, chars,
-        /// Guid and ComplexType pass the caller's length, all other types force 0.
+        /// Text and Structure pass the caller's length, all other types force 0.
         /// </summary>
         public override ICommandParameterType CreateCmdParameterType(ParameterType type, int length = 0)
         {
@@ -32,20 +32,20 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                 case ParameterType.UInt32: return CreateCmdParameterType(type, ColumnTypes[1], 0);
                 case ParameterType.UInt64: return CreateCmdParameterType(type, ColumnTypes[0], 0);
                 case ParameterType.DateTime: return CreateCmdParameterType(type, ColumnTypes[8], 0);
-                case ParameterType.DateTimeOffset: return CreateCmdParameterType(type, ColumnTypes[8], 0);
-                case ParameterType.Double: return CreateCmdParameterType(type, ColumnTypes[6], 0);
-                case ParameterType.Single: return CreateCmdParameterType(type, ColumnTypes[7], 0);
+                case ParameterType.DateTime2: return CreateCmdParameterType(type, ColumnTypes[8], 0);
+                case ParameterType.Double64: return CreateCmdParameterType(type, ColumnTypes[6], 0);
+                case ParameterType.Single32: return CreateCmdParameterType(type, ColumnTypes[7], 0);
                 case ParameterType.ByteArray: return CreateCmdParameterType(type, ColumnTypes[13], length);
-                case ParameterType.ByteArrayAsBase64String: return CreateCmdParameterType(type, ColumnTypes[14], length);
+                case ParameterType.VariableByteArray: return CreateCmdParameterType(type, ColumnTypes[14], length);
                 case ParameterType.String: return CreateCmdParameterType(type, ColumnTypes[12], length);
                 case ParameterType.WString: return CreateCmdParameterType(type, ColumnTypes[9], length);
                 case ParameterType.Char: return CreateCmdParameterType(type, ColumnTypes[10], length);
-                // Guid is sent as text (NVarChar in the overload below), so it takes the string
+                // Text is sent as NVarChar (see the overload below), so it takes the string
                 // length from the caller.
-                case ParameterType.Guid: return CreateCmdParameterType(type, ColumnTypes[15], length);
+                case ParameterType.Text: return CreateCmdParameterType(type, ColumnTypes[15], length);
                 // An empty column type name marks types with no matching column.
-                case ParameterType.ComplexType: return CreateCmdParameterType(type, "", length);
-                case ParameterType.IntPtr: return CreateCmdParameterType(type, "", 0);
+                case ParameterType.Structure: return CreateCmdParameterType(type, "", length);
+                case ParameterType.Pointer: return CreateCmdParameterType(type, "", 0);
                 default: return CreateCmdParameterType(type, "", 0);
             }
         }
@@ -69,19 +69,19 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                 case ParameterType.UInt64: return new CommandParameterType(typeof(System.UInt64).Name, OdbcType.BigInt, columnType, 0);
                 case ParameterType.DateTime: return new CommandParameterType(typeof(System.DateTime).Name, OdbcType.DateTime, columnType, 0);
                 // DateTimeOffset is reported under the DateTime name but bound as Timestamp.
-                case ParameterType.DateTimeOffset: return new CommandParameterType(typeof(System.DateTime).Name, OdbcType.Timestamp, columnType, 0);
-                case ParameterType.Double: return new CommandParameterType(typeof(System.Double).Name, OdbcType.Double, columnType, 0);
-                case ParameterType.Single: return new CommandParameterType(typeof(System.Single).Name, OdbcType.Real, columnType, 0);
+                case ParameterType.DateTime2: return new CommandParameterType(typeof(System.DateTime).Name, OdbcType.Timestamp, columnType, 0);
+                case ParameterType.Double64: return new CommandParameterType(typeof(System.Double).Name, OdbcType.Double, columnType, 0);
+                case ParameterType.Single32: return new CommandParameterType(typeof(System.Single).Name, OdbcType.Real, columnType, 0);
                 case ParameterType.ByteArray: return new CommandParameterType(typeof(System.Byte[]).Name, OdbcType.Binary, columnType, length);
-                case ParameterType.ByteArrayAsBase64String: return new CommandParameterType(typeof(System.Byte[]).Name, OdbcType.VarBinary, columnType, length);
+                case ParameterType.VariableByteArray: return new CommandParameterType(typeof(System.Byte[]).Name, OdbcType.VarBinary, columnType, length);
                 case ParameterType.String: return new CommandParameterType(typeof(System.String).Name, OdbcType.VarChar, columnType, length);
                 // WString binds as VarChar, same as String; only the column type slot differs.
                 case ParameterType.WString: return new CommandParameterType(typeof(System.String).Name, OdbcType.VarChar, columnType, length);
                 case ParameterType.Char: return new CommandParameterType(typeof(System.Char).Name, OdbcType.Char, columnType, length);
-                case ParameterType.Guid: return new CommandParameterType(typeof(System.String).Name, OdbcType.NVarChar, columnType, length);
+                case ParameterType.Text: return new CommandParameterType(typeof(System.String).Name, OdbcType.NVarChar, columnType, length);
                 // UniqueIdentifier is the fallback OdbcType for types without a real ODBC mapping.
-                case ParameterType.ComplexType: return new CommandParameterType("Struct", OdbcType.UniqueIdentifier, columnType, length);
-                case ParameterType.IntPtr: return new CommandParameterType("Pointer", OdbcType.UniqueIdentifier, columnType, 0);
+                case ParameterType.Structure: return new CommandParameterType("Struct", OdbcType.UniqueIdentifier, columnType, length);
+                case ParameterType.Pointer: return new CommandParameterType("Pointer", OdbcType.UniqueIdentifier, columnType, 0);
                 default: return new CommandParameterType("", OdbcType.UniqueIdentifier, columnType, 0);
             }
         }

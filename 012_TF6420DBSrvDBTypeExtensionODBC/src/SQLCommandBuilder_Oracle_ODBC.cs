@@ -16,24 +16,24 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
         public SQLCommandBuilder_Oracle_ODBC()
             : base()
         {
-            ColumnTypes[(int)DataType.Int64] = "NUMBER(19)";
-            ColumnTypes[(int)DataType.Int32] = "NUMBER(10)";
-            ColumnTypes[(int)DataType.Int16] = "NUMBER(5)";
-            ColumnTypes[(int)DataType.Byte] = "NUMBER(3)";
-            ColumnTypes[(int)DataType.Bool] = "CHAR(1)";
-            ColumnTypes[(int)DataType.Decimal] = "NUMBER(19, 4)";
-            ColumnTypes[(int)DataType.Double] = "FLOAT(126)";
-            ColumnTypes[(int)DataType.Float] = "FLOAT(53)";
-            ColumnTypes[(int)DataType.DateTime] = "DATE";
-            ColumnTypes[(int)DataType.String] = "VARCHAR2(255)";
-            ColumnTypes[(int)DataType.CharS] = "CHAR";
-            ColumnTypes[(int)DataType.Blob] = "BLOB";
-            ColumnTypes[(int)DataType.StringL] = "VARCHAR2";
-            ColumnTypes[(int)DataType.BlobL] = "BLOB";
-            ColumnTypes[(int)DataType.XML] = "BLOB";
-            ColumnTypes[(int)DataType.NString] = "NVARCHAR2(255)";
-            ColumnTypes[(int)DataType.NCharS] = "NCHAR";
-            ColumnTypes[(int)DataType.NStringL] = "NVARCHAR2";
+            ColumnTypes[(int)ColumnType.BigInt] = "NUMBER(19)";
+            ColumnTypes[(int)ColumnType.Integer] = "NUMBER(10)";
+            ColumnTypes[(int)ColumnType.SmallInt] = "NUMBER(5)";
+            ColumnTypes[(int)ColumnType.TinyInt] = "NUMBER(3)";
+            ColumnTypes[(int)ColumnType.Bit] = "CHAR(1)";
+            ColumnTypes[(int)ColumnType.Money] = "NUMBER(19, 4)";
+            ColumnTypes[(int)ColumnType.Float] = "FLOAT(126)";
+            ColumnTypes[(int)ColumnType.Real] = "FLOAT(53)";
+            ColumnTypes[(int)ColumnType.DateTime] = "DATE";
+            ColumnTypes[(int)ColumnType.NText] = "VARCHAR2(255)";
+            ColumnTypes[(int)ColumnType.NChar] = "CHAR";
+            ColumnTypes[(int)ColumnType.Image] = "BLOB";
+            ColumnTypes[(int)ColumnType.NVarChar] = "VARCHAR2";
+            ColumnTypes[(int)ColumnType.Binary] = "BLOB";
+            ColumnTypes[(int)ColumnType.VarBinary] = "BLOB";
+            ColumnTypes[(int)ColumnType.Text_WStr] = "NVARCHAR2(255)";
+            ColumnTypes[(int)ColumnType.Char_WStr] = "NCHAR";
+            ColumnTypes[(int)ColumnType.VarChar_WStr] = "NVARCHAR2";
         }
 
         public override ICommand CreateCommand_SELECT(string nameSpace, string table, string[] columns = null, string condition = null, string orderBy = null, string orderType = null, int maxRowCount = -1)
@@ -120,19 +120,19 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 
                 switch(condition.Operator)
                 {
-                    case SQLConditionParameter.ConditionOperator.GreaterThan:
+                    case SQLConditionParameter.ConditionOperator.GT:
                         sb.Append(" > ");
                         break;
-                    case SQLConditionParameter.ConditionOperator.LessThan:
+                    case SQLConditionParameter.ConditionOperator.LT:
                         sb.Append(" < ");
                         break;
-                    case SQLConditionParameter.ConditionOperator.Equal:
+                    case SQLConditionParameter.ConditionOperator.EQ:
                         sb.Append(" = ");
                         break;
-                    case SQLConditionParameter.ConditionOperator.GreaterThanOrEqual:
+                    case SQLConditionParameter.ConditionOperator.GE:
                         sb.Append(" >= ");
                         break;
-                    case SQLConditionParameter.ConditionOperator.LessThanOrEqual:
+                    case SQLConditionParameter.ConditionOperator.LE:
                         sb.Append(" <= ");
                         break;
                     case SQLConditionParameter.ConditionOperator.Like:
@@ -143,25 +143,25 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 
                 switch (condition.TypeID)
                 {
-                    case (int)DataType.Byte:
-                    case (int)DataType.Int16:
-                    case (int)DataType.Int32:
-                    case (int)DataType.Int64:
+                    case (int)ColumnType.TinyInt:
+                    case (int)ColumnType.SmallInt:
+                    case (int)ColumnType.Integer:
+                    case (int)ColumnType.BigInt:
                         sb.Append(FormatIntegerValue(condition.Value));
                         break;
-                    case (int)DataType.Bool:
-                    case (int)DataType.Float:
-                    case (int)DataType.Double:
-                    case (int)DataType.Decimal:
+                    case (int)ColumnType.Bit:
+                    case (int)ColumnType.Real:
+                    case (int)ColumnType.Float:
+                    case (int)ColumnType.Money:
                         sb.Append(FormatNumericValue(condition.Value));
                         break;
-                    case (int)DataType.String:
-                    case (int)DataType.StringL:
-                    case (int)DataType.CharS:
-                    case (int)DataType.DateTime:
-                    case (int)DataType.NCharS:
-                    case (int)DataType.NString:
-                    case (int)DataType.NStringL:
+                    case (int)ColumnType.NText:
+                    case (int)ColumnType.NVarChar:
+                    case (int)ColumnType.NChar:
+                    case (int)ColumnType.DateTime:
+                    case (int)ColumnType.Char_WStr:
+                    case (int)ColumnType.Text_WStr:
+                    case (int)ColumnType.VarChar_WStr:
                         sb.Append($"'{condition.Value?.ToString()?.Replace("'", "''")}'");
                         break;
                 }
@@ -372,7 +372,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                 sb.Append(tabs);
 
                 if (!string.IsNullOrEmpty(param.Data?.ToString()) && ((string)param.Data).ToUpper().IndexOf("IDENTITY") > -1)
-                    return CreateCommand("[AUTOGENERATED SQL STATEMENT NOT SUPPORTED]", SQLCommandType.Util);
+                    return CreateCommand("[AUTOGENERATED SQL STATEMENT NOT SUPPORTED]", SQLCommandType.Unknown);
 
                 sb.Append($" {QuoteName(param.Name)} ");
 
