@@ -109,7 +109,7 @@ namespace TF6420DBSrv
                 bReadOnly = readOnly;
                 eDBColumnType = dbcolumntype;
                 DependentSchemaValues = new List<ST_SchemaValue>();
-                ValidationState = ValidationResult.None;
+                ValidationState = ValidationResult.NotValidated;
             }
 
             /// <summary>
@@ -118,7 +118,7 @@ namespace TF6420DBSrv
             /// </summary>
             public ST_SchemaValue(string columnName, IXmlSchemaInfo schemaInfo)
             {
-                ValidationState = ValidationResult.None;
+                ValidationState = ValidationResult.NotValidated;
                 sColumnName = columnName;
                 sType = schemaInfo.SchemaType.Datatype.ValueType.Name;
                 nDecimalplaces = 0;
@@ -160,9 +160,9 @@ namespace TF6420DBSrv
             /// Builds a schema value from a controller symbol. The column name comes from the
             /// symbol's "ElementName" attribute when present, otherwise from the instance name.
             /// </summary>
-            public ST_SchemaValue(ISymbol symbol)
+            public ST_SchemaValue(TwinCAT.TypeSystem.ISymbol symbol)
             {
-                ValidationState = ValidationResult.None;
+                ValidationState = ValidationResult.NotValidated;
 
                 string[] elementName = new string[1];
                 if (symbol.Attributes.TryGetValue(PlcAttrElementId, out elementName))
@@ -214,7 +214,7 @@ namespace TF6420DBSrv
                 // dependents.
                 if (sType != "BYTE[]")
                 {
-                    foreach (ISymbol subSymbol in symbol.SubSymbols)
+                    foreach (TwinCAT.TypeSystem.ISymbol subSymbol in symbol.SubSymbols)
                         DependentSchemaValues.Add(new ST_SchemaValue(subSymbol));
                 }
             }
@@ -266,11 +266,11 @@ namespace TF6420DBSrv
                     nLength = BitConverter.ToInt32(stream, 144);
                     bReadOnly = BitConverter.ToBoolean(stream, 148);
                     // The type name "string_tag" marks a tag column. It is stored as the column
-                    // type StringTag, and the type name becomes plain "string" so DataType
+                    // type Tag, and the type name becomes plain "string" so DataType
                     // resolves to ADST_STRING.
                     if (sType == "string_tag")
                     {
-                        eDBColumnType = E_ColumnType.StringTag;
+                        eDBColumnType = E_ColumnType.Tag;
                         sType = "string";
                     }
                 }
@@ -282,7 +282,7 @@ namespace TF6420DBSrv
                     bReadOnly = false;
                 }
                 nDecimalplaces = 0;
-                ValidationState = ValidationResult.None;
+                ValidationState = ValidationResult.NotValidated;
                 DependentSchemaValues = new List<ST_SchemaValue>();
             }
 
@@ -332,7 +332,7 @@ namespace TF6420DBSrv
                 nDecimalplaces = 0;
                 bReadOnly = false;
                 eDBColumnType = default(E_ColumnType);
-                ValidationState = ValidationResult.None;
+                ValidationState = ValidationResult.NotValidated;
                 DependentSchemaValues = new List<ST_SchemaValue>();
             }
 
@@ -521,32 +521,32 @@ namespace TF6420DBSrv
                 }
                 else if (DependentSchemaValues.Count > targetSchema.DependentSchemaValues.Count)
                 {
-                    result |= ValidationResult.Compatible | ValidationResult.MoreDependentValues;
+                    result |= ValidationResult.Warning | ValidationResult.ContainsRemaining;
                 }
                 else
                 {
-                    result |= ValidationResult.Compatible | ValidationResult.LessDependentValues;
+                    result |= ValidationResult.Warning | ValidationResult.ContainsNotFound;
                 }
 
                 // nLength is derived from DataType for fixed-size types. So a length mismatch
                 // between such types always comes with a type mismatch, and similar types (same
-                // width, differing in sign) are flagged Compatible.
+                // width, differing in sign) are flagged Warning.
                 if (nLength != targetSchema.nLength)
                 {
-                    result |= ValidationResult.LengthMismatch;
+                    result |= ValidationResult.DifferentLength;
                     if (isSimilarType(targetSchema))
-                        result |= ValidationResult.Compatible;
+                        result |= ValidationResult.Warning;
                     else
-                        result |= ValidationResult.Incompatible;
+                        result |= ValidationResult.Error;
                 }
 
                 if (DataType != targetSchema.DataType)
                 {
-                    result |= ValidationResult.DataTypeMismatch;
+                    result |= ValidationResult.DifferentType;
                     if (isSimilarType(targetSchema))
-                        result |= ValidationResult.Compatible;
+                        result |= ValidationResult.Warning;
                     else
-                        result |= ValidationResult.Incompatible;
+                        result |= ValidationResult.Error;
                 }
 
                 return result;

@@ -7,7 +7,6 @@ using TwinCAT.Ads;
 using TF6420DBSrv.ADSCommunication;
 using TF6420DBSrv.DBTypeDefinition;
 using System.Net.Sockets;
-using static TF6420DBSrv.DBTypeDefinition.DatabaseClass;
 using System.Buffers.Binary;
 using System.Threading;
 using System.Threading.Tasks;

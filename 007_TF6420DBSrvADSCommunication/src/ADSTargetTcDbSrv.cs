@@ -433,9 +433,12 @@ namespace TF6420DBSrv.ADSCommunication
                     tcclient.Timeout = 2000;
 
                     ResultDeviceInfo resultDevInfo = await tcclient.ReadDeviceInfoAsync(localCTS.Token);
+                    // A failed read throws AdsErrorException, as the synchronous reads do.
+                    resultDevInfo.ThrowOnError();
                     devInfo = resultDevInfo.DeviceInfo;
 
                     ResultReadDeviceState resultStateInfo = await tcclient.ReadStateAsync(localCTS.Token);
+                    resultStateInfo.ThrowOnError();
                     stateInfo = resultStateInfo.State;
 
                     try
@@ -530,8 +533,8 @@ namespace TF6420DBSrv.ADSCommunication
         }
 
         /// <summary>
-        /// This reply is 26 bytes, 10 leading bytes then four Int32, unlike the 16-byte reply the
-        /// synchronous reader expects; any other length or a failed read returns null.
+        /// Reads the same 16-byte reply as the synchronous reader, four Int32; any other length or a
+        /// failed read returns null.
         /// </summary>
         private static async Task<System.Version> GetTcDbSrvVersionAsync(AdsClient client, CancellationToken cancellation)
         {
@@ -539,10 +542,10 @@ namespace TF6420DBSrv.ADSCommunication
 
             System.Version version = null;
 
-            Byte[] readMemory = new byte[26]; // 10 (ReservedBytes) + 4 * 4 (Int32)
+            Byte[] readMemory = new byte[16]; // 4 * 4 (Int32)
             ResultRead result = await client.ReadAsync(0x10000002, 0x00000000, readMemory.AsMemory(), localCTS.Token);
 
-            if ((result.Succeeded) && (result.ReadBytes == 26))
+            if ((result.Succeeded) && (result.ReadBytes == 16))
             {
                 Int32 major = 0;
                 Int32 minor = 0;
@@ -552,7 +555,6 @@ namespace TF6420DBSrv.ADSCommunication
                 using (System.IO.MemoryStream memStream = new System.IO.MemoryStream(readMemory))
                 using (System.IO.BinaryReader reader = new System.IO.BinaryReader(memStream, AdsProtocolEncoding.Encoding, true))
                 {
-                    reader.ReadBytes(10);
                     major = reader.ReadInt32();
                     minor = reader.ReadInt32();
                     build = reader.ReadInt32();

@@ -29,45 +29,32 @@ namespace TF6420DBSrv.ADSCommunication
         #endregion
 
         /// <summary>
-        /// Each type maps to the order kinds it allows. ADO_Generic maps to 0, meaning it allows
-        /// none. Types without an entry get the fallback in SupportedOrderType.
+        /// Each type maps to the order kinds it allows. Types without an entry get the fallback in
+        /// SupportedOrderType.
         /// </summary>
         private static Dictionary<E_DatabaseType, E_OrderType> SupportedOrderTypesDictionary = new Dictionary<E_DatabaseType, E_OrderType>()
         {
             // SQL-Order only
             { E_DatabaseType.MS_Access,     E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
             { E_DatabaseType.MS_Excel,      E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
-            { E_DatabaseType.Oracle,        E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
-            { E_DatabaseType.ODBC_Generic,  E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
-            { E_DatabaseType.ODBC_Generic2, E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
-            { E_DatabaseType.SQL_CE,        E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
-            { E_DatabaseType.Privalix_SQLLITE,      E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
-            { E_DatabaseType.Privalix_Firebird,     E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
-            { E_DatabaseType.MS_SQLDB,      E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
-            { E_DatabaseType.ODBC_MS_Access,E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
-            { E_DatabaseType.ODBC_OleDB,    E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
-            { E_DatabaseType.MySQL,         E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
-            { E_DatabaseType.PostgreSQL,    E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
+            { E_DatabaseType.OCI_Oracle,        E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
+            { E_DatabaseType.Database_Odbc,  E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
+            { E_DatabaseType.MS_Compact_Server,        E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
+            { E_DatabaseType.SQLite,      E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
+            { E_DatabaseType.Database_OleDB,    E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
+            { E_DatabaseType.NET_MySQL,         E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
+            { E_DatabaseType.NpgSql_Postgres,    E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
             { E_DatabaseType.ODBC_MySQL,    E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
             { E_DatabaseType.ODBC_PostgreSQL, E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
-            { E_DatabaseType.ODBC_SQLLITE,        E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
             { E_DatabaseType.ODBC_Firebird,       E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
-            { E_DatabaseType.Privalix_MSSQLExpress, E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
 
-            // No order support
-            { E_DatabaseType.ADO_Generic,   0 },
-   
             // SQL and SQL stored procedure requests 
-            { E_DatabaseType.ODBC_MS_SQL,        E_OrderType.SQLOrder |  E_OrderType.SQLOrderSP | E_OrderType.CreateTableOrder },
-            { E_DatabaseType.Privalix_ODBC_MS_SQL,   E_OrderType.SQLOrder |  E_OrderType.SQLOrderSP | E_OrderType.CreateTableOrder },
-            { E_DatabaseType.MS_SQLSERVER,       E_OrderType.SQLOrder |  E_OrderType.SQLOrderSP | E_OrderType.CreateTableOrder },
+            { E_DatabaseType.AzureSQL,        E_OrderType.SQLOrder |  E_OrderType.SQLOrderSP | E_OrderType.CreateTableOrder },
+            { E_DatabaseType.MS_Server,       E_OrderType.SQLOrder |  E_OrderType.SQLOrderSP | E_OrderType.CreateTableOrder },
             
-            { E_DatabaseType.MQTT,         E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder },
 
             // SQL and NoSQL features mixed
-            { E_DatabaseType.MongoDB,               E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder | E_OrderType.NoSQLOrder },
-            { E_DatabaseType.ODBC_MongoDB,          E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder | E_OrderType.NoSQLOrder },
-            { E_DatabaseType.ODBC_MongoDB2,         E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder | E_OrderType.NoSQLOrder }
+            { E_DatabaseType.MongoDb,               E_OrderType.SQLOrder |  E_OrderType.CreateTableOrder | E_OrderType.NoSQLOrder },
         };
 
         /// <summary>
@@ -141,44 +128,31 @@ namespace TF6420DBSrv.ADSCommunication
             {
                 get
                 {
-                    // This grouping is separate from the order table. For example, ODBC_MongoDB
-                    // allows NoSQL orders but falls to the default case here and counts as SQL.
-                    // ADO_Generic counts as SQL despite having no orders.
+                    // This grouping is separate from the order table. E_DB has no mixed group, so
+                    // the types that mix SQL with other requests count as SQL.
                     switch (this.eDBType)
                     {
-                        case E_DatabaseType.ADO_Generic:
-                            {
-                                return E_DB.SQL;
-                            }
-                        case E_DatabaseType.Oracle:
-                        case E_DatabaseType.ODBC_SQLLITE:
-                        case E_DatabaseType.Privalix_SQLLITE:
+                        case E_DatabaseType.OCI_Oracle:
+                        case E_DatabaseType.SQLite:
                         case E_DatabaseType.ODBC_MySQL:
-                        case E_DatabaseType.ODBC_OleDB:
+                        case E_DatabaseType.Database_OleDB:
                         case E_DatabaseType.ODBC_Firebird:
                         case E_DatabaseType.ODBC_PostgreSQL:
                             {
-                                return E_DB.Mixed;
+                                return E_DB.SQL;
                             }
-                        case E_DatabaseType.MongoDB:
+                        case E_DatabaseType.MongoDb:
                             {
                                 return E_DB.NoSQL;
                             }
                         case E_DatabaseType.MS_Access:
                         case E_DatabaseType.MS_Excel:
-                        case E_DatabaseType.ODBC_Generic:
-                        case E_DatabaseType.ODBC_Generic2:
-                        case E_DatabaseType.SQL_CE:
-                        case E_DatabaseType.Privalix_Firebird:
-                        case E_DatabaseType.MS_SQLDB:
-                        case E_DatabaseType.ODBC_MS_Access:
-                        case E_DatabaseType.MySQL:
-                        case E_DatabaseType.PostgreSQL:
-                        case E_DatabaseType.Privalix_MSSQLExpress:
-                        case E_DatabaseType.ODBC_MS_SQL:
-                        case E_DatabaseType.Privalix_ODBC_MS_SQL:
-                        case E_DatabaseType.MS_SQLSERVER:
-                        case E_DatabaseType.MQTT:
+                        case E_DatabaseType.Database_Odbc:
+                        case E_DatabaseType.MS_Compact_Server:
+                        case E_DatabaseType.NET_MySQL:
+                        case E_DatabaseType.NpgSql_Postgres:
+                        case E_DatabaseType.AzureSQL:
+                        case E_DatabaseType.MS_Server:
                             {
                                 return E_DB.SQL;
                             }

@@ -43,8 +43,8 @@ namespace TF6420DBSrv.ADSCommunication
 
       public T_DBConfig_MsSQL(IDatabase db)
       {
-        eConfigType = E_DBSrvObjType.EDSO_DATABASE;
-        eDBType = E_DatabaseType.EDT_MSSQL;
+        eConfigType = E_DBSrvObjType.Database;
+        eDBType = E_DatabaseType.MS_Server;
 
         sServer = db.ServerName;
         sProvider = db.Provider;
@@ -95,8 +95,8 @@ namespace TF6420DBSrv.ADSCommunication
 
       public T_DBConfig_ASCII(IDatabase db)
       {
-        eConfigType = E_DBSrvObjType.EDSO_DATABASE;
-        eDBType = E_DatabaseType.EDT_ASCII;
+        eConfigType = E_DBSrvObjType.Database;
+        eDBType = E_DatabaseType.ASCII;
 
         sServer = db.ServerName;
         sSeparator = db.ASCIISeparator;
@@ -135,8 +135,8 @@ namespace TF6420DBSrv.ADSCommunication
 
       public T_DBConfig_MsAccess(IDatabase db)
       {
-        eConfigType = E_DBSrvObjType.EDSO_DATABASE;
-        eDBType = E_DatabaseType.EDT_MSACCESS97;
+        eConfigType = E_DBSrvObjType.Database;
+        eDBType = E_DatabaseType.MS_Access;
 
         sServer = db.ServerName;
         sProvider = db.Provider;
@@ -173,8 +173,8 @@ namespace TF6420DBSrv.ADSCommunication
 
       public T_DBConfig_MsCompactSQL(IDatabase db)
       {
-        eConfigType = E_DBSrvObjType.EDSO_DATABASE;
-        eDBType = E_DatabaseType.EDT_MSCOMPACTSQL;
+        eConfigType = E_DBSrvObjType.Database;
+        eDBType = E_DatabaseType.MS_Compact_Server;
 
         sServer = db.ServerName;
         sPassword = db.Password;
@@ -213,8 +213,8 @@ namespace TF6420DBSrv.ADSCommunication
 
       public T_DBConfig_MsExcel(IDatabase db)
       {
-        eConfigType = E_DBSrvObjType.EDSO_DATABASE;
-        eDBType = E_DatabaseType.EDT_MSEXCEL;
+        eConfigType = E_DBSrvObjType.Database;
+        eDBType = E_DatabaseType.MS_Excel;
 
         sServer = db.ServerName;
         sProvider = db.Provider;
@@ -254,8 +254,8 @@ namespace TF6420DBSrv.ADSCommunication
 
       public T_DBConfig_NET_MySQL(IDatabase db)
       {
-        eConfigType = E_DBSrvObjType.EDSO_DATABASE;
-        eDBType = E_DatabaseType.EDT_NET_MYSQL;
+        eConfigType = E_DBSrvObjType.Database;
+        eDBType = E_DatabaseType.NET_MySQL;
 
         sServer = db.ServerName;
         sDatabase = db.DatabaseName;
@@ -308,8 +308,8 @@ namespace TF6420DBSrv.ADSCommunication
 
       public T_DBConfig_SQLite(IDatabase db)
       {
-        eConfigType = E_DBSrvObjType.EDSO_DATABASE;
-        eDBType = E_DatabaseType.EDT_SQLITE;
+        eConfigType = E_DBSrvObjType.Database;
+        eDBType = E_DatabaseType.SQLite;
 
         sServer = db.ServerName;
         sPassword = db.Password;
@@ -348,8 +348,8 @@ namespace TF6420DBSrv.ADSCommunication
 
       public T_DBConfig_XML(IDatabase db)
       {
-        eConfigType = E_DBSrvObjType.EDSO_DATABASE;
-        eDBType = E_DatabaseType.EDT_XML;
+        eConfigType = E_DBSrvObjType.Database;
+        eDBType = E_DatabaseType.XML;
 
         sServer = db.ServerName;
         sSchema = db.Scheme;
@@ -389,8 +389,8 @@ namespace TF6420DBSrv.ADSCommunication
 
       public T_DBConfig_Odbc_Database(IDatabase db)
       {
-        eConfigType = E_DBSrvObjType.EDSO_DATABASE;
-        eDBType = E_DatabaseType.EDT_ODBC;
+        eConfigType = E_DBSrvObjType.Database;
+        eDBType = E_DatabaseType.Database_Odbc;
 
         eOdbcSubType  = db.OdbcSubType;
         // The count is truncated to UInt16. The buffer is sized from this count, but the loop
@@ -449,8 +449,8 @@ namespace TF6420DBSrv.ADSCommunication
 
       public T_DBConfig_ODP_Oracle(IDatabase db)
       {
-        eConfigType = E_DBSrvObjType.EDSO_DATABASE;
-        eDBType = E_DatabaseType.EDT_NET_ODP_ORACLE;
+        eConfigType = E_DBSrvObjType.Database;
+        eDBType = E_DatabaseType.ODP_Oracle;
 
         sServer = db.ServerName;
         sDatabase = db.DatabaseName;
@@ -508,8 +508,8 @@ namespace TF6420DBSrv.ADSCommunication
 
       public T_DBConfig_NpgSQL_Postgres(IDatabase db)
       {
-        eConfigType = E_DBSrvObjType.EDSO_DATABASE;
-        eDBType = E_DatabaseType.EDT_NPGSQL_POSTGRES;
+        eConfigType = E_DBSrvObjType.Database;
+        eDBType = E_DatabaseType.NpgSql_Postgres;
 
         sServer = db.ServerName;
         sDatabase = db.DatabaseName;
@@ -564,8 +564,8 @@ namespace TF6420DBSrv.ADSCommunication
 
       public T_DBConfig_MongoDB(IDatabase db)
       {
-        eConfigType = E_DBSrvObjType.EDSO_DATABASE;
-        eDBType = E_DatabaseType.EDT_MONGODB;
+        eConfigType = E_DBSrvObjType.Database;
+        eDBType = E_DatabaseType.MongoDb;
 
         this.sServer = db.ServerName;
         this.sDatabase = db.DatabaseName;

@@ -2676,7 +2676,7 @@ namespace TF6420DBSrv.Configuration
 
             if (!string.IsNullOrEmpty(db.Provider))
             {
-                if (db.DriverType == E_DriverType.Default || db.DriverType == E_DriverType.OleDB)
+                if (db.DriverType == E_DriverType.Unknown || db.DriverType == E_DriverType.OleDB)
                 {
                     retNode.AppendChild(xmlDoc.CreateElement("DBProvider")).InnerText = db.Provider;
                 }
@@ -2744,7 +2744,7 @@ namespace TF6420DBSrv.Configuration
                 }
             }
 
-            if (db.DriverType != E_DriverType.Default)
+            if (db.DriverType != E_DriverType.Unknown)
             {
                 retNode.AppendChild(xmlDoc.CreateElement("DriverType")).InnerText = db.DriverType.ToString();
             }
@@ -2780,7 +2780,7 @@ namespace TF6420DBSrv.Configuration
                 }
             }
 
-            if (db.AuthenticationMechanism != E_AuthenticationMechanism.Default)
+            if (db.AuthenticationMechanism != E_AuthenticationMechanism.None)
             {
                 retNode.AppendChild(xmlDoc.CreateElement("AuthenticationMechanism")).InnerText = db.AuthenticationMechanism.ToString();
             }

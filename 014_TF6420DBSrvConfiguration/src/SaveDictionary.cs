@@ -38,7 +38,7 @@ namespace TF6420DBSrv.Configuration
                 if (ContainsKey(key))
                     return base[key];
                 else
-                    throw new TcDBSrvException(new HRESULT(HRESULT.E_Facility.APP, error: true, InternalError));
+                    throw new TcDBSrvException(new HRESULT(HRESULT.E_Facility.eTcDBSrv_Internal, error: true, InternalError));
             }
             set
             {

@@ -137,6 +137,14 @@ namespace TF6420DBSrv.Configuration
         }
 
         /// <summary>
+        /// Whether the Storage Engine with this name is configured as supported.
+        /// </summary>
+        public bool IsEnabled(string dbTypeDllName)
+        {
+            return FindConfigByName(dbTypeDllName)?.Supported ?? false;
+        }
+
+        /// <summary>
         /// Add a configuration of a Storage Engine
         /// </summary>
         /// <param name="dllName"></param>
@@ -200,7 +208,7 @@ namespace TF6420DBSrv.Configuration
                     // Cuts off the zero padding that Bytes writes after the name.
                     if (name.IndexOf('\0') >= 0)
                     {
-                        name = name.Substring(0, name.IndexOf("\0"));
+                        name = name.Substring(0, name.IndexOf('\0'));
                     }
                     bool Supported = br.ReadBoolean();
 

@@ -1,6 +1,6 @@
 namespace TF6420DBSrv.Configuration;
 
-using ConfigurationFile;
+using static TF6420DBSrv.Configuration.ConfigurationFile;
 
 /// <summary>
 /// Holds the whole server configuration in keyed lists, and converts database entries between file
@@ -99,7 +99,7 @@ public class TF6420ConfigData{
     /// </summary>
     public void Convert(ConfigurationFileType OldConfigType, ConfigurationFileType NewConfigType)
     {
-        if ((OldConfigType == ConfigurationFileType.Unknown) || (OldConfigType == NewConfigType))
+        if ((OldConfigType == ConfigurationFileType.Unspecified) || (OldConfigType == NewConfigType))
             return;
 
         if (NewConfigType == ConfigurationFileType.FileType1_0)

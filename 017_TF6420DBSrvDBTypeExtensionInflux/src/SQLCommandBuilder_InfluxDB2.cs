@@ -39,18 +39,18 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB2
                 case ParameterType.UInt32: { return new CommandParameterType(typeof(uint).Name, null, 0); }
                 case ParameterType.UInt64: { return new CommandParameterType(typeof(ulong).Name, null, 0); }
                 case ParameterType.DateTime: { return new CommandParameterType(typeof(DateTime).Name, null, 0); }
-                case ParameterType.Tick: { return new CommandParameterType(typeof(DateTime).Name, null, 0); }
-                case ParameterType.Double: { return new CommandParameterType(typeof(double).Name, null, 0); }
-                case ParameterType.Float: { return new CommandParameterType(typeof(float).Name, null, 0); }
-                case ParameterType.Bytes: { return new CommandParameterType(typeof(byte[]).Name, null, length); }
+                case ParameterType.DateTime2: { return new CommandParameterType(typeof(DateTime).Name, null, 0); }
+                case ParameterType.Double64: { return new CommandParameterType(typeof(double).Name, null, 0); }
+                case ParameterType.Single32: { return new CommandParameterType(typeof(float).Name, null, 0); }
+                case ParameterType.VariableByteArray: { return new CommandParameterType(typeof(byte[]).Name, null, length); }
                 case ParameterType.ByteArray: { return new CommandParameterType(typeof(byte[]).Name, null, length); }
                 case ParameterType.String: { return new CommandParameterType(typeof(string).Name, null, length); }
-                case ParameterType.SymbolicString: { return new CommandParameterType(typeof(string).Name, null, length); }
+                case ParameterType.Text: { return new CommandParameterType(typeof(string).Name, null, length); }
                 case ParameterType.Char: { return new CommandParameterType(typeof(char).Name, null, length); }
                 case ParameterType.WString: { return new CommandParameterType("WString", null, length); }
-                case ParameterType.Struct: { return new CommandParameterType("Struct", null, length); }
+                case ParameterType.Structure: { return new CommandParameterType("Struct", null, length); }
                 case ParameterType.Pointer: { return new CommandParameterType("Pointer", null, 0); }
-                case ParameterType.Tag_String: { return new CommandParameterType("Tag_String", null, 0); }
+                case ParameterType.Tag: { return new CommandParameterType("Tag_String", null, 0); }
                 default: { return new CommandParameterType("", null, 0); }
             }
         }
@@ -145,7 +145,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB2
                 command += $"{tab}|> drop (fn: (column) => column =~ /^_(start|stop|measurement)/){lf}";
             }
 
-            ICommand cmd = CreateCommand(command, SQLCommandType.Query);
+            ICommand cmd = CreateCommand(command, SQLCommandType.SELECT);
             if (columns != null)
             {
                 foreach (var column in columns)
@@ -155,6 +155,12 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB2
             }
 
             return cmd;
+        }
+
+        public override ICommand CreateCommand_SELECT(string nameSpace, string table, string[] columns, string condition, string orderBy, string orderType, int maxRowCount)
+        {
+            // Column names without types; the Flux form above treats them as fields.
+            return CreateCommand_SELECT(nameSpace, table, columns?.Select(c => (ICommandParameter)new CommandParameter(c, c, null, null)).ToArray(), condition, orderBy, orderType, maxRowCount);
         }
 
         public override ICommand CreateCommand_SELECT(string nameSpace, string table, string[] columns, List<SQLConditionParameter> condition, string orderBy, string orderType, int maxRowCount)
@@ -303,7 +309,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB2
                 $"bucket:\"{EscapeFluxString(args["bucket"])}\", measurement:\"{EscapeFluxString(args["tablename"])}\",start:0)";
             }
 
-            return CreateCommand(command, SQLCommandType.Query);
+            return CreateCommand(command, SQLCommandType.SELECT);
         }
 
         public override string GetDateTimeString(DateTime dt)

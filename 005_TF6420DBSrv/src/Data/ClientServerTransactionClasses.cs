@@ -8,7 +8,7 @@ namespace TF6420DBSrv.Data
   using TF6420DBSrv.Errors;
   using TwinCAT.PlcOpen;
 
-  using DBFunctions;
+  using static TF6420DBSrv.DBFunctions;
 
     /// <summary>
     /// Complete information for one database record with all values
@@ -107,11 +107,11 @@ namespace TF6420DBSrv.Data
         switch (val.Type)
         {
           //E_RecordValueType imitate ParameterValueInfo.ValueType
-          case DBTypeDefinition.ParameterValueInfo.ValueType.ByteStream: Type = E_RecordValueType.e_ByteStreamValue; break;
-          case DBTypeDefinition.ParameterValueInfo.ValueType.OneByteValue: Type = E_RecordValueType.e_OneByteValue; break;
-          case DBTypeDefinition.ParameterValueInfo.ValueType.StandardDatatype: Type = E_RecordValueType.e_StandardDatatype; break;
-          case DBTypeDefinition.ParameterValueInfo.ValueType.StringValue: Type = E_RecordValueType.e_StringValue; break;
-          case DBTypeDefinition.ParameterValueInfo.ValueType.StructValue: Type = E_RecordValueType.e_StructValue; break;
+          case DBTypeDefinition.ParameterValueInfo.ValueType.e_ByteStreamValue: Type = E_RecordValueType.e_ByteStreamValue; break;
+          case DBTypeDefinition.ParameterValueInfo.ValueType.e_OneByteValue: Type = E_RecordValueType.e_OneByteValue; break;
+          case DBTypeDefinition.ParameterValueInfo.ValueType.e_StandardDatatype: Type = E_RecordValueType.e_StandardDatatype; break;
+          case DBTypeDefinition.ParameterValueInfo.ValueType.e_StringValue: Type = E_RecordValueType.e_StringValue; break;
+          case DBTypeDefinition.ParameterValueInfo.ValueType.e_StructValue: Type = E_RecordValueType.e_StructValue; break;
           // Any value type not listed maps to a standard datatype rather than throwing.
           default: Type = E_RecordValueType.e_StandardDatatype; break;
         }

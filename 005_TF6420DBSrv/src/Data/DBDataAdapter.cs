@@ -46,12 +46,12 @@ namespace TF6420DBSrv.Data
             }
             if (dataInfo.DataInfoType == E_DataInfoType.MongoBson)
             {
-                throw new TcDBSrvException(new Errors.HRESULT(Errors.HRESULT.E_Facility.FACILITY_ITF, true, 20));
+                throw new TcDBSrvException(new Errors.HRESULT(Errors.HRESULT.E_Facility.eTcDbSrv_NoSqlDB, true, 20));
             }
             return Task.Run(() =>
             {
                 byte[] returnArr = new byte[readLength];
-                if( dataInfo.DataInfoType == E_DataInfoType.RowData &&
+                if( dataInfo.DataInfoType == E_DataInfoType.Relational &&
                     startIndex < dataInfo.Data.Count)
                 {
                     List<ST_RecordInfo> records = dataInfo.GetRecordInfoList(startIndex, recordCount, maxStringLength, maxByteArrayLength, dBNULLAllowed);
@@ -261,11 +261,11 @@ namespace TF6420DBSrv.Data
         public void ReadValues(uint dataHandle, uint startIndex, uint recordCount, int MaxStringLength, int MaxByteArrayLength, bool DBNullAllowed, ref byte[] Output)
         {
             if (!this.DataValues.ContainsKey(dataHandle)) return;
-            if (this.DataValues[dataHandle].DataInfoType != E_DataInfoType.RowData)
+            if (this.DataValues[dataHandle].DataInfoType != E_DataInfoType.Relational)
             {
                 if (this.DataValues[dataHandle].DataInfoType == E_DataInfoType.MongoBson)
                 {
-                    throw new TcDBSrvException(new HRESULT(HRESULT.E_Facility.FACILITY_ITF, true, 20));
+                    throw new TcDBSrvException(new HRESULT(HRESULT.E_Facility.eTcDbSrv_NoSqlDB, true, 20));
                 }
             }
             else
@@ -370,7 +370,7 @@ namespace TF6420DBSrv.Data
                     if (this.DataValues[dataHandle].DataInfoType == E_DataInfoType.MongoBson)
                     {
                         List<string> rawValueList = null;
-                        IBsonAnalyzer analyzer = this._dbTypeAssemblies.Find(d => d.DBType.DBTypeID == (byte)E_DBTypeID.MongoDB).CreateClassInstance<IBsonAnalyzer>("DBBsonAnalyzer");
+                        IBsonAnalyzer analyzer = this._dbTypeAssemblies.Find(d => d.DBType.DBTypeID == (byte)Configuration.BaseObjects.E_DatabaseType.MongoDb).CreateClassInstance<IBsonAnalyzer>("DBBsonAnalyzer");
                         analyzer.JsonWriterSettings = jsonWriterSettings;
                         analyzer.MaxByteArrayLength = maxByteArrayLength;
                         analyzer.MaxStringLength = maxStringLength;
@@ -731,7 +731,7 @@ namespace TF6420DBSrv.Data
             {
                 DataSchema schema;
                 List<string> unanalyzedValues = new List<string>();
-                IBsonAnalyzer analyzer = this._dbTypeAssemblies.Find(d => d.DBType.DBTypeID == (byte)E_DBTypeID.MongoDB).CreateClassInstance<IBsonAnalyzer>("DBBsonAnalyzer");
+                IBsonAnalyzer analyzer = this._dbTypeAssemblies.Find(d => d.DBType.DBTypeID == (byte)Configuration.BaseObjects.E_DatabaseType.MongoDb).CreateClassInstance<IBsonAnalyzer>("DBBsonAnalyzer");
                 analyzer.JsonWriterSettings = this._configurationFile.ApplicationSettings.JsonWriterSettings;
                 analyzer.MaxByteArrayLength = this.MaxByteArrayLength;
                 analyzer.MaxStringLength = this.MaxStringLength;
@@ -750,7 +750,7 @@ namespace TF6420DBSrv.Data
                     this.IssueList.Add(DataHandle, new IssueTracker());
                     if (resultSchema.Count < recordCount)
                     {
-                        this.IssueList[DataHandle].Add(new TF6420DBSrv.Data.Issue("Information", ValidationResult.IvalidResult, $"SchemaLength({resultSchema.Count}) < RecordCount ({recordCount}) - some documents may remain."));
+                        this.IssueList[DataHandle].Add(new TF6420DBSrv.Data.Issue("Information", ValidationResult.Error, $"SchemaLength({resultSchema.Count}) < RecordCount ({recordCount}) - some documents may remain."));
                     }
                     this.IssueList[DataHandle].AddSchemaIssues(string.Empty, objectSchema);
                 }
@@ -770,7 +770,7 @@ namespace TF6420DBSrv.Data
                 if (!this.DataValues.TryGetValue(dataHandle, out dataInfos))
                     return;
             }
-            if (dataInfos.DataInfoType != E_DataInfoType.RowData)
+            if (dataInfos.DataInfoType != E_DataInfoType.Relational)
             {
                 DBDataInfo dataInfo = null;
                 if (schemainfo != null)
@@ -863,7 +863,7 @@ namespace TF6420DBSrv.Data
 
             if (!this.RemainingRawDataValues.ContainsKey(handle))
             {
-                throw new TcDBSrvException(new HRESULT(HRESULT.E_Facility.FACILITY_ITF, false, 51));
+                throw new TcDBSrvException(new HRESULT(HRESULT.E_Facility.eTcDbSrv_NoSqlDB, false, 51));
             }
             using (MemoryStream ms = new MemoryStream(DocumentsSize * this.RemainingRawDataValues[handle].Count))
             {
@@ -885,7 +885,7 @@ namespace TF6420DBSrv.Data
             int size = 4;
             if (!this.AnalyzedDataSchema.ContainsKey(handle))
             {
-                throw new TcDBSrvException(new HRESULT(HRESULT.E_Facility.FACILITY_ADS, true, 13));
+                throw new TcDBSrvException(new HRESULT(HRESULT.E_Facility.eTcDBSrv_ADSDev, true, 13));
             }
 
             foreach (DataSchemaItem item in this.AnalyzedDataSchema[handle])

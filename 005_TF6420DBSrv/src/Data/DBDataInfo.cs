@@ -9,7 +9,7 @@ namespace TF6420DBSrv.Data
 
   using TF6420DBSrv.Errors;
   using TwinCAT.PlcOpen;
-  using DBFunctions;
+  using static TF6420DBSrv.DBFunctions;
   using DBTypeDefinition;
 
   /// <summary>
@@ -669,7 +669,7 @@ namespace TF6420DBSrv.Data
             {
               // When DBNull is not allowed, the whole conversion fails with a server error instead
               // of writing zeros.
-              TcDBSrvException ex = new TcDBSrvException(new HRESULT(HRESULT.E_Facility.TCDBSRV, true, 1));
+              TcDBSrvException ex = new TcDBSrvException(new HRESULT(HRESULT.E_Facility.eTcDBSrv_Internal, true, 1));
               throw ex;
             }
           default:

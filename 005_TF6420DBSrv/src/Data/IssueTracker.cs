@@ -85,7 +85,7 @@ namespace TF6420DBSrv.Data
       currentPath += schema.ColumnName;
 
       // Unknown and Valid states are not reported; every other state adds one issue.
-      if (schema.ValidationState != ValidationResult.Unknown&& schema.ValidationState != ValidationResult.Valid)
+      if (schema.ValidationState != ValidationResult.NotValidated&& schema.ValidationState != ValidationResult.Valid)
       {
         Issue issue = new Issue();
         issue.Path = currentPath;

@@ -3,7 +3,7 @@ using System.Data;
 using Errors = TF6420DBSrv.Errors;
 using CFG = TF6420DBSrv.Configuration.BaseObjects;
 using TCINT = TF6420DBSrv.DBTypeDefinition;
-using DBFUNC = TF6420DBSrv.DatabaseTypes.DBFunctions;
+using DBFUNC = TF6420DBSrv.DBFunctions;
 using TF6420DBSrv.Data;
 
 namespace TF6420DBSrv.DatabaseTypes
@@ -18,9 +18,9 @@ namespace TF6420DBSrv.DatabaseTypes
 
         private readonly CFG.IDatabase _DB;
         /// <summary>
-        /// Cached result of GetValueType; stays Undefined until a table schema has been read.
+        /// Cached result of GetValueType; stays NONE until a table schema has been read.
         /// </summary>
-        private CFG.E_ValueType _valueType = CFG.E_ValueType.Undefined;
+        private CFG.E_ValueType _valueType = CFG.E_ValueType.NONE;
 
         public DBConnector(CFG.IDatabase db, TCINT.IDBType dbType, TCINT.ITcDBSrvConnector tcDBSrvConnector)
         {
@@ -50,14 +50,14 @@ namespace TF6420DBSrv.DatabaseTypes
         /// nothing for types without that interface.
         /// </summary>
         private TCINT.IDBConnector _DBConnector
-        { get => _DBType.InterfaceType.HasFlag(TCINT.DBType_Interface.DBConnectorSQL) == true ? this._TcDBSrvConnector as TCINT.IDBConnector : null; }
+        { get => _DBType.InterfaceType.HasFlag(TCINT.DBType_Interface.IDBConnector) == true ? this._TcDBSrvConnector as TCINT.IDBConnector : null; }
 
         /// <summary>
         /// Same pattern for the NoSQL interface: the NoSQL methods do nothing when the type lacks
         /// that flag.
         /// </summary>
         private TCINT.IDBConnectorNoSQL _DBConnectorNoSQL
-        { get => _DBType.InterfaceType.HasFlag(TCINT.DBType_Interface.DBConnectorNoSQL) == true ? this._TcDBSrvConnector as TCINT.IDBConnectorNoSQL : null; }
+        { get => _DBType.InterfaceType.HasFlag(TCINT.DBType_Interface.IDBConnectorNoSQL) == true ? this._TcDBSrvConnector as TCINT.IDBConnectorNoSQL : null; }
 
         #endregion
 
@@ -104,7 +104,7 @@ namespace TF6420DBSrv.DatabaseTypes
         {
             // Reads the builder through _DBConnector, so it needs a database type with the SQL
             // interface.
-            return this._DBConnector.ConnectionStringBuilder.Build(withDatabase: true);
+            return this._DBConnector.ConnectionStringBuilder.Build(true);
         }
 
         /// <summary>
@@ -438,7 +438,7 @@ namespace TF6420DBSrv.DatabaseTypes
                     this.OnSQLStatusNotification(statusNotification, 0, false, true, true);
 
 
-                    throw new Errors.TcDBSrvException(Errors.TcDBSrvException.E_ErrorType.HRESULT_AdsWin32Error,
+                    throw new Errors.TcDBSrvException(Errors.TcDBSrvException.E_ErrorType.ADSError,
                                                           Errors.ErrorConverter.DBError_TO_HRESULT(this._DB.DBType, this.errStrc),
                                                           this.errStrc,
                                                           ex.Message,
@@ -598,22 +598,21 @@ namespace TF6420DBSrv.DatabaseTypes
             try
             {
 
-                // Modes not matched below stay InsertValue. The configuration's InsertValue maps
-                // to the connector's Append, not to its InsertValue.
-                TCINT.WriteMode eWriteMode = TCINT.WriteMode.InsertValue;
+                // Modes not matched below stay Append.
+                TCINT.WriteMode eWriteMode = TCINT.WriteMode.Append;
 
                 switch (writeMode)
                 {
-                    case CFG.E_WriteMode.InsertOrUpdate:
-                        eWriteMode = TCINT.WriteMode.InsertOrUpdate;
+                    case CFG.E_WriteMode.UPDATE:
+                        eWriteMode = TCINT.WriteMode.Update;
                         break;
-                    case CFG.E_WriteMode.InsertOrUpdateCountRingBuffer:
-                        eWriteMode = TCINT.WriteMode.RingBufferCount;
+                    case CFG.E_WriteMode.RINGBUFFER_COUNT:
+                        eWriteMode = TCINT.WriteMode.CountBasedRingbuffer;
                         break;
-                    case CFG.E_WriteMode.InsertOrUpdateTimedRingBuffer:
-                        eWriteMode = TCINT.WriteMode.RingBufferTime;
+                    case CFG.E_WriteMode.RINGBUFFER_TIME:
+                        eWriteMode = TCINT.WriteMode.TimeBasedRingbuffer;
                         break;
-                    case CFG.E_WriteMode.InsertValue:
+                    case CFG.E_WriteMode.APPEND:
                         eWriteMode = TCINT.WriteMode.Append;
                         break;
                 }
@@ -683,9 +682,9 @@ namespace TF6420DBSrv.DatabaseTypes
                     dataSchema = ConvertSchema(schema);
                 }
 
-                // Struct writes always use InsertValue; the update and ring buffer modes are never
+                // Struct writes always use Append; the update and ring buffer modes are never
                 // applied here.
-                this._TcDBSrvConnector.FB_PLCDBWrite(tableName, TCINT.WriteMode.InsertValue, columnList, valueList, dataSchema);
+                this._TcDBSrvConnector.FB_PLCDBWrite(tableName, TCINT.WriteMode.Append, columnList, valueList, dataSchema);
 
             }
             catch (TCINT.DBTypeException ex)
@@ -750,7 +749,7 @@ namespace TF6420DBSrv.DatabaseTypes
                 // Restricts the read to rows whose Name equals dbSymbolName.
                 System.Collections.Generic.List<TCINT.SQLConditionParameter> conditionList = new System.Collections.Generic.List<TCINT.SQLConditionParameter>()
                 {
-                    new TCINT.SQLConditionParameter("Name", 9, dbSymbolName, TCINT.SQLConditionParameter.ConditionOperator.Equal)
+                    new TCINT.SQLConditionParameter("Name", 9, dbSymbolName, TCINT.SQLConditionParameter.ConditionOperator.EQ)
                 };
 
                 _TcDBSrvConnector.FB_PLCDBRead(tableName,
@@ -864,7 +863,7 @@ namespace TF6420DBSrv.DatabaseTypes
                     switch (item.ParameterType)
                     {
                         case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.Boolean:
-                            currentPara = new TCINT.PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, TCINT.PLCDBCmdParameterItem.PLCDBCmdParameterType.Bool);
+                            currentPara = new TCINT.PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, TCINT.PLCDBCmdParameterItem.PLCDBCmdParameterType.Boolean);
                             break;
                         case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.Byte:
                             currentPara = new TCINT.PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, TCINT.PLCDBCmdParameterItem.PLCDBCmdParameterType.Byte);
@@ -1023,31 +1022,29 @@ namespace TF6420DBSrv.DatabaseTypes
 
                 foreach (DBFUNC.ST_ColumnInfo item in columnList)
                 {
-                    // Column types not listed below, such as UniqueIdentifier or SmallMoney, add
+                    // Column types not listed below, such as Image or Struct, add
                     // no parameter, so those columns are left out of the created table.
                     switch (item.eColumnType)
                     {
                         case CFG.E_ColumnType.BigInt:
                         case CFG.E_ColumnType.Bit:
                         case CFG.E_ColumnType.DateTime:
-                        case CFG.E_ColumnType.Decimal:
                         case CFG.E_ColumnType.Float:
-                        case CFG.E_ColumnType.Int:
+                        case CFG.E_ColumnType.Integer:
                         case CFG.E_ColumnType.Money:
                         case CFG.E_ColumnType.NChar:
                         case CFG.E_ColumnType.NText:
                         case CFG.E_ColumnType.Real:
-                        case CFG.E_ColumnType.SmallDateTime:
                         case CFG.E_ColumnType.TinyInt:
                         case CFG.E_ColumnType.SmallInt:
                             // Fixed-size types pass Value unchanged; the cast requires Value to
                             // hold a string or null.
                             parameterList.Add(new TCINT.SQLCommandParameter(item.Name, (int)item.eColumnType, ((System.Object)(string)item.Value) ));
                             break;
-                        case CFG.E_ColumnType.Char:
-                        case CFG.E_ColumnType.VarChar:
+                        case CFG.E_ColumnType.Char_WStr:
+                        case CFG.E_ColumnType.VarChar_WStr:
                         case CFG.E_ColumnType.NVarChar:
-                        case CFG.E_ColumnType.Text:
+                        case CFG.E_ColumnType.Text_WStr:
                             //add size if defined
                             if (item.Length > 0)
                             {
@@ -1115,27 +1112,27 @@ namespace TF6420DBSrv.DatabaseTypes
                 {
                     // ringBuffPara is converted using the unit; 3 with hours gives a three-hour
                     // window.
-                    case CFG.E_WriteMode.InsertOrUpdateTimedRingBuffer:
+                    case CFG.E_WriteMode.RINGBUFFER_TIME:
 
                         TimeSpan ringBuff_TimeSpan;
 
                         switch (ringBuffUnit)
                         {
-                            case CFG.RingBuffParaUnit.days:
+                            case CFG.RingBuffParaUnit.Days:
                                 // The uint is cast to int unchecked, so values above int.MaxValue
                                 // turn negative.
                                 ringBuff_TimeSpan = new TimeSpan((int)ringBuffPara, 0, 0, 0);
 
                                 break;
-                            case CFG.RingBuffParaUnit.hours:
+                            case CFG.RingBuffParaUnit.Hours:
                                 ringBuff_TimeSpan = new TimeSpan(0, (int)ringBuffPara, 0, 0);
 
                                 break;
-                            case CFG.RingBuffParaUnit.minutes:
+                            case CFG.RingBuffParaUnit.Minutes:
                                 ringBuff_TimeSpan = new TimeSpan(0, 0, (int)ringBuffPara, 0);
 
                                 break;
-                            case CFG.RingBuffParaUnit.seconds:
+                            case CFG.RingBuffParaUnit.Seconds:
                             // Seconds and any unknown unit both count ringBuffPara as seconds.
                             default:
                                 ringBuff_TimeSpan = new TimeSpan(0, 0, 0, (int)ringBuffPara);
@@ -1146,7 +1143,7 @@ namespace TF6420DBSrv.DatabaseTypes
                         this._TcDBSrvConnector.RingBuffer_Time(tableName, ringBuff_TimeSpan);
 
                         break;
-                    case CFG.E_WriteMode.InsertOrUpdateCountRingBuffer:
+                    case CFG.E_WriteMode.RINGBUFFER_COUNT:
 
                         this._TcDBSrvConnector.RingBuffer_Count(tableName, ringBuffPara);
 
@@ -1169,16 +1166,16 @@ namespace TF6420DBSrv.DatabaseTypes
         {
             // The cache is per instance, not per table. After the first successful read, a
             // different tableName returns the same result unless forceNew is set.
-            if (_valueType == CFG.E_ValueType.Undefined || forceNew == true)
+            if (_valueType == CFG.E_ValueType.NONE || forceNew == true)
             {
                 try
                 {
-                    System.Collections.Generic.List<DBFUNC.ST_SchemaValue> dataSchema = this.GetTableSchema(tableName, TCINT.GetTableSchemaMode.GetSchemaTablePrimarySearch);
+                    System.Collections.Generic.List<DBFUNC.ST_SchemaValue> dataSchema = this.GetTableSchema(tableName, TCINT.GetTableSchemaMode.Standard);
 
                     if (dataSchema == null)
                     {
                         // Without a schema the cached value is returned unchanged, which is
-                        // Undefined on a first call.
+                        // NONE on a first call.
                         return _valueType;
                     }
 
@@ -1192,12 +1189,12 @@ namespace TF6420DBSrv.DatabaseTypes
                             // other type means single values.
                             if (item.sType == "Byte[]")
                             {
-                                this._valueType = CFG.E_ValueType.PLC_Struct;
+                                this._valueType = CFG.E_ValueType.ByteStream;
                                
                             }
                             else
                             {
-                                this._valueType = CFG.E_ValueType.PLC_Value;
+                                this._valueType = CFG.E_ValueType.Alphanumeric;
                                 
                             }
 
@@ -1316,7 +1313,7 @@ namespace TF6420DBSrv.DatabaseTypes
                 // The database entry is removed before building, so the connection string does not
                 // name the database that is about to be created.
                 this._DBConnector.ConnectionStringBuilder.RemoveEntry("Connection_Database") ;
-                string sDBConnection = this._DBConnector.ConnectionStringBuilder.Build(withDatabase: true);
+                string sDBConnection = this._DBConnector.ConnectionStringBuilder.Build(true);
 
                 this._TcDBSrvConnector.FB_PLCDBCreate_Database(sDBConnection, this._DB.DatabaseName);
             }
@@ -1453,14 +1450,11 @@ namespace TF6420DBSrv.DatabaseTypes
                         case CFG.E_ColumnType.Bit:
                             item.TcDBSrvColumnType = TCINT.ColumnType.Bit;
                             break;
-                        case CFG.E_ColumnType.Char:
-                            item.TcDBSrvColumnType = TCINT.ColumnType.Char;
+                        case CFG.E_ColumnType.Char_WStr:
+                            item.TcDBSrvColumnType = TCINT.ColumnType.Char_WStr;
                             break;
-                        case CFG.E_ColumnType.Int:
-                            item.TcDBSrvColumnType = TCINT.ColumnType.Int;
-                            break;
-                        case CFG.E_ColumnType.Decimal:
-                            item.TcDBSrvColumnType = TCINT.ColumnType.Decimal;
+                        case CFG.E_ColumnType.Integer:
+                            item.TcDBSrvColumnType = TCINT.ColumnType.Integer;
                             break;
                         case CFG.E_ColumnType.Float:
                             item.TcDBSrvColumnType = TCINT.ColumnType.Float;
@@ -1475,31 +1469,22 @@ namespace TF6420DBSrv.DatabaseTypes
                             item.TcDBSrvColumnType = TCINT.ColumnType.NText;
                             break;
                         case CFG.E_ColumnType.NVarChar:
-                            item.TcDBSrvColumnType = TCINT.ColumnType.NVarchar;
+                            item.TcDBSrvColumnType = TCINT.ColumnType.NVarChar;
                             break;
                         case CFG.E_ColumnType.Real:
                             item.TcDBSrvColumnType = TCINT.ColumnType.Real;
                             break;
-                        case CFG.E_ColumnType.UniqueIdentifier:
-                            item.TcDBSrvColumnType = TCINT.ColumnType.Uniqueidentifier;
+                        case CFG.E_ColumnType.Text_WStr:
+                            item.TcDBSrvColumnType = TCINT.ColumnType.Text_WStr;
                             break;
-                        case CFG.E_ColumnType.Text:
-                            item.TcDBSrvColumnType = TCINT.ColumnType.Text;
-                            break;
-                        case CFG.E_ColumnType.VarChar:
-                            item.TcDBSrvColumnType = TCINT.ColumnType.VarChar;
+                        case CFG.E_ColumnType.VarChar_WStr:
+                            item.TcDBSrvColumnType = TCINT.ColumnType.VarChar_WStr;
                             break;
                         case CFG.E_ColumnType.DateTime:
-                            item.TcDBSrvColumnType = TCINT.ColumnType.Datetime;
-                            break;
-                        case CFG.E_ColumnType.SmallDateTime:
-                            item.TcDBSrvColumnType = TCINT.ColumnType.SmallDateTime;
+                            item.TcDBSrvColumnType = TCINT.ColumnType.DateTime;
                             break;
                         case CFG.E_ColumnType.TinyInt:
                             item.TcDBSrvColumnType = TCINT.ColumnType.TinyInt;
-                            break;
-                        case CFG.E_ColumnType.SmallMoney:
-                            item.TcDBSrvColumnType = TCINT.ColumnType.SmallMoney;
                             break;
                         case CFG.E_ColumnType.SmallInt:
                             item.TcDBSrvColumnType = TCINT.ColumnType.SmallInt;
@@ -1511,9 +1496,9 @@ namespace TF6420DBSrv.DatabaseTypes
                             item.TcDBSrvColumnType = TCINT.ColumnType.Binary;
                             break;
                         default:
-                            // Configuration types without a counterpart fall back to DriverType,
+                            // Configuration types without a counterpart fall back to Undefined,
                             // while DriverType itself stays null.
-                            item.TcDBSrvColumnType = TCINT.ColumnType.DriverType;
+                            item.TcDBSrvColumnType = TCINT.ColumnType.Undefined;
                             break;
                     }
 
@@ -1521,7 +1506,7 @@ namespace TF6420DBSrv.DatabaseTypes
                 }
                 else
                 {
-                    item.TcDBSrvColumnType = TCINT.ColumnType.DriverType;
+                    item.TcDBSrvColumnType = TCINT.ColumnType.Undefined;
 
                     item.DriverType = shadowItem.eDBColumnType;
                 }
@@ -1559,7 +1544,7 @@ namespace TF6420DBSrv.DatabaseTypes
 
         /// <summary>
         /// Copies the error code and SQL state into errStrc, then picks an HRESULT family by error
-        /// source and throws. DB_Error and any unlisted source fall through without throwing, so
+        /// source and throws. Any unlisted source falls through without throwing, so
         /// the calling method leaves its catch block and returns normally with its out values as
         /// they stood.
         /// </summary>
@@ -1570,29 +1555,28 @@ namespace TF6420DBSrv.DatabaseTypes
 
             switch (ex.ErrorSource)
             {
-                case TCINT.DBTypeException.ExceptionSource.EXT_ErrorCode:
+                case TCINT.DBTypeException.ExceptionSource.Internal:
                     // Only the low 16 bits of ErrorCode go into the HRESULT, so an error code of
-                    // 0x12345 is reported as 0x2345 under FACILITY_APP.
-                    throw new Errors.TcDBSrvException(Errors.TcDBSrvException.E_ErrorType.HRESULT_TcDBSrvErrors,
-                                                          new Errors.HRESULT(Errors.HRESULT.E_Facility.FACILITY_APP, true, (ushort)ex.ErrorCode),
+                    // 0x12345 is reported as 0x2345 under eTcDBSrv_Internal.
+                    throw new Errors.TcDBSrvException(Errors.TcDBSrvException.E_ErrorType.InternalError,
+                                                          new Errors.HRESULT(Errors.HRESULT.E_Facility.eTcDBSrv_Internal, true, (ushort)ex.ErrorCode),
                                                           this.errStrc,
                                                           ex.Message,
                                                           ex.StackTrace);
-                case TCINT.DBTypeException.ExceptionSource.ADO_DB_Error:
+                case TCINT.DBTypeException.ExceptionSource.DB:
                     // ADO errors are translated per database type from the code and SQL state in
                     // errStrc, so errStrc must be filled before this point.
-                    throw new Errors.TcDBSrvException(Errors.TcDBSrvException.E_ErrorType.HRESULT_AdsWin32Error,
+                    throw new Errors.TcDBSrvException(Errors.TcDBSrvException.E_ErrorType.ADSError,
                                                           Errors.ErrorConverter.DBError_TO_HRESULT(this._DB.DBType, this.errStrc),
                                                           this.errStrc,
                                                           ex.Message,
                                                           ex.StackTrace);
-                case TCINT.DBTypeException.ExceptionSource.Extension_ErrorCode:
-                    throw new Errors.TcDBSrvException(Errors.TcDBSrvException.E_ErrorType.HRESULT_DBCmdErrors,
-                                                          new Errors.HRESULT(Errors.HRESULT.E_Facility.FACILITY_ITF, true, (ushort)ex.ErrorCode),
+                case TCINT.DBTypeException.ExceptionSource.NoSQLDB:
+                    throw new Errors.TcDBSrvException(Errors.TcDBSrvException.E_ErrorType.NoSqlDBError,
+                                                          new Errors.HRESULT(Errors.HRESULT.E_Facility.eTcDbSrv_NoSqlDB, true, (ushort)ex.ErrorCode),
                                                           this.errStrc,
                                                           ex.Message,
                                                           ex.StackTrace);
-                case TCINT.DBTypeException.ExceptionSource.DB_Error:
                 default:
                     break;
             }

@@ -46,13 +46,13 @@ public class DBTypeAssembly
     public ITcDBSrvConnector? CreateTcDBSrvConnector()
     {
         // Without a configured connector class name the lookup is skipped and null is returned.
-        if (this.DBType.ClassNames.Contains(ClassType.CONNECTOR))
+        if (this.DBType.ClassNames.Contains(ClassType.Connector))
         {
             foreach (var item in DLLTypes)
             {
                 // A type must both implement the interface and match the configured class name by
                 // its simple name, without namespace; the first match wins.
-                if (typeof(ITcDBSrvConnector).IsAssignableFrom(item) && item.Name == this.DBType.ClassNames.GetClassName(ClassType.CONNECTOR))
+                if (typeof(ITcDBSrvConnector).IsAssignableFrom(item) && item.Name == this.DBType.ClassNames.GetClassName(ClassType.Connector))
                 {
                     // Use Activator.CreateInstance to create an instance of the specified type
                     return (ITcDBSrvConnector)Activator.CreateInstance(item);
@@ -68,11 +68,11 @@ public class DBTypeAssembly
     /// </summary>
     public IConnectionStringBuilder? CreateConnectionStringBuilder()
     {
-        if (this.DBType.ClassNames.Contains(ClassType.CONNECTIONSTRINGBUILDER))
+        if (this.DBType.ClassNames.Contains(ClassType.ConnectionStringBuilder))
         {
             foreach (var item in DLLTypes )
             {
-                if (typeof(IConnectionStringBuilder).IsAssignableFrom(item) && item.Name == this.DBType.ClassNames.GetClassName(ClassType.CONNECTIONSTRINGBUILDER))
+                if (typeof(IConnectionStringBuilder).IsAssignableFrom(item) && item.Name == this.DBType.ClassNames.GetClassName(ClassType.ConnectionStringBuilder))
                 {
                     // Use Activator.CreateInstance to create an instance of the specified type
                     return (IConnectionStringBuilder)Activator.CreateInstance(item);
@@ -87,11 +87,11 @@ public class DBTypeAssembly
     /// </summary>
     public ICommandBuilder? CreateCommandBuilder()
     {
-        if (this.DBType.ClassNames.Contains(ClassType.COMMANDBUILDER))
+        if (this.DBType.ClassNames.Contains(ClassType.CommandBuilder))
         {
             foreach (var item in DLLTypes)
             {
-                if (typeof(ICommandBuilder).IsAssignableFrom(item) && item.Name == this.DBType.ClassNames.GetClassName(ClassType.COMMANDBUILDER))
+                if (typeof(ICommandBuilder).IsAssignableFrom(item) && item.Name == this.DBType.ClassNames.GetClassName(ClassType.CommandBuilder))
                 {
                     // Use Activator.CreateInstance to create an instance of the specified type
                     return (ICommandBuilder)Activator.CreateInstance(item);
@@ -106,11 +106,11 @@ public class DBTypeAssembly
     /// </summary>
     public ITcDBSrvConnectorAsync? CreateAsyncTcDBSrvConnector()
     {
-        if (this.DBType.ClassNames.Contains(ClassType.ASYNCCONNECTOR))
+        if (this.DBType.ClassNames.Contains(ClassType.ConnectorAsync))
         {
             foreach (var item in DLLTypes)
             {
-                if (typeof(ITcDBSrvConnectorAsync).IsAssignableFrom(item) && item.Name == this.DBType.ClassNames.GetClassName(ClassType.ASYNCCONNECTOR))
+                if (typeof(ITcDBSrvConnectorAsync).IsAssignableFrom(item) && item.Name == this.DBType.ClassNames.GetClassName(ClassType.ConnectorAsync))
                 {
                     // Use Activator.CreateInstance to create an instance of the specified type
                     return (ITcDBSrvConnectorAsync)Activator.CreateInstance(item);

@@ -17,7 +17,7 @@ namespace TF6420DBSrv.Errors {
         public static HRESULT InternalError_TO_HRESULT(UInt16 errCode) {
             // Internal codes keep their value unchanged. Only the facility marks them as internal,
             // so the same number can mean different things in different facilities.
-            return new HRESULT(HRESULT.E_Facility.E_Facility_Internal, true, errCode);
+            return new HRESULT(HRESULT.E_Facility.eTcDBSrv_Internal, true, errCode);
         }
         /// <summary>
         /// errCode is narrowed with an unchecked cast to 16 bits. Values above 65535 or below zero
@@ -26,7 +26,7 @@ namespace TF6420DBSrv.Errors {
         public static HRESULT ADSError_TO_HRESULT(int errCode) {
             // The cast does not throw, because the project default is unchecked arithmetic. Only
             // the low 16 bits survive.
-            return new HRESULT(HRESULT.E_Facility.E_Facility_ADS, true, (UInt16)errCode);
+            return new HRESULT(HRESULT.E_Facility.eTcDBSrv_ADSDev, true, (UInt16)errCode);
         }
 
         /// <summary>
@@ -38,26 +38,19 @@ namespace TF6420DBSrv.Errors {
         /// </summary>
         public static HRESULT DBError_TO_HRESULT(E_DatabaseType eDBType, ErrorStrc errStrc) {
             switch (eDBType) {
-                case E_DatabaseType.MSCompact35:
+                case E_DatabaseType.MS_Compact_Server:
                     // Compact is looked up by its native number, not by SQLState.
-                    return new HRESULT(HRESULT.E_Facility.E_Facility_DB, true, MSCompact_TO_DBErrCode(errStrc.ErrCode));
-                case E_DatabaseType.MSSQLExpress:
-                case E_DatabaseType.MSSQL2005:
-                case E_DatabaseType.MSSQL2008:
-                case E_DatabaseType.MSSQL2012:
-                case E_DatabaseType.MSSQL2014:
-                case E_DatabaseType.MSSQL2016:
-                case E_DatabaseType.MSSQL2017:
-                case E_DatabaseType.HanaODBC:
-                case E_DatabaseType.PostgreSQL_9x:
-                case E_DatabaseType.PostgreSQL_10x:
-                case E_DatabaseType.PostgreSQL_11x:
-                case E_DatabaseType.PostgreSQL_12x:
+                    return new HRESULT(HRESULT.E_Facility.eTcDBSrv_DB, true, MSCompact_TO_DBErrCode(errStrc.ErrCode));
+                case E_DatabaseType.MS_Server:
+                case E_DatabaseType.AzureSQL:
+                case E_DatabaseType.Database_Odbc:
+                case E_DatabaseType.ODBC_PostgreSQL:
+                case E_DatabaseType.NpgSql_Postgres:
                     // These engines rely only on SQLState. ErrCode is ignored here, so an
                     // unrecognised state becomes 255 with no second chance.
-                    return new HRESULT(HRESULT.E_Facility.E_Facility_DB, true, SQLSTATE_TO_DBErrCode(errStrc.SQLState));
+                    return new HRESULT(HRESULT.E_Facility.eTcDBSrv_DB, true, SQLSTATE_TO_DBErrCode(errStrc.SQLState));
                 // Access first tries the SQLSTATE and falls back to the native number.
-                case E_DatabaseType.Access:
+                case E_DatabaseType.MS_Access:
                     UInt16 errorCode = SQLSTATE_TO_DBErrCode(errStrc.SQLState);
                     // 255 is the "no match" result of SQLSTATE_TO_DBErrCode, returned when neither
                     // the exact table nor the class prefix table matches. Only then does Access
@@ -70,23 +63,23 @@ namespace TF6420DBSrv.Errors {
                         // with code 255, not 67.
                         errorCode = SQLNumber_TO_DBErrorCode(errStrc.ErrCode);
                     }
-                    return new HRESULT(HRESULT.E_Facility.E_Facility_DB, true, errorCode);
+                    return new HRESULT(HRESULT.E_Facility.eTcDBSrv_DB, true, errorCode);
 
                 case E_DatabaseType.ASCII:
-                    return new HRESULT(HRESULT.E_Facility.E_Facility_DB, true, ASCIIError_TO_DBErrCode(errStrc.ErrCode));
+                    return new HRESULT(HRESULT.E_Facility.eTcDBSrv_DB, true, ASCIIError_TO_DBErrCode(errStrc.ErrCode));
                 case E_DatabaseType.XML:
-                    return new HRESULT(HRESULT.E_Facility.E_Facility_DB, true, XMLError_TO_DBErrCode(errStrc.ErrCode));
-                case E_DatabaseType.Oracle9i:
-                case E_DatabaseType.Oracle11gR2_x64:
+                    return new HRESULT(HRESULT.E_Facility.eTcDBSrv_DB, true, XMLError_TO_DBErrCode(errStrc.ErrCode));
+                case E_DatabaseType.OCI_Oracle:
+                case E_DatabaseType.ODP_Oracle:
                     // Oracle numbers are translated by OracleErros, a separate table.
-                    return new HRESULT(HRESULT.E_Facility.E_Facility_DB, true, OracleErros.Oracle_TO_DBErrCode(errStrc.ErrCode));
-                case E_DatabaseType.MySQL_5x:
-                    return new HRESULT(HRESULT.E_Facility.E_Facility_DB, true, MySQL_Number_TO_DBErrCode(errStrc.ErrCode));
+                    return new HRESULT(HRESULT.E_Facility.eTcDBSrv_DB, true, OracleErros.Oracle_TO_DBErrCode(errStrc.ErrCode));
+                case E_DatabaseType.NET_MySQL:
+                    return new HRESULT(HRESULT.E_Facility.eTcDBSrv_DB, true, MySQL_Number_TO_DBErrCode(errStrc.ErrCode));
                 case E_DatabaseType.SQLite:
-                    return new HRESULT(HRESULT.E_Facility.E_Facility_DB, true, SQLiteErrCode_TO_DBErrCode(errStrc.ErrCode));
+                    return new HRESULT(HRESULT.E_Facility.eTcDBSrv_DB, true, SQLiteErrCode_TO_DBErrCode(errStrc.ErrCode));
             }
             //Unerkannter Fehler
-            return new HRESULT(HRESULT.E_Facility.E_Facility_DB, true, (UInt16)67);
+            return new HRESULT(HRESULT.E_Facility.eTcDBSrv_DB, true, (UInt16)67);
         }
 
         /// <summary>

@@ -162,7 +162,7 @@ namespace TF6420DBSrv.ADSCommunication.Core
             this.Status = E_Status.Running;
             // ErrorType and ErrorMsg are kept only in memory and are not written into the byte
             // buffer.
-            this.ErrorType = Errors.TcDBSrvException.E_ErrorType.Error;
+            this.ErrorType = Errors.TcDBSrvException.E_ErrorType.noError;
             this.ErrorMsg = string.Empty;
 
             this.ThreadKey = 0;
@@ -176,7 +176,7 @@ namespace TF6420DBSrv.ADSCommunication.Core
         {
             this.ErrorID = Errors.HRESULT.S_OK;
             this.Status = E_Status.Running;
-            this.ErrorType = Errors.TcDBSrvException.E_ErrorType.Error;
+            this.ErrorType = Errors.TcDBSrvException.E_ErrorType.noError;
             this.ErrorMsg = string.Empty;
 
             this.ThreadKey = 0;
@@ -301,7 +301,7 @@ namespace TF6420DBSrv.ADSCommunication.Core
             else
             {
                 this.ErrorID = Errors.HRESULT.E_UnknownInternalError;
-                this.ErrorType = Errors.TcDBSrvException.E_ErrorType.Internal;
+                this.ErrorType = Errors.TcDBSrvException.E_ErrorType.InternalError;
             }
 
             this.Status = E_Status.Error;

@@ -37,7 +37,7 @@ namespace TF6420DBSrv.Configuration.BaseObjects
         private string _ASCIISeparator = null;
         private E_ValueType _DBValueType;
         private E_DatabaseType _DBType = E_DatabaseType.None;
-        private E_OdbcSubType _odbcSubType = E_OdbcSubType.None;
+        private E_OdbcSubType _odbcSubType = E_OdbcSubType.Unknown;
         private bool _Temporary;
         private BindingList<ConnStringParameter> _ParameterList = null;
         private uint _FailOverDBID;
@@ -806,9 +806,9 @@ namespace TF6420DBSrv.Configuration.BaseObjects
             db.Sequence = settings.GetSetting<string>("Connection_Sequence");
             db.FireBird_ClientDLLPath = settings.GetSetting<string>("Connection_FBClientDLL");
             db.SystemDB = settings.GetSetting<string>("Connection_SystemDB");
-            // Only the exact text "Double" gives Real. A missing setting or any other text gives
-            // Integer.
-            db.DBValueType = (settings.GetSetting<string>("Connection_ASCIIDBValueType") == "Double")? E_ValueType.Real : E_ValueType.Integer;
+            // Only the exact text "Double" gives Alphanumeric. A missing setting or any other text
+            // gives ByteStream.
+            db.DBValueType = (settings.GetSetting<string>("Connection_ASCIIDBValueType") == "Double")? E_ValueType.Alphanumeric : E_ValueType.ByteStream;
             // This is an exact, case-sensitive match, so a missing setting or "true" in lower case
             // leaves the flag false.
             db.OLDASCIIFormat = settings.GetSetting<string>("Connection_ASCIIFormat") == "True";
@@ -996,9 +996,9 @@ namespace TF6420DBSrv.Configuration.BaseObjects
                 DBConfig.SystemDB = entry.Value;
 
             entry = connStringBuilder.FindEntry("Connection_ASCIIDBValueType");
-            // Only the exact text "Double" gives Real; any other visible value gives Integer.
+            // Only the exact text "Double" gives Alphanumeric; any other visible value gives ByteStream.
             if (entry != null && entry.Visible)
-                DBConfig.DBValueType = (entry.Value == "Double") ? E_ValueType.Real : E_ValueType.Integer;
+                DBConfig.DBValueType = (entry.Value == "Double") ? E_ValueType.Alphanumeric : E_ValueType.ByteStream;
 
             entry = connStringBuilder.FindEntry("Connection_ASCIIFormat");
             if (entry != null && entry.Visible)
@@ -1018,10 +1018,10 @@ namespace TF6420DBSrv.Configuration.BaseObjects
                 DBConfig.Authentication = (entry.Value == "True") ? true : false;
 
             entry = connStringBuilder.FindEntry("Authentication_UserID");
-            // A UserID entry of type NoneStandard is not taken as the user ID. In that case, and
+            // A UserID entry of type Additional is not taken as the user ID. In that case, and
             // when the entry is missing or hidden, UserID becomes empty rather than keeping its
             // old value.
-            if (entry != null && entry.Visible && entry.Type != ConnStringEntryType.NoneStandard)
+            if (entry != null && entry.Visible && entry.Type != ConnStringEntryType.Additional)
                 DBConfig.UserID = entry.Value;
             else
                 DBConfig.UserID = string.Empty;
@@ -1103,11 +1103,11 @@ namespace TF6420DBSrv.Configuration.BaseObjects
 
             // The additional parameters are appended after the ODBC driver parameter added above.
             // Hidden entries are skipped, and Password-typed entries keep the password type.
-            foreach (IConnectionStringEntry connStringEntry in connStringBuilder.FindEntrys(new ConnStringEntryType[] { ConnStringEntryType.NoneStandard, ConnStringEntryType.Password }))
+            foreach (IConnectionStringEntry connStringEntry in connStringBuilder.FindEntrys(new ConnStringEntryType[] { ConnStringEntryType.Additional, ConnStringEntryType.Password }))
             {
                 if (connStringEntry.Visible)
                 {
-                    if (connStringEntry.Type == ConnStringEntryType.NoneStandard)
+                    if (connStringEntry.Type == ConnStringEntryType.Additional)
                         DBConfig.ParameterList.Add(new ConnStringParameter(connStringEntry.Name, connStringEntry.Value, ConnStringParameter.ConnStringParameterType.standard));
                     else
                         DBConfig.ParameterList.Add(new ConnStringParameter(connStringEntry.Name, connStringEntry.Value, ConnStringParameter.ConnStringParameterType.password));

@@ -4,6 +4,7 @@ using System.Xml.Serialization;
 using System.ComponentModel;
 using System.Collections.ObjectModel;
 using TwinCAT.Ads;
+using TF6420DBSrv.Errors;
 
 namespace TF6420DBSrv.Configuration.BaseObjects
 {
@@ -310,7 +311,7 @@ namespace TF6420DBSrv.Configuration.BaseObjects
             // no PropertyChanged.
             if (activeLog)
             {
-                _LogMode = (int)LoggingMode.Always;
+                _LogMode = (int)ErrorLogger.E_LogMode.DebugLog;
                 // A null or empty path falls back to the fixed default directory.
                 if (string.IsNullOrEmpty(logPath))
                 {
@@ -325,7 +326,7 @@ namespace TF6420DBSrv.Configuration.BaseObjects
             else
             {
                 // When disabled, LogPath stays "" and LogMaxLength stays 0.
-                _LogMode = (int)LoggingMode.Disabled;
+                _LogMode = (int)ErrorLogger.E_LogMode.NoLog;
             }
         }
         #endregion constructors
@@ -357,7 +358,7 @@ namespace TF6420DBSrv.Configuration.BaseObjects
             }
             else
             {
-                settings.LogMode = (int)LoggingMode.Always;
+                settings.LogMode = (int)ErrorLogger.E_LogMode.DebugLog;
                 settings.LogMaxLength = 10;
                 settings.LogPath = "C:\\ProgramData\\Privalix\\TF6420 TwinCAT 3 Database Server";
             }
