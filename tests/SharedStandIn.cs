@@ -1,56 +1,23 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using TwinCAT.Ams;
 
 namespace TF6420DBSrv.Tests
 {
     /// <summary>
-    /// Starts the runtime stand-in (bin/AdsRuntime.dll) once per test run on a free loopback port
-    /// and points the ADS library at it.
+    /// One runtime stand-in for the tests outside the "Server" collection, started on first use and
+    /// set as the router end point of the ADS library.
     /// </summary>
     internal static class SharedStandIn
     {
-        private static readonly Lazy<IPEndPoint> endPoint = new Lazy<IPEndPoint>(Start);
-
-        public static IPEndPoint EndPoint => endPoint.Value;
-
-        public static void Ensure() => _ = endPoint.Value;
-
-        public static int FreePort()
+        private static readonly Lazy<StandInRuntime> runtime = new Lazy<StandInRuntime>(() =>
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
+            StandInRuntime started = StandInRuntime.Start(0, "--route=PLC1=5.1.2.3.1.1");
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => started.Dispose();
+            return started;
+        });
 
-        private static IPEndPoint Start()
+        public static void Ensure()
         {
-            var ep = new IPEndPoint(IPAddress.Loopback, FreePort());
-            var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "AdsRuntime.dll")}\" --listen={ep} --route=PLC1=5.1.2.3.1.1")
-            {
-                RedirectStandardOutput = true,
-                UseShellExecute = false,
-            });
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { process.Kill(); } catch { } };
-            process.StandardOutput.ReadLine();
-            for (int i = 0; i < 100; i++)
-            {
-                try
-                {
-                    using var probe = new TcpClient();
-                    probe.Connect(ep);
-                    break;
-                }
-                catch (SocketException)
-                {
-                    Thread.Sleep(100);
-                }
-            }
-            AmsConfiguration.RouterEndPoint = ep;
-            return ep;
+            AmsConfiguration.RouterEndPoint = runtime.Value.EndPoint;
         }
     }
 }

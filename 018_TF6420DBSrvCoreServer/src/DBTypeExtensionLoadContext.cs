@@ -11,7 +11,7 @@ namespace TF6420DBSrv.Core.Server
     public class DBTypeExtensionLoadContext : AssemblyLoadContext
     {
         private AssemblyDependencyResolver resolver;
-        public DBTypeExtensionLoadContext(string DBTypeExtensionPath)
+        public DBTypeExtensionLoadContext(string DBTypeExtensionPath, bool isCollectible = false) : base(isCollectible)
         {
             resolver = new AssemblyDependencyResolver(DBTypeExtensionPath);
         }

@@ -1,3 +1,17 @@
+using Microsoft.Extensions.Logging;
+using System.Runtime.InteropServices;
+using TF6420DBSrv.ADSCommunication.Core;
+using TF6420DBSrv.Configuration.BaseObjects;
+using TF6420DBSrv.Core;
+using TF6420DBSrv.Data;
+using TF6420DBSrv.DatabaseTypes;
+using TF6420DBSrv.DBTypeDefinition;
+using TF6420DBSrv.Errors;
+using TwinCAT.Ads;
+using TwinCAT.Ads.Server;
+using TwinCAT.TypeSystem;
+using static TF6420DBSrv.DBFunctions;
+
 namespace TF6420DBSrv.Core.Server;
 
 public partial class TcDbServer : AdsServer, IDisposable
@@ -47,7 +61,7 @@ public partial class TcDbServer : AdsServer, IDisposable
             }
             else
             {
-                throw new TcDBSrvException(ErrorConverter.InternalError_TO_HRESULT((ushort)ErrorConverter.ErrorCode.ERR_UNSUPPORTED_DB_TYPE));
+                throw new TcDBSrvException(ErrorConverter.InternalError_TO_HRESULT((ushort)ErrorConstants.ERR_UNSUPPORTED_DB_TYPE));
             }
 
             // Provide return value
@@ -57,11 +71,11 @@ public partial class TcDbServer : AdsServer, IDisposable
                 adsReqResponse.SetReturnData(dataStream.ByteStream);
 
                 // Now select the status for the Callback Function
-                adsReqResponse.Status = AdsStatusReqResponse.E_Status.E_STATUS_OK;
+                adsReqResponse.Status = AdsStatusReqResponse.E_Status.Done_WithData;
             }
             else
             {
-                adsReqResponse.Status = AdsStatusReqResponse.E_Status.E_STATUS_DATANOTAVAILABLE;
+                adsReqResponse.Status = AdsStatusReqResponse.E_Status.Done;
             }
         }
         catch (Exception ex)
@@ -121,10 +135,10 @@ public partial class TcDbServer : AdsServer, IDisposable
             }
             else
             {
-                throw new TcDBSrvException(ErrorConverter.InternalError_TO_HRESULT((ushort)ErrorConverter.ErrorCode.ERR_UNSUPPORTED_DB_TYPE));
+                throw new TcDBSrvException(ErrorConverter.InternalError_TO_HRESULT((ushort)ErrorConstants.ERR_UNSUPPORTED_DB_TYPE));
             }
 
-            adsReqResponse.Status = AdsStatusReqResponse.E_Status.E_STATUS_DATANOTAVAILABLE;
+            adsReqResponse.Status = AdsStatusReqResponse.E_Status.Done;
         }
         catch (Exception ex)
         {
@@ -184,7 +198,7 @@ public partial class TcDbServer : AdsServer, IDisposable
                     break;
             }
 
-            adsReqResponse.Status = AdsStatusReqResponse.E_Status.E_STATUS_DATANOTAVAILABLE;
+            adsReqResponse.Status = AdsStatusReqResponse.E_Status.Done;
         }
         catch (Exception ex)
         {
@@ -216,7 +230,7 @@ public partial class TcDbServer : AdsServer, IDisposable
             }
             else
             {
-                throw new TcDBSrvException(ErrorConverter.InternalError_TO_HRESULT((ushort)ErrorConverter.ErrorCode.ERR_UNSUPPORTED_DB_TYPE));
+                throw new TcDBSrvException(ErrorConverter.InternalError_TO_HRESULT((ushort)ErrorConstants.ERR_UNSUPPORTED_DB_TYPE));
             }
 
             BitConverter.GetBytes(AsyncDbConnectorHandle).CopyTo(returnData, 0);
@@ -259,7 +273,7 @@ public partial class TcDbServer : AdsServer, IDisposable
                 _consoleLogger.LogDebug("Connection could not be removed from connection list.");
             }
 
-            adsReqResponse.Status = AdsStatusReqResponse.E_Status.E_STATUS_DATANOTAVAILABLE;
+            adsReqResponse.Status = AdsStatusReqResponse.E_Status.Done;
         }
         catch (Exception ex)
         {
@@ -295,20 +309,20 @@ public partial class TcDbServer : AdsServer, IDisposable
                 asyncDbConnector.DBTypeExtensionStatus += AsyncDbConnector_DBTypeExtensionStatus;
                 var values = await asyncDbConnector.SQLAsync(selectCmd, isReadList, cts.Token).ConfigureAwait(false);
 
-                if ((values.DBData != null) && (values.retRows > 0))
+                if ((values.dataInfo != null) && (values.rowCount > 0))
                 {
-                    T_HSQLData dataStream = DataAdapter.AddValues(values.DBData);
+                    T_HSQLData dataStream = DataAdapter.AddValues(values.dataInfo);
                     adsReqResponse.SetReturnData(dataStream.ByteStream);
 
                     // Now select the status for the Callback Function
-                    adsReqResponse.Status = AdsStatusReqResponse.E_Status.E_STATUS_OK;
+                    adsReqResponse.Status = AdsStatusReqResponse.E_Status.Done_WithData;
                 }
                 else
                 {
-                    adsReqResponse.Status = AdsStatusReqResponse.E_Status.E_STATUS_DATANOTAVAILABLE;
+                    adsReqResponse.Status = AdsStatusReqResponse.E_Status.Done;
                 }
             }
-            else { throw new TcDBSrvException(ErrorConverter.InternalError_TO_HRESULT((ushort)ErrorConverter.ErrorCode.ERR_UNSUPPORTED_DB_TYPE)); }
+            else { throw new TcDBSrvException(ErrorConverter.InternalError_TO_HRESULT((ushort)ErrorConstants.ERR_UNSUPPORTED_DB_TYPE)); }
         }
         catch (Exception ex)
         {
@@ -389,24 +403,24 @@ public partial class TcDbServer : AdsServer, IDisposable
         {
             case 268_440_323:
                 return await SqlStoredProceduresAsync(cbInfo,
-                                                      procedureType: 1,
-                                                      bForceRecompile: true,
+                                                      byteAlign: 1,
+                                                      withData: true,
                                                       cancellationToken: cancellationToken)
                                                     .ConfigureAwait(false);
 
             // Stored procedure with parameter type check done by PLC
             case 268_440_320:
                 return await SqlStoredProceduresAsync(cbInfo,
-                                                      procedureType : 8,
-                                                      bForceRecompile : true ,
+                                                      byteAlign : 8,
+                                                      withData : true ,
                                                       cancellationToken : cancellationToken)
                                                     .ConfigureAwait(false);
 
             // Stored procedure with Datakey
             case 268_440_336:
                 return await SqlStoredProceduresAsync(cbInfo,
-                                                      procedureType: 8,
-                                                      bForceRecompile: false ,
+                                                      byteAlign: 8,
+                                                      withData: false ,
                                                       cancellationToken : cancellationToken)
                                                     .ConfigureAwait(false);
             default:

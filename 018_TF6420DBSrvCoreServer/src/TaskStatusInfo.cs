@@ -20,7 +20,7 @@ namespace TF6420DBSrv.Core.Server
         private E_Status _Status = E_Status.Wait;
         public TaskStatusInfo() 
         {
-            ErrorType = TF6420DBSrv.Errors.TcDBSrvException.E_ErrorType.Communication;
+            ErrorType = TF6420DBSrv.Errors.TcDBSrvException.E_ErrorType.noError;
             ErrorID = TF6420DBSrv.Errors.HRESULT.S_OK; 
             ErrorMsg = String.Empty; 
         }

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using TF6420DBSrv.ADSCommunication.Core;
-using TF6420DBSrv.ADSCommunication.TF6420_SQL;
+using static TF6420DBSrv.ADSCommunication.TF6420_SQL;
 using TF6420DBSrv.Configuration;
 using TF6420DBSrv.Configuration.BaseObjects;
 using TF6420DBSrv.Data;
@@ -92,18 +92,18 @@ namespace TF6420DBSrv.Core.Server
 
                 switch (cmdBuilder.BuilderType)
                 {
-                    case CommandType.SQLCommand:
+                    case CommandType.SQL:
                     {
                         ISQLCommandBuilder SQLcmdBuilder = cmdBuilder as ISQLCommandBuilder;
                         switch (cmdType)
                         {
-                            case E_SQLCmdType.Read:
+                            case E_SQLCmdType.SELECT:
                                 cmd = SQLcmdBuilder.CreateCommand_SELECT(schemaName, tableName,
                                     columns.ToArray(),
                                     fromTableName);
                                 break;
 
-                            case E_SQLCmdType.Write:
+                            case E_SQLCmdType.INSERT:
                                 var paraList = CreateCmdParameterList(SQLcmdBuilder, columnCount, columns,
                                     columnTypes, wherestatementNames);
 
@@ -111,11 +111,11 @@ namespace TF6420DBSrv.Core.Server
 
                                 break;
 
-                            case E_SQLCmdType.Delete:
+                            case E_SQLCmdType.DELETE_ROWS:
                                 cmd = SQLcmdBuilder.CreateCommand_DELETE(schemaName, tableName, fromTableName);
                                 break;
 
-                            case E_SQLCmdType.Drop_Table:
+                            case E_SQLCmdType.DELETE_TABLE:
                                 cmd = SQLcmdBuilder.CreateCommand_DROP_Table(schemaName, tableName);
                                 break;
                         }
@@ -123,8 +123,8 @@ namespace TF6420DBSrv.Core.Server
                         break;
                     }
                     // Builders that do not produce SQL leave the command null, which is answered
-                    // with Cancel.
-                    case CommandType.NoSQLCommand:
+                    // with Done and no data.
+                    case CommandType.Json:
                         break;
                 }
 
@@ -136,7 +136,7 @@ namespace TF6420DBSrv.Core.Server
                     // (8 bytes in the ADS encoding) is declared as 9.
                     var stringlength = s_adsEncoding.GetByteCount(cmd.CommandString) + 1;
 
-                    dtschema.Add(new DataSchemaItem("cmd", "String", stringlength));
+                    dtschema.Add(new DataSchemaItem("cmd", "String", stringlength, 0, false, null, ColumnType.NVarChar));
 
                     var info = new DBDataInfo(dtschema);
                     info.Data.Add(new object[] {cmd.CommandString});
@@ -148,11 +148,11 @@ namespace TF6420DBSrv.Core.Server
                     // would overwrite it.
                     BitConverter.GetBytes(dtschema[0].Length).CopyTo(retdata, 8);
                     ret.SetReturnData(retdata);
-                    ret.Status = AdsStatusReqResponse.E_Status.ReadyToUpload;
+                    ret.Status = AdsStatusReqResponse.E_Status.Done_WithData;
                 }
                 else
                 {
-                    ret.Status = AdsStatusReqResponse.E_Status.Cancel;
+                    ret.Status = AdsStatusReqResponse.E_Status.Done;
                 }
             }
             catch (Exception e)
@@ -284,23 +284,23 @@ namespace TF6420DBSrv.Core.Server
                         type = cmdBuilder.CreateCmdParameterType(ParameterType.Byte);
                         break;
                     case "LREAL":
-                        type = cmdBuilder.CreateCmdParameterType(ParameterType.Double);
+                        type = cmdBuilder.CreateCmdParameterType(ParameterType.Double64);
                         break;
                     case "REAL":
-                        type = cmdBuilder.CreateCmdParameterType(ParameterType.Single);
+                        type = cmdBuilder.CreateCmdParameterType(ParameterType.Single32);
                         break;
                     case "DateTime":
-                        type = cmdBuilder.CreateCmdParameterType(ParameterType.Date);
+                        type = cmdBuilder.CreateCmdParameterType(ParameterType.DateTime);
                         break;
                     case "STRING":
                         if (columnValues.Count > i)
                         {
-                            type = cmdBuilder.CreateCmdParameterType(ParameterType.AnsiString,
+                            type = cmdBuilder.CreateCmdParameterType(ParameterType.String,
                                 (columnValues[i]).Length);
                         }
                         else
                         {
-                            type = cmdBuilder.CreateCmdParameterType(ParameterType.AnsiString);
+                            type = cmdBuilder.CreateCmdParameterType(ParameterType.String);
                         }
 
                         break;
@@ -367,7 +367,7 @@ namespace TF6420DBSrv.Core.Server
                 }
 
 
-                // The object type decides whether a database follows; the connection case reads
+                // The object type decides whether a database follows; the ADS device case reads
                 // nothing more.
                 E_DBSrvObjType DBType = (E_DBSrvObjType) Enum.ToObject(typeof(E_DBSrvObjType),
                     reader.ReadInt16());
@@ -396,7 +396,7 @@ namespace TF6420DBSrv.Core.Server
                         string ClientDLL = string.Empty;
                         string asciiSep = string.Empty;
 
-                        E_AuthenticationMechanism authMechanism = E_AuthenticationMechanism.NoAuthentication;
+                        E_AuthenticationMechanism authMechanism = E_AuthenticationMechanism.None;
                         string sslCA = string.Empty;
                         bool encrypt = false;
                         bool trustCert = false;
@@ -405,9 +405,9 @@ namespace TF6420DBSrv.Core.Server
                         string connectionStringType = string.Empty;
                         string token = string.Empty;
 
-                        E_ValueType ValueType = E_ValueType.BINARY;
+                        E_ValueType ValueType = E_ValueType.ByteStream;
 
-                        E_DriverType driverType = E_DriverType.InternalDriver;
+                        E_DriverType driverType = E_DriverType.Unknown;
 
                         bool legacyascii = false;
 
@@ -416,12 +416,12 @@ namespace TF6420DBSrv.Core.Server
 
                         switch (databaseType)
                         {
-                            case E_DatabaseType.Access:
+                            case E_DatabaseType.MS_Compact_Server:
                                 srvname = reader.ReadString(256);
                                 pwd = reader.ReadString(256);
                                 authentication = reader.ReadBoolean();
                                 break;
-                            case E_DatabaseType.MSSQL:
+                            case E_DatabaseType.MS_Server:
                                 srvname = reader.ReadString(256);
                                 provider = reader.ReadString(256);
                                 database = reader.ReadString(256);
@@ -448,14 +448,14 @@ namespace TF6420DBSrv.Core.Server
                                     // An authentication mechanism other than none turns
                                     // authentication on even when the flag sent earlier was false;
                                     // it never turns it off.
-                                    authentication |= (authMechanism != E_AuthenticationMechanism.NoAuthentication);
+                                    authentication |= (authMechanism != E_AuthenticationMechanism.None);
                                 }
 
                                 // Encrypt and trust-certificate flags follow only for
                                 // username/password; any other mechanism stores a non-empty
                                 // integrated-security value as a connection-string parameter
                                 // instead.
-                                if (authMechanism == E_AuthenticationMechanism.Username_Password)
+                                if (authMechanism == E_AuthenticationMechanism.UserNamePassword)
                                 {
                                     encrypt = reader.ReadBoolean();
                                     trustCert = reader.ReadBoolean();
@@ -466,7 +466,8 @@ namespace TF6420DBSrv.Core.Server
                                         integratedSecurity));
                                 }
                                 break;
-                            case E_DatabaseType.MSEXCEL:
+                            case E_DatabaseType.NET_MySQL:
+                            case E_DatabaseType.NpgSql_Postgres:
                                 srvname = reader.ReadString(256);
                                 database = reader.ReadString(256);
                                 port = reader.ReadUInt32();
@@ -474,7 +475,7 @@ namespace TF6420DBSrv.Core.Server
                                 pwd = reader.ReadString(256);
                                 authentication = reader.ReadBoolean();
                                 break;
-                            case E_DatabaseType.ORACLE:
+                            case E_DatabaseType.OCI_Oracle:
                                 srvname = reader.ReadString(256);
                                 database = reader.ReadString(256);
                                 port = reader.ReadUInt32();
@@ -485,17 +486,17 @@ namespace TF6420DBSrv.Core.Server
                                 authMechanism =
                                     (E_AuthenticationMechanism) Enum.ToObject(typeof(E_AuthenticationMechanism),
                                         reader.ReadInt16());
-                                authentication = (authMechanism != E_AuthenticationMechanism.NoAuthentication);
+                                authentication = (authMechanism != E_AuthenticationMechanism.None);
                                 break;
-                            case E_DatabaseType.MySQL:
+                            case E_DatabaseType.XML:
                                 srvname = reader.ReadString(256);
                                 schema = reader.ReadString(256);
                                 database = reader.ReadString(256);
                                 break;
-                            case E_DatabaseType.FireBird:
+                            case E_DatabaseType.ASCII:
                                 srvname = reader.ReadString(256);
 
-                                // FireBird fields after the server name are optional, so each
+                                // ASCII fields after the server name are optional, so each
                                 // block is read only when enough bytes remain; a short request
                                 // keeps the defaults.
                                 if ((reader.Length - reader.Position) >= 256)
@@ -513,12 +514,12 @@ namespace TF6420DBSrv.Core.Server
                                 }
 
                                 break;
-                            case E_DatabaseType.OLEDB:
+                            case E_DatabaseType.SQLite:
                                 srvname = reader.ReadString(256);
                                 pwd = reader.ReadString(256);
                                 authentication = reader.ReadBoolean();
                                 break;
-                            case E_DatabaseType.Odbc:
+                            case E_DatabaseType.Database_Odbc:
                                 odbcSubType = (E_OdbcSubType) Enum.ToObject(typeof(E_OdbcSubType),
                                     reader.ReadInt16());
 
@@ -538,7 +539,7 @@ namespace TF6420DBSrv.Core.Server
                                     if (p.ParameterName.ToUpper(CultureInfo.InvariantCulture) == "PWD" ||
                                         p.ParameterName.ToUpper(CultureInfo.InvariantCulture) == "PASSWORD")
                                     {
-                                        p.ParameterType = ConnStringParameter.ConnStringParameterType.Password;
+                                        p.ParameterType = ConnStringParameter.ConnStringParameterType.password;
                                     }
 
                                     // IDs are 1-based and follow the order of arrival: the third
@@ -548,13 +549,12 @@ namespace TF6420DBSrv.Core.Server
                                 }
 
                                 break;
-                            case E_DatabaseType.PostgreSQL:
-                            case E_DatabaseType.Lite:
+                            case E_DatabaseType.MS_Access:
+                            case E_DatabaseType.MS_Excel:
                                 srvname = reader.ReadString(256);
                                 provider = reader.ReadString(256);
                                 break;
-                            case E_DatabaseType.TwinCAT_ADS:
-                            case E_DatabaseType.Snowflake:
+                            case E_DatabaseType.ODP_Oracle:
                                 port = reader.ReadUInt32();
                                 srvname = reader.ReadString(256);
                                 database = reader.ReadString(256);
@@ -566,16 +566,16 @@ namespace TF6420DBSrv.Core.Server
                                 if (authentication)
                                 {
                                     var parameter = new ConnStringParameter(1, "User Id", usrid,
-                                        ConnStringParameter.ConnStringParameterType.Text);
+                                        ConnStringParameter.ConnStringParameterType.standard);
                                     connStrParameters.Add(parameter);
 
                                     parameter = new ConnStringParameter(2, "Password", pwd,
-                                        ConnStringParameter.ConnStringParameterType.Password);
+                                        ConnStringParameter.ConnStringParameterType.password);
                                     connStrParameters.Add(parameter);
                                 }
 
                                 break;
-                            case E_DatabaseType.MSODBC:
+                            case E_DatabaseType.MongoDb:
                                 srvname = reader.ReadString(256);
                                 database = reader.ReadString(256);
                                 usrid = reader.ReadString(256);
@@ -586,7 +586,7 @@ namespace TF6420DBSrv.Core.Server
                                 authMechanism =
                                     (E_AuthenticationMechanism) Enum.ToObject(typeof(E_AuthenticationMechanism),
                                         reader.ReadInt16());
-                                authentication = (authMechanism != E_AuthenticationMechanism.NoAuthentication);
+                                authentication = (authMechanism != E_AuthenticationMechanism.None);
                                 // When the request ends after the authentication mechanism, the
                                 // standard connection-string format is assumed.
                                 if (reader.Position != reader.Length)
@@ -599,7 +599,7 @@ namespace TF6420DBSrv.Core.Server
                                 }
 
                                 break;
-                            case E_DatabaseType.SAP_ADO:
+                            case E_DatabaseType.InfluxDb:
                                 srvname = reader.ReadString(256);
                                 database = reader.ReadString(256);
                                 port = reader.ReadUInt32();
@@ -610,10 +610,10 @@ namespace TF6420DBSrv.Core.Server
                                 authMechanism =
                                     (E_AuthenticationMechanism) Enum.ToObject(typeof(E_AuthenticationMechanism),
                                         reader.ReadInt16());
-                                authentication = (authMechanism != E_AuthenticationMechanism.NoAuthentication);
+                                authentication = (authMechanism != E_AuthenticationMechanism.None);
                                 break;
 
-                            case E_DatabaseType.InfluxDB:
+                            case E_DatabaseType.InfluxDb2:
                                 srvname = reader.ReadString(256);
                                 schema = reader.ReadString(256);
                                 database = reader.ReadString(256);
@@ -623,7 +623,7 @@ namespace TF6420DBSrv.Core.Server
                                 authMechanism =
                                     (E_AuthenticationMechanism) Enum.ToObject(typeof(E_AuthenticationMechanism),
                                         reader.ReadInt16());
-                                authentication = (authMechanism != E_AuthenticationMechanism.NoAuthentication);
+                                authentication = (authMechanism != E_AuthenticationMechanism.None);
                                 break;
                         }
 
@@ -711,11 +711,11 @@ namespace TF6420DBSrv.Core.Server
                             ConfigurationData.DatabaseList.Add(newdb.ID, newdb);
 
                         break;
-                    case E_DBSrvObjType.Connection:
+                    case E_DBSrvObjType.ADSDevice:
                         break;
                 }
 
-                // The assigned ID is returned in the first four bytes; for a connection object it
+                // The assigned ID is returned in the first four bytes; for an ADS device object it
                 // stays 1.
                 BitConverter.GetBytes(id).CopyTo(retdata, 0);
                 ret.SetReturnData(retdata);

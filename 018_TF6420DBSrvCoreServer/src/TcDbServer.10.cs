@@ -68,48 +68,7 @@ namespace TF6420DBSrv.Core.Server
 
         private void StatisticNotificationTimer(object? state)
         {
-            _ = this.StatisticNotificationTimerAsync(state);
-        }
-
-        private async Task StatisticNotificationTimerAsync(object? state)
-        {
-            ST_ADSInfo statNotify = null;
-            foreach (var notif in this.ADSDeviceNotificationList.Values)
-            {
-                if (notif != ST_ADSInfo.Null && notif.Stat > 0)
-                {
-                    statNotify = notif;
-                    break;
-                }
-            }
-
-            if (statNotify != null && statNotify != ST_ADSInfo.Null)
-            {
-                var samples = new List<NotificationDataSample>();
-                var statisticHandle = (uint)statNotify.uParameterTable[(uint)E_DevParameterList.DB_STATISTIC].Value;
-                byte[] returnData;
-                NotifyATT att;
-
-                #region Notification Values
-
-                returnData = this._statistic == null ? new byte[24] : this._statistic.GetByteObject();
-
-                // TC2 HybridString was set
-                if (statNotify.uType == (uint)E_ADSType.ADST_STRING)
-                {
-                    att = new NotifyATT(statisticHandle, E_NotifyValueTypes.NVT_BYTE_ARRAY, (uint)returnData.Length, statNotify.CastConfig);
-                }
-                else
-                {
-                    att = new NotifyATT(statisticHandle, E_NotifyValueTypes.NVT_BYTE_ARRAY, (uint)statNotify.Length, statNotify.CastConfig);
-                }
-
-                samples = NotificationHandler.DeviceNotificationSamples(returnData, att);
-
-                #endregion
-
-                _ = await this.SendNotificationAsync(statNotify, samples, CancellationToken.None).ConfigureAwait(false);
-            }
+            _ = this.SendServerInfoNotification(state);
         }
 
         #region Init and create methods
@@ -134,25 +93,25 @@ namespace TF6420DBSrv.Core.Server
         {
             var dbTypeID = (int)db.DBType;
 
-            if (db.DBType == E_DatabaseType.ODBC)
+            if (db.DBType == E_DatabaseType.Database_Odbc)
             {
                 switch (db.OdbcSubType)
                 {
-                    case E_OdbcSubType.Informix:
-                        break;
-                    case E_OdbcSubType.MaxDB:
-                        dbTypeID = 4;
-                        break;
-                    case E_OdbcSubType.MSAccess:
-                        dbTypeID = 6;
-                        break;
-                    case E_OdbcSubType.MSSQL:
-                        dbTypeID = 5;
+                    case E_OdbcSubType.Unknown:
                         break;
                     case E_OdbcSubType.MySQL:
+                        dbTypeID = 4;
+                        break;
+                    case E_OdbcSubType.Oracle:
+                        dbTypeID = 6;
+                        break;
+                    case E_OdbcSubType.Postgre:
+                        dbTypeID = 5;
+                        break;
+                    case E_OdbcSubType.DB2:
                         dbTypeID = 7;
                         break;
-                    case E_OdbcSubType.PostgreSQL:
+                    case E_OdbcSubType.Firebird:
                         dbTypeID = 9;
                         break;
                     default:
@@ -162,7 +121,7 @@ namespace TF6420DBSrv.Core.Server
 
             var typeAssemblyInformation = this._dbTypeAssemblies.Find(d => d.DBType.DBTypeID == dbTypeID);
 
-            if (typeAssemblyInformation != null && typeAssemblyInformation.DBType.InterfaceType.HasFlag(DBType_Interface.Sync))
+            if (typeAssemblyInformation != null && typeAssemblyInformation.DBType.InterfaceType.HasFlag(DBType_Interface.ITcDBSrvConnector))
             {
                 return new DBConnector(db, typeAssemblyInformation.DBType, typeAssemblyInformation.CreateTcDBSrvConnector());
             }
@@ -386,7 +345,7 @@ namespace TF6420DBSrv.Core.Server
                                         returnData = await Task.Run(() =>
                                         {
                                             var returnSchemaValues = new byte[readLength];
-                                            _ = this.Tc2GetTableSchema(bValue, (uint)readLength, ref returnSchemaValues);
+                                            this.Tc2GetTableSchema(bValue, (uint)readLength, ref returnSchemaValues);
                                             return returnSchemaValues;
                                         }, cancel).ConfigureAwait(false);
 
@@ -825,11 +784,11 @@ namespace TF6420DBSrv.Core.Server
                                     this._tc2ErrorReturnCode = OldApi.Tc2ErrorCode.ErrorCodeGenerator(OldApi.Tc2ErrorCode.ErrorTypes.E_ErrorTypes_ADSError, 1);
                                     break;
 
-                                case TcDBSrvException.E_ErrorType.TcDBSrvError:
+                                case TcDBSrvException.E_ErrorType.InternalError:
                                     this._tc2ErrorReturnCode = OldApi.Tc2ErrorCode.ErrorCodeGenerator(OldApi.Tc2ErrorCode.ErrorTypes.E_ErrorTypes_InternalError, 1);
                                     break;
 
-                                case TcDBSrvException.E_ErrorType.DBError:
+                                case TcDBSrvException.E_ErrorType.DataBaseError:
                                     this._tc2ErrorReturnCode = OldApi.Tc2ErrorCode.ErrorCodeGenerator(OldApi.Tc2ErrorCode.ErrorTypes.E_ErrorTypes_InternalError, 1);
                                     break;
                             }

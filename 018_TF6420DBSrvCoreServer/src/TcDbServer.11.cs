@@ -14,7 +14,6 @@ using TF6420DBSrv.Errors;
 using TF6420DBSrv.DatabaseTypes;
 using TF6420DBSrv.ADSCommunication;
 using TF6420DBSrv.Core.Server.Autolog;
-using TF6420DBSrv.Core.Server.Common;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using System.Threading;
@@ -312,7 +311,7 @@ namespace TF6420DBSrv.Core.Server
 
 				try
 				{
-					if (f.ConnectionType == E_ConnectionType.PLC_BC)
+					if (f.ConnectionType == E_ConnectionType.bySymbolName)
 					{
 						var symbolData = ads_tmp.ReadSymbol(str);   //Datenpunkt-Daten vom PLC holen
 						symSizeInByte = (uint)symbolData.Size;      //Größe des Datenpunktes muss über die ADS-Abfrage ermittelt werden (zuverlässiger Wert)
@@ -344,14 +343,14 @@ namespace TF6420DBSrv.Core.Server
 						}
 
 						//Wenn der Schreibmodus bei 'Wert schreiben' noch unbestimmt ist
-						if (writeMode == E_WriteMode.Undef)
+						if (writeMode == E_WriteMode.UPDATE)
 						{
 							//wenn der Datenpunkt schon einmal geschrieben wurde, dann UPDATE
 							DBDataInfo recSet = null!;
 							uint dbSize = 0;
 
-							con.PLCDBRead(con.DB.TableName, table, 0, 0, out recSet, out dbSize);
-							if (dbSize == 0) writeMode = E_WriteMode.Replace;
+							con.PLCDBRead(con.DB.TableName, table, 0, 0, ref recSet, out dbSize);
+							if (dbSize == 0) writeMode = E_WriteMode.APPEND;
 
 							recSet.Clear();
 						}
@@ -367,14 +366,14 @@ namespace TF6420DBSrv.Core.Server
 						uint ringBufVal = 0;
 						switch (writeMode)
 						{
-							case E_WriteMode.Time:
+							case E_WriteMode.RINGBUFFER_TIME:
 								ringBufVal = (uint)plcCycleTime.TotalMilliseconds;
 								break;
-							case E_WriteMode.Specific_Parameter:
+							case E_WriteMode.RINGBUFFER_COUNT:
 								ringBufVal = ringBuf;
 								break;
 						}
-						con.RingBuffer(con.DB.TableName, writeMode, ringBufVal, writeMode == E_WriteMode.Time ? RingBuffParaUnit.none : RingBuffParaUnit.ValueCounts);
+						con.RingBuffer(con.DB.TableName, writeMode, ringBufVal, writeMode == E_WriteMode.RINGBUFFER_TIME ? RingBuffParaUnit.Seconds : RingBuffParaUnit.Rows);
 					}
 				}
 				finally
@@ -428,7 +427,7 @@ namespace TF6420DBSrv.Core.Server
 			object ret = null!;
 			try
 			{
-				if (ValueType == E_ValueType.Numeric)
+				if (ValueType == E_ValueType.Alphanumeric)
 				{
 					switch (symboltype)
 					{
@@ -522,7 +521,7 @@ namespace TF6420DBSrv.Core.Server
 
 				DBDataInfo recSet = null!;
 				uint dbSize = 0;
-				con.PLCDBRead(con.DB.TableName, str, 0, 0, out recSet, out dbSize);
+				con.PLCDBRead(con.DB.TableName, str, 0, 0, ref recSet, out dbSize);
 				if (dbSize > 0)
 				{
 					ST_RecordInfo recordInfo = recSet.GetRecordInfoList(0, 1, this.ConfigurationData.DBSrvSettings.MaxStringLength, this.ConfigurationData.DBSrvSettings.MaxByteArrayLength, this.ConfigurationData.DBSrvSettings.DBNULLAllowed)[0];
@@ -575,7 +574,7 @@ namespace TF6420DBSrv.Core.Server
 			{
 				if (retDatBuf.Value == null)
 				{
-					throw new TcDBSrvException(new HRESULT(HRESULT.E_Facility.DATABASE, true, (ushort)E_Errors.UnknownError));
+					throw new TcDBSrvException(new HRESULT(HRESULT.E_Facility.eTcDBSrv_DB, true, (ushort)E_Errors.UnknownError));
 				}
 			}
 			catch (TcDBSrvException dbEx)
@@ -626,10 +625,10 @@ namespace TF6420DBSrv.Core.Server
 
 				switch (dbType)
 				{
-					case E_DatabaseType.Sqlce:
+					case E_DatabaseType.MS_Compact_Server:
 						db.ServerName = String.Format(@"{0}\{1}.sdf", db.ServerName, db.DatabaseName);
 						break;
-					case E_DatabaseType.MSAccess:
+					case E_DatabaseType.MS_Access:
 						db.ServerName = String.Format(@"{0}\{1}.mdb", db.ServerName, db.DatabaseName);
 						db.Provider = "Microsoft.Jet.OLEDB.4.0";
 						break;
@@ -684,19 +683,19 @@ namespace TF6420DBSrv.Core.Server
 					tmp.Name = tmp.Name.Substring(0, tmp.Name.IndexOf('\0'));
 					i += 60;
 					tmp.Value = s_adsEncoding.GetString(stream, i, 60);
-					tmp.Value = tmp.Value.Substring(0, tmp.Value.IndexOf('\0'));
+					tmp.Value = ((string)tmp.Value).Substring(0, ((string)tmp.Value).IndexOf('\0'));
 					i += 60;
 					tmp.eColumnType = (E_ColumnType)Enum.ToObject(typeof(E_ColumnType), BitConverter.ToInt16(stream, i));
 
-					if (!string.IsNullOrEmpty(tmp.Value))
+					if (!string.IsNullOrEmpty((string)tmp.Value))
 					{
 						switch (tmp.eColumnType)
 						{
-							case E_ColumnType.Char:
-							case E_ColumnType.String:
-							case E_ColumnType.nchar:
-							case E_ColumnType.nvarchar:
-								string pattern = tmp.Value;
+							case E_ColumnType.NChar:
+							case E_ColumnType.NVarChar:
+							case E_ColumnType.Char_WStr:
+							case E_ColumnType.VarChar_WStr:
+								string pattern = (string)tmp.Value;
 								if (pattern.StartsWith("(") && pattern.Contains(")"))
 								{
 									pattern = pattern.Substring(pattern.IndexOf("(") + 1, pattern.IndexOf(")") - pattern.IndexOf("(") - 1);
@@ -787,7 +786,7 @@ namespace TF6420DBSrv.Core.Server
 				}
 
 				DBDataInfo recSet = null;
-				con.SQL(sqlSrtText, true, out recSet, out ret4Buf);
+				con.SQL(sqlSrtText, true, ref recSet, out ret4Buf);
 				if (ret4Buf > 0)
 				{
 					this._DataAdapter.ReadValuesOLD(recSet.GetRecordInfoList(row, 1, this.ConfigurationData.DBSrvSettings.MaxStringLength, this.ConfigurationData.DBSrvSettings.MaxByteArrayLength - 1, this.ConfigurationData.DBSrvSettings.DBNULLAllowed), maxResultSize, ref retValue);
@@ -861,7 +860,7 @@ namespace TF6420DBSrv.Core.Server
 				}
 
 				DBDataInfo recSet = null;
-				con.SQL(sqlSrtText, true, out recSet, out ret4Buf);
+				con.SQL(sqlSrtText, true, ref recSet, out ret4Buf);
 				if (ret4Buf > 0)
 				{
 					this._DataAdapter.ReadValuesOLD(recSet.GetRecordInfoList(row, 1, this.ConfigurationData.DBSrvSettings.MaxStringLength, this.ConfigurationData.DBSrvSettings.MaxByteArrayLength - 1, this.ConfigurationData.DBSrvSettings.DBNULLAllowed), maxResultSize, ref retValue);

@@ -63,7 +63,7 @@ namespace TF6420DBSrv.Core.Server
                 DBDataInfo stSQLValueInfo = null;
 
                 // select sql_line in database
-                db.SQL(sSQL, true, ref stSQLValueInfo, ref nRecGet);
+                db.SQL(sSQL, true, ref stSQLValueInfo, out nRecGet);
 
                 // have we record result!?
                 if (nRecGet > 0)
@@ -156,7 +156,7 @@ namespace TF6420DBSrv.Core.Server
 
                 DBDataInfo stSQLValueInfo = null;
                 uint nRecAffect = 0;
-                db.SQL(sSQL, false, ref stSQLValueInfo, ref nRecAffect);
+                db.SQL(sSQL, false, ref stSQLValueInfo, out nRecAffect);
 
                 if (stSQLValueInfo != null)
                 {
@@ -229,7 +229,7 @@ namespace TF6420DBSrv.Core.Server
 
                     DBDataInfo stSQLValueInfo = null;
                     uint nRecAffect = 0;
-                    db.SQL(sSQL, false, ref stSQLValueInfo, ref nRecAffect);
+                    db.SQL(sSQL, false, ref stSQLValueInfo, out nRecAffect);
 
                     if (stSQLValueInfo != null)
                     {
@@ -320,7 +320,7 @@ namespace TF6420DBSrv.Core.Server
                     dataStartIndex += 2;
                     stPara.eParameterType = (DBFunctions.E_SPParameterType)Enum.ToObject(typeof(DBFunctions.E_SPParameterType), BitConverter.ToInt16(data, dataStartIndex));
                     dataStartIndex += 2;
-                    if (stPara.eParameterType != DBFunctions.E_SPParameterType.DB_Return)
+                    if (stPara.eParameterType != DBFunctions.E_SPParameterType.ReturnValue)
                     {
                         stPara.objParameterValue = GetParaValue(arrPara, (short)stPara.eParameterDataType, stPara.nParameterValueSize);
                     }
@@ -348,11 +348,11 @@ namespace TF6420DBSrv.Core.Server
                 pl_SPParameterList = new SPParameterValueList(sStoredProcedureName, db.DB.ServerName, db.DB.DatabaseName);
 
                 // Call the SP
-                db.SQL_STORED_PROCEDURES(sStoredProcedureName, stSPParameterList, false, ref nRecDummy, ref stSQLValueInfoReturnValueList, ref stSQLValueInfo);
+                db.SQL_STORED_PROCEDURES(sStoredProcedureName, stSPParameterList, false, out nRecDummy, out stSQLValueInfoReturnValueList, ref stSQLValueInfo);
 
                 for (int i = 0; i < stSQLValueInfoReturnValueList.Count; i++)
                 {
-                    if (stSPParameterList[i].eParameterType != DBFunctions.E_SPParameterType.DB_Input)
+                    if (stSPParameterList[i].eParameterType != DBFunctions.E_SPParameterType.Input)
                     {
                         SPParameterValue svValue = new SPParameterValue(stSPParameterList[i].sParameterName, stSQLValueInfoReturnValueList[i].Value);
                         pl_SPParameterList.Add(svValue);
@@ -459,7 +459,7 @@ namespace TF6420DBSrv.Core.Server
                     dataStartIndex += 2;
                     stPara.eParameterType = (DBFunctions.E_SPParameterType)Enum.ToObject(typeof(DBFunctions.E_SPParameterType), BitConverter.ToInt16(data, dataStartIndex));
                     dataStartIndex += 2;
-                    if (stPara.eParameterType != DBFunctions.E_SPParameterType.DB_Return)
+                    if (stPara.eParameterType != DBFunctions.E_SPParameterType.ReturnValue)
                     {
                         stPara.objParameterValue = GetParaValue(arrPara, (short)stPara.eParameterDataType, stPara.nParameterValueSize);
                     }
@@ -485,11 +485,11 @@ namespace TF6420DBSrv.Core.Server
                 // Create the SP record value struct to're writed back to the caller
                 pl_SPParameterList = new SPParameterValueList(sStoredProcedureName, db.DB.ServerName, db.DB.DatabaseName);
                 // Call the SP
-                db.SQL_STORED_PROCEDURES(sStoredProcedureName, stSPParameterList, true, ref nRecGet, ref stSQLValueInfoReturnValueList, ref stSQLValueInfo);
+                db.SQL_STORED_PROCEDURES(sStoredProcedureName, stSPParameterList, true, out nRecGet, out stSQLValueInfoReturnValueList, ref stSQLValueInfo);
 
                 for (int i = 0; i < stSQLValueInfoReturnValueList.Count; i++)
                 {
-                    if (stSPParameterList[i].eParameterType != DBFunctions.E_SPParameterType.DB_Input)
+                    if (stSPParameterList[i].eParameterType != DBFunctions.E_SPParameterType.Input)
                     {
                         SPParameterValue svValue = new SPParameterValue(stSPParameterList[i].sParameterName, stSQLValueInfoReturnValueList[i].Value);
                         pl_SPParameterList.Add(svValue);
@@ -629,7 +629,7 @@ namespace TF6420DBSrv.Core.Server
                     dataStartIndex += 2;
                     stPara.eParameterType = (DBFunctions.E_SPParameterType)Enum.ToObject(typeof(DBFunctions.E_SPParameterType), BitConverter.ToInt16(data, dataStartIndex));
                     dataStartIndex += 2;
-                    if (stPara.eParameterType != DBFunctions.E_SPParameterType.DB_Return)
+                    if (stPara.eParameterType != DBFunctions.E_SPParameterType.ReturnValue)
                     {
                         stPara.objParameterValue = GetParaValue(arrPara, (short)stPara.eParameterDataType, stPara.nParameterValueSize);
                     }
@@ -655,11 +655,11 @@ namespace TF6420DBSrv.Core.Server
                 // Create the SP record value struct to're writed back to the caller
                 pl_SPParameterList = new SPParameterValueList(sStoredProcedureName, db.DB.ServerName, db.DB.DatabaseName);
                 // Call the SP
-                db.SQL_STORED_PROCEDURES(sStoredProcedureName, stSPParameterList, true, ref nRecGet, ref stSQLValueInfoReturnValueList, ref stSQLValueInfo);
+                db.SQL_STORED_PROCEDURES(sStoredProcedureName, stSPParameterList, true, out nRecGet, out stSQLValueInfoReturnValueList, ref stSQLValueInfo);
 
                 for (int i = 0; i < stSQLValueInfoReturnValueList.Count; i++)
                 {
-                    if (stSPParameterList[i].eParameterType != DBFunctions.E_SPParameterType.DB_Input)
+                    if (stSPParameterList[i].eParameterType != DBFunctions.E_SPParameterType.Input)
                     {
                         SPParameterValue svValue = new SPParameterValue(stSPParameterList[i].sParameterName, stSQLValueInfoReturnValueList[i].Value);
                         pl_SPParameterList.Add(svValue);
@@ -747,49 +747,49 @@ namespace TF6420DBSrv.Core.Server
 
             switch (eParameterDataType)
             {
-                case (int)E_ColumnType.DT_LongValue:
+                case (int)E_ColumnType.BigInt:
                     oParaValue = new long[] { BitConverter.ToInt64(data, 0) };
                     break;
 
-                case (int)E_ColumnType.DT_IntValue:
+                case (int)E_ColumnType.Integer:
                     oParaValue = new int[] { BitConverter.ToInt32(data, 0) };
                     break;
 
-                case (int)E_ColumnType.DT_ShortValue:
+                case (int)E_ColumnType.SmallInt:
                     oParaValue = new short[] { BitConverter.ToInt16(data, 0) };
                     break;
 
-                case (int)E_ColumnType.DT_CharValue:
+                case (int)E_ColumnType.TinyInt:
                     oParaValue = new sbyte[] { (sbyte)data[0] };
                     break;
 
-                case (int)E_ColumnType.DT_ByteValue:
+                case (int)E_ColumnType.Bit:
                     oParaValue = new byte[] { data[0] };
                     break;
 
-                case (int)E_ColumnType.DT_DoubleValue:
-                case (int)E_ColumnType.DT_ExtendedValue:
+                case (int)E_ColumnType.Float:
+                case (int)E_ColumnType.Money:
                     oParaValue = new double[] { BitConverter.ToDouble(data, 0) };
                     break;
 
-                case (int)E_ColumnType.DT_FloatValue:
+                case (int)E_ColumnType.Real:
                     oParaValue = new float[] { BitConverter.ToSingle(data, 0) };
                     break;
 
-                case (int)E_ColumnType.DT_TimeValue:
+                case (int)E_ColumnType.DateTime:
                     oParaValue = new DateTime[] { PlcOpenDateConverterBase.ToDateTime(BitConverter.ToUInt32(data, 0)) };
                     break;
 
-                case (int)E_ColumnType.DT_StringValue:
-                case (int)E_ColumnType.DT_WStringValue:
-                case (int)E_ColumnType.DT_WStringMemoValue:
+                case (int)E_ColumnType.NVarChar:
+                case (int)E_ColumnType.VarChar_WStr:
+                case (int)E_ColumnType.Text_WStr:
                     string s = s_adsEncoding.GetString(data, 0, data.Length);
                     oParaValue = new string[] { s.Substring(0, s.IndexOf('\0')) };
                     break;
 
-                case (int)E_ColumnType.DT_BArrayValue:
-                case (int)E_ColumnType.DT_MemoValue:
-                case (int)E_ColumnType.DT_ImageValue:
+                case (int)E_ColumnType.Binary:
+                case (int)E_ColumnType.VarBinary:
+                case (int)E_ColumnType.Image:
                     if (nParameterSize > data.Length)
                     {
                         throw new ArgumentOutOfRangeException(nameof(nParameterSize));

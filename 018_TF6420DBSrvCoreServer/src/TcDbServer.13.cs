@@ -157,15 +157,15 @@ namespace TF6420DBSrv.Core.Server
                         {
                             AdsProtocolEncoding.CopyEncodedStringToBuffer(database.DatabaseName, array, 0, array.Length - 1);
                         }
-                        list.Add(new ST_ValueInfo(array, E_RecordValueType.E_RecordValueType_String));
+                        list.Add(new ST_ValueInfo(array, E_RecordValueType.e_StringValue));
                         byte[] array2 = new byte[81];
                         if (database.TableName != null)
                         {
                             AdsProtocolEncoding.CopyEncodedStringToBuffer(database.TableName, array2, 0, array2.Length - 1);
                         }
-                        list.Add(new ST_ValueInfo(array2, E_RecordValueType.E_RecordValueType_String));
-                        list.Add(new ST_ValueInfo(BitConverter.GetBytes(database.ID), E_RecordValueType.E_RecordValueType_Int));
-                        list.Add(new ST_ValueInfo(BitConverter.GetBytes((short)database.DBType), E_RecordValueType.E_RecordValueType_Int));
+                        list.Add(new ST_ValueInfo(array2, E_RecordValueType.e_StringValue));
+                        list.Add(new ST_ValueInfo(BitConverter.GetBytes(database.ID), E_RecordValueType.e_StandardDatatype));
+                        list.Add(new ST_ValueInfo(BitConverter.GetBytes((short)database.DBType), E_RecordValueType.e_StandardDatatype));
                         recordList.Add(new ST_RecordInfo(list));
                         num++;
                     }
@@ -202,21 +202,21 @@ namespace TF6420DBSrv.Core.Server
                         {
                             AdsProtocolEncoding.CopyEncodedStringToBuffer(database.DatabaseName, array, 0, array.Length - 1);
                         }
-                        list.Add(new ST_ValueInfo(array, E_RecordValueType.E_RecordValueType_String));
+                        list.Add(new ST_ValueInfo(array, E_RecordValueType.e_StringValue));
                         byte[] array2 = new byte[81];
                         if (database.Scheme != null)
                         {
                             AdsProtocolEncoding.CopyEncodedStringToBuffer(database.Scheme, array2, 0, array2.Length - 1);
                         }
-                        list.Add(new ST_ValueInfo(array2, E_RecordValueType.E_RecordValueType_String));
+                        list.Add(new ST_ValueInfo(array2, E_RecordValueType.e_StringValue));
                         byte[] array3 = new byte[81];
                         if (database.TableName != null)
                         {
                             AdsProtocolEncoding.CopyEncodedStringToBuffer(database.TableName, array3, 0, array3.Length - 1);
                         }
-                        list.Add(new ST_ValueInfo(array3, E_RecordValueType.E_RecordValueType_String));
-                        list.Add(new ST_ValueInfo(BitConverter.GetBytes(database.ID), E_RecordValueType.E_RecordValueType_Int));
-                        list.Add(new ST_ValueInfo(BitConverter.GetBytes((short)database.DBType), E_RecordValueType.E_RecordValueType_Int));
+                        list.Add(new ST_ValueInfo(array3, E_RecordValueType.e_StringValue));
+                        list.Add(new ST_ValueInfo(BitConverter.GetBytes(database.ID), E_RecordValueType.e_StandardDatatype));
+                        list.Add(new ST_ValueInfo(BitConverter.GetBytes((short)database.DBType), E_RecordValueType.e_StandardDatatype));
                         recordList.Add(new ST_RecordInfo(list));
                         num++;
                     }
@@ -249,10 +249,10 @@ namespace TF6420DBSrv.Core.Server
                         ADSDevice dev = (ADSDevice)this.ConfigurationData.AdsDeviceList[(uint)i];
                         byte[] array = new byte[24];
                         AdsProtocolEncoding.CopyEncodedStringToBuffer(dev.DeviceNetID.ToString(), array, 0, array.Length - 1);
-                        list.Add(new ST_ValueInfo(array, E_RecordValueType.E_RecordValueType_String));
-                        list.Add(new ST_ValueInfo(BitConverter.GetBytes(dev.Timeout), E_RecordValueType.E_RecordValueType_Int));
-                        list.Add(new ST_ValueInfo(BitConverter.GetBytes(dev.ID), E_RecordValueType.E_RecordValueType_Int));
-                        list.Add(new ST_ValueInfo(BitConverter.GetBytes((ushort)dev.DevicePort), E_RecordValueType.E_RecordValueType_Int));
+                        list.Add(new ST_ValueInfo(array, E_RecordValueType.e_StringValue));
+                        list.Add(new ST_ValueInfo(BitConverter.GetBytes(dev.Timeout), E_RecordValueType.e_StandardDatatype));
+                        list.Add(new ST_ValueInfo(BitConverter.GetBytes(dev.ID), E_RecordValueType.e_StandardDatatype));
+                        list.Add(new ST_ValueInfo(BitConverter.GetBytes((ushort)dev.DevicePort), E_RecordValueType.e_StandardDatatype));
                         recordList.Add(new ST_RecordInfo(list));
                         num++;
                     }

@@ -18,9 +18,6 @@ using TF6420DBSrv.Configuration;
 using TF6420DBSrv.Configuration.BaseObjects;
 using TwinCAT.Ads.Abstractions;
 using TF6420DBSrv.Core.Server.Autolog;
-using TF6420DBSrv.Core.Server.OrmSupport;
-using TF6420DBSrv.Core.Server.OrmSupport.ORMDatabaseTypes;
-using Server;
 
 namespace TF6420DBSrv.Core.Server
 {
@@ -235,13 +232,13 @@ namespace TF6420DBSrv.Core.Server
                 db.DBType = (E_DatabaseType)Enum.ToObject(typeof(E_DatabaseType), data.ReadInt16());
                 switch (db.DBType)
                 {
-                    case E_DatabaseType.DB_TYPE_MSSQLNative:
+                    case E_DatabaseType.MS_Server:
                         db.ServerName = data.ReadString(256);
                         db.Password = data.ReadString(256);
                         db.Authentication = data.ReadBoolean();
 
                         break;
-                    case E_DatabaseType.DB_TYPE_ADONet:
+                    case E_DatabaseType.Database_OleDB:
                         db.ServerName = data.ReadString(256);
                         db.Provider = data.ReadString(256);
                         db.DatabaseName = data.ReadString(256);
@@ -249,24 +246,20 @@ namespace TF6420DBSrv.Core.Server
                         db.Password = data.ReadString(256);
                         db.Authentication = data.ReadBoolean();
 
-                        // An empty or missing provider selects the ODBC.NET driver; otherwise the
+                        // An empty or missing provider leaves no known driver type; otherwise the
                         // driver type stays as Database sets it.
                         if (string.IsNullOrEmpty(db.Provider) == true)
                         {
-                            // without a provider ODBC.NET is used
-                            db.DriverType = E_DriverType.DT_ODBC_NET;
+                            // without a provider no driver type is known
+                            db.DriverType = E_DriverType.Unknown;
                         }
                         break;
-                    case E_DatabaseType.DB_TYPE_MongoDB:
+                    case E_DatabaseType.MongoDb:
                         db.ServerName = data.ReadString(256);
                         db.Provider = data.ReadString(256);
 
                         break;
-                    case E_DatabaseType.DB_TYPE_Dotmim:
-                        db.ServerName = data.ReadString(256);
-                        db.Provider = data.ReadString(256);
-                        break;
-                    case E_DatabaseType.DB_TYPE_MySQLNative:
+                    case E_DatabaseType.NET_MySQL:
                         db.ServerName = data.ReadString(256);
                         db.DatabaseName = data.ReadString(256);
                         db.Port = data.ReadUInt32();
@@ -275,13 +268,13 @@ namespace TF6420DBSrv.Core.Server
                         db.Authentication = data.ReadBoolean();
 
                         break;
-                    case E_DatabaseType.DB_TYPE_NpgsqlNative:
+                    case E_DatabaseType.NpgSql_Postgres:
                         db.ServerName = data.ReadString(256);
                         db.Scheme = data.ReadString(256);
                         db.DatabaseName = data.ReadString(256);
 
                         break;
-                    case E_DatabaseType.DB_TYPE_SQLiteNative:
+                    case E_DatabaseType.SQLite:
                         db.ServerName = data.ReadString(256);
                         db.ASCIISeparator = data.ReadString(256);
 
@@ -298,38 +291,16 @@ namespace TF6420DBSrv.Core.Server
                         }
 
                         break;
-                    case E_DatabaseType.DB_TYPE_CSVHelperNative:
+                    case E_DatabaseType.ASCII:
                         db.ServerName = data.ReadString(256);
                         db.Password = data.ReadString(256);
                         db.Authentication = data.ReadBoolean();
-                        break;
-
-                    case E_DatabaseType.DB_TYPE_FTPNative:
-                        db.ServerName = data.ReadString(256);
-                        db.DatabaseName = data.ReadString(256);
-                        db.Port = data.ReadUInt32();
-                        db.UserID = data.ReadString(256);
-                        db.Password = data.ReadString(256);
-                        db.SslCertFilePath = data.ReadString(256);
-                        db.SslCertPassword = data.ReadString(256);
-                        db.AuthenticationMechanism = (E_AuthenticationMechanism)data.ReadInt16();
-                        db.Authentication = data.ReadBoolean();
-                        break;
-                    case E_DatabaseType.DB_TYPE_SFTPSharp:
-                        db.ServerName = data.ReadString(256);
-                        db.DatabaseName = data.ReadString(256);
-                        db.Port = data.ReadUInt32();
-                        db.UserID = data.ReadString(256);
-                        db.Password = data.ReadString(256);
-                        db.SslCertFilePath = data.ReadString(256);
-                        db.SslCertPassword = data.ReadString(256);
-                        db.AuthenticationMechanism = (E_AuthenticationMechanism)data.ReadInt16();
                         break;
 
                     default:
                         // Unsupported database types are rejected as invalid ADS data before any
                         // connector is built.
-                        throw new TcDBSrvException(TcDBSrvException.E_ErrorType.ET_ADSErr, ErrorConverter.ADSError_TO_HRESULT((UInt32)AdsErrorCode.DeviceInvalidData), (UInt32)AdsErrorCode.DeviceInvalidData);
+                        throw new TcDBSrvException(ErrorConverter.ADSError_TO_HRESULT((int)AdsErrorCode.DeviceInvalidData));
                 }
 
                 AsyncDBConn = CreateAsyncDbConnector(db);
@@ -345,8 +316,8 @@ namespace TF6420DBSrv.Core.Server
                     // reported as an internal error.
                     throw new TcDBSrvException(ErrorConverter.InternalError_TO_HRESULT((UInt16)TcDbSrvInternalErr.COULD_NO_CONFIG_DB_DRV));
                 }
-                // OK is set only after the database was created without an exception.
-                response.Status = AdsStatusReqResponse.E_Status.OK;
+                // Done is set only after the database was created without an exception.
+                response.Status = AdsStatusReqResponse.E_Status.Done;
             }
             catch (Exception e)
             {

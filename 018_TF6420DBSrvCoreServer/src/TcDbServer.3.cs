@@ -55,7 +55,7 @@ namespace TF6420DBSrv.Core.Server
                      }
                   }
                   break;
-              case E_DBSrvObjType.AutoLogGrp:
+              case E_DBSrvObjType.AutoLogGroup:
                   break;
             }
          }
@@ -105,15 +105,15 @@ namespace TF6420DBSrv.Core.Server
 
                         bufferName = new byte[256];
                         CopyEncodedStringToBuffer(m_DataBase.Name, bufferName);
-                        m_Record_Values.Add(new ST_ValueInfo(bufferName, E_RecordValueType.String));
-                        m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes(m_DataBase.ID), E_RecordValueType.Integer)); // PLCLib definition -> Integer 
-                        m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes((Int16)m_DataBase.DBType), E_RecordValueType.Integer));
+                        m_Record_Values.Add(new ST_ValueInfo(bufferName, E_RecordValueType.e_StringValue));
+                        m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes(m_DataBase.ID), E_RecordValueType.e_StandardDatatype)); // PLCLib definition -> Integer 
+                        m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes((Int16)m_DataBase.DBType), E_RecordValueType.e_StandardDatatype));
                         bufferServer = new Byte[81];
                         CopyEncodedStringToBuffer(m_DataBase.ServerName, bufferServer);
-                        m_Record_Values.Add(new ST_ValueInfo(bufferServer, E_RecordValueType.String));
+                        m_Record_Values.Add(new ST_ValueInfo(bufferServer, E_RecordValueType.e_StringValue));
                         byte[] bufferDB = new Byte[81];
                         string sDatabase = String.Empty;
-                        if (m_DataBase.DBType == E_DatabaseType.DBTypeOLEDB)
+                        if (m_DataBase.DBType == E_DatabaseType.Database_OleDB)
                         {
                            ConnStringParameter m_DatabaseParameter = null;
                            foreach (ConnStringParameter tmpPara in m_DataBase.ParameterList)
@@ -136,9 +136,9 @@ namespace TF6420DBSrv.Core.Server
                               sDatabase = sParameterValue;
                         }
                         CopyEncodedStringToBuffer(sDatabase, bufferDB);
-                        m_Record_Values.Add(new ST_ValueInfo(bufferDB, E_RecordValueType.String));
+                        m_Record_Values.Add(new ST_ValueInfo(bufferDB, E_RecordValueType.e_StringValue));
 
-                        m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes(m_DataBase.Temporary), E_RecordValueType.Boolean));
+                        m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes(m_DataBase.Temporary), E_RecordValueType.e_OneByteValue));
 
                         m_Records.Add(new ST_RecordInfo(m_Record_Values));
                         recordCount++;
@@ -147,7 +147,7 @@ namespace TF6420DBSrv.Core.Server
                   }
                   break;
 
-              case E_DBSrvObjType.AutoLogGrp:
+              case E_DBSrvObjType.AutoLogGroup:
                   IAutoLogGroup m_AutoLogConfigGroup = null;
                   while (ConfigurationData.AutoLogGroupList.Count > recordCount)
                   {
@@ -160,25 +160,25 @@ namespace TF6420DBSrv.Core.Server
                         bufferName = new byte[256];
                         CopyEncodedStringToBuffer(m_AutoLogConfigGroup.Name, bufferName);
 
-                        m_Record_Values.Add(new ST_ValueInfo(bufferName, E_RecordValueType.String));
-                        m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes(m_AutoLogConfigGroup.ID), E_RecordValueType.Integer)); //PLCLib definition -> Integer
-                        m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes(m_AutoLogConfigGroup.DBID), E_RecordValueType.Integer));
+                        m_Record_Values.Add(new ST_ValueInfo(bufferName, E_RecordValueType.e_StringValue));
+                        m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes(m_AutoLogConfigGroup.ID), E_RecordValueType.e_StandardDatatype)); //PLCLib definition -> Integer
+                        m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes(m_AutoLogConfigGroup.DBID), E_RecordValueType.e_StandardDatatype));
 
                         bufferDBTableName = new byte[256];
                         CopyEncodedStringToBuffer(ConfigurationData.TableList[m_AutoLogConfigGroup.DBTableID].TableName, bufferDBTableName);
 
-                        m_Record_Values.Add(new ST_ValueInfo(bufferDBTableName, E_RecordValueType.String));
+                        m_Record_Values.Add(new ST_ValueInfo(bufferDBTableName, E_RecordValueType.e_StringValue));
                         bufferADSDeviceAmsNetID = new Byte[24];
                         IADSDevice m_ADSDevice = ConfigurationData.AdsDeviceList[m_AutoLogConfigGroup.ADSDevID];
                         CopyEncodedStringToBuffer(m_ADSDevice.DeviceNetID.ToString(), bufferADSDeviceAmsNetID);
-                        m_Record_Values.Add(new ST_ValueInfo(bufferADSDeviceAmsNetID, E_RecordValueType.String));
-                        m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes((ushort)m_ADSDevice.DevicePort), E_RecordValueType.UShort));
-                        m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes((short)m_ADSDevice.ConnectionType), E_RecordValueType.Integer));
-                        m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes((uint)m_ADSDevice.Timeout), E_RecordValueType.UInteger));
-                        m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes((short)m_AutoLogConfigGroup.WriteMode), E_RecordValueType.Integer));
+                        m_Record_Values.Add(new ST_ValueInfo(bufferADSDeviceAmsNetID, E_RecordValueType.e_StringValue));
+                        m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes((ushort)m_ADSDevice.DevicePort), E_RecordValueType.e_StandardDatatype));
+                        m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes((short)m_ADSDevice.ConnectionType), E_RecordValueType.e_StandardDatatype));
+                        m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes((uint)m_ADSDevice.Timeout), E_RecordValueType.e_StandardDatatype));
+                        m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes((short)m_AutoLogConfigGroup.WriteMode), E_RecordValueType.e_StandardDatatype));
 
-                        m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes(m_AutoLogConfigGroup.CycleTime), E_RecordValueType.UInteger));
-                        m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes((uint)ConfigurationData.SymbolsList[m_AutoLogConfigGroup.SymbolListID].Count), E_RecordValueType.UInteger));
+                        m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes(m_AutoLogConfigGroup.CycleTime), E_RecordValueType.e_StandardDatatype));
+                        m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes((uint)ConfigurationData.SymbolsList[m_AutoLogConfigGroup.SymbolListID].Count), E_RecordValueType.e_StandardDatatype));
 
                         m_Records.Add(new ST_RecordInfo(m_Record_Values));
                         recordCount++;
@@ -227,15 +227,15 @@ namespace TF6420DBSrv.Core.Server
 
                   byte[] bufferSymbolName = new byte[81];
                   CopyEncodedStringToBuffer(tmpSymbol.Name, bufferSymbolName);
-                  m_Record_Values.Add(new ST_ValueInfo(bufferSymbolName, E_RecordValueType.String));
+                  m_Record_Values.Add(new ST_ValueInfo(bufferSymbolName, E_RecordValueType.e_StringValue));
 
                   byte[] bufferSymbolAllocName = new byte[81];
                   CopyEncodedStringToBuffer(tmpSymbol.AllocationName, bufferSymbolAllocName);
-                  m_Record_Values.Add(new ST_ValueInfo(bufferSymbolAllocName, E_RecordValueType.String));
+                  m_Record_Values.Add(new ST_ValueInfo(bufferSymbolAllocName, E_RecordValueType.e_StringValue));
 
                   byte[] bufferSymbolDataType = new byte[81];
                   CopyEncodedStringToBuffer(tmpSymbol.DataType, bufferSymbolDataType);
-                  m_Record_Values.Add(new ST_ValueInfo(bufferSymbolDataType, E_RecordValueType.String));
+                  m_Record_Values.Add(new ST_ValueInfo(bufferSymbolDataType, E_RecordValueType.e_StringValue));
 
                   m_Records.Add(new ST_RecordInfo(m_Record_Values));
                }
@@ -288,14 +288,14 @@ namespace TF6420DBSrv.Core.Server
 
                      byte[] bufferName = new byte[256];
                      CopyEncodedStringToBuffer(m_DataBase.Name, bufferName);
-                     m_Record_Values.Add(new ST_ValueInfo(bufferName, E_RecordValueType.String));
-                     m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes(m_DataBase.ID), E_RecordValueType.Integer)); // PLCLib definition -> Integer 
-                     m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes((Int16)m_DataBase.DBType), E_RecordValueType.Integer));
-                     m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes((Int16)m_DataBase.OdbcSubType), E_RecordValueType.Integer));
+                     m_Record_Values.Add(new ST_ValueInfo(bufferName, E_RecordValueType.e_StringValue));
+                     m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes(m_DataBase.ID), E_RecordValueType.e_StandardDatatype)); // PLCLib definition -> Integer 
+                     m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes((Int16)m_DataBase.DBType), E_RecordValueType.e_StandardDatatype));
+                     m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes((Int16)m_DataBase.OdbcSubType), E_RecordValueType.e_StandardDatatype));
 
                      byte[] bufferServer = new Byte[81];
                      CopyEncodedStringToBuffer(m_DataBase.ServerName, bufferServer);
-                     m_Record_Values.Add(new ST_ValueInfo(bufferServer, E_RecordValueType.String));
+                     m_Record_Values.Add(new ST_ValueInfo(bufferServer, E_RecordValueType.e_StringValue));
                      
                      byte[] bufferDB = new Byte[81];
                      byte[] bufferUserName = new Byte[81];
@@ -308,15 +308,15 @@ namespace TF6420DBSrv.Core.Server
                         sUserName = m_DataBase.UserID;
 
                      CopyEncodedStringToBuffer(sDatabase, bufferDB);
-                     m_Record_Values.Add(new ST_ValueInfo(bufferDB, E_RecordValueType.String));
+                     m_Record_Values.Add(new ST_ValueInfo(bufferDB, E_RecordValueType.e_StringValue));
 
                      byte[] bufferScheme = new byte[256];
                      CopyEncodedStringToBuffer(m_DataBase.Scheme, bufferScheme);
-                     m_Record_Values.Add(new ST_ValueInfo(bufferScheme, E_RecordValueType.String));
+                     m_Record_Values.Add(new ST_ValueInfo(bufferScheme, E_RecordValueType.e_StringValue));
                      CopyEncodedStringToBuffer(sUserName, bufferUserName);
-                     m_Record_Values.Add(new ST_ValueInfo(bufferUserName, E_RecordValueType.String));
+                     m_Record_Values.Add(new ST_ValueInfo(bufferUserName, E_RecordValueType.e_StringValue));
 
-                     m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes(m_DataBase.Temporary), E_RecordValueType.Boolean));
+                     m_Record_Values.Add(new ST_ValueInfo(BitConverter.GetBytes(m_DataBase.Temporary), E_RecordValueType.e_OneByteValue));
 
                      m_Records.Add(new ST_RecordInfo(m_Record_Values));
                      recordCount++;
@@ -414,37 +414,37 @@ namespace TF6420DBSrv.Core.Server
             string DBSymbolName = reader.ReadString(256);
             string tableName = reader.ReadString(256);
 
-            E_WriteMode writeMode = E_WriteMode.DBWrite;
-            RingBuffParaUnit ringBuffParaUnit = RingBuffParaUnit.INT_Buff;
+            E_WriteMode writeMode = E_WriteMode.APPEND;
+            RingBuffParaUnit ringBuffParaUnit = RingBuffParaUnit.Seconds;
 
             switch (writeModeSelect)
             {
                case 0:
-                  writeMode = E_WriteMode.LogOnChange;
+                  writeMode = E_WriteMode.UPDATE;
                   break;
                case 1:
-                  writeMode = E_WriteMode.DBWrite;
+                  writeMode = E_WriteMode.APPEND;
                   break;
                case 2:
                case 10:
-                  writeMode = E_WriteMode.RingBuffer;
-                  ringBuffParaUnit = RingBuffParaUnit.INT_Buff;
+                  writeMode = E_WriteMode.RINGBUFFER_TIME;
+                  ringBuffParaUnit = RingBuffParaUnit.Seconds;
                   break;
                case 3:
-                  writeMode = E_WriteMode.TriggerOnChange;
-                  ringBuffParaUnit = RingBuffParaUnit.amsDevice;
+                  writeMode = E_WriteMode.RINGBUFFER_COUNT;
+                  ringBuffParaUnit = RingBuffParaUnit.Rows;
                   break;
                case 11:
-                  writeMode = E_WriteMode.RingBuffer;
+                  writeMode = E_WriteMode.RINGBUFFER_TIME;
                   ringBuffParaUnit = RingBuffParaUnit.Seconds;
                   break;
                case 12:
-                  writeMode = E_WriteMode.RingBuffer;
-                  ringBuffParaUnit = RingBuffParaUnit.milli_Seconds;
+                  writeMode = E_WriteMode.RINGBUFFER_TIME;
+                  ringBuffParaUnit = RingBuffParaUnit.Seconds;
                   break;
                case 13:
-                  writeMode = E_WriteMode.RingBuffer;
-                  ringBuffParaUnit = RingBuffParaUnit.micro_Seconds;
+                  writeMode = E_WriteMode.RINGBUFFER_TIME;
+                  ringBuffParaUnit = RingBuffParaUnit.Seconds;
                   break;
             }
             //Read performed via index to value list. This frees value list index
@@ -477,7 +477,7 @@ namespace TF6420DBSrv.Core.Server
                // DbType.Boolean 
                E_ValueType valueType = WriteDatabase.DBValueType != E_ValueType.NONE ? WriteDatabase.DBValueType : await asyncDbConnector.GetValueTypeAsync(tableName, false, cts.Token).ConfigureAwait(false);
 
-               if (valueType == E_ValueType.AlwaysTryToConvert)
+               if (valueType == E_ValueType.Alphanumeric)
                {
                   using AdsClient adsClient = new (AdsClientSettings.Default);
                   adsClient.Connect(cbInfo.ADSInfo.addr.NetId, nADSPort);
@@ -534,7 +534,7 @@ namespace TF6420DBSrv.Core.Server
                {
                   objValue = DBSymbol_Value;
                }
-               DateTime timeStamp = asyncDbConnector.TimestampMode == AutogeneratedTimestampMode.UtcTime ? DateTime.UtcNow : DateTime.Now;
+               DateTime timeStamp = asyncDbConnector.TimestampMode == AutogeneratedTimestampMode.LocalSystemFileTimeUtc ? DateTime.UtcNow : DateTime.Now;
 
                await asyncDbConnector.PLCDBWriteAsync(tableName, writeMode, timeStamp, DBSymbolName, objValue, cts.Token).ConfigureAwait(false);
                await asyncDbConnector.RingBufferAsync(tableName, writeMode, ringBuffPara, ringBuffParaUnit, cts.Token).ConfigureAwait(false);
@@ -543,7 +543,7 @@ namespace TF6420DBSrv.Core.Server
             {
                throw new TcDBSrvException(ErrorConverter.InternalError_TO_HRESULT(26)); // DB_ADO_ConnectionNotExisting
             }
-            adsReqResponse.Status = AdsStatusReqResponse.E_Status.E_NoError;
+            adsReqResponse.Status = AdsStatusReqResponse.E_Status.Done;
          }
          catch (Exception e)
          {

@@ -14,13 +14,11 @@ using TwinCAT.Ads.Server;
 using TwinCAT.Ads.TypeSystem;
 using TF6420DBSrv.Configuration;
 using TF6420DBSrv.Configuration.BaseObjects;
-using TF6420DBSrv.Configuration.DBXMLObjects;
 using TF6420DBSrv.ADSCommunication.Core;
 using TF6420DBSrv.Errors;
 using TF6420DBSrv.DBTypeDefinition;
-using TF6420DBSrv.DBFunctions;
+using static TF6420DBSrv.DBFunctions;
 using TF6420DBSrv.Data;
-using TF6420DBSrv.Helper;
 using TF6420DBSrv.DatabaseTypes;
 
 namespace TF6420DBSrv.Core.Server {
@@ -45,7 +43,7 @@ namespace TF6420DBSrv.Core.Server {
                     if (asyncDbConnector != null) {
                         asyncDbConnector.DBTypeExtensionStatus += AsyncDbConnector_DBTypeExtensionStatus;
                         await asyncDbConnector.ConnOpenAsync(cts.Token).ConfigureAwait(false);
-                        List<ST_SchemaValue> schemaList = await asyncDbConnector.GetTableSchemaAsync(tableName, cts.Token, GetTableSchemaMode.STRUCT).ConfigureAwait(false);
+                        List<ST_SchemaValue> schemaList = await asyncDbConnector.GetTableSchemaAsync(tableName, cts.Token, GetTableSchemaMode.WriteStruct).ConfigureAwait(false);
                         plcWriteStrc_Prepare(reader, SymbolValue, schemaList, out List<string> columnInfoList, out List<List<object>> result);
                         int timeout = _configurationFile.Config.DBSrvSettings.DBCommandTimeout;
                         Stopwatch? sw = new Stopwatch();
@@ -56,7 +54,7 @@ namespace TF6420DBSrv.Core.Server {
                                 throw new TcDBSrvException(ErrorConverter.InternalError_TO_HRESULT((ushort)ErrorConstants.C_TIMEOUT_ERROR));
                             }
                         }
-                        adsReqResponse.Status = AdsStatusReqResponse.E_Status.AdsReqRespSuccessfull;
+                        adsReqResponse.Status = AdsStatusReqResponse.E_Status.Done;
                     }
                     else {
                         throw new TcDBSrvException(ErrorConverter.InternalError_TO_HRESULT((ushort)ErrorConstants.C_DBCONNECTOR_OBJECT_NULL));
@@ -98,35 +96,35 @@ namespace TF6420DBSrv.Core.Server {
                     short eDataType = reader.ReadInt16();
                     short bitSize = reader.ReadInt16();
                     int writeMode_RingMode = reader.ReadInt16();
-                    E_WriteMode writeMode = E_WriteMode.Insert;
-                    RingBuffParaUnit ringBuffParaUnit = RingBuffParaUnit.OFF;
+                    E_WriteMode writeMode = E_WriteMode.APPEND;
+                    RingBuffParaUnit ringBuffParaUnit = RingBuffParaUnit.Seconds;
                     switch (writeMode_RingMode) {
                         case 0:
-                            writeMode = E_WriteMode.Update;
+                            writeMode = E_WriteMode.UPDATE;
                             break;
                         case 1:
-                            writeMode = E_WriteMode.Insert;
+                            writeMode = E_WriteMode.APPEND;
                             break;
                         case 2:
                         case 10:
-                            writeMode = E_WriteMode.Blind;
-                            ringBuffParaUnit = RingBuffParaUnit.OFF;
+                            writeMode = E_WriteMode.RINGBUFFER_TIME;
+                            ringBuffParaUnit = RingBuffParaUnit.Seconds;
                             break;
                         case 3:
-                            writeMode = E_WriteMode.RingBuffer;
-                            ringBuffParaUnit = RingBuffParaUnit.COUNTERLIMIT;
+                            writeMode = E_WriteMode.RINGBUFFER_COUNT;
+                            ringBuffParaUnit = RingBuffParaUnit.Rows;
                             break;
                         case 11:
-                            writeMode = E_WriteMode.Blind;
-                            ringBuffParaUnit = RingBuffParaUnit.HOURSINTERVAL;
+                            writeMode = E_WriteMode.RINGBUFFER_TIME;
+                            ringBuffParaUnit = RingBuffParaUnit.Hours;
                             break;
                         case 12:
-                            writeMode = E_WriteMode.Blind;
-                            ringBuffParaUnit = RingBuffParaUnit.MINUTESINTERVAL;
+                            writeMode = E_WriteMode.RINGBUFFER_TIME;
+                            ringBuffParaUnit = RingBuffParaUnit.Minutes;
                             break;
                         case 13:
-                            writeMode = E_WriteMode.Blind;
-                            ringBuffParaUnit = RingBuffParaUnit.SECONDSINTERVAL;
+                            writeMode = E_WriteMode.RINGBUFFER_TIME;
+                            ringBuffParaUnit = RingBuffParaUnit.Seconds;
                             break;
                         default:
                             break;
@@ -151,13 +149,13 @@ namespace TF6420DBSrv.Core.Server {
                             adsClient.Connect(amsAddress);
                             adsClient.Timeout = timeout;
                             object? SymbolValue = null;
-                            E_ValueType valueType = (database.DBValueType != E_ValueType.NotSet) ? database.DBValueType : await asyncDbConnector.GetValueTypeAsync(tableName, false, cts.Token).ConfigureAwait(false);
+                            E_ValueType valueType = (database.DBValueType != E_ValueType.NONE) ? database.DBValueType : await asyncDbConnector.GetValueTypeAsync(tableName, false, cts.Token).ConfigureAwait(false);
                             switch (eConnectionType) {
-                                case E_ConnectionType.ReadByName:
+                                case E_ConnectionType.bySymbolName:
                                     ResultValue<IAdsSymbol> resultSymbol = await adsClient.ReadSymbolAsync(SymbolName, cts.Token).ConfigureAwait(false);
 
                                     IAdsSymbol symbol = resultSymbol.Value;
-                                    if (valueType == E_ValueType.VALUE) {
+                                    if (valueType == E_ValueType.Alphanumeric) {
                                         ResultAnyValue resultAnyValue = await adsClient.ReadValueAsync(symbol, cts.Token).ConfigureAwait(false);
                                         SymbolValue = resultAnyValue.Value;
                                     }
@@ -167,10 +165,10 @@ namespace TF6420DBSrv.Core.Server {
                                         SymbolValue = readBuffer.ToArray();
                                     }
                                     break;
-                                case E_ConnectionType.RawRead:
+                                case E_ConnectionType.byIGroupIOffset:
                                     Memory<byte> readRawBuffer = new byte[size];
                                     _ = await adsClient.ReadAsync(IGroup, IOffset, readRawBuffer, cts.Token).ConfigureAwait(false);
-                                    if (valueType == E_ValueType.VALUE) {
+                                    if (valueType == E_ValueType.Alphanumeric) {
                                         switch (eDataType) {
                                             case (short)DBDataTypes.Default:
                                                 SymbolValue = MemoryMarshal.Read<byte>(readRawBuffer.Span);
@@ -226,14 +224,14 @@ namespace TF6420DBSrv.Core.Server {
                                     break;
                             }
 
-                            await asyncDbConnector.PLCDBWriteAsync(tableName, writeMode, asyncDbConnector.TimestampMode == AutogeneratedTimestampMode.UTC ? DateTime.UtcNow : DateTime.Now, DBSymbolName, SymbolValue, cts.Token).ConfigureAwait(false);
+                            await asyncDbConnector.PLCDBWriteAsync(tableName, writeMode, asyncDbConnector.TimestampMode == AutogeneratedTimestampMode.LocalSystemFileTimeUtc ? DateTime.UtcNow : DateTime.Now, DBSymbolName, SymbolValue, cts.Token).ConfigureAwait(false);
                             await asyncDbConnector.RingBufferAsync(tableName, writeMode, ringBuffPara, ringBuffParaUnit, cts.Token).ConfigureAwait(false);
                         }
                     }
                     else {
                         throw new TcDBSrvException(ErrorConverter.InternalError_TO_HRESULT((ushort)ErrorConstants.C_DBCONNECTOR_OBJECT_NULL));
                     }
-                    adsReqResponse.Status = AdsStatusReqResponse.E_Status.AdsReqRespSuccessfull;
+                    adsReqResponse.Status = AdsStatusReqResponse.E_Status.Done;
                 }
                 catch (Exception ex) {
                     OnTcMsgEvent(this, ex);
@@ -276,7 +274,7 @@ namespace TF6420DBSrv.Core.Server {
 
                     PLCDBCmdParameterValues.E_PLCDBCmdParameterType et = (PLCDBCmdParameterValues.E_PLCDBCmdParameterType)Enum.ToObject(typeof(PLCDBCmdParameterValues.E_PLCDBCmdParameterType), parameterType);
 
-                    if (et == PLCDBCmdParameterValues.E_PLCDBCmdParameterType.XMLTAG) {
+                    if (et == PLCDBCmdParameterValues.E_PLCDBCmdParameterType.XMLTAGName) {
                         parameterList.XMLTAGName = parameterName;
                     }
                     else {
@@ -346,34 +344,34 @@ namespace TF6420DBSrv.Core.Server {
                                     TypeName = PLCDBCmdParameterValues.PLCDBCmdParameter.ParseCmdParameterType(para.ParameterType)
                                 };
                                 switch (para.ParameterType) {
-                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.VC:
+                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.ByteArray:
                                         item.TypeName = "Byte[]";
                                         item.Length = 0;
                                         break;
-                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.BOOL:
-                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.BIT:
-                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.UBIT:
+                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.Boolean:
+                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.Byte:
+                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.SByte:
                                         item.Length = 1;
                                         break;
-                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.C:
-                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.WC:
-                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.BITN:
+                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.String:
+                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.WString:
+                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.Struct:
                                         item.Length = (int)para.ParameterSize;
                                         break;
-                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.DOUBLE:
-                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.INT64:
-                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.LINT:
-                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.UINT64:
+                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.Double64:
+                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.Int64:
+                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.Money:
+                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.UInt64:
                                         item.Length = 8;
                                         break;
-                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.DINT:
-                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.UDINT:
-                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.INT32:
-                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.REAL:
+                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.Int32:
+                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.UInt32:
+                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.DateTime:
+                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.Float32:
                                         item.Length = 4;
                                         break;
-                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.INT:
-                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.UINT:
+                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.Int16:
+                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.UInt16:
                                         item.Length = 2;
                                         break;
                                 }
@@ -425,10 +423,10 @@ namespace TF6420DBSrv.Core.Server {
                     if ((resultValue.Item1 != null) && resultValue.Item2 > 0) {
                         T_HSQLData hsqlData = DataAdapter.AddValues(resultValue.Item1);
                         adsReqResponse.SetReturnData(hsqlData.ByteStream);
-                        adsReqResponse.Status = AdsStatusReqResponse.E_Status.AdsReqRespSuccessfullWithData;
+                        adsReqResponse.Status = AdsStatusReqResponse.E_Status.Done_WithData;
                     }
                     else {
-                        adsReqResponse.Status = AdsStatusReqResponse.E_Status.AdsReqRespSuccessfull;
+                        adsReqResponse.Status = AdsStatusReqResponse.E_Status.Done;
                     }
                 }
                 catch (Exception e) {
@@ -475,10 +473,10 @@ namespace TF6420DBSrv.Core.Server {
                     if ((resultValue.Item1 != null) && resultValue.Item2 > 0) {
                         T_HSQLData hsqlData = DataAdapter.AddValues(resultValue.Item1);
                         adsReqResponse.SetReturnData(hsqlData.ByteStream);
-                        adsReqResponse.Status = AdsStatusReqResponse.E_Status.AdsReqRespSuccessfullWithData;
+                        adsReqResponse.Status = AdsStatusReqResponse.E_Status.Done_WithData;
                     }
                     else {
-                        adsReqResponse.Status = AdsStatusReqResponse.E_Status.AdsReqRespSuccessfull;
+                        adsReqResponse.Status = AdsStatusReqResponse.E_Status.Done;
                     }
                 }
                 catch (Exception e) {

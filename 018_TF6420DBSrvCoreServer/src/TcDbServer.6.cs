@@ -17,7 +17,7 @@ using TF6420DBSrv.ADSCommunication.Core;
 using TF6420DBSrv.Configuration;
 using TF6420DBSrv.Configuration.BaseObjects;
 using TF6420DBSrv.DatabaseTypes;
-using TF6420DBSrv.DBFunctions;
+using static TF6420DBSrv.DBFunctions;
 using TF6420DBSrv.DBTypeDefinition;
 using TF6420DBSrv.Errors;
 using TF6420DBSrv.Data;
@@ -68,69 +68,67 @@ namespace TF6420DBSrv.Core.Server
                         var dataSchemaList = new DataSchema();
                         foreach (var SPParameterItem in paraList)
                         {
-                            if (SPParameterItem.eParameterType == E_SPParameterType.UserDefined_List)
+                            if (SPParameterItem.eParameterType == E_SPParameterType.OracleCursor)
                                 continue;
 
                             var dataSchemaItem = new DataSchemaItem();
                             switch (SPParameterItem.eParameterDataType)
                             {
-                                case E_ColumnType.CT_LONG:
+                                case E_ColumnType.BigInt:
                                     dataSchemaItem.TypeName = "Int64";
                                     dataSchemaItem.Length = 8;
                                     break;
-                                case E_ColumnType.CT_INT:
+                                case E_ColumnType.Integer:
                                     dataSchemaItem.TypeName = "Int32";
                                     dataSchemaItem.Length = 4;
                                     break;
-                                case E_ColumnType.CT_SHORT:
+                                case E_ColumnType.SmallInt:
                                     dataSchemaItem.TypeName = "Int16";
                                     dataSchemaItem.Length = 2;
                                     break;
-                                case E_ColumnType.CT_BYTE:
+                                case E_ColumnType.TinyInt:
                                     dataSchemaItem.TypeName = "SByte?";
                                     dataSchemaItem.Length = 1;
                                     break;
-                                case E_ColumnType.CT_BOOL:
+                                case E_ColumnType.Bit:
                                     dataSchemaItem.TypeName = "Boolean";
                                     dataSchemaItem.Length = 1;
                                     break;
-                                case E_ColumnType.CT_DOUBLE:
-                                case E_ColumnType.CT_LREAL:
+                                case E_ColumnType.Float:
+                                case E_ColumnType.Money:
                                     dataSchemaItem.TypeName = "Double";
                                     dataSchemaItem.Length = 8;
                                     break;
-                                case E_ColumnType.CT_FLOAT:
+                                case E_ColumnType.Real:
                                     dataSchemaItem.TypeName = "Single";
                                     dataSchemaItem.Length = 4;
                                     break;
-                                case E_ColumnType.CT_TIMESTAMP:
+                                case E_ColumnType.DateTime:
                                     dataSchemaItem.TypeName = "DateTime";
                                     dataSchemaItem.Length = 4;
                                     break;
-                                case E_ColumnType.CT_STRING:
-                                case E_ColumnType.CT_NTEXT:
-                                case E_ColumnType.CT_TEXT:
+                                case E_ColumnType.NVarChar:
+                                case E_ColumnType.NText:
+                                case E_ColumnType.NChar:
 
-                                case E_ColumnType.CT_XML:
-                                case E_ColumnType.CT_IMAGE:
+                                case E_ColumnType.Image:
                                     dataSchemaItem.TypeName = "String";
                                     dataSchemaItem.Length = (int)SPParameterItem.nParameterValueSize;
                                     break;
-                                case E_ColumnType.CT_BINARY:
-                                case E_ColumnType.CT_VARBINARY:
-                                case E_ColumnType.CT_LONGVARBINARY:
+                                case E_ColumnType.Binary:
+                                case E_ColumnType.VarBinary:
                                     dataSchemaItem.TypeName = "Byte[]";
                                     dataSchemaItem.Length = (int)SPParameterItem.nParameterValueSize;
                                     break;
 
-                                case E_ColumnType.CT_WSTRING:
+                                case E_ColumnType.VarChar_WStr:
 
-                                case E_ColumnType.CT_W_NTEXT:
-                                case E_ColumnType.CT_W_TEXT:
+                                case E_ColumnType.Text_WStr:
+                                case E_ColumnType.Char_WStr:
                                     dataSchemaItem.TypeName = "WString";
                                     dataSchemaItem.Length = (int)SPParameterItem.nParameterValueSize;
                                     break;
-                                case E_ColumnType.CT_UDT:
+                                case E_ColumnType.Struct:
                                     dataSchemaItem.TypeName = "Byte[]";
                                     dataSchemaItem.Length = (int)SPParameterItem.nParameterValueSize;
                                     break;
@@ -151,28 +149,28 @@ namespace TF6420DBSrv.Core.Server
                         {
                             var spPara = paraList[i];
                             spPara.nArrayCount = NoOfRows;
-                            if (paraList[i].eParameterType == E_SPParameterType.InputParameter ||
-                                paraList[i].eParameterType == E_SPParameterType.InputOutputParameter)
+                            if (paraList[i].eParameterType == E_SPParameterType.Input ||
+                                paraList[i].eParameterType == E_SPParameterType.InputOutput)
                             {
                                 switch (paraList[i].eParameterDataType)
                                 {
-                                    case E_ColumnType.CT_LONG:
+                                    case E_ColumnType.BigInt:
                                         spPara.objParameterValue = new long[NoOfRows];
                                         for (int j = 0; j < NoOfRows; j++)
                                             ((long[])spPara.objParameterValue)[j] = (long)objectList[j][i];
                                         break;
-                                    case E_ColumnType.CT_INT:
+                                    case E_ColumnType.Integer:
                                         spPara.objParameterValue = new int[NoOfRows];
                                         for (int j = 0; j < NoOfRows; j++)
                                             ((int[])spPara.objParameterValue)[j] = (int)objectList[j][i];
                                         break;
 
-                                    case E_ColumnType.CT_SHORT:
+                                    case E_ColumnType.SmallInt:
                                         spPara.objParameterValue = new short[NoOfRows];
                                         for (int j = 0; j < NoOfRows; j++)
                                             ((short[])spPara.objParameterValue)[j] = (short)objectList[j][i];
                                         break;
-                                    case E_ColumnType.CT_BYTE:
+                                    case E_ColumnType.TinyInt:
                                         if (objectList.Count > 0)
                                         {
                                             var st = dataSchemaList[i].TypeName;
@@ -192,41 +190,39 @@ namespace TF6420DBSrv.Core.Server
                                             }
                                         }
                                         break;
-                                    case E_ColumnType.CT_BOOL:
+                                    case E_ColumnType.Bit:
                                         spPara.objParameterValue = new bool[NoOfRows];
                                         for (int j = 0; j < NoOfRows; j++)
                                             ((bool[])spPara.objParameterValue)[j] = (bool)objectList[j][i];
                                         break;
-                                    case E_ColumnType.CT_DOUBLE:
-                                    case E_ColumnType.CT_LREAL:
+                                    case E_ColumnType.Float:
+                                    case E_ColumnType.Money:
                                         spPara.objParameterValue = new double[NoOfRows];
                                         for (int j = 0; j < NoOfRows; j++)
                                             ((double[])spPara.objParameterValue)[j] = (double)objectList[j][i];
                                         break;
-                                    case E_ColumnType.CT_FLOAT:
+                                    case E_ColumnType.Real:
                                         spPara.objParameterValue = new float[NoOfRows];
                                         for (int j = 0; j < NoOfRows; j++)
                                             ((float[])spPara.objParameterValue)[j] = (float)objectList[j][i];
                                         break;
-                                    case E_ColumnType.CT_TIMESTAMP:
+                                    case E_ColumnType.DateTime:
                                         spPara.objParameterValue = new DateTime[NoOfRows];
                                         for (int j = 0; j < NoOfRows; j++)
                                             ((DateTime[])spPara.objParameterValue)[j] = (DateTime)objectList[j][i];
                                         break;
-                                    case E_ColumnType.CT_STRING:
-                                    case E_ColumnType.CT_NTEXT:
-                                    case E_ColumnType.CT_TEXT:
-                                    case E_ColumnType.CT_W_NTEXT:
-                                    case E_ColumnType.CT_W_TEXT:
-                                    case E_ColumnType.CT_XML:
-                                    case E_ColumnType.CT_WSTRING:
+                                    case E_ColumnType.NVarChar:
+                                    case E_ColumnType.NText:
+                                    case E_ColumnType.NChar:
+                                    case E_ColumnType.Text_WStr:
+                                    case E_ColumnType.Char_WStr:
+                                    case E_ColumnType.VarChar_WStr:
                                         spPara.objParameterValue = new string[NoOfRows];
                                         for (int j = 0; j < NoOfRows; j++)
                                             ((string[])spPara.objParameterValue)[j] = (string)objectList[j][i];
                                         break;
-                                    case E_ColumnType.CT_BINARY:
-                                    case E_ColumnType.CT_VARBINARY:
-                                    case E_ColumnType.CT_LONGVARBINARY:
+                                    case E_ColumnType.Binary:
+                                    case E_ColumnType.VarBinary:
                                         spPara.objParameterValue = new byte[NoOfRows][];
                                         for (int j = 0; j < NoOfRows; j++)
                                             ((byte[][])spPara.objParameterValue)[j] = (byte[])objectList[j][i];
@@ -242,7 +238,7 @@ namespace TF6420DBSrv.Core.Server
 
                     bool addSPValue = false;
                     foreach (var para in paraList)
-                        if (para.eParameterType != E_SPParameterType.InputParameter)
+                        if (para.eParameterType != E_SPParameterType.Input)
                         {
                             addSPValue = true;
                             break;
@@ -266,7 +262,7 @@ namespace TF6420DBSrv.Core.Server
                         results = await sptask.ConfigureAwait(false);
                         if (addSPValue)
                         {
-                            DataAdapter.AddSPValues((uint)sptask.Id, new ST_RecordInfo(sptask.Result.resultList));
+                            DataAdapter.AddSPValues((uint)sptask.Id, new ST_RecordInfo(sptask.Result.returnValue));
                             ((AdsStatusReqResponse)adsReqResponse).ThreadKey = (uint)sptask.Id;
                         }
                     }
@@ -279,11 +275,11 @@ namespace TF6420DBSrv.Core.Server
 
                         adsReqResponse.SetReturnData(ret.ByteStream);
 
-                        ((AdsStatusReqResponse)adsReqResponse).Status = AdsStatusReqResponse.E_Status.Sync;
+                        ((AdsStatusReqResponse)adsReqResponse).Status = AdsStatusReqResponse.E_Status.Done_WithData;
                     }
                     else // no data found: always sync excecution
                     {
-                        ((AdsStatusReqResponse)adsReqResponse).Status = AdsStatusReqResponse.E_Status.SyncNoData;
+                        ((AdsStatusReqResponse)adsReqResponse).Status = AdsStatusReqResponse.E_Status.Done;
                     }
                 }
                 catch (Exception ex)
@@ -436,45 +432,44 @@ namespace TF6420DBSrv.Core.Server
                             spPara.sParameterName = br.ReadString(51);
                             br.Skip(1);
 
-                            if (spPara.eParameterType == E_SPParameterType.InputParameter || spPara.eParameterType == E_SPParameterType.InputOutputParameter)
+                            if (spPara.eParameterType == E_SPParameterType.Input || spPara.eParameterType == E_SPParameterType.InputOutput)
                                 switch (spPara.eParameterDataType)
                                 {
-                                    case E_ColumnType.CT_LONG:
+                                    case E_ColumnType.BigInt:
                                         spPara.objParameterValue = (long)0;
                                         break;
-                                    case E_ColumnType.CT_INT:
+                                    case E_ColumnType.Integer:
                                         spPara.objParameterValue = (int)0;
                                         break;
-                                    case E_ColumnType.CT_SHORT:
+                                    case E_ColumnType.SmallInt:
                                         spPara.objParameterValue = (short)0;
                                         break;
-                                    case E_ColumnType.CT_BYTE:
+                                    case E_ColumnType.TinyInt:
                                         spPara.objParameterValue = (sbyte)0;
                                         break;
-                                    case E_ColumnType.CT_BOOL:
+                                    case E_ColumnType.Bit:
                                         spPara.objParameterValue = (byte)0;
                                         break;
-                                    case E_ColumnType.CT_DOUBLE:
-                                    case E_ColumnType.CT_LREAL:
+                                    case E_ColumnType.Float:
+                                    case E_ColumnType.Money:
                                         spPara.objParameterValue = (double)0;
                                         break;
-                                    case E_ColumnType.CT_FLOAT:
+                                    case E_ColumnType.Real:
                                         spPara.objParameterValue = (float)0;
                                         break;
-                                    case E_ColumnType.CT_TIMESTAMP:
+                                    case E_ColumnType.DateTime:
                                         spPara.objParameterValue = DateTime.Now;
                                         break;
-                                    case E_ColumnType.CT_STRING:
-                                    case E_ColumnType.CT_NTEXT:
-                                    case E_ColumnType.CT_TEXT:
-                                    case E_ColumnType.CT_WSTRING:
-                                    case E_ColumnType.CT_W_NTEXT:
-                                    case E_ColumnType.CT_W_TEXT:
+                                    case E_ColumnType.NVarChar:
+                                    case E_ColumnType.NText:
+                                    case E_ColumnType.NChar:
+                                    case E_ColumnType.VarChar_WStr:
+                                    case E_ColumnType.Text_WStr:
+                                    case E_ColumnType.Char_WStr:
                                         spPara.objParameterValue = string.Empty;
                                         break;
-                                    case E_ColumnType.CT_BINARY:
-                                    case E_ColumnType.CT_VARBINARY:
-                                    case E_ColumnType.CT_LONGVARBINARY:
+                                    case E_ColumnType.Binary:
+                                    case E_ColumnType.VarBinary:
                                         spPara.objParameterValue = new byte[spPara.nParameterValueSize <= ConfigurationData.DBSrvSettings.MaxByteArrayLength
                                             ? spPara.nParameterValueSize
                                             : ConfigurationData.DBSrvSettings.MaxByteArrayLength];

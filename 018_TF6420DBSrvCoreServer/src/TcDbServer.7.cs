@@ -21,13 +21,11 @@ using TwinCAT.ValueAccess;
 using TwinCAT.Ads.TypeSystem;
 
 using TF6420DBSrv.Configuration;
-using TF6420DBSrv.Configuration.DBConfiguration;
 using TF6420DBSrv.Configuration.BaseObjects;
 using TF6420DBSrv.DatabaseTypes;
-using TF6420DBSrv.DBFunctions;
+using static TF6420DBSrv.DBFunctions;
 using TF6420DBSrv.Errors;
 using TF6420DBSrv.ADSCommunication.Core;
-using TF6420DBSrv.ADSCommunication.DataTypes;
 using TF6420DBSrv.Data;
 using TF6420DBSrv.DBTypeDefinition;
 using System.ComponentModel;
@@ -132,7 +130,7 @@ break;
                                 // schema would come from the controller symbol.
                                 if (uiTableUniqueId == 0)
                                 {
-                                    throw new TcDBSrvException(new HRESULT(HRESULT.E_Facility.FACILITY_ADS_PLC, true, (ushort)InternalError.SchemaTableIDNotFound));
+                                    throw new TcDBSrvException(new HRESULT(HRESULT.E_Facility.eTcDBSrv_ADSDev, true, (ushort)InternalError.SchemaTableIDNotFound));
                                 }
                                 List<ST_SchemaValue> valueTable;
                                 if (bReadSchemaFromPlc)
@@ -143,8 +141,8 @@ break;
                                 {
                                     valueTable = DataAdapter.GetSchemaInfo(uiTableUniqueId);
                                     // When no schema is cached for this id, it falls back to
-                                    // stored data info. A DBStructure entry already holds a
-                                    // schema; a Value entry is analysed as a document, taking
+                                    // stored data info. A Relational entry already holds a
+                                    // schema; a MongoBson entry is analysed as a document, taking
                                     // skip/top records into account. Any other type leaves
                                     // valueTable null and the reply zeroed.
                                     if (valueTable == null)
@@ -154,10 +152,10 @@ break;
                                         {
                                             switch (info.DataInfoType)
                                             {
-                                                case E_DataInfoType.DBStructure:
+                                                case E_DataInfoType.Relational:
                                                     valueTable = info.Schema;
                                                     break;
-                                                case E_DataInfoType.Value:
+                                                case E_DataInfoType.MongoBson:
                                                     // The analyzer is looked up from the loaded database
                                                     // type assembly whose DBTypeID is 21. FirstOrDefault
                                                     // returns null if that assembly is not loaded.
@@ -254,7 +252,7 @@ break;
                                 // entry.
                                 if (Data == null || uiDataSize <= 0 || datapos < 1 || blockOffset > Data.Length)
                                 {
-                                    throw new TcDBSrvException(new HRESULT(HRESULT.E_Facility.FACILITY_ADS_PLC, true, (ushort)InternalError.InvalidADSInfoReadWrite));
+                                    throw new TcDBSrvException(new HRESULT(HRESULT.E_Facility.eTcDBSrv_ADSDev, true, (ushort)InternalError.InvalidADSInfoReadWrite));
                                 }
                                 int restLength = Data.Length - (int)blockOffset;
                                 // A rest length equal to the block size is not the last block.
@@ -383,11 +381,11 @@ break;
                         default:
                             // Any other index offset is an unknown request and is answered with an
                             // error state.
-                            throw new TcDBSrvException(new HRESULT(HRESULT.E_Facility.FACILITY_ADS_PLC, true, (ushort)InternalError.InvalidADSInfoReadWrite));
+                            throw new TcDBSrvException(new HRESULT(HRESULT.E_Facility.eTcDBSrv_ADSDev, true, (ushort)InternalError.InvalidADSInfoReadWrite));
                     }
                     // return ret data
                     adsStatusReqResponse.SetReturnData(AdsRetData);
-                    adsStatusReqResponse.Status = AdsStatusReqResponse.E_Status.Resolved;
+                    adsStatusReqResponse.Status = AdsStatusReqResponse.E_Status.Done_WithData;
 
                 }
                 catch (Exception ex)
@@ -414,7 +412,7 @@ break;
         private List<ST_SchemaValue> ReadSchemaFromPlc(AmsNetId amsnetId, string sSymbolName, UInt16 nAdsPort)
         {
             List<ST_SchemaValue> stSchemaList = new List<ST_SchemaValue>();
-            ISymbol symbol = null;
+            TwinCAT.TypeSystem.ISymbol symbol = null;
             using (AdsClient client = new AdsClient())
             {
                 client.Connect(amsnetId, nAdsPort);
@@ -834,13 +832,13 @@ break;
                 {
                     dbname = $"[DBID:{(sender as IDatabase).ID}] "; // Add reference to database send the interruption
                 }
-                // Info and Warning are logged as LOG entries and Error as ERR entries. Any other
+                // Status and debug infos are logged as Info entries and errors as Error entries. Any other
                 // status type passes null arguments to the handlers. The message is prefixed with
                 // the database id when the sender is a database.
                 TcDBSrvMsgEvent?.Invoke(sender, e.StatusType switch
                 {
-                    DBTypeExtensionStatusType.Info or DBTypeExtensionStatusType.Warning => new ErrorLogger.TcDBSrvMsgArgs(ErrorLogger.E_LogType.LOG, default(TcDBSrvException.E_ErrorType), 0, HRESULT.S_OK, dbname + e.Message, e.AdditionalInfo),
-                    DBTypeExtensionStatusType.Error => new ErrorLogger.TcDBSrvMsgArgs(ErrorLogger.E_LogType.ERR, default(TcDBSrvException.E_ErrorType), 0, HRESULT.S_OK, dbname + e.Message, e.AdditionalInfo),
+                    DBTypeExtensionStatusType.StatusInfo or DBTypeExtensionStatusType.DebugInfo => new ErrorLogger.TcDBSrvMsgArgs(ErrorLogger.E_LogType.Info, default(TcDBSrvException.E_ErrorType), 0, HRESULT.S_OK, dbname + e.Message, e.AdditionalInfo),
+                    DBTypeExtensionStatusType.ErrorInfo => new ErrorLogger.TcDBSrvMsgArgs(ErrorLogger.E_LogType.Error, default(TcDBSrvException.E_ErrorType), 0, HRESULT.S_OK, dbname + e.Message, e.AdditionalInfo),
                     _ => null
                 });
             }

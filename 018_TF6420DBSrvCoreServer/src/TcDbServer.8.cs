@@ -18,7 +18,6 @@ using TF6420DBSrv.DatabaseTypes;
 using TF6420DBSrv.Errors;
 using TF6420DBSrv.Core.Server.Autolog;
 using TF6420DBSrv.Data;
-using TF6420DBSrv.DBTypeDefinition.Core;
 using TwinCAT.Ads;
 using TwinCAT.Ads.Server;
 
@@ -52,6 +51,13 @@ namespace TF6420DBSrv.Core.Server
             // to it as well as to the console logger.
             TcDBSrvMsgEvent += _TcDbSrvLogger.LogMessage;
             _taskFactory = new TaskFactory<Task<AdsErrorCode>>();
+            _statistic = new TcDbSrvStats();
+            objLockAdsState = new object();
+            objLockTcDbSrvState = new object();
+            _tc2LockOpenConn = new object();
+            _tc2LockCloseConn = new object();
+            AsyncSemaphoreSlim = new SemaphoreSlim(1, 1);
+            ServerName = appConfig.GetSection("Service")["Name"];
             _dbTypeAssemblies = new List<DBTypeAssembly>();
             _DbConnectorList = new DBConnectionList();
             _TcDbSrvLicence = new TcDbSrvLicence(ServerName, logger, appConfig);
@@ -331,12 +337,12 @@ namespace TF6420DBSrv.Core.Server
             EventHandler<ErrorLogger.TcDBSrvMsgArgs> tcDBSrvMsgEvent = TcDBSrvMsgEvent;
             if (tcDBSrvMsgEvent == null)
                 return;
-            tcDBSrvMsgEvent(sender, new ErrorLogger.TcDBSrvMsgArgs(messageType: ErrorLogger.E_LogType.Error,
-                                                                   errorType: TcDBSrvException.E_ErrorType.Exception,
-                                                                   coe: 0,
-                                                                   STR32Type: HRESULT.E_UnknownInternalError,
-                                                                   message: error,
-                                                                   stackTrace: new StackTrace(1).ToString()));
+            tcDBSrvMsgEvent(sender, new ErrorLogger.TcDBSrvMsgArgs(logType: ErrorLogger.E_LogType.Error,
+                                                                   errType: TcDBSrvException.E_ErrorType.InternalError,
+                                                                   errID: 0,
+                                                                   hResult: HRESULT.E_UnknownInternalError,
+                                                                   msg: error,
+                                                                   stack: new StackTrace(1).ToString()));
         }
 
         protected void OnTcMsgEvent(object sender, Exception ex)
@@ -354,8 +360,8 @@ namespace TF6420DBSrv.Core.Server
             EventHandler<ErrorLogger.TcDBSrvMsgArgs> tcDBSrvMsgEvent = TcDBSrvMsgEvent;
             if (tcDBSrvMsgEvent == null)
                 return;
-            tcDBSrvMsgEvent(sender, new ErrorLogger.TcDBSrvMsgArgs(message: info,
-                                                                   stackTrace: new StackTrace(1).ToString()));
+            tcDBSrvMsgEvent(sender, new ErrorLogger.TcDBSrvMsgArgs(msg: info,
+                                                                   stack: new StackTrace(1).ToString()));
         }
 
         protected void OnTcMsgWarningEvent(object sender, string warning)
@@ -364,21 +370,21 @@ namespace TF6420DBSrv.Core.Server
             EventHandler<ErrorLogger.TcDBSrvMsgArgs> tcDBSrvMsgEvent = TcDBSrvMsgEvent;
             if (tcDBSrvMsgEvent == null)
                 return;
-            tcDBSrvMsgEvent(sender, new ErrorLogger.TcDBSrvMsgArgs(messageType: ErrorLogger.E_LogType.Warning,
-                                                                   errorType: TcDBSrvException.E_ErrorType.Warning,
-                                                                   coe: 0,
-                                                                   STR32Type: HRESULT.S_OK,
-                                                                   message: warning,
-                                                                   stackTrace: new StackTrace(1).ToString()));
+            tcDBSrvMsgEvent(sender, new ErrorLogger.TcDBSrvMsgArgs(logType: ErrorLogger.E_LogType.Warning,
+                                                                   errType: TcDBSrvException.E_ErrorType.noError,
+                                                                   errID: 0,
+                                                                   hResult: HRESULT.S_OK,
+                                                                   msg: warning,
+                                                                   stack: new StackTrace(1).ToString()));
         }
 
         protected override async Task<ResultAds> OnWriteControlAsync(AmsAddress sender, uint invokeId, AdsState adsState, ushort deviceState, ReadOnlyMemory<byte> data, CancellationToken cancel)
         {
             try
             {
-                // Every state switch named here is accepted without any action. Only other states
-                // reach the base class, and the error result below is returned only when that base
-                // call throws.
+                // Every state switch named here is accepted; only Shutdown acts, by raising
+                // ShutdownRequested for the host. Other states reach the base class, and the error
+                // result below is returned only when that base call throws.
                 switch (adsState)
                 {
                     case AdsState.Init:
@@ -392,6 +398,7 @@ namespace TF6420DBSrv.Core.Server
                         return ResultAds.CreateSuccess(invokeId);
 
                     case AdsState.Shutdown:
+                        ShutdownRequested?.Invoke(this, EventArgs.Empty);
                         return ResultAds.CreateSuccess(invokeId);
 
                     default:

@@ -327,7 +327,7 @@ namespace TF6420DBSrv.Core.Server
                                             break;
 
                                         case DBSrvIndexGroup.PLCDBSchemaCreate:
-                                            reqResponse = PLCDBCreateAsync(callbackInfo, cancel);
+                                            reqResponse = CreateAsyncDb(callbackInfo, cancel);
                                             break;
 
                                         //autolog
@@ -336,7 +336,7 @@ namespace TF6420DBSrv.Core.Server
                                             break;
 
                                         case DBSrvIndexGroup.PLCAutologStatus:
-                                            reqResponse = PLCAutoLogStatusAsync(callbackInfo, cancel);
+                                            reqResponse = RequestAutoLogInfo(callbackInfo, cancel);
                                             break;
 
                                         // As with SQLEXEC, an unknown offset here leaves
@@ -536,12 +536,12 @@ namespace TF6420DBSrv.Core.Server
         /// </summary>
         private void AutologErrorAdapterNotificationTimer(object state)
         {
-            AutologErrorAdapterNotificationTimerAsync(state);
+            _ = AutologErrorAdapterNotificationTimerAsync(state);
         }
 
         private void DBConnectionNotificationTimer(object state)
         {
-            DBConnectionNotificationTimerAsync(state);
+            _ = SendNotification(state);
         }
 
         #endregion
@@ -610,7 +610,10 @@ namespace TF6420DBSrv.Core.Server
                     // are added. For example,
                     // "%TWINCAT_BOOT%/TF6420DBServer/TF6420DBServerConfig.xml" on Linux becomes
                     // "/etc/TwinCAT/3.1/Boot/TF6420DBServer/TF6420DBServerConfig.xml".
-                    return Path.GetFullPath(Path.Combine(parts));
+                    string bootConfigPath = Path.GetFullPath(Path.Combine(parts));
+                    // The folder is created, so a default configuration can be written there.
+                    Directory.CreateDirectory(Path.GetDirectoryName(bootConfigPath));
+                    return bootConfigPath;
                 }
                 else
                 {
@@ -619,7 +622,12 @@ namespace TF6420DBSrv.Core.Server
             }
             else 
             {
-                return Path.GetFullPath(Path.Combine(parts));
+                // Any other path is taken relative to the folder of this assembly; an absolute
+                // path stays as it is. The folder is created, so a default configuration can be
+                // written there.
+                string configPath = Path.GetFullPath(path, AssemblyDirectory);
+                Directory.CreateDirectory(Path.GetDirectoryName(configPath));
+                return configPath;
 
             };
 
@@ -702,7 +710,7 @@ namespace TF6420DBSrv.Core.Server
                     _TcDbSrvLogger.LogMode = (ErrorLogger.E_LogMode)Enum.ToObject(typeof(ErrorLogger.E_LogMode), _configurationFile.Config.DBSrvSettings.LogMode);
                     _TcDbSrvLogger.MaxLength_MB = _configurationFile.Config.DBSrvSettings.LogMaxLength;
 
-                    if (_TcDbSrvLogger.LogMode != ErrorLogger.E_LogMode.None)
+                    if (_TcDbSrvLogger.LogMode != ErrorLogger.E_LogMode.NoLog)
                     {
                         _TcDbSrvLogger.Open();
                         if (!System.IO.File.Exists(_TcDbSrvLogger.LogFilePath))
@@ -821,9 +829,11 @@ namespace TF6420DBSrv.Core.Server
                 }
 
                 // DLLs whose file name contains "Wowbagger" are never loaded as plugins. All
-                // subdirectories are searched.
+                // subdirectories are searched. A plugin is a DLL with its own .deps.json beside it;
+                // the dependencies in its folder have none and are loaded by its load context.
                 var dllPaths = Directory.GetFiles(dbExtensionPath, "*.dll", SearchOption.AllDirectories)
                     .Where(p => !Path.GetFileName(p).Contains("Wowbagger", StringComparison.OrdinalIgnoreCase))
+                    .Where(p => File.Exists(Path.ChangeExtension(p, ".deps.json")))
                     .ToArray();
 
                 var supportedDBCfgPath = Path.Combine(dbExtensionPath, "SupportedDBTypes.xml");
@@ -879,23 +889,28 @@ namespace TF6420DBSrv.Core.Server
                             // enabled and then checked again. Because of this, a plugin without an
                             // entry is enabled on first sight. The disabled branch is reached only
                             // if AddConfig does not enable it.
-                            bool enabled = cfgs.IsEnabled(DBTypeExtensionPlugin.DBType.TypeID);
+                            bool enabled = cfgs.IsEnabled(Path.GetFileName(dllPath));
                             if (!enabled)
                             {
-                                cfgs.AddConfig(dllPath, true);
-                                fileConfigsAdded.Add(dllPath);
+                                cfgs.AddConfig(Path.GetFileName(dllPath), true);
+                                fileConfigsAdded.Add(Path.GetFileName(dllPath));
                             }
 
-                            if (!cfgs.IsEnabled(DBTypeExtensionPlugin.DBType.TypeID))
+                            if (!cfgs.IsEnabled(Path.GetFileName(dllPath)))
                             {
                                 Microsoft.Extensions.Logging.LoggerExtensions.LogDebug(_consoleLogger, "DBServer Extension disabled by config: " + dllPath);
                                 return;
                             }
                         }
+                        else
+                        {
+                            // Without the XML every loaded plugin is written to it as enabled.
+                            fileConfigsAdded.Add(Path.GetFileName(dllPath));
+                        }
 
                         // Plugins are keyed by TypeID. If two DLLs share a TypeID, the one that
                         // finishes last wins, and which one that is depends on thread timing.
-                        assembliesByTypeId[DBTypeExtensionPlugin.DBType.TypeID] = DBTypeExtensionPlugin;
+                        assembliesByTypeId[DBTypeExtensionPlugin.DBType.DBTypeID] = DBTypeExtensionPlugin;
                     }
                     catch (Exception ex)
                     {

@@ -210,16 +210,16 @@ namespace TF6420DBSrv.Core.Server
                 // zeroed buffer with a success code.
                 switch ((E_GlobalConfigItem)Enum.ToObject(typeof(E_GlobalConfigItem), indexOffset))
                 {
-                    case E_GlobalConfigItem.NULLAllowed:
+                    case E_GlobalConfigItem.DBNULLAllowed:
                         // A bool item writes one byte and an int item writes four. A requested
                         // length shorter than the item makes CopyTo throw, and the caller gets
                         // InternalError.
                         BitConverter.GetBytes(ConfigurationData.DBSrvSettings.DBNULLAllowed).CopyTo(result, 0);
                         break;
-                    case E_GlobalConfigItem.ConnectionTimeout:
+                    case E_GlobalConfigItem.DBConnectionTimeout:
                         BitConverter.GetBytes(ConfigurationData.DBSrvSettings.DBConnectionTimeout).CopyTo(result, 0);
                         break;
-                    case E_GlobalConfigItem.CommandTimeout:
+                    case E_GlobalConfigItem.DBCommandTimeout:
                         BitConverter.GetBytes(ConfigurationData.DBSrvSettings.DBCommandTimeout).CopyTo(result, 0);
                         break;
                     case E_GlobalConfigItem.MaxByteArrayLength:
@@ -228,10 +228,10 @@ namespace TF6420DBSrv.Core.Server
                     case E_GlobalConfigItem.MaxStringLength:
                         BitConverter.GetBytes(ConfigurationData.DBSrvSettings.MaxStringLength).CopyTo(result, 0);
                         break;
-                    case E_GlobalConfigItem.TimeConversionMode:
+                    case E_GlobalConfigItem.WSTRINGSupportActive:
                         BitConverter.GetBytes(ConfigurationData.DBSrvSettings.WSTRINGSupportActive).CopyTo(result, 0);
                         break;
-                    case E_GlobalConfigItem.ADSEncoding:
+                    case E_GlobalConfigItem.AdsStringEncoding:
                         // This writes true only when the setting is exactly "UTF-8". The
                         // comparison is ordinal and case-sensitive.
                         BitConverter.GetBytes(ConfigurationData.DBSrvSettings.AdsStringEncoding == "UTF-8").CopyTo(result, 0);
@@ -449,26 +449,26 @@ namespace TF6420DBSrv.Core.Server
             // By default the enum value of the database type is used as the extension's type id.
             int dbTypeID = (int)database.DBType;
 
-            if (database.DBType == E_DatabaseType.ODBC)
+            if (database.DBType == E_DatabaseType.Database_Odbc)
             {
                 // ODBC connections to these back ends are mapped to the type id of a dedicated
                 // extension. Any other subtype keeps the ODBC type id.
                 switch (database.OdbcSubType)
                 {
                     case E_OdbcSubType.MySQL:
-                        dbTypeID = (int)E_DatabaseType.MySQL;
+                        dbTypeID = (int)E_DatabaseType.ODBC_MySQL;
                         break;
-                    case E_OdbcSubType.ADS:
-                        dbTypeID = (int)E_DatabaseType.ADS;
+                    case E_OdbcSubType.Oracle:
+                        dbTypeID = (int)E_DatabaseType.ODBC_Oracle;
                         break;
-                    case E_OdbcSubType.Mariadb_10_1:
-                        dbTypeID = (int)E_DatabaseType.MariaDB;
+                    case E_OdbcSubType.Postgre:
+                        dbTypeID = (int)E_DatabaseType.ODBC_PostgreSQL;
                         break;
-                    case E_OdbcSubType.Mariadb:
-                        dbTypeID = (int)E_DatabaseType.MariaDB_10_2;
+                    case E_OdbcSubType.DB2:
+                        dbTypeID = (int)E_DatabaseType.ODBC_DB2;
                         break;
-                    case E_OdbcSubType.SQLServer:
-                        dbTypeID = (int)E_DatabaseType.SQLServer;
+                    case E_OdbcSubType.Firebird:
+                        dbTypeID = (int)E_DatabaseType.ODBC_Firebird;
                         break;
                     default:
                         break;
@@ -482,7 +482,7 @@ namespace TF6420DBSrv.Core.Server
             }
             // When an extension declares both interfaces, the asynchronous one is used. A
             // synchronous connector is wrapped and given the shared AsyncSemaphoreSlim.
-            if (dbTypeAssembly.DBType.InterfaceType.HasFlag(DBType_Interface.IAsyncTcDBSrvConnector))
+            if (dbTypeAssembly.DBType.InterfaceType.HasFlag(DBType_Interface.ITcDBSrvConnectorAsync))
             {
                 asyncDbConnector = new AsyncDBConnector(database, dbTypeAssembly.CreateAsyncTcDBSrvConnector(), _configurationFile.Config.DBSrvSettings.MaxStringLength, _configurationFile.Config.DBSrvSettings.MaxByteArrayLength, _configurationFile.Config.DBSrvSettings.DBCommandTimeout, _configurationFile.Config.DBSrvSettings.DBConnectionTimeout, _configurationFile.Config.DBSrvSettings.DBNULLAllowed, _configurationFile.Config.DBSrvSettings.WSTRINGSupportActive, _configurationFile.ApplicationSettings.JsonWriterSettings, _configurationFile.Config.DBSrvSettings.TimestampMode);
             }
@@ -680,9 +680,9 @@ namespace TF6420DBSrv.Core.Server
 
                 BitConverter.GetBytes(topOffset).CopyTo(top, 0);
                 ((AdsReqResponse)returnData).SetReturnData(top);
-                // The CommandsList status is set only on success. The catch path sets the error
+                // The Done_WithData status is set only on success. The catch path sets the error
                 // state instead.
-                returnData.Status = AdsStatusReqResponse.E_Status.CommandsList;
+                returnData.Status = AdsStatusReqResponse.E_Status.Done_WithData;
             }
             catch (Exception ex)
             {

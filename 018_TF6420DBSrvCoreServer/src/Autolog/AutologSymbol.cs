@@ -118,5 +118,5 @@ public class AutologSymbol : ISymbol, I_DBSrvObject, INotifyPropertyChanged
     }
 
     public uint ID { get; set; }
-    public E_DBSrvObjType Type => E_DBSrvObjType.AutologSymbol;
+    public E_DBSrvObjType Type => E_DBSrvObjType.Symbol;
 }

@@ -93,41 +93,41 @@ namespace TF6420DBSrv.Core.Server.OldApi
         {
             switch (type)
             {
-                case E_DatabaseType.MSSQL_SERVERCE:
+                case E_DatabaseType.MS_Compact_Server:
                     return ErrorCodeGenerator(ErrorTypes.E_ErrorTypes_SQLCeError, 1);
-                case E_DatabaseType.MSSQL_SERVER:
+                case E_DatabaseType.MS_Server:
                     return ErrorCodeGenerator(ErrorTypes.E_ErrorTypes_MSSQLError, 1);
-                case E_DatabaseType.MSACCESS:
+                case E_DatabaseType.MS_Access:
                     return ErrorCodeGenerator(ErrorTypes.E_ErrorTypes_MSAccessError, 1);
-                case E_DatabaseType.MYSQL:
-                // MariaDB shares the MySQL code, so callers cannot tell the two apart by error
-                // code.
-                case E_DatabaseType.MARIADB:
+                case E_DatabaseType.NET_MySQL:
+                // MySQL over ODBC shares the MySQL code, so callers cannot tell the two apart by
+                // error code.
+                case E_DatabaseType.ODBC_MySQL:
                     return ErrorCodeGenerator(ErrorTypes.E_ErrorTypes_MySQLError, 1);
-                case E_DatabaseType.ORACLE:
-                case E_DatabaseType.ODP:
+                case E_DatabaseType.OCI_Oracle:
+                case E_DatabaseType.ODP_Oracle:
                     return ErrorCodeGenerator(ErrorTypes.E_ErrorTypes_OracleError, 1);
-                case E_DatabaseType.DB2:
-                case E_DatabaseType.DB2ODBC:
+                case E_DatabaseType.AS400ISeries:
+                case E_DatabaseType.ODBC_DB2:
                     return ErrorCodeGenerator(ErrorTypes.E_ErrorTypes_DB2Error, 1);
-                case E_DatabaseType.POSTGRESQL:
+                case E_DatabaseType.NpgSql_Postgres:
                     return ErrorCodeGenerator(ErrorTypes.E_ErrorTypes_PostgreSQLError, 1);
-                case E_DatabaseType.SQLITE:
+                case E_DatabaseType.SQLite:
                 // SQLite reports the Firebird code.
-                case E_DatabaseType.FIREBIRD:
+                case E_DatabaseType.ODBC_Firebird:
                     return ErrorCodeGenerator(ErrorTypes.E_ErrorTypes_FireBirdError, 1);
                 case E_DatabaseType.XML:
                     return ErrorCodeGenerator(ErrorTypes.E_ErrorTypes_XMLError, 1);
                 case E_DatabaseType.ASCII:
                     return ErrorCodeGenerator(ErrorTypes.E_ErrorTypes_ASCII, 1);
-                case E_DatabaseType.AZURESQL:
+                case E_DatabaseType.AzureSQL:
                     return ErrorCodeGenerator(ErrorTypes.E_ErrorTypes_AzureSQL, 1);
-                case E_DatabaseType.MSEXCEL:
+                case E_DatabaseType.MS_Excel:
                     return ErrorCodeGenerator(ErrorTypes.E_ErrorTypes_MSExcel, 1);
-                case E_DatabaseType.OLEDB:
+                case E_DatabaseType.Database_OleDB:
                     return ErrorCodeGenerator(ErrorTypes.E_ErrorTypes_OleDBError, 1);
                 // Always results in 0, as the generator has no case for ODBC.
-                case E_DatabaseType.ODBC:
+                case E_DatabaseType.Database_Odbc:
                     return ErrorCodeGenerator(ErrorTypes.E_ErrorTypes_OdbcError, 1);
                 default:
                     return 0;

@@ -13,6 +13,7 @@ using TF6420DBSrv.Configuration;
 using TF6420DBSrv.Core.Server;
 using TwinCAT.Ads;
 using TwinCAT.Ads.Server;
+using TwinCAT.Ams;
 using TwinCAT.SystemService;
 
 namespace TwinCAT.TF6420DBSrv.Core.DaemonHost
@@ -53,14 +54,14 @@ namespace TwinCAT.TF6420DBSrv.Core.DaemonHost
                 {
                     try
                     {
-                        // Only the format is validated; a malformed value is logged and startup
-                        // continues. The "." in the pattern matches any character, so
-                        // IPAddress.Parse is what actually rejects a bad address, and an absent
-                        // match yields empty groups that fail to parse.
+                        // The router end point of the runtime is set before the server is created;
+                        // a malformed value is logged and startup continues with the default end
+                        // point. The "." in the pattern matches any character, so IPAddress.Parse
+                        // is what actually rejects a bad address, and an absent match yields empty
+                        // groups that fail to parse.
                         var regex = new Regex(@"--umRuntime=(?<IpAdress>\d+.\d+.\d+.\d+):(?<PortNumber>\d+)");
                         var match = regex.Match(_args[i]);
-                        _ = IPAddress.Parse(match.Groups["IpAdress"].Value);
-                        _ = int.Parse(match.Groups["PortNumber"].Value);
+                        AmsConfiguration.RouterEndPoint = new IPEndPoint(IPAddress.Parse(match.Groups["IpAdress"].Value), int.Parse(match.Groups["PortNumber"].Value));
                     }
                     catch (Exception ex)
                     {

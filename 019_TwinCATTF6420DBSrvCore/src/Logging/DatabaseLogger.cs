@@ -88,7 +88,7 @@ namespace TwinCAT.TF6420DBSrv.Core.Logging
 
         private async Task LogToDb(DatabaseLogEntry logEntry)
         {
-            // A new context and connection are opened per entry, which also runs migrations each
+            // A new context and connection are opened per entry, which also ensures the log table each
             // time.
             string connectionString = @"Data Source=" + _config.dbPath;
             try

@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
-using TwinCAT.TF6420DBSrv.Core.Configuration;
 
 
 

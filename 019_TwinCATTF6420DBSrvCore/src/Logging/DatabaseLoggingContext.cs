@@ -13,9 +13,9 @@ namespace TwinCAT.TF6420DBSrv.Core.Logging
         public DatabaseLoggingContext(string connectionString) 
         {
             _connectionString = connectionString;
-            // Migrating in the constructor creates or upgrades the schema before any entry is
-            // added.
-            Database.Migrate(); //Apply new Migration to database
+            // Creating the database in the constructor creates the log table before any entry is
+            // added; there are no migrations.
+            Database.EnsureCreated();
         }
 
         public DbSet<DatabaseLogEntry> LogEntries { get; set; }

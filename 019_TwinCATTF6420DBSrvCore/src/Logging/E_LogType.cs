@@ -1,4 +1,3 @@
-using TwinCAT.TF6420DBSrv.Core.Configuration;
 using Microsoft.Extensions.Logging;
 
 namespace TwinCAT.TF6420DBSrv.Core.Logging

@@ -38,7 +38,13 @@ namespace AdsRuntime
             _endPoint = endPoint;
             _netId = netId;
             _routes = routes;
+            // Listening starts here, so the ready line printed after construction means that
+            // clients can connect.
+            _listener = new TcpListener(_endPoint);
+            _listener.Start();
         }
+
+        private readonly TcpListener _listener;
 
         public static byte[] ParseNetId(string text)
         {
@@ -52,8 +58,7 @@ namespace AdsRuntime
 
         public async Task RunAsync(CancellationToken stop)
         {
-            var listener = new TcpListener(_endPoint);
-            listener.Start();
+            var listener = _listener;
             using var reg = stop.Register(listener.Stop);
             try
             {
