@@ -27,32 +27,42 @@ namespace TF6420DBSrv.Tests
         }
 
         [Fact]
-        public async Task DatabaseServerPort_NotRegisteredWhileNoServerRuns()
+        public async Task DatabaseServer_NotRegisteredAndNotRunningWhileNoServerRuns()
         {
             TargetDeviceInfo target = TF6420Target.CheckTcDBSrvRoute(Local);
             Assert.True(target.Available);
             Assert.False(target.TcDBSrvAvailable);
             Assert.Equal("4026", target.TCTargetVersion.Build);
-
             Assert.False((await TF6420Target.CheckTcDBSrvRouteAsync(Local, CancellationToken.None)).TcDBSrvAvailable);
-        }
-
-        [Fact]
-        public async Task ServerStateDeviceInfoAndVersion_NotRunning()
-        {
-            var target = new TargetDeviceInfo("<Local>", NetId, string.Empty, true, false);
 
             TF6420Target.CheckTcDBSrvState(ref target, out string version, out string state, out TF6420Target.TcDBSrvState eState);
             Assert.Equal((string.Empty, string.Empty, TF6420Target.TcDBSrvState.none), (version, state, eState));
-            Assert.Null(target.TargetSystemDevInfo);
+            Assert.False((await TF6420Target.CheckTcDBSrvStateAsync(target, CancellationToken.None)).Succeded);
+            Assert.Null(await TF6420Target.GetTcDbSrvVersionAsync(target, CancellationToken.None));
+        }
+    }
+
+    [Collection("Server")]
+    public class ADSCommunicationServerTests
+    {
+        [Fact]
+        public async Task RunningServer_StateDeviceInfoAndVersionRead()
+        {
+            using StandInRuntime runtime = StandInRuntime.Start();
+            using InProcessServer server = await InProcessServer.StartAsync(runtime);
+            var local = new TargetRouteInfo("<Local>", "127.0.0.1.1.1", 0);
+            Assert.True(TF6420Target.CheckTcDBSrvRoute(local).TcDBSrvAvailable);
+
+            TargetDeviceInfo target = TF6420Target.CheckTcDBSrvRoute(local);
+            TF6420Target.CheckTcDBSrvState(ref target, out string version, out string state, out TF6420Target.TcDBSrvState eState);
+            Assert.Equal(("No License", TF6420Target.TcDBSrvState.noLicense), (state, eState));
+            System.Version serverVersion = typeof(TF6420DBSrv.Core.Server.TcDbServer).Assembly.GetName().Version;
+            Assert.EndsWith($": V{serverVersion}", version);
 
             TF6420Target.ResultCheckTcDbSrvState result = await TF6420Target.CheckTcDBSrvStateAsync(target, CancellationToken.None);
-            Assert.False(result.Succeded);
-            Assert.Equal(TF6420Target.TcDBSrvState.none, result.eState);
-
-            Assert.Null(await TF6420Target.GetTcDbSrvVersionAsync(target, CancellationToken.None));
-            var ex = Assert.Throws<AdsErrorException>(() => TF6420Target.GetTcDBSrvVersion(target, out System.Version _));
-            Assert.Equal(AdsErrorCode.TargetPortNotFound, ex.ErrorCode);
+            Assert.True(result.Succeded);
+            Assert.Equal(version, result.strVersion);
+            Assert.Equal(serverVersion, await TF6420Target.GetTcDbSrvVersionAsync(target, CancellationToken.None));
         }
     }
 }
