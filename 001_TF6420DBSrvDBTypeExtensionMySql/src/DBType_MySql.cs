@@ -230,7 +230,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                         }
                     }
                     else
-                        dbcmd.ExecuteNonQuery();
+                        rowCount = (uint)dbcmd.ExecuteNonQuery();
                     // Success is reported only after the command has run, so a failed statement
                     // reports only the error status.
                     OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
@@ -938,7 +938,10 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                     cmd = commandBuilder.CreateCommand_UPDATE("", tableName, cmdColumnList.ToArray(), cmdValueList.ToArray(), whereCondition);
                 else
                     cmd = commandBuilder.CreateCommand_INSERT("", tableName, cmdColumnList.ToArray(), cmdValueList.ToArray());
-                ExecuteQuery(cmd.CommandString, paraList);
+                ExecuteQuery(cmd.CommandString, paraList, false, out _, out _, out uint rowCount);
+                // Update inserts the row when no row has its name (WriteMode.Update of the contract).
+                if (writeMode == WriteMode.Update && rowCount == 0)
+                    FB_PLCDBWrite(tableName, WriteMode.Append, columnList, valueList, schema);
             }
             catch (DBTypeException) {
                 throw;                                              // inherent from DBTypeException --> throw "as is"

@@ -414,13 +414,14 @@ namespace TF6420DBSrv.DBTypeExtension.ASCII
 
         /// <summary>
         /// The columns stored in the file, in file order; null when the file defines none yet.
-        /// The old format has the fixed columns Timestamp, Name and Value.
+        /// The old format has the fixed columns Timestamp, Name and Value, Name as long as in the
+        /// standard table (80), so rows read into the standard record of the controller.
         /// </summary>
         protected virtual DataSchema FileColumns(string firstLine)
         {
             DataSchema columns = new DataSchema();
             columns.Add(CreateSchemaItem("Timestamp", ColumnType.DateTime, 0));
-            columns.Add(CreateSchemaItem("Name", ColumnType.NVarChar, 0));
+            columns.Add(CreateSchemaItem("Name", ColumnType.NVarChar, 80));
             columns.Add(CreateSchemaItem("Value", (Settings.GetSetting<int>("Connection_ASCIIDBValueType") == 2) ? ColumnType.VarBinary : ColumnType.Float, 0));
             return columns;
         }

@@ -138,7 +138,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                             new XAttribute("EnumIndex", "0|1"),
                             "Authentication"),
                         new XElement("Entry",
-                            new XAttribute("Type", ConnStringEntryType.Standard),
+                            new XAttribute("Type", ConnStringEntryType.Additional),
                             new XAttribute("Setting", "SecurityInfo"),
                             "Integrated Security"),
 

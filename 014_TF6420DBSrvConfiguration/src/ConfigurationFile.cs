@@ -2148,6 +2148,9 @@ namespace TF6420DBSrv.Configuration
                         case E_DatabaseType.Database_Odbc:
                             stringVal = "OdbcConn";
                             break;
+                        case E_DatabaseType.SQLite:
+                            stringVal = "SQLite";
+                            break;
                         case E_DatabaseType.ASCII:
                             stringVal = "ASCII";
                             break;
@@ -2655,10 +2658,20 @@ namespace TF6420DBSrv.Configuration
                     case E_DatabaseType.MongoDb:
                         DBType = "MongoDB";
                         break;
+                    case E_DatabaseType.SQLite:
+                        DBType = "SQLite";
+                        break;
+                    case E_DatabaseType.Database_Odbc:
+                        DBType = "OdbcConn";
+                        break;
                 }
 
                 retNode.Attributes.Append(xmlDoc.CreateAttribute("Type")).Value = DBType;
                 retNode.Attributes.Append(xmlDoc.CreateAttribute("ValueType")).Value = ((int)db.DBValueType == 0) ? "Double" : "Bytes";
+                if (!string.IsNullOrEmpty(db.TableName))
+                {
+                    retNode.AppendChild(xmlDoc.CreateElement("DBTable")).InnerText = db.TableName;
+                }
             }
             else
             {

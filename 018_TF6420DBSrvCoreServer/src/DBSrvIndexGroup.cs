@@ -39,7 +39,10 @@ public static class DBSrvIndexGroup
 
     public const uint PLCDBWrite = ADSSrvConstants.ADSRDWRT_PLCDBWRITE;
     public const uint PLCDBRead = ADSSrvConstants.ADSRDWRT_PLCDBREAD;
-    public const uint PLCDBSchemaCreate = ADSSrvConstants.ADSRDWRT_PLCDBCREATE;
+    /// <summary>
+    /// Its handler creates one database from a description, the job of 0x10002302.
+    /// </summary>
+    public const uint PLCDBSchemaCreate = ADSSrvConstants.ADSRDWRT_PLCDBCREATEDATABASE;
     public const uint PLCDBTableCreate = ADSSrvConstants.ADSRDWRT_PLCDBCREATETABLE;
     public const uint PLCAutolog = ADSSrvConstants.ADSRDWRT_PLCDBAUTOLOG;
     public const uint PLCAutologStatus = ADSSrvConstants.ADSRDWRT_PLCDBAUTOLOGSTATUS;

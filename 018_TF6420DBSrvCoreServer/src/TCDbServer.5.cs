@@ -292,8 +292,8 @@ public partial class TcDbServer : AdsServer, IDisposable
         AdsStatusReqResponse adsReqResponse = new AdsStatusReqResponse(cbInfo.ADSInfo.readLength);
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
-        // Read lists are being sent within one single message
-        bool isReadList = (cbInfo.ADSInfo.iGroup == 0x1000_8000);
+        // Read lists are being sent within one single message; the no-data-return group only runs the command
+        bool isReadList = (cbInfo.ADSInfo.iGroup == DBSrvIndexGroup.SQLCMDSIMPLEONLY);
         uint dBConHandle = cbInfo.ADSInfo.iOffset;
         AsyncDBConnector? asyncDbConnector = null;
 

@@ -792,6 +792,12 @@ namespace TF6420DBSrv.Core.Server
                             {
                                 erg = 3;
                             }
+                            else
+                            {
+                                // DeleteDatabase also dropped it from the list; it is added
+                                // back as XmlConfigAdd does.
+                                ConfigurationData.DatabaseList.Add(db.ID, db);
+                            }
                         }
                     }
                 }

@@ -27,6 +27,14 @@ public class TcDBSrvNotificationList
         return notification;
     }
 
+    /// <summary>
+    /// The notification registered on an index group and offset; null if there is none.
+    /// </summary>
+    public TcDBSrvNotification Find(uint indexGroup, uint indexOffset)
+    {
+        return _notifications.Values.FirstOrDefault(n => n.ADSInfo.iGroup == indexGroup && n.ADSInfo.iOffset == indexOffset);
+    }
+
     public void Remove(uint handle)
     {
         _notifications.TryRemove(handle, out _);

@@ -123,7 +123,7 @@ namespace TF6420DBSrv.Core.Server
 
             if (typeAssemblyInformation != null && typeAssemblyInformation.DBType.InterfaceType.HasFlag(DBType_Interface.ITcDBSrvConnector))
             {
-                return new DBConnector(db, typeAssemblyInformation.DBType, typeAssemblyInformation.CreateTcDBSrvConnector());
+                return new DBConnector(db, typeAssemblyInformation.DBType, typeAssemblyInformation.CreateTcDBSrvConnector(), this.ConfigurationData.DBSrvSettings);
             }
 
             return null;

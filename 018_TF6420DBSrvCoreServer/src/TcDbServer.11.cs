@@ -367,7 +367,7 @@ namespace TF6420DBSrv.Core.Server
 						switch (writeMode)
 						{
 							case E_WriteMode.RINGBUFFER_TIME:
-								ringBufVal = (uint)plcCycleTime.TotalMilliseconds;
+								ringBufVal = (uint)plcCycleTime.TotalSeconds;   // RingBuffer counts the time in seconds
 								break;
 							case E_WriteMode.RINGBUFFER_COUNT:
 								ringBufVal = ringBuf;

@@ -274,11 +274,11 @@ namespace TF6420DBSrv.Core.Server
                         db.DatabaseName = data.ReadString(256);
 
                         break;
-                    case E_DatabaseType.SQLite:
+                    case E_DatabaseType.ASCII:
                         db.ServerName = data.ReadString(256);
                         db.ASCIISeparator = data.ReadString(256);
 
-                        // Older clients end the SQLite block after the separator, so the extra
+                        // Older clients end the ASCII block after the separator, so the extra
                         // fields are read only when bytes remain.
                         if (data.isEndOfMemory == false)
                         {
@@ -291,10 +291,22 @@ namespace TF6420DBSrv.Core.Server
                         }
 
                         break;
-                    case E_DatabaseType.ASCII:
+                    case E_DatabaseType.SQLite:
                         db.ServerName = data.ReadString(256);
                         db.Password = data.ReadString(256);
                         db.Authentication = data.ReadBoolean();
+                        break;
+                    case E_DatabaseType.InfluxDb:
+                        // the InfluxDB description as ConfigAdd reads it
+                        db.ServerName = data.ReadString(256);
+                        db.DatabaseName = data.ReadString(256);
+                        db.Port = data.ReadUInt32();
+                        db.UserID = data.ReadString(256);
+                        db.Password = data.ReadString(256);
+                        db.SslCertFilePath = data.ReadString(256);
+                        db.SslCertPassword = data.ReadString(256);
+                        db.AuthenticationMechanism = (E_AuthenticationMechanism)data.ReadInt16();
+                        db.Authentication = db.AuthenticationMechanism != E_AuthenticationMechanism.None;
                         break;
 
                     default:

@@ -73,9 +73,9 @@ public partial class TcDbServer
     /// <summary>
     /// Starts a notification query on an open connection. Data: UInt32 connection handle, UInt32
     /// sample count, UInt32 cycle time (ms), then the command text. The query runs until it is
-    /// done or stopped; its rows and its status are sent to the requester as device notifications
-    /// on ADSNOTIFI_SELECTNotification / ADSNOTIFI_SELECTNotificationStatus with the connection
-    /// handle as notification handle.
+    /// done or stopped; its rows (stored, as the header of a SQL result) and its status are sent
+    /// as device notifications to the subscribers of ADSNOTIFI_SELECTNotification /
+    /// ADSNOTIFI_SELECTNotificationStatus whose index offset is the connection handle.
     /// </summary>
     private Task<AdsReqResponse> SqlSelectNotificationStartAsync(ReadWriteCallbackInfo cbInfo, CancellationToken cancellationToken)
     {
@@ -88,8 +88,8 @@ public partial class TcDbServer
             new PrimitiveTypeMarshaler(s_adsEncoding).Unmarshal(cbInfo.Data.Span.Slice(12), out string sCmd);
 
             AsyncDBConnector asyncDbConnector = DBConnList.GetAsyncDbConnector(dBConHandle) ?? throw new TcDBSrvException(ErrorConverter.InternalError_TO_HRESULT((ushort)E_InternalTcDBSrvErrors.InternalDBConnectionIdNotKnown));
-            var statusTarget = new ST_ADSInfo(E_ADSType.eADS_Notification, cbInfo.ADSInfo.addr, cbInfo.ADSInfo.invokeId, ADSSrvConstants.ADSNOTIFI_SELECTNotificationStatus, dBConHandle, 0);
-            var dataTarget = new ST_ADSInfo(E_ADSType.eADS_Notification, cbInfo.ADSInfo.addr, cbInfo.ADSInfo.invokeId, ADSSrvConstants.ADSNOTIFI_SELECTNotification, dBConHandle, 0);
+            TcDBSrvNotification statusTarget = _NotificationList.Find(ADSSrvConstants.ADSNOTIFI_SELECTNotificationStatus, dBConHandle);
+            TcDBSrvNotification dataTarget = _NotificationList.Find(ADSSrvConstants.ADSNOTIFI_SELECTNotification, dBConHandle);
             asyncDbConnector.SQLDataNotification += AsyncDbConnector_SQLDataNotification;
             asyncDbConnector.SQLStatusNotification += AsyncDbConnector_SQLStatusNotification;
             _ = Task.Run(async () =>
@@ -143,16 +143,16 @@ public partial class TcDbServer
 
     private void AsyncDbConnector_SQLDataNotification(object sender, SqlDataNotificationEventArgs e)
     {
-        if (sender is ST_ADSInfo target && e.Data != null)
+        if (sender is TcDBSrvNotification target && e.Data != null)
         {
             byte[] data = DataAdapter.AddValues(e.Data).ByteStream;
-            _ = SendNotificationAsync(target, new List<NotificationDataSample> { new NotificationDataSample(target.iOffset, data) }, CancellationToken.None);
+            _ = SendNotificationAsync(target.ADSInfo, new List<NotificationDataSample> { new NotificationDataSample(target.Handle, data) }, CancellationToken.None);
         }
     }
 
     private void AsyncDbConnector_SQLStatusNotification(object sender, SqlStatusNotificationEventArgs e)
     {
-        if (sender is ST_ADSInfo target)
+        if (sender is TcDBSrvNotification target)
         {
             byte[] data = new byte[8];
             BitConverter.GetBytes(e.Samples).CopyTo(data, 0);
@@ -160,7 +160,7 @@ public partial class TcDbServer
             data[5] = Convert.ToByte(e.Cancel);
             data[6] = Convert.ToByte(e.Done);
             data[7] = Convert.ToByte(e.Error);
-            _ = SendNotificationAsync(target, new List<NotificationDataSample> { new NotificationDataSample(target.iOffset, data) }, CancellationToken.None);
+            _ = SendNotificationAsync(target.ADSInfo, new List<NotificationDataSample> { new NotificationDataSample(target.Handle, data) }, CancellationToken.None);
         }
     }
 

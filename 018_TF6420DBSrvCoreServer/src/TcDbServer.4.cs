@@ -344,7 +344,7 @@ namespace TF6420DBSrv.Core.Server {
                                     TypeName = PLCDBCmdParameterValues.PLCDBCmdParameter.ParseCmdParameterType(para.ParameterType)
                                 };
                                 switch (para.ParameterType) {
-                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.ByteArray:
+                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.NULL:
                                         item.TypeName = "Byte[]";
                                         item.Length = 0;
                                         break;
@@ -355,6 +355,7 @@ namespace TF6420DBSrv.Core.Server {
                                         break;
                                     case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.String:
                                     case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.WString:
+                                    case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.ByteArray:
                                     case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.Struct:
                                         item.Length = (int)para.ParameterSize;
                                         break;
@@ -401,9 +402,11 @@ namespace TF6420DBSrv.Core.Server {
                                 _consoleLogger.LogDebug(String.Format(System.Globalization.CultureInfo.CurrentCulture, "{0} | {1} Execution time: {2,12:F4}", Thread.CurrentThread.Name, sExpression, sw.Elapsed.TotalSeconds));
                             }
                             else {
+                                // The row values are in the declared order; PLCDBCmdExecuteAsync sorts ParameterList by the placeholders.
+                                List<PLCDBCmdParameterValues.PLCDBCmdParameter> declaredParameters = new List<PLCDBCmdParameterValues.PLCDBCmdParameter>(parameterValues.ParameterList);
                                 foreach (List<object> value in values) {
-                                    for (int i = 0; i < parameterValues.ParameterList.Count; i++) {
-                                        parameterValues.ParameterList[i].ParameterValue = value[i];
+                                    for (int i = 0; i < declaredParameters.Count; i++) {
+                                        declaredParameters[i].ParameterValue = value[i];
                                     }
                                     resultValue = await asyncDbConnector.PLCDBCmdExecuteAsync(sExpression, parameterValues, cts.Token).ConfigureAwait(false);
                                     if (sw.Elapsed.TotalSeconds > timeout) {

@@ -281,6 +281,13 @@ namespace TF6420DBSrv.Core.Server
                     TcDBSrvNotification scriptLoggingPrinter = new TcDBSrvNotification(new ST_ADSInfo(E_ADSType.eADS_Notification, sender, invokeId, indexGroup, indexOffset, (uint)dataLength), settings);
                     hNotification = _NotificationList.Add(scriptLoggingPrinter);
                     break;
+                case TF6420DBSrv.ADSCommunication.ADSSrvConstants.ADSNOTIFI_SELECTNotification:
+                case TF6420DBSrv.ADSCommunication.ADSSrvConstants.ADSNOTIFI_SELECTNotificationStatus:
+                    // Rows and status of a SQL query notification on the connection whose handle
+                    // is the index offset; the query started there sends the samples, no timer.
+                    TcDBSrvNotification selectNotification = new TcDBSrvNotification(new ST_ADSInfo(E_ADSType.eADS_Notification, sender, invokeId, indexGroup, indexOffset, (uint)dataLength), settings);
+                    hNotification = _NotificationList.Add(selectNotification);
+                    break;
                 // Any other index group is answered with ClientInvalidParameter and handle 0, but
                 // a response is still always sent.
                 default:

@@ -791,6 +791,15 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                 }
 
                 ExecuteQuery(sqlCmd.CommandString, para);
+                if (writeMode == WriteMode.Update)
+                {
+                    // Update inserts the row when no row has its name (WriteMode.Update of the contract).
+                    using (Microsoft.Data.Sqlite.SqliteCommand dbCmd = Conn.CreateCommand())
+                    {
+                        dbCmd.CommandText = "SELECT changes()";
+                        if ((long)dbCmd.ExecuteScalar() == 0) FB_PLCDBWrite(tableName, WriteMode.Append, columnList, valueList, schema);
+                    }
+                }
             }
             catch (DBTypeException)
             {

@@ -623,6 +623,30 @@ namespace TF6420DBSrv.DatabaseTypes
         }
 
         /// <summary>
+        /// Writes one row of the given columns with the write mode of an autolog group (the column
+        /// mapping of a custom table).
+        /// </summary>
+        public virtual async Task PLCDBWriteStrcAsync(string tableName, E_WriteMode writeMode, List<string> columnList, List<Object> valueList, CancellationToken cancellationToken)
+        {
+            try
+            {
+                await _TcDbSrvConnectorAsync.FB_PLCDBWriteAsync(tableName, ToWriteMode(writeMode), columnList, valueList, null, cancellationToken).ConfigureAwait(false);
+            }
+            catch (DBTypeException ex)
+            {
+                ThrowTcDBSrvException(ex);
+            }
+        }
+
+        protected static WriteMode ToWriteMode(E_WriteMode writeMode) => writeMode switch
+        {
+            E_WriteMode.UPDATE => WriteMode.Update,
+            E_WriteMode.RINGBUFFER_TIME => WriteMode.TimeBasedRingbuffer,
+            E_WriteMode.RINGBUFFER_COUNT => WriteMode.CountBasedRingbuffer,
+            _ => WriteMode.Append
+        };
+
+        /// <summary>
         /// orderBy 1 to 3 picks Timestamp, Name or Value; any other value orders by ID. orderType 1
         /// means DESC and every other value means ASC.
         /// </summary>

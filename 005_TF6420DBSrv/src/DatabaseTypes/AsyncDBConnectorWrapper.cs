@@ -402,6 +402,9 @@ namespace TF6420DBSrv.DatabaseTypes
                 }
                 catch (DBTypes.DBTypeException ex)
                 {
+                    // As in the base class, listeners hear of the failure (done and error set)
+                    // before the throw.
+                    OnSQLStatusNotification(statusNotification, 0, false, true, true);
                     ThrowTcDBSrvException(ex);
                 }
                 finally
@@ -599,6 +602,21 @@ namespace TF6420DBSrv.DatabaseTypes
                 await Task.Run(() => _TcDbSrvConnector.FB_PLCDBWrite(tableName, default(DBTypes.WriteMode), columnList, valueList, _schema), cancellationToken).ConfigureAwait(false);
             }
 
+            catch (DBTypes.DBTypeException ex)
+            {
+                ThrowTcDBSrvException(ex);
+            }
+            finally { _semaphoreSlim.Release(); }
+        }
+
+        public override async Task PLCDBWriteStrcAsync(string tableName, BO.E_WriteMode writeMode, List<string> columnList, List<object> valueList, CancellationToken cancellationToken)
+        {
+            await _semaphoreSlim.WaitAsync().ConfigureAwait(false);
+
+            try
+            {
+                await Task.Run(() => _TcDbSrvConnector.FB_PLCDBWrite(tableName, ToWriteMode(writeMode), columnList, valueList, null), cancellationToken).ConfigureAwait(false);
+            }
             catch (DBTypes.DBTypeException ex)
             {
                 ThrowTcDBSrvException(ex);

@@ -22,11 +22,20 @@ namespace TF6420DBSrv.DatabaseTypes
         /// </summary>
         private CFG.E_ValueType _valueType = CFG.E_ValueType.NONE;
 
-        public DBConnector(CFG.IDatabase db, TCINT.IDBType dbType, TCINT.ITcDBSrvConnector tcDBSrvConnector)
+        public DBConnector(CFG.IDatabase db, TCINT.IDBType dbType, TCINT.ITcDBSrvConnector tcDBSrvConnector, CFG.IServerSettings tcDBSrvSettings)
         {
             this._DB = db;
             this._DBType = dbType;
             this._TcDBSrvConnector = tcDBSrvConnector;
+            this.TcDBSrvSettings = tcDBSrvSettings;
+
+            // The connector builds its connection string from the configured database, with the
+            // "Helper" entries appended after the rebuild (as the asynchronous connector does).
+            this._TcDBSrvConnector.Settings = CFG.Database.ConvertDatabaseToDBTypeSettings(db);
+            TCINT.SettingCategory settingHelper = this._TcDBSrvConnector.Settings.CreateCategory("Helper");
+            this._TcDBSrvConnector.Settings.AddSetting("Helper_MaxStringLength", tcDBSrvSettings.MaxStringLength, settingHelper);
+            this._TcDBSrvConnector.Settings.AddSetting("Helper_MaxByteArrayLength", tcDBSrvSettings.MaxByteArrayLength, settingHelper);
+            this._TcDBSrvConnector.Settings.AddSetting("Helper_TimestampMode", (int)tcDBSrvSettings.TimestampMode, settingHelper);
 
             // Extension status events are only forwarded for types with the SQL interface, because
             // _DBConnector is null otherwise.

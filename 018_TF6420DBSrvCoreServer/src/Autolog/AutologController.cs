@@ -105,8 +105,8 @@ public class AutologController : IDisposable
                 SymbolListList.Add(symbollist.ID, symbollist);
             }
 
-            // For a failover database the failover table ID is resolved to the failover database
-            // ID.
+            // For a database with a failover database, FailOverDBTableID is set to the ID of that
+            // failover database.
             if (_configData.DatabaseList[autologGroup.DBID].FailOverDB)
             {
                 autologGroup.FailOverDBTableID = _configData.DatabaseList[autologGroup.FailOverDBTableID].FailOverDBID;

@@ -1,0 +1,384 @@
+using System.Reflection;
+using System.Text;
+using TF6420DBSrv.Core.Server;
+using TwinCAT.Ads;
+using Xunit;
+
+namespace TF6420DBSrv.Tests
+{
+    /// <summary>
+    /// The older (TC2) interface of the server: index groups below 0x10000000.
+    /// </summary>
+    internal static class Tc2
+    {
+        // index groups as a controller sends them: read/write, read and write
+        public const uint RELOADXML = 256, WRITEXML = 257, READXML = 258, DBWRITE = 262144;
+        public const uint GETSTATE = 512, DBCONNOPEN = 768;
+        public const uint BYTEALIGNMENT = 0x30002;
+
+        public static byte[] Join(params byte[][] parts) => parts.SelectMany(p => p).ToArray();
+
+        public static byte[] U32(uint value) => BitConverter.GetBytes(value);
+
+        public static byte[] I16(short value) => BitConverter.GetBytes(value);
+    }
+
+    /// <summary>
+    /// Unlicensed TC2 jobs over ADS from the daemon's start; the licensed ones are refused there.
+    /// </summary>
+    [Collection("Server")]
+    public class Tc2ApiDaemonTests : IClassFixture<DaemonFixture>, IDisposable
+    {
+        private readonly ControllerClient _controller;
+
+        public Tc2ApiDaemonTests(DaemonFixture fixture)
+        {
+            _controller = new ControllerClient(fixture.Runtime);
+        }
+
+        public void Dispose() => _controller.Dispose();
+
+        private string ReadXml()
+        {
+            var open = _controller.ReadWrite(Tc2.READXML, 0, Array.Empty<byte>(), 8);
+            int length = (int)BitConverter.ToUInt32(open.Data, 4);
+            var chunk = _controller.ReadWrite(Tc2.READXML, 1, Array.Empty<byte>(), 4 + length);
+            _controller.ReadWrite(Tc2.READXML, 2, Array.Empty<byte>(), 4);
+            return Encoding.UTF8.GetString(chunk.Data, 4, length);
+        }
+
+        private void WriteXml(string xml)
+        {
+            Assert.Equal(new byte[4], _controller.ReadWrite(Tc2.WRITEXML, 0, Encoding.UTF8.GetBytes(xml), 4).Data);
+            Assert.Equal(new byte[4], _controller.ReadWrite(Tc2.WRITEXML, 1, Array.Empty<byte>(), 4).Data);
+        }
+
+        [Fact]
+        public void Xml_configuration_is_read_written_and_reloaded()
+        {
+            string original = ReadXml();
+            string changed = original.Replace("<GCfg Name=\"DBCommandTimeout\">30</GCfg>", "<GCfg Name=\"DBCommandTimeout\">46</GCfg>");
+            Assert.NotEqual(original, changed);
+            try
+            {
+                WriteXml(changed);
+                var reload = _controller.ReadWrite(Tc2.RELOADXML, 0, Array.Empty<byte>(), 4);
+
+                Assert.Equal(AdsErrorCode.NoError, reload.Error);
+                Assert.Equal(changed, ReadXml());
+                Assert.Equal(46, BitConverter.ToInt32(_controller.Read(0x10000110, 6, 4).Data));
+            }
+            finally
+            {
+                WriteXml(original);
+                _controller.ReadWrite(Tc2.RELOADXML, 0, Array.Empty<byte>(), 4);
+            }
+        }
+
+        [Fact]
+        public void Autolog_status_is_read_without_licence()
+        {
+            var (error, data) = _controller.Read(Tc2.GETSTATE, 0, 16);
+
+            Assert.Equal(AdsErrorCode.NoError, error);
+            Assert.Equal(new byte[16], data);
+        }
+
+        [Fact]
+        public void Licensed_tc2_requests_are_refused_while_the_licence_is_refused()
+        {
+            Assert.Equal(AdsErrorCode.LicenseInvalid, _controller.Read(Tc2.DBCONNOPEN, 1, 16).Error);
+            Assert.Equal(AdsErrorCode.LicenseInvalid, _controller.ReadWrite(Tc2.DBWRITE, 0, new byte[798], 16).Error);
+            Assert.Equal(AdsErrorCode.LicenseInvalid, _controller.Write(Tc2.BYTEALIGNMENT, 1 << 16, Array.Empty<byte>()));
+        }
+    }
+
+    /// <summary>
+    /// Licensed TC2 jobs behind the licence check: the TC2 handlers of a server in this process,
+    /// called with the bytes a controller sends, on SQLite and the stand-in controller.
+    /// </summary>
+    [Collection("Server")]
+    public class Tc2ApiInProcessTests : IAsyncLifetime
+    {
+        // a configuration of file version 1.0, whose databases carry the table of the TC2 jobs
+        private const string ConfigV10 = @"<?xml version=""1.0"" encoding=""utf-8""?>
+<TcDBSrvConfig>
+	<Log>0</Log>
+	<Databases>
+		<Database Type=""SQLite"" ValueType=""Double"" Name=""SQLiteDB""><DBId>1</DBId><DBUrl>{DBFILE}</DBUrl><DBTable>tbl_tc2</DBTable></Database>
+	</Databases>
+	<AdsDevices>
+		<AdsDevice Name=""PLC1""><AdsId>1</AdsId><NetID>127.0.0.1.1.1</NetID><Port>851</Port><Timeout>2000</Timeout><ADSReadWriteSetting>1</ADSReadWriteSetting></AdsDevice>
+	</AdsDevices>
+	<StartUp>Manual</StartUp>
+	<SymbolGroups>
+		<SymbolGroup Name=""Group1""><SymGrpID>1</SymGrpID><Direction>ADS_to_DB_APPEND</Direction><CycleTime>100</CycleTime><AdsId>1</AdsId><DBId>1</DBId>
+			<Symbols><Symbol><Name>MAIN.nCounter</Name><DBName>nCounter</DBName><Type>INT</Type><IGroup>16448</IGroup><IOffset>0</IOffset><BitSize>16</BitSize></Symbol></Symbols>
+		</SymbolGroup>
+	</SymbolGroups>
+</TcDBSrvConfig>";
+
+        private StandInRuntime _runtime;
+        private InProcessServer _server;
+        private string _dbFile;
+
+        public async Task InitializeAsync()
+        {
+            ServerPaths.ResetServerFiles();
+            _dbFile = Path.Combine(TestPaths.NewTempDir(), "tc2.db");
+            Directory.CreateDirectory(Path.GetDirectoryName(ServerPaths.ConfigFile));
+            File.WriteAllText(ServerPaths.ConfigFile, ConfigV10.Replace("{DBFILE}", _dbFile));
+            _runtime = StandInRuntime.Start();
+            _server = await InProcessServer.StartAsync(_runtime);
+        }
+
+        public Task DisposeAsync()
+        {
+            _server?.Dispose();
+            _runtime?.Dispose();
+            ServerPaths.ResetServerFiles();
+            return Task.CompletedTask;
+        }
+
+        private object Call(string handler, params object[] args)
+            => typeof(TcDbServer).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(_server.Server, args);
+
+        private static object Member(object target, string name, params object[] args)
+            => target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)!.Invoke(target, args);
+
+        private object Field(string name)
+            => typeof(TcDbServer).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(_server.Server);
+
+        private static byte[] Column(string name, string value, short type)
+            => Tc2.Join(PlcData.String(name, 60), PlcData.String(value, 60), Tc2.I16(type));
+
+        /// <summary>
+        /// CREATE_TABLE request: DBID, table name and 256 column records (name, type text, type).
+        /// </summary>
+        private static byte[] CreateTableRequest(uint dbId, string table, params byte[][] columns)
+            => Tc2.Join(Tc2.U32(dbId), PlcData.String(table, 256), Tc2.Join(columns), new byte[(256 - columns.Length) * 122]);
+
+        /// <summary>
+        /// Runs a TC2 select handler with its output array: whether no record came, the reply
+        /// (SQL state, error, TC2 error code, key at 16, row count at 20) and the record.
+        /// </summary>
+        private (bool NoRecord, byte[] Reply, byte[] Record) Select(string handler, params object[] args)
+        {
+            object[] output = new object[2];
+            object[] all = args.Append(output).ToArray();
+            bool noRecord = (bool)Call(handler, all);
+            output = (object[])all[^1];
+            return (noRecord, (byte[])output[1], (byte[])output[0]);
+        }
+
+        private void CreateStandardTable(string table)
+        {
+            byte[] reply = (byte[])Call("Tc2CreateTable", CreateTableRequest(1, table,
+                Column("ID", "IDENTITY", 0), Column("Timestamp", "", 8), Column("Name", "(80)", 12), Column("Value", "", 6)));
+            Assert.Equal(new byte[16], reply);
+        }
+
+        /// <summary>
+        /// WRITE_DB request: symbol, its type, name in the table, DBID, device ID, index group,
+        /// offset and size of the symbol, ring buffer count and time (ms), write mode.
+        /// </summary>
+        private static byte[] WriteDbRequest(string symbol, string type, string dbName, short writeMode, uint ringCount, uint ringTime)
+            => Tc2.Join(PlcData.String(symbol, 256), PlcData.String(type, 256), PlcData.String(dbName, 256),
+                Tc2.U32(1), Tc2.U32(1), Tc2.U32(0), Tc2.U32(0), Tc2.U32(0), Tc2.U32(ringCount), Tc2.U32(ringTime), Tc2.I16(writeMode));
+
+        private static byte[] Sql(string text) => Encoding.UTF8.GetBytes(text + "\0");
+
+        private (bool NoRecord, byte[] Reply, byte[] Record) SelectForm(uint form, string sql, uint row, uint size, uint count = 1) => form switch
+        {
+            0 => Select("Tc2SelectValues", Tc2.Join(PlcData.String(sql, 256), Tc2.U32(1), Tc2.U32(size), Tc2.U32(row)), 24u),
+            1 => Select("Tc2SelectValuesEX", Tc2.Join(Tc2.U32(1), Tc2.U32(size), Tc2.U32(row), Sql(sql)), (uint)(12 + Sql(sql).Length), 24u),
+            _ => Select("Tc2SelectValueArray", form == 3, Tc2.Join(Tc2.U32(1), Tc2.U32(size), Tc2.U32(row), Tc2.U32(count), Sql(sql)), (uint)(16 + Sql(sql).Length), 24u),
+        };
+
+        [Fact]
+        public void Database_and_device_connections_are_opened_and_closed()
+        {
+            object dbPool = Field("_tc2DbConnectionHandleTable");
+            object adsPool = Field("_tc2AdsDevConnectionHandleTable");
+
+            Assert.Equal(new byte[16], (byte[])Call("Tc2OpenDBConnection", 1u, 16));
+            Assert.True((bool)Member(dbPool, "ConnectionExist", 1u));
+            Assert.Equal(new byte[4], (byte[])Call("Tc2OpenADSDevConnection", 1u, 4));
+            Assert.True((bool)Member(adsPool, "ConnectionExist", 1u));
+
+            Call("Tc2CloseDBConnection", 1u);
+            Call("Tc2CloseADSDevConnection", 1u);
+
+            Assert.False((bool)Member(dbPool, "ConnectionExist", 1u));
+            Assert.False((bool)Member(adsPool, "ConnectionExist", 1u));
+            Assert.Equal(1u, BitConverter.ToUInt32((byte[])Call("Tc2OpenADSDevConnection", 9u, 4)));
+        }
+
+        [Fact]
+        public void Controller_symbol_is_written_into_the_table_and_read_back()
+        {
+            CreateStandardTable("tbl_tc2");
+
+            byte[] first = (byte[])Call("Tc2WriteDB", WriteDbRequest("MAIN.fValue", "", "fValue", 0, 0, 0));
+            byte[] second = (byte[])Call("Tc2WriteDB", WriteDbRequest("MAIN.fValue", "", "fValue", 0, 0, 0));
+            var read = Select("Tc2ReadDB", PlcData.String("fValue", 256).Concat(Tc2.U32(1)).ToArray());
+
+            Assert.Equal(new byte[16], first);
+            Assert.Equal(new byte[16], second);
+            Assert.False(read.NoRecord);
+            Assert.Equal(new byte[20], read.Reply);
+            Assert.Equal(3.14159, BitConverter.ToDouble(read.Record));
+            Assert.Equal(1u, BitConverter.ToUInt32(SelectForm(0, "SELECT Value FROM tbl_tc2", 0, 8).Reply, 20));   // updated, not appended
+        }
+
+        [Fact]
+        public void Time_ring_buffer_keeps_the_rows_of_the_given_time()
+        {
+            CreateStandardTable("tbl_tc2");
+            string hourAgo = DateTime.Now.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss");
+            Call("Tc2InsertValues", Sql($"INSERT INTO tbl_tc2 (Timestamp, Name, Value) VALUES ('{hourAgo}', 'old', 1)"), 1);
+
+            byte[] reply = (byte[])Call("Tc2WriteDB", WriteDbRequest("MAIN.fValue", "", "fValue", 2, 0, 60000));   // one minute
+
+            Assert.Equal(new byte[16], reply);
+            var rows = SelectForm(0, "SELECT Name FROM tbl_tc2", 0, 81);
+            Assert.Equal(1u, BitConverter.ToUInt32(rows.Reply, 20));
+            Assert.Equal("fValue", PlcData.ReadString(rows.Record, 0, 81));
+        }
+
+        [Fact]
+        public void Records_are_inserted_selected_in_four_forms_read_back_by_key_and_deleted()
+        {
+            CreateStandardTable("tbl_rec");
+            foreach (string row in new[] { "('a', 1.5)", "('b', 2.5)" })
+                Assert.Equal(new byte[16], (byte[])Call("Tc2InsertValues", Sql("INSERT INTO tbl_rec (Name, Value) VALUES " + row), 1));
+
+            const string query = "SELECT Name, Value FROM tbl_rec ORDER BY ID";
+            foreach (uint form in new uint[] { 0, 1, 2, 3 })
+            {
+                var (noRecord, reply, record) = SelectForm(form, query, 1, 89);
+                Assert.False(noRecord);
+                Assert.Equal(0u, BitConverter.ToUInt32(reply, 12));
+                Assert.Equal(2u, BitConverter.ToUInt32(reply, 20));
+                Assert.Equal("b", PlcData.ReadString(record, 0, 81));
+                Assert.Equal(2.5, BitConverter.ToDouble(record, 81));
+            }
+            var rows = SelectForm(3, query, 0, 178, 2).Record;
+            Assert.Equal("a", PlcData.ReadString(rows, 0, 81));
+            Assert.Equal("b", PlcData.ReadString(rows, 89, 81));
+
+            // the result is kept under the request's key and read once
+            object list = Field("_tc2RecordSelectValueList");
+            uint key = (uint)Call("GetTc2InvokeKey");
+            Member(list, "Add", key, rows);
+            Assert.Equal(rows, (byte[])Call("Tc2ReadRecordSelectValues", key, 178));
+            Assert.Equal(new byte[178], (byte[])Call("Tc2ReadRecordSelectValues", key, 178));
+
+            // only DELETE, DROP and TRUNCATE statements are run by the delete job
+            byte[] refused = (byte[])Call("Tc2DeleteValues", Sql("UPDATE tbl_rec SET Value = 0"), 1);
+            byte[] deleted = (byte[])Call("Tc2DeleteValues", Sql("DELETE FROM tbl_rec WHERE Name = 'a'"), 1);
+            Assert.Equal(1u, BitConverter.ToUInt32(refused, 12));
+            Assert.Equal(new byte[16], deleted);
+            var left = SelectForm(0, query, 0, 96);
+            Assert.Equal(1u, BitConverter.ToUInt32(left.Reply, 20));
+            Assert.Equal(2.5, BitConverter.ToDouble(left.Record, 88));     // the array select left the standard alignment 8
+        }
+
+        [Fact]
+        public void Table_schema_lists_the_columns()
+        {
+            CreateStandardTable("tbl_schema");
+            byte[] schema = new byte[16 + 4 * 149];
+
+            object[] args = { Tc2.Join(Tc2.U32(1), PlcData.String("tbl_schema", 256)), (uint)schema.Length, schema };
+            Call("Tc2GetTableSchema", args);
+            schema = (byte[])args[2];
+
+            Assert.Equal(0u, BitConverter.ToUInt32(schema, 12));
+            Assert.Equal(new[] { "ID", "Timestamp", "Name", "Value" }, Enumerable.Range(0, 4).Select(i => PlcData.ReadString(schema, 16 + i * 149, 128)));
+            Assert.Equal(81, BitConverter.ToInt32(schema, 16 + 2 * 149 + 144));
+        }
+
+        [Fact]
+        public void Database_is_created()
+        {
+            string file = Path.Combine(TestPaths.NewTempDir(), "created.db");
+            byte[] request = Tc2.Join(PlcData.String(file, 256), PlcData.String("created", 256), new byte[768], Tc2.I16(18));
+
+            Assert.Equal(0u, (uint)Call("Tc2CreateDB", request));
+            Assert.True(File.Exists(file));
+            Assert.Equal(1u, (uint)Call("Tc2CreateDB", request));
+        }
+
+        [Fact]
+        public void Database_odbc_database_and_device_are_added_to_the_configuration()
+        {
+            byte[] db = Tc2.Join(PlcData.String(_dbFile, 256), new byte[256], PlcData.String("added", 256), PlcData.String("tbl_added", 256), new byte[768], Tc2.I16(18), Tc2.I16(0));
+            byte[] odbc = Tc2.Join(PlcData.String("Driver", 256), PlcData.String("localhost", 256), PlcData.String("odbcdb", 256), new byte[1024], PlcData.String("tbl_odbc", 256), new byte[512], Tc2.U32(5432), Tc2.I16(17), Tc2.I16(0));
+            byte[] device = Tc2.Join(PlcData.String("127.0.0.1.1.1", 24), Tc2.U32(3000), BitConverter.GetBytes((ushort)851));
+
+            byte[] dbReply = (byte[])Call("Tc2AddDatabase", db);
+            byte[] odbcReply = (byte[])Call("Tc2AddODBCDatabase", odbc);
+            byte[] deviceReply = (byte[])Call("Tc2AddAdsDevice", device);
+
+            Assert.Equal(Tc2.Join(Tc2.U32(2), Tc2.U32(0)), dbReply);
+            Assert.Equal(Tc2.Join(Tc2.U32(3), Tc2.U32(0)), odbcReply);
+            Assert.Equal(Tc2.Join(Tc2.U32(2), Tc2.U32(0)), deviceReply);
+            var config = _server.Server.ConfigurationData;
+            Assert.Equal("added", config.DatabaseList[2].DatabaseName);
+            Assert.Equal(TF6420DBSrv.Configuration.BaseObjects.E_ValueType.Alphanumeric, config.DatabaseList[2].DBValueType);
+            Assert.Equal("Driver", config.DatabaseList[3].Driver);
+            Assert.Equal(5432u, config.DatabaseList[3].Port);
+            Assert.Equal(3000, config.AdsDeviceList[2].Timeout);
+        }
+
+        [Fact]
+        public void Configurations_are_uploaded_with_the_byte_alignment()
+        {
+            byte[] dbs = new byte[2 * 168];
+            byte[] devices = new byte[36];
+            object[] dbArgs = { 1u, dbs };
+            object[] devArgs = { 2u, devices };
+
+            Assert.False((bool)Call("Tc2GetDBXMLConfig", dbArgs));
+            Assert.False((bool)Call("Tc2GetADSDevXMLConfig", devArgs));
+            dbs = (byte[])dbArgs[1];
+            devices = (byte[])devArgs[1];
+
+            Assert.Equal("tbl_tc2", PlcData.ReadString(dbs, 81, 81));
+            Assert.Equal(1u, BitConverter.ToUInt32(dbs, 162));
+            Assert.Equal(18, BitConverter.ToInt16(dbs, 166));
+            Assert.Equal("127.0.0.1.1.1", PlcData.ReadString(devices, 0, 24));
+            Assert.Equal(2000, BitConverter.ToInt32(devices, 24));
+            Assert.Equal(1u, BitConverter.ToUInt32(devices, 28));
+            Assert.Equal(851, BitConverter.ToUInt16(devices, 32));
+
+            // the alignment set by the controller lays out the selected records
+            CreateStandardTable("tbl_align");
+            Assert.Equal(new byte[16], (byte[])Call("Tc2InsertValues", Sql("INSERT INTO tbl_align (Name, Value) VALUES ('a', 1.5)"), 1));
+            Call("Tc2SetByteAlignment", 8u << 16);
+            var record = SelectForm(0, "SELECT Name, Value FROM tbl_align", 0, 96).Record;
+            Assert.Equal(1.5, BitConverter.ToDouble(record, 88));
+        }
+
+        [Fact]
+        public async Task Autolog_is_started_and_stopped()
+        {
+            CreateStandardTable("tbl_tc2");
+            _server.Server.LocalTcDbSrvState = TcDbSrvState.Idle;
+
+            var (reply, error) = await (Task<(byte[], AdsErrorCode)>)Call("Tc2StartAsync", CancellationToken.None);
+            object controller = Field("_autologController");
+            var entries = (System.Collections.IDictionary)controller.GetType().GetField("AutoLogEntryList")!.GetValue(controller);
+
+            Assert.Equal(AdsErrorCode.NoError, error);
+            Assert.Equal(new byte[4], reply);
+            Assert.Equal(TcDbSrvState.AutologMode, _server.Server.LocalTcDbSrvState);
+            Assert.True(entries.Contains(1u));
+            Assert.Equal(AdsErrorCode.DeviceBusy, (await (Task<(byte[], AdsErrorCode)>)Call("Tc2StartAsync", CancellationToken.None)).Item2);
+
+            await (Task)Call("Tc2StopAsync", CancellationToken.None);
+            Assert.Equal(TcDbSrvState.Idle, _server.Server.LocalTcDbSrvState);
+        }
+}
+}
