@@ -501,11 +501,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                             // Add Parameters to command
                             foreach (SQLCommandParameter para in paraList)
                             {
-                                // Npgsql writes no unsigned CLR types: PLC unsigned values go as Int64.
-                                if (para.Value is ushort || para.Value is uint || para.Value is ulong)
-                                {
-                                    para.Value = Convert.ToInt64(para.Value);
-                                }
+                                para.Value = ToParameterValue(para.Value, commandBuilder.DBTypes[para.TypeID]);
                                 //Money Work-around.
                                 if (commandBuilder.DBTypes[para.TypeID] == NpgsqlTypes.NpgsqlDbType.Money)
                                 {
@@ -552,8 +548,8 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                         }
                         else
                         {
-                            // ExecuteQuery
-                            cmd.ExecuteNonQuery();
+                            // ExecuteQuery; the count of affected rows
+                            rowCount = (uint)Math.Max(0, cmd.ExecuteNonQuery());
                             OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
                         }
                     }
@@ -999,7 +995,12 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                 {
                     command = commandBuilder.CreateCommand_INSERT(string.Empty, _tableName, settColumns.ToArray(), settParaName.ToArray());
                 }
-                ExecuteQuery(command.CommandString, paraList);
+                ExecuteQuery(command.CommandString, paraList, false, out _, out _, out uint rowCount);
+                // Update inserts the row when no row has its name (WriteMode.Update of the contract).
+                if (writeMode == WriteMode.Update && rowCount == 0)
+                {
+                    FB_PLCDBWrite(tableName, WriteMode.Append, columnList, valueList, schema);
+                }
             }
             catch (DBTypeException)
             {
@@ -1850,6 +1851,17 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
         private protected static object[] GetBulkRowValues(DataRow row, Type[] columnTypes)
         {
             return row.ItemArray.Select((value, i) => (value is DBNull || value.GetType() == columnTypes[i]) ? value : Convert.ChangeType(value, columnTypes[i], row.Table.Locale)).ToArray();
+        }
+
+        /// <summary>
+        /// Npgsql writes a number only in the CLR type of its parameter type, so a PLC value of
+        /// another numeric type (e.g. an INT for a double precision column) is converted to it.
+        /// </summary>
+        private protected static object ToParameterValue(object value, NpgsqlDbType type)
+        {
+            Type target = type switch { NpgsqlDbType.Smallint => typeof(short), NpgsqlDbType.Integer => typeof(int), NpgsqlDbType.Bigint => typeof(long),
+                NpgsqlDbType.Real => typeof(float), NpgsqlDbType.Double => typeof(double), NpgsqlDbType.Boolean => typeof(bool), _ => null };
+            return (target != null && value != null && value.GetType().IsPrimitive && value.GetType() != target) ? Convert.ChangeType(value, target, CultureInfo.InvariantCulture) : value;
         }
 
         private protected static string TableNameCheck(string tableName)

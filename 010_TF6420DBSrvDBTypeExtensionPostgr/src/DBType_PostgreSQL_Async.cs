@@ -214,11 +214,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 							{
 								foreach (var paramInfo in paraList)
 								{
-									// Npgsql writes no unsigned CLR types: PLC unsigned values go as Int64.
-									if (paramInfo.Value is ushort || paramInfo.Value is uint || paramInfo.Value is ulong)
-									{
-										paramInfo.Value = Convert.ToInt64(paramInfo.Value);
-									}
+									paramInfo.Value = ToParameterValue(paramInfo.Value, commandBuilder.DBTypes[paramInfo.TypeID]);
 									// Money parameters are always converted to decimal, because a
 									// value arriving as a double or string would not be accepted
 									// for that type. All other types pass the value through
@@ -274,7 +270,8 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 							}
 							else
 							{
-								await cmd.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+								// the count of affected rows
+								rowCount = (uint)Math.Max(0, await cmd.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false));
 								OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
 							}
 						}
@@ -742,7 +739,12 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 					sb.AppendFormat(")");
 				}
 
-				await ExecuteQueryAsync(sb.ToString(), paraList, false, cancellationToken).ConfigureAwait(false);
+				var result = await ExecuteQueryAsync(sb.ToString(), paraList, false, cancellationToken).ConfigureAwait(false);
+				// Update inserts the row when no row has its name (WriteMode.Update of the contract).
+				if (writeMode == WriteMode.Update && result.rowCount == 0)
+				{
+					await FB_PLCDBWriteAsync(tableName, WriteMode.Append, columnList, valueList, schema, cancellationToken).ConfigureAwait(false);
+				}
 			}
 			catch (DBTypeException)
 			{

@@ -283,8 +283,9 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
         }
 
         /// <summary>
-        /// Shared body of both ExecuteQuery overloads. The out values stay null, null and 0 unless
-        /// withReturnData is true and the reader completes.
+        /// Shared body of both ExecuteQuery overloads. The out values stay null and null unless
+        /// withReturnData is true and the reader completes; without return data rowCount is the
+        /// number of rows the statement changed.
         /// </summary>
         private void ExecuteQuery(string sqlCmd, List<SQLCommandParameter> paraList, bool withReturnData, out DataSchema schema, out List<object[]> data, out uint rowCount)
         {
@@ -323,7 +324,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                     }
                     else
                     {
-                        cmd.ExecuteNonQuery();
+                        rowCount = (uint)cmd.ExecuteNonQuery();
                     }
 
                     OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
@@ -1075,7 +1076,10 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                 else
                     cmd = commandBuilder.CreateCommand_INSERT("", tableName, colList.ToArray(), paraMarkList.ToArray());
 
-                ExecuteQuery(cmd.CommandString, sqlParaList);
+                ExecuteQuery(cmd.CommandString, sqlParaList, false, out _, out _, out uint rowCount);
+                // Update inserts the row when no row has its name (WriteMode.Update of the contract).
+                if (writeMode == WriteMode.Update && rowCount == 0)
+                    FB_PLCDBWrite(tableName, WriteMode.Append, columnList, valueList, schema);
             }
             catch (DBTypeException)
             {

@@ -545,9 +545,10 @@ namespace TF6420DBSrv.Configuration
                                         newDB.ParameterList.Add(csp);
                                     }
 
-                                    //Move USERID and PASSWORD to appropriate properties
+                                    //Move USERID and PASSWORD to appropriate properties (not for Odbc, whose connection string is built from these parameters)
 
-                                    MigrateAdditionalParametersToProperties(newDB);
+                                    if (newDB.DBType != E_DatabaseType.Database_Odbc)
+                                        MigrateAdditionalParametersToProperties(newDB);
 
                                     //Odbc Connections save UID and USERID etc. in additional parameters which are being moved to DatabaseName and UserID
                                     if (newDB.DBType == E_DatabaseType.Database_Odbc)

@@ -194,6 +194,7 @@ public partial class TcDbServer : AdsServer, IDisposable
                     if (await _autologController.InitAsync(new UInt32[] { AutoLogGrpID }, cts.Token).ConfigureAwait(false))
                     {
                         await _autologController.StartAsync(false, new UInt32[] { AutoLogGrpID }, cts.Token).ConfigureAwait(false);
+                        LocalTcDbSrvState = TcDbSrvState.AutologMode;
                     }
                     break;
             }

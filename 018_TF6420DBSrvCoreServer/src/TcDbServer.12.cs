@@ -780,6 +780,8 @@ namespace TF6420DBSrv.Core.Server
                     oParaValue = new DateTime[] { PlcOpenDateConverterBase.ToDateTime(BitConverter.ToUInt32(data, 0)) };
                     break;
 
+                case (int)E_ColumnType.NText:
+                case (int)E_ColumnType.NChar:
                 case (int)E_ColumnType.NVarChar:
                 case (int)E_ColumnType.VarChar_WStr:
                 case (int)E_ColumnType.Text_WStr:

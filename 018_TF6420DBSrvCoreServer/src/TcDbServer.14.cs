@@ -260,6 +260,7 @@ namespace TF6420DBSrv.Core.Server
 
                         break;
                     case E_DatabaseType.NET_MySQL:
+                    case E_DatabaseType.NpgSql_Postgres:
                         db.ServerName = data.ReadString(256);
                         db.DatabaseName = data.ReadString(256);
                         db.Port = data.ReadUInt32();
@@ -268,7 +269,7 @@ namespace TF6420DBSrv.Core.Server
                         db.Authentication = data.ReadBoolean();
 
                         break;
-                    case E_DatabaseType.NpgSql_Postgres:
+                    case E_DatabaseType.XML:
                         db.ServerName = data.ReadString(256);
                         db.Scheme = data.ReadString(256);
                         db.DatabaseName = data.ReadString(256);

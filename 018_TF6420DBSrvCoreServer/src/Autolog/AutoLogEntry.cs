@@ -112,7 +112,8 @@ public class AutoLogEntry : IDisposable, IAsyncDisposable
             {
                 while (!loopToken.IsCancellationRequested)
                 {
-                    await CycleAsync(loopToken).ConfigureAwait(false);
+                    // a cycle runs to its end; stopping ends the wait between cycles
+                    await CycleAsync(CancellationToken.None).ConfigureAwait(false);
                     await Task.Delay(TimeSpan.FromMilliseconds(AutoLogGroup.CycleTime), loopToken).ConfigureAwait(false);
                 }
             }

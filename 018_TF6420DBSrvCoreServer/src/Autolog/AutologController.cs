@@ -109,7 +109,7 @@ public class AutologController : IDisposable
             // failover database.
             if (_configData.DatabaseList[autologGroup.DBID].FailOverDB)
             {
-                autologGroup.FailOverDBTableID = _configData.DatabaseList[autologGroup.FailOverDBTableID].FailOverDBID;
+                autologGroup.FailOverDBTableID = _configData.DatabaseList[autologGroup.DBID].FailOverDBID;
                 // Indexing throws KeyNotFoundException when the resolved failover database is
                 // missing from the configuration.
                 _ = _configData.DatabaseList[autologGroup.FailOverDBTableID];
