@@ -179,7 +179,12 @@ public partial class TcDbServer
             var values = await asyncDbConnector.NoSQL_CmdAsync(cbInfo.Data.ToArray(), cancellationToken).ConfigureAwait(false);
             if ((values.dataInfo != null) && (values.rowCount > 0))
             {
-                adsReqResponse.SetReturnData(DataAdapter.AddValues(values.dataInfo).ByteStream);
+                byte[] header = DataAdapter.AddValues(values.dataInfo).ByteStream;
+                // A document result is stored as one query object; the record count is the
+                // number of documents it finds.
+                if (values.dataInfo.DataInfoType == DBFunctions.E_DataInfoType.MongoBson)
+                    BitConverter.GetBytes(values.rowCount).CopyTo(header, 4);
+                adsReqResponse.SetReturnData(header);
                 adsReqResponse.Status = AdsStatusReqResponse.E_Status.Done_WithData;
             }
             else

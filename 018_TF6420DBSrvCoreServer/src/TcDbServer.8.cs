@@ -243,11 +243,12 @@ namespace TF6420DBSrv.Core.Server
                     if (_configurationFile.Config.AutoLogGroupList.Any())
                     {
                         TcDBSrvNotification autoLogErrorAdapterNotification = new TcDBSrvNotification(new ST_ADSInfo(E_ADSType.eADS_Notification, sender, invokeId, indexGroup, indexOffset, (uint)dataLength), settings);
-                        // The timer fires at once (due time 0) and then every CycleTime, passing
-                        // the notification as state. The timer is only created when at least one
-                        // autolog group is configured; otherwise the request is refused with
-                        // DeviceServiceNotSupported and the handle stays 0.
-                        autoLogErrorAdapterNotification.NotificationTimer = new Timer(AutologErrorAdapterNotificationTimer, autoLogErrorAdapterNotification, 0, autoLogErrorAdapterNotification.Settings.CycleTime);
+                        // The timer fires at once (due time 0) and then every CycleTime (turned
+                        // into milliseconds as below), passing the notification as state. The
+                        // timer is only created when at least one autolog group is configured;
+                        // otherwise the request is refused with DeviceServiceNotSupported and the
+                        // handle stays 0.
+                        autoLogErrorAdapterNotification.NotificationTimer = new Timer(AutologErrorAdapterNotificationTimer, autoLogErrorAdapterNotification, 0, autoLogErrorAdapterNotification.Settings.CycleTime / 10000);
                         hNotification = _NotificationList.Add(autoLogErrorAdapterNotification);
                     }
                     else
@@ -260,9 +261,7 @@ namespace TF6420DBSrv.Core.Server
                 case (uint)ReservedIndexGroups.TcDbSrvStatisticNotificationTimer:
                     TcDBSrvNotification statisticNotification = new TcDBSrvNotification(new ST_ADSInfo(E_ADSType.eADS_Notification, sender, invokeId, indexGroup, indexOffset, (uint)dataLength), settings);
                     // CycleTime is divided by 10000 here to turn it into the milliseconds the
-                    // Timer expects, e.g. a cycle time of 10000000 gives a period of 1000 ms. The
-                    // autolog error timer above passes CycleTime undivided, so its period is 10000
-                    // times longer for the same setting.
+                    // Timer expects, e.g. a cycle time of 10000000 gives a period of 1000 ms.
                     statisticNotification.NotificationTimer = new Timer(StatisticNotificationTimer, statisticNotification, 0, statisticNotification.Settings.CycleTime / 10000);
                     hNotification = _NotificationList.Add(statisticNotification);
                     break;
