@@ -667,6 +667,9 @@ namespace TF6420DBSrv.Data
         {
             for (int i = 0; i < Math.Max(dataset.Length, schema.Count); i++)
             {
+                // Fields the PLC structure has no place for are read as remaining data.
+                if (schema[i].ValidationState.HasFlag(ValidationResult.Remaining))
+                    continue;
                 DataSchema curSchema = schema[i].DependentSchemaItems;
                 if (curSchema.Count > 0)
                 {
