@@ -51,9 +51,8 @@ namespace TF6420DBSrv.Tests
             using StandInRuntime runtime = StandInRuntime.Start();
             using InProcessServer server = await InProcessServer.StartAsync(runtime);
             var local = new TargetRouteInfo("<Local>", "127.0.0.1.1.1", 0);
-            Assert.True(TF6420Target.CheckTcDBSrvRoute(local).TcDBSrvAvailable);
-
             TargetDeviceInfo target = TF6420Target.CheckTcDBSrvRoute(local);
+            Assert.True(target.TcDBSrvAvailable);
             TF6420Target.CheckTcDBSrvState(ref target, out string version, out string state, out TF6420Target.TcDBSrvState eState);
             Assert.Equal(("No License", TF6420Target.TcDBSrvState.noLicense), (state, eState));
             System.Version serverVersion = typeof(TF6420DBSrv.Core.Server.TcDbServer).Assembly.GetName().Version;

@@ -117,7 +117,7 @@ namespace TF6420DBSrv.Tests
 
         private long Count(string table) => (long)Query($"SELECT COUNT(*) FROM {table}")[0][0];
 
-        private static async Task Until(Func<Task<bool>> condition)
+        internal static async Task Until(Func<Task<bool>> condition)
         {
             var sw = Stopwatch.StartNew();
             while (!await condition())
@@ -207,17 +207,23 @@ namespace TF6420DBSrv.Tests
         }
 
         [Fact]
-        public async Task Ring_buffer_by_count_keeps_only_its_last_rows()
+        public async Task Ring_buffer_by_count_keeps_only_its_last_rows_and_update_keeps_one_row()
         {
             await StartServer(Group(1, "tbl_ring", Symbol(1, "MAIN.nCounter"),
-                write: "<WriteMode>RINGBUFFER_COUNT</WriteMode><RingBuffPara>3</RingBuffPara><RingBuffParaUnit>Rows</RingBuffParaUnit>"));
+                write: "<WriteMode>RINGBUFFER_COUNT</WriteMode><RingBuffPara>3</RingBuffPara><RingBuffParaUnit>Rows</RingBuffParaUnit>"),
+                Group(2, "tbl_update", Symbol(1, "MAIN.nCounter"), write: "<WriteMode>UPDATE</WriteMode>", tableMode: "CUSTOM",
+                    columns: @"<Column Type=""8"" Mode=""TIMESTAMP"" SymbolID=""0"">Ts</Column><Column Type=""1"" Mode=""MAPPED"" SymbolID=""1"">Counter</Column>"));
             Query($"CREATE TABLE tbl_ring {Standard}");
+            Query("CREATE TABLE tbl_update (Ts DATETIME, Counter INTEGER)");
 
             await Autolog(0);
             await Until(async () => (long)Query("SELECT IFNULL(MAX(ID), 0) FROM tbl_ring")[0][0] >= 8);
             await Autolog(1);
             long max = (long)Query("SELECT MAX(ID) FROM tbl_ring")[0][0];
             Assert.Equal(new[] { max - 2, max - 1, max }, Query("SELECT ID FROM tbl_ring ORDER BY ID").Select(r => (long)r[0]));
+            // the custom table of the update group holds one row with the controller's value
+            Assert.Equal(42L, Query("SELECT Counter FROM tbl_update").Single()[0]);
+            Assert.True((await Status())[2].Cycles > 1);
         }
 
         [Fact]
@@ -230,7 +236,7 @@ namespace TF6420DBSrv.Tests
             await Until(async () => Count("tbl_failover") >= 2);
             Assert.False((await Status())[1].Failed);
         }
-    
+
         [Fact]
         public async Task Error_notification_sends_the_status_of_the_groups_each_cycle()
         {

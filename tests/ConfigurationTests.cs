@@ -50,7 +50,6 @@ namespace TF6420DBSrv.Tests
             {
                 ["Old_Configuration:MaxByteArrayLength"] = "128",
                 ["Old_Configuration:MaxStringLength"] = "64",
-                ["AppSettings:DbExtensionPath"] = "DBTypeExtensions",
             }).Build();
         }
 

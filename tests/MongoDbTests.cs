@@ -6,19 +6,11 @@ using static TF6420DBSrv.ADSCommunication.ADSSrvConstants;
 namespace TF6420DBSrv.Tests
 {
     /// <summary>
-    /// The MongoDB stand-in (stubs/MongoDB/MongoStandIn) on a free loopback port, started once for
-    /// the test class.
+    /// The MongoDB stand-in (stubs/MongoDB/MongoStandIn), started once for the test class.
     /// </summary>
-    public sealed class MongoStandIn : ChildProcess
+    public sealed class MongoStandIn : StandInServer
     {
-        public int Port { get; }
-
-        public MongoStandIn()
-        {
-            StartProcess(Path.Combine(ServerPaths.Bin, "MongoStandIn.dll"), "--port", "0");
-            WaitForLine("listening on 127.0.0.1:");
-            Port = int.Parse(Lines.First(l => l.Contains("listening on")).Split(':').Last());
-        }
+        public MongoStandIn() : base("MongoStandIn.dll") { }
     }
 
     /// <summary>
@@ -26,55 +18,26 @@ namespace TF6420DBSrv.Tests
     /// with the bytes a controller sends; each test has a database of its own on the stand-in.
     /// </summary>
     [Collection("Server")]
-    public class MongoDbTests : IAsyncLifetime, IClassFixture<MongoStandIn>
+    public class MongoDbTests : ConnectedServerTests, IClassFixture<MongoStandIn>
     {
-        private const int Done = 3, DoneWithData = 4, Error = 2, StatusAt = 8, DataAt = 10;
         private const short InsertMany = 2, UpdateMany = 4, Find = 5, Aggregation = 6, DeleteMany = 8, CreateCollection = 9, DropCollection = 10;
 
         private readonly MongoStandIn _mongo;
-        private StandInRuntime _runtime;
-        private InProcessServer _server;
-        private uint _connection;
 
         public MongoDbTests(MongoStandIn mongo) => _mongo = mongo;
 
-        public async Task InitializeAsync()
-        {
-            try
-            {
-                ServerPaths.ResetServerFiles();
-                Directory.CreateDirectory(Path.GetDirectoryName(ServerPaths.ConfigFile));
-                File.WriteAllText(ServerPaths.ConfigFile, Config($"127.0.0.1:{_mongo.Port}", "db" + Guid.NewGuid().ToString("N")));
-                _runtime = StandInRuntime.Start();
-                _server = await InProcessServer.StartAsync(_runtime);
-                var open = await _server.InvokeHandlerAsync("SQLDBConOpenAsync", ADSRDWRT_SQLDBCONOPEN, 0, BitConverter.GetBytes(1u), 14);
-                _connection = BitConverter.ToUInt32(open.GetBytes(), DataAt);
-            }
-            catch
-            {
-                await DisposeAsync();
-                throw;
-            }
-        }
-
-        public Task DisposeAsync()
-        {
-            _server?.Dispose();
-            _runtime?.Dispose();
-            ServerPaths.ResetServerFiles();
-            return Task.CompletedTask;
-        }
+        public override Task InitializeAsync()
+            => StartAsync($@"<Database Type=""21"" Name=""Mongo""><DBId>1</DBId><DBServer>127.0.0.1:{_mongo.Port}</DBServer><DBDatabase>db{Guid.NewGuid():N}</DBDatabase></Database>");
 
         [Fact]
         public async Task Controller_records_written_as_a_stream_are_found_sorted_and_read_as_json()
         {
             await InsertRecordsAsync();
 
-            var found = await Cmd(Find, "c", filter: "{\"ID\":{\"$gte\":2}}", sort: "{\"Value\":-1}", project: "{\"_id\":0}");
+            byte[] found = Expect(await Cmd(Find, "c", filter: "{\"ID\":{\"$gte\":2}}", sort: "{\"Value\":-1}", project: "{\"_id\":0}"), DoneWithData).GetBytes();
 
-            Assert.Equal(DoneWithData, Status(found));
-            Assert.Equal(2u, BitConverter.ToUInt32(found.GetBytes(), DataAt + 4));           // documents found
-            uint handle = BitConverter.ToUInt32(found.GetBytes(), DataAt);
+            Assert.Equal(2u, BitConverter.ToUInt32(found, DataAt + 4));           // documents found
+            uint handle = BitConverter.ToUInt32(found, DataAt);
             Assert.Equal(new[] { "{ \"ID\" : 3, \"Value\" : 4.5, \"Name\" : \"rec3\" }" }, await JsonAsync(handle, 0, 1));
             Assert.Equal(new[] { "{ \"ID\" : 2, \"Value\" : 3.0, \"Name\" : \"rec2\" }" }, await JsonAsync(handle, 1, 5));
         }
@@ -122,17 +85,17 @@ namespace TF6420DBSrv.Tests
             Assert.Equal(8, BitConverter.ToInt32(issues, DataAt));
             Assert.Equal("aRecords[1] : ContainsRemaining, DifferentType, DifferentLength, Warning", PlcData.ReadString(issues, DataAt + 4, 256));
             Assert.Equal("aRecords[1]._id : Remaining", PlcData.ReadString(issues, DataAt + 4 + 3 * 256, 256));
-            Assert.Equal(Error, Status(await Read(4, 200, handle, 100, false)));
+            Expect(await Read(4, 200, handle, 100, false), Error);
         }
 
         [Fact]
         public async Task Documents_are_aggregated()
         {
-            Assert.Equal(Done, Status(await Cmd(InsertMany, "c", json: "[{\"k\":\"a\",\"v\":1},{\"k\":\"b\",\"v\":2},{\"k\":\"a\",\"v\":3},{\"k\":\"c\",\"v\":10}]")));
+            Expect(await Cmd(InsertMany, "c", json: "[{\"k\":\"a\",\"v\":1},{\"k\":\"b\",\"v\":2},{\"k\":\"a\",\"v\":3},{\"k\":\"c\",\"v\":10}]"), Done);
 
             var result = await Cmd(Aggregation, "c", filter: "[{\"$match\":{\"v\":{\"$lt\":10}}},{\"$group\":{\"_id\":\"$k\",\"sum\":{\"$sum\":\"$v\"}}},{\"$sort\":{\"_id\":1}}]");
 
-            Assert.Equal(DoneWithData, Status(result));
+            Expect(result, DoneWithData);
             Assert.Equal(2u, BitConverter.ToUInt32(result.GetBytes(), DataAt + 4));
             Assert.Equal(new[] { "{ \"_id\" : \"a\", \"sum\" : 4 }", "{ \"_id\" : \"b\", \"sum\" : 2 }" }, await JsonAsync(BitConverter.ToUInt32(result.GetBytes(), DataAt), 0, 5));
         }
@@ -140,10 +103,10 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public async Task Documents_are_updated_and_deleted()
         {
-            Assert.Equal(Done, Status(await Cmd(InsertMany, "c", json: "[{\"k\":\"a\",\"v\":1},{\"k\":\"b\",\"v\":2},{\"k\":\"a\",\"v\":3}]")));
+            Expect(await Cmd(InsertMany, "c", json: "[{\"k\":\"a\",\"v\":1},{\"k\":\"b\",\"v\":2},{\"k\":\"a\",\"v\":3}]"), Done);
 
-            Assert.Equal(Done, Status(await Cmd(UpdateMany, "c", filter: "{\"k\":\"a\"}", json: "{\"$set\":{\"v\":0}}")));
-            Assert.Equal(Done, Status(await Cmd(DeleteMany, "c", filter: "{\"k\":\"b\"}")));
+            Expect(await Cmd(UpdateMany, "c", filter: "{\"k\":\"a\"}", json: "{\"$set\":{\"v\":0}}"), Done);
+            Expect(await Cmd(DeleteMany, "c", filter: "{\"k\":\"b\"}"), Done);
 
             var found = await Cmd(Find, "c", filter: "{}", project: "{\"_id\":0}");
             Assert.Equal(new[] { "{ \"k\" : \"a\", \"v\" : 0 }", "{ \"k\" : \"a\", \"v\" : 0 }" }, await JsonAsync(BitConverter.ToUInt32(found.GetBytes(), DataAt), 0, 5));
@@ -152,52 +115,45 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public async Task Collection_is_created_and_dropped_and_the_database_error_reaches_the_controller()
         {
-            Assert.Equal(Done, Status(await CreateAsync("coll")));
+            Expect(await CreateAsync("coll"), Done);
 
-            var again = await Cmd(CreateCollection, "coll");
-            Assert.Equal(Error, Status(again));
-            Assert.Equal(new Errors.HRESULT(Errors.HRESULT.E_Facility.eTcDBSrv_DB, true, 67).Value, BitConverter.ToInt32(again.GetBytes(), 0));
-            Assert.Contains("already exists", ((AdsStatusReqResponse)again).ErrorMsg);
+            AssertDatabaseError(await Cmd(CreateCollection, "coll"), "already exists");
 
-            Assert.Equal(Done, Status(await Cmd(DropCollection, "coll")));
-            Assert.Equal(Done, Status(await CreateAsync("coll")));
+            Expect(await Cmd(DropCollection, "coll"), Done);
+            Expect(await CreateAsync("coll"), Done);
         }
 
         [Fact]
         public async Task Collection_schema_comes_from_a_document_and_a_tables_schema_from_the_metadata_collection()
         {
-            Assert.Equal(Done, Status(await Cmd(InsertMany, "c", json: "[{\"a\":1},{\"b\":\"x\",\"c\":[true,2.5]}]")));
+            Expect(await Cmd(InsertMany, "c", json: "[{\"a\":1},{\"b\":\"x\",\"c\":[true,2.5]}]"), Done);
 
             // start index 1: the second document
-            var schema = await _server.InvokeHandlerAsync("NoSqlGetCollectionSchemaAsync", ADSRDWRT_NOSQLGETCOLLECTIONSCHEMA, _connection, Bytes(1, ("c", 256)), DataAt + 2000);
-            Assert.Equal(DoneWithData, Status(schema));
+            var schema = Expect(await Call("NoSqlGetCollectionSchemaAsync", ADSRDWRT_NOSQLGETCOLLECTIONSCHEMA, Connection, Bytes(1, ("c", 256)), DataAt + 2000), DoneWithData);
             // the plug-in's own analyzer keeps its default string length of 256
             Assert.Equal(new[] { ":STRUCT:288(_id:OBJECTID:12,b:STRING:256,c:ARRAY:16(c[0]:BOOL:1,c[1]:LREAL:8))" }, Schema(schema.GetBytes().Skip(DataAt).ToArray(), 1));
 
             // a table the server creates is described in the metadata collection: name[51], properties[81], length, type, attributes
             byte[] Column(string name, short type, uint length) => Bytes((name, 51), ("", 81), length, type, (short)0);
-            var table = await _server.InvokeHandlerAsync("PLCDBTableCreateAsync", ADSRDWRT_PLCDBCREATETABLE, 1, Bytes(("tbl", 256), Column("ID", 1, 0), Column("Name", 12, 20), Column("Value", 6, 0)), 10);
-            Assert.Equal(Done, Status(table));
+            Expect(await Call("PLCDBTableCreateAsync", ADSRDWRT_PLCDBCREATETABLE, 1, Bytes(("tbl", 256), Column("ID", 1, 0), Column("Name", 12, 20), Column("Value", 6, 0))), Done);
             // DBID, table name only, name
-            byte[] info = (await _server.InvokeHandlerAsync("SQLGetTableSchemaAsync", ADSRDWRT_SQLGETTABLESCHEMA, 0, Bytes(1u, true, ("tbl", 4)), 3 * 149)).GetBytes();
+            byte[] info = (await Call("SQLGetTableSchemaAsync", ADSRDWRT_SQLGETTABLESCHEMA, 0, Bytes(1u, true, ("tbl", 4)), 3 * 149)).GetBytes();
             Assert.Equal(new[] { "ID:Int32:4", "Name:String:21", "Value:Double:8" },
                 Enumerable.Range(0, 3).Select(i => new DBFunctions.ST_SchemaValue(info.Skip(149 * i).Take(149).ToArray())).Select(s => $"{s.sColumnName}:{s.sType}:{s.nLength}"));
         }
 
-        private static int Status(AdsReqResponse reply) => BitConverter.ToInt16(reply.GetBytes(), StatusAt);
-
         private Task<AdsReqResponse> Cmd(short type, string collection, string filter = "", string sort = "", string project = "", string json = "")
         {
             byte[][] texts = new[] { filter, sort, project, json, "" }.Select(Encoding.UTF8.GetBytes).ToArray();
-            return _server.InvokeHandlerAsync("NoSqlCmdAsync", ADSRDWRT_NOSQLCMD, _connection,
+            return Call("NoSqlCmdAsync", ADSRDWRT_NOSQLCMD, Connection,
                 Bytes((short)1, type, (collection, 256), texts.Select(t => t.Length).SelectMany(BitConverter.GetBytes).ToArray(), texts.SelectMany(t => t).ToArray()), 64);
         }
 
         private Task<AdsReqResponse> CreateAsync(string collection)
-            => _server.InvokeHandlerAsync("NoSqlCreateCollectionAsync", ADSRDWRT_NOSQLCREATECOLLECTION, _connection, PlcData.String(collection, 256), 10);
+            => Call("NoSqlCreateCollectionAsync", ADSRDWRT_NOSQLCREATECOLLECTION, Connection, PlcData.String(collection, 256), 10);
 
         private Task<AdsReqResponse> Read(uint offset, uint length, params object[] fields)
-            => _server.InvokeHandlerAsync("NoSqlReadData", ADSRDWRT_NOSQLDBREADDATA, offset, Bytes(fields), DataAt + length);
+            => Call("NoSqlReadData", ADSRDWRT_NOSQLDBREADDATA, offset, Bytes(fields), DataAt + length);
 
         /// <summary>
         /// Writes three ST_Record (ID 1..3, Value 1.5 * ID, Name "rec" + ID) as one sample of an
@@ -213,14 +169,12 @@ namespace TF6420DBSrv.Tests
                 Bytes((short)(i + 1), new byte[6], 1.5 * (i + 1), ("rec" + (i + 1), 21)).CopyTo(image, 40 * i);
             byte[] request = Bytes((short)2, ("c", 256), symbols.Length, symbols, DateTime.UtcNow.ToFileTimeUtc(), image.Length, image);   // NoSQLDBType.Binary
 
-            Assert.Equal(Done, Status(await _server.InvokeHandlerAsync("NoSqlCmdAsync", ADSRDWRT_NOSQLCMD, _connection, request, 64)));
+            Expect(await Call("NoSqlCmdAsync", ADSRDWRT_NOSQLCMD, Connection, request, 64), Done);
         }
 
         private async Task<uint> FindAsync(string projection)
         {
-            var found = await Cmd(Find, "c", filter: "{}", sort: "{\"ID\":1}", project: projection);
-            Assert.Equal(DoneWithData, Status(found));
-            return BitConverter.ToUInt32(found.GetBytes(), DataAt);
+            return BitConverter.ToUInt32(Expect(await Cmd(Find, "c", filter: "{}", sort: "{\"ID\":1}", project: projection), DoneWithData).GetBytes(), DataAt);
         }
 
         /// <summary>
@@ -231,8 +185,7 @@ namespace TF6420DBSrv.Tests
             bool validate = symbol != "";
             // handle, start index, record count, reserved, symbol: net id, name, port; byte alignment, delete data, validate
             var reply = await Read(0, 200, handle, start, count, 0, (validate ? "127.0.0.1.1.1" : "", 24), (symbol, 256), (ushort)(validate ? 851 : 0), (byte)8, false, validate);
-            Assert.Equal(DoneWithData, Status(reply));
-            return reply.GetBytes().Skip(DataAt).ToArray();
+            return Expect(reply, DoneWithData).GetBytes().Skip(DataAt).ToArray();
         }
 
         /// <summary>
@@ -240,88 +193,8 @@ namespace TF6420DBSrv.Tests
         /// </summary>
         private async Task<string[]> JsonAsync(uint handle, uint start, uint count)
         {
-            var reply = await _server.InvokeHandlerAsync("ReadDataAsStream", ADSRDWRT_READDATAASSTRING, 0, Bytes(handle, start, count, 100u), DataAt + 101 * count);
-            Assert.Equal(DoneWithData, Status(reply));
-            return Enumerable.Range(0, (int)count).Select(i => PlcData.ReadString(reply.GetBytes(), DataAt + 101 * i, 101)).Where(t => t != "").ToArray();
+            byte[] reply = Expect(await Call("ReadDataAsStream", ADSRDWRT_READDATAASSTRING, 0, Bytes(handle, start, count, 100u), DataAt + 101 * count), DoneWithData).GetBytes();
+            return Enumerable.Range(0, (int)count).Select(i => PlcData.ReadString(reply, DataAt + 101 * i, 101)).Where(t => t != "").ToArray();
         }
-
-        /// <summary>
-        /// Fetches a schema blob in blocks of 200 bytes (offset 2) from the 16-byte header of
-        /// offset 1 or 3: endian flag, entry count, size, blob id.
-        /// </summary>
-        private async Task<byte[]> BlobAsync(AdsReqResponse header)
-        {
-            int size = BitConverter.ToInt32(header.GetBytes(), DataAt + 8);
-            uint id = BitConverter.ToUInt32(header.GetBytes(), DataAt + 12);
-            var blob = new MemoryStream();
-            for (int block = 1; blob.Length < size; block++)
-                blob.Write((await Read(2, 1 + 200, id, block)).GetBytes(), DataAt + 1, (int)Math.Min(200, size - blob.Length));
-            return blob.ToArray();
-        }
-
-        /// <summary>
-        /// Schema entries as name:type:length(dependents).
-        /// </summary>
-        private static string[] Schema(byte[] entries, int count)
-        {
-            var reader = new Core.BinaryMemoryReader(entries, Encoding.UTF8);
-            string Text(DBFunctions.ST_SchemaValue s) => $"{s.sColumnName}:{s.sType}:{s.nLength}" + (s.DependentSchemaValues.Count > 0 ? $"({string.Join(",", s.DependentSchemaValues.Select(Text))})" : "");
-            return Enumerable.Range(0, count).Select(_ => Text(new DBFunctions.ST_SchemaValue(reader))).ToArray();
-        }
-
-        /// <summary>
-        /// Request bytes as a controller lays them out; (text, n) is a fixed field of n bytes.
-        /// </summary>
-        private static byte[] Bytes(params object[] fields)
-        {
-            var s = new MemoryStream();
-            var w = new BinaryWriter(s);
-            foreach (object f in fields)
-            {
-                switch (f)
-                {
-                    case uint u: w.Write(u); break;
-                    case int i: w.Write(i); break;
-                    case long l: w.Write(l); break;
-                    case short h: w.Write(h); break;
-                    case ushort us: w.Write(us); break;
-                    case double d: w.Write(d); break;
-                    case bool b: w.Write(b); break;
-                    case byte by: w.Write(by); break;
-                    case ValueTuple<string, int> t: w.Write(PlcData.String(t.Item1, t.Item2)); break;
-                    case byte[] a: w.Write(a); break;
-                    default: throw new ArgumentException(f.GetType().Name);
-                }
-            }
-            return s.ToArray();
-        }
-
-        /// <summary>
-        /// A symbol description record as stubs/IoT/IoTStream.cs lays it out.
-        /// </summary>
-        private static byte[] Symbol(string name, string type, int offset, int size, (string, string)? attribute, params byte[][] subSymbols)
-        {
-            var s = new MemoryStream();
-            var w = new BinaryWriter(s);
-            void Text(string t) { w.Write((ushort)Encoding.UTF8.GetByteCount(t)); w.Write(Encoding.UTF8.GetBytes(t)); }
-            Text(name); Text(type); w.Write(offset); w.Write(size);
-            w.Write((ushort)(attribute == null ? 0 : 1));
-            if (attribute != null) { Text(attribute.Value.Item1); Text(attribute.Value.Item2); }
-            w.Write((ushort)subSymbols.Length);
-            foreach (byte[] sub in subSymbols) w.Write(sub);
-            return s.ToArray();
-        }
-
-        private static string Config(string server, string database) => $@"<?xml version=""1.0"" encoding=""utf-8"" standalone=""yes""?>
-<Configuration>
-	<Header><Configurator>test</Configurator><Timestamp>2026-01-01T00:00:00</Timestamp><FileVersion>2.1</FileVersion><TargetSystemNetID>127.0.0.1.1.1</TargetSystemNetID></Header>
-	<GlobalConfig><GCfg Name=""LogMode"">1</GCfg><GCfg Name=""LogPath"">{TestPaths.NewTempDir()}</GCfg><GCfg Name=""DBCommandTimeout"">30</GCfg><GCfg Name=""MaxStringLength"">32</GCfg><GCfg Name=""AdsStringEncoding"">UTF-8</GCfg></GlobalConfig>
-	<BaseConfig>
-		<DataStores><Databases>
-			<Database Type=""21"" Name=""Mongo""><DBId>1</DBId><DBServer>{server}</DBServer><DBDatabase>{database}</DBDatabase></Database>
-		</Databases></DataStores>
-		<Devices></Devices><AutoLogGroups></AutoLogGroups>
-	</BaseConfig>
-</Configuration>";
     }
 }

@@ -165,6 +165,10 @@ namespace TF6420DBSrv.Tests
             // both can be opened
             Status(await Close(await Open(persistent)), AdsStatusReqResponse.E_Status.Done);
             Status(await Close(await Open(temporary)), AdsStatusReqResponse.E_Status.Done);
+            // a description cut short is refused and adds nothing
+            int count = list.Count;
+            Assert.Equal(AdsErrorCode.InternalError, (await Call("XmlConfigAdd", CONFIGADD, 1, Bytes(Database, SQLite, ("short", 100)), 4)).ADSReturnCode);
+            Assert.Equal(count, list.Count);
         }
 
         [Fact]
@@ -444,8 +448,8 @@ namespace TF6420DBSrv.Tests
             Status(await Call("SQLGetTableSchemaAsync", SQLGETTABLESCHEMA, 1, Bytes(1u, false, "SELEKT 1"), 159), AdsStatusReqResponse.E_Status.Error);
         }
 
-        // per struct member: size, decimal places, type name[81]
-        private static byte[] Member(int size, string type) => Bytes(size, (short)0, (type, 81));
+        // per struct member (ST_VerifyDataInfo): size, type name[81], decimal places
+        private static byte[] Member(int size, string type) => Bytes(size, (type, 81), (short)0);
 
         [Fact]
         public async Task Controller_struct_is_verified_against_a_result_and_shapes_its_records()
@@ -463,6 +467,11 @@ namespace TF6420DBSrv.Tests
             Assert.Equal(2, BitConverter.ToInt16(row, 0));
             Assert.Equal("two", PlcData.ReadString(row, 2, 11));
             Assert.Equal(2.5f, BitConverter.ToSingle(row, 13));
+            // a struct that matches the columns (LINT, STRING(20), LREAL) is OK in each member
+            uint hMatch = U32(await Cmd(handle, "SELECT ID, Name, Value FROM tbl_data"), 10);
+            var match = Status(await Call("SqlDbVerifyStrct", SQLDBVERIFYSTRCT, 0, Bytes(hMatch).Concat(Member(8, "Int64")).Concat(Member(21, "String")).Concat(Member(8, "Double")).ToArray(), 16), AdsStatusReqResponse.E_Status.Done_WithData);
+            Assert.Equal(new short[] { 1, 1, 1 }, Enumerable.Range(0, 3).Select(i => BitConverter.ToInt16(match.GetBytes(), 10 + 2 * i)));
+            await Call("ClearData", SQLDBCLEARDATA, 0, Bytes(hMatch), 0);
             // an unknown result handle
             Status(await Call("SqlDbVerifyStrct", SQLDBVERIFYSTRCT, 0, Bytes(hData).Concat(Member(2, "Int16")).ToArray(), 18), AdsStatusReqResponse.E_Status.Error);
             await Close(handle);

@@ -362,9 +362,8 @@ namespace TF6420DBSrv.Tests
         }
 
         [Fact]
-        public async Task Autolog_is_started_and_stopped()
+        public async Task Autolog_is_started_and_stopped_and_its_status_shows_a_missing_table()
         {
-            CreateStandardTable("tbl_tc2");
             _server.Server.LocalTcDbSrvState = TcDbSrvState.Idle;
 
             var (reply, error) = await (Task<(byte[], AdsErrorCode)>)Call("Tc2StartAsync", CancellationToken.None);
@@ -377,8 +376,14 @@ namespace TF6420DBSrv.Tests
             Assert.True(entries.Contains(1u));
             Assert.Equal(AdsErrorCode.DeviceBusy, (await (Task<(byte[], AdsErrorCode)>)Call("Tc2StartAsync", CancellationToken.None)).Item2);
 
+            // the status read (error code at 12) reports the missing table, and clears once the group writes its rows
+            await AutologTests.Until(() => Task.FromResult(BitConverter.ToUInt32((byte[])Call("Tc2ReadAutoLogStatus", 16), 12) != 0));
+            CreateStandardTable("tbl_tc2");
+            await AutologTests.Until(() => Task.FromResult(((byte[])Call("Tc2ReadAutoLogStatus", 16)).SequenceEqual(new byte[16])));
+            Assert.NotEqual(0u, BitConverter.ToUInt32(SelectForm(0, "SELECT Value FROM tbl_tc2", 0, 8).Reply, 20));
+
             await (Task)Call("Tc2StopAsync", CancellationToken.None);
             Assert.Equal(TcDbSrvState.Idle, _server.Server.LocalTcDbSrvState);
         }
-}
+    }
 }

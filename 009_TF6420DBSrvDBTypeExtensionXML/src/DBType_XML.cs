@@ -1247,6 +1247,7 @@ using System.Collections;
                     XmlNode nodeLast = Conn.SelectSingleNode(string.Format("/{0}/{1}/row[last()]", Settings.GetSetting<string>("Connection_Database"), tableName));
                     if (nodeLast != null)
                     {
+                        bool updated = false;
                         if (writeMode == WriteMode.Update)
                         {
                             XmlNodeList nodes = Conn.SelectNodes(string.Format("/{0}/{1}/row[@Name]", Settings.GetSetting<string>("Connection_Database"), tableName));
@@ -1260,10 +1261,12 @@ using System.Collections;
                                     }
                                     nodes[i].Attributes["Timestamp"].Value = ((DateTime)valueList[indexTime]).ToString("s");
                                     nodes[i].Attributes["Value"].Value = createXmlValue(valueList[indexValue]);
+                                    updated = true;
                                 }
                             }
                         }
-                        else
+                        // Update appends the row when no row has its name (WriteMode.Update of the contract).
+                        if (!updated)
                         {
                             Int32 id = Int32.Parse(nodeLast.Attributes["ID"].Value);
 

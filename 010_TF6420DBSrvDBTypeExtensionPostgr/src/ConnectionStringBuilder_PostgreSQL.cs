@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Xml.Linq;
 using TF6420DBSrv.DBTypeDefinition;
 
@@ -14,24 +13,13 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
         /// </summary>
         private const int cDBTypeID = 22;
 
+        /// <summary>
+        /// The base class reads DBTypeID from the script and returns the script from ToScript.
+        /// </summary>
         public ConnectionStringBuilder_PostgreSQL() : base(Script)
         {
             ResetEntries();
         }
-
-        public ConnectionStringBuilder_PostgreSQL(ICollection<IConnectionStringEntry> entries) : base(Script)
-        {
-            AddEntryRange(entries);
-        }
-
-        public ConnectionStringBuilder_PostgreSQL(DBTypeSettings settings) : base(Script)
-        {
-            ResetEntries(settings);
-        }
-
-        public override int DBTypeID => cDBTypeID;
-
-        public override string ToScript() => Script;
 
         /// <summary>
         /// The Setting names are the DBTypeSettings keys of the configured database; the Entry text is the Npgsql keyword.

@@ -1043,7 +1043,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                     {
                         if (writeMode == WriteMode.Update)
                         {
-                            // In UpdateColumns mode the column named "Name" (case-insensitive)
+                            // In update mode the column named "Name" (case-insensitive)
                             // becomes the WHERE condition, Name LIKE the value with single quotes
                             // doubled, instead of a SET column.
                             if (String.Compare(column.ColumnName, "Name", true) == 0)

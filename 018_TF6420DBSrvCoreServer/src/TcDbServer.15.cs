@@ -21,9 +21,9 @@ public partial class TcDbServer
 {
     /// <summary>
     /// Verifies the PLC structure a stored result is read into. Data: UInt32 result handle, then
-    /// per column Int32 size, Int16 decimal places and an 81-byte type name. The layout is kept for
-    /// the result, so following reads are shaped like the structure; the reply holds one Int16
-    /// E_VerifyResult per column.
+    /// per column an ST_VerifyDataInfo in its field order: Int32 size, 81-byte type name, Int16
+    /// decimal places. The layout is kept for the result, so following reads are shaped like the
+    /// structure; the reply holds one Int16 E_VerifyResult per column.
     /// </summary>
     private Task<AdsReqResponse> SqlDbVerifyStrct(ReadWriteCallbackInfo cbInfo, CancellationToken cancellationToken)
     {
@@ -38,8 +38,8 @@ public partial class TcDbServer
             {
                 ST_VerifyDataInfo column = new ST_VerifyDataInfo();
                 column.Size = reader.ReadInt32();
-                column.Decimalplaces = reader.ReadInt16();
                 column.Type = reader.ReadString(81);
+                column.Decimalplaces = reader.ReadInt16();
                 column.Result = E_VerifyResult.e_check_OK;
                 if (verifyInfo.Count >= info.Schema.Count)
                     column.Result = E_VerifyResult.e_check_Failed;

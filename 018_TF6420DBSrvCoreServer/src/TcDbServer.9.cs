@@ -829,11 +829,9 @@ namespace TF6420DBSrv.Core.Server
                 }
 
                 // DLLs whose file name contains "Wowbagger" are never loaded as plugins. All
-                // subdirectories are searched. A plugin is a DLL with its own .deps.json beside it;
-                // the dependencies in its folder have none and are loaded by its load context.
+                // subdirectories are searched.
                 var dllPaths = Directory.GetFiles(dbExtensionPath, "*.dll", SearchOption.AllDirectories)
                     .Where(p => !Path.GetFileName(p).Contains("Wowbagger", StringComparison.OrdinalIgnoreCase))
-                    .Where(p => File.Exists(Path.ChangeExtension(p, ".deps.json")))
                     .ToArray();
 
                 var supportedDBCfgPath = Path.Combine(dbExtensionPath, "SupportedDBTypes.xml");

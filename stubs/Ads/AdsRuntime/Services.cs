@@ -62,7 +62,6 @@ namespace AdsRuntime
     /// </summary>
     internal static class LicenseService
     {
-        public const ushort Port = 30;
         public const uint RefusalCode = (uint)AdsErrorCode.DeviceLicenseNotFound;   // 0x724
 
         public static byte[] Handle(AmsFrame request)

@@ -7,7 +7,7 @@
 //   from(bucket:) |> range(start:, stop:)         start/stop: 0 (Unix seconds), -1h, 2024-01-01T00:00:00Z
 //   filter(fn: (r) => ...)                        ==, !=, <, <=, >, >=, =~, !~, and, or, not, ( )
 //   limit(n:, offset:)  sort(columns:, desc:)  group(columns:)  keep(columns:|fn:)  drop(columns:|fn:)
-//   pivot(rowKey:, columnKey:, valueColumn:)  schema.fieldsAsCols()  first()  last()  count()  yield()
+//   schema.fieldsAsCols()
 //   schema.measurementTagKeys(bucket:, measurement:, start:)  schema.measurementFieldKeys(...)
 // Anything else is answered with 400 and the server's error JSON, as a script error would be.
 using System.Globalization;
@@ -56,18 +56,13 @@ namespace InfluxDB2StandIn
         {
             ["from"] = new[] { "bucket" },
             ["range"] = new[] { "start", "stop" },
-            ["filter"] = new[] { "fn", "onEmpty" },
+            ["filter"] = new[] { "fn" },
             ["limit"] = new[] { "n", "offset" },
             ["sort"] = new[] { "columns", "desc" },
-            ["group"] = new[] { "columns", "mode" },
+            ["group"] = new[] { "columns" },
             ["keep"] = new[] { "columns", "fn" },
             ["drop"] = new[] { "columns", "fn" },
-            ["pivot"] = new[] { "rowKey", "columnKey", "valueColumn" },
             ["schema.fieldsAsCols"] = new string[0],
-            ["first"] = new[] { "column" },
-            ["last"] = new[] { "column" },
-            ["count"] = new[] { "column" },
-            ["yield"] = new[] { "name" },
             ["schema.measurementTagKeys"] = new[] { "bucket", "measurement", "start", "stop" },
             ["schema.measurementFieldKeys"] = new[] { "bucket", "measurement", "start", "stop" },
         };
@@ -90,15 +85,14 @@ namespace InfluxDB2StandIn
             int tableIndex = 0;
             foreach (List<Call> pipeline in pipelines)
             {
-                string result = "_result";
-                List<Table> tables = Evaluate(pipeline, imports, ref result);
+                List<Table> tables = Evaluate(pipeline, imports);
                 foreach (Table table in tables.Where(t => t.Rows.Count > 0))
-                    WriteTable(csv, table, result, tableIndex++);
+                    WriteTable(csv, table, "_result", tableIndex++);
             }
             return csv.ToString();
         }
 
-        private List<Table> Evaluate(List<Call> pipeline, HashSet<string> imports, ref string result)
+        private List<Table> Evaluate(List<Call> pipeline, HashSet<string> imports)
         {
             List<Table> tables = null;
             string unbounded = null;
@@ -184,47 +178,8 @@ namespace InfluxDB2StandIn
                             }
                             break;
                         }
-                    case "pivot":
-                        tables = Pivot(tables, Strings(call, args, "rowKey"), Strings(call, args, "columnKey"), Arg<string>(call, args, "valueColumn"));
-                        break;
                     case "schema.fieldsAsCols":
                         tables = Pivot(tables, new List<string> { "_time" }, new List<string> { "_field" }, "_value");
-                        break;
-                    case "first":
-                    case "last":
-                        {
-                            string column = args.ContainsKey("column") ? Arg<string>(call, args, "column") : "_value";
-                            foreach (Table t in tables)
-                            {
-                                var candidates = t.Rows.Where(r => r.GetValueOrDefault(column) != null);
-                                var row = call.Name == "first" ? candidates.FirstOrDefault() : candidates.LastOrDefault();
-                                t.Rows = row == null ? new List<Dictionary<string, object>>() : new List<Dictionary<string, object>> { row };
-                            }
-                            tables = tables.Where(t => t.Rows.Count > 0).ToList();
-                            break;
-                        }
-                    case "count":
-                        {
-                            string column = args.ContainsKey("column") ? Arg<string>(call, args, "column") : "_value";
-                            var counted = new List<Table>();
-                            foreach (Table t in tables)
-                            {
-                                if (t.Find(column) == null)
-                                    throw Error($"runtime error @{call.Pos}: count: column \"{column}\" does not exist");
-                                var c = new Table { GroupKey = new List<string>(t.GroupKey) };
-                                c.Columns.AddRange(t.Columns.Where(col => t.GroupKey.Contains(col.Name)));
-                                c.Columns.Add(new Column { Name = column, Type = "long" });
-                                var row = t.GroupKey.ToDictionary(k => k, k => t.Rows[0].GetValueOrDefault(k));
-                                row[column] = (long)t.Rows.Count(r => r.GetValueOrDefault(column) != null);
-                                c.Rows.Add(row);
-                                counted.Add(c);
-                            }
-                            tables = counted;
-                            break;
-                        }
-                    case "yield":
-                        if (args.ContainsKey("name"))
-                            result = Arg<string>(call, args, "name");
                         break;
                     default:
                         throw Error($"error calling function \"{call.Name}\": missing argument \"tables\"");

@@ -27,22 +27,15 @@ namespace InfluxDB2StandIn
 
     public class Store
     {
-        private readonly HashSet<string> _fixedBuckets;
         private readonly Dictionary<string, Dictionary<string, StoredValue>> _buckets = new Dictionary<string, Dictionary<string, StoredValue>>();
         private readonly Dictionary<string, Type> _fieldTypes = new Dictionary<string, Type>();
         private readonly object _lock = new object();
-
-        public Store(HashSet<string> fixedBuckets)
-        {
-            _fixedBuckets = fixedBuckets;
-        }
 
         /// <summary>A snapshot of the values of a bucket.</summary>
         public List<StoredValue> Read(string bucket)
         {
             lock (_lock)
             {
-                CheckBucket(bucket);
                 return _buckets.TryGetValue(bucket, out var values) ? values.Values.ToList() : new List<StoredValue>();
             }
         }
@@ -73,7 +66,6 @@ namespace InfluxDB2StandIn
 
             lock (_lock)
             {
-                CheckBucket(bucket);
                 var types = new Dictionary<string, Type>();
                 foreach (StoredValue v in parsed)
                 {
@@ -98,7 +90,6 @@ namespace InfluxDB2StandIn
             var conditions = ParsePredicate(predicate ?? "");
             lock (_lock)
             {
-                CheckBucket(bucket);
                 if (!_buckets.TryGetValue(bucket, out var values))
                     return;
                 foreach (var entry in values.Where(e => e.Value.Time >= start && e.Value.Time <= stop && conditions.All(c => Matches(e.Value, c.Key, c.Value))).ToList())
@@ -121,12 +112,6 @@ namespace InfluxDB2StandIn
 
         public static string TypeName(Type t) =>
             t == typeof(double) ? "float" : t == typeof(long) ? "integer" : t == typeof(ulong) ? "unsigned" : t == typeof(bool) ? "boolean" : "string";
-
-        private void CheckBucket(string bucket)
-        {
-            if (_fixedBuckets.Count > 0 && !_fixedBuckets.Contains(bucket))
-                throw new ApiException(404, "not found", $"bucket \"{bucket}\" not found");
-        }
 
         private static string Key(StoredValue v) =>
             v.Measurement + "\0" + string.Join("\0", v.Tags.Select(t => t.Key + "=" + t.Value)) + "\0\0" + v.Field + "\0" + v.Time;

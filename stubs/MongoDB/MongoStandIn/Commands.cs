@@ -76,14 +76,6 @@ namespace MongoStandIn
                 case "ping":
                 case "endSessions":
                     return new BsonDocument();
-                case "buildInfo":
-                case "buildinfo":
-                    return new BsonDocument
-                    {
-                        { "version", "6.0.0" },
-                        { "versionArray", new BsonArray { 6, 0, 0, 0 } },
-                        { "maxBsonObjectSize", 16 * 1024 * 1024 },
-                    };
                 case "listDatabases":
                     return ListDatabases(cmd);
                 case "listCollections":
@@ -92,9 +84,6 @@ namespace MongoStandIn
                     return Create(db, cmd);
                 case "drop":
                     return Drop(db, cmd);
-                case "dropDatabase":
-                    _databases.Remove(db);
-                    return new BsonDocument("dropped", db);
                 case "insert":
                     return Insert(db, cmd);
                 case "update":
@@ -319,7 +308,7 @@ namespace MongoStandIn
                         {
                             BsonDocument before = doc.DeepClone().AsBsonDocument;
                             BsonDocument changed = doc.DeepClone().AsBsonDocument;
-                            Documents.ApplyUpdate(changed, update, false);
+                            Documents.ApplyUpdate(changed, update);
                             if (Documents.Compare(changed["_id"], before["_id"]) != 0)
                                 throw new CommandException(66, "ImmutableField", "Performing an update on the path '_id' would modify the immutable field '_id'");
                             n++;
@@ -335,7 +324,7 @@ namespace MongoStandIn
                     {
                         List<BsonDocument> target = GetOrCreateCollection(db, collection);
                         BsonDocument doc = Documents.UpsertSeed(query);
-                        Documents.ApplyUpdate(doc, update, true);
+                        Documents.ApplyUpdate(doc, update);
                         if (!doc.Contains("_id"))
                             doc.InsertAt(0, new BsonElement("_id", ObjectId.GenerateNewId()));
                         CheckDuplicateId(db, collection, target, doc["_id"]);

@@ -1,6 +1,5 @@
 // Stand-in for the document database server that plug-in 006 talks to (see Program.cs): query
 // filters, sort order, projections and update operators on BSON documents.
-using System.Text.RegularExpressions;
 using MongoDB.Bson;
 
 namespace MongoStandIn
@@ -230,12 +229,6 @@ namespace MongoStandIn
                         if (!Clauses(element).Any(c => Matches(doc, c)))
                             return false;
                         break;
-                    case "$nor":
-                        if (Clauses(element).Any(c => Matches(doc, c)))
-                            return false;
-                        break;
-                    case "$comment":
-                        break;
                     default:
                         if (element.Name.StartsWith("$"))
                             throw new CommandException(2, "BadValue", "unknown top level operator: " + element.Name);
@@ -266,15 +259,11 @@ namespace MongoStandIn
                 BsonDocument operators = condition.AsBsonDocument;
                 foreach (BsonElement op in operators)
                 {
-                    if (op.Name == "$options")
-                        continue;
-                    if (!MatchesOperator(values, op.Name, op.Value, operators))
+                    if (!MatchesOperator(values, op.Name, op.Value))
                         return false;
                 }
                 return true;
             }
-            if (condition is BsonRegularExpression regex)
-                return Candidates(values).Any(v => v.IsString && ToRegex(regex.Pattern, regex.Options).IsMatch(v.AsString));
             return Equal(values, condition);
         }
 
@@ -301,7 +290,7 @@ namespace MongoStandIn
             return Candidates(values).Any(v => Compare(v, condition) == 0);
         }
 
-        private static bool MatchesOperator(List<BsonValue> values, string op, BsonValue arg, BsonDocument operators)
+        private static bool MatchesOperator(List<BsonValue> values, string op, BsonValue arg)
         {
             switch (op)
             {
@@ -321,41 +310,9 @@ namespace MongoStandIn
                     if (!arg.IsBsonArray)
                         throw new CommandException(2, "BadValue", "$in needs an array");
                     return arg.AsBsonArray.Any(e => MatchesField(values, e));
-                case "$nin":
-                    if (!arg.IsBsonArray)
-                        throw new CommandException(2, "BadValue", "$nin needs an array");
-                    return !arg.AsBsonArray.Any(e => MatchesField(values, e));
-                case "$exists":
-                    return (values.Count > 0) == arg.ToBoolean();
-                case "$not":
-                    return !MatchesField(values, arg);
-                case "$size":
-                    return values.Any(v => v.IsBsonArray && v.AsBsonArray.Count == arg.ToInt32());
-                case "$regex":
-                    {
-                        string options = operators.GetValue("$options", "").AsString;
-                        string pattern = arg is BsonRegularExpression r ? r.Pattern : arg.AsString;
-                        if (arg is BsonRegularExpression r2 && options.Length == 0)
-                            options = r2.Options;
-                        Regex regex = ToRegex(pattern, options);
-                        return Candidates(values).Any(v => v.IsString && regex.IsMatch(v.AsString));
-                    }
-                case "$elemMatch":
-                    return values.Any(v => v.IsBsonArray && v.AsBsonArray.Any(e =>
-                        e is BsonDocument ed && !IsOperatorDocument(arg) ? Matches(ed, arg.AsBsonDocument) : MatchesField(new List<BsonValue> { e }, arg)));
                 default:
                     throw new CommandException(2, "BadValue", "unknown operator: " + op);
             }
-        }
-
-        private static Regex ToRegex(string pattern, string options)
-        {
-            var regexOptions = RegexOptions.None;
-            if (options.Contains('i')) regexOptions |= RegexOptions.IgnoreCase;
-            if (options.Contains('m')) regexOptions |= RegexOptions.Multiline;
-            if (options.Contains('s')) regexOptions |= RegexOptions.Singleline;
-            if (options.Contains('x')) regexOptions |= RegexOptions.IgnorePatternWhitespace;
-            return new Regex(pattern, regexOptions);
         }
 
         #endregion
@@ -469,10 +426,10 @@ namespace MongoStandIn
         #region Update
 
         /// <summary>
-        /// Applies an update document: operators ($set, $unset, $inc, $setOnInsert) or, without
-        /// operators, a replacement that keeps the _id.
+        /// Applies an update document: $set or, without operators, a replacement that keeps the
+        /// _id.
         /// </summary>
-        public static void ApplyUpdate(BsonDocument doc, BsonDocument update, bool inserting)
+        public static void ApplyUpdate(BsonDocument doc, BsonDocument update)
         {
             if (update.ElementCount == 0 || !update.GetElement(0).Name.StartsWith("$"))
             {
@@ -495,27 +452,6 @@ namespace MongoStandIn
                     {
                         case "$set":
                             SetPath(doc, field.Name, field.Value.DeepClone());
-                            break;
-                        case "$setOnInsert":
-                            if (inserting)
-                                SetPath(doc, field.Name, field.Value.DeepClone());
-                            break;
-                        case "$unset":
-                            RemovePath(doc, field.Name);
-                            break;
-                        case "$inc":
-                            {
-                                List<BsonValue> current = Resolve(doc, field.Name);
-                                BsonValue sum = field.Value;
-                                if (current.Count > 0)
-                                {
-                                    BsonValue value = current[0];
-                                    if (!value.IsNumeric)
-                                        throw new CommandException(14, "TypeMismatch", "Cannot apply $inc to a value of non-numeric type");
-                                    sum = Pipeline.Add(value, field.Value);
-                                }
-                                SetPath(doc, field.Name, sum);
-                            }
                             break;
                         default:
                             throw new CommandException(9, "FailedToParse", "Unknown modifier: " + op.Name + ". Expected a valid update modifier or pipeline-style update specified as an array");

@@ -203,26 +203,11 @@ namespace TwinCAT.Ads
             return new ResultWrite(error, invokeId);
         }
 
-        public void Write(uint indexGroup, uint indexOffset, ReadOnlyMemory<byte> writeBuffer)
-        {
-            var result = Sync(WriteAsync(indexGroup, indexOffset, writeBuffer, CancellationToken.None));
-            if (!result.Succeeded)
-                throw new AdsErrorException($"Write 0x{indexGroup:X}/0x{indexOffset:X} failed", result.ErrorCode);
-        }
-
         public async Task<ResultRead> ReadWriteAsync(uint indexGroup, uint indexOffset, Memory<byte> readBuffer, ReadOnlyMemory<byte> writeBuffer, CancellationToken cancel)
         {
             var payload = new PayloadWriter().U32(indexGroup).U32(indexOffset).U32((uint)readBuffer.Length).U32((uint)writeBuffer.Length).Bytes(writeBuffer.Span).ToArray();
             var (error, data, invokeId) = await RequestAsync(AdsCommand.ReadWrite, payload, cancel).ConfigureAwait(false);
             return new ResultRead(error, error == AdsErrorCode.NoError ? CopyLengthPrefixed(data, readBuffer.Span) : 0, invokeId);
-        }
-
-        public int ReadWrite(uint indexGroup, uint indexOffset, Memory<byte> readBuffer, ReadOnlyMemory<byte> writeBuffer)
-        {
-            var result = Sync(ReadWriteAsync(indexGroup, indexOffset, readBuffer, writeBuffer, CancellationToken.None));
-            if (!result.Succeeded)
-                throw new AdsErrorException($"ReadWrite 0x{indexGroup:X}/0x{indexOffset:X} failed", result.ErrorCode);
-            return result.ReadBytes;
         }
 
         /// <summary>Copies the data of a Read/ReadWrite response (length, then bytes) into the buffer; returns the copied length.</summary>

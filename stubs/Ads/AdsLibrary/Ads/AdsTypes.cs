@@ -20,7 +20,6 @@ namespace TwinCAT.Ads
         DeviceBusy = 0x708,
         DeviceSymbolNotFound = 0x710,
         DeviceInvalidState = 0x712,
-        DeviceNotifyHandleInvalid = 0x714,
         DeviceTimeOut = 0x719,
         DeviceLicenseNotFound = 0x724,
         DeviceLicenseInvalid = 0x727,

@@ -65,7 +65,7 @@ namespace TwinCAT.Ads
             Connection = new AdsConnection(this);
         }
 
-        public AmsAddress Address { get; }
+        internal AmsAddress Address { get; }
 
         public AdsConnection Connection { get; }
 

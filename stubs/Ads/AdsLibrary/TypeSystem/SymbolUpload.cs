@@ -38,9 +38,6 @@ namespace TwinCAT.Ads.TypeSystem
 
     internal static class SymbolUpload
     {
-        public const uint SymbolHandleByName = 0xF003;
-        public const uint SymbolValueByHandle = 0xF005;
-        public const uint SymbolReleaseHandle = 0xF006;
         public const uint SymbolInfoByNameEx = 0xF009;
         public const uint SymbolUploadGroup = 0xF00B;
         public const uint DataTypeUploadGroup = 0xF00E;

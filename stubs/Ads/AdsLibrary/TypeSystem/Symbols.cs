@@ -39,15 +39,10 @@ namespace TwinCAT.TypeSystem
 
     public class SymbolLoaderSettings
     {
+        /// <summary>The loader always builds the virtual tree and reads no values, so the settings are not kept.</summary>
         public SymbolLoaderSettings(SymbolsLoadMode loadMode, ValueAccessMode valueAccessMode)
         {
-            SymbolsLoadMode = loadMode;
-            ValueAccessMode = valueAccessMode;
         }
-
-        public SymbolsLoadMode SymbolsLoadMode { get; }
-
-        public ValueAccessMode ValueAccessMode { get; }
     }
 
     public interface IDataType
@@ -81,7 +76,7 @@ namespace TwinCAT.TypeSystem
     }
 
     /// <summary>The attributes ({attribute 'name' := 'value'}) of a symbol or struct member.</summary>
-    public class SymbolAttributeCollection : IEnumerable<KeyValuePair<string, string>>
+    public class SymbolAttributeCollection
     {
         private readonly List<KeyValuePair<string, string>> _items;
 
@@ -99,10 +94,6 @@ namespace TwinCAT.TypeSystem
             values = null;
             return false;
         }
-
-        public IEnumerator<KeyValuePair<string, string>> GetEnumerator() => _items.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     /// <summary>A list of symbols; <see cref="TryGetInstance"/> finds a symbol by its instance path below this list.</summary>
@@ -117,8 +108,6 @@ namespace TwinCAT.TypeSystem
         }
 
         private IReadOnlyList<ISymbol> Items => _items ??= _factory();
-
-        public int Count => Items.Count;
 
         /// <summary>Finds a symbol by path, e.g. "MAIN.stRecord.nId" or "MAIN.aValues[3]" (case-insensitive).</summary>
         public bool TryGetInstance(string instancePath, out ISymbol symbol)
