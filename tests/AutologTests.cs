@@ -1,10 +1,9 @@
-using System.Data.Common;
-using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.Loader;
 using TF6420DBSrv.ADSCommunication.Core;
 using TwinCAT.Ads;
 using Xunit;
+using static TF6420DBSrv.Tests.SqlRequests;
 
 namespace TF6420DBSrv.Tests
 {
@@ -16,7 +15,7 @@ namespace TF6420DBSrv.Tests
     [Collection("Server")]
     public class AutologTests : IAsyncLifetime
     {
-        private const uint PLCAUTOLOG = 0x10002400, PLCAUTOLOGSTATUS = 0x10002401, PLC = 0x4040;
+        private const uint PLCAUTOLOGSTATUS = 0x10002401, PLC = 0x4040;
         private const string Standard = "(ID INTEGER PRIMARY KEY AUTOINCREMENT, Timestamp DATETIME, Name NVARCHAR(80), Value FLOAT)";
 
         private readonly string _dir = TestPaths.NewTempDir();
@@ -25,42 +24,19 @@ namespace TF6420DBSrv.Tests
 
         private string DbFile => Path.Combine(_dir, "autolog.db");
 
-        public Task InitializeAsync()
-        {
-            _runtime = StandInRuntime.Start();
-            return Task.CompletedTask;
-        }
+        public Task InitializeAsync() => Task.CompletedTask;
 
-        public Task DisposeAsync()
-        {
-            _server?.Dispose();
-            _runtime?.Dispose();
-            ServerPaths.ResetServerFiles();
-            return Task.CompletedTask;
-        }
+        public Task DisposeAsync() => StopAsync(_server, _runtime);
 
         /// <summary>
         /// Database 1 is the SQLite file; database 2 is the same file with database 1 as its
         /// fail-over database. Device 1 is the stand-in controller.
         /// </summary>
-        private async Task StartServer(params string[] groups)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(ServerPaths.ConfigFile));
-            File.WriteAllText(ServerPaths.ConfigFile, $@"<?xml version=""1.0"" encoding=""utf-8"" standalone=""yes""?>
-<Configuration>
-	<Header><Configurator>test</Configurator><Timestamp>2026-01-01T00:00:00</Timestamp><FileVersion>2.1</FileVersion><TargetSystemNetID>127.0.0.1.1.1</TargetSystemNetID></Header>
-	<GlobalConfig><GCfg Name=""LogMode"">1</GCfg><GCfg Name=""LogPath"">{_dir}</GCfg><GCfg Name=""DBCommandTimeout"">30</GCfg><GCfg Name=""MaxStringLength"">256</GCfg><GCfg Name=""AdsStringEncoding"">UTF-8</GCfg></GlobalConfig>
-	<BaseConfig>
-		<DataStores><Databases>
+        private async Task StartServer(params string[] groups) => (_runtime, _server) = await StartAsync(ConfigXml(_dir, $@"
 			<Database Type=""18"" Name=""Log""><DBId>1</DBId><DBServer>{DbFile}</DBServer></Database>
-			<Database Type=""18"" Name=""WithFailOver""><DBId>2</DBId><DBServer>{DbFile}</DBServer><FailOverDBID>1</FailOverDBID></Database>
-		</Databases></DataStores>
-		<Devices><AdsDevice Name=""PLC""><DeviceId>1</DeviceId><NetID>127.0.0.1.1.1</NetID><Port>851</Port><ADSReadWriteSetting>2</ADSReadWriteSetting><Timeout>2000</Timeout></AdsDevice></Devices>
-		<AutoLogGroups>{string.Concat(groups)}</AutoLogGroups>
-	</BaseConfig>
-</Configuration>");
-            _server = await InProcessServer.StartAsync(_runtime);
-        }
+			<Database Type=""18"" Name=""WithFailOver""><DBId>2</DBId><DBServer>{DbFile}</DBServer><FailOverDBID>1</FailOverDBID></Database>",
+            $@"<Devices><AdsDevice Name=""PLC""><DeviceId>1</DeviceId><NetID>127.0.0.1.1.1</NetID><Port>851</Port><ADSReadWriteSetting>2</ADSReadWriteSetting><Timeout>2000</Timeout></AdsDevice></Devices>
+		<AutoLogGroups>{string.Concat(groups)}</AutoLogGroups>"));
 
         /// <summary>
         /// A group and its table (table ID = group ID); symbols are resolved by name on the
@@ -99,34 +75,10 @@ namespace TF6420DBSrv.Tests
         private List<object[]> Query(string sql)
         {
             Assembly plugin = AppDomain.CurrentDomain.GetAssemblies().Last(a => a.GetName().Name == "TF6420DBSrv.DBTypeExtension.SQLite" && !AssemblyLoadContext.GetLoadContext(a).IsCollectible);
-            Type type = AssemblyLoadContext.GetLoadContext(plugin).LoadFromAssemblyName(new AssemblyName("Microsoft.Data.Sqlite")).GetType("Microsoft.Data.Sqlite.SqliteConnection");
-            using var conn = (DbConnection)Activator.CreateInstance(type, $"Data Source={DbFile};Pooling=False");
-            conn.Open();
-            using var cmd = conn.CreateCommand();
-            cmd.CommandText = sql;
-            using var reader = cmd.ExecuteReader();
-            var rows = new List<object[]>();
-            while (reader.Read())
-            {
-                object[] row = new object[reader.FieldCount];
-                reader.GetValues(row);
-                rows.Add(row);
-            }
-            return rows;
+            return SqliteQuery(DbFile, sql, AssemblyLoadContext.GetLoadContext(plugin).LoadFromAssemblyName(new AssemblyName("Microsoft.Data.Sqlite")).GetType("Microsoft.Data.Sqlite.SqliteConnection"));
         }
 
         private long Count(string table) => (long)Query($"SELECT COUNT(*) FROM {table}")[0][0];
-
-        internal static async Task Until(Func<Task<bool>> condition)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!await condition())
-            {
-                if (sw.ElapsedMilliseconds > 15000)
-                    throw new TimeoutException("Autolog condition not reached");
-                await Task.Delay(50);
-            }
-        }
 
         [Fact]
         public async Task Start_all_logs_cyclically_with_the_column_mapping_shows_status_and_stops()

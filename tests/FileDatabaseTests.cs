@@ -26,24 +26,18 @@ namespace TF6420DBSrv.Tests
         {
             File.WriteAllText(XmlFile, @"<?xml version=""1.0"" encoding=""utf-8""?><XmlDB />");
             File.WriteAllText(XsdFile, @"<xs:schema xmlns:xs=""http://www.w3.org/2001/XMLSchema""><xs:element name=""XmlDB""><xs:complexType><xs:sequence minOccurs=""1"" maxOccurs=""1"" /></xs:complexType></xs:element></xs:schema>");
-            File.WriteAllText(ServerPaths.ConfigFile, $@"<?xml version=""1.0"" encoding=""utf-8"" standalone=""yes""?>
-<Configuration>
-	<Header><Configurator>test</Configurator><Timestamp>2026-01-01T00:00:00</Timestamp><FileVersion>2.1</FileVersion><TargetSystemNetID>127.0.0.1.1.1</TargetSystemNetID></Header>
-	<GlobalConfig><GCfg Name=""LogMode"">1</GCfg><GCfg Name=""LogPath"">{Dir}</GCfg><GCfg Name=""DBCommandTimeout"">30</GCfg><GCfg Name=""MaxStringLength"">256</GCfg><GCfg Name=""AdsStringEncoding"">UTF-8</GCfg></GlobalConfig>
-	<BaseConfig><DataStores><Databases>
+            File.WriteAllText(ServerPaths.ConfigFile, ConfigXml(Dir, $@"
 		<Database Type=""10"" Name=""Xml""><DBId>1</DBId><DBServer>{XmlFile}</DBServer><DBDatabase>XmlDB</DBDatabase><DBScheme>{XsdFile}</DBScheme></Database>
 		<Database Type=""3"" Name=""AsciiOld""><DBId>2</DBId><DBServer>{OldAscii}</DBServer><OLDASCIIFormat>true</OLDASCIIFormat><ASCIISeparator>|</ASCIISeparator><DBValueType>Double</DBValueType></Database>
 		<Database Type=""3"" Name=""AsciiNew""><DBId>3</DBId><DBServer>{NewAscii}</DBServer><OLDASCIIFormat>false</OLDASCIIFormat><ASCIISeparator>,</ASCIISeparator></Database>
-		<Database Type=""3"" Name=""AsciiLog""><DBId>4</DBId><DBServer>{AutologAscii}</DBServer><OLDASCIIFormat>true</OLDASCIIFormat><ASCIISeparator>;</ASCIISeparator><DBValueType>Double</DBValueType></Database>
-	</Databases></DataStores>
-	<Devices><AdsDevice Name=""PLC""><DeviceId>1</DeviceId><NetID>127.0.0.1.1.1</NetID><Port>851</Port><ADSReadWriteSetting>2</ADSReadWriteSetting><Timeout>2000</Timeout></AdsDevice></Devices>
+		<Database Type=""3"" Name=""AsciiLog""><DBId>4</DBId><DBServer>{AutologAscii}</DBServer><OLDASCIIFormat>true</OLDASCIIFormat><ASCIISeparator>;</ASCIISeparator><DBValueType>Double</DBValueType></Database>",
+	@"<Devices><AdsDevice Name=""PLC""><DeviceId>1</DeviceId><NetID>127.0.0.1.1.1</NetID><Port>851</Port><ADSReadWriteSetting>2</ADSReadWriteSetting><Timeout>2000</Timeout></AdsDevice></Devices>
 	<AutoLogGroups><AutoLogGroup Name=""G1""><AutoLogGrpID>1</AutoLogGrpID><StartUp>MANUAL</StartUp><Direction>DeviceAsSource</Direction>
 		<WriteSettings><WriteMode>APPEND</WriteMode></WriteSettings><SamplingSettings><SamplingMode>CYCLIC</SamplingMode><SamplingRate>40</SamplingRate></SamplingSettings>
 		<Database><DBId>4</DBId><DBTable Name=""log""><ID>1</ID><TableMode>STANDARD</TableMode><FailoverTableName></FailoverTableName></DBTable></Database>
 		<Device><DeviceId>1</DeviceId><Timeout>2000</Timeout></Device>
 		<Symbols><AdsSymbol ID=""1"" Type=""INT"" IGroup=""0"" IOffset=""0"" BitSize=""16"" AllocationName=""Counter"">MAIN.nCounter</AdsSymbol><AdsSymbol ID=""2"" Type=""LREAL"" IGroup=""0"" IOffset=""0"" BitSize=""64"" AllocationName=""MAIN.fValue"">MAIN.fValue</AdsSymbol></Symbols>
-	</AutoLogGroup></AutoLogGroups></BaseConfig>
-</Configuration>");
+	</AutoLogGroup></AutoLogGroups>"));
         });
 
         public Task DisposeAsync() => StopAsync(Server, Runtime);

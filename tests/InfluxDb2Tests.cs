@@ -1,49 +1,35 @@
+using System.Data.Common;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using TF6420DBSrv.ADSCommunication.Core;
-using TF6420DBSrv.Core.Server;
-using TwinCAT.Ads;
-using TwinCAT.Ams;
 using Xunit;
 using static TF6420DBSrv.ADSCommunication.ADSSrvConstants;
+using static TF6420DBSrv.Tests.SqlRequests;
 
 namespace TF6420DBSrv.Tests
 {
     /// <summary>
-    /// Jobs on an InfluxDB2-type database (plug-in type 24, org "o", bucket "b", token from the
-    /// configuration) through the server's licensed handlers, called with the bytes a controller
-    /// sends; every test has its own stand-in (bin/InfluxDB2StandIn.dll), whose requests must
-    /// carry its token or a session signed in as plc/pw.
+    /// Jobs on an InfluxDB2-type database (plug-in type 24, org "o", a bucket of its own per test,
+    /// token from the configuration) through the server's licensed handlers, called with the bytes
+    /// a controller sends. The server (the stand-in stubs/InfluxDB2/InfluxDB2StandIn) is found
+    /// through TCDBSRV_INFLUX2 (Url, Token, User, Password); its requests must carry the token or
+    /// a session signed in as the user.
     /// </summary>
     [Collection("Server")]
     public class InfluxDb2Tests : ConnectedServerTests
     {
-        private const string Token = "secret-token", Passwords = "<DBPwds><DBPwd DBId='2'>pw</DBPwd></DBPwds>";
+        private static readonly DbConnectionStringBuilder Settings = Env("TCDBSRV_INFLUX2");
+        private static readonly string Url = (string)Settings["Url"], Token = (string)Settings["Token"];
+        private static readonly HttpClient Http = new HttpClient { BaseAddress = new Uri(Url), DefaultRequestHeaders = { Authorization = new AuthenticationHeaderValue("Token", Token) } };
 
-        private StandInServer _influx;
-        private HttpClient _http;
+        private readonly string _bucket = UniqueName("b");
 
-        public override async Task InitializeAsync()
-        {
-            _influx = new StandInServer("InfluxDB2StandIn.dll", "--token", Token, "--user", "plc", "--password", "pw");
-            _http = new HttpClient { BaseAddress = new Uri(_influx.Url) };
-            _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Token", Token);
-            string url = _influx.Url;
-            await StartAsync($@"
-			<Database Type=""24"" Name=""Influx2""><DBId>1</DBId><DBServer>{url}</DBServer><DBDatabase>b</DBDatabase><DBScheme>o</DBScheme><AuthenticationMechanism>Token</AuthenticationMechanism><Token>{Encrypt(Token)}</Token></Database>
-			<Database Type=""24"" Name=""User""><DBId>2</DBId><DBServer>{url}</DBServer><DBDatabase>b</DBDatabase><DBScheme>o</DBScheme><DBUserId>plc</DBUserId><AuthenticationMechanism>UserNamePassword</AuthenticationMechanism></Database>
-			<Database Type=""24"" Name=""WrongToken""><DBId>3</DBId><DBServer>{url}</DBServer><DBDatabase>b</DBDatabase><DBScheme>o</DBScheme><AuthenticationMechanism>Token</AuthenticationMechanism><Token>{Encrypt("wrong")}</Token></Database>",
-                $@"<GCfg Name=""PwdInfos"">{Encrypt(Passwords)}</GCfg>");
-        }
-
-        public override async Task DisposeAsync()
-        {
-            await base.DisposeAsync();
-            _influx?.Dispose();
-            _http?.Dispose();
-        }
+        public override Task InitializeAsync() => StartAsync($@"
+			<Database Type=""24"" Name=""Influx2""><DBId>1</DBId><DBServer>{Url}</DBServer><DBDatabase>{_bucket}</DBDatabase><DBScheme>o</DBScheme><AuthenticationMechanism>Token</AuthenticationMechanism><Token>{Encrypt(Token)}</Token></Database>
+			<Database Type=""24"" Name=""User""><DBId>2</DBId><DBServer>{Url}</DBServer><DBDatabase>{_bucket}</DBDatabase><DBScheme>o</DBScheme><DBUserId>{Settings["User"]}</DBUserId><AuthenticationMechanism>UserNamePassword</AuthenticationMechanism></Database>
+			<Database Type=""24"" Name=""WrongToken""><DBId>3</DBId><DBServer>{Url}</DBServer><DBDatabase>{_bucket}</DBDatabase><DBScheme>o</DBScheme><AuthenticationMechanism>Token</AuthenticationMechanism><Token>{Encrypt("wrong")}</Token></Database>",
+            $@"<GCfg Name=""PwdInfos"">{Encrypt($"<DBPwds><DBPwd DBId='2'>{Settings["Password"]}</DBPwd></DBPwds>")}</GCfg>");
 
         [Theory]
         [InlineData(0, 0u, "old,recent,counter")]           // update: the older point named counter goes
@@ -66,7 +52,7 @@ namespace TF6420DBSrv.Tests
         [InlineData(3u, false)]     // a wrong token is refused
         public async Task Credentials_of_the_configuration_authorize_the_requests(uint dbId, bool authorized)
         {
-            var reply = Expect(await Call("SqlCmdAsync", ADSRDWRT_SQLDBCMDNODATARETURN, await OpenAsync(dbId), Bytes("IXDB2_LINEPROTOCOL#auth v=1"), 18), authorized ? Done : Error);
+            var reply = Status(await Server.Call("SqlCmdAsync", ADSRDWRT_SQLDBCMDNODATARETURN, await Server.Open(dbId), Bytes("IXDB2_LINEPROTOCOL#auth v=1"), 18), authorized ? Done : Error);
 
             Assert.Equal(authorized ? new[] { "1" } : new string[0], await Rows("auth", "v"));
             if (!authorized)
@@ -78,11 +64,11 @@ namespace TF6420DBSrv.Tests
         {
             await WriteAsync("m,loc=a v=1.5 1000000000\nm,loc=b v=2.5 2000000000");
 
-            byte[] reply = Expect(await Call("SqlCmdAsync", ADSRDWRT_SQLDBCMD, Connection,
-                Bytes("IXDB2_FLUX#from(bucket: \"b\") |> range(start: 0) |> filter(fn: (r) => r._measurement == \"m\") |> group() |> keep(columns: [\"_time\", \"_value\"])"), 18), DoneWithData).GetBytes();
+            byte[] reply = Status(await Server.Call("SqlCmdAsync", ADSRDWRT_SQLDBCMD, Connection,
+                Bytes($"IXDB2_FLUX#from(bucket: \"{_bucket}\") |> range(start: 0) |> filter(fn: (r) => r._measurement == \"m\") |> group() |> keep(columns: [\"_time\", \"_value\"])"), 18), DoneWithData).GetBytes();
             Assert.Equal(2u, BitConverter.ToUInt32(reply, DataAt + 4));
             // handle, start index, record count, byte alignment, release; rows: _time as FILETIME, _value LREAL
-            byte[] rows = (await Call("ReadDataAsync", ADSRDWRT_SQLDBREADDATA, 0, Bytes(BitConverter.ToUInt32(reply, DataAt), 0u, 2u, (byte)8, true), 32)).GetBytes();
+            byte[] rows = (await Server.Call("ReadDataAsync", ADSRDWRT_SQLDBREADDATA, 0, Bytes(BitConverter.ToUInt32(reply, DataAt), 0u, 2u, (byte)8, true), 32)).GetBytes();
 
             Assert.Equal(new[] { (new DateTime(1970, 1, 1, 0, 0, 1), 1.5), (new DateTime(1970, 1, 1, 0, 0, 2), 2.5) },
                 new[] { 0, 16 }.Select(o => (DateTime.FromFileTimeUtc(BitConverter.ToInt64(rows, o)), BitConverter.ToDouble(rows, o + 8))));
@@ -91,14 +77,10 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public async Task Line_protocol_command_writes_one_point_per_value_row()
         {
-            // rows: a DINT @0, b LREAL @8, c STRING(20) @16, size 40; parameters: DBID, value handle, then name, size, type, pad
-            byte[] Row(int a, double b, string c) => Bytes(a, new byte[4], b, (c, 21), new byte[3]);
-            uint valueHandle = BitConverter.ToUInt32((await Call("PLCDBWriteAddValueList", ADSRDWRT_PLCDBWRITE, 0, Bytes(Row(1, 1.5, "one \"x\""), Row(2, 2.5, "two")), 4)).GetBytes());
-            var info = new ReadWriteCallbackInfo(Bytes(1u, valueHandle, ("a", 256), 4u, (short)4, (short)0, ("b", 256), 8u, (short)11, (short)0, ("c", 256), 21u, (short)12, (short)0),
-                new ST_ADSInfo(E_ADSType.eADS_ReadWrite, new AmsAddress(AmsNetId.Local, 0), 1, ADSRDWRT_PLCDBCOMMAND, 0, 4, 0));
-            uint parameters = BitConverter.ToUInt32((await Server.Server.PLCDBCommandAddParaListAsync(info)).GetBytes());
+            // rows: a DINT, b LREAL, c STRING(20)
+            uint parameters = await Server.AddParameters(1, Bytes(CmdRow(1, 1.5, "one \"x\""), CmdRow(2, 2.5, "two")), CmdParameters);
 
-            Expect(await Call("PLCDBCommandAsync", ADSRDWRT_PLCDBCMDEXECUTE, parameters, Encoding.UTF8.GetBytes("IXDB2_LINEPROTOCOL#cmd a={a},b={b},c={c}")), Done);
+            Status(await Server.Command(parameters, "IXDB2_LINEPROTOCOL#cmd a={a},b={b},c={c}"), Done);
 
             Assert.Equal(new[] { "1,1.5,one \"x\"", "2,2.5,two" }, (await Rows("cmd", "a", "b", "c")).OrderBy(r => r));
         }
@@ -108,7 +90,7 @@ namespace TF6420DBSrv.Tests
         {
             await WriteAsync("m,loc=a v=1 1000000000\nm,loc=b v=2 2000000000\nm,loc=a v=3 3000000000");
 
-            Expect(await Call("SqlCmdAsync", ADSRDWRT_SQLDBCMDNODATARETURN, Connection, Bytes("IXDB2_DELETE#_measurement=\"m\" AND loc=\"a\""), 18), Done);
+            Status(await Server.Call("SqlCmdAsync", ADSRDWRT_SQLDBCMDNODATARETURN, Connection, Bytes("IXDB2_DELETE#_measurement=\"m\" AND loc=\"a\""), 18), Done);
 
             Assert.Equal(new[] { "b,2" }, await Rows("m", "loc", "v"));
         }
@@ -119,7 +101,7 @@ namespace TF6420DBSrv.Tests
             // TimeSeriesDB, Insert, reserved, measurement, symbol description, samples
             byte[] request = Bytes((short)3, (short)1, (short)0, ("plc", 256), StDataSymbols.Length, StDataSymbols, StDataSample(5, "hall1", 1.5, 7, true), StDataSample(6, "hall2", 2.5, 8, false));
 
-            Expect(await Call("NoSqlCmdAsync", ADSRDWRT_NOSQLCMD, Connection, request, 64), Done);
+            Status(await Server.Call("NoSqlCmdAsync", ADSRDWRT_NOSQLCMD, Connection, request, 64), Done);
 
             Assert.Equal(new[] { "2024-01-02T03:04:05Z,hall1,1.5,7,true", "2024-01-02T03:04:06Z,hall2,2.5,8,false" }, await Rows("plc", "_time", "site", "value", "nCount", "bOn"));
         }
@@ -127,13 +109,13 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public async Task Query_error_of_the_server_reaches_the_controller()
         {
-            AssertDatabaseError(await Call("SqlCmdAsync", ADSRDWRT_SQLDBCMD, Connection, Bytes("IXDB2_FLUX#from(bucket: \"b\") |> rang(start: 0)"), 18), "undefined identifier rang");
+            AssertDatabaseError(await Server.Call("SqlCmdAsync", ADSRDWRT_SQLDBCMD, Connection, Bytes("IXDB2_FLUX#from(bucket: \"b\") |> rang(start: 0)"), 18), "undefined identifier rang");
         }
 
         private static string Encrypt(string text) => TF6420DBSrv.Encryption.EncryptionClass.EncryptString(text);
 
         private async Task WriteAsync(string lines)
-            => (await _http.PostAsync("api/v2/write?org=o&bucket=b&precision=ns", new StringContent(lines))).EnsureSuccessStatusCode();
+            => (await Http.PostAsync($"api/v2/write?org=o&bucket={_bucket}&precision=ns", new StringContent(lines))).EnsureSuccessStatusCode();
 
         /// <summary>
         /// The points of a measurement with their fields as columns, oldest first, as the given
@@ -142,8 +124,8 @@ namespace TF6420DBSrv.Tests
         private async Task<string[]> Rows(string measurement, params string[] columns)
         {
             string flux = "import \"influxdata/influxdb/schema\"\n" +
-                $"from(bucket: \"b\") |> range(start: 0) |> filter(fn: (r) => r._measurement == \"{measurement}\") |> schema.fieldsAsCols() |> group() |> sort(columns: [\"_time\"])";
-            var response = await _http.PostAsync("api/v2/query?org=o", new StringContent(JsonSerializer.Serialize(new { query = flux }), Encoding.UTF8, "application/json"));
+                $"from(bucket: \"{_bucket}\") |> range(start: 0) |> filter(fn: (r) => r._measurement == \"{measurement}\") |> schema.fieldsAsCols() |> group() |> sort(columns: [\"_time\"])";
+            var response = await Http.PostAsync("api/v2/query?org=o", new StringContent(JsonSerializer.Serialize(new { query = flux }), Encoding.UTF8, "application/json"));
             string[] lines = (await response.Content.ReadAsStringAsync()).Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0 && !l.StartsWith("#")).ToArray();
             Assert.True(response.IsSuccessStatusCode, string.Join("\n", lines));
             if (lines.Length == 0)

@@ -2,39 +2,31 @@ using System.Text;
 using TF6420DBSrv.ADSCommunication.Core;
 using Xunit;
 using static TF6420DBSrv.ADSCommunication.ADSSrvConstants;
+using static TF6420DBSrv.Tests.SqlRequests;
 
 namespace TF6420DBSrv.Tests
 {
     /// <summary>
-    /// The MongoDB stand-in (stubs/MongoDB/MongoStandIn), started once for the test class.
-    /// </summary>
-    public sealed class MongoStandIn : StandInServer
-    {
-        public MongoStandIn() : base("MongoStandIn.dll") { }
-    }
-
-    /// <summary>
     /// Jobs on a MongoDB database (plug-in type 21) through the server's licensed handlers, called
-    /// with the bytes a controller sends; each test has a database of its own on the stand-in.
+    /// with the bytes a controller sends; each test has a database of its own on the server (the
+    /// stand-in stubs/MongoDB/MongoStandIn) that TCDBSRV_MONGO names as host:port.
     /// </summary>
     [Collection("Server")]
-    public class MongoDbTests : ConnectedServerTests, IClassFixture<MongoStandIn>
+    public class MongoDbTests : ConnectedServerTests
     {
         private const short InsertMany = 2, UpdateMany = 4, Find = 5, Aggregation = 6, DeleteMany = 8, CreateCollection = 9, DropCollection = 10;
 
-        private readonly MongoStandIn _mongo;
-
-        public MongoDbTests(MongoStandIn mongo) => _mongo = mongo;
+        private static readonly string Mongo = EnvValue("TCDBSRV_MONGO");
 
         public override Task InitializeAsync()
-            => StartAsync($@"<Database Type=""21"" Name=""Mongo""><DBId>1</DBId><DBServer>127.0.0.1:{_mongo.Port}</DBServer><DBDatabase>db{Guid.NewGuid():N}</DBDatabase></Database>");
+            => StartAsync($@"<Database Type=""21"" Name=""Mongo""><DBId>1</DBId><DBServer>{Mongo}</DBServer><DBDatabase>db{Guid.NewGuid():N}</DBDatabase></Database>");
 
         [Fact]
         public async Task Controller_records_written_as_a_stream_are_found_sorted_and_read_as_json()
         {
             await InsertRecordsAsync();
 
-            byte[] found = Expect(await Cmd(Find, "c", filter: "{\"ID\":{\"$gte\":2}}", sort: "{\"Value\":-1}", project: "{\"_id\":0}"), DoneWithData).GetBytes();
+            byte[] found = Status(await Cmd(Find, "c", filter: "{\"ID\":{\"$gte\":2}}", sort: "{\"Value\":-1}", project: "{\"_id\":0}"), DoneWithData).GetBytes();
 
             Assert.Equal(2u, BitConverter.ToUInt32(found, DataAt + 4));           // documents found
             uint handle = BitConverter.ToUInt32(found, DataAt);
@@ -85,17 +77,17 @@ namespace TF6420DBSrv.Tests
             Assert.Equal(8, BitConverter.ToInt32(issues, DataAt));
             Assert.Equal("aRecords[1] : ContainsRemaining, DifferentType, DifferentLength, Warning", PlcData.ReadString(issues, DataAt + 4, 256));
             Assert.Equal("aRecords[1]._id : Remaining", PlcData.ReadString(issues, DataAt + 4 + 3 * 256, 256));
-            Expect(await Read(4, 200, handle, 100, false), Error);
+            Status(await Read(4, 200, handle, 100, false), Error);
         }
 
         [Fact]
         public async Task Documents_are_aggregated()
         {
-            Expect(await Cmd(InsertMany, "c", json: "[{\"k\":\"a\",\"v\":1},{\"k\":\"b\",\"v\":2},{\"k\":\"a\",\"v\":3},{\"k\":\"c\",\"v\":10}]"), Done);
+            Status(await Cmd(InsertMany, "c", json: "[{\"k\":\"a\",\"v\":1},{\"k\":\"b\",\"v\":2},{\"k\":\"a\",\"v\":3},{\"k\":\"c\",\"v\":10}]"), Done);
 
             var result = await Cmd(Aggregation, "c", filter: "[{\"$match\":{\"v\":{\"$lt\":10}}},{\"$group\":{\"_id\":\"$k\",\"sum\":{\"$sum\":\"$v\"}}},{\"$sort\":{\"_id\":1}}]");
 
-            Expect(result, DoneWithData);
+            Status(result, DoneWithData);
             Assert.Equal(2u, BitConverter.ToUInt32(result.GetBytes(), DataAt + 4));
             Assert.Equal(new[] { "{ \"_id\" : \"a\", \"sum\" : 4 }", "{ \"_id\" : \"b\", \"sum\" : 2 }" }, await JsonAsync(BitConverter.ToUInt32(result.GetBytes(), DataAt), 0, 5));
         }
@@ -103,10 +95,10 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public async Task Documents_are_updated_and_deleted()
         {
-            Expect(await Cmd(InsertMany, "c", json: "[{\"k\":\"a\",\"v\":1},{\"k\":\"b\",\"v\":2},{\"k\":\"a\",\"v\":3}]"), Done);
+            Status(await Cmd(InsertMany, "c", json: "[{\"k\":\"a\",\"v\":1},{\"k\":\"b\",\"v\":2},{\"k\":\"a\",\"v\":3}]"), Done);
 
-            Expect(await Cmd(UpdateMany, "c", filter: "{\"k\":\"a\"}", json: "{\"$set\":{\"v\":0}}"), Done);
-            Expect(await Cmd(DeleteMany, "c", filter: "{\"k\":\"b\"}"), Done);
+            Status(await Cmd(UpdateMany, "c", filter: "{\"k\":\"a\"}", json: "{\"$set\":{\"v\":0}}"), Done);
+            Status(await Cmd(DeleteMany, "c", filter: "{\"k\":\"b\"}"), Done);
 
             var found = await Cmd(Find, "c", filter: "{}", project: "{\"_id\":0}");
             Assert.Equal(new[] { "{ \"k\" : \"a\", \"v\" : 0 }", "{ \"k\" : \"a\", \"v\" : 0 }" }, await JsonAsync(BitConverter.ToUInt32(found.GetBytes(), DataAt), 0, 5));
@@ -115,29 +107,28 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public async Task Collection_is_created_and_dropped_and_the_database_error_reaches_the_controller()
         {
-            Expect(await CreateAsync("coll"), Done);
+            Status(await CreateAsync("coll"), Done);
 
             AssertDatabaseError(await Cmd(CreateCollection, "coll"), "already exists");
 
-            Expect(await Cmd(DropCollection, "coll"), Done);
-            Expect(await CreateAsync("coll"), Done);
+            Status(await Cmd(DropCollection, "coll"), Done);
+            Status(await CreateAsync("coll"), Done);
         }
 
         [Fact]
         public async Task Collection_schema_comes_from_a_document_and_a_tables_schema_from_the_metadata_collection()
         {
-            Expect(await Cmd(InsertMany, "c", json: "[{\"a\":1},{\"b\":\"x\",\"c\":[true,2.5]}]"), Done);
+            Status(await Cmd(InsertMany, "c", json: "[{\"a\":1},{\"b\":\"x\",\"c\":[true,2.5]}]"), Done);
 
             // start index 1: the second document
-            var schema = Expect(await Call("NoSqlGetCollectionSchemaAsync", ADSRDWRT_NOSQLGETCOLLECTIONSCHEMA, Connection, Bytes(1, ("c", 256)), DataAt + 2000), DoneWithData);
+            var schema = Status(await Server.Call("NoSqlGetCollectionSchemaAsync", ADSRDWRT_NOSQLGETCOLLECTIONSCHEMA, Connection, Bytes(1, ("c", 256)), DataAt + 2000), DoneWithData);
             // the plug-in's own analyzer keeps its default string length of 256
             Assert.Equal(new[] { ":STRUCT:288(_id:OBJECTID:12,b:STRING:256,c:ARRAY:16(c[0]:BOOL:1,c[1]:LREAL:8))" }, Schema(schema.GetBytes().Skip(DataAt).ToArray(), 1));
 
-            // a table the server creates is described in the metadata collection: name[51], properties[81], length, type, attributes
-            byte[] Column(string name, short type, uint length) => Bytes((name, 51), ("", 81), length, type, (short)0);
-            Expect(await Call("PLCDBTableCreateAsync", ADSRDWRT_PLCDBCREATETABLE, 1, Bytes(("tbl", 256), Column("ID", 1, 0), Column("Name", 12, 20), Column("Value", 6, 0))), Done);
+            // a table the server creates is described in the metadata collection
+            Status(await Server.CreateTable(1, "tbl", Bytes(Column("ID", 1), Column("Name", 12, 20), Column("Value", 6))), Done);
             // DBID, table name only, name
-            byte[] info = (await Call("SQLGetTableSchemaAsync", ADSRDWRT_SQLGETTABLESCHEMA, 0, Bytes(1u, true, ("tbl", 4)), 3 * 149)).GetBytes();
+            byte[] info = (await Server.Call("SQLGetTableSchemaAsync", ADSRDWRT_SQLGETTABLESCHEMA, 0, Bytes(1u, true, ("tbl", 4)), 3 * 149)).GetBytes();
             Assert.Equal(new[] { "ID:Int32:4", "Name:String:21", "Value:Double:8" },
                 Enumerable.Range(0, 3).Select(i => new DBFunctions.ST_SchemaValue(info.Skip(149 * i).Take(149).ToArray())).Select(s => $"{s.sColumnName}:{s.sType}:{s.nLength}"));
         }
@@ -145,15 +136,15 @@ namespace TF6420DBSrv.Tests
         private Task<AdsReqResponse> Cmd(short type, string collection, string filter = "", string sort = "", string project = "", string json = "")
         {
             byte[][] texts = new[] { filter, sort, project, json, "" }.Select(Encoding.UTF8.GetBytes).ToArray();
-            return Call("NoSqlCmdAsync", ADSRDWRT_NOSQLCMD, Connection,
+            return Server.Call("NoSqlCmdAsync", ADSRDWRT_NOSQLCMD, Connection,
                 Bytes((short)1, type, (collection, 256), texts.Select(t => t.Length).SelectMany(BitConverter.GetBytes).ToArray(), texts.SelectMany(t => t).ToArray()), 64);
         }
 
         private Task<AdsReqResponse> CreateAsync(string collection)
-            => Call("NoSqlCreateCollectionAsync", ADSRDWRT_NOSQLCREATECOLLECTION, Connection, PlcData.String(collection, 256), 10);
+            => Server.Call("NoSqlCreateCollectionAsync", ADSRDWRT_NOSQLCREATECOLLECTION, Connection, PlcData.String(collection, 256), 10);
 
         private Task<AdsReqResponse> Read(uint offset, uint length, params object[] fields)
-            => Call("NoSqlReadData", ADSRDWRT_NOSQLDBREADDATA, offset, Bytes(fields), DataAt + length);
+            => Server.Call("NoSqlReadData", ADSRDWRT_NOSQLDBREADDATA, offset, Bytes(fields), DataAt + length);
 
         /// <summary>
         /// Writes three ST_Record (ID 1..3, Value 1.5 * ID, Name "rec" + ID) as one sample of an
@@ -169,12 +160,12 @@ namespace TF6420DBSrv.Tests
                 Bytes((short)(i + 1), new byte[6], 1.5 * (i + 1), ("rec" + (i + 1), 21)).CopyTo(image, 40 * i);
             byte[] request = Bytes((short)2, ("c", 256), symbols.Length, symbols, DateTime.UtcNow.ToFileTimeUtc(), image.Length, image);   // NoSQLDBType.Binary
 
-            Expect(await Call("NoSqlCmdAsync", ADSRDWRT_NOSQLCMD, Connection, request, 64), Done);
+            Status(await Server.Call("NoSqlCmdAsync", ADSRDWRT_NOSQLCMD, Connection, request, 64), Done);
         }
 
         private async Task<uint> FindAsync(string projection)
         {
-            return BitConverter.ToUInt32(Expect(await Cmd(Find, "c", filter: "{}", sort: "{\"ID\":1}", project: projection), DoneWithData).GetBytes(), DataAt);
+            return BitConverter.ToUInt32(Status(await Cmd(Find, "c", filter: "{}", sort: "{\"ID\":1}", project: projection), DoneWithData).GetBytes(), DataAt);
         }
 
         /// <summary>
@@ -185,7 +176,7 @@ namespace TF6420DBSrv.Tests
             bool validate = symbol != "";
             // handle, start index, record count, reserved, symbol: net id, name, port; byte alignment, delete data, validate
             var reply = await Read(0, 200, handle, start, count, 0, (validate ? "127.0.0.1.1.1" : "", 24), (symbol, 256), (ushort)(validate ? 851 : 0), (byte)8, false, validate);
-            return Expect(reply, DoneWithData).GetBytes().Skip(DataAt).ToArray();
+            return Status(reply, DoneWithData).GetBytes().Skip(DataAt).ToArray();
         }
 
         /// <summary>
@@ -193,7 +184,7 @@ namespace TF6420DBSrv.Tests
         /// </summary>
         private async Task<string[]> JsonAsync(uint handle, uint start, uint count)
         {
-            byte[] reply = Expect(await Call("ReadDataAsStream", ADSRDWRT_READDATAASSTRING, 0, Bytes(handle, start, count, 100u), DataAt + 101 * count), DoneWithData).GetBytes();
+            byte[] reply = Status(await Server.Call("ReadDataAsStream", ADSRDWRT_READDATAASSTRING, 0, Bytes(handle, start, count, 100u), DataAt + 101 * count), DoneWithData).GetBytes();
             return Enumerable.Range(0, (int)count).Select(i => PlcData.ReadString(reply, DataAt + 101 * i, 101)).Where(t => t != "").ToArray();
         }
     }

@@ -7,6 +7,7 @@ using TF6420DBSrv.DatabaseTypes;
 using TF6420DBSrv.DBTypeDefinition;
 using TwinCAT.Ads;
 using Xunit;
+using static TF6420DBSrv.Tests.SqlRequests;
 
 namespace TF6420DBSrv.Tests
 {
@@ -18,8 +19,6 @@ namespace TF6420DBSrv.Tests
     [Collection("Server")]
     public class MsSqlOracleTests : IAsyncLifetime
     {
-        private const uint DBTYPEEXTENSIONS = 0x10000003, CONNSTRINGSCRIPT = 0x10000004, CONFIGADD = 0x10000100, CONFIGADDPARA = 0x10000107;
-        private const uint SQLDBCONOPEN = 0x10001101, CREATESQLCMD = 0x10007001, SQLDBREADDATA = 0x10001400;
         private const int MsSqlTypeId = 2, OracleTypeId = 19;
 
         private StandInRuntime _runtime;
@@ -30,31 +29,26 @@ namespace TF6420DBSrv.Tests
 
         public async Task InitializeAsync()
         {
-            ServerPaths.ResetServerFiles();
-            _runtime = StandInRuntime.Start();
-            _server = await InProcessServer.StartAsync(_runtime);
+            (_runtime, _server) = await StartAsync(() => { });
             _controller = new ControllerClient(_runtime);
             _closedPort = ServerPaths.FreeTcpPort();
             // SQL Server: server, provider, database, user, password, authentication, then integrated
             // security, driver type, mechanism (0 none, 1 user/password) and encrypt/trust flags
-            byte[] msSql(bool auth, string integrated, short mechanism) => Str($"127.0.0.1,{_closedPort}", "", "tcdb", auth ? "tc" : "", auth ? "p'w=1" : "").Append((byte)(auth ? 1 : 0))
-                .Concat(integrated == null ? Array.Empty<byte>() : PlcData.String(integrated, 81).Concat(BitConverter.GetBytes((short)0)).Concat(BitConverter.GetBytes(mechanism)).Concat(new byte[] { 1, 1 })).ToArray();
+            byte[] msSql(bool auth, string integrated, short mechanism) => Bytes(Str($"127.0.0.1,{_closedPort}", "", "tcdb", auth ? "tc" : "", auth ? "p'w=1" : ""), auth,
+                integrated == null ? new byte[0] : Bytes((integrated, 81), (short)0, mechanism, (byte)1, (byte)1));
             _msSql = await AddDatabase(MsSqlTypeId, msSql(true, "", 1));
             _msSqlIntegrated = await AddDatabase(MsSqlTypeId, msSql(false, "", 0));
             _msSqlOldClient = await AddDatabase(MsSqlTypeId, msSql(true, null, 0));
-            _oracle = await AddDatabase(OracleTypeId, BitConverter.GetBytes(_closedPort).Concat(Str("127.0.0.1", "FREEPDB1", "TCP", "TC", "scott", "ti=ger")).Append((byte)1).ToArray());
+            _oracle = await AddDatabase(OracleTypeId, Bytes(_closedPort, Str("127.0.0.1", "FREEPDB1", "TCP", "TC", "scott", "ti=ger"), (byte)1));
             // SqlClient waits 15 s by default; a short connect timeout as an additional parameter
-            byte[] para = BitConverter.GetBytes(1L).Concat(BitConverter.GetBytes(0L)).Concat(Str("Connect Timeout", "2")).ToArray();
-            Assert.Equal(0u, BitConverter.ToUInt32((await _server.InvokeHandlerAsync("XmlConfigAddPara", CONFIGADDPARA, _msSql, para, 4)).GetBytes()));
+            byte[] para = Bytes(1L, 0L, Str("Connect Timeout", "2"));
+            Assert.Equal(0u, U32(await _server.Call("XmlConfigAddPara", CONFIGADDPARA, _msSql, para, 4), 0));
         }
 
         public Task DisposeAsync()
         {
             _controller?.Dispose();
-            _server?.Dispose();
-            _runtime?.Dispose();
-            ServerPaths.ResetServerFiles();
-            return Task.CompletedTask;
+            return StopAsync(_server, _runtime);
         }
 
         [Fact]
@@ -93,9 +87,8 @@ namespace TF6420DBSrv.Tests
         {
             foreach (uint database in new[] { _msSql, _oracle })
             {
-                var response = (AdsStatusReqResponse)await _server.InvokeHandlerAsync("SQLDBConOpenAsync", SQLDBCONOPEN, 0, BitConverter.GetBytes(database), 14);
+                var response = Status(await _server.Call("SQLDBConOpenAsync", SQLDBCONOPEN, 0, Bytes(database), 14), AdsStatusReqResponse.E_Status.Error);
 
-                Assert.Equal(AdsStatusReqResponse.E_Status.Error, response.Status);
                 Assert.Equal(TF6420DBSrv.Errors.TcDBSrvException.E_ErrorType.DataBaseError, response.ErrorType);
                 Assert.Equal(0x80000000u | (1892u << 16), (uint)response.ErrorID.Value & 0xFFFF0000u);   // database facility
             }
@@ -106,27 +99,24 @@ namespace TF6420DBSrv.Tests
         [InlineData(OracleTypeId, "TC", "SELECT \"id\", \"value\" FROM \"TC\".\"tbl_data\"")]
         public async Task Sql_text_is_built_in_the_dialect_of_the_plugin(int typeId, string schema, string expected)
         {
-            byte[] request = BitConverter.GetBytes(0).Concat(new byte[4]).Concat(BitConverter.GetBytes(0)).Concat(BitConverter.GetBytes(2))
-                .Concat(Str(schema, "tbl_data")).Concat(PlcData.String("id", 51)).Concat(PlcData.String("value", 51)).ToArray();
+            byte[] request = Bytes(0, new byte[4], 0, 2, Str(schema, "tbl_data"), ("id", 51), ("value", 51));
 
             var (error, data) = _controller.ReadWrite(CREATESQLCMD, (uint)typeId, request, 64);
 
             Assert.Equal(AdsErrorCode.NoError, error);
             int textLength = BitConverter.ToInt32(data, 18);
-            byte[] read = data.Skip(10).Take(4).Concat(BitConverter.GetBytes(0)).Concat(BitConverter.GetBytes(1)).Concat(new byte[] { 8, 1 }).ToArray();
-            var rows = await _server.InvokeHandlerAsync("ReadDataAsync", SQLDBREADDATA, 0, read, (uint)textLength);
+            var rows = await _server.Call("ReadDataAsync", SQLDBREADDATA, 0, Bytes(BitConverter.ToUInt32(data, 10), 0, 1, (byte)8, true), (uint)textLength);
             Assert.Equal(expected, PlcData.ReadString(rows.GetBytes(), 0, textLength).Trim());
         }
 
-        private static IEnumerable<byte> Str(params string[] values) => values.SelectMany(v => PlcData.String(v, 256));
+        private static byte[] Str(params string[] values) => values.SelectMany(v => PlcData.String(v, 256)).ToArray();
 
         /// <summary>
         /// Adds a temporary database as a controller does (ConfigAdd, offset 1) and returns its id.
         /// </summary>
         private async Task<uint> AddDatabase(int dbType, byte[] fields)
         {
-            byte[] request = BitConverter.GetBytes((short)0).Concat(BitConverter.GetBytes((short)dbType)).Concat(fields).ToArray();
-            return BitConverter.ToUInt32((await _server.InvokeHandlerAsync("XmlConfigAdd", CONFIGADD, 1, request, 4)).GetBytes());
+            return U32(await _server.Call("XmlConfigAdd", CONFIGADD, 1, Bytes((short)0, (short)dbType, fields), 4), 0);
         }
 
         /// <summary>

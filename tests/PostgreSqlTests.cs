@@ -5,7 +5,6 @@ using TF6420DBSrv.Configuration.BaseObjects;
 using TF6420DBSrv.Core.Server;
 using TF6420DBSrv.Errors;
 using TwinCAT.Ads;
-using TwinCAT.Ams;
 using Xunit;
 using static TF6420DBSrv.Tests.SqlRequests;
 
@@ -259,12 +258,6 @@ namespace TF6420DBSrv.Tests
             Assert.Equal(new long[] { 1, 2, 3 }, new[] { 0, 8, 16 }.Select(o => BitConverter.ToInt64(rows, o)));
         }
 
-        private static (uint Handle, byte[] Data) Next(AmsTestPort port)
-        {
-            Assert.True(port.Samples.TryTake(out var sample, 10000), "no notification");
-            return sample;
-        }
-
         [Fact]
         public async Task Query_notification_sends_the_rows_in_samples_and_its_status_to_the_subscriber()
         {
@@ -280,8 +273,8 @@ namespace TF6420DBSrv.Tests
             var samples = Enumerable.Range(0, 5).Select(_ => Next(port)).ToList();
             // rows: the header of a stored result (handle, count), read as a controller reads results
             var rows = samples.Where(s => s.Handle == hRows).ToDictionary(s => BitConverter.ToUInt32(s.Data, 4), s => BitConverter.ToUInt32(s.Data, 0));
-            byte[] firstRows = (await _srv.Call("ReadDataAsync", SQLDBREADDATA, 0, Bytes(rows[2], 0u, 2u, (byte)1, true), 16)).GetBytes();
-            byte[] lastRow = (await _srv.Call("ReadDataAsync", SQLDBREADDATA, 0, Bytes(rows[1], 0u, 1u, (byte)1, true), 8)).GetBytes();
+            byte[] firstRows = (await _srv.Read(rows[2], 0, 2, 16, true)).GetBytes();
+            byte[] lastRow = (await _srv.Read(rows[1], 0, 1, 8, true)).GetBytes();
             // status: sample count, running, cancel, done, error
             var status = samples.Where(s => s.Handle == hStatus).Select(s => s.Data).ToList();
             Status(await _srv.Call("SqlSelectNotificationStopAsync", SELECTNOTIFICATION, 2, Bytes(handle)));

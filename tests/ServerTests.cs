@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging;
 using TwinCAT.Ads;
 using TwinCAT.TF6420DBSrv.Core.Logging;
 using Xunit;
+using static TF6420DBSrv.Tests.SqlRequests;
 
 namespace TF6420DBSrv.Tests
 {
@@ -38,11 +39,11 @@ namespace TF6420DBSrv.Tests
     public class ServerTests : IClassFixture<DaemonFixture>, IDisposable
     {
         // index groups as a controller sends them
-        private const uint VERSION = 0x10000002, DBTYPEEXTENSIONS = 0x10000003, CONNSTRINGSCRIPT = 0x10000004, GLOBALCONFIG = 0x10000110;
-        private const uint CONFIGREAD = 0x10000102, CONFIGACTIVATE = 0x10000104, CONFIGDOWNLOAD = 0x10000105;
+        private const uint VERSION = 0x10000002, GLOBALCONFIG = 0x10000110;
+        private const uint CONFIGACTIVATE = 0x10000104, CONFIGDOWNLOAD = 0x10000105;
         private const uint READEXECUTASSEMBLY = 0x10000200, READODBCDRIVER = 0x10000202, READOLEDBPROVIDER = 0x10000203, DBTYPESUPPORTINFO = 0x10000200;
         private const uint ERRLOGDOWNLOAD = 0x10003000, ERRLOGCLEAR = 0x10003001;
-        private const uint RESETSTATISTIC = 0x10000001, SQLDBCONOPEN = 0x10001101;
+        private const uint RESETSTATISTIC = 0x10000001;
         private const uint SQLiteTypeId = 18;
 
         private readonly DaemonFixture _fixture;
@@ -279,7 +280,6 @@ namespace TF6420DBSrv.Tests
     [Collection("Server")]
     public class InProcessServerTests : IAsyncLifetime
     {
-        private const uint CREATESQLCMD = 0x10007001, SQLDBREADDATA = 0x10001400;
         private const uint SQLiteTypeId = 18;
 
         private StandInRuntime _runtime;
@@ -288,32 +288,21 @@ namespace TF6420DBSrv.Tests
 
         public async Task InitializeAsync()
         {
-            ServerPaths.ResetServerFiles();
-            _runtime = StandInRuntime.Start();
-            _server = await InProcessServer.StartAsync(_runtime);
+            (_runtime, _server) = await StartAsync(() => { });
             _controller = new ControllerClient(_runtime);
         }
 
         public Task DisposeAsync()
         {
             _controller?.Dispose();
-            _server?.Dispose();
-            _runtime?.Dispose();
-            ServerPaths.ResetServerFiles();
-            return Task.CompletedTask;
+            return StopAsync(_server, _runtime);
         }
 
         [Fact]
         public async Task Sql_text_is_built_by_the_command_builder_of_the_plugin()
         {
-            byte[] request = BitConverter.GetBytes(0)                       // SELECT
-                .Concat(new byte[] { 0, 0, 0, 0 })                          // no line breaks, tab stops, types, where
-                .Concat(BitConverter.GetBytes(0))                           // no FROM text
-                .Concat(BitConverter.GetBytes(2))                           // two columns
-                .Concat(PlcData.String("", 256))
-                .Concat(PlcData.String("tbl_data", 256))
-                .Concat(PlcData.String("id", 51))
-                .Concat(PlcData.String("value", 51)).ToArray();
+            // SELECT; no line breaks, tab stops, types, where; no FROM text; two columns; schema, table, columns
+            byte[] request = Bytes(0, new byte[4], 0, 2, ("", 256), ("tbl_data", 256), ("id", 51), ("value", 51));
 
             var (error, data) = _controller.ReadWrite(CREATESQLCMD, SQLiteTypeId, request, 64);
 
@@ -323,8 +312,7 @@ namespace TF6420DBSrv.Tests
             Assert.Equal(1u, BitConverter.ToUInt32(data, 14));             // one row
             int textLength = BitConverter.ToInt32(data, 18);
             // the stored text, read as the controller reads a result after the licence check
-            byte[] read = BitConverter.GetBytes(handle).Concat(BitConverter.GetBytes(0)).Concat(BitConverter.GetBytes(1)).Concat(new byte[] { 8, 1 }).ToArray();
-            var rows = await _server.InvokeHandlerAsync("ReadDataAsync", SQLDBREADDATA, 0, read, (uint)textLength);
+            var rows = await _server.Call("ReadDataAsync", SQLDBREADDATA, 0, Bytes(handle, 0, 1, (byte)8, true), (uint)textLength);
             string text = PlcData.ReadString(rows.GetBytes(), 0, textLength);
             Assert.StartsWith("SELECT", text);
             Assert.Contains("tbl_data", text);

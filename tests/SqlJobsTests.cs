@@ -1,8 +1,7 @@
-using System.Text;
-using Microsoft.Data.Sqlite;
 using TF6420DBSrv.ADSCommunication.Core;
 using TwinCAT.Ads;
 using Xunit;
+using static TF6420DBSrv.Tests.SqlRequests;
 
 namespace TF6420DBSrv.Tests
 {
@@ -17,31 +16,16 @@ namespace TF6420DBSrv.Tests
         public string Dir { get; } = TestPaths.NewTempDir();
         public string DbFile => Path.Combine(Dir, "data.db");
 
-        public async Task InitializeAsync()
+        public async Task InitializeAsync() => (Runtime, Server) = await StartAsync(() =>
         {
-            using (var conn = new SqliteConnection($"Data Source={DbFile};Pooling=False"))
-            {
-                conn.Open();
-                using var cmd = conn.CreateCommand();
-                cmd.CommandText = "CREATE TABLE tbl_data (ID INTEGER PRIMARY KEY, Name VARCHAR(20), Value FLOAT);" +
-                                  "INSERT INTO tbl_data VALUES (1, 'one', 1.5), (2, 'two', 2.5), (3, 'three', 3.5);";
-                cmd.ExecuteNonQuery();
-            }
-            Directory.CreateDirectory(Path.GetDirectoryName(ServerPaths.ConfigFile));
+            SqliteQuery(DbFile, "CREATE TABLE tbl_data (ID INTEGER PRIMARY KEY, Name VARCHAR(20), Value FLOAT);" +
+                                "INSERT INTO tbl_data VALUES (1, 'one', 1.5), (2, 'two', 2.5), (3, 'three', 3.5);");
             File.WriteAllText(ServerPaths.ConfigFile, ConfigurationTests.ConfigV21
                 .Replace("{LOGPATH}", Dir).Replace("{DBFILE}", DbFile)
                 .Replace("</AdsSymbol>", "</AdsSymbol>\n<AdsSymbol ID=\"2\" Type=\"LREAL\" IGroup=\"0\" IOffset=\"0\" BitSize=\"64\" AllocationName=\"fValue\">MAIN.fValue</AdsSymbol>"));
-            Runtime = StandInRuntime.Start();
-            Server = await InProcessServer.StartAsync(Runtime);
-        }
+        });
 
-        public Task DisposeAsync()
-        {
-            Server?.Dispose();
-            Runtime?.Dispose();
-            ServerPaths.ResetServerFiles();
-            return Task.CompletedTask;
-        }
+        public Task DisposeAsync() => StopAsync(Server, Runtime);
     }
 
     /// <summary>
@@ -51,55 +35,14 @@ namespace TF6420DBSrv.Tests
     [Collection("Server")]
     public class SqlJobsTests : IClassFixture<SqlServerFixture>
     {
-        private const uint CONFIGADD = 0x10000100, CONFIGDELETE = 0x10000101, CONFIGREAD = 0x10000102, CONFIGREADSYMLIST = 0x10000103,
-            CONFIGREADBYEDITOR = 0x10000106, CONFIGADDPARA = 0x10000107;
-        private const uint SQLDBCONOPEN = 0x10001101, SQLDBCONCLOSE = 0x10001102, SQLDBCMD = 0x10001200, SQLDBCMDNODATARETURN = 0x10001210,
-            SQLDBREADDATA = 0x10001400, SQLDBCLEARDATA = 0x10001401, SQLDBVERIFYSTRCT = 0x10001402, READDATAASSTRING = 0x10001403,
-            SQLGETTABLESCHEMA = 0x10001500, PLCDBCREATETABLE = 0x10002301, PLCDBCREATEDATABASE = 0x10002302,
-            RECONNECT = 0x10006001, SELECTNOTIFICATION = 0x10006001, SELECTNOTIFICATIONSTATUS = 0x10006002;
+        private const uint CONFIGDELETE = 0x10000101, CONFIGREADSYMLIST = 0x10000103, CONFIGREADBYEDITOR = 0x10000106,
+            SQLDBCLEARDATA = 0x10001401, SQLDBVERIFYSTRCT = 0x10001402, READDATAASSTRING = 0x10001403;
         private const short Database = 0, AutoLogGroup = 1, SQLite = 18;
 
         private readonly SqlServerFixture _fx;
+        private readonly InProcessServer _srv;
 
-        public SqlJobsTests(SqlServerFixture fx) => _fx = fx;
-
-        /// <summary>
-        /// Request bytes as the controller lays them out: uint/int 4, short/ushort 2, bool/byte 1,
-        /// (text, length) a fixed string field, string a zero-terminated text.
-        /// </summary>
-        private static byte[] Bytes(params object[] fields)
-        {
-            var ms = new MemoryStream();
-            var w = new BinaryWriter(ms);
-            foreach (object f in fields)
-            {
-                switch (f)
-                {
-                    case uint u: w.Write(u); break;
-                    case int i: w.Write(i); break;
-                    case short s: w.Write(s); break;
-                    case ushort us: w.Write(us); break;
-                    case bool b: w.Write(b); break;
-                    case byte by: w.Write(by); break;
-                    case ValueTuple<string, int> t: w.Write(PlcData.String(t.Item1, t.Item2)); break;
-                    case string text: w.Write(Encoding.UTF8.GetBytes(text + "\0")); break;
-                    default: throw new ArgumentException(f.GetType().Name);
-                }
-            }
-            return ms.ToArray();
-        }
-
-        private Task<AdsReqResponse> Call(string handler, uint group, uint offset, byte[] data, uint readLength = 10)
-            => _fx.Server.InvokeHandlerAsync(handler, group, offset, data, readLength);
-
-        private static AdsStatusReqResponse Status(AdsReqResponse r, AdsStatusReqResponse.E_Status expected)
-        {
-            var s = Assert.IsType<AdsStatusReqResponse>(r);
-            Assert.True(s.Status == expected, $"status {s.Status}, error 0x{s.ErrorID.Value:X8} {s.ErrorMsg}");
-            return s;
-        }
-
-        private static uint U32(AdsReqResponse r, int offset) => BitConverter.ToUInt32(r.GetBytes(), offset);
+        public SqlJobsTests(SqlServerFixture fx) => (_fx, _srv) = (fx, fx.Server);
 
         // T_DBConfig_SQLite after the optional name: object type, database type, file, password, authentication
         private static byte[] SQLiteConfig(string file) => Bytes(Database, SQLite, (file, 256), ("", 256), false);
@@ -107,40 +50,12 @@ namespace TF6420DBSrv.Tests
         private async Task<uint> AddDatabase(string file, uint offset = 0, string name = null)
         {
             byte[] data = name == null ? SQLiteConfig(file) : PlcData.String(name, 255).Concat(SQLiteConfig(file)).ToArray();
-            AdsReqResponse r = await Call("XmlConfigAdd", CONFIGADD, offset, data, 4);
+            AdsReqResponse r = await _srv.Call("XmlConfigAdd", CONFIGADD, offset, data, 4);
             Assert.Equal(AdsErrorCode.NoError, r.ADSReturnCode);
             return U32(r, 0);
         }
 
-        private async Task<uint> Open(uint dbId)
-            => U32(Status(await Call("SQLDBConOpenAsync", SQLDBCONOPEN, 0, Bytes(dbId), 14), AdsStatusReqResponse.E_Status.Running), 10);
-
-        private Task<AdsReqResponse> Close(uint handle) => Call("SqlDbConClose", SQLDBCONCLOSE, 0, Bytes(handle));
-
-        private Task<AdsReqResponse> Cmd(uint handle, string sql, uint group = SQLDBCMD) => Call("SqlCmdAsync", group, handle, Bytes(sql), 18);
-
-        // handle, start index, record count, byte alignment, release flag
-        private Task<AdsReqResponse> Read(uint hData, uint index, uint count, uint readLength, bool release = false)
-            => Call("ReadDataAsync", SQLDBREADDATA, 0, Bytes(hData, index, count, (byte)1, release), readLength);
-
         private string NewDbFile() => Path.Combine(_fx.Dir, Guid.NewGuid().ToString("N") + ".db");
-
-        private List<object[]> Query(string file, string sql)
-        {
-            using var conn = new SqliteConnection($"Data Source={file};Pooling=False");
-            conn.Open();
-            using var cmd = conn.CreateCommand();
-            cmd.CommandText = sql;
-            using var reader = cmd.ExecuteReader();
-            var rows = new List<object[]>();
-            while (reader.Read())
-            {
-                object[] row = new object[reader.FieldCount];
-                reader.GetValues(row);
-                rows.Add(row);
-            }
-            return rows;
-        }
 
         private static string ConfigFileText() => File.ReadAllText(ServerPaths.ConfigFile);
 
@@ -163,11 +78,11 @@ namespace TF6420DBSrv.Tests
             Assert.True(list[temporary].Temporary);
             Assert.DoesNotContain(temporaryFile, ConfigFileText());
             // both can be opened
-            Status(await Close(await Open(persistent)), AdsStatusReqResponse.E_Status.Done);
-            Status(await Close(await Open(temporary)), AdsStatusReqResponse.E_Status.Done);
+            Status(await _srv.Close(await _srv.Open(persistent)), AdsStatusReqResponse.E_Status.Done);
+            Status(await _srv.Close(await _srv.Open(temporary)), AdsStatusReqResponse.E_Status.Done);
             // a description cut short is refused and adds nothing
             int count = list.Count;
-            Assert.Equal(AdsErrorCode.InternalError, (await Call("XmlConfigAdd", CONFIGADD, 1, Bytes(Database, SQLite, ("short", 100)), 4)).ADSReturnCode);
+            Assert.Equal(AdsErrorCode.InternalError, (await _srv.Call("XmlConfigAdd", CONFIGADD, 1, Bytes(Database, SQLite, ("short", 100)), 4)).ADSReturnCode);
             Assert.Equal(count, list.Count);
         }
 
@@ -175,21 +90,21 @@ namespace TF6420DBSrv.Tests
         public async Task ConfigAddPara_replaces_the_connection_parameters_the_connection_is_opened_with()
         {
             string file = NewDbFile();
-            Query(file, "CREATE TABLE t (v INTEGER)");
+            SqliteQuery(file, "CREATE TABLE t (v INTEGER)");
             uint dbId = await AddDatabase(file);
             // count, pad, then per parameter: type (0 standard), pad, name, value
             byte[] readOnly = Bytes(1u, 0u, 0u, 0u, ("Mode", 256), ("ReadOnly", 256));
 
-            AdsReqResponse r = await Call("XmlConfigAddPara", CONFIGADDPARA, dbId, readOnly, 4);
+            AdsReqResponse r = await _srv.Call("XmlConfigAddPara", CONFIGADDPARA, dbId, readOnly, 4);
 
             Assert.Equal(0u, U32(r, 0));
             Assert.Contains("ReadOnly", ConfigFileText());
-            uint handle = await Open(dbId);
-            Status(await Cmd(handle, "INSERT INTO t VALUES (1)", SQLDBCMDNODATARETURN), AdsStatusReqResponse.E_Status.Error);
-            Status(await Cmd(handle, "SELECT * FROM t", SQLDBCMD), AdsStatusReqResponse.E_Status.Done);
-            await Close(handle);
+            uint handle = await _srv.Open(dbId);
+            Status(await _srv.Cmd(handle, "INSERT INTO t VALUES (1)", SQLDBCMDNODATARETURN), AdsStatusReqResponse.E_Status.Error);
+            Status(await _srv.Cmd(handle, "SELECT * FROM t", SQLDBCMD), AdsStatusReqResponse.E_Status.Done);
+            await _srv.Close(handle);
             // an unknown database is answered with 1
-            Assert.Equal(1u, U32(await Call("XmlConfigAddPara", CONFIGADDPARA, 999, readOnly, 4), 0));
+            Assert.Equal(1u, U32(await _srv.Call("XmlConfigAddPara", CONFIGADDPARA, 999, readOnly, 4), 0));
         }
 
         [Fact]
@@ -199,8 +114,8 @@ namespace TF6420DBSrv.Tests
             uint persistent = await AddDatabase(persistentFile);
             uint temporary = await AddDatabase(NewDbFile(), 1);
 
-            Assert.Equal(AdsErrorCode.NoError, (await Call("XmlConfigDelete", CONFIGDELETE, persistent, Bytes(Database), 0)).ADSReturnCode);
-            Assert.Equal(AdsErrorCode.NoError, (await Call("XmlConfigDelete", CONFIGDELETE, temporary, Bytes(Database), 0)).ADSReturnCode);
+            Assert.Equal(AdsErrorCode.NoError, (await _srv.Call("XmlConfigDelete", CONFIGDELETE, persistent, Bytes(Database), 0)).ADSReturnCode);
+            Assert.Equal(AdsErrorCode.NoError, (await _srv.Call("XmlConfigDelete", CONFIGDELETE, temporary, Bytes(Database), 0)).ADSReturnCode);
 
             var list = _fx.Server.Server.ConfigurationData.DatabaseList;
             Assert.False(list.ContainsKey(persistent));
@@ -208,7 +123,7 @@ namespace TF6420DBSrv.Tests
             Assert.DoesNotContain(persistentFile, ConfigFileText());
             // an unknown ID changes nothing
             int count = list.Count;
-            Assert.Equal(AdsErrorCode.NoError, (await Call("XmlConfigDelete", CONFIGDELETE, 999, Bytes(Database), 0)).ADSReturnCode);
+            Assert.Equal(AdsErrorCode.NoError, (await _srv.Call("XmlConfigDelete", CONFIGDELETE, 999, Bytes(Database), 0)).ADSReturnCode);
             Assert.Equal(count, list.Count);
         }
 
@@ -217,7 +132,7 @@ namespace TF6420DBSrv.Tests
         {
             // byte alignment 1: name[256], ID, type, server[81], database[81], temporary
             const int dbRecord = 256 + 4 + 2 + 81 + 81 + 1;
-            byte[] dbs = (await Call("XmlConfigRead", CONFIGREAD, 1, Bytes(Database), 20 * dbRecord)).GetBytes();
+            byte[] dbs = (await _srv.Call("XmlConfigRead", CONFIGREAD, 1, Bytes(Database), 20 * dbRecord)).GetBytes();
             Assert.Equal("SQLiteDB", PlcData.ReadString(dbs, 0, 256));
             Assert.Equal(1u, BitConverter.ToUInt32(dbs, 256));
             Assert.Equal(SQLite, BitConverter.ToInt16(dbs, 260));
@@ -225,7 +140,7 @@ namespace TF6420DBSrv.Tests
             Assert.Equal(0, dbs[dbRecord - 1]);
 
             // name[256], ID, DBID, table[256], NetID[24], port, connection type, timeout, write mode, cycle time, symbol count
-            byte[] groups = (await Call("XmlConfigRead", CONFIGREAD, 1, Bytes(AutoLogGroup), 600)).GetBytes();
+            byte[] groups = (await _srv.Call("XmlConfigRead", CONFIGREAD, 1, Bytes(AutoLogGroup), 600)).GetBytes();
             Assert.Equal("Group1", PlcData.ReadString(groups, 0, 256));
             Assert.Equal(1u, BitConverter.ToUInt32(groups, 256));
             Assert.Equal(1u, BitConverter.ToUInt32(groups, 260));
@@ -240,19 +155,19 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public async Task ConfigReadSymbolList_gives_name_allocation_and_type_of_each_symbol_of_a_group()
         {
-            byte[] data = (await Call("XmlConfigReadSymbolList", CONFIGREADSYMLIST, 1, Bytes(1u), 3 * 243)).GetBytes();
+            byte[] data = (await _srv.Call("XmlConfigReadSymbolList", CONFIGREADSYMLIST, 1, Bytes(1u), 3 * 243)).GetBytes();
 
             Assert.Equal(new[] { "MAIN.nCounter", "MAIN.nCounter", "INT", "MAIN.fValue", "fValue", "LREAL", "" },
                 Enumerable.Range(0, 7).Select(i => PlcData.ReadString(data, i * 81, 81)));
             // an unknown group gives no records
-            Assert.All((await Call("XmlConfigReadSymbolList", CONFIGREADSYMLIST, 1, Bytes(9u), 243)).GetBytes(), b => Assert.Equal(0, b));
+            Assert.All((await _srv.Call("XmlConfigReadSymbolList", CONFIGREADSYMLIST, 1, Bytes(9u), 243)).GetBytes(), b => Assert.Equal(0, b));
         }
 
         [Fact]
         public async Task ConfigReadByEditor_lists_the_databases_with_subtype_scheme_and_user()
         {
             // name[256], ID, type, ODBC subtype, server[81], database[81], scheme[256], user[81], temporary
-            byte[] data = (await Call("XmlDBConfigRead_ByQueryEditor", CONFIGREADBYEDITOR, 1, Bytes(Database), 764)).GetBytes();
+            byte[] data = (await _srv.Call("XmlDBConfigRead_ByQueryEditor", CONFIGREADBYEDITOR, 1, Bytes(Database), 764)).GetBytes();
 
             Assert.Equal("SQLiteDB", PlcData.ReadString(data, 0, 256));
             Assert.Equal(1u, BitConverter.ToUInt32(data, 256));
@@ -268,28 +183,28 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public async Task A_connection_is_opened_by_DBID_and_closed_by_its_handle()
         {
-            uint handle = await Open(1);
+            uint handle = await _srv.Open(1);
 
             Assert.NotNull(_fx.Server.Server.DBConnList.GetAsyncDbConnector(handle));
-            Status(await Close(handle), AdsStatusReqResponse.E_Status.Done);
+            Status(await _srv.Close(handle), AdsStatusReqResponse.E_Status.Done);
             Assert.Null(_fx.Server.Server.DBConnList.GetAsyncDbConnector(handle));
             // a closed handle and an unknown DBID are refused
-            Status(await Cmd(handle, "SELECT 1"), AdsStatusReqResponse.E_Status.Error);
-            Status(await Call("SQLDBConOpenAsync", SQLDBCONOPEN, 0, Bytes(999u), 14), AdsStatusReqResponse.E_Status.Error);
+            Status(await _srv.Cmd(handle, "SELECT 1"), AdsStatusReqResponse.E_Status.Error);
+            Status(await _srv.Call("SQLDBConOpenAsync", SQLDBCONOPEN, 0, Bytes(999u), 14), AdsStatusReqResponse.E_Status.Error);
         }
 
         [Fact]
         public async Task Command_rows_are_read_in_blocks_into_controller_records_and_released()
         {
-            uint handle = await Open(1);
-            var r = Status(await Cmd(handle, "SELECT ID, Name, Value FROM tbl_data ORDER BY ID"), AdsStatusReqResponse.E_Status.Done_WithData);
+            uint handle = await _srv.Open(1);
+            var r = Status(await _srv.Cmd(handle, "SELECT ID, Name, Value FROM tbl_data ORDER BY ID"), AdsStatusReqResponse.E_Status.Done_WithData);
             uint hData = U32(r, 10);
             Assert.Equal(3u, U32(r, 14));
 
             // record with byte alignment 1: ID LINT, Name STRING(20), Value LREAL
             const int record = 8 + 21 + 8;
-            byte[] first = (await Read(hData, 0, 2, 2 * record)).GetBytes();
-            byte[] last = (await Read(hData, 2, 2, 2 * record, release: true)).GetBytes();
+            byte[] first = (await _srv.Read(hData, 0, 2, 2 * record)).GetBytes();
+            byte[] last = (await _srv.Read(hData, 2, 2, 2 * record, release: true)).GetBytes();
 
             Assert.Equal(1L, BitConverter.ToInt64(first, 0));
             Assert.Equal("one", PlcData.ReadString(first, 8, 21));
@@ -299,56 +214,52 @@ namespace TF6420DBSrv.Tests
             Assert.Equal(3.5, BitConverter.ToDouble(last, 29));
             Assert.All(last.Skip(record), b => Assert.Equal(0, b));
             // released by the last read
-            Assert.All((await Read(hData, 0, 1, record)).GetBytes(), b => Assert.Equal(0, b));
+            Assert.All((await _srv.Read(hData, 0, 1, record)).GetBytes(), b => Assert.Equal(0, b));
 
             // and released by ClearData
-            hData = U32(await Cmd(handle, "SELECT ID FROM tbl_data"), 10);
-            await Call("ClearData", SQLDBCLEARDATA, 0, Bytes(hData), 0);
-            Assert.All((await Read(hData, 0, 1, 8)).GetBytes(), b => Assert.Equal(0, b));
-            await Close(handle);
+            hData = U32(await _srv.Cmd(handle, "SELECT ID FROM tbl_data"), 10);
+            await _srv.Call("ClearData", SQLDBCLEARDATA, 0, Bytes(hData), 0);
+            Assert.All((await _srv.Read(hData, 0, 1, 8)).GetBytes(), b => Assert.Equal(0, b));
+            await _srv.Close(handle);
         }
 
         [Fact]
         public async Task Command_without_data_return_runs_and_errors_are_reported()
         {
             string file = NewDbFile();
-            Query(file, "CREATE TABLE t (v INTEGER)");
-            uint handle = await Open(await AddDatabase(file, 1));
+            SqliteQuery(file, "CREATE TABLE t (v INTEGER)");
+            uint handle = await _srv.Open(await AddDatabase(file, 1));
 
-            Status(await Cmd(handle, "INSERT INTO t VALUES (7)", SQLDBCMDNODATARETURN), AdsStatusReqResponse.E_Status.Done);
-            var bad = Status(await Cmd(handle, "SELEKT * FROM t"), AdsStatusReqResponse.E_Status.Error);
-            var shortRead = await Call("ReadDataAsync", SQLDBREADDATA, 0, Bytes(1001u, 0u, 1u, (byte)1), 8);
+            Status(await _srv.Cmd(handle, "INSERT INTO t VALUES (7)", SQLDBCMDNODATARETURN), AdsStatusReqResponse.E_Status.Done);
+            var bad = Status(await _srv.Cmd(handle, "SELEKT * FROM t"), AdsStatusReqResponse.E_Status.Error);
+            var shortRead = await _srv.Call("ReadDataAsync", SQLDBREADDATA, 0, Bytes(1001u, 0u, 1u, (byte)1), 8);
 
-            Assert.Equal(7L, Query(file, "SELECT v FROM t").Single()[0]);
+            Assert.Equal(7L, SqliteQuery(file, "SELECT v FROM t").Single()[0]);
             Assert.NotEqual(0, bad.ErrorID.Value);
             Assert.Equal(AdsErrorCode.InternalError, shortRead.ADSReturnCode);
-            await Close(handle);
+            await _srv.Close(handle);
         }
 
         #endregion
 
         #region tables and databases
 
-        // column name[51], properties[81], length, E_ColumnType, attributes
-        private static byte[] Column(string name, string properties, uint length, ushort type) => Bytes((name, 51), (properties, 81), length, type, (short)0);
-
         [Fact]
         public async Task Table_is_created_from_the_column_list_of_the_controller()
         {
             string file = NewDbFile();
             uint dbId = await AddDatabase(file, 1);
-            byte[] request = Bytes(("tbl_new", 256)).Concat(Column("ID", "IDENTITY", 0, 0)).Concat(Column("Name", "", 20, 12))
-                .Concat(Column("Value", "", 0, 6)).Concat(Column("Stamp", "", 0, 8)).ToArray();
+            byte[] columns = Bytes(Column("ID", 0, 0, "IDENTITY"), Column("Name", 12, 20), Column("Value", 6), Column("Stamp", 8));
 
-            Status(await Call("PLCDBTableCreateAsync", PLCDBCREATETABLE, dbId, request), AdsStatusReqResponse.E_Status.Done);
+            Status(await _srv.CreateTable(dbId, "tbl_new", columns), AdsStatusReqResponse.E_Status.Done);
 
-            var columns = Query(file, "PRAGMA table_info(tbl_new)");
-            Assert.Equal(new[] { "ID", "Name", "Value", "Stamp" }, columns.Select(c => (string)c[1]));
-            Assert.Equal(1L, columns[0][5]);                                     // primary key
-            Assert.Contains("20", (string)columns[1][2]);
+            var created = SqliteQuery(file, "PRAGMA table_info(tbl_new)");
+            Assert.Equal(new[] { "ID", "Name", "Value", "Stamp" }, created.Select(c => (string)c[1]));
+            Assert.Equal(1L, created[0][5]);                                     // primary key
+            Assert.Contains("20", (string)created[1][2]);
             // the same table again, and an unknown DBID, are refused
-            Status(await Call("PLCDBTableCreateAsync", PLCDBCREATETABLE, dbId, request), AdsStatusReqResponse.E_Status.Error);
-            Status(await Call("PLCDBTableCreateAsync", PLCDBCREATETABLE, 999, request), AdsStatusReqResponse.E_Status.Error);
+            Status(await _srv.CreateTable(dbId, "tbl_new", columns), AdsStatusReqResponse.E_Status.Error);
+            Status(await _srv.CreateTable(999, "tbl_new", columns), AdsStatusReqResponse.E_Status.Error);
         }
 
         [Fact]
@@ -358,49 +269,43 @@ namespace TF6420DBSrv.Tests
             // version, then T_DBConfig_SQLite without its object type
             byte[] request = Bytes((short)0, SQLite, (file, 256), ("", 256), false);
 
-            Status(await Call("CreateAsyncDb", PLCDBCREATEDATABASE, 0, request), AdsStatusReqResponse.E_Status.Done);
+            Status(await _srv.Call("CreateAsyncDb", PLCDBCREATEDATABASE, 0, request), AdsStatusReqResponse.E_Status.Done);
 
             Assert.True(File.Exists(file));
             // an existing file and a database type without a description are refused
-            Status(await Call("CreateAsyncDb", PLCDBCREATEDATABASE, 0, request), AdsStatusReqResponse.E_Status.Error);
-            Status(await Call("CreateAsyncDb", PLCDBCREATEDATABASE, 0, Bytes((short)0, (short)10)), AdsStatusReqResponse.E_Status.Error);
+            Status(await _srv.Call("CreateAsyncDb", PLCDBCREATEDATABASE, 0, request), AdsStatusReqResponse.E_Status.Error);
+            Status(await _srv.Call("CreateAsyncDb", PLCDBCREATEDATABASE, 0, Bytes((short)0, (short)10)), AdsStatusReqResponse.E_Status.Error);
         }
 
         #endregion
 
         #region query notification
 
-        private static (uint Handle, byte[] Data) Next(AmsTestPort port)
-        {
-            Assert.True(port.Samples.TryTake(out var sample, 10000), "no notification");
-            return sample;
-        }
-
         [Fact]
         public async Task Query_notification_sends_the_rows_in_samples_and_its_status_to_the_subscriber()
         {
             using var port = new AmsTestPort(_fx.Runtime);
-            uint handle = U32(Status(await Call("SqlSelectNotificationConnectAsync", RECONNECT, 0, Bytes(1u), 14), AdsStatusReqResponse.E_Status.Running), 10);
+            uint handle = U32(Status(await _srv.Call("SqlSelectNotificationConnectAsync", SELECTNOTIFICATION, 0, Bytes(1u), 14), AdsStatusReqResponse.E_Status.Running), 10);
             var (e1, hRows) = port.AddDeviceNotification(SELECTNOTIFICATION, handle, 8, 0);
             var (e2, hStatus) = port.AddDeviceNotification(SELECTNOTIFICATIONSTATUS, handle, 8, 0);
             Assert.Equal(AdsErrorCode.NoError, e1);
             Assert.Equal(AdsErrorCode.NoError, e2);
 
             // connection handle, rows per sample, cycle time in ms, query
-            Status(await Call("SqlSelectNotificationStartAsync", RECONNECT, 1, Bytes(handle, 2u, 10u, "SELECT ID FROM tbl_data ORDER BY ID")), AdsStatusReqResponse.E_Status.Running);
+            Status(await _srv.Call("SqlSelectNotificationStartAsync", SELECTNOTIFICATION, 1, Bytes(handle, 2u, 10u, "SELECT ID FROM tbl_data ORDER BY ID")), AdsStatusReqResponse.E_Status.Running);
 
             var samples = Enumerable.Range(0, 5).Select(_ => Next(port)).ToList();
             // rows: the header of a stored result (handle, count), read as a controller reads results
             var rows = samples.Where(s => s.Handle == hRows).ToDictionary(s => BitConverter.ToUInt32(s.Data, 4), s => BitConverter.ToUInt32(s.Data, 0));
-            byte[] firstRows = (await Read(rows[2], 0, 2, 16, release: true)).GetBytes();
+            byte[] firstRows = (await _srv.Read(rows[2], 0, 2, 16, release: true)).GetBytes();
             Assert.Equal(new long[] { 1, 2 }, new[] { BitConverter.ToInt64(firstRows, 0), BitConverter.ToInt64(firstRows, 8) });
-            Assert.Equal(3L, BitConverter.ToInt64((await Read(rows[1], 0, 1, 8, release: true)).GetBytes(), 0));
+            Assert.Equal(3L, BitConverter.ToInt64((await _srv.Read(rows[1], 0, 1, 8, release: true)).GetBytes(), 0));
             // status: sample count, running, cancel, done, error; the last one is done without error
             var status = samples.Where(s => s.Handle == hStatus).Select(s => s.Data).ToList();
             Assert.Equal(3, status.Count);
             Assert.Contains(status, d => d.SequenceEqual(new byte[] { 3, 0, 0, 0, 0, 0, 1, 0 }));
 
-            Status(await Call("SqlSelectNotificationStopAsync", RECONNECT, 2, Bytes(handle)), AdsStatusReqResponse.E_Status.Done);
+            Status(await _srv.Call("SqlSelectNotificationStopAsync", SELECTNOTIFICATION, 2, Bytes(handle)), AdsStatusReqResponse.E_Status.Done);
             Assert.Null(_fx.Server.Server.DBConnList.GetAsyncDbConnector(handle));
             port.DeleteDeviceNotification(hRows);
             port.DeleteDeviceNotification(hStatus);
@@ -410,17 +315,17 @@ namespace TF6420DBSrv.Tests
         public async Task Query_notification_reports_a_bad_query_and_an_unknown_connection()
         {
             using var port = new AmsTestPort(_fx.Runtime);
-            uint handle = await Open(1);
+            uint handle = await _srv.Open(1);
             var (_, hStatus) = port.AddDeviceNotification(SELECTNOTIFICATIONSTATUS, handle, 8, 0);
 
-            Status(await Call("SqlSelectNotificationStartAsync", RECONNECT, 1, Bytes(handle, 2u, 10u, "SELEKT 1")), AdsStatusReqResponse.E_Status.Running);
+            Status(await _srv.Call("SqlSelectNotificationStartAsync", SELECTNOTIFICATION, 1, Bytes(handle, 2u, 10u, "SELEKT 1")), AdsStatusReqResponse.E_Status.Running);
             var sample = Next(port);
-            Status(await Call("SqlSelectNotificationStartAsync", RECONNECT, 1, Bytes(999u, 2u, 10u, "SELECT 1")), AdsStatusReqResponse.E_Status.Error);
-            Status(await Call("SqlSelectNotificationStopAsync", RECONNECT, 2, Bytes(999u)), AdsStatusReqResponse.E_Status.Error);
+            Status(await _srv.Call("SqlSelectNotificationStartAsync", SELECTNOTIFICATION, 1, Bytes(999u, 2u, 10u, "SELECT 1")), AdsStatusReqResponse.E_Status.Error);
+            Status(await _srv.Call("SqlSelectNotificationStopAsync", SELECTNOTIFICATION, 2, Bytes(999u)), AdsStatusReqResponse.E_Status.Error);
 
             Assert.Equal(hStatus, sample.Handle);
             Assert.Equal(new byte[] { 0, 0, 0, 0, 0, 0, 1, 1 }, sample.Data);          // done with error
-            await Close(handle);
+            await _srv.Close(handle);
             port.DeleteDeviceNotification(hStatus);
         }
 
@@ -428,24 +333,18 @@ namespace TF6420DBSrv.Tests
 
         #region schema and structure verification
 
-        // schema records: name[128], type[16], length, read-only
-        private static (string Name, string Type, int Length)[] SchemaRecords(byte[] data, int offset)
-            => Enumerable.Range(0, (data.Length - offset) / 149).Select(i => offset + i * 149)
-                .Select(o => (PlcData.ReadString(data, o, 128), PlcData.ReadString(data, o + 128, 16), BitConverter.ToInt32(data, o + 144)))
-                .Where(r => r.Item1 != "").ToArray();
-
         [Fact]
         public async Task Table_schema_and_command_schema_are_read_for_a_database()
         {
             // DBID, only a table name, then the table name or the command
-            byte[] table = (await Call("SQLGetTableSchemaAsync", SQLGETTABLESCHEMA, 0, Bytes(1u, true, "tbl_data"), 4 * 149)).GetBytes();
-            var command = Status(await Call("SQLGetTableSchemaAsync", SQLGETTABLESCHEMA, 1, Bytes(1u, false, "SELECT Value, Name FROM tbl_data"), 10 + 4 * 149), AdsStatusReqResponse.E_Status.Running);
+            byte[] table = (await _srv.Call("SQLGetTableSchemaAsync", DBINFO, 0, Bytes(1u, true, "tbl_data"), 4 * 149)).GetBytes();
+            var command = Status(await _srv.Call("SQLGetTableSchemaAsync", DBINFO, 1, Bytes(1u, false, "SELECT Value, Name FROM tbl_data"), 10 + 4 * 149), AdsStatusReqResponse.E_Status.Running);
 
-            Assert.Equal(new[] { ("ID", "Int64", 8), ("Name", "String", 21), ("Value", "Double", 8) }, SchemaRecords(table, 0));
-            Assert.Equal(new[] { ("Value", "Double", 8), ("Name", "String", 21) }, SchemaRecords(command.GetBytes(), 10));
+            Assert.Equal(new[] { "ID Int64 8", "Name String 21", "Value Double 8" }, SchemaRecords(table));
+            Assert.Equal(new[] { "Value Double 8", "Name String 21" }, SchemaRecords(command.GetBytes(), 10));
             // an unknown DBID and a bad command
-            Assert.Equal(AdsErrorCode.InternalError, (await Call("SQLGetTableSchemaAsync", SQLGETTABLESCHEMA, 0, Bytes(999u, true, "tbl_data"), 149)).ADSReturnCode);
-            Status(await Call("SQLGetTableSchemaAsync", SQLGETTABLESCHEMA, 1, Bytes(1u, false, "SELEKT 1"), 159), AdsStatusReqResponse.E_Status.Error);
+            Assert.Equal(AdsErrorCode.InternalError, (await _srv.Call("SQLGetTableSchemaAsync", DBINFO, 0, Bytes(999u, true, "tbl_data"), 149)).ADSReturnCode);
+            Status(await _srv.Call("SQLGetTableSchemaAsync", DBINFO, 1, Bytes(1u, false, "SELEKT 1"), 159), AdsStatusReqResponse.E_Status.Error);
         }
 
         // per struct member (ST_VerifyDataInfo): size, type name[81], decimal places
@@ -454,13 +353,13 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public async Task Controller_struct_is_verified_against_a_result_and_shapes_its_records()
         {
-            uint handle = await Open(1);
-            uint hData = U32(await Cmd(handle, "SELECT ID, Name, Value FROM tbl_data ORDER BY ID"), 10);
+            uint handle = await _srv.Open(1);
+            uint hData = U32(await _srv.Cmd(handle, "SELECT ID, Name, Value FROM tbl_data ORDER BY ID"), 10);
             // nId : INT; sName : STRING(10); fValue : REAL; nExtra : INT
             byte[] request = Bytes(hData).Concat(Member(2, "Int16")).Concat(Member(11, "String")).Concat(Member(4, "Single")).Concat(Member(2, "Int16")).ToArray();
 
-            var r = Status(await Call("SqlDbVerifyStrct", SQLDBVERIFYSTRCT, 0, request, 18), AdsStatusReqResponse.E_Status.Done_WithData);
-            byte[] row = (await Read(hData, 1, 1, 17, release: true)).GetBytes();
+            var r = Status(await _srv.Call("SqlDbVerifyStrct", SQLDBVERIFYSTRCT, 0, request, 18), AdsStatusReqResponse.E_Status.Done_WithData);
+            byte[] row = (await _srv.Read(hData, 1, 1, 17, release: true)).GetBytes();
 
             // E_VerifyResult: 3 type warning, 5 size warning, 2 failed
             Assert.Equal(new short[] { 3, 5, 3, 2 }, Enumerable.Range(0, 4).Select(i => BitConverter.ToInt16(r.GetBytes(), 10 + 2 * i)));
@@ -468,19 +367,19 @@ namespace TF6420DBSrv.Tests
             Assert.Equal("two", PlcData.ReadString(row, 2, 11));
             Assert.Equal(2.5f, BitConverter.ToSingle(row, 13));
             // a struct that matches the columns (LINT, STRING(20), LREAL) is OK in each member
-            uint hMatch = U32(await Cmd(handle, "SELECT ID, Name, Value FROM tbl_data"), 10);
-            var match = Status(await Call("SqlDbVerifyStrct", SQLDBVERIFYSTRCT, 0, Bytes(hMatch).Concat(Member(8, "Int64")).Concat(Member(21, "String")).Concat(Member(8, "Double")).ToArray(), 16), AdsStatusReqResponse.E_Status.Done_WithData);
+            uint hMatch = U32(await _srv.Cmd(handle, "SELECT ID, Name, Value FROM tbl_data"), 10);
+            var match = Status(await _srv.Call("SqlDbVerifyStrct", SQLDBVERIFYSTRCT, 0, Bytes(hMatch).Concat(Member(8, "Int64")).Concat(Member(21, "String")).Concat(Member(8, "Double")).ToArray(), 16), AdsStatusReqResponse.E_Status.Done_WithData);
             Assert.Equal(new short[] { 1, 1, 1 }, Enumerable.Range(0, 3).Select(i => BitConverter.ToInt16(match.GetBytes(), 10 + 2 * i)));
-            await Call("ClearData", SQLDBCLEARDATA, 0, Bytes(hMatch), 0);
+            await _srv.Call("ClearData", SQLDBCLEARDATA, 0, Bytes(hMatch), 0);
             // an unknown result handle
-            Status(await Call("SqlDbVerifyStrct", SQLDBVERIFYSTRCT, 0, Bytes(hData).Concat(Member(2, "Int16")).ToArray(), 18), AdsStatusReqResponse.E_Status.Error);
-            await Close(handle);
+            Status(await _srv.Call("SqlDbVerifyStrct", SQLDBVERIFYSTRCT, 0, Bytes(hData).Concat(Member(2, "Int16")).ToArray(), 18), AdsStatusReqResponse.E_Status.Error);
+            await _srv.Close(handle);
         }
 
         [Fact]
         public async Task Reading_a_result_as_text_needs_the_whole_request()
         {
-            Status(await Call("ReadDataAsStream", READDATAASSTRING, 0, Bytes(1001u, 0u, 1u), 100), AdsStatusReqResponse.E_Status.Error);
+            Status(await _srv.Call("ReadDataAsStream", READDATAASSTRING, 0, Bytes(1001u, 0u, 1u), 100), AdsStatusReqResponse.E_Status.Error);
         }
 
         #endregion

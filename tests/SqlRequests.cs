@@ -1,23 +1,28 @@
 using System.Data.Common;
+using System.Diagnostics;
 using System.Reflection;
 using System.Text;
+using Microsoft.Data.Sqlite;
 using TF6420DBSrv.ADSCommunication.Core;
 using TF6420DBSrv.Configuration;
 using TF6420DBSrv.Configuration.BaseObjects;
 using TF6420DBSrv.Core.Server;
 using TwinCAT.Ads;
-using TwinCAT.Ams;
 using Xunit;
+using static TF6420DBSrv.ADSCommunication.ADSSrvConstants;
+using static TF6420DBSrv.Tests.SqlRequests;
 
 namespace TF6420DBSrv.Tests
 {
     /// <summary>
     /// The requests of the licensed database jobs as a controller sends them, made on an in-process
-    /// server behind the licence check, and the reading of the test databases; shared by the MySQL,
-    /// PostgreSQL, ODBC and file database tests.
+    /// server behind the licence check, the start of that server, the settings that tell where the
+    /// test database servers are and the reading of the test databases; shared by the test classes.
     /// </summary>
     internal static class SqlRequests
     {
+        public const uint DBTYPEEXTENSIONS = 0x10000003, CONNSTRINGSCRIPT = 0x10000004, CONFIGADD = 0x10000100, CONFIGREAD = 0x10000102, CONFIGADDPARA = 0x10000107,
+            CREATESQLCMD = 0x10007001;
         public const uint SQLDBCONOPEN = 0x10001101, SQLDBCONCLOSE = 0x10001102, SQLDBCMD = 0x10001200, SQLDBCMDNODATARETURN = 0x10001210,
             SQLSTOREDPROC = 0x10001300, SQLEXEC = 0x10001301, SQLGETSTOREDPROCVAL = 0x10001302, SQLSTOREDPROCCONFIGURATOR = 0x10001303, SQLSTOREDPROCVOID = 0x10001310,
             SQLDBREADDATA = 0x10001400, DBINFO = 0x10001500, PLCDBWRITE = 0x10002100, PLCDBREAD = 0x10002200, PLCDBCREATETABLE = 0x10002301,
@@ -39,6 +44,26 @@ namespace TF6420DBSrv.Tests
                 cfg.Config.DatabaseList.Add(db.ID, db);
             Assert.True(cfg.WriteConfigXML(ServerPaths.ConfigFile, "127.0.0.1.1.1"));
         });
+
+        /// <summary>
+        /// Writes the configuration file with this text, then starts a runtime stand-in and an in-process server on it.
+        /// </summary>
+        public static Task<(StandInRuntime, InProcessServer)> StartAsync(string configuration)
+            => StartAsync(() => File.WriteAllText(ServerPaths.ConfigFile, configuration));
+
+        /// <summary>
+        /// A configuration file of version 2.1: logging into logPath, strings of maxStringLength and
+        /// further global settings, the Database elements, then devices and autolog groups.
+        /// </summary>
+        public static string ConfigXml(string logPath, string databases, string devicesAndGroups = "", string globalConfig = "", int maxStringLength = 256) => $@"<?xml version=""1.0"" encoding=""utf-8"" standalone=""yes""?>
+<Configuration>
+	<Header><Configurator>test</Configurator><Timestamp>2026-01-01T00:00:00</Timestamp><FileVersion>2.1</FileVersion><TargetSystemNetID>127.0.0.1.1.1</TargetSystemNetID></Header>
+	<GlobalConfig><GCfg Name=""LogMode"">1</GCfg><GCfg Name=""LogPath"">{logPath}</GCfg><GCfg Name=""DBCommandTimeout"">30</GCfg><GCfg Name=""MaxStringLength"">{maxStringLength}</GCfg><GCfg Name=""AdsStringEncoding"">UTF-8</GCfg>{globalConfig}</GlobalConfig>
+	<BaseConfig>
+		<DataStores><Databases>{databases}</Databases></DataStores>
+		{devicesAndGroups}
+	</BaseConfig>
+</Configuration>";
 
         public static async Task<(StandInRuntime, InProcessServer)> StartAsync(Action writeConfiguration)
         {
@@ -66,15 +91,18 @@ namespace TF6420DBSrv.Tests
         }
 
         /// <summary>
-        /// The ADO.NET connection string of a test database, from its environment variable (set by .ci/run).
+        /// Where the tests find a database server (or its stand-in): an environment variable set by .ci/run.
         /// </summary>
-        public static DbConnectionStringBuilder Env(string name) => new DbConnectionStringBuilder
-        {
-            ConnectionString = Environment.GetEnvironmentVariable(name) ?? throw new InvalidOperationException($"{name} (a test database's connection string, set by .ci/run) is not set")
-        };
+        public static string EnvValue(string name)
+            => Environment.GetEnvironmentVariable(name) ?? throw new InvalidOperationException($"{name} (where the tests find a database server, set by .ci/run) is not set");
 
         /// <summary>
-        /// Request bytes as the controller lays them out: uint/int 4, short/ushort 2, double 8,
+        /// A setting of the form key=value;... (an ADO.NET connection string) from its environment variable.
+        /// </summary>
+        public static DbConnectionStringBuilder Env(string name) => new DbConnectionStringBuilder { ConnectionString = EnvValue(name) };
+
+        /// <summary>
+        /// Request bytes as the controller lays them out: uint/int 4, short/ushort 2, long/double 8,
         /// bool/byte 1, (text, length) a fixed string field, string a zero-terminated text, byte[] as is.
         /// </summary>
         public static byte[] Bytes(params object[] fields)
@@ -87,6 +115,7 @@ namespace TF6420DBSrv.Tests
                 {
                     case uint u: w.Write(u); break;
                     case int i: w.Write(i); break;
+                    case long l: w.Write(l); break;
                     case short s: w.Write(s); break;
                     case ushort us: w.Write(us); break;
                     case double d: w.Write(d); break;
@@ -121,6 +150,10 @@ namespace TF6420DBSrv.Tests
         public static Task<AdsReqResponse> Close(this InProcessServer server, uint handle) => server.Call("SqlDbConClose", SQLDBCONCLOSE, 0, Bytes(handle));
 
         public static Task<AdsReqResponse> Cmd(this InProcessServer server, uint handle, string sql, uint group = SQLDBCMD) => server.Call("SqlCmdAsync", group, handle, Bytes(sql), 18);
+
+        // handle, start index, record count, byte alignment 1, release flag
+        public static Task<AdsReqResponse> Read(this InProcessServer server, uint hData, uint index, uint count, uint readLength, bool release = false)
+            => server.Call("ReadDataAsync", SQLDBREADDATA, 0, Bytes(hData, index, count, (byte)1, release), readLength);
 
         /// <summary>
         /// The controller fetches the rows of a result handle (SQLSELECT: handle, index, count, alignment, release).
@@ -237,6 +270,25 @@ namespace TF6420DBSrv.Tests
             return SchemaRecords(r.GetBytes());
         }
 
+        // the next notification sample the port receives (handle, data), within 10 s
+        public static (uint Handle, byte[] Data) Next(AmsTestPort port)
+        {
+            Assert.True(port.Samples.TryTake(out var sample, 10000), "no notification");
+            return sample;
+        }
+
+        // waits up to 15 s for the condition
+        public static async Task Until(Func<Task<bool>> condition)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!await condition())
+            {
+                if (sw.ElapsedMilliseconds > 15000)
+                    throw new TimeoutException("Autolog condition not reached");
+                await Task.Delay(50);
+            }
+        }
+
         /// <summary>
         /// The connection class of a driver the plug-in of the folder ships.
         /// </summary>
@@ -247,7 +299,7 @@ namespace TF6420DBSrv.Tests
         /// Runs SQL on a test database through a driver's connection class; values as parameters
         /// named prefix + index (prefix null: positional).
         /// </summary>
-        public static List<object[]> Query(Type connectionType, string connectionString, string sql, string prefix, object[] values)
+        public static List<object[]> Query(Type connectionType, string connectionString, string sql, string prefix = null, params object[] values)
         {
             using var conn = (DbConnection)Activator.CreateInstance(connectionType, connectionString);
             conn.Open();
@@ -270,6 +322,135 @@ namespace TF6420DBSrv.Tests
                 rows.Add(row);
             }
             return rows;
+        }
+
+        /// <summary>
+        /// Runs SQL on a SQLite database file, with the library of the tests or the given connection class.
+        /// </summary>
+        public static List<object[]> SqliteQuery(string file, string sql, Type connectionType = null)
+            => Query(connectionType ?? typeof(SqliteConnection), $"Data Source={file};Pooling=False", sql);
+    }
+
+    /// <summary>
+    /// Jobs through a server started in this process with the databases a test class configures
+    /// and a connection open to its database 1, called with the bytes a controller sends. Shared
+    /// by the NoSQL and time-series test classes.
+    /// </summary>
+    public abstract class ConnectedServerTests : IAsyncLifetime
+    {
+        protected const AdsStatusReqResponse.E_Status Done = AdsStatusReqResponse.E_Status.Done, DoneWithData = AdsStatusReqResponse.E_Status.Done_WithData,
+            Error = AdsStatusReqResponse.E_Status.Error, Running = AdsStatusReqResponse.E_Status.Running;
+        protected const int DataAt = 10;
+
+        /// <summary>
+        /// ST_Data { sSite STRING(10) as tag "site", fValue LREAL as field "value", nCount INT, bOn BOOL }, 24 bytes.
+        /// </summary>
+        protected static readonly byte[] StDataSymbols = Symbol("stData", "ST_Data", 0, 24, null,
+            Symbol("sSite", "STRING(10)", 0, 11, ("TagName", "site")), Symbol("fValue", "LREAL", 12, 8, ("FieldName", "value")),
+            Symbol("nCount", "INT", 20, 2, null), Symbol("bOn", "BOOL", 22, 1, null));
+
+        protected StandInRuntime Runtime;
+        protected InProcessServer Server;
+        protected uint Connection;
+
+        public abstract Task InitializeAsync();
+
+        public virtual Task DisposeAsync() => StopAsync(Server, Runtime);
+
+        /// <summary>
+        /// Writes the configuration with these Database elements, starts the runtime stand-in and
+        /// the server and opens database 1.
+        /// </summary>
+        protected async Task StartAsync(string databases, string globalConfig = "")
+        {
+            try
+            {
+                (Runtime, Server) = await SqlRequests.StartAsync(ConfigXml(TestPaths.NewTempDir(), databases, "<Devices></Devices><AutoLogGroups></AutoLogGroups>", globalConfig, 32));
+                Connection = await Server.Open(1);
+            }
+            catch
+            {
+                await DisposeAsync();
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// A database error without a finer code, as the controller gets it, with the server's message.
+        /// </summary>
+        protected static void AssertDatabaseError(AdsReqResponse reply, string message)
+        {
+            Assert.Equal(new Errors.HRESULT(Errors.HRESULT.E_Facility.eTcDBSrv_DB, true, 67).Value, BitConverter.ToInt32(Status(reply, Error).GetBytes(), 0));
+            Assert.Contains(message, ((AdsStatusReqResponse)reply).ErrorMsg);
+        }
+
+        /// <summary>
+        /// Writes MAIN.nCounter (42) by name as the row "counter" of table tbl in a write mode, as a
+        /// controller does: the value is stored first, then written with DBID 1.
+        /// </summary>
+        protected async Task WriteCounterAsync(short writeMode, uint ringBufferParameter)
+        {
+            uint valueHandle = await Server.AddValue(BitConverter.GetBytes((short)42));
+            // DBID, value handle, ring-buffer parameter, ADS port, write mode, symbol, name, table
+            byte[] write = Bytes(1u, valueHandle, ringBufferParameter, (ushort)851, writeMode, ("MAIN.nCounter", 256), ("counter", 256), ("tbl", 256));
+            Status(await Server.Call("PLCDbWriteAsync", PLCDBWRITE, PLCDBIndexOffset.ADDALLBYVAR, write), Done);
+        }
+
+        /// <summary>
+        /// Table tbl before a write, in line protocol: points named old (2 h ago), recent (60 s
+        /// ago) and counter (30 s ago).
+        /// </summary>
+        protected static string TblPoints()
+        {
+            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            return $"tbl,Name=old Value=1i {now - 7200}000000000\ntbl,Name=recent Value=2i {now - 60}000000000\ntbl,Name=counter Value=3i {now - 30}000000000";
+        }
+
+        /// <summary>
+        /// Fetches a schema blob in blocks of 200 bytes (NoSqlReadData offset 2) from the 16-byte
+        /// header of offset 1 or 3 (endian flag, entry count, size, blob id). Only the last block
+        /// carries the end flag, and it frees the blob.
+        /// </summary>
+        protected async Task<byte[]> BlobAsync(AdsReqResponse header)
+        {
+            int size = BitConverter.ToInt32(header.GetBytes(), DataAt + 8);
+            uint id = BitConverter.ToUInt32(header.GetBytes(), DataAt + 12);
+            var blob = new MemoryStream();
+            for (int block = 1; blob.Length < size; block++)
+            {
+                byte[] part = Status(await Server.Call("NoSqlReadData", ADSRDWRT_NOSQLDBREADDATA, 2, Bytes(id, block), DataAt + 1 + 200), DoneWithData).GetBytes();
+                blob.Write(part, DataAt + 1, (int)Math.Min(200, size - blob.Length));
+                Assert.Equal(blob.Length == size, part[DataAt] == 1);
+            }
+            Status(await Server.Call("NoSqlReadData", ADSRDWRT_NOSQLDBREADDATA, 2, Bytes(id, 1), DataAt + 1 + 200), Error);
+            return blob.ToArray();
+        }
+
+        /// <summary>
+        /// Schema entries as name:type:length(dependents).
+        /// </summary>
+        protected static string[] Schema(byte[] entries, int count)
+        {
+            var reader = new Core.BinaryMemoryReader(entries, Encoding.UTF8);
+            string Text(DBFunctions.ST_SchemaValue s) => $"{s.sColumnName}:{s.sType}:{s.nLength}" + (s.DependentSchemaValues.Count > 0 ? $"({string.Join(",", s.DependentSchemaValues.Select(Text))})" : "");
+            return Enumerable.Range(0, count).Select(_ => Text(new DBFunctions.ST_SchemaValue(reader))).ToArray();
+        }
+
+        /// <summary>
+        /// One sample of ST_Data at the given second of 2024-01-02 03:04 UTC: FILETIME, size, image.
+        /// </summary>
+        protected static byte[] StDataSample(int second, string site, double value, short count, bool on)
+            => Bytes(new DateTime(2024, 1, 2, 3, 4, second, DateTimeKind.Utc).ToFileTimeUtc(), 24, Bytes((site, 11), new byte[1], value, count, on, new byte[1]));
+
+        /// <summary>
+        /// A symbol description record as stubs/IoT/IoTStream.cs lays it out.
+        /// </summary>
+        protected static byte[] Symbol(string name, string type, int offset, int size, (string, string)? attribute, params byte[][] subSymbols)
+        {
+            byte[] Text(string t) => Bytes((ushort)Encoding.UTF8.GetByteCount(t), Encoding.UTF8.GetBytes(t));
+            return Bytes(Text(name), Text(type), offset, size, (ushort)(attribute == null ? 0 : 1),
+                attribute == null ? new byte[0] : Text(attribute.Value.Item1).Concat(Text(attribute.Value.Item2)).ToArray(),
+                (ushort)subSymbols.Length, subSymbols.SelectMany(s => s).ToArray());
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Text;
 using TF6420DBSrv.Core.Server;
 using TwinCAT.Ads;
 using Xunit;
+using static TF6420DBSrv.Tests.SqlRequests;
 
 namespace TF6420DBSrv.Tests
 {
@@ -15,12 +16,6 @@ namespace TF6420DBSrv.Tests
         public const uint RELOADXML = 256, WRITEXML = 257, READXML = 258, DBWRITE = 262144;
         public const uint GETSTATE = 512, DBCONNOPEN = 768;
         public const uint BYTEALIGNMENT = 0x30002;
-
-        public static byte[] Join(params byte[][] parts) => parts.SelectMany(p => p).ToArray();
-
-        public static byte[] U32(uint value) => BitConverter.GetBytes(value);
-
-        public static byte[] I16(short value) => BitConverter.GetBytes(value);
     }
 
     /// <summary>
@@ -124,21 +119,11 @@ namespace TF6420DBSrv.Tests
 
         public async Task InitializeAsync()
         {
-            ServerPaths.ResetServerFiles();
             _dbFile = Path.Combine(TestPaths.NewTempDir(), "tc2.db");
-            Directory.CreateDirectory(Path.GetDirectoryName(ServerPaths.ConfigFile));
-            File.WriteAllText(ServerPaths.ConfigFile, ConfigV10.Replace("{DBFILE}", _dbFile));
-            _runtime = StandInRuntime.Start();
-            _server = await InProcessServer.StartAsync(_runtime);
+            (_runtime, _server) = await StartAsync(ConfigV10.Replace("{DBFILE}", _dbFile));
         }
 
-        public Task DisposeAsync()
-        {
-            _server?.Dispose();
-            _runtime?.Dispose();
-            ServerPaths.ResetServerFiles();
-            return Task.CompletedTask;
-        }
+        public Task DisposeAsync() => StopAsync(_server, _runtime);
 
         private object Call(string handler, params object[] args)
             => typeof(TcDbServer).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(_server.Server, args);
@@ -150,13 +135,13 @@ namespace TF6420DBSrv.Tests
             => typeof(TcDbServer).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(_server.Server);
 
         private static byte[] Column(string name, string value, short type)
-            => Tc2.Join(PlcData.String(name, 60), PlcData.String(value, 60), Tc2.I16(type));
+            => Bytes((name, 60), (value, 60), type);
 
         /// <summary>
         /// CREATE_TABLE request: DBID, table name and 256 column records (name, type text, type).
         /// </summary>
         private static byte[] CreateTableRequest(uint dbId, string table, params byte[][] columns)
-            => Tc2.Join(Tc2.U32(dbId), PlcData.String(table, 256), Tc2.Join(columns), new byte[(256 - columns.Length) * 122]);
+            => Bytes(dbId, (table, 256), columns.SelectMany(c => c).ToArray(), new byte[(256 - columns.Length) * 122]);
 
         /// <summary>
         /// Runs a TC2 select handler with its output array: whether no record came, the reply
@@ -183,16 +168,13 @@ namespace TF6420DBSrv.Tests
         /// offset and size of the symbol, ring buffer count and time (ms), write mode.
         /// </summary>
         private static byte[] WriteDbRequest(string symbol, string type, string dbName, short writeMode, uint ringCount, uint ringTime)
-            => Tc2.Join(PlcData.String(symbol, 256), PlcData.String(type, 256), PlcData.String(dbName, 256),
-                Tc2.U32(1), Tc2.U32(1), Tc2.U32(0), Tc2.U32(0), Tc2.U32(0), Tc2.U32(ringCount), Tc2.U32(ringTime), Tc2.I16(writeMode));
-
-        private static byte[] Sql(string text) => Encoding.UTF8.GetBytes(text + "\0");
+            => Bytes((symbol, 256), (type, 256), (dbName, 256), 1u, 1u, 0u, 0u, 0u, ringCount, ringTime, writeMode);
 
         private (bool NoRecord, byte[] Reply, byte[] Record) SelectForm(uint form, string sql, uint row, uint size, uint count = 1) => form switch
         {
-            0 => Select("Tc2SelectValues", Tc2.Join(PlcData.String(sql, 256), Tc2.U32(1), Tc2.U32(size), Tc2.U32(row)), 24u),
-            1 => Select("Tc2SelectValuesEX", Tc2.Join(Tc2.U32(1), Tc2.U32(size), Tc2.U32(row), Sql(sql)), (uint)(12 + Sql(sql).Length), 24u),
-            _ => Select("Tc2SelectValueArray", form == 3, Tc2.Join(Tc2.U32(1), Tc2.U32(size), Tc2.U32(row), Tc2.U32(count), Sql(sql)), (uint)(16 + Sql(sql).Length), 24u),
+            0 => Select("Tc2SelectValues", Bytes((sql, 256), 1u, size, row), 24u),
+            1 => Select("Tc2SelectValuesEX", Bytes(1u, size, row, sql), (uint)Bytes(1u, size, row, sql).Length, 24u),
+            _ => Select("Tc2SelectValueArray", form == 3, Bytes(1u, size, row, count, sql), (uint)Bytes(1u, size, row, count, sql).Length, 24u),
         };
 
         [Fact]
@@ -221,7 +203,7 @@ namespace TF6420DBSrv.Tests
 
             byte[] first = (byte[])Call("Tc2WriteDB", WriteDbRequest("MAIN.fValue", "", "fValue", 0, 0, 0));
             byte[] second = (byte[])Call("Tc2WriteDB", WriteDbRequest("MAIN.fValue", "", "fValue", 0, 0, 0));
-            var read = Select("Tc2ReadDB", PlcData.String("fValue", 256).Concat(Tc2.U32(1)).ToArray());
+            var read = Select("Tc2ReadDB", Bytes(("fValue", 256), 1u));
 
             Assert.Equal(new byte[16], first);
             Assert.Equal(new byte[16], second);
@@ -236,7 +218,7 @@ namespace TF6420DBSrv.Tests
         {
             CreateStandardTable("tbl_tc2");
             string hourAgo = DateTime.Now.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss");
-            Call("Tc2InsertValues", Sql($"INSERT INTO tbl_tc2 (Timestamp, Name, Value) VALUES ('{hourAgo}', 'old', 1)"), 1);
+            Call("Tc2InsertValues", Bytes($"INSERT INTO tbl_tc2 (Timestamp, Name, Value) VALUES ('{hourAgo}', 'old', 1)"), 1);
 
             byte[] reply = (byte[])Call("Tc2WriteDB", WriteDbRequest("MAIN.fValue", "", "fValue", 2, 0, 60000));   // one minute
 
@@ -251,7 +233,7 @@ namespace TF6420DBSrv.Tests
         {
             CreateStandardTable("tbl_rec");
             foreach (string row in new[] { "('a', 1.5)", "('b', 2.5)" })
-                Assert.Equal(new byte[16], (byte[])Call("Tc2InsertValues", Sql("INSERT INTO tbl_rec (Name, Value) VALUES " + row), 1));
+                Assert.Equal(new byte[16], (byte[])Call("Tc2InsertValues", Bytes("INSERT INTO tbl_rec (Name, Value) VALUES " + row), 1));
 
             const string query = "SELECT Name, Value FROM tbl_rec ORDER BY ID";
             foreach (uint form in new uint[] { 0, 1, 2, 3 })
@@ -275,8 +257,8 @@ namespace TF6420DBSrv.Tests
             Assert.Equal(new byte[178], (byte[])Call("Tc2ReadRecordSelectValues", key, 178));
 
             // only DELETE, DROP and TRUNCATE statements are run by the delete job
-            byte[] refused = (byte[])Call("Tc2DeleteValues", Sql("UPDATE tbl_rec SET Value = 0"), 1);
-            byte[] deleted = (byte[])Call("Tc2DeleteValues", Sql("DELETE FROM tbl_rec WHERE Name = 'a'"), 1);
+            byte[] refused = (byte[])Call("Tc2DeleteValues", Bytes("UPDATE tbl_rec SET Value = 0"), 1);
+            byte[] deleted = (byte[])Call("Tc2DeleteValues", Bytes("DELETE FROM tbl_rec WHERE Name = 'a'"), 1);
             Assert.Equal(1u, BitConverter.ToUInt32(refused, 12));
             Assert.Equal(new byte[16], deleted);
             var left = SelectForm(0, query, 0, 96);
@@ -290,7 +272,7 @@ namespace TF6420DBSrv.Tests
             CreateStandardTable("tbl_schema");
             byte[] schema = new byte[16 + 4 * 149];
 
-            object[] args = { Tc2.Join(Tc2.U32(1), PlcData.String("tbl_schema", 256)), (uint)schema.Length, schema };
+            object[] args = { Bytes(1u, ("tbl_schema", 256)), (uint)schema.Length, schema };
             Call("Tc2GetTableSchema", args);
             schema = (byte[])args[2];
 
@@ -303,7 +285,7 @@ namespace TF6420DBSrv.Tests
         public void Database_is_created()
         {
             string file = Path.Combine(TestPaths.NewTempDir(), "created.db");
-            byte[] request = Tc2.Join(PlcData.String(file, 256), PlcData.String("created", 256), new byte[768], Tc2.I16(18));
+            byte[] request = Bytes((file, 256), ("created", 256), new byte[768], (short)18);
 
             Assert.Equal(0u, (uint)Call("Tc2CreateDB", request));
             Assert.True(File.Exists(file));
@@ -313,17 +295,17 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public void Database_odbc_database_and_device_are_added_to_the_configuration()
         {
-            byte[] db = Tc2.Join(PlcData.String(_dbFile, 256), new byte[256], PlcData.String("added", 256), PlcData.String("tbl_added", 256), new byte[768], Tc2.I16(18), Tc2.I16(0));
-            byte[] odbc = Tc2.Join(PlcData.String("Driver", 256), PlcData.String("localhost", 256), PlcData.String("odbcdb", 256), new byte[1024], PlcData.String("tbl_odbc", 256), new byte[512], Tc2.U32(5432), Tc2.I16(17), Tc2.I16(0));
-            byte[] device = Tc2.Join(PlcData.String("127.0.0.1.1.1", 24), Tc2.U32(3000), BitConverter.GetBytes((ushort)851));
+            byte[] db = Bytes((_dbFile, 256), new byte[256], ("added", 256), ("tbl_added", 256), new byte[768], (short)18, (short)0);
+            byte[] odbc = Bytes(("Driver", 256), ("localhost", 256), ("odbcdb", 256), new byte[1024], ("tbl_odbc", 256), new byte[512], 5432u, (short)17, (short)0);
+            byte[] device = Bytes(("127.0.0.1.1.1", 24), 3000u, (ushort)851);
 
             byte[] dbReply = (byte[])Call("Tc2AddDatabase", db);
             byte[] odbcReply = (byte[])Call("Tc2AddODBCDatabase", odbc);
             byte[] deviceReply = (byte[])Call("Tc2AddAdsDevice", device);
 
-            Assert.Equal(Tc2.Join(Tc2.U32(2), Tc2.U32(0)), dbReply);
-            Assert.Equal(Tc2.Join(Tc2.U32(3), Tc2.U32(0)), odbcReply);
-            Assert.Equal(Tc2.Join(Tc2.U32(2), Tc2.U32(0)), deviceReply);
+            Assert.Equal(Bytes(2u, 0u), dbReply);
+            Assert.Equal(Bytes(3u, 0u), odbcReply);
+            Assert.Equal(Bytes(2u, 0u), deviceReply);
             var config = _server.Server.ConfigurationData;
             Assert.Equal("added", config.DatabaseList[2].DatabaseName);
             Assert.Equal(TF6420DBSrv.Configuration.BaseObjects.E_ValueType.Alphanumeric, config.DatabaseList[2].DBValueType);
@@ -355,7 +337,7 @@ namespace TF6420DBSrv.Tests
 
             // the alignment set by the controller lays out the selected records
             CreateStandardTable("tbl_align");
-            Assert.Equal(new byte[16], (byte[])Call("Tc2InsertValues", Sql("INSERT INTO tbl_align (Name, Value) VALUES ('a', 1.5)"), 1));
+            Assert.Equal(new byte[16], (byte[])Call("Tc2InsertValues", Bytes("INSERT INTO tbl_align (Name, Value) VALUES ('a', 1.5)"), 1));
             Call("Tc2SetByteAlignment", 8u << 16);
             var record = SelectForm(0, "SELECT Name, Value FROM tbl_align", 0, 96).Record;
             Assert.Equal(1.5, BitConverter.ToDouble(record, 88));
@@ -377,9 +359,9 @@ namespace TF6420DBSrv.Tests
             Assert.Equal(AdsErrorCode.DeviceBusy, (await (Task<(byte[], AdsErrorCode)>)Call("Tc2StartAsync", CancellationToken.None)).Item2);
 
             // the status read (error code at 12) reports the missing table, and clears once the group writes its rows
-            await AutologTests.Until(() => Task.FromResult(BitConverter.ToUInt32((byte[])Call("Tc2ReadAutoLogStatus", 16), 12) != 0));
+            await Until(() => Task.FromResult(BitConverter.ToUInt32((byte[])Call("Tc2ReadAutoLogStatus", 16), 12) != 0));
             CreateStandardTable("tbl_tc2");
-            await AutologTests.Until(() => Task.FromResult(((byte[])Call("Tc2ReadAutoLogStatus", 16)).SequenceEqual(new byte[16])));
+            await Until(() => Task.FromResult(((byte[])Call("Tc2ReadAutoLogStatus", 16)).SequenceEqual(new byte[16])));
             Assert.NotEqual(0u, BitConverter.ToUInt32(SelectForm(0, "SELECT Value FROM tbl_tc2", 0, 8).Reply, 20));
 
             await (Task)Call("Tc2StopAsync", CancellationToken.None);
