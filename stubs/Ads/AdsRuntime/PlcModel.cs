@@ -54,30 +54,6 @@ namespace AdsRuntime
         private static readonly Regex s_enum = new(@"^TYPE\s+(?<name>\w+)\s*:\s*(?<base>\w+)\s*\((?<values>[^)]*:=[^)]*)\)\s*$", RegexOptions.IgnoreCase);
         private static readonly Regex s_alias = new(@"^TYPE\s+(?<name>\w+)\s*:\s*(?<base>.+?)\s*$", RegexOptions.IgnoreCase);
         private static readonly Regex s_struct = new(@"^TYPE\s+(?<name>\w+)\s*$", RegexOptions.IgnoreCase);
-        private static readonly Regex s_array = new(@"^ARRAY\s*\[(?<dims>[^\]]*)\]\s*OF\s+(?<elem>.+)$", RegexOptions.IgnoreCase);
-        private static readonly Regex s_string = new(@"^(?<w>W?)STRING\s*(\(\s*(?<len>\d+)\s*\))?$", RegexOptions.IgnoreCase);
-
-        private static readonly Dictionary<string, (AdsDataTypeId Id, int Size)> s_primitives = new(StringComparer.OrdinalIgnoreCase)
-        {
-            ["BOOL"] = (AdsDataTypeId.ADST_BIT, 1),
-            ["BYTE"] = (AdsDataTypeId.ADST_UINT8, 1),
-            ["SINT"] = (AdsDataTypeId.ADST_INT8, 1),
-            ["USINT"] = (AdsDataTypeId.ADST_UINT8, 1),
-            ["INT"] = (AdsDataTypeId.ADST_INT16, 2),
-            ["UINT"] = (AdsDataTypeId.ADST_UINT16, 2),
-            ["WORD"] = (AdsDataTypeId.ADST_UINT16, 2),
-            ["DINT"] = (AdsDataTypeId.ADST_INT32, 4),
-            ["UDINT"] = (AdsDataTypeId.ADST_UINT32, 4),
-            ["DWORD"] = (AdsDataTypeId.ADST_UINT32, 4),
-            ["TIME"] = (AdsDataTypeId.ADST_UINT32, 4),
-            ["DATE"] = (AdsDataTypeId.ADST_UINT32, 4),
-            ["DT"] = (AdsDataTypeId.ADST_UINT32, 4),
-            ["LINT"] = (AdsDataTypeId.ADST_INT64, 8),
-            ["ULINT"] = (AdsDataTypeId.ADST_UINT64, 8),
-            ["LWORD"] = (AdsDataTypeId.ADST_UINT64, 8),
-            ["REAL"] = (AdsDataTypeId.ADST_REAL32, 4),
-            ["LREAL"] = (AdsDataTypeId.ADST_REAL64, 8),
-        };
 
         public readonly Dictionary<string, PlcType> Types = new(StringComparer.OrdinalIgnoreCase);
         public readonly List<PlcSymbol> Symbols = new();
@@ -217,9 +193,9 @@ namespace AdsRuntime
                 return known;
             PlcType t;
             Match m;
-            if (s_primitives.TryGetValue(name, out var p))
+            if (SymbolLoader.s_primitives.TryGetValue(name, out var p))
                 t = new PlcType { Name = name.ToUpperInvariant(), Kind = PlcKind.Primitive, Id = p.Id, Size = p.Size, Alignment = p.Size };
-            else if ((m = s_string.Match(name)).Success)
+            else if ((m = SymbolLoader.s_string.Match(name)).Success)
             {
                 bool wide = m.Groups["w"].Length > 0;
                 int length = m.Groups["len"].Success ? int.Parse(m.Groups["len"].Value, CultureInfo.InvariantCulture) : 80;
@@ -232,7 +208,7 @@ namespace AdsRuntime
                     Alignment = wide ? 2 : 1,
                 };
             }
-            else if ((m = s_array.Match(name)).Success)
+            else if ((m = SymbolLoader.s_array.Match(name)).Success)
             {
                 var element = TypeOf(m.Groups["elem"].Value);
                 var dims = new List<(int, int)>();

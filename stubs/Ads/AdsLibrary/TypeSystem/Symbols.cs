@@ -257,10 +257,11 @@ namespace TwinCAT.Ads.TypeSystem
 
     internal sealed class SymbolLoader : ISymbolLoader
     {
-        private static readonly Regex s_array = new Regex(@"^\s*ARRAY\s*\[(?<dims>[^\]]*)\]\s*OF\s+(?<elem>.+?)\s*$", RegexOptions.IgnoreCase);
-        private static readonly Regex s_string = new Regex(@"^\s*(?<w>W?)STRING\s*(\(\s*(?<len>\d+)\s*\))?\s*$", RegexOptions.IgnoreCase);
+        // Primitive, string and array type names; the runtime stand-in reads its symbol file with them too.
+        internal static readonly Regex s_array = new Regex(@"^\s*ARRAY\s*\[(?<dims>[^\]]*)\]\s*OF\s+(?<elem>.+?)\s*$", RegexOptions.IgnoreCase);
+        internal static readonly Regex s_string = new Regex(@"^\s*(?<w>W?)STRING\s*(\(\s*(?<len>\d+)\s*\))?\s*$", RegexOptions.IgnoreCase);
 
-        private static readonly Dictionary<string, (AdsDataTypeId Id, int Size)> s_primitives = new(StringComparer.OrdinalIgnoreCase)
+        internal static readonly Dictionary<string, (AdsDataTypeId Id, int Size)> s_primitives = new(StringComparer.OrdinalIgnoreCase)
         {
             ["BOOL"] = (AdsDataTypeId.ADST_BIT, 1),
             ["BIT"] = (AdsDataTypeId.ADST_BIT, 1),
