@@ -1,5 +1,4 @@
 using TF6420DBSrv.ADSCommunication;
-using TwinCAT.Ads;
 using Xunit;
 
 namespace TF6420DBSrv.Tests

@@ -3,6 +3,7 @@ using System.Runtime.Loader;
 using TF6420DBSrv.ADSCommunication.Core;
 using TwinCAT.Ads;
 using Xunit;
+using static TF6420DBSrv.ADSCommunication.ADSSrvConstants;
 using static TF6420DBSrv.Tests.SqlRequests;
 
 namespace TF6420DBSrv.Tests
@@ -15,7 +16,7 @@ namespace TF6420DBSrv.Tests
     [Collection("Server")]
     public class AutologTests : IAsyncLifetime
     {
-        private const uint PLCAUTOLOGSTATUS = 0x10002401, PLC = 0x4040;
+        private const uint PLC = 0x4040;
         private const string Standard = "(ID INTEGER PRIMARY KEY AUTOINCREMENT, Timestamp DATETIME, Name NVARCHAR(80), Value FLOAT)";
 
         private readonly string _dir = TestPaths.NewTempDir();
@@ -53,14 +54,14 @@ namespace TF6420DBSrv.Tests
             => $@"<AdsSymbol ID=""{id}"" Type=""INT"" IGroup=""0"" IOffset=""0"" BitSize=""16"" AllocationName=""{allocationName ?? name}"">{name}</AdsSymbol>";
 
         private Task<AdsReqResponse> Autolog(uint offset, uint groupId = 0)
-            => _server.InvokeHandlerAsync("PLCAutologAsync", PLCAUTOLOG, offset, BitConverter.GetBytes(groupId), 10);
+            => _server.InvokeHandlerAsync("PLCAutologAsync", ADSRDWRT_PLCDBAUTOLOG, offset, BitConverter.GetBytes(groupId), 10);
 
         /// <summary>
         /// Status records by group ID: cycle count, error code, error type, error flag.
         /// </summary>
         private async Task<Dictionary<uint, (uint Cycles, int Error, short Type, bool Failed)>> Status()
         {
-            byte[] data = (await _server.InvokeHandlerAsync("RequestAutoLogInfo", PLCAUTOLOGSTATUS, 0, Array.Empty<byte>(), 160)).GetBytes();
+            byte[] data = (await _server.InvokeHandlerAsync("RequestAutoLogInfo", ADSRDWRT_PLCDBAUTOLOGSTATUS, 0, Array.Empty<byte>(), 160)).GetBytes();
             var status = new Dictionary<uint, (uint, int, short, bool)>();
             for (int i = 0; i + 16 <= data.Length && data[i + 15] != 0; i += 16)
                 status[BitConverter.ToUInt32(data, i)] = (BitConverter.ToUInt32(data, i + 4), BitConverter.ToInt32(data, i + 8), BitConverter.ToInt16(data, i + 12), data[i + 14] != 0);
@@ -194,7 +195,7 @@ namespace TF6420DBSrv.Tests
         {
             await StartServer(Group(1, "tbl_wrong_name", Symbol(1, "MAIN.nCounter")));
             using var port = new AmsTestPort(_runtime);
-            var (error, handle) = port.AddDeviceNotification(PLCAUTOLOGSTATUS, 0, 16, 1_000_000);   // every 100 ms
+            var (error, handle) = port.AddDeviceNotification(ADSRDWRT_PLCDBAUTOLOGSTATUS, 0, 16, 1_000_000);   // every 100 ms
             Assert.Equal(AdsErrorCode.NoError, error);
 
             await Autolog(0);

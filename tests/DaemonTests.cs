@@ -1,6 +1,7 @@
 using System.Xml.Linq;
 using TwinCAT.Ads;
 using Xunit;
+using static TF6420DBSrv.ADSCommunication.ADSSrvConstants;
 
 namespace TF6420DBSrv.Tests
 {
@@ -99,7 +100,7 @@ namespace TF6420DBSrv.Tests
                 using var daemon = DaemonProcess.Start(runtime);
                 using var controller = new ControllerClient(runtime);
 
-                var (error, data) = controller.Read(0x10000003, 0, 20 * 341);
+                var (error, data) = controller.Read(ADSREAD_DBTYPEEXTENSIONS, 0, 20 * 341);
 
                 Assert.Equal(AdsErrorCode.NoError, error);
                 var ids = Enumerable.Range(0, data.Length / 341).Select(i => BitConverter.ToInt32(data, i * 341)).ToList();

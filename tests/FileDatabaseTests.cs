@@ -1,6 +1,7 @@
 using System.Xml.Linq;
 using TF6420DBSrv.ADSCommunication.Core;
 using Xunit;
+using static TF6420DBSrv.ADSCommunication.ADSSrvConstants;
 using static TF6420DBSrv.Tests.SqlRequests;
 
 namespace TF6420DBSrv.Tests
@@ -128,7 +129,7 @@ namespace TF6420DBSrv.Tests
             uint handle = await _srv.Open(XML);
 
             foreach (string values in new[] { "1, 'one', 1.5", "2, 'two', 2.5", "3, 'three', 3.5" })
-                Status(await _srv.Cmd(handle, $"INSERT INTO {table} (ID, Name, Value) VALUES ({values})", SQLDBCMDNODATARETURN));
+                Status(await _srv.Cmd(handle, $"INSERT INTO {table} (ID, Name, Value) VALUES ({values})", ADSRDWRT_SQLDBCMDNODATARETURN));
             // record with byte alignment 8: Name STRING(20), Value LREAL @24
             byte[] data = await _srv.FetchRows(await _srv.Cmd(handle, $"SELECT Name, Value FROM {table} WHERE Value > 2"), 2, 2 * 32);
             Status(await _srv.Close(handle));
@@ -204,11 +205,9 @@ namespace TF6420DBSrv.Tests
             string[][] Rows() => File.Exists(_fx.AutologAscii) ? File.ReadAllLines(_fx.AutologAscii).Select(l => l.Split(';')).ToArray() : Array.Empty<string[]>();
 
             // start group 1, then stop all
-            Status(await _srv.Call("PLCAutologAsync", PLCAUTOLOG, 2, BitConverter.GetBytes(1u)));
-            var sw = System.Diagnostics.Stopwatch.StartNew();
-            while (Rows().Length < 6 && sw.ElapsedMilliseconds < 15000)
-                await Task.Delay(50);
-            Status(await _srv.Call("PLCAutologAsync", PLCAUTOLOG, 1, BitConverter.GetBytes(0u)));
+            Status(await _srv.Call("PLCAutologAsync", ADSRDWRT_PLCDBAUTOLOG, 2, BitConverter.GetBytes(1u)));
+            await Until(() => Task.FromResult(Rows().Length >= 6));
+            Status(await _srv.Call("PLCAutologAsync", ADSRDWRT_PLCDBAUTOLOG, 1, BitConverter.GetBytes(0u)));
 
             string[][] rows = Rows();
             Assert.True(rows.Length >= 6, $"{rows.Length} rows");

@@ -7,6 +7,7 @@ using TF6420DBSrv.DatabaseTypes;
 using TF6420DBSrv.DBTypeDefinition;
 using TwinCAT.Ads;
 using Xunit;
+using static TF6420DBSrv.ADSCommunication.ADSSrvConstants;
 using static TF6420DBSrv.Tests.SqlRequests;
 
 namespace TF6420DBSrv.Tests
@@ -42,7 +43,7 @@ namespace TF6420DBSrv.Tests
             _oracle = await AddDatabase(OracleTypeId, Bytes(_closedPort, Str("127.0.0.1", "FREEPDB1", "TCP", "TC", "scott", "ti=ger"), (byte)1));
             // SqlClient waits 15 s by default; a short connect timeout as an additional parameter
             byte[] para = Bytes(1L, 0L, Str("Connect Timeout", "2"));
-            Assert.Equal(0u, U32(await _server.Call("XmlConfigAddPara", CONFIGADDPARA, _msSql, para, 4), 0));
+            Assert.Equal(0u, U32(await _server.Call("XmlConfigAddPara", ADSRDWRT_CONFIGADDPARA, _msSql, para, 4), 0));
         }
 
         public Task DisposeAsync()
@@ -54,14 +55,14 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public void Plugins_are_listed_with_their_connection_string_scripts()
         {
-            var extensions = _controller.Read(DBTYPEEXTENSIONS, 0, 20 * 341);
+            var extensions = _controller.Read(ADSREAD_DBTYPEEXTENSIONS, 0, 20 * 341);
             var ids = Enumerable.Range(0, extensions.Data.Length / 341).Select(i => BitConverter.ToInt32(extensions.Data, i * 341)).ToList();
 
             Assert.Equal("MS SQL Server", PlcData.ReadString(extensions.Data, ids.IndexOf(MsSqlTypeId) * 341 + 4, 81));
             Assert.Equal("Oracle ODP", PlcData.ReadString(extensions.Data, ids.IndexOf(OracleTypeId) * 341 + 4, 81));
             foreach (int id in new[] { MsSqlTypeId, OracleTypeId })
             {
-                var script = _controller.Read(CONNSTRINGSCRIPT, (uint)id, 8192);
+                var script = _controller.Read(ADSREAD_CONNSTRINGSCRIPT, (uint)id, 8192);
                 Assert.Equal(AdsErrorCode.NoError, script.Error);
                 var parsed = new ConnectionStringBuilder(new BinaryReader(new MemoryStream(script.Data)).ReadString());
                 Assert.Equal(id, parsed.DBTypeID);
@@ -87,7 +88,7 @@ namespace TF6420DBSrv.Tests
         {
             foreach (uint database in new[] { _msSql, _oracle })
             {
-                var response = Status(await _server.Call("SQLDBConOpenAsync", SQLDBCONOPEN, 0, Bytes(database), 14), AdsStatusReqResponse.E_Status.Error);
+                var response = Status(await _server.Call("SQLDBConOpenAsync", ADSRDWRT_SQLDBCONOPEN, 0, Bytes(database), 14), AdsStatusReqResponse.E_Status.Error);
 
                 Assert.Equal(TF6420DBSrv.Errors.TcDBSrvException.E_ErrorType.DataBaseError, response.ErrorType);
                 Assert.Equal(0x80000000u | (1892u << 16), (uint)response.ErrorID.Value & 0xFFFF0000u);   // database facility
@@ -101,11 +102,11 @@ namespace TF6420DBSrv.Tests
         {
             byte[] request = Bytes(0, new byte[4], 0, 2, Str(schema, "tbl_data"), ("id", 51), ("value", 51));
 
-            var (error, data) = _controller.ReadWrite(CREATESQLCMD, (uint)typeId, request, 64);
+            var (error, data) = _controller.ReadWrite(ADSRDWRT_CREATESQLCMD, (uint)typeId, request, 64);
 
             Assert.Equal(AdsErrorCode.NoError, error);
             int textLength = BitConverter.ToInt32(data, 18);
-            var rows = await _server.Call("ReadDataAsync", SQLDBREADDATA, 0, Bytes(BitConverter.ToUInt32(data, 10), 0, 1, (byte)8, true), (uint)textLength);
+            var rows = await _server.Call("ReadDataAsync", ADSRDWRT_SQLDBREADDATA, 0, Bytes(BitConverter.ToUInt32(data, 10), 0, 1, (byte)8, true), (uint)textLength);
             Assert.Equal(expected, PlcData.ReadString(rows.GetBytes(), 0, textLength).Trim());
         }
 
@@ -116,7 +117,7 @@ namespace TF6420DBSrv.Tests
         /// </summary>
         private async Task<uint> AddDatabase(int dbType, byte[] fields)
         {
-            return U32(await _server.Call("XmlConfigAdd", CONFIGADD, 1, Bytes((short)0, (short)dbType, fields), 4), 0);
+            return U32(await _server.Call("XmlConfigAdd", ADSRDWRT_CONFIGADD, 1, Bytes((short)0, (short)dbType, fields), 4), 0);
         }
 
         /// <summary>

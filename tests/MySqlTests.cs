@@ -3,6 +3,7 @@ using TF6420DBSrv.ADSCommunication.Core;
 using TF6420DBSrv.Configuration.BaseObjects;
 using TF6420DBSrv.Errors;
 using Xunit;
+using static TF6420DBSrv.ADSCommunication.ADSSrvConstants;
 using static TF6420DBSrv.Tests.SqlRequests;
 
 namespace TF6420DBSrv.Tests
@@ -76,7 +77,7 @@ namespace TF6420DBSrv.Tests
             string table = Table("ID INT PRIMARY KEY, Name VARCHAR(20), Value DOUBLE");
             uint handle = await _srv.Open(1);
 
-            Status(await _srv.Cmd(handle, $"INSERT INTO `{table}` VALUES (1, 'one', 1.5), (2, 'two', 2.5)", SQLDBCMDNODATARETURN));
+            Status(await _srv.Cmd(handle, $"INSERT INTO `{table}` VALUES (1, 'one', 1.5), (2, 'two', 2.5)", ADSRDWRT_SQLDBCMDNODATARETURN));
             // record with byte alignment 1: ID DINT, Name STRING(20), Value LREAL
             byte[] rows = await _srv.FetchRows(await _srv.Cmd(handle, $"SELECT ID, Name, Value FROM `{table}` ORDER BY ID"), 2, 2 * 33, 1);
             Status(await _srv.Close(handle));
@@ -159,7 +160,7 @@ namespace TF6420DBSrv.Tests
 
             Status(await _srv.CreateTable(1, table, StandardColumns));
             // version, type NET_MySQL, server, database, port, user, password, authentication
-            Status(await _srv.Call("CreateAsyncDb", PLCDBCREATEDATABASE, 0, Bytes((short)1, (short)E_DatabaseType.NET_MySQL, (MySqlServerFixture.Setting("Server"), 256), (database, 256),
+            Status(await _srv.Call("CreateAsyncDb", ADSRDWRT_PLCDBCREATEDATABASE, 0, Bytes((short)1, (short)E_DatabaseType.NET_MySQL, (MySqlServerFixture.Setting("Server"), 256), (database, 256),
                 uint.Parse(MySqlServerFixture.Setting("Port")), (MySqlServerFixture.Setting("User"), 256), (MySqlServerFixture.Setting("Password"), 256), true)));
 
             Assert.Equal(new[] { "ID bigint auto_increment", "Timestamp datetime ", "Name varchar80 ", "Value double " },
@@ -185,11 +186,11 @@ namespace TF6420DBSrv.Tests
         }
 
         // parameter values a DINT @0, b LREAL, c STRING(20) at the alignment of the group:
-        // SQLSTOREDPROC alignment 8 with the result rows, the configurator's group alignment 1, SQLSTOREDPROCVOID no rows
+        // ADSRDWRT_SQLDBSP alignment 8 with the result rows, the configurator's group alignment 1, ADSRDWRT_SQLDBSPNODATARETURN no rows
         [Theory]
-        [InlineData(SQLSTOREDPROC, 8, 8, 16, 40)]
-        [InlineData(SQLSTOREDPROCCONFIGURATOR, 1, 4, 12, 33)]
-        [InlineData(SQLSTOREDPROCVOID, 8, 8, 16, 40)]
+        [InlineData(ADSRDWRT_SQLDBSP, 8, 8, 16, 40)]
+        [InlineData(ADSRDWRT_SQLDBSP_CONFIGURATOR, 1, 4, 12, 33)]
+        [InlineData(ADSRDWRT_SQLDBSPNODATARETURN, 8, 8, 16, 40)]
         public async Task Stored_procedure_runs_with_input_and_output_parameters_and_its_values_are_read(uint group, byte align, int b, int c, int size)
         {
             string procedure = Procedure();
@@ -199,9 +200,9 @@ namespace TF6420DBSrv.Tests
             BitConverter.GetBytes(1.5).CopyTo(data, b);
 
             AdsReqResponse r = await _srv.Call("SqlStoredProceduresAsync", group, sp, data, 18);
-            byte[] rows = group == SQLSTOREDPROCVOID ? null : await _srv.FetchRows(r, 1, 16);
+            byte[] rows = group == ADSRDWRT_SQLDBSPNODATARETURN ? null : await _srv.FetchRows(r, 1, 16);
             // thread key, byte alignment
-            byte[] values = (await _srv.Call("SQLSPGetValuesAsync", SQLGETSTOREDPROCVAL, 0, Bytes(U32(r, 4), align), 40)).GetBytes();
+            byte[] values = (await _srv.Call("SQLSPGetValuesAsync", ADSRDWRT_SQLDBSPRETURNVALUES, 0, Bytes(U32(r, 4), align), 40)).GetBytes();
             await _srv.SpRelease(sp);
 
             if (rows == null)
@@ -221,11 +222,11 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public async Task Wrong_password_and_unknown_objects_reach_the_controller_as_database_errors()
         {
-            var login = Status(await _srv.Call("SQLDBConOpenAsync", SQLDBCONOPEN, 0, Bytes(2u), 14), AdsStatusReqResponse.E_Status.Error);
+            var login = Status(await _srv.Call("SQLDBConOpenAsync", ADSRDWRT_SQLDBCONOPEN, 0, Bytes(2u), 14), AdsStatusReqResponse.E_Status.Error);
             uint handle = await _srv.Open(1);
             var table = Status(await _srv.Cmd(handle, "SELECT * FROM no_such_table"), AdsStatusReqResponse.E_Status.Error);
             // a stored procedure the server does not know
-            var procedure = Status(await _srv.Call("SqlStoredProceduresAsync", SQLSTOREDPROC, await _srv.SpConfig("no_such_procedure", handle, SpAbc), new byte[40], 18), AdsStatusReqResponse.E_Status.Error);
+            var procedure = Status(await _srv.Call("SqlStoredProceduresAsync", ADSRDWRT_SQLDBSP, await _srv.SpConfig("no_such_procedure", handle, SpAbc), new byte[40], 18), AdsStatusReqResponse.E_Status.Error);
 
             // MySQL errors 1045 (access denied) and 1146 (no such table) are the database errors 50 and 61
             Assert.Equal(new HRESULT(HRESULT.E_Facility.eTcDBSrv_DB, true, 50).Value, login.ErrorID.Value);

@@ -3,6 +3,7 @@ using TF6420DBSrv.ADSCommunication.Core;
 using TF6420DBSrv.Configuration.BaseObjects;
 using TF6420DBSrv.Errors;
 using Xunit;
+using static TF6420DBSrv.ADSCommunication.ADSSrvConstants;
 using static TF6420DBSrv.Tests.SqlRequests;
 
 namespace TF6420DBSrv.Tests
@@ -103,7 +104,7 @@ namespace TF6420DBSrv.Tests
             string table = Table(dbId, "ID INT PRIMARY KEY, Name VARCHAR(20), Value DOUBLE PRECISION");
             uint handle = await _srv.Open(dbId);
 
-            Status(await _srv.Cmd(handle, $"INSERT INTO {table} VALUES (1, 'one', 1.5), (2, 'two', 2.5)", SQLDBCMDNODATARETURN));
+            Status(await _srv.Cmd(handle, $"INSERT INTO {table} VALUES (1, 'one', 1.5), (2, 'two', 2.5)", ADSRDWRT_SQLDBCMDNODATARETURN));
             // record with byte alignment 1: ID DINT, Name STRING, Value LREAL
             int record = 4 + text + 8;
             byte[] rows = await _srv.FetchRows(await _srv.Cmd(handle, $"SELECT ID, Name, Value FROM {table} ORDER BY ID"), 2, 2 * (uint)record, 1);
@@ -175,7 +176,7 @@ namespace TF6420DBSrv.Tests
             string table = StandardTable(dbId);
 
             // DBID, table name only (false: the command), the command
-            var c = Status(await _srv.Call("SQLGetTableSchemaAsync", DBINFO, 1, Bytes(dbId, false, $"SELECT * FROM {table}"), 10 + 10 * 149), AdsStatusReqResponse.E_Status.Running);
+            var c = Status(await _srv.Call("SQLGetTableSchemaAsync", ADSRDWRT_SQLGETTABLESCHEMA, 1, Bytes(dbId, false, $"SELECT * FROM {table}"), 10 + 10 * 149), AdsStatusReqResponse.E_Status.Running);
 
             Assert.Equal(schema.Split(','), await _srv.TableSchema(dbId, table));
             Assert.Equal(schema.Split(','), SchemaRecords(c.GetBytes(), 10));
@@ -201,7 +202,7 @@ namespace TF6420DBSrv.Tests
         [InlineData(6u)]
         public async Task Flavour_without_an_installed_driver_reports_the_missing_driver(uint dbId)
         {
-            var s = Status(await _srv.Call("SQLDBConOpenAsync", SQLDBCONOPEN, 0, Bytes(dbId), 14), AdsStatusReqResponse.E_Status.Error);
+            var s = Status(await _srv.Call("SQLDBConOpenAsync", ADSRDWRT_SQLDBCONOPEN, 0, Bytes(dbId), 14), AdsStatusReqResponse.E_Status.Error);
 
             // the driver manager cannot load the named driver: SQLSTATE 01000, database error 1
             Assert.Equal(new HRESULT(HRESULT.E_Facility.eTcDBSrv_DB, true, 1).Value, s.ErrorID.Value);

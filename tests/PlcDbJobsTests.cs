@@ -1,7 +1,7 @@
 using TF6420DBSrv.ADSCommunication.Core;
 using TF6420DBSrv.Core.Server;
-using TwinCAT.Ads;
 using Xunit;
+using static TF6420DBSrv.ADSCommunication.ADSSrvConstants;
 using static TF6420DBSrv.Tests.SqlRequests;
 
 namespace TF6420DBSrv.Tests
@@ -114,7 +114,7 @@ namespace TF6420DBSrv.Tests
         {
             string table = StandardTable();
 
-            Status(await _srv.Call("PLCDBWriteBySymbolAsync", PLCDBWRITE, PLCDBIndexOffset.ADDITEMS,
+            Status(await _srv.Call("PLCDBWriteBySymbolAsync", ADSRDWRT_PLCDBWRITE, PLCDBIndexOffset.ADDITEMS,
                 Bytes(1u, ("", 24), (ushort)851, connectionType, 5000u, 0u, (table, 256), ("MAIN.fValue", 256), ("fValue", 256), group, offset, size, dataType, (short)64, APPEND)));
 
             Assert.Equal(new object[] { "fValue", 3.14159 }, Query($"SELECT Name, Value FROM \"{table}\"").Single());
@@ -179,19 +179,19 @@ namespace TF6420DBSrv.Tests
             async Task Error(Task<AdsReqResponse> request) => Assert.NotEqual(0, Status(await request, AdsStatusReqResponse.E_Status.Error).ErrorID.Value);
 
             // unknown DB id
-            await Error(_srv.Call("PLCDbWriteAsync", PLCDBWRITE, PLCDBIndexOffset.ADDALLBYVAR, Bytes(99u, await _srv.AddValue(new byte[2]), 0u, (ushort)851, APPEND, ("MAIN.nCounter", 256), ("n", 256), (table, 256))));
-            await Error(_srv.Call("PLCDBReadAsync", PLCDBREAD, PLCDBIndexOffset.ADDITEM, Bytes(("n", 256), (table, 256), 99u, (short)0, (short)0)));
+            await Error(_srv.Call("PLCDbWriteAsync", ADSRDWRT_PLCDBWRITE, PLCDBIndexOffset.ADDALLBYVAR, Bytes(99u, await _srv.AddValue(new byte[2]), 0u, (ushort)851, APPEND, ("MAIN.nCounter", 256), ("n", 256), (table, 256))));
+            await Error(_srv.Call("PLCDBReadAsync", ADSRDWRT_PLCDBREAD, PLCDBIndexOffset.ADDITEM, Bytes(("n", 256), (table, 256), 99u, (short)0, (short)0)));
             // unknown value handle and parameter list handle
-            await Error(_srv.Call("PLCDbWriteStructAsync", PLCDBWRITE, PLCDBIndexOffset.ADDALLBYSTRUCT, Bytes(1u, 12345u, (table, 256), ("Value", 51))));
+            await Error(_srv.Call("PLCDbWriteStructAsync", ADSRDWRT_PLCDBWRITE, PLCDBIndexOffset.ADDALLBYSTRUCT, Bytes(1u, 12345u, (table, 256), ("Value", 51))));
             await Error(_srv.Command(12345u, "SELECT 1"));
             // bad SQL statement
             await Error(_srv.Command(await _srv.AddParameters(1, CmdRow(1, 1, "x"), CmdParameters), "INSERT INTO nosuchtable VALUES ({a})"));
             // too-short requests
-            await Error(_srv.Call("PLCDbWriteAsync", PLCDBWRITE, PLCDBIndexOffset.ADDALLBYVAR, new byte[12]));
-            await Error(_srv.Call("PLCDBWriteBySymbolAsync", PLCDBWRITE, PLCDBIndexOffset.ADDITEMS, new byte[40]));
-            await Error(_srv.Call("PLCDBReadStructAsync", PLCDBREAD, PLCDBIndexOffset.ADDALLBYSTRUCT, new byte[100]));
+            await Error(_srv.Call("PLCDbWriteAsync", ADSRDWRT_PLCDBWRITE, PLCDBIndexOffset.ADDALLBYVAR, new byte[12]));
+            await Error(_srv.Call("PLCDBWriteBySymbolAsync", ADSRDWRT_PLCDBWRITE, PLCDBIndexOffset.ADDITEMS, new byte[40]));
+            await Error(_srv.Call("PLCDBReadStructAsync", ADSRDWRT_PLCDBREAD, PLCDBIndexOffset.ADDALLBYSTRUCT, new byte[100]));
             // a value buffer is only stored with room for its handle
-            Assert.Equal(new byte[8], (await _srv.Call("PLCDBWriteAddValueList", PLCDBWRITE, PLCDBIndexOffset.ADDITEM, new byte[2], 8)).GetBytes());
+            Assert.Equal(new byte[8], (await _srv.Call("PLCDBWriteAddValueList", ADSRDWRT_PLCDBWRITE, PLCDBIndexOffset.ADDITEM, new byte[2], 8)).GetBytes());
 
             Assert.Empty(Query($"SELECT * FROM \"{table}\""));
         }

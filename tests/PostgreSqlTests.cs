@@ -6,6 +6,7 @@ using TF6420DBSrv.Core.Server;
 using TF6420DBSrv.Errors;
 using TwinCAT.Ads;
 using Xunit;
+using static TF6420DBSrv.ADSCommunication.ADSSrvConstants;
 using static TF6420DBSrv.Tests.SqlRequests;
 
 namespace TF6420DBSrv.Tests
@@ -80,7 +81,7 @@ namespace TF6420DBSrv.Tests
             string table = Table("\"ID\" INT PRIMARY KEY, \"Name\" VARCHAR(20), \"Value\" DOUBLE PRECISION");
             uint handle = await _srv.Open(1);
 
-            Status(await _srv.Cmd(handle, $"INSERT INTO \"{table}\" VALUES (1, 'one', 1.5), (2, 'two', 2.5)", SQLDBCMDNODATARETURN));
+            Status(await _srv.Cmd(handle, $"INSERT INTO \"{table}\" VALUES (1, 'one', 1.5), (2, 'two', 2.5)", ADSRDWRT_SQLDBCMDNODATARETURN));
             // record with byte alignment 1: ID DINT, Name STRING(20), Value LREAL
             byte[] rows = await _srv.FetchRows(await _srv.Cmd(handle, $"SELECT \"ID\", \"Name\", \"Value\" FROM \"{table}\" ORDER BY 1"), 2, 2 * 33, 1);
             string connector = _srv.Server.DBConnList.GetAsyncDbConnector(handle).GetType().Name;
@@ -156,7 +157,7 @@ namespace TF6420DBSrv.Tests
 
             Status(await _srv.CreateTable(1, table, StandardColumns));
             // version, type NpgSql_Postgres, server, database, port, user, password, authentication
-            AdsReqResponse created = await _srv.Call("CreateAsyncDb", PLCDBCREATEDATABASE, 0, Bytes((short)1, (short)E_DatabaseType.NpgSql_Postgres, (PostgreSqlServerFixture.Setting("Host"), 256), (database, 256),
+            AdsReqResponse created = await _srv.Call("CreateAsyncDb", ADSRDWRT_PLCDBCREATEDATABASE, 0, Bytes((short)1, (short)E_DatabaseType.NpgSql_Postgres, (PostgreSqlServerFixture.Setting("Host"), 256), (database, 256),
                 uint.Parse(PostgreSqlServerFixture.Setting("Port")), (PostgreSqlServerFixture.Setting("Username"), 256), (PostgreSqlServerFixture.Setting("Password"), 256), true));
             bool exists = Query("SELECT 1 FROM pg_database WHERE datname = @p0", database).Count == 1;
             if (exists)
@@ -189,11 +190,11 @@ namespace TF6420DBSrv.Tests
             Assert.Equal(new[] { "b Double 8", "c String 256" }, await _srv.SpSchema(1, Procedure(), SpAbc));
         }
 
-        // parameter values a DINT @0, b LREAL, c STRING(20) at alignment 8; SQLSTOREDPROC with the
-        // row CALL returns (b, c), SQLSTOREDPROCVOID without rows
+        // parameter values a DINT @0, b LREAL, c STRING(20) at alignment 8; ADSRDWRT_SQLDBSP with the
+        // row CALL returns (b, c), ADSRDWRT_SQLDBSPNODATARETURN without rows
         [Theory]
-        [InlineData(SQLSTOREDPROC)]
-        [InlineData(SQLSTOREDPROCVOID)]
+        [InlineData(ADSRDWRT_SQLDBSP)]
+        [InlineData(ADSRDWRT_SQLDBSPNODATARETURN)]
         public async Task Stored_procedure_runs_with_input_and_output_parameters_and_its_values_are_read(uint group)
         {
             string procedure = Procedure();
@@ -204,9 +205,9 @@ namespace TF6420DBSrv.Tests
             BitConverter.GetBytes(1.5).CopyTo(data, 8);
 
             AdsReqResponse r = await _srv.Call("SqlStoredProceduresAsync", group, sp, data, 18);
-            byte[] rows = group == SQLSTOREDPROCVOID ? null : await _srv.FetchRows(r, 1, 8 + 256);
+            byte[] rows = group == ADSRDWRT_SQLDBSPNODATARETURN ? null : await _srv.FetchRows(r, 1, 8 + 256);
             // thread key, byte alignment
-            byte[] values = (await _srv.Call("SQLSPGetValuesAsync", SQLGETSTOREDPROCVAL, 0, Bytes(U32(r, 4), (byte)8), 40)).GetBytes();
+            byte[] values = (await _srv.Call("SQLSPGetValuesAsync", ADSRDWRT_SQLDBSPRETURNVALUES, 0, Bytes(U32(r, 4), (byte)8), 40)).GetBytes();
             await _srv.SpRelease(sp);
             Status(await _srv.Close(connection));
 
@@ -251,7 +252,7 @@ namespace TF6420DBSrv.Tests
             // the cursor parameter (direction 4, type 19 RefCursor) takes no value; the server names the cursor and fetches it
             uint sp = await _srv.SpConfig(procedure, connection, SpParameters((Input, Integer, 4, "a"), (4, 19, 81, "cur")));
 
-            byte[] rows = await _srv.FetchRows(await _srv.Call("SqlStoredProceduresAsync", SQLSTOREDPROC, sp, BitConverter.GetBytes(3), 18), 3, 24);
+            byte[] rows = await _srv.FetchRows(await _srv.Call("SqlStoredProceduresAsync", ADSRDWRT_SQLDBSP, sp, BitConverter.GetBytes(3), 18), 3, 24);
             await _srv.SpRelease(sp);
             Status(await _srv.Close(connection));
 
@@ -262,13 +263,13 @@ namespace TF6420DBSrv.Tests
         public async Task Query_notification_sends_the_rows_in_samples_and_its_status_to_the_subscriber()
         {
             using var port = new AmsTestPort(_fx.Runtime);
-            uint handle = U32(Status(await _srv.Call("SqlSelectNotificationConnectAsync", SELECTNOTIFICATION, 0, Bytes(1u), 14), AdsStatusReqResponse.E_Status.Running), 10);
-            var (e1, hRows) = port.AddDeviceNotification(SELECTNOTIFICATION, handle, 8, 0);
-            var (e2, hStatus) = port.AddDeviceNotification(SELECTNOTIFICATIONSTATUS, handle, 8, 0);
+            uint handle = U32(Status(await _srv.Call("SqlSelectNotificationConnectAsync", ADSRDWRT_SELECTNotification, 0, Bytes(1u), 14), AdsStatusReqResponse.E_Status.Running), 10);
+            var (e1, hRows) = port.AddDeviceNotification(ADSNOTIFI_SELECTNotification, handle, 8, 0);
+            var (e2, hStatus) = port.AddDeviceNotification(ADSNOTIFI_SELECTNotificationStatus, handle, 8, 0);
             Assert.Equal((AdsErrorCode.NoError, AdsErrorCode.NoError), (e1, e2));
 
             // connection handle, rows per sample, cycle time in ms, query
-            Status(await _srv.Call("SqlSelectNotificationStartAsync", SELECTNOTIFICATION, 1, Bytes(handle, 2u, 10u, "SELECT generate_series(1, 3)::BIGINT")), AdsStatusReqResponse.E_Status.Running);
+            Status(await _srv.Call("SqlSelectNotificationStartAsync", ADSRDWRT_SELECTNotification, 1, Bytes(handle, 2u, 10u, "SELECT generate_series(1, 3)::BIGINT")), AdsStatusReqResponse.E_Status.Running);
 
             var samples = Enumerable.Range(0, 5).Select(_ => Next(port)).ToList();
             // rows: the header of a stored result (handle, count), read as a controller reads results
@@ -277,7 +278,7 @@ namespace TF6420DBSrv.Tests
             byte[] lastRow = (await _srv.Read(rows[1], 0, 1, 8, true)).GetBytes();
             // status: sample count, running, cancel, done, error
             var status = samples.Where(s => s.Handle == hStatus).Select(s => s.Data).ToList();
-            Status(await _srv.Call("SqlSelectNotificationStopAsync", SELECTNOTIFICATION, 2, Bytes(handle)));
+            Status(await _srv.Call("SqlSelectNotificationStopAsync", ADSRDWRT_SELECTNotification, 2, Bytes(handle)));
             port.DeleteDeviceNotification(hRows);
             port.DeleteDeviceNotification(hStatus);
 
@@ -289,7 +290,7 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public async Task Wrong_password_and_unknown_objects_reach_the_controller_as_database_errors()
         {
-            var login = Status(await _srv.Call("SQLDBConOpenAsync", SQLDBCONOPEN, 0, Bytes(2u), 14), AdsStatusReqResponse.E_Status.Error);
+            var login = Status(await _srv.Call("SQLDBConOpenAsync", ADSRDWRT_SQLDBCONOPEN, 0, Bytes(2u), 14), AdsStatusReqResponse.E_Status.Error);
             uint handle = await _srv.Open(1);
             var table = Status(await _srv.Cmd(handle, "SELECT * FROM no_such_table"), AdsStatusReqResponse.E_Status.Error);
             Status(await _srv.Close(handle));

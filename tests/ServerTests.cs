@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging;
 using TwinCAT.Ads;
 using TwinCAT.TF6420DBSrv.Core.Logging;
 using Xunit;
+using static TF6420DBSrv.ADSCommunication.ADSSrvConstants;
 using static TF6420DBSrv.Tests.SqlRequests;
 
 namespace TF6420DBSrv.Tests
@@ -38,12 +39,6 @@ namespace TF6420DBSrv.Tests
     [Collection("Server")]
     public class ServerTests : IClassFixture<DaemonFixture>, IDisposable
     {
-        // index groups as a controller sends them
-        private const uint VERSION = 0x10000002, GLOBALCONFIG = 0x10000110;
-        private const uint CONFIGACTIVATE = 0x10000104, CONFIGDOWNLOAD = 0x10000105;
-        private const uint READEXECUTASSEMBLY = 0x10000200, READODBCDRIVER = 0x10000202, READOLEDBPROVIDER = 0x10000203, DBTYPESUPPORTINFO = 0x10000200;
-        private const uint ERRLOGDOWNLOAD = 0x10003000, ERRLOGCLEAR = 0x10003001;
-        private const uint RESETSTATISTIC = 0x10000001;
         private const uint SQLiteTypeId = 18;
 
         private readonly DaemonFixture _fixture;
@@ -72,7 +67,7 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public void Version_is_the_server_assembly_version()
         {
-            var (error, data) = _controller.Read(VERSION, 0, 16);
+            var (error, data) = _controller.Read(ADSREAD_VERSION, 0, 16);
 
             Version expected = typeof(TF6420DBSrv.Core.Server.TcDbServer).Assembly.GetName().Version;
             Assert.Equal(AdsErrorCode.NoError, error);
@@ -83,8 +78,8 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public void Global_configuration_items_come_from_the_configuration()
         {
-            var timeout = _controller.Read(GLOBALCONFIG, 6, 4);      // DBCommandTimeout
-            var encoding = _controller.Read(GLOBALCONFIG, 11, 1);    // AdsStringEncoding is UTF-8
+            var timeout = _controller.Read(ADSREAD_GLOBALCONFIG, 6, 4);      // DBCommandTimeout
+            var encoding = _controller.Read(ADSREAD_GLOBALCONFIG, 11, 1);    // AdsStringEncoding is UTF-8
 
             Assert.Equal(30, BitConverter.ToInt32(timeout.Data));
             Assert.True(BitConverter.ToBoolean(encoding.Data));
@@ -101,7 +96,7 @@ namespace TF6420DBSrv.Tests
 
                 Upload(changed);
 
-                Assert.Equal(45, BitConverter.ToInt32(_controller.Read(GLOBALCONFIG, 6, 4).Data));
+                Assert.Equal(45, BitConverter.ToInt32(_controller.Read(ADSREAD_GLOBALCONFIG, 6, 4).Data));
                 Assert.Equal(changed, Download());
             }
             finally
@@ -114,8 +109,8 @@ namespace TF6420DBSrv.Tests
         public void Error_log_is_uploaded_in_blocks_and_cleared()
         {
             uint length = ErrorLogLength();
-            var block = _controller.ReadWrite(ERRLOGDOWNLOAD, 1, Array.Empty<byte>(), 64);
-            var cleared = _controller.ReadWrite(ERRLOGCLEAR, 0, Array.Empty<byte>(), 4);
+            var block = _controller.ReadWrite(ADSRDWRT_ERRLOGDOWNLOAD, 1, Array.Empty<byte>(), 64);
+            var cleared = _controller.ReadWrite(ADSRDWRT_ERRLOGCLEAR, 0, Array.Empty<byte>(), 4);
 
             Assert.True(length > 64);
             Assert.Equal(0u, BitConverter.ToUInt32(block.Data));
@@ -127,11 +122,11 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public void Support_infos_list_assemblies_plugins_scripts_and_drivers()
         {
-            var assemblies = _controller.ReadWrite(READEXECUTASSEMBLY, 0, Array.Empty<byte>(), 4 + 100);
-            var extensions = _controller.Read(DBTYPEEXTENSIONS, 0, 20 * 341);
-            var script = _controller.Read(CONNSTRINGSCRIPT, SQLiteTypeId, 8192);
-            var odbc = _controller.ReadWrite(READODBCDRIVER, 0, Array.Empty<byte>(), 84);
-            var oledb = _controller.ReadWrite(READOLEDBPROVIDER, 0, Array.Empty<byte>(), 84);
+            var assemblies = _controller.ReadWrite(ADSRDWRT_READEXECUTASSEMBLY, 0, Array.Empty<byte>(), 4 + 100);
+            var extensions = _controller.Read(ADSREAD_DBTYPEEXTENSIONS, 0, 20 * 341);
+            var script = _controller.Read(ADSREAD_CONNSTRINGSCRIPT, SQLiteTypeId, 8192);
+            var odbc = _controller.ReadWrite(ADSRDWRT_READODBCDRIVER, 0, Array.Empty<byte>(), 84);
+            var oledb = _controller.ReadWrite(ADSRDWRT_READOLEDBPROVIDER, 0, Array.Empty<byte>(), 84);
 
             Assert.True(BitConverter.ToInt32(assemblies.Data) > 1);
             Assert.Equal("TF6420DBSrv.Core.Server", PlcData.ReadString(assemblies.Data, 4, 80));
@@ -147,13 +142,13 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public void Connection_string_script_of_an_unknown_type_is_an_internal_error()
         {
-            Assert.Equal(AdsErrorCode.InternalError, _controller.Read(CONNSTRINGSCRIPT, 999, 8192).Error);
+            Assert.Equal(AdsErrorCode.InternalError, _controller.Read(ADSREAD_CONNSTRINGSCRIPT, 999, 8192).Error);
         }
 
         [Fact]
         public void Plugin_list_that_does_not_fit_is_refused_whole()
         {
-            Assert.Equal(AdsErrorCode.DeviceInvalidSize, _controller.Read(DBTYPEEXTENSIONS, 0, 341).Error);
+            Assert.Equal(AdsErrorCode.DeviceInvalidSize, _controller.Read(ADSREAD_DBTYPEEXTENSIONS, 0, 341).Error);
         }
 
         [Fact]
@@ -162,12 +157,12 @@ namespace TF6420DBSrv.Tests
             string file = File.ReadAllText(ServerPaths.SupportedDBTypesFile);
             try
             {
-                var read = _controller.Read(DBTYPESUPPORTINFO, 0, 82 * 40);
+                var read = _controller.Read(ADSREAD_DBTYPESUPPORTINFO, 0, 82 * 40);
                 int count = read.Data.Length / 82;
                 Assert.True(count > 1);
 
                 byte[] record = PlcData.String("TF6420DBSrv.DBTypeExtension.SQLite.dll", 81).Concat(new byte[] { 0 }).ToArray();
-                Assert.Equal(AdsErrorCode.NoError, _controller.Write(DBTYPESUPPORTINFO, 0, record));
+                Assert.Equal(AdsErrorCode.NoError, _controller.Write(ADSWRITE_DBTYPESUPPORTINFO, 0, record));
 
                 var entries = XDocument.Load(ServerPaths.SupportedDBTypesFile).Root.Elements("DBType").ToList();
                 Assert.Single(entries);
@@ -183,9 +178,9 @@ namespace TF6420DBSrv.Tests
         public void Statistics_are_reset_and_sent_as_notifications()
         {
             using var port = new AmsTestPort(_fixture.Runtime);
-            Assert.Equal(AdsErrorCode.NoError, _controller.Write(RESETSTATISTIC, 0, Array.Empty<byte>()));
+            Assert.Equal(AdsErrorCode.NoError, _controller.Write(ADSREAD_RESETSTATISTIC, 0, Array.Empty<byte>()));
 
-            var (error, handle) = port.AddDeviceNotification(RESETSTATISTIC, 0, 44, 2_000_000);
+            var (error, handle) = port.AddDeviceNotification(ADSREAD_RESETSTATISTIC, 0, 44, 2_000_000);
             Assert.Equal(AdsErrorCode.NoError, error);
             Assert.True(port.Samples.TryTake(out var sample, 10000));
 
@@ -200,7 +195,7 @@ namespace TF6420DBSrv.Tests
         {
             using var port = new AmsTestPort(_fixture.Runtime);
 
-            var (error, handle) = port.AddDeviceNotification(SQLDBCONOPEN, 1, 4, 2_000_000);
+            var (error, handle) = port.AddDeviceNotification(ADSRDWRT_SQLDBCONOPEN, 1, 4, 2_000_000);
             Assert.Equal(AdsErrorCode.NoError, error);
             Assert.True(port.Samples.TryTake(out var sample, 10000));
 
@@ -220,7 +215,7 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public void Licensed_request_is_refused_while_the_licence_is_refused()
         {
-            var (error, _) = _controller.ReadWrite(CONFIGREAD, 4, Array.Empty<byte>(), 256);
+            var (error, _) = _controller.ReadWrite(ADSRDWRT_CONFIGREAD, 4, Array.Empty<byte>(), 256);
 
             Assert.Equal(AdsErrorCode.DeviceLicenseInvalid, error);
         }
@@ -249,15 +244,15 @@ namespace TF6420DBSrv.Tests
 
         private string Download()
         {
-            var open = _controller.ReadWrite(CONFIGDOWNLOAD, 0, Array.Empty<byte>(), 8);
+            var open = _controller.ReadWrite(ADSRDWRT_CONFIGDOWNLOAD, 0, Array.Empty<byte>(), 8);
             int length = (int)BitConverter.ToUInt32(open.Data, 4);
             var content = new MemoryStream();
             while (content.Length < length)
             {
-                var chunk = _controller.ReadWrite(CONFIGDOWNLOAD, 1, Array.Empty<byte>(), 4 + 1024);
+                var chunk = _controller.ReadWrite(ADSRDWRT_CONFIGDOWNLOAD, 1, Array.Empty<byte>(), 4 + 1024);
                 content.Write(chunk.Data, 4, (int)Math.Min(1024, length - content.Length));
             }
-            _controller.ReadWrite(CONFIGDOWNLOAD, 2, Array.Empty<byte>(), 4);
+            _controller.ReadWrite(ADSRDWRT_CONFIGDOWNLOAD, 2, Array.Empty<byte>(), 4);
             return Encoding.UTF8.GetString(content.ToArray());
         }
 
@@ -265,12 +260,12 @@ namespace TF6420DBSrv.Tests
         {
             byte[] bytes = Encoding.UTF8.GetBytes(xml);
             for (int i = 0; i < bytes.Length; i += 1000)
-                Assert.Equal(0u, BitConverter.ToUInt32(_controller.ReadWrite(CONFIGACTIVATE, 0, bytes.Skip(i).Take(1000).ToArray(), 4).Data));
-            Assert.Equal(0u, BitConverter.ToUInt32(_controller.ReadWrite(CONFIGACTIVATE, 1, Array.Empty<byte>(), 4).Data));
-            Assert.Equal(0u, BitConverter.ToUInt32(_controller.ReadWrite(CONFIGACTIVATE, 2, Array.Empty<byte>(), 4).Data));
+                Assert.Equal(0u, BitConverter.ToUInt32(_controller.ReadWrite(ADSRDWRT_CONFIGACTIVATE, 0, bytes.Skip(i).Take(1000).ToArray(), 4).Data));
+            Assert.Equal(0u, BitConverter.ToUInt32(_controller.ReadWrite(ADSRDWRT_CONFIGACTIVATE, 1, Array.Empty<byte>(), 4).Data));
+            Assert.Equal(0u, BitConverter.ToUInt32(_controller.ReadWrite(ADSRDWRT_CONFIGACTIVATE, 2, Array.Empty<byte>(), 4).Data));
         }
 
-        private uint ErrorLogLength() => BitConverter.ToUInt32(_controller.ReadWrite(ERRLOGDOWNLOAD, 0, Array.Empty<byte>(), 8).Data, 4);
+        private uint ErrorLogLength() => BitConverter.ToUInt32(_controller.ReadWrite(ADSRDWRT_ERRLOGDOWNLOAD, 0, Array.Empty<byte>(), 8).Data, 4);
     }
 
     /// <summary>
@@ -304,7 +299,7 @@ namespace TF6420DBSrv.Tests
             // SELECT; no line breaks, tab stops, types, where; no FROM text; two columns; schema, table, columns
             byte[] request = Bytes(0, new byte[4], 0, 2, ("", 256), ("tbl_data", 256), ("id", 51), ("value", 51));
 
-            var (error, data) = _controller.ReadWrite(CREATESQLCMD, SQLiteTypeId, request, 64);
+            var (error, data) = _controller.ReadWrite(ADSRDWRT_CREATESQLCMD, SQLiteTypeId, request, 64);
 
             Assert.Equal(AdsErrorCode.NoError, error);
             Assert.Equal(4, BitConverter.ToInt16(data, 8));                // Done_WithData
@@ -312,7 +307,7 @@ namespace TF6420DBSrv.Tests
             Assert.Equal(1u, BitConverter.ToUInt32(data, 14));             // one row
             int textLength = BitConverter.ToInt32(data, 18);
             // the stored text, read as the controller reads a result after the licence check
-            var rows = await _server.Call("ReadDataAsync", SQLDBREADDATA, 0, Bytes(handle, 0, 1, (byte)8, true), (uint)textLength);
+            var rows = await _server.Call("ReadDataAsync", ADSRDWRT_SQLDBREADDATA, 0, Bytes(handle, 0, 1, (byte)8, true), (uint)textLength);
             string text = PlcData.ReadString(rows.GetBytes(), 0, textLength);
             Assert.StartsWith("SELECT", text);
             Assert.Contains("tbl_data", text);

@@ -1,6 +1,7 @@
 using TF6420DBSrv.ADSCommunication.Core;
 using TwinCAT.Ads;
 using Xunit;
+using static TF6420DBSrv.ADSCommunication.ADSSrvConstants;
 using static TF6420DBSrv.Tests.SqlRequests;
 
 namespace TF6420DBSrv.Tests
@@ -35,8 +36,6 @@ namespace TF6420DBSrv.Tests
     [Collection("Server")]
     public class SqlJobsTests : IClassFixture<SqlServerFixture>
     {
-        private const uint CONFIGDELETE = 0x10000101, CONFIGREADSYMLIST = 0x10000103, CONFIGREADBYEDITOR = 0x10000106,
-            SQLDBCLEARDATA = 0x10001401, SQLDBVERIFYSTRCT = 0x10001402, READDATAASSTRING = 0x10001403;
         private const short Database = 0, AutoLogGroup = 1, SQLite = 18;
 
         private readonly SqlServerFixture _fx;
@@ -50,7 +49,7 @@ namespace TF6420DBSrv.Tests
         private async Task<uint> AddDatabase(string file, uint offset = 0, string name = null)
         {
             byte[] data = name == null ? SQLiteConfig(file) : PlcData.String(name, 255).Concat(SQLiteConfig(file)).ToArray();
-            AdsReqResponse r = await _srv.Call("XmlConfigAdd", CONFIGADD, offset, data, 4);
+            AdsReqResponse r = await _srv.Call("XmlConfigAdd", ADSRDWRT_CONFIGADD, offset, data, 4);
             Assert.Equal(AdsErrorCode.NoError, r.ADSReturnCode);
             return U32(r, 0);
         }
@@ -82,7 +81,7 @@ namespace TF6420DBSrv.Tests
             Status(await _srv.Close(await _srv.Open(temporary)), AdsStatusReqResponse.E_Status.Done);
             // a description cut short is refused and adds nothing
             int count = list.Count;
-            Assert.Equal(AdsErrorCode.InternalError, (await _srv.Call("XmlConfigAdd", CONFIGADD, 1, Bytes(Database, SQLite, ("short", 100)), 4)).ADSReturnCode);
+            Assert.Equal(AdsErrorCode.InternalError, (await _srv.Call("XmlConfigAdd", ADSRDWRT_CONFIGADD, 1, Bytes(Database, SQLite, ("short", 100)), 4)).ADSReturnCode);
             Assert.Equal(count, list.Count);
         }
 
@@ -95,16 +94,16 @@ namespace TF6420DBSrv.Tests
             // count, pad, then per parameter: type (0 standard), pad, name, value
             byte[] readOnly = Bytes(1u, 0u, 0u, 0u, ("Mode", 256), ("ReadOnly", 256));
 
-            AdsReqResponse r = await _srv.Call("XmlConfigAddPara", CONFIGADDPARA, dbId, readOnly, 4);
+            AdsReqResponse r = await _srv.Call("XmlConfigAddPara", ADSRDWRT_CONFIGADDPARA, dbId, readOnly, 4);
 
             Assert.Equal(0u, U32(r, 0));
             Assert.Contains("ReadOnly", ConfigFileText());
             uint handle = await _srv.Open(dbId);
-            Status(await _srv.Cmd(handle, "INSERT INTO t VALUES (1)", SQLDBCMDNODATARETURN), AdsStatusReqResponse.E_Status.Error);
-            Status(await _srv.Cmd(handle, "SELECT * FROM t", SQLDBCMD), AdsStatusReqResponse.E_Status.Done);
+            Status(await _srv.Cmd(handle, "INSERT INTO t VALUES (1)", ADSRDWRT_SQLDBCMDNODATARETURN), AdsStatusReqResponse.E_Status.Error);
+            Status(await _srv.Cmd(handle, "SELECT * FROM t", ADSRDWRT_SQLDBCMD), AdsStatusReqResponse.E_Status.Done);
             await _srv.Close(handle);
             // an unknown database is answered with 1
-            Assert.Equal(1u, U32(await _srv.Call("XmlConfigAddPara", CONFIGADDPARA, 999, readOnly, 4), 0));
+            Assert.Equal(1u, U32(await _srv.Call("XmlConfigAddPara", ADSRDWRT_CONFIGADDPARA, 999, readOnly, 4), 0));
         }
 
         [Fact]
@@ -114,8 +113,8 @@ namespace TF6420DBSrv.Tests
             uint persistent = await AddDatabase(persistentFile);
             uint temporary = await AddDatabase(NewDbFile(), 1);
 
-            Assert.Equal(AdsErrorCode.NoError, (await _srv.Call("XmlConfigDelete", CONFIGDELETE, persistent, Bytes(Database), 0)).ADSReturnCode);
-            Assert.Equal(AdsErrorCode.NoError, (await _srv.Call("XmlConfigDelete", CONFIGDELETE, temporary, Bytes(Database), 0)).ADSReturnCode);
+            Assert.Equal(AdsErrorCode.NoError, (await _srv.Call("XmlConfigDelete", ADSRDWRT_CONFIGDELETE, persistent, Bytes(Database), 0)).ADSReturnCode);
+            Assert.Equal(AdsErrorCode.NoError, (await _srv.Call("XmlConfigDelete", ADSRDWRT_CONFIGDELETE, temporary, Bytes(Database), 0)).ADSReturnCode);
 
             var list = _fx.Server.Server.ConfigurationData.DatabaseList;
             Assert.False(list.ContainsKey(persistent));
@@ -123,7 +122,7 @@ namespace TF6420DBSrv.Tests
             Assert.DoesNotContain(persistentFile, ConfigFileText());
             // an unknown ID changes nothing
             int count = list.Count;
-            Assert.Equal(AdsErrorCode.NoError, (await _srv.Call("XmlConfigDelete", CONFIGDELETE, 999, Bytes(Database), 0)).ADSReturnCode);
+            Assert.Equal(AdsErrorCode.NoError, (await _srv.Call("XmlConfigDelete", ADSRDWRT_CONFIGDELETE, 999, Bytes(Database), 0)).ADSReturnCode);
             Assert.Equal(count, list.Count);
         }
 
@@ -132,7 +131,7 @@ namespace TF6420DBSrv.Tests
         {
             // byte alignment 1: name[256], ID, type, server[81], database[81], temporary
             const int dbRecord = 256 + 4 + 2 + 81 + 81 + 1;
-            byte[] dbs = (await _srv.Call("XmlConfigRead", CONFIGREAD, 1, Bytes(Database), 20 * dbRecord)).GetBytes();
+            byte[] dbs = (await _srv.Call("XmlConfigRead", ADSRDWRT_CONFIGREAD, 1, Bytes(Database), 20 * dbRecord)).GetBytes();
             Assert.Equal("SQLiteDB", PlcData.ReadString(dbs, 0, 256));
             Assert.Equal(1u, BitConverter.ToUInt32(dbs, 256));
             Assert.Equal(SQLite, BitConverter.ToInt16(dbs, 260));
@@ -140,7 +139,7 @@ namespace TF6420DBSrv.Tests
             Assert.Equal(0, dbs[dbRecord - 1]);
 
             // name[256], ID, DBID, table[256], NetID[24], port, connection type, timeout, write mode, cycle time, symbol count
-            byte[] groups = (await _srv.Call("XmlConfigRead", CONFIGREAD, 1, Bytes(AutoLogGroup), 600)).GetBytes();
+            byte[] groups = (await _srv.Call("XmlConfigRead", ADSRDWRT_CONFIGREAD, 1, Bytes(AutoLogGroup), 600)).GetBytes();
             Assert.Equal("Group1", PlcData.ReadString(groups, 0, 256));
             Assert.Equal(1u, BitConverter.ToUInt32(groups, 256));
             Assert.Equal(1u, BitConverter.ToUInt32(groups, 260));
@@ -155,19 +154,19 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public async Task ConfigReadSymbolList_gives_name_allocation_and_type_of_each_symbol_of_a_group()
         {
-            byte[] data = (await _srv.Call("XmlConfigReadSymbolList", CONFIGREADSYMLIST, 1, Bytes(1u), 3 * 243)).GetBytes();
+            byte[] data = (await _srv.Call("XmlConfigReadSymbolList", ADSRDWRT_CONFIGREADSYMLIST, 1, Bytes(1u), 3 * 243)).GetBytes();
 
             Assert.Equal(new[] { "MAIN.nCounter", "MAIN.nCounter", "INT", "MAIN.fValue", "fValue", "LREAL", "" },
                 Enumerable.Range(0, 7).Select(i => PlcData.ReadString(data, i * 81, 81)));
             // an unknown group gives no records
-            Assert.All((await _srv.Call("XmlConfigReadSymbolList", CONFIGREADSYMLIST, 1, Bytes(9u), 243)).GetBytes(), b => Assert.Equal(0, b));
+            Assert.All((await _srv.Call("XmlConfigReadSymbolList", ADSRDWRT_CONFIGREADSYMLIST, 1, Bytes(9u), 243)).GetBytes(), b => Assert.Equal(0, b));
         }
 
         [Fact]
         public async Task ConfigReadByEditor_lists_the_databases_with_subtype_scheme_and_user()
         {
             // name[256], ID, type, ODBC subtype, server[81], database[81], scheme[256], user[81], temporary
-            byte[] data = (await _srv.Call("XmlDBConfigRead_ByQueryEditor", CONFIGREADBYEDITOR, 1, Bytes(Database), 764)).GetBytes();
+            byte[] data = (await _srv.Call("XmlDBConfigRead_ByQueryEditor", ADSRDWRT_CONFIGREADBYEDITOR, 1, Bytes(Database), 764)).GetBytes();
 
             Assert.Equal("SQLiteDB", PlcData.ReadString(data, 0, 256));
             Assert.Equal(1u, BitConverter.ToUInt32(data, 256));
@@ -190,7 +189,7 @@ namespace TF6420DBSrv.Tests
             Assert.Null(_fx.Server.Server.DBConnList.GetAsyncDbConnector(handle));
             // a closed handle and an unknown DBID are refused
             Status(await _srv.Cmd(handle, "SELECT 1"), AdsStatusReqResponse.E_Status.Error);
-            Status(await _srv.Call("SQLDBConOpenAsync", SQLDBCONOPEN, 0, Bytes(999u), 14), AdsStatusReqResponse.E_Status.Error);
+            Status(await _srv.Call("SQLDBConOpenAsync", ADSRDWRT_SQLDBCONOPEN, 0, Bytes(999u), 14), AdsStatusReqResponse.E_Status.Error);
         }
 
         [Fact]
@@ -218,7 +217,7 @@ namespace TF6420DBSrv.Tests
 
             // and released by ClearData
             hData = U32(await _srv.Cmd(handle, "SELECT ID FROM tbl_data"), 10);
-            await _srv.Call("ClearData", SQLDBCLEARDATA, 0, Bytes(hData), 0);
+            await _srv.Call("ClearData", ADSRDWRT_SQLDBCLEARDATA, 0, Bytes(hData), 0);
             Assert.All((await _srv.Read(hData, 0, 1, 8)).GetBytes(), b => Assert.Equal(0, b));
             await _srv.Close(handle);
         }
@@ -230,9 +229,9 @@ namespace TF6420DBSrv.Tests
             SqliteQuery(file, "CREATE TABLE t (v INTEGER)");
             uint handle = await _srv.Open(await AddDatabase(file, 1));
 
-            Status(await _srv.Cmd(handle, "INSERT INTO t VALUES (7)", SQLDBCMDNODATARETURN), AdsStatusReqResponse.E_Status.Done);
+            Status(await _srv.Cmd(handle, "INSERT INTO t VALUES (7)", ADSRDWRT_SQLDBCMDNODATARETURN), AdsStatusReqResponse.E_Status.Done);
             var bad = Status(await _srv.Cmd(handle, "SELEKT * FROM t"), AdsStatusReqResponse.E_Status.Error);
-            var shortRead = await _srv.Call("ReadDataAsync", SQLDBREADDATA, 0, Bytes(1001u, 0u, 1u, (byte)1), 8);
+            var shortRead = await _srv.Call("ReadDataAsync", ADSRDWRT_SQLDBREADDATA, 0, Bytes(1001u, 0u, 1u, (byte)1), 8);
 
             Assert.Equal(7L, SqliteQuery(file, "SELECT v FROM t").Single()[0]);
             Assert.NotEqual(0, bad.ErrorID.Value);
@@ -269,12 +268,12 @@ namespace TF6420DBSrv.Tests
             // version, then T_DBConfig_SQLite without its object type
             byte[] request = Bytes((short)0, SQLite, (file, 256), ("", 256), false);
 
-            Status(await _srv.Call("CreateAsyncDb", PLCDBCREATEDATABASE, 0, request), AdsStatusReqResponse.E_Status.Done);
+            Status(await _srv.Call("CreateAsyncDb", ADSRDWRT_PLCDBCREATEDATABASE, 0, request), AdsStatusReqResponse.E_Status.Done);
 
             Assert.True(File.Exists(file));
             // an existing file and a database type without a description are refused
-            Status(await _srv.Call("CreateAsyncDb", PLCDBCREATEDATABASE, 0, request), AdsStatusReqResponse.E_Status.Error);
-            Status(await _srv.Call("CreateAsyncDb", PLCDBCREATEDATABASE, 0, Bytes((short)0, (short)10)), AdsStatusReqResponse.E_Status.Error);
+            Status(await _srv.Call("CreateAsyncDb", ADSRDWRT_PLCDBCREATEDATABASE, 0, request), AdsStatusReqResponse.E_Status.Error);
+            Status(await _srv.Call("CreateAsyncDb", ADSRDWRT_PLCDBCREATEDATABASE, 0, Bytes((short)0, (short)10)), AdsStatusReqResponse.E_Status.Error);
         }
 
         #endregion
@@ -285,14 +284,14 @@ namespace TF6420DBSrv.Tests
         public async Task Query_notification_sends_the_rows_in_samples_and_its_status_to_the_subscriber()
         {
             using var port = new AmsTestPort(_fx.Runtime);
-            uint handle = U32(Status(await _srv.Call("SqlSelectNotificationConnectAsync", SELECTNOTIFICATION, 0, Bytes(1u), 14), AdsStatusReqResponse.E_Status.Running), 10);
-            var (e1, hRows) = port.AddDeviceNotification(SELECTNOTIFICATION, handle, 8, 0);
-            var (e2, hStatus) = port.AddDeviceNotification(SELECTNOTIFICATIONSTATUS, handle, 8, 0);
+            uint handle = U32(Status(await _srv.Call("SqlSelectNotificationConnectAsync", ADSRDWRT_SELECTNotification, 0, Bytes(1u), 14), AdsStatusReqResponse.E_Status.Running), 10);
+            var (e1, hRows) = port.AddDeviceNotification(ADSNOTIFI_SELECTNotification, handle, 8, 0);
+            var (e2, hStatus) = port.AddDeviceNotification(ADSNOTIFI_SELECTNotificationStatus, handle, 8, 0);
             Assert.Equal(AdsErrorCode.NoError, e1);
             Assert.Equal(AdsErrorCode.NoError, e2);
 
             // connection handle, rows per sample, cycle time in ms, query
-            Status(await _srv.Call("SqlSelectNotificationStartAsync", SELECTNOTIFICATION, 1, Bytes(handle, 2u, 10u, "SELECT ID FROM tbl_data ORDER BY ID")), AdsStatusReqResponse.E_Status.Running);
+            Status(await _srv.Call("SqlSelectNotificationStartAsync", ADSRDWRT_SELECTNotification, 1, Bytes(handle, 2u, 10u, "SELECT ID FROM tbl_data ORDER BY ID")), AdsStatusReqResponse.E_Status.Running);
 
             var samples = Enumerable.Range(0, 5).Select(_ => Next(port)).ToList();
             // rows: the header of a stored result (handle, count), read as a controller reads results
@@ -305,7 +304,7 @@ namespace TF6420DBSrv.Tests
             Assert.Equal(3, status.Count);
             Assert.Contains(status, d => d.SequenceEqual(new byte[] { 3, 0, 0, 0, 0, 0, 1, 0 }));
 
-            Status(await _srv.Call("SqlSelectNotificationStopAsync", SELECTNOTIFICATION, 2, Bytes(handle)), AdsStatusReqResponse.E_Status.Done);
+            Status(await _srv.Call("SqlSelectNotificationStopAsync", ADSRDWRT_SELECTNotification, 2, Bytes(handle)), AdsStatusReqResponse.E_Status.Done);
             Assert.Null(_fx.Server.Server.DBConnList.GetAsyncDbConnector(handle));
             port.DeleteDeviceNotification(hRows);
             port.DeleteDeviceNotification(hStatus);
@@ -316,12 +315,12 @@ namespace TF6420DBSrv.Tests
         {
             using var port = new AmsTestPort(_fx.Runtime);
             uint handle = await _srv.Open(1);
-            var (_, hStatus) = port.AddDeviceNotification(SELECTNOTIFICATIONSTATUS, handle, 8, 0);
+            var (_, hStatus) = port.AddDeviceNotification(ADSNOTIFI_SELECTNotificationStatus, handle, 8, 0);
 
-            Status(await _srv.Call("SqlSelectNotificationStartAsync", SELECTNOTIFICATION, 1, Bytes(handle, 2u, 10u, "SELEKT 1")), AdsStatusReqResponse.E_Status.Running);
+            Status(await _srv.Call("SqlSelectNotificationStartAsync", ADSRDWRT_SELECTNotification, 1, Bytes(handle, 2u, 10u, "SELEKT 1")), AdsStatusReqResponse.E_Status.Running);
             var sample = Next(port);
-            Status(await _srv.Call("SqlSelectNotificationStartAsync", SELECTNOTIFICATION, 1, Bytes(999u, 2u, 10u, "SELECT 1")), AdsStatusReqResponse.E_Status.Error);
-            Status(await _srv.Call("SqlSelectNotificationStopAsync", SELECTNOTIFICATION, 2, Bytes(999u)), AdsStatusReqResponse.E_Status.Error);
+            Status(await _srv.Call("SqlSelectNotificationStartAsync", ADSRDWRT_SELECTNotification, 1, Bytes(999u, 2u, 10u, "SELECT 1")), AdsStatusReqResponse.E_Status.Error);
+            Status(await _srv.Call("SqlSelectNotificationStopAsync", ADSRDWRT_SELECTNotification, 2, Bytes(999u)), AdsStatusReqResponse.E_Status.Error);
 
             Assert.Equal(hStatus, sample.Handle);
             Assert.Equal(new byte[] { 0, 0, 0, 0, 0, 0, 1, 1 }, sample.Data);          // done with error
@@ -336,15 +335,14 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public async Task Table_schema_and_command_schema_are_read_for_a_database()
         {
-            // DBID, only a table name, then the table name or the command
-            byte[] table = (await _srv.Call("SQLGetTableSchemaAsync", DBINFO, 0, Bytes(1u, true, "tbl_data"), 4 * 149)).GetBytes();
-            var command = Status(await _srv.Call("SQLGetTableSchemaAsync", DBINFO, 1, Bytes(1u, false, "SELECT Value, Name FROM tbl_data"), 10 + 4 * 149), AdsStatusReqResponse.E_Status.Running);
+            // DBID, table name only (false: the command), the command
+            var command = Status(await _srv.Call("SQLGetTableSchemaAsync", ADSRDWRT_SQLGETTABLESCHEMA, 1, Bytes(1u, false, "SELECT Value, Name FROM tbl_data"), 10 + 4 * 149), AdsStatusReqResponse.E_Status.Running);
 
-            Assert.Equal(new[] { "ID Int64 8", "Name String 21", "Value Double 8" }, SchemaRecords(table));
+            Assert.Equal(new[] { "ID Int64 8", "Name String 21", "Value Double 8" }, await _srv.TableSchema(1, "tbl_data"));
             Assert.Equal(new[] { "Value Double 8", "Name String 21" }, SchemaRecords(command.GetBytes(), 10));
             // an unknown DBID and a bad command
-            Assert.Equal(AdsErrorCode.InternalError, (await _srv.Call("SQLGetTableSchemaAsync", DBINFO, 0, Bytes(999u, true, "tbl_data"), 149)).ADSReturnCode);
-            Status(await _srv.Call("SQLGetTableSchemaAsync", DBINFO, 1, Bytes(1u, false, "SELEKT 1"), 159), AdsStatusReqResponse.E_Status.Error);
+            Assert.Equal(AdsErrorCode.InternalError, (await _srv.Call("SQLGetTableSchemaAsync", ADSRDWRT_SQLGETTABLESCHEMA, 0, Bytes(999u, true, "tbl_data"), 149)).ADSReturnCode);
+            Status(await _srv.Call("SQLGetTableSchemaAsync", ADSRDWRT_SQLGETTABLESCHEMA, 1, Bytes(1u, false, "SELEKT 1"), 159), AdsStatusReqResponse.E_Status.Error);
         }
 
         // per struct member (ST_VerifyDataInfo): size, type name[81], decimal places
@@ -358,7 +356,7 @@ namespace TF6420DBSrv.Tests
             // nId : INT; sName : STRING(10); fValue : REAL; nExtra : INT
             byte[] request = Bytes(hData).Concat(Member(2, "Int16")).Concat(Member(11, "String")).Concat(Member(4, "Single")).Concat(Member(2, "Int16")).ToArray();
 
-            var r = Status(await _srv.Call("SqlDbVerifyStrct", SQLDBVERIFYSTRCT, 0, request, 18), AdsStatusReqResponse.E_Status.Done_WithData);
+            var r = Status(await _srv.Call("SqlDbVerifyStrct", ADSRDWRT_SQLDBVERIFYSTRCT, 0, request, 18), AdsStatusReqResponse.E_Status.Done_WithData);
             byte[] row = (await _srv.Read(hData, 1, 1, 17, release: true)).GetBytes();
 
             // E_VerifyResult: 3 type warning, 5 size warning, 2 failed
@@ -368,18 +366,18 @@ namespace TF6420DBSrv.Tests
             Assert.Equal(2.5f, BitConverter.ToSingle(row, 13));
             // a struct that matches the columns (LINT, STRING(20), LREAL) is OK in each member
             uint hMatch = U32(await _srv.Cmd(handle, "SELECT ID, Name, Value FROM tbl_data"), 10);
-            var match = Status(await _srv.Call("SqlDbVerifyStrct", SQLDBVERIFYSTRCT, 0, Bytes(hMatch).Concat(Member(8, "Int64")).Concat(Member(21, "String")).Concat(Member(8, "Double")).ToArray(), 16), AdsStatusReqResponse.E_Status.Done_WithData);
+            var match = Status(await _srv.Call("SqlDbVerifyStrct", ADSRDWRT_SQLDBVERIFYSTRCT, 0, Bytes(hMatch).Concat(Member(8, "Int64")).Concat(Member(21, "String")).Concat(Member(8, "Double")).ToArray(), 16), AdsStatusReqResponse.E_Status.Done_WithData);
             Assert.Equal(new short[] { 1, 1, 1 }, Enumerable.Range(0, 3).Select(i => BitConverter.ToInt16(match.GetBytes(), 10 + 2 * i)));
-            await _srv.Call("ClearData", SQLDBCLEARDATA, 0, Bytes(hMatch), 0);
+            await _srv.Call("ClearData", ADSRDWRT_SQLDBCLEARDATA, 0, Bytes(hMatch), 0);
             // an unknown result handle
-            Status(await _srv.Call("SqlDbVerifyStrct", SQLDBVERIFYSTRCT, 0, Bytes(hData).Concat(Member(2, "Int16")).ToArray(), 18), AdsStatusReqResponse.E_Status.Error);
+            Status(await _srv.Call("SqlDbVerifyStrct", ADSRDWRT_SQLDBVERIFYSTRCT, 0, Bytes(hData).Concat(Member(2, "Int16")).ToArray(), 18), AdsStatusReqResponse.E_Status.Error);
             await _srv.Close(handle);
         }
 
         [Fact]
         public async Task Reading_a_result_as_text_needs_the_whole_request()
         {
-            Status(await _srv.Call("ReadDataAsStream", READDATAASSTRING, 0, Bytes(1001u, 0u, 1u), 100), AdsStatusReqResponse.E_Status.Error);
+            Status(await _srv.Call("ReadDataAsStream", ADSRDWRT_READDATAASSTRING, 0, Bytes(1001u, 0u, 1u), 100), AdsStatusReqResponse.E_Status.Error);
         }
 
         #endregion

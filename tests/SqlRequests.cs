@@ -21,13 +21,6 @@ namespace TF6420DBSrv.Tests
     /// </summary>
     internal static class SqlRequests
     {
-        public const uint DBTYPEEXTENSIONS = 0x10000003, CONNSTRINGSCRIPT = 0x10000004, CONFIGADD = 0x10000100, CONFIGREAD = 0x10000102, CONFIGADDPARA = 0x10000107,
-            CREATESQLCMD = 0x10007001;
-        public const uint SQLDBCONOPEN = 0x10001101, SQLDBCONCLOSE = 0x10001102, SQLDBCMD = 0x10001200, SQLDBCMDNODATARETURN = 0x10001210,
-            SQLSTOREDPROC = 0x10001300, SQLEXEC = 0x10001301, SQLGETSTOREDPROCVAL = 0x10001302, SQLSTOREDPROCCONFIGURATOR = 0x10001303, SQLSTOREDPROCVOID = 0x10001310,
-            SQLDBREADDATA = 0x10001400, DBINFO = 0x10001500, PLCDBWRITE = 0x10002100, PLCDBREAD = 0x10002200, PLCDBCREATETABLE = 0x10002301,
-            PLCDBCREATEDATABASE = 0x10002302, PLCAUTOLOG = 0x10002400, PLCDBCOMMAND = 0x10002500, PLCDBCMDEXECUTE = 0x10002501,
-            SELECTNOTIFICATION = 0x10006001, SELECTNOTIFICATIONSTATUS = 0x10006002;
         public const short UPDATE = 0, APPEND = 1, RINGBUFFER_TIME = 2, RINGBUFFER_COUNT = 3;
         // stored-procedure parameter directions and column types
         public const short Input = 0, Output = 1, InputOutput = 2, Integer = 1, TinyInt = 3, Float = 6, NText = 9, NVarChar = 12;
@@ -145,15 +138,15 @@ namespace TF6420DBSrv.Tests
         public static string UniqueName(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 12);
 
         public static async Task<uint> Open(this InProcessServer server, uint dbId)
-            => U32(Status(await server.Call("SQLDBConOpenAsync", SQLDBCONOPEN, 0, Bytes(dbId), 14), AdsStatusReqResponse.E_Status.Running), 10);
+            => U32(Status(await server.Call("SQLDBConOpenAsync", ADSRDWRT_SQLDBCONOPEN, 0, Bytes(dbId), 14), AdsStatusReqResponse.E_Status.Running), 10);
 
-        public static Task<AdsReqResponse> Close(this InProcessServer server, uint handle) => server.Call("SqlDbConClose", SQLDBCONCLOSE, 0, Bytes(handle));
+        public static Task<AdsReqResponse> Close(this InProcessServer server, uint handle) => server.Call("SqlDbConClose", ADSRDWRT_SQLDBCONCLOSE, 0, Bytes(handle));
 
-        public static Task<AdsReqResponse> Cmd(this InProcessServer server, uint handle, string sql, uint group = SQLDBCMD) => server.Call("SqlCmdAsync", group, handle, Bytes(sql), 18);
+        public static Task<AdsReqResponse> Cmd(this InProcessServer server, uint handle, string sql, uint group = ADSRDWRT_SQLDBCMD) => server.Call("SqlCmdAsync", group, handle, Bytes(sql), 18);
 
         // handle, start index, record count, byte alignment 1, release flag
         public static Task<AdsReqResponse> Read(this InProcessServer server, uint hData, uint index, uint count, uint readLength, bool release = false)
-            => server.Call("ReadDataAsync", SQLDBREADDATA, 0, Bytes(hData, index, count, (byte)1, release), readLength);
+            => server.Call("ReadDataAsync", ADSRDWRT_SQLDBREADDATA, 0, Bytes(hData, index, count, (byte)1, release), readLength);
 
         /// <summary>
         /// The controller fetches the rows of a result handle (SQLSELECT: handle, index, count, alignment, release).
@@ -162,7 +155,7 @@ namespace TF6420DBSrv.Tests
         {
             byte[] header = Status(r, AdsStatusReqResponse.E_Status.Done_WithData).GetBytes();
             Assert.Equal(count, BitConverter.ToUInt32(header, 14));
-            AdsReqResponse rows = await server.Call("ReadDataAsync", SQLDBREADDATA, 0, Bytes(BitConverter.ToUInt32(header, 10), 0u, count, align, true), readLength);
+            AdsReqResponse rows = await server.Call("ReadDataAsync", ADSRDWRT_SQLDBREADDATA, 0, Bytes(BitConverter.ToUInt32(header, 10), 0u, count, align, true), readLength);
             Assert.Equal(AdsErrorCode.NoError, rows.ADSReturnCode);
             return rows.GetBytes();
         }
@@ -171,11 +164,11 @@ namespace TF6420DBSrv.Tests
         /// Stores a value buffer (PLCDBWrite / ADDITEM) and returns its handle.
         /// </summary>
         public static async Task<uint> AddValue(this InProcessServer server, byte[] value)
-            => U32(await server.Call("PLCDBWriteAddValueList", PLCDBWRITE, PLCDBIndexOffset.ADDITEM, value, 4), 0);
+            => U32(await server.Call("PLCDBWriteAddValueList", ADSRDWRT_PLCDBWRITE, PLCDBIndexOffset.ADDITEM, value, 4), 0);
 
         // tDBWrite_Header: DBID, value handle, ring-buffer parameter, ADS port, write mode, symbol, DB name (symbol + "_db"), table
         public static async Task WriteByVar(this InProcessServer server, uint dbId, string table, string symbol, byte[] value, short mode, uint ringPara = 0)
-            => Status(await server.Call("PLCDbWriteAsync", PLCDBWRITE, PLCDBIndexOffset.ADDALLBYVAR,
+            => Status(await server.Call("PLCDbWriteAsync", ADSRDWRT_PLCDBWRITE, PLCDBIndexOffset.ADDALLBYVAR,
                 Bytes(dbId, await server.AddValue(value), ringPara, (ushort)851, mode, (symbol, 256), (symbol + "_db", 256), (table, 256))));
 
         /// <summary>
@@ -184,20 +177,20 @@ namespace TF6420DBSrv.Tests
         /// index group, index offset, size, data type, bit size, write mode).
         /// </summary>
         public static async Task WriteFValueBySymbol(this InProcessServer server, uint dbId, string table)
-            => Status(await server.Call("PLCDBWriteBySymbolAsync", PLCDBWRITE, PLCDBIndexOffset.ADDITEMS,
+            => Status(await server.Call("PLCDBWriteBySymbolAsync", ADSRDWRT_PLCDBWRITE, PLCDBIndexOffset.ADDITEMS,
                 Bytes(dbId, ("", 24), (ushort)851, (short)1, 5000u, 0u, (table, 256), ("MAIN.fValue", 256), ("fValue", 256), 0u, 0u, 0u, (short)0, (short)64, APPEND)));
 
         // DB name, table, DBID, order by (3 = Value), order type (1 = DESC); row: ID LINT, Timestamp DT, Name STRING(80), Value LREAL @96
         public static async Task<(long, string, double)[]> ReadByName(this InProcessServer server, uint dbId, string table, string name, uint count)
         {
-            byte[] data = await server.FetchRows(await server.Call("PLCDBReadAsync", PLCDBREAD, PLCDBIndexOffset.ADDITEM, Bytes((name, 256), (table, 256), dbId, (short)3, (short)1), 18), count, count * 104);
+            byte[] data = await server.FetchRows(await server.Call("PLCDBReadAsync", ADSRDWRT_PLCDBREAD, PLCDBIndexOffset.ADDITEM, Bytes((name, 256), (table, 256), dbId, (short)3, (short)1), 18), count, count * 104);
             return Enumerable.Range(0, (int)count).Select(i => i * 104).Select(o => (BitConverter.ToInt64(data, o), PlcData.ReadString(data, o + 12, 81), BitConverter.ToDouble(data, o + 96))).ToArray();
         }
 
         // table, DBID, order type (1 = DESC), order by, pad, columns; row: Value LREAL, Name STRING(80), size 96
         public static async Task<(double, string)[]> ReadValueAndName(this InProcessServer server, uint dbId, string table, string orderBy, uint count)
         {
-            byte[] data = await server.FetchRows(await server.Call("PLCDBReadStructAsync", PLCDBREAD, PLCDBIndexOffset.ADDALLBYSTRUCT,
+            byte[] data = await server.FetchRows(await server.Call("PLCDBReadStructAsync", ADSRDWRT_PLCDBREAD, PLCDBIndexOffset.ADDALLBYSTRUCT,
                 Bytes((table, 256), dbId, (short)1, (orderBy, 51), (byte)0, ("Value", 51), ("Name", 51)), 18), count, count * 96);
             return Enumerable.Range(0, (int)count).Select(i => i * 96).Select(o => (BitConverter.ToDouble(data, o), PlcData.ReadString(data, o + 8, 81))).ToArray();
         }
@@ -207,7 +200,7 @@ namespace TF6420DBSrv.Tests
 
         // DBID, value handle, table, column names
         public static async Task WriteRecords(this InProcessServer server, uint dbId, string table, params byte[][] records)
-            => Status(await server.Call("PLCDbWriteStructAsync", PLCDBWRITE, PLCDBIndexOffset.ADDALLBYSTRUCT,
+            => Status(await server.Call("PLCDbWriteStructAsync", ADSRDWRT_PLCDBWRITE, PLCDBIndexOffset.ADDALLBYSTRUCT,
                 Bytes(dbId, await server.AddValue(records.SelectMany(r => r).ToArray()), (table, 256), ("Num", 51), ("Value", 51), ("Name", 51))));
 
         /// <summary>
@@ -217,11 +210,11 @@ namespace TF6420DBSrv.Tests
         public static async Task<uint> AddParameters(this InProcessServer server, uint dbId, byte[] rows, params (string Name, uint Size, short Type)[] parameters)
         {
             var info = new ReadWriteCallbackInfo(Bytes(new object[] { dbId, await server.AddValue(rows) }.Concat(parameters.SelectMany(p => new object[] { (p.Name, 256), p.Size, p.Type, (short)0 })).ToArray()),
-                new ST_ADSInfo(E_ADSType.eADS_ReadWrite, new AmsAddress(AmsNetId.Local, 0), 1, PLCDBCOMMAND, 0, 4, 0));
+                new ST_ADSInfo(E_ADSType.eADS_ReadWrite, new AmsAddress(AmsNetId.Local, 0), 1, ADSRDWRT_PLCDBCOMMAND, 0, 4, 0));
             return U32(await server.Server.PLCDBCommandAddParaListAsync(info), 0);
         }
 
-        public static Task<AdsReqResponse> Command(this InProcessServer server, uint handle, string sql) => server.Call("PLCDBCommandAsync", PLCDBCMDEXECUTE, handle, Encoding.UTF8.GetBytes(sql));
+        public static Task<AdsReqResponse> Command(this InProcessServer server, uint handle, string sql) => server.Call("PLCDBCommandAsync", ADSRDWRT_PLCDBCMDEXECUTE, handle, Encoding.UTF8.GetBytes(sql));
 
         // command rows: a DINT @0, b LREAL @8, c STRING(20) @16, size 40
         public static byte[] CmdRow(int a, double b, string c) => Bytes(a, new byte[4], b, (c, 21), new byte[3]);
@@ -232,7 +225,7 @@ namespace TF6420DBSrv.Tests
         public static readonly byte[] StandardColumns = Bytes(Column("ID", 0, 8, "IDENTITY(1,1)"), Column("Timestamp", 8, 4), Column("Name", 12, 80), Column("Value", 6, 8));
 
         public static Task<AdsReqResponse> CreateTable(this InProcessServer server, uint dbId, string table, byte[] columns)
-            => server.Call("PLCDBTableCreateAsync", PLCDBCREATETABLE, dbId, Bytes((table, 256), columns));
+            => server.Call("PLCDBTableCreateAsync", ADSRDWRT_PLCDBCREATETABLE, dbId, Bytes((table, 256), columns));
 
         /// <summary>
         /// Schema records of the reply: name[128], type[16], length, read-only flag.
@@ -244,7 +237,7 @@ namespace TF6420DBSrv.Tests
         // DBID, table name only, name; the reply holds up to 10 schema records
         public static async Task<IEnumerable<string>> TableSchema(this InProcessServer server, uint dbId, string table)
         {
-            AdsReqResponse r = await server.Call("SQLGetTableSchemaAsync", DBINFO, SQLDBInfoIndexTable.DBInfo_GetTableXYSchema, Bytes(dbId, true, table), 10 * 149);
+            AdsReqResponse r = await server.Call("SQLGetTableSchemaAsync", ADSRDWRT_SQLGETTABLESCHEMA, SQLDBInfoIndexTable.DBInfo_GetTableXYSchema, Bytes(dbId, true, table), 10 * 149);
             Assert.Equal(AdsErrorCode.NoError, r.ADSReturnCode);
             return SchemaRecords(r.GetBytes());
         }
@@ -257,15 +250,15 @@ namespace TF6420DBSrv.Tests
 
         // SQLSPNEWCONFIG: name, connection handle, pad, parameters; returns the configuration handle
         public static async Task<uint> SpConfig(this InProcessServer server, string procedure, uint connection, byte[] parameters)
-            => U32(await server.Call("SqlSpCreateNewConfig", SQLEXEC, StoredProceduresOperationIndexTable.SQLSPNEWCONFIG, Bytes((procedure, 256), connection, 0u, parameters), 4), 0);
+            => U32(await server.Call("SqlSpCreateNewConfig", ADSRDWRT_SQLDBSPPARA, StoredProceduresOperationIndexTable.SQLSPNEWCONFIG, Bytes((procedure, 256), connection, 0u, parameters), 4), 0);
 
         public static Task<AdsReqResponse> SpRelease(this InProcessServer server, uint sp)
-            => server.Call("SqlSpReleaseConfig", SQLEXEC, StoredProceduresOperationIndexTable.SQLSPRELEASECONFIG, Bytes(sp), 0);
+            => server.Call("SqlSpReleaseConfig", ADSRDWRT_SQLDBSPPARA, StoredProceduresOperationIndexTable.SQLSPRELEASECONFIG, Bytes(sp), 0);
 
         // DBID, name, parameters
         public static async Task<IEnumerable<string>> SpSchema(this InProcessServer server, uint dbId, string procedure, byte[] parameters)
         {
-            AdsReqResponse r = await server.Call("SQLGetTableSchemaSPAsync", DBINFO, SQLDBInfoIndexTable.DBInfo_GetStoredProcedureNameSchema, Bytes(dbId, (procedure, 256), parameters), 10 * 149);
+            AdsReqResponse r = await server.Call("SQLGetTableSchemaSPAsync", ADSRDWRT_SQLGETTABLESCHEMA, SQLDBInfoIndexTable.DBInfo_GetStoredProcedureNameSchema, Bytes(dbId, (procedure, 256), parameters), 10 * 149);
             Assert.Equal(AdsErrorCode.NoError, r.ADSReturnCode);
             return SchemaRecords(r.GetBytes());
         }
@@ -339,7 +332,7 @@ namespace TF6420DBSrv.Tests
     public abstract class ConnectedServerTests : IAsyncLifetime
     {
         protected const AdsStatusReqResponse.E_Status Done = AdsStatusReqResponse.E_Status.Done, DoneWithData = AdsStatusReqResponse.E_Status.Done_WithData,
-            Error = AdsStatusReqResponse.E_Status.Error, Running = AdsStatusReqResponse.E_Status.Running;
+            Error = AdsStatusReqResponse.E_Status.Error;
         protected const int DataAt = 10;
 
         /// <summary>
@@ -393,7 +386,7 @@ namespace TF6420DBSrv.Tests
             uint valueHandle = await Server.AddValue(BitConverter.GetBytes((short)42));
             // DBID, value handle, ring-buffer parameter, ADS port, write mode, symbol, name, table
             byte[] write = Bytes(1u, valueHandle, ringBufferParameter, (ushort)851, writeMode, ("MAIN.nCounter", 256), ("counter", 256), ("tbl", 256));
-            Status(await Server.Call("PLCDbWriteAsync", PLCDBWRITE, PLCDBIndexOffset.ADDALLBYVAR, write), Done);
+            Status(await Server.Call("PLCDbWriteAsync", ADSRDWRT_PLCDBWRITE, PLCDBIndexOffset.ADDALLBYVAR, write), Done);
         }
 
         /// <summary>

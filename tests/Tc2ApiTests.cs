@@ -3,21 +3,11 @@ using System.Text;
 using TF6420DBSrv.Core.Server;
 using TwinCAT.Ads;
 using Xunit;
+using static TF6420DBSrv.ADSCommunication.ADSSrvConstants;
 using static TF6420DBSrv.Tests.SqlRequests;
 
 namespace TF6420DBSrv.Tests
 {
-    /// <summary>
-    /// The older (TC2) interface of the server: index groups below 0x10000000.
-    /// </summary>
-    internal static class Tc2
-    {
-        // index groups as a controller sends them: read/write, read and write
-        public const uint RELOADXML = 256, WRITEXML = 257, READXML = 258, DBWRITE = 262144;
-        public const uint GETSTATE = 512, DBCONNOPEN = 768;
-        public const uint BYTEALIGNMENT = 0x30002;
-    }
-
     /// <summary>
     /// Unlicensed TC2 jobs over ADS from the daemon's start; the licensed ones are refused there.
     /// </summary>
@@ -35,17 +25,17 @@ namespace TF6420DBSrv.Tests
 
         private string ReadXml()
         {
-            var open = _controller.ReadWrite(Tc2.READXML, 0, Array.Empty<byte>(), 8);
+            var open = _controller.ReadWrite(DBADS_IGR_READXML, 0, Array.Empty<byte>(), 8);
             int length = (int)BitConverter.ToUInt32(open.Data, 4);
-            var chunk = _controller.ReadWrite(Tc2.READXML, 1, Array.Empty<byte>(), 4 + length);
-            _controller.ReadWrite(Tc2.READXML, 2, Array.Empty<byte>(), 4);
+            var chunk = _controller.ReadWrite(DBADS_IGR_READXML, 1, Array.Empty<byte>(), 4 + length);
+            _controller.ReadWrite(DBADS_IGR_READXML, 2, Array.Empty<byte>(), 4);
             return Encoding.UTF8.GetString(chunk.Data, 4, length);
         }
 
         private void WriteXml(string xml)
         {
-            Assert.Equal(new byte[4], _controller.ReadWrite(Tc2.WRITEXML, 0, Encoding.UTF8.GetBytes(xml), 4).Data);
-            Assert.Equal(new byte[4], _controller.ReadWrite(Tc2.WRITEXML, 1, Array.Empty<byte>(), 4).Data);
+            Assert.Equal(new byte[4], _controller.ReadWrite(DBADS_IGR_WRITEXML, 0, Encoding.UTF8.GetBytes(xml), 4).Data);
+            Assert.Equal(new byte[4], _controller.ReadWrite(DBADS_IGR_WRITEXML, 1, Array.Empty<byte>(), 4).Data);
         }
 
         [Fact]
@@ -57,23 +47,23 @@ namespace TF6420DBSrv.Tests
             try
             {
                 WriteXml(changed);
-                var reload = _controller.ReadWrite(Tc2.RELOADXML, 0, Array.Empty<byte>(), 4);
+                var reload = _controller.ReadWrite(DBADS_IGR_RELOADXML, 0, Array.Empty<byte>(), 4);
 
                 Assert.Equal(AdsErrorCode.NoError, reload.Error);
                 Assert.Equal(changed, ReadXml());
-                Assert.Equal(46, BitConverter.ToInt32(_controller.Read(0x10000110, 6, 4).Data));
+                Assert.Equal(46, BitConverter.ToInt32(_controller.Read(ADSREAD_GLOBALCONFIG, 6, 4).Data));
             }
             finally
             {
                 WriteXml(original);
-                _controller.ReadWrite(Tc2.RELOADXML, 0, Array.Empty<byte>(), 4);
+                _controller.ReadWrite(DBADS_IGR_RELOADXML, 0, Array.Empty<byte>(), 4);
             }
         }
 
         [Fact]
         public void Autolog_status_is_read_without_licence()
         {
-            var (error, data) = _controller.Read(Tc2.GETSTATE, 0, 16);
+            var (error, data) = _controller.Read(DBADS_IGR_GETSTATE, 0, 16);
 
             Assert.Equal(AdsErrorCode.NoError, error);
             Assert.Equal(new byte[16], data);
@@ -82,9 +72,9 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public void Licensed_tc2_requests_are_refused_while_the_licence_is_refused()
         {
-            Assert.Equal(AdsErrorCode.LicenseInvalid, _controller.Read(Tc2.DBCONNOPEN, 1, 16).Error);
-            Assert.Equal(AdsErrorCode.LicenseInvalid, _controller.ReadWrite(Tc2.DBWRITE, 0, new byte[798], 16).Error);
-            Assert.Equal(AdsErrorCode.LicenseInvalid, _controller.Write(Tc2.BYTEALIGNMENT, 1 << 16, Array.Empty<byte>()));
+            Assert.Equal(AdsErrorCode.LicenseInvalid, _controller.Read(DBADS_IGR_DBCONNOPEN, 1, 16).Error);
+            Assert.Equal(AdsErrorCode.LicenseInvalid, _controller.ReadWrite(DBADS_IGR_DBWRITE, 0, new byte[798], 16).Error);
+            Assert.Equal(AdsErrorCode.LicenseInvalid, _controller.Write((uint)E_Tc2Api_ADSWrite.ADSIOID_WRITE_BYTE_ALIGNMENT, 1 << 16, Array.Empty<byte>()));
         }
     }
 

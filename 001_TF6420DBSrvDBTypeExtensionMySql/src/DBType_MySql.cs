@@ -553,7 +553,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                     break;
                 }
                 var cmdParaDataType = commandBuilder.CreateCmdParameterType(cmdParaType, commandBuilder.ColumnTypes[para.TypeID], para.ValueLength);
-                // Column type IDs from WChar upward are the wide-character types. Their columns
+                // Column type IDs from Text_WStr upward are the wide-character types. Their columns
                 // are created as UTF-16, which is what the encoding lookup later reads back as
                 // WString.
                 if (para.TypeID >= (int)ColumnType.Text_WStr) {

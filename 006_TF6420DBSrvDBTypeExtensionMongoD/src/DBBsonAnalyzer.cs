@@ -139,7 +139,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     }
                     else
                     {
-                        // A copy is stored so that marking it Invalid does not change the caller's
+                        // A copy is stored so that marking it NotFound does not change the caller's
                         // schema item.
                         DataSchemaItem noDataItem = docSchema[i].Copy();
                         noDataItem.ValidationState = ValidationResult.NotFound;

@@ -2016,7 +2016,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
         {
             try
             {
-                // OverrideValue upserts by Name: every document with that name gets the new
+                // Update upserts by Name: every document with that name gets the new
                 // Timestamp and Value, and one is created if none exists.
                 if (writeMode == WriteMode.Update)          // Set single value
                 {
@@ -2740,7 +2740,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                         if (attribute.ColumnName.ToUpper() == "VALUE")
                         {
                             // Schema type names come from columnTypeDictionary ("Byte[]"), never
-                            // "Binary", so this always selects BsonValue.
+                            // "Binary", so this always selects Alphanumeric.
                             if (attribute.TypeName == BsonType.Binary.ToString())
                             {
                                 _ValueType = StandardTableValueType.ByteStream;

@@ -1,12 +1,9 @@
 using System.Runtime.InteropServices;
 using TF6420DBSrv.ADSCommunication;
 using TF6420DBSrv.ADSCommunication.Core;
-using TF6420DBSrv.Configuration.BaseObjects;
-using TF6420DBSrv.Core;
 using TF6420DBSrv.Data;
 using TF6420DBSrv.DatabaseTypes;
 using TF6420DBSrv.Errors;
-using TwinCAT.Ads;
 using TwinCAT.Ads.Server;
 using TwinCAT.TypeSystem;
 

@@ -445,6 +445,15 @@ namespace TF6420DBSrv.Core.Server
 
         private AsyncDBConnector CreateAsyncDbConnector(IDatabase database)
         {
+            return CreateAsyncDbConnector(database, _dbTypeAssemblies, _configurationFile, AsyncSemaphoreSlim);
+        }
+
+        /// <summary>
+        /// Also builds the connectors of the autolog entries, which hold the same extensions,
+        /// configuration and semaphore as the server.
+        /// </summary>
+        internal static AsyncDBConnector CreateAsyncDbConnector(IDatabase database, List<DBTypeAssembly> dbTypeAssemblies, ConfigurationFile configurationFile, SemaphoreSlim asyncSemaphoreSlim)
+        {
             AsyncDBConnector asyncDbConnector = null;
             // By default the enum value of the database type is used as the extension's type id.
             int dbTypeID = (int)database.DBType;
@@ -474,7 +483,7 @@ namespace TF6420DBSrv.Core.Server
                         break;
                 }
             }
-            DBTypeAssembly dbTypeAssembly = _dbTypeAssemblies.FirstOrDefault(d => d.DBType.DBTypeID == dbTypeID);
+            DBTypeAssembly dbTypeAssembly = dbTypeAssemblies.FirstOrDefault(d => d.DBType.DBTypeID == dbTypeID);
             if (dbTypeAssembly == null)
             {
                 // Internal error 25 means no extension is loaded for the resolved type id.
@@ -484,11 +493,11 @@ namespace TF6420DBSrv.Core.Server
             // synchronous connector is wrapped and given the shared AsyncSemaphoreSlim.
             if (dbTypeAssembly.DBType.InterfaceType.HasFlag(DBType_Interface.ITcDBSrvConnectorAsync))
             {
-                asyncDbConnector = new AsyncDBConnector(database, dbTypeAssembly.CreateAsyncTcDBSrvConnector(), _configurationFile.Config.DBSrvSettings.MaxStringLength, _configurationFile.Config.DBSrvSettings.MaxByteArrayLength, _configurationFile.Config.DBSrvSettings.DBCommandTimeout, _configurationFile.Config.DBSrvSettings.DBConnectionTimeout, _configurationFile.Config.DBSrvSettings.DBNULLAllowed, _configurationFile.Config.DBSrvSettings.WSTRINGSupportActive, _configurationFile.ApplicationSettings.JsonWriterSettings, _configurationFile.Config.DBSrvSettings.TimestampMode);
+                asyncDbConnector = new AsyncDBConnector(database, dbTypeAssembly.CreateAsyncTcDBSrvConnector(), configurationFile.Config.DBSrvSettings.MaxStringLength, configurationFile.Config.DBSrvSettings.MaxByteArrayLength, configurationFile.Config.DBSrvSettings.DBCommandTimeout, configurationFile.Config.DBSrvSettings.DBConnectionTimeout, configurationFile.Config.DBSrvSettings.DBNULLAllowed, configurationFile.Config.DBSrvSettings.WSTRINGSupportActive, configurationFile.ApplicationSettings.JsonWriterSettings, configurationFile.Config.DBSrvSettings.TimestampMode);
             }
             else if (dbTypeAssembly.DBType.InterfaceType.HasFlag(DBType_Interface.ITcDBSrvConnector))
             {
-                asyncDbConnector = new AsyncDBConnectorWrapper(database, dbTypeAssembly.CreateTcDBSrvConnector(), _configurationFile.Config.DBSrvSettings.MaxStringLength, _configurationFile.Config.DBSrvSettings.MaxByteArrayLength, _configurationFile.Config.DBSrvSettings.DBCommandTimeout, _configurationFile.Config.DBSrvSettings.DBConnectionTimeout, _configurationFile.Config.DBSrvSettings.DBNULLAllowed, _configurationFile.Config.DBSrvSettings.WSTRINGSupportActive, _configurationFile.ApplicationSettings.JsonWriterSettings, AsyncSemaphoreSlim, _configurationFile.Config.DBSrvSettings.TimestampMode);
+                asyncDbConnector = new AsyncDBConnectorWrapper(database, dbTypeAssembly.CreateTcDBSrvConnector(), configurationFile.Config.DBSrvSettings.MaxStringLength, configurationFile.Config.DBSrvSettings.MaxByteArrayLength, configurationFile.Config.DBSrvSettings.DBCommandTimeout, configurationFile.Config.DBSrvSettings.DBConnectionTimeout, configurationFile.Config.DBSrvSettings.DBNULLAllowed, configurationFile.Config.DBSrvSettings.WSTRINGSupportActive, configurationFile.ApplicationSettings.JsonWriterSettings, asyncSemaphoreSlim, configurationFile.Config.DBSrvSettings.TimestampMode);
             }
             if (asyncDbConnector == null)
             {

@@ -169,7 +169,7 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                     }
                     else
                     {
-                        dbCmd.ExecuteNonQuery();
+                        rowCount = (uint)dbCmd.ExecuteNonQuery();
                     }
                     OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
                 }
@@ -790,15 +790,11 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                     sqlCmd = commandBuilder.CreateCommand_INSERT("", tableName, dbCommandCols.ToArray(), dbCommandColValues.ToArray());
                 }
 
-                ExecuteQuery(sqlCmd.CommandString, para);
-                if (writeMode == WriteMode.Update)
+                ExecuteQuery(sqlCmd.CommandString, para, false, out _, out _, out uint rowCount);
+                // Update inserts the row when no row has its name (WriteMode.Update of the contract).
+                if (writeMode == WriteMode.Update && rowCount == 0)
                 {
-                    // Update inserts the row when no row has its name (WriteMode.Update of the contract).
-                    using (Microsoft.Data.Sqlite.SqliteCommand dbCmd = Conn.CreateCommand())
-                    {
-                        dbCmd.CommandText = "SELECT changes()";
-                        if ((long)dbCmd.ExecuteScalar() == 0) FB_PLCDBWrite(tableName, WriteMode.Append, columnList, valueList, schema);
-                    }
+                    FB_PLCDBWrite(tableName, WriteMode.Append, columnList, valueList, schema);
                 }
             }
             catch (DBTypeException)

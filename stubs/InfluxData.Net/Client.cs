@@ -2,7 +2,7 @@
 // sub-modules), which no registry here serves. Only the members the InfluxDB plug-in calls are
 // here. It talks to the server's HTTP API:
 //   GET  /ping                                  -> Diagnostics.PingAsync
-//   POST /query  q, db, epoch (form or URL)     -> QueryAsync, SHOW ..., CREATE DATABASE, DROP SERIES
+//   POST /query  q, db, epoch (form body)       -> QueryAsync, SHOW ..., CREATE DATABASE, DROP SERIES
 //   POST /write?db=&rp=&precision=  line protocol -> WriteAsync, PostWriteAsync, batch writer
 // A response with an error status, or a statement result carrying "error", raises
 // InfluxDataApiException; transport failures come through as they are (HttpRequestException).
@@ -31,12 +31,12 @@ namespace InfluxData.Net.InfluxDb
         /// <param name="endpointUri">Server base address, e.g. http://127.0.0.1:8086/</param>
         /// <param name="username">User name; null or empty sends no credentials.</param>
         /// <param name="version">Only the 1.x API exists here.</param>
-        /// <param name="queryLocation">FormData sends the query in the POST body, Uri in the URL.</param>
+        /// <param name="queryLocation">Only FormData exists: the query goes in the POST body.</param>
         /// <param name="httpClient">Client to use; null creates one.</param>
-        /// <param name="throwOnWarning">Raise InfluxDataWarningException for warning messages in query results.</param>
-        public InfluxDbClient(string endpointUri, string username, string password, InfluxDbVersion version, QueryLocation queryLocation = QueryLocation.Uri, HttpClient httpClient = null, bool throwOnWarning = false)
+        /// <param name="throwOnWarning">Warning messages in query results are not read; the plug-in passes false.</param>
+        public InfluxDbClient(string endpointUri, string username, string password, InfluxDbVersion version, QueryLocation queryLocation = QueryLocation.FormData, HttpClient httpClient = null, bool throwOnWarning = false)
         {
-            RequestClient = new InfluxDbRequestClient(endpointUri, username, password, queryLocation, httpClient ?? new HttpClient(), throwOnWarning);
+            RequestClient = new InfluxDbRequestClient(endpointUri, username, password, httpClient ?? new HttpClient());
             Client = new BasicClientModule(RequestClient);
             Diagnostics = new DiagnosticsClientModule(RequestClient);
             Serie = new SerieClientModule(RequestClient);
@@ -58,18 +58,14 @@ namespace InfluxData.Net.InfluxDb.ClientSubModules
         private readonly Uri _endpoint;
         private readonly string _username;
         private readonly string _password;
-        private readonly QueryLocation _queryLocation;
         private readonly HttpClient _httpClient;
-        private readonly bool _throwOnWarning;
 
-        internal InfluxDbRequestClient(string endpointUri, string username, string password, QueryLocation queryLocation, HttpClient httpClient, bool throwOnWarning)
+        internal InfluxDbRequestClient(string endpointUri, string username, string password, HttpClient httpClient)
         {
             _endpoint = new Uri(endpointUri.EndsWith("/") ? endpointUri : endpointUri + "/");
             _username = username;
             _password = password;
-            _queryLocation = queryLocation;
             _httpClient = httpClient;
-            _throwOnWarning = throwOnWarning;
         }
 
         /// <summary>Writes line protocol text (one point per line) with the server's default precision (ns).</summary>
@@ -108,24 +104,13 @@ namespace InfluxData.Net.InfluxDb.ClientSubModules
                 parameters.Add("epoch", epochFormat);
             AddCredentials(parameters);
 
-            HttpResponseMessage response;
-            if (_queryLocation == QueryLocation.FormData)
-            {
-                using var content = new FormUrlEncodedContent(parameters);
-                response = await _httpClient.PostAsync(new Uri(_endpoint, "query"), content).ConfigureAwait(false);
-            }
-            else
-            {
-                response = await _httpClient.PostAsync(new Uri(_endpoint, "query?" + Encode(parameters)), null).ConfigureAwait(false);
-            }
-            using (response)
-            {
-                var apiResponse = await ToApiResponse(response).ConfigureAwait(false);
-                return ParseSeries(apiResponse.Body);
-            }
+            using var content = new FormUrlEncodedContent(parameters);
+            using var response = await _httpClient.PostAsync(new Uri(_endpoint, "query"), content).ConfigureAwait(false);
+            var apiResponse = await ToApiResponse(response).ConfigureAwait(false);
+            return ParseSeries(apiResponse.Body);
         }
 
-        /// <summary>{"results":[{"statement_id":0,"series":[{"name":..,"columns":[..],"values":[[..]]}],"error":..,"messages":[..]}]}</summary>
+        /// <summary>{"results":[{"statement_id":0,"series":[{"name":..,"columns":[..],"values":[[..]]}],"error":..}]}</summary>
         private List<Serie> ParseSeries(string body)
         {
             var series = new List<Serie>();
@@ -139,14 +124,6 @@ namespace InfluxData.Net.InfluxDb.ClientSubModules
             {
                 if (result.TryGetProperty("error", out var error))
                     throw new InfluxDataApiException(HttpStatusCode.BadRequest, error.GetString());
-                if (_throwOnWarning && result.TryGetProperty("messages", out var messages))
-                {
-                    foreach (var message in messages.EnumerateArray())
-                    {
-                        if (message.TryGetProperty("level", out var level) && level.GetString() == "warning")
-                            throw new InfluxDataWarningException(message.GetProperty("text").GetString());
-                    }
-                }
                 if (!result.TryGetProperty("series", out var resultSeries))
                     continue;
 

@@ -11,10 +11,9 @@ namespace InfluxData.Net.Common.Enums
         Latest
     }
 
-    /// <summary>Where the query text goes: the URL (GET for reads) or a form body (POST).</summary>
+    /// <summary>Where the query text goes; this client sends it in a form body (POST).</summary>
     public enum QueryLocation
     {
-        Uri,
         FormData
     }
 }
@@ -61,7 +60,7 @@ namespace InfluxData.Net.Common.Infrastructure
         public string ResponseBody { get; }
     }
 
-    /// <summary>A query result carried a warning message (only raised when asked for).</summary>
+    /// <summary>A query result carried a warning message (this client does not ask for them).</summary>
     public class InfluxDataWarningException : InfluxDataException
     {
         public InfluxDataWarningException(string warningMessage) : base(warningMessage)
@@ -79,30 +78,15 @@ namespace InfluxData.Net.Common.Helpers
     {
         private static readonly DateTime UnixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
-        /// <summary>Number of 100 ns ticks of one unit of an epoch precision (h, m, s, ms, u, ns).</summary>
-        private static double TicksPerUnit(string precision)
-        {
-            switch (precision)
-            {
-                case "h": return TimeSpan.TicksPerHour;
-                case "m": return TimeSpan.TicksPerMinute;
-                case "s": return TimeSpan.TicksPerSecond;
-                case "ms": return TimeSpan.TicksPerMillisecond;
-                case "u": return 10;
-                case "ns": return 0.01;
-                default: throw new ArgumentException("Unknown time precision: " + precision, nameof(precision));
-            }
-        }
-
-        /// <summary>Turns a Unix time in the given precision into a UTC DateTime.</summary>
+        /// <summary>Turns a Unix time in nanoseconds ("ns") or milliseconds into a UTC DateTime.</summary>
         public static DateTime FromUnixTime(this long unixTime, string precision = "ms")
         {
             if (precision == "ns")
                 return UnixEpoch.AddTicks(unixTime / 100);
-            return UnixEpoch.AddTicks((long)(unixTime * TicksPerUnit(precision)));
+            return UnixEpoch.AddTicks(unixTime * TimeSpan.TicksPerMillisecond);
         }
 
-        /// <summary>Turns a DateTime (local times are converted to UTC) into a Unix time in the given precision.</summary>
+        /// <summary>Turns a DateTime (local times are converted to UTC) into a Unix time in nanoseconds ("ns") or milliseconds.</summary>
         internal static long ToUnixTime(this DateTime time, string precision = "ms")
         {
             if (time.Kind == DateTimeKind.Local)
@@ -110,7 +94,7 @@ namespace InfluxData.Net.Common.Helpers
             long ticks = time.Ticks - UnixEpoch.Ticks;
             if (precision == "ns")
                 return ticks * 100;
-            return (long)(ticks / TicksPerUnit(precision));
+            return ticks / TimeSpan.TicksPerMillisecond;
         }
     }
 }

@@ -612,8 +612,9 @@ namespace TF6420DBSrv.DatabaseTypes
                 {
                     ds = ConvertSchema(schema);
                 }
-                // Structure writes append their rows (as the wrapper does). With no schema given,
-                // ds stays null and the connector decides the column types.
+                // Structure writes append their rows (the wrapper passes WriteMode.None, which the
+                // plug-ins also append). With no schema given, ds stays null and the connector
+                // decides the column types.
                 await _TcDbSrvConnectorAsync.FB_PLCDBWriteAsync(tableName, WriteMode.Append, columnList, valueList, ds, cancellationToken).ConfigureAwait(false);
             }
             catch (DBTypeException ex)

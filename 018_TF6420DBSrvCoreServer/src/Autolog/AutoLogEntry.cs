@@ -289,7 +289,7 @@ public class AutoLogEntry : IDisposable, IAsyncDisposable
     {
         if (_connector != null)
             await _connector.ConnCloseAsync(token).ConfigureAwait(false);
-        _connector = CreateConnector(database);
+        _connector = TcDbServer.CreateAsyncDbConnector(database, _dbTypeAssemblies, _configurationFile, _semaphoreSlim);
         _tableName = tableName;
         await _connector.ConnOpenAsync(token).ConfigureAwait(false);
     }
@@ -434,35 +434,5 @@ public class AutoLogEntry : IDisposable, IAsyncDisposable
         byte[] target = new byte[size];
         bytes.AsSpan(0, Math.Min(bytes.Length, Math.Max(length, 0))).CopyTo(target);
         return target;
-    }
-
-    /// <summary>
-    /// The connector of a database as the server builds it (TcDbServer.CreateAsyncDbConnector):
-    /// the asynchronous connector of the extension, else its synchronous one behind the shared
-    /// semaphore.
-    /// </summary>
-    private AsyncDBConnector CreateConnector(IDatabase database)
-    {
-        int dbTypeID = database.DBType != E_DatabaseType.Database_Odbc ? (int)database.DBType : database.OdbcSubType switch
-        {
-            E_OdbcSubType.MySQL => (int)E_DatabaseType.ODBC_MySQL,
-            E_OdbcSubType.Oracle => (int)E_DatabaseType.ODBC_Oracle,
-            E_OdbcSubType.Postgre => (int)E_DatabaseType.ODBC_PostgreSQL,
-            E_OdbcSubType.DB2 => (int)E_DatabaseType.ODBC_DB2,
-            E_OdbcSubType.Firebird => (int)E_DatabaseType.ODBC_Firebird,
-            _ => (int)database.DBType
-        };
-        DBTypeAssembly dbTypeAssembly = _dbTypeAssemblies.FirstOrDefault(d => d.DBType.DBTypeID == dbTypeID)
-            ?? throw new TcDBSrvException(ErrorConverter.InternalError_TO_HRESULT((ushort)ErrorConstants.ERR_UNSUPPORTED_DB_TYPE));
-        var settings = _configurationFile.Config.DBSrvSettings;
-        if (dbTypeAssembly.DBType.InterfaceType.HasFlag(DBType_Interface.ITcDBSrvConnectorAsync))
-        {
-            return new AsyncDBConnector(database, dbTypeAssembly.CreateAsyncTcDBSrvConnector(), settings.MaxStringLength, settings.MaxByteArrayLength, settings.DBCommandTimeout, settings.DBConnectionTimeout, settings.DBNULLAllowed, settings.WSTRINGSupportActive, _configurationFile.ApplicationSettings.JsonWriterSettings, settings.TimestampMode);
-        }
-        if (dbTypeAssembly.DBType.InterfaceType.HasFlag(DBType_Interface.ITcDBSrvConnector))
-        {
-            return new AsyncDBConnectorWrapper(database, dbTypeAssembly.CreateTcDBSrvConnector(), settings.MaxStringLength, settings.MaxByteArrayLength, settings.DBCommandTimeout, settings.DBConnectionTimeout, settings.DBNULLAllowed, settings.WSTRINGSupportActive, _configurationFile.ApplicationSettings.JsonWriterSettings, _semaphoreSlim, settings.TimestampMode);
-        }
-        throw new TcDBSrvException(ErrorConverter.InternalError_TO_HRESULT(3));
     }
 }

@@ -54,6 +54,7 @@ namespace AdsRuntime
         private static readonly Regex s_enum = new(@"^TYPE\s+(?<name>\w+)\s*:\s*(?<base>\w+)\s*\((?<values>[^)]*:=[^)]*)\)\s*$", RegexOptions.IgnoreCase);
         private static readonly Regex s_alias = new(@"^TYPE\s+(?<name>\w+)\s*:\s*(?<base>.+?)\s*$", RegexOptions.IgnoreCase);
         private static readonly Regex s_struct = new(@"^TYPE\s+(?<name>\w+)\s*$", RegexOptions.IgnoreCase);
+        private static readonly Regex s_array = new(@"^\s*ARRAY\s*\[(?<dims>[^\]]*)\]\s*OF\s+(?<elem>.+?)\s*$", RegexOptions.IgnoreCase);
 
         public readonly Dictionary<string, PlcType> Types = new(StringComparer.OrdinalIgnoreCase);
         public readonly List<PlcSymbol> Symbols = new();
@@ -208,7 +209,7 @@ namespace AdsRuntime
                     Alignment = wide ? 2 : 1,
                 };
             }
-            else if ((m = SymbolLoader.s_array.Match(name)).Success)
+            else if ((m = s_array.Match(name)).Success)
             {
                 var element = TypeOf(m.Groups["elem"].Value);
                 var dims = new List<(int, int)>();

@@ -98,10 +98,6 @@ namespace AdsRuntime
             var d = request.Data;
             switch (request.CommandId)
             {
-                case AdsCommand.ReadState:
-                    return Ads.State(AdsState.Run, 0);
-                case AdsCommand.ReadDeviceInfo:
-                    return Ads.DeviceInfo("PLC Runtime", SystemService.Version, SystemService.Revision, SystemService.Build);
                 case AdsCommand.Read when d.Length >= 12:
                     return Read(BitConverter.ToUInt32(d, 0), BitConverter.ToUInt32(d, 4), BitConverter.ToInt32(d, 8));
                 case AdsCommand.Write when d.Length >= 12:
@@ -120,8 +116,6 @@ namespace AdsRuntime
                             return Ads.Error(request.CommandId, (uint)AdsErrorCode.DeviceSymbolNotFound);
                         return Ads.ReadData(SymbolUpload.WriteSymbolEntry(ToEntry(symbol)), readLength);
                     }
-                case AdsCommand.DeviceNotification:
-                    return null;
                 default:
                     return Ads.Error(request.CommandId, (uint)AdsErrorCode.DeviceServiceNotSupported);
             }

@@ -1,6 +1,6 @@
 // Stand-in for the controller runtime of this machine: an AMS router (AMS/TCP on
 // 127.0.0.1:48898) that registers AMS ports for its TCP clients and routes AMS frames between
-// them by AMS port, plus these local services on its AMS NetId (default 127.0.0.1.1.1):
+// them by AMS port, plus these local services on its AMS NetId 127.0.0.1.1.1:
 //   port 1      router: status (IG 1/IO 1), port table (IG 2/IO 1), route table (IG 3/IO 1)
 //   port 10000  system service: ReadState (Run), ReadDeviceInfo, target description (IG 700/IO 1)
 //   port 30     licence service: refuses EVERY request with ADS error 0x724
@@ -8,10 +8,8 @@
 //   port 851    controller (PLC) whose symbols come from plc-symbols.txt (see that file)
 //
 // Command line (all optional):
-//   AdsRuntime [--listen=IP:PORT] [--netid=A.B.C.D.E.F] [--symbols=FILE] [--route=NAME=NETID]...
+//   AdsRuntime [--listen=IP:PORT] [--route=NAME=NETID]...
 //     --listen   AMS/TCP end point to listen on (default 127.0.0.1:48898)
-//     --netid    AMS NetId of this runtime (default 127.0.0.1.1.1)
-//     --symbols  symbol file of the controller (default plc-symbols.txt beside the program)
 //     --route    adds an entry NAME/NETID to the route table (repeatable; none by default)
 using System.Net;
 using AdsRuntime;
@@ -26,16 +24,12 @@ foreach (string arg in args)
     string value = arg.Contains('=') ? arg.Substring(arg.IndexOf('=') + 1) : string.Empty;
     if (arg.StartsWith("--listen=", StringComparison.OrdinalIgnoreCase))
         listen = IPEndPoint.Parse(value);
-    else if (arg.StartsWith("--netid=", StringComparison.OrdinalIgnoreCase))
-        netId = value;
-    else if (arg.StartsWith("--symbols=", StringComparison.OrdinalIgnoreCase))
-        symbolFile = value;
     else if (arg.StartsWith("--route=", StringComparison.OrdinalIgnoreCase) && value.Contains('='))
         routes.Add((value.Substring(0, value.IndexOf('=')), Router.ParseNetId(value.Substring(value.IndexOf('=') + 1))));
     else
     {
         Console.Error.WriteLine($"Unknown argument '{arg}'.");
-        Console.Error.WriteLine("Usage: AdsRuntime [--listen=IP:PORT] [--netid=A.B.C.D.E.F] [--symbols=FILE] [--route=NAME=NETID]...");
+        Console.Error.WriteLine("Usage: AdsRuntime [--listen=IP:PORT] [--route=NAME=NETID]...");
         return 2;
     }
 }

@@ -10,7 +10,7 @@ using TwinCAT.Ads.Internal;
 
 namespace AdsRuntime
 {
-    /// <summary>Handles one ADS request to a local service; returns the ADS response data (starting with the ADS return code), or null for no response.</summary>
+    /// <summary>Handles one ADS request to a local service; returns the ADS response data (starting with the ADS return code).</summary>
     internal delegate byte[] LocalHandler(AmsFrame request);
 
     internal sealed class Router
@@ -162,15 +162,6 @@ namespace AdsRuntime
 
         private async Task RouteAsync(Client from, AmsFrame frame)
         {
-            lock (_lock)
-            {
-                // a sender that did not connect its port first gets it registered on first use
-                if (!_clientPorts.ContainsKey(frame.SourcePort) && !_localPorts.ContainsKey(frame.SourcePort))
-                {
-                    _clientPorts[frame.SourcePort] = from;
-                    from.Ports.Add(frame.SourcePort);
-                }
-            }
             if (!frame.TargetNetId.AsSpan().SequenceEqual(_netId))
             {
                 await ReplyErrorAsync(from, frame, (uint)AdsErrorCode.TargetMachineNotFound).ConfigureAwait(false);
@@ -197,8 +188,7 @@ namespace AdsRuntime
                     Console.WriteLine($"Port {frame.TargetPort}: request {frame.CommandId} failed: {ex.Message}");
                     data = Ads.Error(frame.CommandId, (uint)AdsErrorCode.DeviceError);
                 }
-                if (data != null)
-                    await SendAsync(from, frame.CreateResponse(data).ToTcpPacket()).ConfigureAwait(false);
+                await SendAsync(from, frame.CreateResponse(data).ToTcpPacket()).ConfigureAwait(false);
             }
             else if (target != null)
             {
@@ -239,8 +229,6 @@ namespace AdsRuntime
         /// <summary>Router status (IG 1/IO 1), port table (IG 2/IO 1), route table (IG 3/IO 1).</summary>
         public byte[] HandleRouterRequest(AmsFrame request)
         {
-            if (request.CommandId == AdsCommand.ReadState)
-                return Ads.State(AdsState.Run, 0);
             if (request.CommandId != AdsCommand.Read || request.Data.Length < 12)
                 return Ads.Error(request.CommandId, (uint)AdsErrorCode.DeviceServiceNotSupported);
             uint group = BitConverter.ToUInt32(request.Data, 0), offset = BitConverter.ToUInt32(request.Data, 4);
@@ -263,27 +251,20 @@ namespace AdsRuntime
                     foreach (var p in ports)
                     {
                         // bool fixed + 3 pad, port, queue size, port type (R3 port), attributes, name[32]
-                        w.U8((byte)(p.Fixed ? 1 : 0)).U8(0).U8(0).U8(0).U16(p.Port).U16(0).U32(1).U32(0).Bytes(Fixed(p.Name, 32));
+                        w.U8((byte)(p.Fixed ? 1 : 0)).U8(0).U8(0).U8(0).U16(p.Port).U16(0).U32(1).U32(0).Bytes(Ads.Fixed(p.Name, 32));
                     }
                     break;
                 case (3, 1):
                     foreach (var r in _routes)
                     {
                         // reserved, port, queue size, port type (TP port 5), reserved, attributes (2), reserved, name[32], reserved, NetId
-                        w.U32(0).U16(0).U16(0).U16(5).U16(0).U16(2).U16(0).Bytes(Fixed(r.Name, 32)).U32(0).Bytes(r.NetId);
+                        w.U32(0).U16(0).U16(0).U16(5).U16(0).U16(2).U16(0).Bytes(Ads.Fixed(r.Name, 32)).U32(0).Bytes(r.NetId);
                     }
                     break;
                 default:
                     return Ads.Error(request.CommandId, (uint)AdsErrorCode.DeviceInvalidGroup);
             }
             return Ads.ReadData(w.ToArray(), length);
-        }
-
-        private static byte[] Fixed(string text, int size)
-        {
-            var b = new byte[size];
-            Encoding.ASCII.GetBytes(text, 0, Math.Min(text.Length, size - 1), b, 0);
-            return b;
         }
 
         #endregion
@@ -317,10 +298,14 @@ namespace AdsRuntime
         public static byte[] State(AdsState state, ushort deviceState) => new PayloadWriter().U32(0).U16((ushort)state).U16(deviceState).ToArray();
 
         public static byte[] DeviceInfo(string name, byte major, byte minor, ushort build)
+            => new PayloadWriter().U32(0).U8(major).U8(minor).U16(build).Bytes(Fixed(name, 16)).ToArray();
+
+        /// <summary>A zero-terminated ASCII text in a field of <paramref name="size"/> bytes.</summary>
+        public static byte[] Fixed(string text, int size)
         {
-            var n = new byte[16];
-            Encoding.ASCII.GetBytes(name, 0, Math.Min(name.Length, 15), n, 0);
-            return new PayloadWriter().U32(0).U8(major).U8(minor).U16(build).Bytes(n).ToArray();
+            var b = new byte[size];
+            Encoding.ASCII.GetBytes(text, 0, Math.Min(text.Length, size - 1), b, 0);
+            return b;
         }
 
         public static byte[] Ok() => new PayloadWriter().U32(0).ToArray();

@@ -11,8 +11,8 @@ namespace AdsRuntime
     /// <summary>System service: ReadState (Run), ReadDeviceInfo, target description (IG 700/IO 1, XML).</summary>
     internal sealed class SystemService
     {
-        public const byte Version = 3, Revision = 1;
-        public const ushort Build = 4026;
+        private const byte Version = 3, Revision = 1;
+        private const ushort Build = 4026;
 
         private readonly byte[] _targetDescription;
 
@@ -64,7 +64,6 @@ namespace AdsRuntime
     {
         public const uint RefusalCode = (uint)AdsErrorCode.DeviceLicenseNotFound;   // 0x724
 
-        public static byte[] Handle(AmsFrame request)
-            => request.CommandId == AdsCommand.DeviceNotification ? null : Ads.Error(request.CommandId, RefusalCode);
+        public static byte[] Handle(AmsFrame request) => Ads.Error(request.CommandId, RefusalCode);
     }
 }

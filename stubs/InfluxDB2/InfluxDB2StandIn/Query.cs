@@ -8,7 +8,6 @@
 //   filter(fn: (r) => ...)                        ==, !=, <, <=, >, >=, =~, !~, and, or, not, ( )
 //   limit(n:, offset:)  sort(columns:, desc:)  group(columns:)  keep(columns:|fn:)  drop(columns:|fn:)
 //   schema.fieldsAsCols()
-//   schema.measurementTagKeys(bucket:, measurement:, start:)  schema.measurementFieldKeys(...)
 // Anything else is answered with 400 and the server's error JSON, as a script error would be.
 using System.Globalization;
 using System.Text;
@@ -47,7 +46,6 @@ namespace InfluxDB2StandIn
     {
         public string Name;
         public Dictionary<string, Node> Args = new Dictionary<string, Node>();
-        public int Pos;
     }
 
     public class Query
@@ -63,8 +61,6 @@ namespace InfluxDB2StandIn
             ["keep"] = new[] { "columns", "fn" },
             ["drop"] = new[] { "columns", "fn" },
             ["schema.fieldsAsCols"] = new string[0],
-            ["schema.measurementTagKeys"] = new[] { "bucket", "measurement", "start", "stop" },
-            ["schema.measurementFieldKeys"] = new[] { "bucket", "measurement", "start", "stop" },
         };
 
         private readonly Store _store;
@@ -108,19 +104,10 @@ namespace InfluxDB2StandIn
 
                 if (call == pipeline[0])
                 {
-                    switch (call.Name)
-                    {
-                        case "from":
-                            unbounded = Arg<string>(call, args, "bucket");
-                            _store.Read(unbounded);
-                            continue;
-                        case "schema.measurementTagKeys":
-                        case "schema.measurementFieldKeys":
-                            tables = SchemaKeys(call, args);
-                            continue;
-                        default:
-                            throw Error($"error calling function \"{call.Name}\": missing argument \"tables\"");
-                    }
+                    if (call.Name != "from")
+                        throw Error($"error calling function \"{call.Name}\": missing argument \"tables\"");
+                    unbounded = Arg<string>(call, args, "bucket");
+                    continue;
                 }
                 if (unbounded != null)
                 {
@@ -227,21 +214,6 @@ namespace InfluxDB2StandIn
                 tables.Add(t);
             }
             return tables;
-        }
-
-        private List<Table> SchemaKeys(Call call, Dictionary<string, object> args)
-        {
-            string measurement = Arg<string>(call, args, "measurement");
-            long start = args.ContainsKey("start") ? TimeArg(args["start"]) : _now - 30L * 24 * 3600 * 1000_000_000;
-            long stop = args.ContainsKey("stop") ? TimeArg(args["stop"]) : _now;
-            var values = _store.Read(Arg<string>(call, args, "bucket")).Where(v => v.Measurement == measurement && v.Time >= start && v.Time < stop).ToList();
-            var keys = call.Name == "schema.measurementFieldKeys"
-                ? values.Select(v => v.Field).Distinct()
-                : values.SelectMany(v => v.Tags.Keys).Concat(values.Count > 0 ? new[] { "_start", "_stop", "_measurement", "_field" } : new string[0]).Distinct();
-            var t = new Table();
-            t.Columns.Add(new Column { Name = "_value", Type = "string" });
-            t.Rows.AddRange(keys.OrderBy(k => k, StringComparer.Ordinal).Select(k => new Dictionary<string, object> { ["_value"] = k }));
-            return new List<Table> { t };
         }
 
         private static List<Table> Group(List<Table> tables, List<string> columns)
@@ -717,7 +689,7 @@ namespace InfluxDB2StandIn
 
         private Call ParseCall()
         {
-            var call = new Call { Pos = Peek().Pos, Name = ExpectIdent() };
+            var call = new Call { Name = ExpectIdent() };
             while (IsOp("."))
             {
                 _pos++;

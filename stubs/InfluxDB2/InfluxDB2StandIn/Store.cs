@@ -44,7 +44,7 @@ namespace InfluxDB2StandIn
         {
             long factor = precision switch
             {
-                "ns" => 1L, "us" => 1000L, "ms" => 1000_000L, "s" => 1000_000_000L,
+                "ns" => 1L, "ms" => 1000_000L,
                 _ => throw new ApiException(400, "invalid", "invalid precision " + precision)
             };
             long now = (DateTime.UtcNow.Ticks - DateTime.UnixEpoch.Ticks) * 100 / factor * factor;

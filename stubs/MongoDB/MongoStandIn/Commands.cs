@@ -76,8 +76,6 @@ namespace MongoStandIn
                 case "ping":
                 case "endSessions":
                     return new BsonDocument();
-                case "listDatabases":
-                    return ListDatabases(cmd);
                 case "listCollections":
                     return ListCollections(db, cmd);
                 case "create":
@@ -94,8 +92,6 @@ namespace MongoStandIn
                     return Find(db, cmd);
                 case "aggregate":
                     return Aggregate(db, cmd);
-                case "count":
-                    return Count(db, cmd);
                 case "getMore":
                     return GetMore(db, cmd);
                 case "killCursors":
@@ -168,31 +164,6 @@ namespace MongoStandIn
 
         #region Catalog
 
-        private BsonDocument ListDatabases(BsonDocument cmd)
-        {
-            bool nameOnly = cmd.GetValue("nameOnly", false).ToBoolean();
-            var list = new BsonArray();
-            double total = 0;
-            foreach (var db in _databases)
-            {
-                double size = db.Value.Values.Sum(c => c.Sum(d => (double)d.ToBson().Length));
-                total += size;
-                var entry = new BsonDocument("name", db.Key);
-                if (!nameOnly)
-                {
-                    entry.Add("sizeOnDisk", size);
-                    entry.Add("empty", size == 0);
-                }
-                if (cmd.Contains("filter") && !Documents.Matches(entry, cmd["filter"].AsBsonDocument))
-                    continue;
-                list.Add(entry);
-            }
-            var response = new BsonDocument("databases", list);
-            if (!nameOnly)
-                response.Add("totalSize", total);
-            return response;
-        }
-
         private BsonDocument ListCollections(string db, BsonDocument cmd)
         {
             bool nameOnly = cmd.GetValue("nameOnly", false).ToBoolean();
@@ -219,7 +190,6 @@ namespace MongoStandIn
         private BsonDocument Create(string db, BsonDocument cmd)
         {
             string collection = CollectionName(cmd);
-            CheckCollectionName(db, collection);
             if (GetCollection(db, collection) != null)
                 throw new CommandException(48, "NamespaceExists", "Collection " + db + "." + collection + " already exists.");
             GetOrCreateCollection(db, collection);
@@ -432,18 +402,6 @@ namespace MongoStandIn
             return CursorReply(db + "." + collection, result.Select(d => d.DeepClone().AsBsonDocument).ToList(), cursorOptions, singleBatch);
         }
 
-        private BsonDocument Count(string db, BsonDocument cmd)
-        {
-            string collection = CollectionName(cmd);
-            BsonDocument query = cmd.GetValue("query", new BsonDocument()).AsBsonDocument;
-            IEnumerable<BsonDocument> result = (GetCollection(db, collection) ?? new List<BsonDocument>()).Where(d => Documents.Matches(d, query));
-            result = result.Skip(cmd.GetValue("skip", 0).ToInt32());
-            long limit = Math.Abs(cmd.GetValue("limit", 0).ToInt64());
-            if (limit > 0)
-                result = result.Take((int)limit);
-            return new BsonDocument("n", result.Count());
-        }
-
         private BsonDocument Aggregate(string db, BsonDocument cmd)
         {
             string collection = CollectionName(cmd);
@@ -452,7 +410,6 @@ namespace MongoStandIn
             List<BsonDocument> result = Pipeline.Run(input, pipeline, out string outCollection);
             if (outCollection != null)
             {
-                CheckCollectionName(db, outCollection);
                 List<BsonDocument> target = GetOrCreateCollection(db, outCollection);
                 var written = new List<BsonDocument>();
                 foreach (BsonDocument doc in result)

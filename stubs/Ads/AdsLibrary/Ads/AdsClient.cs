@@ -60,9 +60,6 @@ namespace TwinCAT.Ads
         /// <summary>Raised when the router link ends without <see cref="Disconnect"/>.</summary>
         internal event Action ConnectionLost;
 
-        /// <summary>Raised on a router notification (0x1001) with the router state.</summary>
-        internal event Action<uint> RouterNotified;
-
         public void Connect(AmsAddress address)
         {
             EnsureLink();
@@ -99,7 +96,6 @@ namespace TwinCAT.Ads
                     return;
                 var link = AmsRouterLink.Open(0, Math.Max(Timeout, 1000));
                 link.FrameReceived = OnFrame;
-                link.RouterNotification = state => RouterNotified?.Invoke(state);
                 link.Closed = byClose =>
                 {
                     foreach (var key in _pending.Keys)

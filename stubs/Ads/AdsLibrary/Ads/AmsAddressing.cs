@@ -67,8 +67,6 @@ namespace TwinCAT.Ads
 
         internal byte[] GetBytes() => (byte[])_bytes.Clone();
 
-        internal void CopyTo(Span<byte> target) => _bytes.CopyTo(target);
-
         public override string ToString() => string.Join(".", _bytes);
 
         public bool Equals(AmsNetId other) => other is not null && _bytes.AsSpan().SequenceEqual(other._bytes);

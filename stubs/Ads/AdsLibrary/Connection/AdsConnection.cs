@@ -83,14 +83,12 @@ namespace TwinCAT.Ads
         private CancellationTokenSource _reconnect;
         private ConnectionState _state = ConnectionState.None;
         private AmsRouterState? _routerState;
-        private bool _open;
         private bool _disposed;
 
         internal AdsConnection(AdsSessionBase session)
         {
             Session = session;
             _client.ConnectionLost += OnLost;
-            _client.RouterNotified += state => RaiseRouterState(state == 0 ? AmsRouterState.Stop : AmsRouterState.Start);
         }
 
         public AdsSessionBase Session { get; }
@@ -107,12 +105,7 @@ namespace TwinCAT.Ads
 
         internal void Open()
         {
-            lock (_lock)
-            {
-                if (_disposed)
-                    throw new ObjectDisposedException(nameof(AdsConnection));
-                _open = true;
-            }
+            ObjectDisposedException.ThrowIf(_disposed, this);
             try
             {
                 _client.Connect(Session.Address);
@@ -130,7 +123,7 @@ namespace TwinCAT.Ads
         {
             lock (_lock)
             {
-                if (!_open || _disposed)
+                if (_disposed)
                     return;
             }
             SetState(ConnectionState.Lost);
@@ -211,7 +204,6 @@ namespace TwinCAT.Ads
                 if (_disposed)
                     return;
                 _disposed = true;
-                _open = false;
                 reconnect = _reconnect;
                 _reconnect = null;
             }
@@ -289,16 +281,8 @@ namespace TwinCAT.SystemService
         /// <summary>Reads the state of the connection's target at every trigger; a failed read gives a result with its error and the state Invalid. Completes when cancelled.</summary>
         public static IObservable<ResultReadDeviceState> PollSystemServiceStateAsync(this AdsConnection connection, IObservable<Unit> trigger, CancellationToken cancel)
         {
-            var cancelled = Observable.Create<Unit>(observer =>
-            {
-                if (cancel.IsCancellationRequested)
-                {
-                    observer.OnNext(Unit.Default);
-                    return () => { };
-                }
-                var registration = cancel.Register(() => observer.OnNext(Unit.Default));
-                return registration.Dispose;
-            });
+            // Register runs the callback at once when the token is already cancelled
+            var cancelled = Observable.Create<Unit>(observer => cancel.Register(() => observer.OnNext(Unit.Default)));
             return trigger
                 .TakeUntil(cancelled)
                 .Select(_ => Observable.FromAsync(async ct =>

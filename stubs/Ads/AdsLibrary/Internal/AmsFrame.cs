@@ -24,7 +24,6 @@ namespace TwinCAT.Ads.Internal
         public const ushort AmsCommand = 0x0000;
         public const ushort PortClose = 0x0001;
         public const ushort PortConnect = 0x1000;
-        public const ushort RouterNotification = 0x1001;
     }
 
     /// <summary>One AMS packet: the 32-byte AMS header and its ADS data.</summary>
@@ -157,8 +156,6 @@ namespace TwinCAT.Ads.Internal
         public PayloadWriter Bytes(ReadOnlySpan<byte> v) { _ms.Write(v); return this; }
 
         public PayloadWriter U8(byte v) { _ms.WriteByte(v); return this; }
-
-        public int Length => (int)_ms.Length;
 
         public byte[] ToArray() => _ms.ToArray();
     }

@@ -36,9 +36,6 @@ namespace TwinCAT.Ads.Internal
         /// <summary>Called for every AMS frame received (on the receive task).</summary>
         public Action<AmsFrame> FrameReceived;
 
-        /// <summary>Called for a router notification (0x1001) with the router state.</summary>
-        public Action<uint> RouterNotification;
-
         /// <summary>Called once when the link ends; true if it was closed by <see cref="Close"/>.</summary>
         public Action<bool> Closed;
 
@@ -69,18 +66,12 @@ namespace TwinCAT.Ads.Internal
                     s_localEndPoint = endPoint.ToString();
                     s_localNetId = netId;
                 }
-                var link = new AmsRouterLink(tcp, netId, port);
-                return link;
+                return new AmsRouterLink(tcp, netId, port);
             }
-            catch (AggregateException ex) when (ex.InnerException is SocketException se)
+            catch (Exception ex) when (ex is AggregateException or SocketException or IOException or OperationCanceledException)
             {
                 tcp.Dispose();
-                throw new AdsErrorException($"AMS router {endPoint} not reachable: {se.Message}", AdsErrorCode.ClientPortNotOpen);
-            }
-            catch (Exception ex) when (ex is SocketException or IOException or OperationCanceledException)
-            {
-                tcp.Dispose();
-                throw new AdsErrorException($"AMS router {endPoint} not reachable: {ex.Message}", AdsErrorCode.ClientPortNotOpen);
+                throw new AdsErrorException($"AMS router {endPoint} not reachable: {ex.GetBaseException().Message}", AdsErrorCode.ClientPortNotOpen);
             }
             catch
             {
@@ -121,16 +112,8 @@ namespace TwinCAT.Ads.Internal
                     var packet = await AmsFrame.ReadTcpPacketAsync(_stream, _cts.Token).ConfigureAwait(false);
                     if (packet == null)
                         break;
-                    switch (packet.Value.Command)
-                    {
-                        case AmsTcpCommand.AmsCommand:
-                            FrameReceived?.Invoke(AmsFrame.Parse(packet.Value.Payload));
-                            break;
-                        case AmsTcpCommand.RouterNotification:
-                            if (packet.Value.Payload.Length >= 4)
-                                RouterNotification?.Invoke(BinaryPrimitives.ReadUInt32LittleEndian(packet.Value.Payload));
-                            break;
-                    }
+                    if (packet.Value.Command == AmsTcpCommand.AmsCommand)
+                        FrameReceived?.Invoke(AmsFrame.Parse(packet.Value.Payload));
                 }
             }
             catch (Exception)

@@ -26,13 +26,10 @@ namespace TwinCAT.Ads.Server
 {
     public class ServerConnectionStateChangedEventArgs : EventArgs
     {
-        public ServerConnectionStateChangedEventArgs(ConnectionState oldState, ConnectionState state)
+        public ServerConnectionStateChangedEventArgs(ConnectionState state)
         {
-            OldState = oldState;
             State = state;
         }
-
-        public ConnectionState OldState { get; }
 
         public ConnectionState State { get; }
     }
@@ -142,15 +139,13 @@ namespace TwinCAT.Ads.Server
 
         private void SetState(ConnectionState state)
         {
-            ConnectionState old;
             lock (_lock)
             {
-                old = _state;
-                if (old == state)
+                if (_state == state)
                     return;
                 _state = state;
             }
-            ServerConnectionStateChanged?.Invoke(this, new ServerConnectionStateChangedEventArgs(old, state));
+            ServerConnectionStateChanged?.Invoke(this, new ServerConnectionStateChangedEventArgs(state));
         }
 
         /// <summary>A lost router connection is re-established (port registered again) until Disconnect.</summary>
@@ -262,8 +257,6 @@ namespace TwinCAT.Ads.Server
                                 await ReadWriteResponseAsync(sender, invokeId, r.ErrorCode, r.Data, cancel).ConfigureAwait(false);
                             break;
                         }
-                    case AdsCommand.DeviceNotification:
-                        break;
                     default:
                         await SendResponseAsync(frame, new PayloadWriter().U32((uint)AdsErrorCode.DeviceServiceNotSupported).ToArray()).ConfigureAwait(false);
                         break;
@@ -272,11 +265,8 @@ namespace TwinCAT.Ads.Server
             catch (Exception ex)
             {
                 _logger.LogError(ex, "ADS request {Command} from {Sender} failed.", frame.CommandId, sender);
-                if (frame.CommandId != AdsCommand.DeviceNotification)
-                {
-                    try { await SendResponseAsync(frame, new PayloadWriter().U32((uint)AdsErrorCode.InternalError).ToArray()).ConfigureAwait(false); }
-                    catch (Exception) { }
-                }
+                try { await SendResponseAsync(frame, new PayloadWriter().U32((uint)AdsErrorCode.InternalError).ToArray()).ConfigureAwait(false); }
+                catch (Exception) { }
             }
         }
 

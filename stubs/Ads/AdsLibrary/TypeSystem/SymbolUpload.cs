@@ -44,14 +44,10 @@ namespace TwinCAT.Ads.TypeSystem
         public const uint UploadInfo2 = 0xF00F;
 
         public const uint SymbolFlagReadOnly = 0x0020;
-        public const uint SymbolFlagTypeGuid = 0x0008;
         public const uint SymbolFlagAttributes = 0x1000;
 
         public const uint TypeFlagDataType = 0x0001;
         public const uint TypeFlagDataItem = 0x0002;
-        public const uint TypeFlagTypeGuid = 0x0080;
-        public const uint TypeFlagCopyMask = 0x0200;
-        public const uint TypeFlagMethodInfos = 0x0800;
         public const uint TypeFlagAttributes = 0x1000;
         public const uint TypeFlagEnumInfos = 0x2000;
 
@@ -106,8 +102,6 @@ namespace TwinCAT.Ads.TypeSystem
                 e.Name = r.Text(nameLen);
                 e.TypeName = r.Text(typeLen);
                 e.Comment = r.Text(commentLen);
-                if ((e.Flags & SymbolFlagTypeGuid) != 0 && r.Remaining >= 16)
-                    r.Bytes(16);
                 if ((e.Flags & SymbolFlagAttributes) != 0 && r.Remaining >= 2)
                     ReadAttributes(ref r, e.Attributes);
                 list.Add(e);
@@ -165,25 +159,9 @@ namespace TwinCAT.Ads.TypeSystem
                     break;
                 e.SubItems.Add(ParseDataTypeEntry(r.Bytes((int)subLength)));
             }
-            if ((e.Flags & TypeFlagTypeGuid) != 0 && r.Remaining >= 16)
-                r.Bytes(16);
-            if ((e.Flags & TypeFlagCopyMask) != 0 && r.Remaining >= e.Size)
-                r.Bytes((int)e.Size);
-            if ((e.Flags & TypeFlagMethodInfos) != 0)
-                return e;   // method descriptions are not used; the optional parts after them are skipped
             if ((e.Flags & TypeFlagAttributes) != 0 && r.Remaining >= 2)
                 ReadAttributes(ref r, e.Attributes);
-            if ((e.Flags & TypeFlagEnumInfos) != 0 && r.Remaining >= 2)
-            {
-                ushort count = r.U16();
-                for (int i = 0; i < count && r.Remaining >= 1; i++)
-                {
-                    byte len = r.U8();
-                    string name = r.Text(len);
-                    e.EnumValues.Add(new KeyValuePair<string, byte[]>(name, r.Bytes((int)e.Size).ToArray()));
-                }
-            }
-            return e;
+            return e;   // the enum values after the attributes are not used (the flag marks an enum)
         }
 
         #endregion

@@ -2,7 +2,6 @@
 // that reads a target's symbol and data type tables (public ADS upload services 0xF00F, 0xF00B,
 // 0xF00E) and offers them as a tree of symbols by instance path.
 using System.Collections;
-using System.Globalization;
 using System.Text.RegularExpressions;
 using TwinCAT.Ads;
 using TwinCAT.Ads.TypeSystem;
@@ -176,67 +175,10 @@ namespace TwinCAT.Ads.TypeSystem
 {
     using TwinCAT.TypeSystem;
 
-    /// <summary>A type that is another name for a base type.</summary>
-    public class AliasType : IDataType
+    /// <summary>A data type; primitive, string and struct types are of this class itself.</summary>
+    public class DataType : IDataType
     {
-        private readonly Func<IDataType> _baseType;
-
-        internal AliasType(string name, int id, Func<IDataType> baseType)
-        {
-            Name = name;
-            Id = id;
-            _baseType = baseType;
-        }
-
-        public DataTypeCategory Category => DataTypeCategory.Alias;
-        public int Id { get; }
-        public string Name { get; }
-        public IDataType BaseType => _baseType();
-        public override string ToString() => Name;
-    }
-
-    /// <summary>An enumeration whose values have the base type <typeparamref name="T"/>.</summary>
-    public class EnumType<T> : IDataType where T : struct
-    {
-        private readonly Func<IDataType> _baseType;
-
-        internal EnumType(string name, int id, Func<IDataType> baseType)
-        {
-            Name = name;
-            Id = id;
-            _baseType = baseType;
-        }
-
-        public DataTypeCategory Category => DataTypeCategory.Enum;
-        public int Id { get; }
-        public string Name { get; }
-        public IDataType BaseType => _baseType();
-        public override string ToString() => Name;
-    }
-
-    /// <summary>An array type.</summary>
-    public class ArrayType : IDataType
-    {
-        private readonly Func<IDataType> _elementType;
-
-        internal ArrayType(string name, int id, Func<IDataType> elementType)
-        {
-            Name = name;
-            Id = id;
-            _elementType = elementType;
-        }
-
-        public DataTypeCategory Category => DataTypeCategory.Array;
-        public int Id { get; }
-        public string Name { get; }
-        public IDataType ElementType => _elementType();
-        public override string ToString() => Name;
-    }
-
-    /// <summary>Primitive, string and struct types.</summary>
-    internal sealed class BasicType : IDataType
-    {
-        public BasicType(string name, int id, DataTypeCategory category)
+        internal DataType(string name, int id, DataTypeCategory category)
         {
             Name = name;
             Id = id;
@@ -249,6 +191,45 @@ namespace TwinCAT.Ads.TypeSystem
         public override string ToString() => Name;
     }
 
+    /// <summary>A type that is another name for a base type.</summary>
+    public class AliasType : DataType
+    {
+        private readonly Func<IDataType> _baseType;
+
+        internal AliasType(string name, int id, Func<IDataType> baseType) : base(name, id, DataTypeCategory.Alias)
+        {
+            _baseType = baseType;
+        }
+
+        public IDataType BaseType => _baseType();
+    }
+
+    /// <summary>An enumeration whose values have the base type <typeparamref name="T"/>.</summary>
+    public class EnumType<T> : DataType where T : struct
+    {
+        private readonly Func<IDataType> _baseType;
+
+        internal EnumType(string name, int id, Func<IDataType> baseType) : base(name, id, DataTypeCategory.Enum)
+        {
+            _baseType = baseType;
+        }
+
+        public IDataType BaseType => _baseType();
+    }
+
+    /// <summary>An array type.</summary>
+    public class ArrayType : DataType
+    {
+        private readonly Func<IDataType> _elementType;
+
+        internal ArrayType(string name, int id, Func<IDataType> elementType) : base(name, id, DataTypeCategory.Array)
+        {
+            _elementType = elementType;
+        }
+
+        public IDataType ElementType => _elementType();
+    }
+
     public static class SymbolLoaderFactory
     {
         /// <summary>A loader that reads the symbols and data types of the client's target on first use of <see cref="ISymbolLoader.Symbols"/>.</summary>
@@ -257,8 +238,7 @@ namespace TwinCAT.Ads.TypeSystem
 
     internal sealed class SymbolLoader : ISymbolLoader
     {
-        // Primitive, string and array type names; the runtime stand-in reads its symbol file with them too.
-        internal static readonly Regex s_array = new Regex(@"^\s*ARRAY\s*\[(?<dims>[^\]]*)\]\s*OF\s+(?<elem>.+?)\s*$", RegexOptions.IgnoreCase);
+        // Primitive and string type names; the runtime stand-in reads its symbol file with them too.
         internal static readonly Regex s_string = new Regex(@"^\s*(?<w>W?)STRING\s*(\(\s*(?<len>\d+)\s*\))?\s*$", RegexOptions.IgnoreCase);
 
         internal static readonly Dictionary<string, (AdsDataTypeId Id, int Size)> s_primitives = new(StringComparer.OrdinalIgnoreCase)
@@ -334,11 +314,11 @@ namespace TwinCAT.Ads.TypeSystem
                         children = new List<ISymbol>();
                         virtualNodes[path] = children;
                         var list = children;
-                        level.Add(new SymbolNode(parts[i], new BasicType(string.Empty, 0, DataTypeCategory.Unknown), 0, false, null, () => list));
+                        level.Add(new SymbolNode(parts[i], new DataType(string.Empty, 0, DataTypeCategory.Unknown), 0, false, null, () => list));
                     }
                     level = children;
                 }
-                var type = ResolveType(e.TypeName, e.DataTypeId, e.Size);
+                var type = ResolveType(e.TypeName, e.DataTypeId);
                 level.Add(CreateSymbol(parts[^1], type, e.Size, (e.Flags & SymbolUpload.SymbolFlagReadOnly) != 0, e.Attributes));
             }
             return roots;
@@ -365,11 +345,11 @@ namespace TwinCAT.Ads.TypeSystem
             if (type.Category == DataTypeCategory.Struct && _entries.TryGetValue(type.Name, out var entry))
             {
                 foreach (var sub in entry.SubItems)
-                    list.Add(CreateSymbol(sub.Name, ResolveType(sub.TypeName, sub.DataTypeId, (int)sub.Size), (int)sub.Size, readOnly, sub.Attributes));
+                    list.Add(CreateSymbol(sub.Name, ResolveType(sub.TypeName, sub.DataTypeId), (int)sub.Size, readOnly, sub.Attributes));
             }
             else if (type is ArrayType array)
             {
-                var dims = ArrayDims(array.Name);
+                var dims = _entries[array.Name].ArrayDims;
                 long count = dims.Aggregate(1L, (n, d) => n * d.Elements);
                 if (count <= 0)
                     return list;
@@ -389,26 +369,8 @@ namespace TwinCAT.Ads.TypeSystem
             return list;
         }
 
-        private List<(int LowerBound, uint Elements)> ArrayDims(string typeName)
-        {
-            if (_entries.TryGetValue(typeName, out var entry) && entry.ArrayDims.Count > 0)
-                return entry.ArrayDims;
-            var dims = new List<(int, uint)>();
-            var m = s_array.Match(typeName);
-            if (!m.Success)
-                return dims;
-            foreach (string dim in m.Groups["dims"].Value.Split(','))
-            {
-                var bounds = dim.Split("..");
-                if (bounds.Length == 2 && int.TryParse(bounds[0].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int lo)
-                    && int.TryParse(bounds[1].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int hi) && hi >= lo)
-                    dims.Add((lo, (uint)(hi - lo + 1)));
-            }
-            return dims;
-        }
-
-        /// <summary>The type of a name: from the uploaded data types, else from the name itself (primitive, STRING(n), ARRAY [..] OF ..).</summary>
-        private IDataType ResolveType(string name, AdsDataTypeId id, int size)
+        /// <summary>The type of a name: from the uploaded data types, else from the name itself (primitive, STRING(n)).</summary>
+        private IDataType ResolveType(string name, AdsDataTypeId id)
         {
             name = name?.Trim() ?? string.Empty;
             if (_types.TryGetValue(name, out var known))
@@ -418,28 +380,19 @@ namespace TwinCAT.Ads.TypeSystem
             {
                 string baseName = e.TypeName;
                 if (e.SubItems.Count > 0)
-                    type = new BasicType(e.Name, (int)e.DataTypeId, DataTypeCategory.Struct);
+                    type = new DataType(e.Name, (int)e.DataTypeId, DataTypeCategory.Struct);
                 else if (e.ArrayDims.Count > 0)
-                    type = new ArrayType(e.Name, (int)e.DataTypeId, () => ResolveType(baseName, AdsDataTypeId.ADST_VOID, 0));
-                else if (e.EnumValues.Count > 0 || (e.Flags & SymbolUpload.TypeFlagEnumInfos) != 0)
-                    type = CreateEnum(e.Name, (int)e.DataTypeId, (int)e.Size, () => ResolveType(baseName, e.DataTypeId, (int)e.Size));
+                    type = new ArrayType(e.Name, (int)e.DataTypeId, () => ResolveType(baseName, AdsDataTypeId.ADST_VOID));
+                else if ((e.Flags & SymbolUpload.TypeFlagEnumInfos) != 0)
+                    type = CreateEnum(e.Name, (int)e.DataTypeId, (int)e.Size, () => ResolveType(baseName, e.DataTypeId));
                 else if (!string.IsNullOrEmpty(baseName) && !string.Equals(baseName, e.Name, StringComparison.OrdinalIgnoreCase))
-                    type = new AliasType(e.Name, (int)e.DataTypeId, () => ResolveType(baseName, e.DataTypeId, (int)e.Size));
+                    type = new AliasType(e.Name, (int)e.DataTypeId, () => ResolveType(baseName, e.DataTypeId));
                 else
                     type = ByName(e.Name, e.DataTypeId);
             }
             else
             {
-                var m = s_array.Match(name);
-                if (m.Success)
-                {
-                    string elem = m.Groups["elem"].Value;
-                    type = new ArrayType(name, (int)id, () => ResolveType(elem, AdsDataTypeId.ADST_VOID, 0));
-                }
-                else
-                {
-                    type = ByName(name, id);
-                }
+                type = ByName(name, id);
             }
             _types[name] = type;
             return type;
@@ -449,12 +402,12 @@ namespace TwinCAT.Ads.TypeSystem
         {
             var s = s_string.Match(name);
             if (s.Success)
-                return new BasicType(name, (int)(s.Groups["w"].Length > 0 ? AdsDataTypeId.ADST_WSTRING : AdsDataTypeId.ADST_STRING), DataTypeCategory.String);
+                return new DataType(name, (int)(s.Groups["w"].Length > 0 ? AdsDataTypeId.ADST_WSTRING : AdsDataTypeId.ADST_STRING), DataTypeCategory.String);
             if (s_primitives.TryGetValue(name, out var p))
-                return new BasicType(name, (int)p.Id, DataTypeCategory.Primitive);
+                return new DataType(name, (int)p.Id, DataTypeCategory.Primitive);
             if (id == AdsDataTypeId.ADST_BIGTYPE)
-                return new BasicType(name, (int)id, DataTypeCategory.Struct);
-            return new BasicType(name, (int)id, id == AdsDataTypeId.ADST_VOID ? DataTypeCategory.Unknown : DataTypeCategory.Primitive);
+                return new DataType(name, (int)id, DataTypeCategory.Struct);
+            return new DataType(name, (int)id, id == AdsDataTypeId.ADST_VOID ? DataTypeCategory.Unknown : DataTypeCategory.Primitive);
         }
 
         private static IDataType CreateEnum(string name, int id, int size, Func<IDataType> baseType) => size switch
