@@ -82,6 +82,7 @@ namespace TF6420DBSrv.Tests
             Assert.Equal("pa$$", c.DatabaseList[2].Password);
             Assert.Equal("me", c.DatabaseList[2].UserID);
             Assert.Equal(851u, c.AdsDeviceList[1].DevicePort);
+            Assert.Equal("PLC1", c.AdsDeviceList[1].Name);
             Assert.Equal("127.0.0.1.1.1", c.AdsDeviceList[1].NetID);
             IAutoLogGroup g = c.AutoLogGroupList[1];
             Assert.Equal(E_WriteMode.RINGBUFFER_COUNT, g.WriteMode);

@@ -1,4 +1,5 @@
 using System.Xml.Linq;
+using Microsoft.Data.Sqlite;
 using TwinCAT.Ads;
 using Xunit;
 using static TF6420DBSrv.ADSCommunication.ADSSrvConstants;
@@ -33,6 +34,7 @@ namespace TF6420DBSrv.Tests
             Assert.DoesNotContain(supported, n => n.StartsWith("Microsoft.") || n.StartsWith("System."));
             Assert.True(File.Exists(ServerPaths.ConfigFile));
             Assert.True(File.Exists(ServerPaths.ErrorLogFile));
+            Assert.True(InformationLogHolds("LicenseCheck Result"));
 
             daemon.SendCtrlC();
             Assert.True(daemon.WaitForExit(20000));
@@ -49,6 +51,7 @@ namespace TF6420DBSrv.Tests
             runtime.Restart();
             daemon.WaitForLine("### ConfigurationStart", count: 2);
             daemon.WaitForLine("Configuration Stopped.");
+            daemon.WaitForLine("LicenseCheck Result: Licence_invalid", count: 2);
 
             // the server port is registered again by the library within about a second
             using var controller = new ControllerClient(runtime);
@@ -60,6 +63,7 @@ namespace TF6420DBSrv.Tests
             }
             Assert.Equal(AdsErrorCode.NoError, state.ErrorCode);
             Assert.Equal(AdsState.Run, state.State.AdsState);
+            Assert.Equal(3, state.State.DeviceState);
         }
 
         [Fact]
@@ -111,6 +115,34 @@ namespace TF6420DBSrv.Tests
             {
                 ServerPaths.ResetServerFiles();
             }
+        }
+
+        /// <summary>
+        /// Whether the information log holds a message with the text, once the daemon's logger
+        /// has written it.
+        /// </summary>
+        private static bool InformationLogHolds(string text)
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                Thread.Sleep(200);
+                if (!File.Exists(ServerPaths.InformationLogFile))
+                    continue;
+                using var log = new SqliteConnection($"Data Source={ServerPaths.InformationLogFile};Mode=ReadOnly");
+                log.Open();
+                using var cmd = new SqliteCommand("SELECT COUNT(*) FROM LogEntries WHERE Message LIKE '%' || $text || '%'", log);
+                cmd.Parameters.AddWithValue("$text", text);
+                try
+                {
+                    if ((long)cmd.ExecuteScalar() > 0)
+                        return true;
+                }
+                catch (SqliteException)
+                {
+                    // the table is not created yet
+                }
+            }
+            return false;
         }
 
         /// <summary>

@@ -2995,7 +2995,7 @@ namespace TF6420DBSrv.Configuration
             else
             {
                 deviceIdString = "DeviceId";
-                deviceNameString = "DeviceName";
+                deviceNameString = "Name";
             }
 
             XmlNode tmpNode = xmlDoc.CreateElement("AdsDevice");

@@ -61,11 +61,10 @@ public class TcDbSrvLicence : INotifyPropertyChanged, IDisposable
         get => _licenceCheckState;
         private set
         {
-            if (value != _licenceCheckState)
-            {
-                _licenceCheckState = value;
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(LicenceCheckState)));
-            }
+            // Raised after every check, not only on a change: a configuration restart sets the
+            // server state Stopped and relies on the next check to set it again.
+            _licenceCheckState = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(LicenceCheckState)));
         }
     }
 

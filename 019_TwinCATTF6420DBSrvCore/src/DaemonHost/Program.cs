@@ -11,6 +11,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Console;
 using Microsoft.Extensions.Options;
 using TF6420DBSrv.Configuration;
+using TwinCAT.TF6420DBSrv.Core.Logging;
 
 namespace TwinCAT.TF6420DBSrv.Core.DaemonHost
 {
@@ -75,7 +76,7 @@ namespace TwinCAT.TF6420DBSrv.Core.DaemonHost
             .ConfigureLogging((hostingContext, logging) =>
             {
                 // Removes the default providers, so console output appears only when "--console"
-                // is passed; the debug provider is always added.
+                // is passed; the debug provider and the information log are always added.
                 logging.ClearProviders();
                 if (consoleLog)
                 {
@@ -90,6 +91,7 @@ namespace TwinCAT.TF6420DBSrv.Core.DaemonHost
                     });
                 }
                 logging.AddDebug();
+                logging.AddDatabaseLogger();
 
             })
             .UseEnvironment(Environments.Production)
