@@ -111,6 +111,18 @@ namespace TF6420DBSrv.Tests
         }
 
         [Fact]
+        public async Task Xml_count_ring_buffer_numbers_its_rows_and_keeps_the_newest()
+        {
+            string table = NewTable();
+            Status(await _srv.CreateTable(XML, table, StandardColumns));
+
+            foreach (short v in new short[] { 10, 20, 30, 40 })
+                await _srv.WriteByVar(XML, table, "MAIN.nCounter", BitConverter.GetBytes(v), RINGBUFFER_COUNT, 2);
+
+            Assert.Equal(new[] { ("3", "30"), ("4", "40") }, XmlRows(table).Select(r => (r["ID"], r["Value"])));
+        }
+
+        [Fact]
         public async Task Xml_struct_rows_are_written_by_their_column_names()
         {
             string table = NewTable();

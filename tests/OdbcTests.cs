@@ -1,4 +1,6 @@
 using System.Data.Common;
+using System.Reflection;
+using TF6420DBSrv.Core.Server;
 using TF6420DBSrv.ADSCommunication.Core;
 using TF6420DBSrv.Configuration.BaseObjects;
 using TF6420DBSrv.Errors;
@@ -180,6 +182,24 @@ namespace TF6420DBSrv.Tests
 
             Assert.Equal(schema.Split(','), await _srv.TableSchema(dbId, table));
             Assert.Equal(schema.Split(','), SchemaRecords(c.GetBytes(), 10));
+        }
+
+        [Fact]
+        public void Mysql_odbc_database_added_through_the_tc2_interface_opens()
+        {
+            object Call(string handler, params object[] args)
+                => typeof(TcDbServer).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(_srv.Server, args);
+            var p = OdbcServerFixture.Parameters(2).ToDictionary(x => x.Name, x => x.Value);
+            // driver, server, database, protocol, scheme, sequence, client DLL, table, user, password, port, type, value type
+            byte[] request = Bytes((p["Driver"], 256), (p["Server"], 256), (p["Database"], 256), new byte[1024], ("tbl_tc2", 256),
+                (p["Uid"], 256), (p["Pwd"], 256), uint.Parse(p["Port"]), (short)E_DatabaseType.ODBC_MySQL, (short)0);
+
+            byte[] reply = (byte[])Call("Tc2AddODBCDatabase", request);
+            uint dbId = BitConverter.ToUInt32(reply, 0);
+
+            Assert.Equal(0u, BitConverter.ToUInt32(reply, 4));
+            Assert.Equal(new byte[16], (byte[])Call("Tc2OpenDBConnection", dbId, 16));
+            Call("Tc2CloseDBConnection", dbId);
         }
 
         // The ODBC error of a database of type ODBC is turned into a database error by its SQLSTATE.

@@ -201,6 +201,10 @@ namespace TF6420DBSrv.Tests
             Assert.Equal(new byte[20], read.Reply);
             Assert.Equal(3.14159, BitConverter.ToDouble(read.Record));
             Assert.Equal(1u, BitConverter.ToUInt32(SelectForm(0, "SELECT Value FROM tbl_tc2", 0, 8).Reply, 20));   // updated, not appended
+            // a name without a value answers an error
+            var missing = Select("Tc2ReadDB", Bytes(("nosuch", 256), 1u));
+            Assert.True(missing.NoRecord);
+            Assert.NotEqual(0u, BitConverter.ToUInt32(missing.Reply, 12));
         }
 
         [Fact]
@@ -261,11 +265,16 @@ namespace TF6420DBSrv.Tests
         {
             CreateStandardTable("tbl_schema");
             byte[] schema = new byte[16 + 4 * 149];
+            // on a connection held open, the error of a failed select is not reported again
+            Assert.Equal(new byte[16], (byte[])Call("Tc2OpenDBConnection", 1u, 16));
+            Assert.NotEqual(0u, BitConverter.ToUInt32(SelectForm(0, "SELECT nope FROM nosuchtable", 0, 8).Reply, 12));
 
             object[] args = { Bytes(1u, ("tbl_schema", 256)), (uint)schema.Length, schema };
             Call("Tc2GetTableSchema", args);
             schema = (byte[])args[2];
 
+            Call("Tc2CloseDBConnection", 1u);
+            Assert.Equal(0u, BitConverter.ToUInt32(schema, 8));
             Assert.Equal(0u, BitConverter.ToUInt32(schema, 12));
             Assert.Equal(new[] { "ID", "Timestamp", "Name", "Value" }, Enumerable.Range(0, 4).Select(i => PlcData.ReadString(schema, 16 + i * 149, 128)));
             Assert.Equal(81, BitConverter.ToInt32(schema, 16 + 2 * 149 + 144));

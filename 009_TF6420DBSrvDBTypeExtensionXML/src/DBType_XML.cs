@@ -1238,7 +1238,7 @@ using System.Collections;
                 XmlNode newNode = null;
 
                 //First Execute select statement on table
-                if ((writeMode == WriteMode.Append) || (writeMode == WriteMode.Update))
+                if ((writeMode == WriteMode.Append) || (writeMode == WriteMode.Update) || (writeMode == WriteMode.TimeBasedRingbuffer) || (writeMode == WriteMode.CountBasedRingbuffer))
                 {
                     Int32 indexTime = columnList.FindIndex(s => string.Compare(s, "Timestamp", false) == 0);
                     Int32 indexName = columnList.FindIndex(s => string.Compare(s, "Name", false) == 0);

@@ -94,7 +94,7 @@ public class TF6420ConfigData{
 
     /// <summary>
     /// Rewrites DatabaseList in place. It does nothing for an unknown source format or when source
-    /// and target are the same. Target FileType1_0 goes from typed entries to raw ODBC parameters;
+    /// and target are the same. Target FileType1_0 goes from raw ODBC parameters to typed entries;
     /// any other target goes the other way.
     /// </summary>
     public void Convert(ConfigurationFileType OldConfigType, ConfigurationFileType NewConfigType)

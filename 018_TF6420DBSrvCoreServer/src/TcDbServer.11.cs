@@ -566,9 +566,6 @@ namespace TF6420DBSrv.Core.Server
 				BitConverter.GetBytes(con.errStrc.ErrCode).CopyTo(retBuf, 8);
 			}
 
-			BitConverter.GetBytes(ret).CopyTo(retBuf, 12);
-
-
 			//Reading of Data From Here 
 			try
 			{
@@ -589,6 +586,8 @@ namespace TF6420DBSrv.Core.Server
 				ret = 1;
 				result = true;
 			}
+
+			BitConverter.GetBytes(ret).CopyTo(retBuf, 12);
 
 			Output[0] = retDatBuf.Value;
 			Output[1] = retBuf;

@@ -70,6 +70,17 @@ namespace TF6420DBSrv.Core.Server
                     UserID = userID,
                     Password = password
                 };
+                // The request carries the typed fields of the 1.0 file; an ODBC flavour is stored
+                // in the form of the configuration file (raw ODBC parameters in 2.x).
+                if (database.DBType != E_DatabaseType.Database_Odbc)
+                {
+                    TF6420ConfigData converted = new TF6420ConfigData();
+                    converted.DatabaseList.Add(num, database);
+                    converted.Convert(ConfigurationFile.ConfigurationFileType.FileType1_0, this._configurationFile.ConfigFileType);
+                    database = (Database)converted.DatabaseList[num];
+                    database.TableName = tableName;
+                    database.DBValueType = (E_ValueType)Enum.ToObject(typeof(E_ValueType), num2);
+                }
                 this._configurationFile.AddDatabaseConfig(database);
                 this._configurationFile.ReadConfigXML();
             }

@@ -306,6 +306,7 @@ namespace TF6420DBSrv.DatabaseTypes
         /// <param name="Output">QueryObject schema as byte stream</param>
         public override void SQL_TableSchema(string sCmd, bool onlyTableName, int OutputOffset, ref byte[] Output)
         {
+            this.ClearErrorStrc();
             System.Collections.Generic.List<DBFUNC.ST_SchemaValue> SchemaValue;
             // true reads the schema of a named table. false treats sCmd as a query and applies the
             // size check.
@@ -343,6 +344,7 @@ namespace TF6420DBSrv.DatabaseTypes
                                      int outputOffset,
                                      ref byte[] output)
         {
+            this.ClearErrorStrc();
             try
             {
                 // Without the SQL interface this method does nothing and output stays unchanged.
