@@ -46,6 +46,28 @@ namespace TF6420DBSrv.Tests
         }
 
         [Fact]
+        public void ErrorLog_ReopenedFullLogKeepsTheNewestEntries()
+        {
+            // 1 MB holds 893 entries; the log wraps, is reopened, and two more entries follow.
+            string dir = TestPaths.NewTempDir();
+            var logger = new ErrorLogger("1.0") { LogMode = ErrorLogger.E_LogMode.DebugLog, LogPath = dir, MaxLength_MB = 1 };
+            logger.Open();
+            for (int i = 0; i < 900; i++)
+                logger.LogMessage(this, new ErrorLogger.TcDBSrvMsgArgs("m" + i + ";", ""));
+            logger.Close();
+            logger.Open();
+            logger.LogMessage(this, new ErrorLogger.TcDBSrvMsgArgs("a0;", ""));
+            logger.LogMessage(this, new ErrorLogger.TcDBSrvMsgArgs("a1;", ""));
+            logger.Dispose();
+
+            byte[] log = File.ReadAllBytes(logger.LogFilePath);
+            var messages = Enumerable.Range(0, (log.Length - 128) / 1174)
+                .Select(k => Encoding.UTF8.GetString(log, 128 + k * 1174 + 24, 400)).ToList();
+            foreach (string expected in Enumerable.Range(9, 891).Select(i => "m" + i + ";").Append("a0;").Append("a1;"))
+                Assert.Contains(messages, m => m.Contains(expected));
+        }
+
+        [Fact]
         public void ErrorLog_ErrorModeSkipsInfo()
         {
             string dir = TestPaths.NewTempDir();

@@ -662,19 +662,19 @@ namespace TF6420DBSrv.Errors
                         }
                     }
 
-                    // Start of the MaxEntryCount-entry block that ends at the newest entry's
-                    // offset. If it would begin inside the header the block wraps: one part comes
+                    // Start of the MaxEntryCount-entry block that ends with the newest entry.
+                    // If it would begin inside the header the block wraps: one part comes
                     // from the slots after the header, the rest from the end of the file. The int
                     // casts limit this to files under 2 GB.
-                    int PositionBackLog = (int)LastTimestampPosition - (MaxEntryCount * cEntryLength);
+                    int PositionBackLog = (int)LastTimestampPosition + cEntryLength - (MaxEntryCount * cEntryLength);
                     byte[] LogBlockData = new byte[MaxEntryCount * cEntryLength];
 
                     if (PositionBackLog < cHeaderLength)
                     {
                         LogBinaryStream.Seek(cHeaderLength, SeekOrigin.Begin);
-                        LogBinaryStream.Read(LogBlockData, 0, (int)(LastTimestampPosition) - cHeaderLength);
+                        LogBinaryStream.Read(LogBlockData, cHeaderLength - PositionBackLog, (int)(LastTimestampPosition) + cEntryLength - cHeaderLength);
                         LogBinaryStream.Seek(LogBinaryStream.Length + (PositionBackLog) - cHeaderLength, SeekOrigin.Begin);
-                        LogBinaryStream.Read(LogBlockData, ((int)LastTimestampPosition) - cHeaderLength,
+                        LogBinaryStream.Read(LogBlockData, 0,
                                               (int)LogBinaryStream.Length - (int)LogBinaryStream.Position);
                         LoggerBinary.Seek(cHeaderLength, SeekOrigin.Begin);
                         LoggerBinary.Write(LogBlockData, 0, LogBlockData.Length);
@@ -682,7 +682,7 @@ namespace TF6420DBSrv.Errors
                     else
                     {
                         // Example: newest entry at 128 + 9000 * 1174 with 8931 entries kept starts
-                        // the block at 128 + 69 * 1174.
+                        // the block at 128 + 70 * 1174.
                         LogBinaryStream.Seek(PositionBackLog, SeekOrigin.Begin);
                         LogBinaryStream.Read(LogBlockData, 0, LogBlockData.Length);
                         LoggerBinary.Seek(cHeaderLength, SeekOrigin.Begin);
