@@ -178,10 +178,9 @@ namespace TF6420DBSrv.Core
     /// <returns></returns>
     public DateTime ReadPlcDATE()
     {
-      // Reads the in-memory layout of a .NET DateTime, but Position moves forward by only 1 byte,
-      // so the next read starts inside that value.
+      // Reads the in-memory layout of a .NET DateTime and moves Position forward by its size.
       DateTime retValue = MemoryMarshal.Read<DateTime>(BaseMemory.Span.Slice(Position, Marshal.SizeOf(typeof(DateTime))));
-      Position += 1;
+      Position += Marshal.SizeOf(typeof(DateTime));
       return retValue;
     }
 
