@@ -71,12 +71,16 @@ namespace TF6420DBSrv.Tests
             // the fields the struct has no place for, 100 bytes a document
             byte[] remaining = (await Read(4, 200, handle, 100, false)).GetBytes();
             Assert.All(new[] { 0, 100 }, at => Assert.StartsWith("{ \"_id\" : { \"$oid\" : ", PlcData.ReadString(remaining, DataAt + at, 100)));
+            // a document longer than its slot is cut, and the next one keeps its slot
+            byte[] cut = (await Read(4, 200, handle, 30, false)).GetBytes();
+            Assert.StartsWith("{ \"_id\" : { \"$oid\" : ", PlcData.ReadString(cut, DataAt + 30, 30));
 
             // issue count, then 256 bytes an issue; the delete flag frees the validation info
             byte[] issues = (await Read(5, 4 + 100 * 256, handle, true)).GetBytes();
             Assert.Equal(8, BitConverter.ToInt32(issues, DataAt));
             Assert.Equal("aRecords[1] : ContainsRemaining, DifferentType, DifferentLength, Warning", PlcData.ReadString(issues, DataAt + 4, 256));
             Assert.Equal("aRecords[1]._id : Remaining", PlcData.ReadString(issues, DataAt + 4 + 3 * 256, 256));
+            Assert.All(Enumerable.Range(0, 8), k => Assert.DoesNotContain("Valid", PlcData.ReadString(issues, DataAt + 4 + k * 256, 256)));
             Status(await Read(4, 200, handle, 100, false), Error);
         }
 

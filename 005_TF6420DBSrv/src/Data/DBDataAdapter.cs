@@ -673,7 +673,7 @@ namespace TF6420DBSrv.Data
                 DataSchema curSchema = schema[i].DependentSchemaItems;
                 if (curSchema.Count > 0)
                 {
-                    object[] curDataset = dataset[i] as object[];
+                    object[] curDataset = i < dataset.Length ? dataset[i] as object[] : null;
                     if (schema[i].TypeName.ToUpper() == "ARRAY" ||
                         schema[i].TypeName.ToUpper() == "DOCUMENT")
                     {
@@ -873,7 +873,7 @@ namespace TF6420DBSrv.Data
                 foreach (string item in this.RemainingRawDataValues[handle])
                 {
                     byte[] buffer = AdsProtocolEncoding.Encoding.GetBytes(item);
-                    ms.Write(buffer, 0, buffer.Length);
+                    ms.Write(buffer, 0, Math.Min(buffer.Length, DocumentsSize));
                     while (offset + DocumentsSize > ms.Position)
                     {
                         ms.WriteByte(0x00);
