@@ -463,7 +463,8 @@ namespace TF6420DBSrv.Data
                 index += value.Length + 1;
               }
               //delete the too much semicolon
-              ret[index - 1] = 0;
+              if (index > 0 && ret.Length > 0)
+                ret[Math.Min(index, ret.Length) - 1] = 0;
               break;
             }
           case "Byte[]":
@@ -490,6 +491,8 @@ namespace TF6420DBSrv.Data
               int index = 0;
               foreach (int value in (int[])obj)
               {
+                if (index + 4 > ret.Length)
+                  break;
                 BitConverter.GetBytes(value).CopyTo(ret, index);
                 index += 4;
               }
@@ -625,9 +628,10 @@ namespace TF6420DBSrv.Data
             {
               switch (sTypeName)
               {
-                // This uses "Boolean", while the alias table maps "boolean" to "bool", so a
-                // normalized bool name falls to the byte-stream default.
+                // Bool names appear as "Bool" from the valid list or "bool" from the alias table.
                 case "Boolean":
+                case "Bool":
+                case "bool":
                 case "Byte":
                 case "SByte":
                   retSize = 1;
