@@ -46,15 +46,14 @@ namespace TF6420DBSrv.Data
 
     public object Current
     {
-      // Reset puts index at 0, not before the first item, so Current reads the first item without
-      // calling MoveNext.
+      // Reset puts index before the first item, so MoveNext must be called before Current is read.
       get { return this.Items[this.index]; }
     }
 
     public bool MoveNext()
     {
       this.index++;
-      // MoveNext skips from item 0 to item 1, so a standard foreach-style loop never sees item 0.
+      // The first MoveNext after Reset moves to item 0, so a standard foreach-style loop sees every item.
       if (this.IsDone) return false;
       return true;
     }
@@ -71,7 +70,7 @@ namespace TF6420DBSrv.Data
 
     public void Reset()
     {
-      this.index = 0;
+      this.index = -1;
     }
 
     public void AddSchemaIssues(string parentPath, DataSchemaItem schema)
