@@ -208,8 +208,7 @@ namespace TF6420DBSrv.DatabaseTypes
                         var dbData = new DBDataInfo(resultTuple.schema);
 
                         // Null data is allowed on this path and yields an empty result with the
-                        // schema still in place. The stored procedure and read paths call AddRange
-                        // without this check.
+                        // schema still in place. The read paths call AddRange without this check.
                         if (resultTuple.data != null)
                         {
                             dbData.Data.AddRange(resultTuple.data);
@@ -289,7 +288,8 @@ namespace TF6420DBSrv.DatabaseTypes
                         SchemaSizeCheck(resultTupleWithReturn.schema);
                         await WSTRINGCheckAsync(resultTupleWithReturn.schema, true, cancellationToken).ConfigureAwait(false);
                         dataInfo = new DBDataInfo(resultTupleWithReturn.schema);
-                        dataInfo.Data.AddRange(resultTupleWithReturn.data);
+                        if (resultTupleWithReturn.data != null)
+                            dataInfo.Data.AddRange(resultTupleWithReturn.data);
 
                         returnValue = resultTupleWithReturn.paraValueList;
                         rowCount = resultTupleWithReturn.rowCount;

@@ -259,13 +259,17 @@ namespace TF6420DBSrv.DatabaseTypes
 
                         await Task.Run(() => _TcDbSrvConnector.FB_SQLStoredProcedure(procedureName, paraList, DBNullAllowed, out paraValueList, out _schema, out _data, out rowCount), cancellationToken).ConfigureAwait(false);
 
-                        // Unlike SQLAsync, the schema and data here are not null-checked before
-                        // use.
-                        SchemaSizeCheck(_schema);
-                        await WSTRINGCheckAsync(_schema, true, cancellationToken).ConfigureAwait(false);
+                        // As in SQLAsync, a null schema leaves the output null and null data adds
+                        // no rows.
+                        if (_schema != null)
+                        {
+                            SchemaSizeCheck(_schema);
+                            await WSTRINGCheckAsync(_schema, true, cancellationToken).ConfigureAwait(false);
 
-                        dataInfo = new DBDataInfo(_schema);
-                        dataInfo.Data.AddRange(_data);
+                            dataInfo = new DBDataInfo(_schema);
+                            if (_data != null)
+                                dataInfo.Data.AddRange(_data);
+                        }
 
                     }
                     else
