@@ -108,16 +108,16 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
             remainingDocumentData = new List<BsonElement>();
             List<BsonElement> remainingData = new List<BsonElement>(Document.Elements);
 
-            // Values gets exactly one entry per schema item, either the extracted value or null,
-            // except when the catch swallows an exception. That keeps value positions lined up
-            // with schema positions.
+            // Values gets exactly one entry per schema item, either the extracted value or null.
+            // That keeps value positions lined up with schema positions.
             for (int i = 0; i < docSchema.Count(); i++)
             {
+                int valueCountBefore = Values.Count;
                 try
                 {
                     // Any is checked before Single so that a missing field is reported instead of
                     // throwing. Single still throws if the document holds the field name more than
-                    // once, and the empty catch below then skips that schema item.
+                    // once, and the catch below then adds null for that schema item.
                     if (Document.Elements.Any(doc => doc.Name == docSchema[i].ColumnName))
                     {
                         BsonElement element = Document.Elements.Single(doc => doc.Name == docSchema[i].ColumnName);
@@ -151,6 +151,8 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                 }
                 catch
                 {
+                    if (Values.Count == valueCountBefore)
+                        Values.Add(null);
                 }
 
             }
@@ -681,7 +683,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
         private void ReadDocuments(List<BsonDocument> bsondocs, int startIndex, int count, ReadDocumentsOptions options, DataSchema schema, out DataSchema schemadDataSchema, out DataSchema dataSchema, out List<object[]> data, out List<string> RemainingRawData)
         {
             //create DataSchema
-            if (options.HasFlag(ReadDocumentsOptions.ValidateSchema))
+            if (options.HasFlag(ReadDocumentsOptions.ValidateSchema) && schema != null)
                 schemadDataSchema = new DataSchema();
             else
                 schemadDataSchema = null;
@@ -722,7 +724,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     dataSchema.Add(docSchemaItem);
 
                     //compare the schema with the given validation schema
-                    if (options.HasFlag(ReadDocumentsOptions.ValidateSchema))
+                    if (options.HasFlag(ReadDocumentsOptions.ValidateSchema) && schema != null)
                     {
                         // The document item takes the validation item's name so that CompareSchema
                         // matches by position and not by the generated document name.
@@ -852,10 +854,12 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     return value.AsInt64;
 
                 case BsonType.DateTime:
-                case BsonType.Timestamp:
                     // DateTime and Timestamp values are converted to the local time of the machine
                     // running the service.
                     return value.ToLocalTime();
+
+                case BsonType.Timestamp:
+                    return BsonUtils.ToDateTimeFromMillisecondsSinceEpoch(value.AsBsonTimestamp.Timestamp * 1000L).ToLocalTime();
 
                 case BsonType.Int32:
                     return value.AsInt32;
@@ -867,14 +871,15 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     return value.AsString;
 
                 case BsonType.Binary:
+                    return value.AsByteArray;
+
                 case BsonType.Undefined:
                 case BsonType.RegularExpression:
                 case BsonType.JavaScript:
                 case BsonType.Symbol:
                 case BsonType.JavaScriptWithScope:
-                    // The AsString accessor is used here for these types as well, including
-                    // Binary.
-                    return value.AsString;
+                    // These types are returned as their string form where the schema gives them room.
+                    return elementsSchema.Length > 0 ? value.ToString() : null;
 
                 case BsonType.Document:
                     {
@@ -981,10 +986,9 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                 case BsonType.Array:
                     return "ARRAY";
 
-                // Binary maps to "BYTE", which is in the size table with 1 byte, so binary fields
-                // are sized as 1 and not as MaxByteArrayLength.
+                // Binary maps to "BYTE[]", so binary fields are sized as MaxByteArrayLength.
                 case BsonType.Binary:
-                    return "BYTE";
+                    return "BYTE[]";
 
                 case BsonType.String:
                     return "STRING";
