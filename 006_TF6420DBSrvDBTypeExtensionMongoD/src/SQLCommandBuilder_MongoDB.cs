@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using TF6420DBSrv.DBTypeDefinition;
@@ -155,16 +156,21 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     case "Int32":
                         // Numbers are passed as strings to the shell-style constructors. This
                         // keeps the 32-bit or 64-bit type rather than a plain double.
-                        json = string.Format("{1}{0}{2}", ((object)entry.Data).ToString(), "NumberInt(\"", "\")");
+                        string number = ((object)entry.Data).ToString();
+                        json = (long.TryParse(number, out long big) && big > int.MaxValue)
+                            ? string.Format("{1}{0}{2}", number, "NumberLong(\"", "\")")
+                            : string.Format("{1}{0}{2}", number, "NumberInt(\"", "\")");
                         break;
                     case "UInt64":
                     case "Int64":
                         json = string.Format("{1}{0}{2}", ((object)entry.Data).ToString(), "NumberLong(\"", "\")");
                         break;
                     case "Double":
+                    case "Single":
                     case "Float":
-                        json = string.Format("{1}{0}{2}", ((object)entry.Data).ToString(), "NumberDecimal(\"", "\")");
+                        json = string.Format("{1}{0}{2}", Convert.ToString((object)entry.Data, CultureInfo.InvariantCulture), "NumberDecimal(\"", "\")");
                         break;
+                    case "Boolean":
                     case "Bool":
                         // .NET writes bools as "True" or "False". Lowercasing them gives the JSON
                         // literals.
@@ -299,10 +305,10 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                         string[] subresult = getStringEntriesFromCommandParamter((commandParameter.Data as object[])[i] as ICommandParameter);
                         for (int j = 0; j < subresult.Length; j++)
                         {
-                            //separate name from value at :
-                            string temp = subresult[j].Substring(subresult[j].IndexOf(':'), subresult[j].Length - subresult[j].IndexOf(':'));
+                            //separate element name from member path and value
+                            string temp = subresult[j].Substring((jsonEscape(((commandParameter.Data as object[])[i] as ICommandParameter).Name) ?? string.Empty).Length);
                             //insert index for
-                            subresult[j] = string.Format("{0}.{1}'{2}", jsonEscape(commandParameter.Name), i.ToString(), temp);
+                            subresult[j] = string.Format("{0}.{1}{2}", jsonEscape(commandParameter.Name), i.ToString(), temp);
                         }
                         result.AddRange(subresult);
                     }
@@ -312,14 +318,14 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     // An empty textual value is skipped rather than written as an empty number.
                     // The integer, string, date and bool branches do the same.
                     if (string.IsNullOrEmpty(((Object)commandParameter.Data).ToString())) break;
-                    result.Add(string.Format("{0}':NumberDecimal('{1}')", jsonEscape(commandParameter.Name), ((Object)commandParameter.Data).ToString()));
+                    result.Add(string.Format("{0}':NumberDecimal('{1}')", jsonEscape(commandParameter.Name), Convert.ToString((Object)commandParameter.Data, CultureInfo.InvariantCulture)));
                     break;
                 case "UDINT":
                 case "UINT":
                 case "DINT":
                 case "INT":
                     if (string.IsNullOrEmpty(((Object)commandParameter.Data).ToString())) break;
-                    result.Add(string.Format("{0}':NumberInt({1})", jsonEscape(commandParameter.Name), ((Object)commandParameter.Data).ToString()));
+                    result.Add(string.Format("{0}':{2}({1})", jsonEscape(commandParameter.Name), ((Object)commandParameter.Data).ToString(), (long.TryParse(((Object)commandParameter.Data).ToString(), out long big) && big > int.MaxValue) ? "NumberLong" : "NumberInt"));
                     break;
                 case "ULINT":
                 case "LINT":
@@ -350,10 +356,11 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                 case "BOOL":
                     string value = ((Object)commandParameter.Data).ToString();
                     if (string.IsNullOrEmpty(value)) break;
-                    // Controller flags may arrive as 0 or 1; these become JSON literals. Any other
-                    // text is written as it stands.
+                    // Controller flags may arrive as 0 or 1, or as True or False; these become JSON
+                    // literals. Any other text is written as it stands.
                     if (value == "0") value = "false";
                     else if (value == "1") value = "true";
+                    else if (value == "True" || value == "False") value = value.ToLower();
                     result.Add(string.Format("{0}':{1}", jsonEscape(commandParameter.Name), value));
                     break;
                 default:
