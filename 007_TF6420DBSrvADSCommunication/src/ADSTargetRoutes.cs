@@ -89,7 +89,9 @@ namespace TF6420DBSrv.ADSCommunication
                     // Port 1 is the AMS router, which answers the route table read at group 3,
                     // offset 1.
                     tcclient.Connect(new AmsAddress(netID, 1));
-                    await tcclient.ReadAsync(3U, 1U, buffer, localCTS.Token);
+                    ResultRead result = await tcclient.ReadAsync(3U, 1U, buffer, localCTS.Token);
+                    if (result.ErrorCode != AdsErrorCode.NoError)
+                        throw new TcTargetRoutesException("Reading target routes failed: " + result.ErrorCode.ToString());
 
                     this.CreateTargetRouteList(buffer.ToArray(), netID.ToString() == "" ? AmsNetId.Local : new AmsNetId(netID));
                     this.TargetNetID = netID.ToString();
