@@ -126,8 +126,9 @@ namespace TF6420DBSrv.DBTypeDefinition
         {
             lock (this.lockList)
             {
-                // Unlike AddEntry, the range is not hooked to Entry_EntryChanged, so bindings
-                // never react to changes in these entries.
+                // Like AddEntry, every entry in the range is hooked to Entry_EntryChanged.
+                foreach (IConnectionStringEntry entry in entries)
+                    entry.EntryChanged += this.Entry_EntryChanged;
                 entryList.AddRange(entries);
                 this.OnEntryListChanged();
             }
