@@ -176,7 +176,7 @@ namespace TF6420DBSrv.DBTypeDefinition
                 case ParameterType.Boolean:
                     return new CommandParameterType(typeof(Boolean).Name, SqlDbType.Bit, columnType, 0);
                 case ParameterType.Byte:
-                    return new CommandParameterType(typeof(Byte).Name, SqlDbType.Bit, columnType, 0);
+                    return new CommandParameterType(typeof(Byte).Name, SqlDbType.TinyInt, columnType, 0);
                 case ParameterType.SByte:
                     return new CommandParameterType(typeof(SByte).Name, SqlDbType.TinyInt, columnType, 0);
                 case ParameterType.Int16:
@@ -305,7 +305,7 @@ namespace TF6420DBSrv.DBTypeDefinition
                 sb.Append(tStop);
                 if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    sb.AppendFormat(condition);
+                    sb.Append(condition);
                 }
                 else
                 {
@@ -666,11 +666,11 @@ namespace TF6420DBSrv.DBTypeDefinition
                     sb.Append(tStop);
                     if (i + 1 < columns.Length)
                     {
-                        sb.AppendFormat("{0}={1}, ", columns[i], values[i]);
+                        sb.AppendFormat("{0}={1}, ", columns[i], values?[i]);
                     }
                     else
                     {
-                        sb.AppendFormat("{0}={1} ", columns[i], values[i]);
+                        sb.AppendFormat("{0}={1} ", columns[i], values?[i]);
                     }
                     sb.Append(lBreak);
                 }
@@ -682,7 +682,7 @@ namespace TF6420DBSrv.DBTypeDefinition
 
                 if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    sb.AppendFormat(condition);
+                    sb.Append(condition);
                 }
                 else
                 {
@@ -757,7 +757,7 @@ namespace TF6420DBSrv.DBTypeDefinition
 
                 if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    sb.AppendFormat(condition);
+                    sb.Append(condition);
                 }
                 else
                 {
@@ -916,6 +916,7 @@ namespace TF6420DBSrv.DBTypeDefinition
 
                 switch (par.Type.DataType)
                 {
+                    case "Char":
                     case "String":
                         if ((System.Data.SqlDbType)par.Type.DatabaseType == SqlDbType.NVarChar)
                         {
@@ -927,7 +928,11 @@ namespace TF6420DBSrv.DBTypeDefinition
                         }
                         break;
                     case "DateTime":
-                        if (par.Data.GetType() == typeof(string))
+                        if (par.Data == null)
+                        {
+                            lstVals.Add("NULL");
+                        }
+                        else if (par.Data.GetType() == typeof(string))
                         {
                             if (((par.Data as string) == "CURRENT_TIMESTAMP") || ((par.Data as string) == "CURRENT_DATE"))
                             {
@@ -944,7 +949,11 @@ namespace TF6420DBSrv.DBTypeDefinition
                         }
                         break;
                     case "Byte[]":
-                        if (par.Data.GetType() == typeof(string))
+                        if (par.Data == null)
+                        {
+                            lstVals.Add("NULL");
+                        }
+                        else if (par.Data.GetType() == typeof(string))
                         {
                             lstVals.Add(string.Format("'{0}'", EscapeLiteral(par.Data as string)));
                         }
@@ -954,13 +963,13 @@ namespace TF6420DBSrv.DBTypeDefinition
                         }
                         break;
                     default:
-                        if (string.IsNullOrEmpty(par.Data as string))
+                        if (string.IsNullOrEmpty(par.Data?.ToString()))
                         {
                             lstVals.Add("0");
                         }
                         else
                         {
-                            lstVals.Add(par.Data.ToString());
+                            lstVals.Add(Convert.ToString(par.Data, System.Globalization.CultureInfo.InvariantCulture));
                         }
                         break;
                 }
