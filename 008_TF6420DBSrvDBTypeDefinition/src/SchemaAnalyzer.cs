@@ -154,7 +154,7 @@ namespace TF6420DBSrv.DBTypeDefinition
             // again.
             if ((int)returnVal > 1)
             {
-                returnVal = returnVal ^ ValidationResult.Valid;
+                returnVal = returnVal & ~ValidationResult.Valid;
             }
             mergedSchema.ValidationState = returnVal;
             return returnVal;
