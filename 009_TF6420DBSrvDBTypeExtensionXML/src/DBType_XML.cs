@@ -568,7 +568,7 @@ using System.Collections;
                 {
                     SQLDatabaseCmd cmd = new SQLDataBaseSELECTCommand(sqlCmd.TrimStart());
                     cmd.DBDatabase = Settings.GetSetting<string>("Connection_Database");
-                    cmd.Schema = getTableSchema(XMLDataBase.TableColumnTypes(this.Schema, cmd.DBTable), null);
+                    cmd.Schema = getTableSchema(XMLDataBase.TableColumnTypes(this.Schema, cmd.DBTable), (cmd as SQLDataBaseSELECTCommand).SelectedColumns);
                     this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.StatusInfo, "Executed SQL Query", sqlCmd);
 
                     startTicks = DateTime.Now.ToFileTime();
