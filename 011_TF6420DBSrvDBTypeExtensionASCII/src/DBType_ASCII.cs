@@ -252,8 +252,8 @@ namespace TF6420DBSrv.DBTypeExtension.ASCII
         public event EventHandler<QueryStatusNotificationEventArgs> QueryStatusNotification;
         /// <summary>
         /// Attaches this object's forwarders to the selected handler's notification events before
-        /// starting, so the first notifications are not lost. The forwarders are added each time
-        /// this method runs.
+        /// starting, so the first notifications are not lost. The forwarders are attached at most
+        /// once, however often this method runs.
         /// </summary>
         public void ExecuteQuery_Notification(object statusNotification, object dataNotification, uint sampleCount, uint cycleTime_ms, string sqlCmd)
         {
@@ -263,6 +263,8 @@ namespace TF6420DBSrv.DBTypeExtension.ASCII
                 {
                     case 1:
                         {
+                            ASCII_V1.QueryDataNotification -= new EventHandler<QueryDataNotificationEventArgs>(ASCII_QueryDataNotification);
+                            ASCII_V1.QueryStatusNotification -= new EventHandler<QueryStatusNotificationEventArgs>(ASCII_QueryStatusNotification);
                             ASCII_V1.QueryDataNotification += new EventHandler<QueryDataNotificationEventArgs>(ASCII_QueryDataNotification);
                             ASCII_V1.QueryStatusNotification += new EventHandler<QueryStatusNotificationEventArgs>(ASCII_QueryStatusNotification);
                             ASCII_V1.ExecuteQuery_Notification(statusNotification, dataNotification, sampleCount, cycleTime_ms, sqlCmd);
@@ -270,6 +272,8 @@ namespace TF6420DBSrv.DBTypeExtension.ASCII
                         }
                     case 2:
                         {
+                            ASCII_V2.QueryDataNotification -= new EventHandler<QueryDataNotificationEventArgs>(ASCII_QueryDataNotification);
+                            ASCII_V2.QueryStatusNotification -= new EventHandler<QueryStatusNotificationEventArgs>(ASCII_QueryStatusNotification);
                             ASCII_V2.QueryDataNotification += new EventHandler<QueryDataNotificationEventArgs>(ASCII_QueryDataNotification);
                             ASCII_V2.QueryStatusNotification += new EventHandler<QueryStatusNotificationEventArgs>(ASCII_QueryStatusNotification);
                             ASCII_V2.ExecuteQuery_Notification(statusNotification, dataNotification, sampleCount, cycleTime_ms, sqlCmd);
