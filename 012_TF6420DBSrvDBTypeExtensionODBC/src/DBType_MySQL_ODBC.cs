@@ -65,6 +65,16 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 			}
 		}
 
+		private Int32 FindStringColumn(String tableName, String columnName)
+		{
+			for (Int32 i = StringColumnList.Count - 1; i >= 0; i--)
+			{
+				if (String.Equals(StringColumnList[i].TableName ?? String.Empty, tableName, StringComparison.OrdinalIgnoreCase)
+					&& String.Equals(StringColumnList[i].ColumnName ?? String.Empty, columnName, StringComparison.OrdinalIgnoreCase)) return i;
+			}
+			return -1;
+		}
+
 		private void GetColumnEncodings(DataSchema schema, String database, Boolean withSizeCheck, Int32 MaxStringLength)
 		{
 			if (StringColumnList == null || StringColumnList.Count == 0 || schema == null) return;
@@ -72,7 +82,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 			{
 				using (OdbcCommand cmd = Conn.CreateCommand())
 				{
-					cmd.CommandText = "SELECT character_set_name FROM information_schema.`COLUMNS` WHERE table_schema = ? AND (";
+					cmd.CommandText = "SELECT character_set_name, TABLE_NAME, COLUMN_NAME FROM information_schema.`COLUMNS` WHERE table_schema = ? AND (";
 					cmd.Parameters.AddWithValue("table_schema", database ?? String.Empty);
 
 					foreach (StringColumnInfo sci in StringColumnList)
@@ -89,7 +99,8 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 						Int32 index = 0;
 						while (reader.Read())
 						{
-							if (reader.HasRows)
+							index = FindStringColumn(reader.GetString(1), reader.GetString(2));
+							if (reader.HasRows && index >= 0)
 							{
 								String charset = reader.GetString(0);
 								Encoding enc;
@@ -114,7 +125,6 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 									}
 								}
 							}
-							index++;
 						}
 					}
 				}
