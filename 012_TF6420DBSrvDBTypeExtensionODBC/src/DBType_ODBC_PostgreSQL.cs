@@ -144,8 +144,8 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                             else
                                 item.Decimalplaces = -1;
 
-                            if (schemaTable.Rows[i].ItemArray[13] != null && schemaTable.Rows[i].ItemArray[13].GetType().Name != "DBNull")
-                                item.IsReadOnly = (bool)schemaTable.Rows[i].ItemArray[13];
+                            if (schemaTable.Rows[i].ItemArray[9] != null && schemaTable.Rows[i].ItemArray[9].GetType().Name != "DBNull")
+                                item.IsReadOnly = (bool)schemaTable.Rows[i].ItemArray[9];
 
 
                             if (schemaTable.Rows[i].ItemArray[6] != null && schemaTable.Rows[i].ItemArray[6].GetType().Name != "DBNull")
@@ -306,8 +306,6 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 
 
             sb.Append("SELECT ");
-            if (maxRowCount > -1)
-                sb.AppendFormat("TOP({0}) ", maxRowCount.ToString());
 
             sb.Append(newLine);
 
@@ -360,6 +358,9 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                 sb.Append(tab);
                 sb.AppendFormat(" ORDER BY \"{0}\" {1}", EscapeIdentifier(orderBy), orderType);
             }
+
+            if (maxRowCount > -1)
+                sb.AppendFormat(" LIMIT {0}", maxRowCount.ToString());
 
             return CreateCommand(sb.ToString());
         }
@@ -794,7 +795,9 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                         vals.Add("'" + (p.Data as string)?.Replace("'", "''") + "'");
                         break;
                     case "DateTime":
-                        if (p.Data.GetType() == typeof(string))
+                        if (p.Data == null)
+                            vals.Add("NULL");
+                        else if (p.Data.GetType() == typeof(string))
                         {
                             if ((string)p.Data != "CURRENT_TIMESTAMP" && (string)p.Data != "CURRENT_DATE")
                                 vals.Add("'" + ((string)p.Data).Replace("'", "''") + "'");
@@ -805,7 +808,9 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                             vals.Add("'" + ((DateTime)(p.Data as DateTime?)).ToString("yyyy-MM-dd HH:mm:ss") + "'");
                         break;
                     case "Byte[]":
-                        if (p.Data.GetType() == typeof(string))
+                        if (p.Data == null)
+                            vals.Add("NULL");
+                        else if (p.Data.GetType() == typeof(string))
                         {
                             string val = string.Empty;
                             if ((string)p.Data != null && ((string)p.Data).Contains("-"))
@@ -823,18 +828,21 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                             else
                             {
                                 byte data;
-                                if ((string)p.Data != null && ((string)p.Data).Length >= 2 && byte.TryParse(((string)p.Data).Substring(0, 2), NumberStyles.HexNumber, null, out data))
-                                    vals.Add(string.Format("decode('{0}','hex')", data.ToString("X2")));
+                                string hex = (string)p.Data;
+                                for (int i = 0; i + 1 < hex.Length && byte.TryParse(hex.Substring(i, 2), NumberStyles.HexNumber, null, out data); i += 2)
+                                    val += data.ToString("X2");
+                                if (val.Length > 0)
+                                    vals.Add(string.Format("decode('{0}','hex')", val));
                             }
                         }
                         else if (p.Data is byte[])
-                            vals.Add("'" + BitConverter.ToString((byte[])p.Data) + "'");
+                            vals.Add(string.Format("decode('{0}','hex')", BitConverter.ToString((byte[])p.Data).Replace("-", "")));
                         break;
                     default:
-                        if (string.IsNullOrEmpty(p.Data as string))
+                        if (string.IsNullOrEmpty(p.Data?.ToString()))
                             vals.Add("0");
                         else
-                            vals.Add(FormatValueLiteral(p.Data, p.Data.ToString()));
+                            vals.Add(FormatValueLiteral(p.Data, Convert.ToString(p.Data, CultureInfo.InvariantCulture)));
                         break;
                 }
             }
