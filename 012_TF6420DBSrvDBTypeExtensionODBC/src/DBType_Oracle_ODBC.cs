@@ -47,7 +47,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 
         /// <summary>
         /// Reads the result-set layout by column position in the schema table: 0 name, 2 size, 4
-        /// scale, 5 data type, 6 provider type, 13 read-only.
+        /// scale, 5 data type, 6 provider type, 9 read-only.
         /// </summary>
         protected override DataSchema getTableSchema(OdbcDataReader dr)
         {
@@ -83,9 +83,9 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                                 // -1 marks a column that reports no scale.
                                 column.Decimalplaces = -1;
                             }
-                            if (row.ItemArray[13] != null && row.ItemArray[13].GetType().Name != "DBNull")
+                            if (row.ItemArray[9] != null && row.ItemArray[9].GetType().Name != "DBNull")
                             {   //read-only
-                                column.IsReadOnly = (bool)row.ItemArray[13];
+                                column.IsReadOnly = (bool)row.ItemArray[9];
                             }
                             if (row.ItemArray[6] != null && row.ItemArray[6].GetType().Name != "DBNull")
                             {   //native-Type
