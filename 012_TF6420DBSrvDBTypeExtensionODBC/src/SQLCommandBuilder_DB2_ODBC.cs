@@ -42,11 +42,6 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 
 			result.Append("SELECT ");
 
-			if (maxRowCount > -1)
-			{
-				result.AppendFormat("TOP({0}) ", maxRowCount.ToString());
-			}
-
 			result.Append(newLineIfGranted);
 
 			if (columns != null && columns.Length > 0)
@@ -93,7 +88,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 
 				if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
 				{
-					result.AppendFormat(condition);
+					result.Append(condition);
 				} else
 				{
 					result.AppendFormat("WHERE {0} ", condition);
@@ -109,6 +104,9 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 				result.Append(tabStopIfGranted);
 				result.AppendFormat(" ORDER BY \"{0}\" {1}", orderBy, orderType);
 			}
+
+			if (maxRowCount > -1)
+				result.AppendFormat(" FETCH FIRST {0} ROWS ONLY", maxRowCount);
 
 			return CreateCommand(result.ToString());
 		}
@@ -303,7 +301,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 
 				if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
 				{
-					result.AppendFormat(condition);
+					result.Append(condition);
 				} else
 				{
 					result.AppendFormat("WHERE {0}", condition);
@@ -338,7 +336,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 
 				if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
 				{
-					result.AppendFormat(condition);
+					result.Append(condition);
 				} else
 				{
 					result.AppendFormat(" WHERE {0}", condition);
@@ -480,7 +478,10 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 						break;
 
 					case "DateTime":
-						if (param.Data.GetType() == typeof(string))
+						if (param.Data == null)
+						{
+							resultValues.Add("NULL");
+						} else if (param.Data.GetType() == typeof(string))
 						{
 							if ((param.Data as string) != "CURRENT_TIMESTAMP"
 								& (param.Data as string) != "CURRENT_DATE")
@@ -497,7 +498,10 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 						break;
 
 					case "Byte[]":
-						if (param.Data.GetType() == typeof(string))
+						if (param.Data == null)
+						{
+							resultValues.Add("NULL");
+						} else if (param.Data.GetType() == typeof(string))
 						{
 							if ((param.Data as string).Contains("-"))
 							{
@@ -515,23 +519,28 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 								}
 
 								resultValues.Add(string.Format("blob(x'{0}')", bytesAsString));
-							} else if ((param.Data as string).Length >= 2)
+							} else
 							{
-								if (byte.TryParse((param.Data as string).Substring(0, 2), System.Globalization.NumberStyles.HexNumber, null, out byte bytesAsInteger))
+								string hex = param.Data as string;
+
+								if (hex.Length % 2 == 0 && hex.All(Uri.IsHexDigit))
 								{
-									resultValues.Add(string.Format("blob(x'{0}')", bytesAsInteger.ToString("X")));
+									resultValues.Add(string.Format("blob(x'{0}')", hex));
+								} else
+								{
+									resultValues.Add("NULL");
 								}
 							}
 						} else if (param.Data is byte[])
 						{
-							resultValues.Add("'" + BitConverter.ToString(param.Data as byte[]) + "'");
+							resultValues.Add(string.Format("blob(x'{0}')", BitConverter.ToString(param.Data as byte[]).Replace("-", "")));
 						}
 						break;
 
 					default:
-						if (!string.IsNullOrEmpty((param.Data as string)))
+						if (!string.IsNullOrEmpty(Convert.ToString(param.Data, System.Globalization.CultureInfo.InvariantCulture)))
 						{
-							resultValues.Add((param.Data).ToString());
+							resultValues.Add(Convert.ToString(param.Data, System.Globalization.CultureInfo.InvariantCulture));
 						} else
 						{
 							resultValues.Add("0");
