@@ -72,7 +72,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
             StringBuilder cmd = new StringBuilder();
             cmd.Append("SELECT ");
             if (maxRowCount > -1)
-                cmd.AppendFormat(@"TOP({0}) ", maxRowCount.ToString()); // Anzahl von Zeilen
+                cmd.AppendFormat(@"FIRST {0} ", maxRowCount.ToString()); // Anzahl von Zeilen
             cmd.Append(line);
             if ((columns != null) && (columns.Length > 0))
             {
@@ -106,7 +106,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                 cmd.Append(tab);
                 if (condition.StartsWith("WHERE ", System.StringComparison.CurrentCultureIgnoreCase))
                 {
-                    cmd.AppendFormat(condition);
+                    cmd.Append(condition);
                 }
                 else
                 {
@@ -330,9 +330,9 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                 {
                     cmd.Append(tab);
                     if ((i + 1) < columns.Length)
-                        cmd.AppendFormat(@"""{0}""={1}, ", EscapeIdentifier(columns[i]), values[i]);
+                        cmd.AppendFormat(@"""{0}""={1}, ", EscapeIdentifier(columns[i]), values?[i]);
                     else
-                        cmd.AppendFormat(@"""{0}""={1} ", EscapeIdentifier(columns[i]), values[i]);
+                        cmd.AppendFormat(@"""{0}""={1} ", EscapeIdentifier(columns[i]), values?[i]);
                     cmd.Append(line);
                 }
             }
@@ -343,7 +343,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                 cmd.Append(tab);
                 if(condition.StartsWith("WHERE ", System.StringComparison.CurrentCultureIgnoreCase))
                 {
-                    cmd.AppendFormat(condition);
+                    cmd.Append(condition);
                 }
                 else
                 {
@@ -392,7 +392,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                 cmd.Append(tab);
                 if(condition.StartsWith("WHERE ", System.StringComparison.CurrentCultureIgnoreCase))
                 {
-                    cmd.AppendFormat(condition);
+                    cmd.Append(condition);
                 }
                 else
                 {
@@ -618,6 +618,8 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                             else
                                 valuenames.Add(colParam.Data as String);
                         }
+                        else
+                            valuenames.Add("NULL");
                         break;
                     case "Byte[]":
                         if ((colParam.Data as String) != null)
@@ -636,25 +638,29 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                             }
                             else
                             {
-                                byte temp;
                                 if (
                                     ((colParam.Data as String).Length >= "FF".Length)
-                                    && (Byte.TryParse((colParam.Data as String).Substring(0, "FF".Length), System.Globalization.NumberStyles.HexNumber, null, out temp))
+                                    && ((colParam.Data as String).Length % "FF".Length == 0)
+                                    && (colParam.Data as String).All(Uri.IsHexDigit)
                                    )
                                 {
-                                    valuenames.Add(string.Format(@"x'{0}'", temp.ToString("X2")));
+                                    valuenames.Add(string.Format(@"x'{0}'", colParam.Data as String));
                                 }
+                                else
+                                    valuenames.Add("NULL");
                             }
                         }else if (colParam.Data is byte[])
                         {
-                            valuenames.Add("'" +BitConverter.ToString(colParam.Data as byte[]) + "'");
+                            valuenames.Add(string.Format(@"x'{0}'", BitConverter.ToString(colParam.Data as byte[]).Replace("-", "")));
                         }
+                        else
+                            valuenames.Add("NULL");
                         break;
                     default: 
-                        if (String.IsNullOrEmpty(colParam.Data as String))
+                        if (String.IsNullOrEmpty(colParam.Data?.ToString()))
                             valuenames.Add("0");
                         else
-                            valuenames.Add(colParam.Data.ToString());
+                            valuenames.Add(Convert.ToString(colParam.Data, CultureInfo.InvariantCulture));
                         break;
                 };
             }
