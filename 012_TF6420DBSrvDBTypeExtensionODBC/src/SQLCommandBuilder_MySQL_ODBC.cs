@@ -91,7 +91,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 				sb.Append(tab);
 				if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
 				{
-					sb.AppendFormat(condition);
+					sb.Append(condition);
 				}
 				else
 				{
@@ -274,11 +274,11 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 					sb.Append(tab);
 					if (i + 1 < columns.Length)
 					{
-						sb.AppendFormat("`{0}`={1}, ", columns[i], values[i]);
+						sb.AppendFormat("`{0}`={1}, ", columns[i], values?[i]);
 					}
 					else
 					{
-						sb.AppendFormat("`{0}`={1} ", columns[i], values[i]);
+						sb.AppendFormat("`{0}`={1} ", columns[i], values?[i]);
 					}
 					sb.Append(lb);
 				}
@@ -289,7 +289,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 				sb.Append(tab);
 				if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
 				{
-					sb.AppendFormat(condition);
+					sb.Append(condition);
 				}
 				else
 				{
@@ -328,7 +328,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 				sb.Append(tab);
 				if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
 				{
-					sb.AppendFormat(condition);
+					sb.Append(condition);
 				}
 				else
 				{
@@ -476,7 +476,11 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 						}
 					case "DateTime":
 						{
-							if (p.Data.GetType() == typeof(String))
+							if (p.Data == null)
+							{
+								vals.Add("NULL");
+							}
+							else if (p.Data is String)
 							{
 								if (((String)p.Data) == "CURRENT_TIMESTAMP" || ((String)p.Data) == "CURRENT_DATE")
 								{
@@ -499,7 +503,9 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 						}
 					case "Byte[]":
 						{
-							if (p.Data.GetType() == typeof(String))
+							if (p.Data == null)
+								vals.Add("NULL");
+							else if (p.Data.GetType() == typeof(String))
 							{
 								if (((String)p.Data).Contains("-"))
 								{
@@ -519,9 +525,15 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 									if (((String)p.Data).Length >= 2)
 									{
 										Byte result;
-										if (Byte.TryParse(((String)p.Data).Substring(0, 2), System.Globalization.NumberStyles.HexNumber, null, out result))
+										String hexString = String.Empty;
+										for (Int32 i = 0; i + 1 < ((String)p.Data).Length; i += 2)
 										{
-											vals.Add(String.Format("0x{0}", result.ToString("X")));
+											if (Byte.TryParse(((String)p.Data).Substring(i, 2), System.Globalization.NumberStyles.HexNumber, null, out result))
+												hexString = hexString + result.ToString("X2");
+										}
+										if (hexString.Length > 0)
+										{
+											vals.Add(String.Format("0x{0}", hexString));
 										}
 									}
 								}
@@ -530,7 +542,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 							{
 								if (p.Data is Byte[])
 								{
-									vals.Add("'" + BitConverter.ToString((Byte[])p.Data) + "'");
+									vals.Add("X'" + BitConverter.ToString((Byte[])p.Data).Replace("-", "") + "'");
 								}
 								else continue;
 							}
@@ -538,14 +550,14 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 						}
 					default:
 						{
-							if (String.IsNullOrEmpty(p.Data as String))
+							if (String.IsNullOrEmpty(p.Data?.ToString()))
 							{
 								vals.Add("0");
 
 							}
 							else
 							{
-								vals.Add(p.Data.ToString());
+								vals.Add(Convert.ToString(p.Data, System.Globalization.CultureInfo.InvariantCulture));
 							}
 							break;
 						}
