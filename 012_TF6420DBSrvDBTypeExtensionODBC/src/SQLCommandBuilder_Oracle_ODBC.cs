@@ -69,14 +69,15 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
             if (!string.IsNullOrEmpty(condition))
             {
                 sb.Append($"{tabs}{tabs}");
+                bool limitHere = maxRowCount > -1 && string.IsNullOrEmpty(orderBy);
                 if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
-                    sb.Append(condition);
+                    sb.Append(limitHere ? $"WHERE ({condition.Substring(6)}) " : condition);
                 else
-                    sb.Append($"WHERE {condition} ");
-                if (maxRowCount > -1)
+                    sb.Append(limitHere ? $"WHERE ({condition}) " : $"WHERE {condition} ");
+                if (limitHere)
                     sb.Append($" AND ROWNUM <= {maxRowCount} ");
             }
-            else if (maxRowCount > -1)
+            else if (maxRowCount > -1 && string.IsNullOrEmpty(orderBy))
                 sb.Append($"WHERE ROWNUM <= {maxRowCount} ");
             
             sb.Append(breaks);
@@ -84,6 +85,12 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
             {
                 sb.Append($"{tabs}{tabs}{tabs}");
                 sb.Append($" ORDER BY {QuoteName(orderBy)} {orderType}");
+                if (maxRowCount > -1)
+                {
+                    string inner = sb.ToString();
+                    sb.Clear();
+                    sb.Append($"SELECT * FROM ({inner}) WHERE ROWNUM <= {maxRowCount}");
+                }
             }
 
             return CreateCommand(sb.ToString());
@@ -265,9 +272,9 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                 {
                     sb.Append(tabs);
                     if (i + 1 < columns.Length)
-                        sb.Append($"{QuoteName(columns[i])}={values[i]}, ");
+                        sb.Append($"{QuoteName(columns[i])}={values?[i]}, ");
                     else
-                        sb.Append($"{QuoteName(columns[i])}={values[i]} ");
+                        sb.Append($"{QuoteName(columns[i])}={values?[i]} ");
                     sb.Append(breaks);
                 }
             }
@@ -445,14 +452,15 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 
             if (foundIdentity)
             {
-                rst.Add(CreateCommand($"CREATE SEQUENCE {table.ToUpper()}_SEQ MINVALUE 1 MAXVALUE 9999999999999999999999999999 INCREMENT BY 1 START WITH 1 CACHE 20 NOORDER NOCYCLE"));
+                string schemaPrefix = string.IsNullOrEmpty(nameSpace) ? "" : $"{QuoteName(nameSpace)}.";
+                rst.Add(CreateCommand($"CREATE SEQUENCE {schemaPrefix}{table.ToUpper()}_SEQ MINVALUE 1 MAXVALUE 9999999999999999999999999999 INCREMENT BY 1 START WITH 1 CACHE 20 NOORDER NOCYCLE"));
 
                 sb.Clear();
-                sb.AppendLine($"CREATE TRIGGER {table.ToUpper()}_{identityCol.ToUpper()}_TRG BEFORE INSERT ON {QuoteName(table)}");
+                sb.AppendLine($"CREATE TRIGGER {schemaPrefix}{table.ToUpper()}_{identityCol.ToUpper()}_TRG BEFORE INSERT ON {schemaPrefix}{QuoteName(table)}");
                 sb.AppendLine($"{tabs}FOR EACH ROW ");
                 sb.AppendLine($"{tabs}BEGIN");
                 sb.Append($"{tabs}{tabs}");
-                sb.AppendLine($"SELECT {table.ToUpper()}_SEQ.NEXTVAL INTO :NEW.{identityCol.ToUpper()} FROM DUAL;");
+                sb.AppendLine($"SELECT {schemaPrefix}{table.ToUpper()}_SEQ.NEXTVAL INTO :NEW.{QuoteName(identityCol)} FROM DUAL;");
                 sb.AppendLine($"{tabs}END;");
 
                 rst.Add(CreateCommand(sb.ToString()));
@@ -488,7 +496,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                         continue;
                     case "DateTime":
                         string dt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                        if (param.Data.GetType() == typeof(string))
+                        if (param.Data?.GetType() == typeof(string))
                         {
                             if ((param.Data as string) != "CURRENT_TIMESTAMP" && (param.Data as string) != "CURRENT_DATE")
                                 dt = param.Data as string;
@@ -499,7 +507,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                         usedVal.Add($"TIMESTAMP '{dt?.Replace("'", "''")}'");
                         continue;
                     case "Byte[]":
-                        if (param.Data.GetType() == typeof(string))
+                        if (param.Data is null || param.Data.GetType() == typeof(string))
                         {
                             usedVal.Add($"'{(param.Data as string)?.Replace("'", "''")}'");
                             continue;
@@ -507,14 +515,14 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                         else
                         {
                             if (param.Data is not null && param.Data is Byte[] bs)
-                                usedVal.Add("'" + BitConverter.ToString(param.Data as Byte[]) + "'");
+                                usedVal.Add("'" + BitConverter.ToString(param.Data as Byte[]).Replace("-", "") + "'");
                             continue;
                         }
                     default:
-                        if (string.IsNullOrEmpty(param.Data as string))
+                        if (string.IsNullOrEmpty(param.Data?.ToString()))
                             usedVal.Add("0");
                         else
-                            usedVal.Add($"{param.Data.ToString()}");
+                            usedVal.Add(param.Data is bool bv ? (bv ? "1" : "0") : Convert.ToString(param.Data, CultureInfo.InvariantCulture));
                         continue;
                 }
             }
