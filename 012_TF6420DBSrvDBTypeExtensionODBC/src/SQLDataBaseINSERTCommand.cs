@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 namespace TF6420DBSrv.DBTypeExtension.ODBC
 {
@@ -30,6 +31,8 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                 string[] cols = getInsertColumns();
                 string[] vals = getInsertValues();
                 List<ST_InsertValue> result = new List<ST_InsertValue>();
+
+                if (vals == null) return result.ToArray();
 
                 if (cols == null)
                 {
@@ -72,10 +75,12 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
         // Methods...
         private string[] getInsertColumns()
         {
-            if (SQLCommand.StartsWith("INSERT"))
+            if (SQLCommand.StartsWith("INSERT", StringComparison.OrdinalIgnoreCase))
             {
                 string cols = string.Empty;
-                int valuesIndex = SQLCommand.ToUpper().IndexOf("VALUES");
+                Match valuesMatch = Regex.Match(SQLCommand, @"\bVALUES\s*\(", RegexOptions.IgnoreCase);
+                int valuesIndex = valuesMatch.Success ? valuesMatch.Index : -1;
+                if (valuesIndex < 0) return null;
                 string firstSplit = SQLCommand.Substring(0, valuesIndex);
                 string secondSplit = SQLCommand.Substring(valuesIndex + 6, SQLCommand.Length - (valuesIndex + 6));
                 int colsStartIndex = firstSplit.IndexOf("(") + 1;
@@ -117,7 +122,10 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                     strStartIndex = helpString.IndexOfAny(new char[] { '\'' }, 0) + 1;
                     strEndIndex = strStartIndex;
                     resultIndex = helpString.IndexOfAny(new char[] { '\'' }, strEndIndex);
-                    strList.Add(helpString.Substring(strStartIndex, resultIndex - strStartIndex));
+                    while (resultIndex >= 0 && resultIndex + 1 < helpString.Length && helpString[resultIndex + 1] == '\'')
+                        resultIndex = helpString.IndexOfAny(new char[] { '\'' }, resultIndex + 2);
+                    if (resultIndex < 0) break;
+                    strList.Add(helpString.Substring(strStartIndex, resultIndex - strStartIndex).Replace("''", "'"));
                     helpString = helpString.Remove(strStartIndex - 1, resultIndex - (strStartIndex - 2));
                     helpString = helpString.Insert(strStartIndex - 1, "{" + strList.Count.ToString() + "}");
                 }
