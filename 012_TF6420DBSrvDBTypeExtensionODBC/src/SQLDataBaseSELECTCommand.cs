@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 
 namespace TF6420DBSrv.DBTypeExtension.ODBC
 {
@@ -11,10 +12,11 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
         // Properties...
         public string[] SelectedColumns {
             get {
-                if (SQLCommand.StartsWith("SELECT"))
+                if (SQLCommand.StartsWith("SELECT", StringComparison.OrdinalIgnoreCase))
                 {
                     int startIndex = SQLCommand.ToUpper().IndexOf("SELECT ") + 7;
-                    int endIndex = SQLCommand.ToUpper().IndexOf(" FROM ");
+                    Match fromMatch = Regex.Match(SQLCommand, @"\sFROM\s", RegexOptions.IgnoreCase);
+                    int endIndex = fromMatch.Success ? fromMatch.Index : SQLCommand.Length;
                     string set = SQLCommand.Substring(startIndex, endIndex - startIndex);
 
                     foreach (string symbol in replaceSymbols)
