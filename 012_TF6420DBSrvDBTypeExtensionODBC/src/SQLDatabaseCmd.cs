@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using TF6420DBSrv.DBTypeDefinition;
 
 namespace TF6420DBSrv.DBTypeExtension.ODBC
@@ -59,7 +60,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                     }
                     else if (tmp.StartsWith("SELECT") || tmp.StartsWith("DELETE"))
                     {
-                        tmp = tmp.Substring(tmp.IndexOf("FROM") + 4, tmp.Length - (tmp.IndexOf("FROM") + 4));
+                        tmp = tmp.Substring(Regex.Match(tmp, @"\bFROM\b").Index + 4);
                     }
                     else if (tmp.StartsWith("DROP"))
                     {
@@ -155,9 +156,9 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                             {
                                 tmp = tmp.Replace(schemaItem.ColumnName + symbol, "@" + schemaItem.ColumnName + symbol);
                                 tmp = tmp.Replace(schemaItem.ColumnName + " " + symbol, "@" + schemaItem.ColumnName + " " + symbol);
-                                break;
                             }
                         }
+                        tmp = tmp.Replace("@@" + schemaItem.ColumnName, "@" + schemaItem.ColumnName);
 
                     }
                     if (tmp.EndsWith(";")) { tmp = tmp.Substring(0, tmp.Length - 1); }
