@@ -360,9 +360,8 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                                 dataSamplesCount++;
                                 // Example: 100 rows at cycleTime_ms 10 advance the next block's
                                 // start by 100*10*10000 = 10,000,000 ticks, which is 1 s. The
-                                // product is computed in uint, so cycleTime_ms * 10000 wraps above
-                                // about 429496 ms.
-                                notifyTicks += (uint)(data.Count * (cycleTime_ms * 10000));
+                                // product is computed in long.
+                                notifyTicks += (long)data.Count * cycleTime_ms * 10000L;
                                 data.Clear();
                             }
 
