@@ -306,9 +306,14 @@ namespace TF6420DBSrv.Configuration.BaseObjects
                 {
                     this.Temporary = Boolean.Parse(reader.ReadElementString());
                 }
-                else
+                else if (reader.NodeType == XmlNodeType.EndElement)
                 {
                     reader.ReadEndElement();
+                    break;
+                }
+                else
+                {
+                    reader.Skip();
                 }
             }
         }
