@@ -445,6 +445,7 @@ namespace TF6420DBSrv.Configuration.BaseObjects
             group.StartMode = this.StartMode;
             group.SymbolListID = this.SymbolListID;
             group.Temporary = this.Temporary;
+            group.Disabled = this.Disabled;
             group.WriteDirection = this.WriteDirection;
             group.WriteMode = this.WriteMode;
         }
@@ -532,6 +533,7 @@ namespace TF6420DBSrv.Configuration.BaseObjects
                 else
                 {
                     reader.ReadEndElement();
+                    break;
                 }
             }
         }
