@@ -618,6 +618,7 @@ namespace TF6420DBSrv.Configuration.BaseObjects
           db.OdbcSubType = this.OdbcSubType;
           db.Temporary = this.Temporary;
           db.Disabled = this.Disabled;
+          db.Description = this.Description;
           db.FailOverDBID = this.FailOverDBID;
 
           // The target's parameters are replaced by new objects that keep this object's IDs, so
@@ -806,12 +807,15 @@ namespace TF6420DBSrv.Configuration.BaseObjects
             db.Sequence = settings.GetSetting<string>("Connection_Sequence");
             db.FireBird_ClientDLLPath = settings.GetSetting<string>("Connection_FBClientDLL");
             db.SystemDB = settings.GetSetting<string>("Connection_SystemDB");
-            // Only the exact text "Double" gives Alphanumeric. A missing setting or any other text
-            // gives ByteStream.
-            db.DBValueType = (settings.GetSetting<string>("Connection_ASCIIDBValueType") == "Double")? E_ValueType.Alphanumeric : E_ValueType.ByteStream;
+            // The text "Double" or the number 1 that ConvertDatabaseToDBTypeSettings writes gives
+            // Alphanumeric. A missing setting or any other value gives ByteStream.
+            string valueType = settings.GetSetting("Connection_ASCIIDBValueType");
+            db.DBValueType = (valueType == "Double" || valueType == "1") ? E_ValueType.Alphanumeric : E_ValueType.ByteStream;
+            // Accepts "True" as well as the number 1 that ConvertDatabaseToDBTypeSettings writes.
             // This is an exact, case-sensitive match, so a missing setting or "true" in lower case
             // leaves the flag false.
-            db.OLDASCIIFormat = settings.GetSetting<string>("Connection_ASCIIFormat") == "True";
+            string asciiFormat = settings.GetSetting("Connection_ASCIIFormat");
+            db.OLDASCIIFormat = asciiFormat == "True" || asciiFormat == "1";
             db.ASCIISeparator = settings.GetSetting<string>("Connection_ASCIISeparator");
 
             db.Authentication = ((settings.GetSetting<string>("Authentication_Authentication") == "True") ? true : false);
