@@ -104,7 +104,8 @@ namespace TF6420DBSrv.Configuration.BaseObjects
         ///<inheritdoc cref="EnumConverter.ConvertTo(ITypeDescriptorContext, System.Globalization.CultureInfo, object, Type)"/>
         public override object ConvertTo(ITypeDescriptorContext context, System.Globalization.CultureInfo culture, object value, Type destinationType)
         {
-            // Enum.GetValues lists members sorted by underlying value, not in DBType order. A
+            // Enum.GetValues lists members by unsigned value, so None (-1) comes last and the value
+            // at position cnt belongs to FriendlyNames[cnt + 1]. A
             // value that is not an E_DatabaseType yields FriendlyNames[0], and destinationType is
             // not consulted.
             if (value is E_DatabaseType)
@@ -127,8 +128,9 @@ namespace TF6420DBSrv.Configuration.BaseObjects
         ///<inheritdoc cref="EnumConverter.ConvertFrom(ITypeDescriptorContext, System.Globalization.CultureInfo, object)"/>
         public override object ConvertFrom(ITypeDescriptorContext context, System.Globalization.CultureInfo culture, object value)
         {
-            // Matching is exact and case-sensitive against FriendlyNames by position in
-            // Enum.GetValues. Null, empty, non-string or unknown input gives E_DatabaseType.None.
+            // Matching is exact and case-sensitive against FriendlyNames[cnt + 1] for the cnt-th
+            // value of Enum.GetValues. Null, empty, non-string or unknown input gives
+            // E_DatabaseType.None.
             if (value is string && !string.IsNullOrEmpty((string)value))
             {
                 string valueString = (string)value;
@@ -137,7 +139,7 @@ namespace TF6420DBSrv.Configuration.BaseObjects
                     int cnt = 0;
                     foreach (E_DatabaseType type in Enum.GetValues(typeof(E_DatabaseType)))
                     {
-                        if (valueString == FriendlyNames[cnt])
+                        if (cnt + 1 < FriendlyNames.Length && valueString == FriendlyNames[cnt + 1])
                             return type;
                         cnt++;
                     }
