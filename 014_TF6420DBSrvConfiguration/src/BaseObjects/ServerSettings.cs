@@ -369,6 +369,7 @@ namespace TF6420DBSrv.Configuration.BaseObjects
             settings.MaxByteArrayLength = this.MaxByteArrayLength;
             settings.MaxStringLength = this.MaxStringLength;
             settings.WSTRINGSupportActive = this.WSTRINGSupportActive;
+            settings.TimestampMode = this.TimestampMode;
             settings.AdsStringEncoding = this.AdsStringEncoding;
             settings.TargetNetID = this.TargetNetID;
 
