@@ -149,6 +149,7 @@ namespace TF6420DBSrv.Configuration.BaseObjects
                     reader.ReadStartElement();
                     while (reader.IsStartElement("Symbol"))
                     {
+                        reader.ReadStartElement("Symbol");
                         var ret = new Symbol();
                         ret.ID = uint.Parse(reader.ReadElementString());
                         ret.Name = reader.ReadElementString();
