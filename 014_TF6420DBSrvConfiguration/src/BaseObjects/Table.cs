@@ -265,6 +265,7 @@ namespace TF6420DBSrv.Configuration.BaseObjects
                         while (reader.IsStartElement("Column"))
                         {
                             var report = new Column();
+                            reader.ReadStartElement();      //start at "Column"
                             // The four children are read by position: Name, Type, Mode,
                             // MappedSymbolID, in WriteXml's order.
                             report.Name = reader.ReadElementString();
