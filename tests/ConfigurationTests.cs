@@ -118,6 +118,10 @@ namespace TF6420DBSrv.Tests
             Assert.Equal(E_ValueType.Alphanumeric, db.DBValueType);
             Assert.Equal(Path.Combine(dir, "test.db"), db.ServerName);
             Assert.Equal(64, cfg.Config.DBSrvSettings.MaxStringLength);
+            // an OCI database added to the 1.0 file keeps its type
+            cfg.AddDatabaseConfig(new Database { ID = 7, DBType = E_DatabaseType.OCI_Oracle, ServerName = "s" }, "Oci");
+            Assert.True(cfg.ReadConfigXML());
+            Assert.Equal(E_DatabaseType.OCI_Oracle, cfg.Config.DatabaseList[7].DBType);
 
             cfg.Config.Convert(ConfigurationFile.ConfigurationFileType.FileType1_0, ConfigurationFile.ConfigurationFileType.FileType2_0);
             string copy = Path.Combine(dir, "v2.xml");
@@ -138,6 +142,12 @@ namespace TF6420DBSrv.Tests
             Assert.True(cfg.ReadConfigXML());
             Assert.Equal("Added", cfg.Config.DatabaseList[7].Name);
             Assert.Equal("secret7", cfg.Config.DatabaseList[7].Password);
+            // a password given as a password parameter, as the controller's add request gives it
+            var pdb = new Database { ID = 8, DBType = E_DatabaseType.NET_MySQL, ServerName = "h", UserID = "u", Authentication = true };
+            pdb.ParameterList.Add(new ConnStringParameter("PWD", "secret8", ConnStringParameter.ConnStringParameterType.password));
+            cfg.AddDatabaseConfig(pdb, "Pwd");
+            Assert.True(cfg.ReadConfigXML());
+            Assert.Equal("secret8", cfg.Config.DatabaseList[8].Password);
 
             cfg.DeleteDatabase(7);
             Assert.True(cfg.ReadConfigXML());

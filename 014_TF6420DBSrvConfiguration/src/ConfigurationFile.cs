@@ -596,13 +596,19 @@ namespace TF6420DBSrv.Configuration
                                     {
                                         if (node.Attributes["ParaName"] != null)
                                         {
+                                            bool paraFound = false;
                                             foreach (ConnStringParameter csp in newDB.ParameterList)
                                             {
                                                 if (csp.ParameterType == ConnStringParameter.ConnStringParameterType.password && csp.ParameterName == node.Attributes["ParaName"].InnerText)
                                                 {
                                                     csp.ParameterValue = node.InnerText;
+                                                    paraFound = true;
                                                     break;
                                                 }
+                                            }
+                                            if (!paraFound)
+                                            {
+                                                newDB.Password = node.InnerText;
                                             }
                                         }
                                         else
@@ -1189,10 +1195,12 @@ namespace TF6420DBSrv.Configuration
                                 break;
 
                             case "OCI_Oracle":
+                            case "Oci_Oracle":
                                 newDB.DBType = E_DatabaseType.OCI_Oracle;
                                 break;
 
                             case "Odp_Oracle":
+                            case "ODP_Oracle":
                                 newDB.DBType = E_DatabaseType.ODP_Oracle;
                                 break;
 
