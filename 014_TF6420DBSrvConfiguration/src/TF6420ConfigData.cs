@@ -157,7 +157,7 @@ public class TF6420ConfigData{
                 // Other types keep the same object and only have their type changed.
                 if (db.DBType == BaseObjects.E_DatabaseType.Database_Odbc)
                 {
-                    db2 = new BaseObjects.Database() { ID = dId2, Name = db.Name };
+                    db2 = new BaseObjects.Database() { ID = dId2, Name = db.Name, TableName = db.TableName };
                 }
                 else
                 {
@@ -518,8 +518,7 @@ public class TF6420ConfigData{
                                 if (String.IsNullOrEmpty(p))
                                     continue;
                                 // Splitting on '=' breaks up values that contain '='. The pieces
-                                // are joined again below, but empty pieces are skipped, so "a==b"
-                                // becomes "a=b".
+                                // are joined again below, so "a==b" keeps the value "=b".
                                 String[] pEntry = p.Split('=');
                                 if (pEntry.Length == 0)
                                     continue;
@@ -532,8 +531,7 @@ public class TF6420ConfigData{
                                     {
                                         for (int i = 2; i < pEntry.Length; i++)
                                         {
-                                            if (!String.IsNullOrEmpty(pEntry[i]))
-                                                value += "=" + pEntry[i];
+                                            value += "=" + pEntry[i];
                                         }
                                     }
 
