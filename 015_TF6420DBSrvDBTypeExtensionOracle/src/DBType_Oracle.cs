@@ -364,7 +364,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                                 // Each batch moves the stamp on by rows × cycle time. cycleTime_ms
                                 // × 10000 converts milliseconds to 100 ns ticks. Example: 10 rows
                                 // at 100 ms gives 10 × 1,000,000 = 10,000,000 ticks, which is 1 s.
-                                startTicks += (uint)(resultList.Count * (cycleTime_ms * 10000));
+                                startTicks += (long)resultList.Count * cycleTime_ms * 10000L;
                                 resultList.Clear();
                             }
 
@@ -931,7 +931,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
             {
                 // ParameterList and ParaList are indexed with the same j. This relies on one
                 // command parameter per list entry, in the same order.
-                for (int i = 0; i < ParameterList[0].nArrayCount; i++)
+                for (int i = 0; ParameterList != null && ParameterList.Count > 0 && i < ParameterList[0].nArrayCount; i++)
                 {
                     for (int j = 0; j < ParaList.Count; j++)
                     {
@@ -1585,6 +1585,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                             if (string.Compare(item.ColumnName, "Name", true) == 0)
                             {
                                 where = "Name like '" + ((string)valueList[i])?.Replace("'", "''") + "'";
+                                continue;
                             }
                             else
                             {
