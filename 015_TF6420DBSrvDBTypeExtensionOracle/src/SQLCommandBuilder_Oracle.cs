@@ -195,23 +195,24 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
 			{
 				sb.Append(tab);
 				sb.Append(tab);
+				bool limitHere = maxRowCount > -1 && string.IsNullOrEmpty(orderBy);
 				if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
 				{
-					sb.AppendFormat(condition);
+					sb.Append(limitHere ? $"WHERE ({condition.Substring(6)}) " : condition);
 				}
 				else
 				{
-					sb.AppendFormat("WHERE {0} ", condition);
+					sb.AppendFormat(limitHere ? "WHERE ({0}) " : "WHERE {0} ", condition);
 				}
 
-				if (maxRowCount > -1)
+				if (limitHere)
 				{
 					sb.AppendFormat(" AND ROWNUM <= {0} ", maxRowCount);
 				}
 			}
 			else
 			{
-				if (maxRowCount > -1)
+				if (maxRowCount > -1 && string.IsNullOrEmpty(orderBy))
 				{
 					sb.AppendFormat("WHERE ROWNUM <= {0} ", maxRowCount);
 				}
@@ -225,6 +226,11 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
 				sb.Append(tab);
 				sb.Append(tab);
 				sb.AppendFormat(" ORDER BY \"{0}\" {1}", orderBy, orderType);
+				if (maxRowCount > -1)
+				{
+					sb.Insert(0, "SELECT * FROM (");
+					sb.AppendFormat(") WHERE ROWNUM <= {0}", maxRowCount);
+				}
 			}
 			#endregion
 			return CreateCommand(sb.ToString());
@@ -400,11 +406,11 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
 					sb.Append(tab);
 					if (i + 1 < columns.Length)
 					{
-						sb.AppendFormat("\"{0}\"={1}, ", columns[i], values[i]);
+						sb.AppendFormat("\"{0}\"={1}, ", columns[i], values?[i]);
 					}
 					else
 					{
-						sb.AppendFormat("\"{0}\"={1} ", columns[i], values[i]);
+						sb.AppendFormat("\"{0}\"={1} ", columns[i], values?[i]);
 					}
 					sb.Append(lb);
 				}
@@ -417,7 +423,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
 				sb.Append(tab);
 				if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
 				{
-					sb.AppendFormat(condition);
+					sb.Append(condition);
 				}
 				else
 				{
@@ -455,7 +461,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
 				sb.Append(tab);
 				if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
 				{
-					sb.AppendFormat(condition);
+					sb.Append(condition);
 				}
 				else
 				{
@@ -618,12 +624,13 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
 					"CACHE 20 " +
 					"NOORDER " +
 					"NOCYCLE"));
+				string onTable = string.IsNullOrEmpty(nameSpace) ? $"\"{table}\"" : $"\"{nameSpace}\".\"{table}\"";
 				sb.Clear();
-				sb.AppendLine($"CREATE TRIGGER {table.ToUpper().Replace("\"", "").Replace(".", "_")}_{cName.ToUpper()}_TRG BEFORE INSERT ON \"{table}\"");
+				sb.AppendLine($"CREATE TRIGGER {table.ToUpper().Replace("\"", "").Replace(".", "_")}_{cName.ToUpper()}_TRG BEFORE INSERT ON {onTable}");
 				sb.AppendLine($"{tab}FOR EACH ROW ");
 				sb.AppendLine($"{tab}BEGIN");
 				sb.Append($"{tab}{tab}");
-				sb.AppendLine($"SELECT {table.ToUpper().Replace("\"", "").Replace(".", "_")}_SEQ.NEXTVAL INTO :NEW.{cName.ToUpper()} FROM DUAL;");
+				sb.AppendLine($"SELECT {table.ToUpper().Replace("\"", "").Replace(".", "_")}_SEQ.NEXTVAL INTO :NEW.\"{cName}\" FROM DUAL;");
 				sb.AppendLine($"{tab}END;");
 
 				temp.Add(CreateCommand(sb.ToString()));
@@ -658,11 +665,12 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
 				string d = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 				switch (p.Type.DataType)
 				{
+					case "Char":
 					case "String":
 						_values.Add("'" + (p.Data as string)?.Replace("'", "''") + "'");
 						break;
 					case "DateTime":
-						if (p.Data.GetType() == typeof(string))
+						if (p.Data is string)
 						{
 							string ds = p.Data as string;
 							if (ds != "CURRENT_TIMESTAMP" && ds != "CURRENT_DATE")
@@ -687,19 +695,23 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
 						_values.Add(string.Format("TIMESTAMP '{0}'", d));
 						break;
 					case "Byte[]":
-						if (p.Data.GetType() == typeof(string))
+						if (p.Data == null)
+						{
+							_values.Add("NULL");
+						}
+						else if (p.Data.GetType() == typeof(string))
 						{
 							_values.Add(string.Format("'{0}'", ((string)p.Data).Replace("'", "''")));
 						}
 						else if (p.Data is byte[] inArray)
 						{
-							_values.Add("'" + BitConverter.ToString(inArray) + "'");
+							_values.Add("'" + BitConverter.ToString(inArray).Replace("-", "") + "'");
 						}
 						break;
 					default:
-						if (!string.IsNullOrEmpty(p.Data as string))
+						if (!string.IsNullOrEmpty(p.Data?.ToString()))
 						{
-							_values.Add(p.Data.ToString());
+							_values.Add(p.Data is bool bv ? (bv ? "1" : "0") : Convert.ToString(p.Data, CultureInfo.InvariantCulture));
 						}
 						else
 						{
