@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using TF6420DBSrv.DBTypeDefinition;
 using TwinCAT.IoT.Communication;
@@ -342,6 +343,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB2
                         tagValuesList.Add(param.Data as string);
                         break;
                     }
+                    case "Char":
                     case "String":
                     case "WString":
                     {
@@ -364,7 +366,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB2
                     default:
                     {
                         fieldsList.Add(param.Name);
-                        fieldValuesList.Add(param.Data.ToString());
+                        fieldValuesList.Add((param.Data is double || param.Data is float) ? ((IFormattable)param.Data).ToString(null, CultureInfo.InvariantCulture) : param.Data.ToString());
                         break;
                     }
                 }
