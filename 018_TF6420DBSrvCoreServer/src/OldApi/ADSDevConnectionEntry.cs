@@ -87,6 +87,11 @@ internal sealed class ADSDevConnectionEntry
                 if (Active)
                 {
                     waitConnection = true;
+                    // The count shows Deactivate and Remove that a caller is about to block in Wait.
+                    lock (_lock)
+                    {
+                        _waitCount++;
+                    }
                 }
                 else
                 {
@@ -110,11 +115,14 @@ internal sealed class ADSDevConnectionEntry
     {
         // While anyone waits, the entry stays active and is handed on directly, so a newcomer
         // cannot take it between Set and the waiter waking.
-        _active = WaitCount > 0;
-        
-        if (_active)
+        lock (_lockActivate)
         {
-            _autoReset.Set();
+            _active = WaitCount > 0;
+
+            if (_active)
+            {
+                _autoReset.Set();
+            }
         }
     }
 
@@ -135,10 +143,11 @@ internal sealed class ADSDevConnectionEntry
 
     private void Wait()
     {
-        // The count shows Deactivate and Remove that a caller is blocked here.
-        _waitCount++;
         _autoReset.WaitOne();
-        _waitCount--;
+        lock (_lock)
+        {
+            _waitCount--;
+        }
 
         if (Removed)
         {
