@@ -32,11 +32,9 @@ internal sealed class ADSDevConnectionListTc2
         {
             if (_adsDevConnectionList.TryGetValue(adsDevId, out var e))
             {
-                // Remove runs before the handler is unhooked, so when nobody is waiting it closes
-                // the connection right away; when callers are waiting, closing falls to the last
-                // waiter, which then has no handler and leaves the client open.
+                // Remove closes the connection right away when nobody is waiting; when callers are
+                // waiting, closing falls to the last waiter, and the handler unhooks itself once run.
                 e.Remove();
-                e.OnSafeRemove -= ADSDevConnectionList_OnSafeRemove;
                 _adsDevConnectionList.Remove(adsDevId);
             }
         }
@@ -66,24 +64,30 @@ internal sealed class ADSDevConnectionListTc2
 
     public AdsDeviceTc2? GetConnection(uint adsDevId)
     {
-        // The existence check and the indexer are separate steps, so a delete between them makes
-        // the indexer throw KeyNotFoundException.
-        if (ConnectionExist(adsDevId))
+        // The entry is looked up under the lock; Activate runs outside it so it can block.
+        ADSDevConnectionEntry? entry;
+        lock (_lock)
         {
-            // Activate may block here until the current user frees the connection, and it returns
-            // null if the entry is removed meanwhile.
-            return _adsDevConnectionList[adsDevId].Activate();
+            if (!_adsDevConnectionList.TryGetValue(adsDevId, out entry))
+            {
+                return null;
+            }
         }
-        
-        return null;
+
+        // Activate may block here until the current user frees the connection, and it returns
+        // null if the entry is removed meanwhile.
+        return entry.Activate();
     }
 
     public void FreeConnection(uint adsDevId)
     {
-        if (ConnectionExist(adsDevId))
+        ADSDevConnectionEntry? entry;
+        lock (_lock)
         {
-            _adsDevConnectionList[adsDevId].Deactivate();
+            _adsDevConnectionList.TryGetValue(adsDevId, out entry);
         }
+
+        entry?.Deactivate();
     }
 
     public bool ConnectionExist(uint adsDevId)
@@ -102,6 +106,11 @@ internal sealed class ADSDevConnectionListTc2
     {
         lock (_lock)
         {
+            if (sender is ADSDevConnectionEntry entry)
+            {
+                entry.OnSafeRemove -= ADSDevConnectionList_OnSafeRemove;
+            }
+
             try
             {
                 e.AdsDevice.CloseConnection();
