@@ -62,6 +62,7 @@ sealed class DBConnectionEntry
                     // Deactivate can run meanwhile.
                     activate = true;
                     retVal = null;
+                    lock (_lock) { _waitCount++; }
                 }
             }
             else
@@ -81,9 +82,12 @@ sealed class DBConnectionEntry
     {
         // Stays active while someone waits, passing the connection straight to the next waiter
         // instead of freeing it.
-        _active = WaitCount > 0;
-        if (_active)
-            _ = _autoReset.Set();
+        lock (_lockActivate)
+        {
+            _active = WaitCount > 0;
+            if (_active)
+                _ = _autoReset.Set();
+        }
     }
 
     public void Remove() => Remove(false);
@@ -112,9 +116,8 @@ sealed class DBConnectionEntry
 
     private void Wait()
     {
-        _waitCount++;
         _ = _autoReset.WaitOne();
-        _waitCount--;
+        lock (_lock) { _waitCount--; }
         if (Removed)
         {
             // Wakes the next waiter so every blocked caller sees the removal and returns null.
