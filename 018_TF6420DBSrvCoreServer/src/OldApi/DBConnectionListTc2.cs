@@ -48,9 +48,6 @@ sealed class DBConnectionListTc2
                 value.Remove();
                 if (value.Removed)
                 {
-                    // Unsubscribe before dropping the entry so the handler no longer keeps this
-                    // list reachable from it.
-                    value.OnSafeRemove -= DBConnectionList_OnSafeRemove;
                     _ = _dbConnectionList.Remove(dbid);
                 }
             }
@@ -82,15 +79,24 @@ sealed class DBConnectionListTc2
     {
         // Activate may block until another holder calls FreeConnection, and returns null once the
         // entry was removed meanwhile.
-        return ConnectionExist(dbid) ? _dbConnectionList[dbid].Activate() : null;
+        DBConnectionEntry? entry;
+        lock (_lock)
+        {
+            _ = _dbConnectionList.TryGetValue(dbid, out entry);
+        }
+
+        return entry?.Activate();
     }
 
     public void FreeConnection(uint dbid)
     {
-        if (ConnectionExist(dbid))
+        DBConnectionEntry? entry;
+        lock (_lock)
         {
-            _dbConnectionList[dbid].Deactivate();
+            _ = _dbConnectionList.TryGetValue(dbid, out entry);
         }
+
+        entry?.Deactivate();
     }
 
     public bool ConnectionExist(uint dbid)
@@ -109,6 +115,9 @@ sealed class DBConnectionListTc2
     {
         lock (_lock)
         {
+            if (sender is DBConnectionEntry entry)
+                entry.OnSafeRemove -= DBConnectionList_OnSafeRemove;
+
             try
             {
                 e.DB.ConnClose();
