@@ -18,7 +18,7 @@ namespace TF6420DBSrv.Core.Server
     public class TaskMonitoring : IDisposable
     {
         /// <summary>
-        /// Delay in milliseconds before the collector runs.
+        /// Delay and period in milliseconds of the collector.
         /// </summary>
         private const int TaskCollectingTime = 1000;    //1sec Time this collector gets data
 
@@ -28,9 +28,8 @@ namespace TF6420DBSrv.Core.Server
         public TaskMonitoring(Microsoft.Extensions.Logging.ILogger logger)
         {
             this._logger = logger;
-            // The period is Timeout.Infinite, so Callback fires once, one second after
-            // construction. Nothing shown here reschedules it.
-            _timer = new Timer(Callback, null, TaskCollectingTime, Timeout.Infinite);
+            // Callback fires one second after construction and then every second.
+            _timer = new Timer(Callback, null, TaskCollectingTime, TaskCollectingTime);
         }
         void Callback(object state)
         {
