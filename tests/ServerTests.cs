@@ -313,6 +313,27 @@ namespace TF6420DBSrv.Tests
             Assert.Contains("tbl_data", text);
             Assert.Equal(Encoding.UTF8.GetByteCount(text) + 1, textLength);
         }
+
+        [Fact]
+        public async Task Insert_text_is_built_without_column_types_and_with_a_hex_blob()
+        {
+            async Task<string> InsertText(byte[] request)
+            {
+                var (error, data) = _controller.ReadWrite(ADSRDWRT_CREATESQLCMD, SQLiteTypeId, request, 64);
+                Assert.Equal(AdsErrorCode.NoError, error);
+                Assert.Equal(4, BitConverter.ToInt16(data, 8));            // Done_WithData
+                int textLength = BitConverter.ToInt32(data, 18);
+                var rows = await _server.Call("ReadDataAsync", ADSRDWRT_SQLDBREADDATA, 0, Bytes(BitConverter.ToUInt32(data, 10), 0, 1, (byte)8, true), (uint)textLength);
+                return PlcData.ReadString(rows.GetBytes(), 0, textLength);
+            }
+
+            // INSERT with values and no types: the values are taken as text
+            string text = await InsertText(Bytes(1, new byte[] { 0, 0, 0, 1 }, 0, 2, ("", 256), ("tbl_data", 256), ("id", 51), ("value", 51), ("1", 256), ("abc", 256)));
+            Assert.StartsWith("INSERT", text);
+            Assert.Contains("'abc'", text);
+            // a BYTE[] value given as hex without dashes keeps all its bytes
+            Assert.Contains("X'0A0B0C'", await InsertText(Bytes(1, new byte[] { 0, 0, 1, 1 }, 0, 1, ("", 256), ("tbl_data", 256), ("b", 51), ("BYTE[]", 11), ("0A0B0C", 256))));
+        }
     }
 
     /// <summary>

@@ -239,7 +239,7 @@ namespace TF6420DBSrv.Core.Server
 
         /// <summary>
         /// Maps each PLC type name to a command parameter type. Names not listed leave the type
-        /// null. For string and byte-array types the length is taken from the matching value when
+        /// null; a column without a type is taken as STRING. For string and byte-array types the length is taken from the matching value when
         /// one exists; the parameter name doubles as its source column.
         /// </summary>
         private List<ICommandParameter> CreateCmdParameterList(ICommandBuilder cmdBuilder, int columnCount,
@@ -251,7 +251,7 @@ namespace TF6420DBSrv.Core.Server
             {
                 ICommandParameterType type = null;
 
-                switch (columnTypes[i])
+                switch (columnTypes.Count > i ? columnTypes[i] : "STRING")
                 {
                     case "BOOL":
                         type = cmdBuilder.CreateCmdParameterType(ParameterType.Boolean);
