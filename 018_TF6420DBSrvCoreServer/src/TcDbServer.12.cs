@@ -74,18 +74,24 @@ namespace TF6420DBSrv.Core.Server
                         _DataAdapter.ByteAlignment = 1;
                     }
                     // values are directly returned to the caller
-                    _DataAdapter.ReadValuesOLD(
-                        stSQLValueInfo.GetRecordInfoList(
-                            PC_DataLength,
-                            PC_RetColumnCount,
-                            ConfigurationData.DBSrvSettings.MaxStringLength,
-                            ConfigurationData.DBSrvSettings.MaxByteArrayLength - 1,
-                            ConfigurationData.DBSrvSettings.DBNULLAllowed
-                            ),
-                        tc2ColCount,
-                        ref returnValues);
-                    // back to standard alignment
-                    _DataAdapter.ByteAlignment = 8;
+                    try
+                    {
+                        _DataAdapter.ReadValuesOLD(
+                            stSQLValueInfo.GetRecordInfoList(
+                                PC_DataLength,
+                                PC_RetColumnCount,
+                                ConfigurationData.DBSrvSettings.MaxStringLength,
+                                ConfigurationData.DBSrvSettings.MaxByteArrayLength - 1,
+                                ConfigurationData.DBSrvSettings.DBNULLAllowed
+                                ),
+                            tc2ColCount,
+                            ref returnValues);
+                    }
+                    finally
+                    {
+                        // back to standard alignment
+                        _DataAdapter.ByteAlignment = 8;
+                    }
                 }
             }
             catch (TcDBSrvException TCDBSrvexception)
