@@ -56,6 +56,9 @@ namespace TF6420DBSrv.Tests
             var rows = Query($"SELECT Name, Value FROM \"{table}\" ORDER BY ID");
             Assert.Equal(new[] { "MAIN.nCounter_db", "MAIN.nCounter_db" }, rows.Select(r => (string)r[0]));
             Assert.Equal(new[] { 42.0, 43.0 }, rows.Select(r => Convert.ToDouble(r[1])));
+            // a negative SINT keeps its sign
+            await _srv.WriteByVar(1, table, "MAIN.nSint", new byte[] { 0xFB }, APPEND);
+            Assert.Equal(-5.0, Convert.ToDouble(Query($"SELECT Value FROM \"{table}\" ORDER BY ID DESC")[0][0]));
         }
 
         [Fact]

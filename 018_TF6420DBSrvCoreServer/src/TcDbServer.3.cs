@@ -488,7 +488,7 @@ namespace TF6420DBSrv.Core.Server
                      switch (symbol.Value.DataTypeId)
                      {
                         case AdsDataTypeId.ADST_INT8:
-                           objValue = DBSymbol_Value[0];
+                           objValue = (sbyte)DBSymbol_Value[0];
                            break;
                         case AdsDataTypeId.ADST_UINT8:
                            objValue = DBSymbol_Value[0];
