@@ -145,6 +145,7 @@ namespace TF6420DBSrv.Core.Server
                             throw new TcDBSrvException(ErrorConverter.InternalError_TO_HRESULT((ushort)E_InternalTcDBSrvErrors.InternalWrongArrayLengthOfData));
 
                         // write array into array based object
+                        int col = 0;
                         for (int i = 0; i < paraList.Count; i++)
                         {
                             var spPara = paraList[i];
@@ -157,35 +158,35 @@ namespace TF6420DBSrv.Core.Server
                                     case E_ColumnType.BigInt:
                                         spPara.objParameterValue = new long[NoOfRows];
                                         for (int j = 0; j < NoOfRows; j++)
-                                            ((long[])spPara.objParameterValue)[j] = (long)objectList[j][i];
+                                            ((long[])spPara.objParameterValue)[j] = (long)objectList[j][col];
                                         break;
                                     case E_ColumnType.Integer:
                                         spPara.objParameterValue = new int[NoOfRows];
                                         for (int j = 0; j < NoOfRows; j++)
-                                            ((int[])spPara.objParameterValue)[j] = (int)objectList[j][i];
+                                            ((int[])spPara.objParameterValue)[j] = (int)objectList[j][col];
                                         break;
 
                                     case E_ColumnType.SmallInt:
                                         spPara.objParameterValue = new short[NoOfRows];
                                         for (int j = 0; j < NoOfRows; j++)
-                                            ((short[])spPara.objParameterValue)[j] = (short)objectList[j][i];
+                                            ((short[])spPara.objParameterValue)[j] = (short)objectList[j][col];
                                         break;
                                     case E_ColumnType.TinyInt:
                                         if (objectList.Count > 0)
                                         {
-                                            var st = dataSchemaList[i].TypeName;
+                                            var st = dataSchemaList[col].TypeName;
                                             switch (st)
                                             {
                                                 case "SByte?":
                                                 case "Byte":
                                                     spPara.objParameterValue = new byte[NoOfRows];
                                                     for (int j = 0; j < NoOfRows; j++)
-                                                        ((byte[])spPara.objParameterValue)[j] = (byte)objectList[j][i];
+                                                        ((byte[])spPara.objParameterValue)[j] = (byte)objectList[j][col];
                                                     break;
                                                 case "SByte":
                                                     spPara.objParameterValue = new sbyte[NoOfRows];
                                                     for (int j = 0; j < NoOfRows; j++)
-                                                        ((sbyte[])spPara.objParameterValue)[j] = (sbyte)objectList[j][i];
+                                                        ((sbyte[])spPara.objParameterValue)[j] = (sbyte)objectList[j][col];
                                                     break;
                                             }
                                         }
@@ -193,23 +194,23 @@ namespace TF6420DBSrv.Core.Server
                                     case E_ColumnType.Bit:
                                         spPara.objParameterValue = new bool[NoOfRows];
                                         for (int j = 0; j < NoOfRows; j++)
-                                            ((bool[])spPara.objParameterValue)[j] = (bool)objectList[j][i];
+                                            ((bool[])spPara.objParameterValue)[j] = (bool)objectList[j][col];
                                         break;
                                     case E_ColumnType.Float:
                                     case E_ColumnType.Money:
                                         spPara.objParameterValue = new double[NoOfRows];
                                         for (int j = 0; j < NoOfRows; j++)
-                                            ((double[])spPara.objParameterValue)[j] = (double)objectList[j][i];
+                                            ((double[])spPara.objParameterValue)[j] = (double)objectList[j][col];
                                         break;
                                     case E_ColumnType.Real:
                                         spPara.objParameterValue = new float[NoOfRows];
                                         for (int j = 0; j < NoOfRows; j++)
-                                            ((float[])spPara.objParameterValue)[j] = (float)objectList[j][i];
+                                            ((float[])spPara.objParameterValue)[j] = (float)objectList[j][col];
                                         break;
                                     case E_ColumnType.DateTime:
                                         spPara.objParameterValue = new DateTime[NoOfRows];
                                         for (int j = 0; j < NoOfRows; j++)
-                                            ((DateTime[])spPara.objParameterValue)[j] = (DateTime)objectList[j][i];
+                                            ((DateTime[])spPara.objParameterValue)[j] = (DateTime)objectList[j][col];
                                         break;
                                     case E_ColumnType.NVarChar:
                                     case E_ColumnType.NText:
@@ -219,19 +220,21 @@ namespace TF6420DBSrv.Core.Server
                                     case E_ColumnType.VarChar_WStr:
                                         spPara.objParameterValue = new string[NoOfRows];
                                         for (int j = 0; j < NoOfRows; j++)
-                                            ((string[])spPara.objParameterValue)[j] = (string)objectList[j][i];
+                                            ((string[])spPara.objParameterValue)[j] = (string)objectList[j][col];
                                         break;
                                     case E_ColumnType.Binary:
                                     case E_ColumnType.VarBinary:
                                         spPara.objParameterValue = new byte[NoOfRows][];
                                         for (int j = 0; j < NoOfRows; j++)
-                                            ((byte[][])spPara.objParameterValue)[j] = (byte[])objectList[j][i];
+                                            ((byte[][])spPara.objParameterValue)[j] = (byte[])objectList[j][col];
                                         break;
                                     default:
                                         break;
                                 }
                             }
                             paraList[i] = spPara;
+                            if (spPara.eParameterType != E_SPParameterType.OracleCursor)
+                                col++;
                         }                     
                     }
                     // if no variable array data are transffered simple add procedure
@@ -316,6 +319,7 @@ namespace TF6420DBSrv.Core.Server
                 catch (Exception ex)
                 {
                     OnTcMsgEvent(this, ex);
+                    adsReqResponse.ADSReturnCode = AdsErrorCode.InternalError;
                 }
             }
             return Task.FromResult(adsReqResponse);
