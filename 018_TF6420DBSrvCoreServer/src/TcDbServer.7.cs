@@ -735,7 +735,8 @@ break;
 
                 bool stringPos = schemaList[0].TypeName == "String"
                                 || schemaList[0].TypeName == "WString"
-                                || schemaList[0].TypeName == "Byte[]";
+                                || schemaList[0].TypeName == "Byte[]"
+                                || schemaList[0].TypeName == "tag";
 
                 bool bAlignData;
                 int aligmaxsize = 0;
@@ -759,6 +760,7 @@ break;
                             break;
                         case "WString":
                         case "String":
+                        case "tag":
                             stringPos = true;  // postion für den nächsten Aligned Tyoe
                             bAlignData = false;
                             break;
