@@ -420,8 +420,8 @@ namespace TwinCAT.TF6420DBSrv.Core.DaemonHost
             int attempt = 0;
             bool connected = false;
 
-            // Only thrown exceptions count as attempts; a connect that returns any other code
-            // without throwing loops again without incrementing the count or waiting.
+            // A thrown exception or any return code other than success counts as a failed
+            // attempt and waits before the next try.
             while (attempt < _config.Value.TcRouterConnectAttempts && !connected && !cancellationToken.IsCancellationRequested)
             {
                 try
@@ -435,6 +435,7 @@ namespace TwinCAT.TF6420DBSrv.Core.DaemonHost
                         _logger.LogInformation("Successfully connected to server.");
                         break;
                     }
+                    throw new InvalidOperationException("Server connect returned a non-success code.");
                 }
                 catch (Exception ex)
                 {
