@@ -232,11 +232,16 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
 
                 switch (p.Type.DataType)
                 {
+                    case "Char":
                     case "String":
                         Vs.Add("'" + (p.Data as string)?.Replace("'", "''") + "'");
                         continue;
                     case "DateTime":
-                        if (p.Data.GetType() == typeof(string))
+                        if (p.Data == null)
+                        {
+                            Vs.Add("NULL");
+                        }
+                        else if (p.Data.GetType() == typeof(string))
                         {
                             if ((p.Data as string) != "CURRENT_TIMESTAMP" && (p.Data as string) != "CURRENT_DATE")
                             {
@@ -255,7 +260,11 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                         continue;
                     case "Byte[]":
 
-                        if (p.Data.GetType() == typeof(string))
+                        if (p.Data == null)
+                        {
+                            Vs.Add("NULL");
+                        }
+                        else if (p.Data.GetType() == typeof(string))
                         {
                             if ((p.Data as string).Contains("-"))
                             {
@@ -276,14 +285,16 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                             else
                             {
                                 {
-                                    if ((p.Data as string).Length >= 2)
+                                    string hex_string = string.Empty;
+                                    for (int n = 0; n + 1 < (p.Data as string).Length; n += 2)
                                     {
                                         byte v;
-                                        if (byte.TryParse((p.Data as string).Substring(0, 2), System.Globalization.NumberStyles.HexNumber, null, out v))
+                                        if (byte.TryParse((p.Data as string).Substring(n, 2), System.Globalization.NumberStyles.HexNumber, null, out v))
                                         {
-                                            Vs.Add(string.Format("X'{0}'", v.ToString("X")));
+                                            hex_string += v.ToString("X2");
                                         }
                                     }
+                                    Vs.Add(string.Format("X'{0}'", hex_string));
                                 }
                             }
                         }
@@ -294,13 +305,13 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                         }
                         continue;
                     default:
-                        if (string.IsNullOrEmpty(p.Data as string))
+                        if (string.IsNullOrEmpty(p.Data?.ToString()))
                         {
                             Vs.Add("0");
                         }
                         else
                         {
-                            Vs.Add($"{p.Data}");
+                            Vs.Add(Convert.ToString(p.Data, System.Globalization.CultureInfo.InvariantCulture));
                         }
                         continue;
                 }
