@@ -399,7 +399,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                                 // cycleTime_ms * 10 * 1000 converts milliseconds to 100 ns ticks.
                                 // Example: 10 rows at 5 ms is 10 * 50000 = 500000 ticks, which is
                                 // 50 ms.
-                                ticks += (uint)(data.Count * (cycleTime_ms * 10 * 1000));
+                                ticks += (long)data.Count * cycleTime_ms * 10 * 1000;
                                 data.Clear();
                             }
                             // Cancellation is checked after each row, so a stop request takes
@@ -702,8 +702,8 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                             else
                                 item.Decimalplaces = -1;
 
-                            if (schemaData.Rows[col].ItemArray[13] != null && schemaData.Rows[col].ItemArray[13].GetType().Name != "DBNull")
-                                item.IsReadOnly = (bool)schemaData.Rows[col].ItemArray[13];
+                            if (schemaData.Rows[col].ItemArray[9] != null && schemaData.Rows[col].ItemArray[9].GetType().Name != "DBNull")
+                                item.IsReadOnly = (bool)schemaData.Rows[col].ItemArray[9];
 
                             if (schemaData.Rows[col].ItemArray[6] != null && schemaData.Rows[col].ItemArray[6].GetType().Name != "DBNull")
                                 item.DriverType = (OdbcType)schemaData.Rows[col].ItemArray[6];
