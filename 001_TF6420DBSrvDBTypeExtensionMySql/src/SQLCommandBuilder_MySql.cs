@@ -198,7 +198,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql
                 strB.Append(tab);
                 strB.Append(tab);
                 if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
-                    strB.AppendFormat(condition);
+                    strB.Append(condition);
                 else
                     strB.AppendFormat("WHERE {0} ", condition);
             }
@@ -377,9 +377,9 @@ namespace TF6420DBSrv.DBTypeExtension.MySql
                 {
                     strB.Append(tab);
                     if (i + 1 < columns.Length)
-                        strB.AppendFormat("`{0}`={1}, ", columns[i], values[i]);
+                        strB.AppendFormat("`{0}`={1}, ", columns[i], values?[i]);
                     else
-                        strB.AppendFormat("`{0}`={1} ", columns[i], values[i]);
+                        strB.AppendFormat("`{0}`={1} ", columns[i], values?[i]);
                     strB.Append(br);
                 }
             }
@@ -388,7 +388,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql
                 strB.Append(br);
                 strB.Append(tab);
                 if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
-                    strB.AppendFormat(condition);
+                    strB.Append(condition);
                 else
                     strB.AppendFormat("WHERE {0}", condition);
             }
@@ -415,7 +415,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql
                 strB.Append(br);
                 strB.Append(tab);
                 if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
-                    strB.AppendFormat(condition);
+                    strB.Append(condition);
                 else
                     strB.AppendFormat(" WHERE {0}", condition);
             }
@@ -529,11 +529,14 @@ namespace TF6420DBSrv.DBTypeExtension.MySql
                 cols.Add(cp.Name);
                 switch (cp.Type.DataType)
                 {
+                    case "Char":
                     case "String":
                         vals.Add("'" + MySqlHelper.EscapeString(cp.Data as string ?? "") + "'");
                         break;
                     case "DateTime":
-                        if (cp.Data.GetType() == typeof(string))
+                        if (cp.Data == null)
+                            vals.Add("NULL");
+                        else if (cp.Data.GetType() == typeof(string))
                         {
                             if (cp.Data as string == "CURRENT_TIMESTAMP"
                                                     || cp.Data as string == "CURRENT_DATE")
@@ -548,7 +551,9 @@ namespace TF6420DBSrv.DBTypeExtension.MySql
                         }
                         break;
                     case "Byte[]":
-                        if (cp.Data.GetType() == typeof(string))
+                        if (cp.Data == null)
+                            vals.Add("NULL");
+                        else if (cp.Data.GetType() == typeof(string))
                         {
                             if ((cp.Data as string).Contains("-"))
                             {
@@ -562,20 +567,25 @@ namespace TF6420DBSrv.DBTypeExtension.MySql
                                 }
                                 vals.Add(string.Format("0x{0}", hexdata));
                             }
-                            else if ((cp.Data as string).Length >= 2)
+                            else
                             {
-                                if (byte.TryParse((cp.Data as string).Substring(0, 2), System.Globalization.NumberStyles.HexNumber, null, out byte b))
-                                    vals.Add(string.Format("0x{0}", b.ToString("X")));
+                                string hexdata = string.Empty;
+                                for (int n = 0; n + 1 < (cp.Data as string).Length; n += 2)
+                                {
+                                    if (byte.TryParse((cp.Data as string).Substring(n, 2), System.Globalization.NumberStyles.HexNumber, null, out byte b))
+                                        hexdata += b.ToString("X2");
+                                }
+                                vals.Add(string.Format("0x{0}", hexdata));
                             }
                         }
                         else if (cp.Data is byte[])
                         {
-                            vals.Add("'" + BitConverter.ToString(cp.Data as byte[]) + "'");
+                            vals.Add("0x" + BitConverter.ToString(cp.Data as byte[]).Replace("-", ""));
                         }
                         break;
                     default:
                         if (!string.IsNullOrEmpty(cp.Data?.ToString()))
-                            vals.Add(cp.Data.ToString());
+                            vals.Add(Convert.ToString(cp.Data, System.Globalization.CultureInfo.InvariantCulture));
                         else
                             vals.Add("0");
                         break;
