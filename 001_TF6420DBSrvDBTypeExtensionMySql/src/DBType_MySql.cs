@@ -286,9 +286,8 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                                 // FILETIME ticks are 100 ns each, so one millisecond is 10000
                                 // ticks. The next frame's start time moves forward by one cycle
                                 // per row sent. For example, 10 rows at 5 ms give 10 * 5 * 10000 =
-                                // 500000 ticks, which is 50 ms. The product is computed in uint,
-                                // so it wraps once rows * cycleTime_ms goes past 429496.
-                                startTicks += (uint)data.Count * cycleTime_ms * 10000/*ms to ticks*/;   // Add the "wait time" [ticks] for the following sampels
+                                // 500000 ticks, which is 50 ms.
+                                startTicks += (long)data.Count * cycleTime_ms * 10000/*ms to ticks*/;   // Add the "wait time" [ticks] for the following sampels
                                 data.Clear();
                             }
                             // Cancellation is checked once per row read, after any frame for that
@@ -1194,7 +1193,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
 
                     // Table and column names are bound as parameters, not pasted into the SQL
                     // text.
-                    dbcmd.CommandText = "SELECT character_set_name FROM information_schema.`COLUMNS` WHERE table_schema = @schema AND (";
+                    dbcmd.CommandText = "SELECT character_set_name, TABLE_NAME, COLUMN_NAME FROM information_schema.`COLUMNS` WHERE table_schema = @schema AND (";
                     dbcmd.Parameters.AddWithValue("@schema", database);
                     int paraIndex = 0;
                     foreach (KeyValuePair<string, string> stringColumn in stringColumnList) {
@@ -1211,38 +1210,28 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                     dbcmd.CommandText += ");";
 
                     using (MySqlDataReader dr = dbcmd.ExecuteReader(CommandBehavior.KeyInfo)) {
-                        // These indices cover every String column, including the ones skipped for
-                        // having no table name. That shifts the pairing whenever such a column
-                        // comes before others.
-                        var stringIndices = new List<int>();
-                        for (int i = 0; i < schema.Count; i++) {
-                            if (schema[i].TypeName == "String")
-                                stringIndices.Add(i);
-                        }
-                        // j pairs each result row with the j-th String column of the schema,
-                        // purely by position. That pairing holds only if the server returns
-                        // exactly one row per requested column, in the same order as the schema
-                        // columns.
-                        int j = 0;
                         while (dr.Read()) {
-                            if (dr.HasRows) {
+                            // Each result row is matched to the String column of the schema with
+                            // the same table and column name.
+                            string tableName = dr.GetString("TABLE_NAME"), columnName = dr.GetString("COLUMN_NAME");
+                            int j = schema.FindIndex(c => c.TypeName == "String" && string.Equals(c.TableName, tableName, StringComparison.OrdinalIgnoreCase) && string.Equals(c.ColumnName, columnName, StringComparison.OrdinalIgnoreCase));
+                            if (dr.HasRows && j >= 0) {
                                 string? colCharSet = dr.GetString("character_set_name");
                                 // utf8 is in the dictionary but changes nothing here, and an
                                 // unlisted charset leaves the column as it is.
                                 if (MySqlEncodingDict.TryGetValue(colCharSet, out var colEncoding)) {
                                     if (colEncoding == System.Text.Encoding.Unicode) {
-                                        schema[stringIndices[j]].TypeName = "WString";
+                                        schema[j].TypeName = "WString";
                                         if (withSizeCheck)
-                                            if (schema[stringIndices[j]].Length < MaxStringLength)
-                                                schema[stringIndices[j]].Length++; // TRICK - TC bug --> Strings on TwinCAT are "1 byte longer" than the MySQL string!
+                                            if (schema[j].Length < MaxStringLength)
+                                                schema[j].Length++; // TRICK - TC bug --> Strings on TwinCAT are "1 byte longer" than the MySQL string!
                                     }
                                     if (colEncoding == System.Text.Encoding.UTF32) {
                                         if (withSizeCheck)
-                                            schema[stringIndices[j]].Length += 3; // TRICK - TC bug --> Strings on TwinCAT are "4 times longer" than the MySQL string! - For UTF32 encoding
+                                            schema[j].Length += 3; // TRICK - TC bug --> Strings on TwinCAT are "4 times longer" than the MySQL string! - For UTF32 encoding
                                     }
                                 }
                             }
-                            j++;
                         }
                     }
                 }
