@@ -42,7 +42,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
             switch (type)
             {
                 case ParameterType.Boolean: return new CommandParameterType(typeof(bool).Name, NpgsqlDbType.Boolean, columnType, 0);
-                case ParameterType.Byte: return new CommandParameterType(typeof(byte).Name, NpgsqlDbType.Bit, columnType, 0);
+                case ParameterType.Byte: return new CommandParameterType(typeof(byte).Name, NpgsqlDbType.Smallint, columnType, 0);
                 case ParameterType.SByte: return new CommandParameterType(typeof(sbyte).Name, NpgsqlDbType.Smallint, columnType, 0);
                 case ParameterType.Int16: return new CommandParameterType(typeof(short).Name, NpgsqlDbType.Smallint, columnType, 0);
                 case ParameterType.Int32: return new CommandParameterType(typeof(int).Name, NpgsqlDbType.Integer, columnType, 0);
@@ -119,7 +119,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                 sb.Append(_t);
                 if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    sb.AppendFormat(condition);
+                    sb.Append(condition);
                 }
                 else
                 {
@@ -312,11 +312,11 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 
                     if ((i + 1) < columns.Length)
                     {
-                        sb.AppendFormat("{0}={1}, ", QuoteIdentifier(columns[i]), values[i]);
+                        sb.AppendFormat("{0}={1}, ", QuoteIdentifier(columns[i]), values?[i]);
                     }
                     else
                     {
-                        sb.AppendFormat("{0}={1} ", QuoteIdentifier(columns[i]), values[i]);
+                        sb.AppendFormat("{0}={1} ", QuoteIdentifier(columns[i]), values?[i]);
                     }
                     sb.Append(_s);
                 }
@@ -328,7 +328,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                 sb.Append(_t);
                 if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    sb.AppendFormat(condition);
+                    sb.Append(condition);
                 }
                 else
                 {
@@ -363,7 +363,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                 sb.Append(_t);
                 if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    sb.AppendFormat(condition);
+                    sb.Append(condition);
                 }
                 else
                 {
@@ -486,7 +486,11 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                         vList.Add("'" + (p.Data as string)?.Replace("'", "''") + "'");
                         break;
                     case nameof(DateTime):
-                        if ((p.Data.GetType() == typeof(string)))
+                        if (p.Data == null)
+                        {
+                            vList.Add("NULL");
+                        }
+                        else if ((p.Data.GetType() == typeof(string)))
                         {
                             if ((p.Data as string) != "CURRENT_TIMESTAMP" && (p.Data as string) != "CURRENT_DATE")
                             {
@@ -503,7 +507,11 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                         }
                         break; 
                     case (nameof(Byte) + "[]"):
-                        if ((p.Data.GetType() == typeof(string)))
+                        if (p.Data == null)
+                        {
+                            vList.Add("NULL");
+                        }
+                        else if ((p.Data.GetType() == typeof(string)))
                         {
                             if ((p.Data as string).Contains("-"))
                             {
@@ -519,21 +527,23 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                             }
                             else
                             {
-                                if ((p.Data as string).Length >= 2 && byte.TryParse((p.Data as string).Substring(0, 2), System.Globalization.NumberStyles.HexNumber, null, out var val))
+                                var sH = string.Empty;
+                                for (var n = 0; n + 1 < (p.Data as string).Length; n += 2)
                                 {
-                                    vList.Add(string.Format("decode('{0}','hex')", val.ToString("X")));
+                                    if (byte.TryParse((p.Data as string).Substring(n, 2), System.Globalization.NumberStyles.HexNumber, null, out var val)) sH += val.ToString("X2");
                                 }
+                                vList.Add(string.Format("decode('{0}','hex')", sH));
                             }
                         }
                         else if (p.Data is byte[])
                         {
-                            vList.Add("'" + BitConverter.ToString(p.Data as byte[]) + "'");
+                            vList.Add(string.Format("decode('{0}','hex')", BitConverter.ToString(p.Data as byte[]).Replace("-", "")));
                         }
                         break;
                     default:
-                        if (!string.IsNullOrEmpty(p.Data as string))
+                        if (!string.IsNullOrEmpty(p.Data?.ToString()))
                         {
-                            vList.Add(QuoteLiteral(p.Data.ToString()));
+                            vList.Add(QuoteLiteral(Convert.ToString(p.Data, System.Globalization.CultureInfo.InvariantCulture)));
                         }
                         else
                         {
