@@ -642,7 +642,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                                 // the cycle time, in 100 ns file-time ticks. For example, 10 rows
                                 // at 100 ms give 10 * 100 * 10 * 1000 = 10,000,000 ticks, which is
                                 // one second.
-                                startTicks = startTicks + (uint)((long)data.Count * (cycleTime_ms * 10 * 1000));
+                                startTicks = startTicks + (long)data.Count * cycleTime_ms * 10 * 1000;
                                 data.Clear();
                             }
                         }
