@@ -349,10 +349,8 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 
 								// Each full block moves the start timestamp forward by block size
 								// times the cycle time in 100 ns file-time ticks; for example 10
-								// rows at 100 ms add 10 * 1,000,000 = 10,000,000 ticks. The cast
-								// to UInt32 keeps only the low 32 bits of that step, so a step
-								// above about 429 seconds wraps.
-								dtStartTicks += (UInt32)(data.Count * (long)(cycleTime_ms * 10000));
+								// rows at 100 ms add 10 * 1,000,000 = 10,000,000 ticks.
+								dtStartTicks += (long)data.Count * cycleTime_ms * 10000;
 
 								data.Clear();
 							}
