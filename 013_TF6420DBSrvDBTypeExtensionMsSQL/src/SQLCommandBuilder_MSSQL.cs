@@ -148,7 +148,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                 sql.Append(tab);
                 if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    sql.AppendFormat(condition);
+                    sql.Append(condition);
                 }
                 else
                 {
@@ -255,11 +255,11 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                     sql.Append(tab);
                     if (idx + 1 < columns.Length)
                     {
-                        sql.AppendFormat("[{0}]={1}, ", columns[idx], values[idx]);
+                        sql.AppendFormat("[{0}]={1}, ", columns[idx], values?[idx]);
                     }
                     else
                     {
-                        sql.AppendFormat("[{0}]={1} ", columns[idx], values[idx]);
+                        sql.AppendFormat("[{0}]={1} ", columns[idx], values?[idx]);
                     }
                     sql.Append(newLine);
                 }
@@ -271,7 +271,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                 sql.Append(tab);
                 if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    sql.AppendFormat(condition);
+                    sql.Append(condition);
                 }
                 else
                 {
@@ -307,7 +307,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                 sql.Append(tab);
                 if (condition.StartsWith("WHERE ", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    sql.AppendFormat(condition);
+                    sql.Append(condition);
                 }
                 else
                 {
@@ -419,12 +419,17 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
 
                 switch (param.Type.DataType)
                 {
+                    case nameof(Char):
                     case nameof(String):
                         values_.Add(QuoteLiteral(param.Data as string));
                         break;
 
                     case nameof(DateTime):
-                        if (param.Data.GetType() == typeof(string))
+                        if (param.Data == null)
+                        {
+                            values_.Add("NULL");
+                        }
+                        else if (param.Data.GetType() == typeof(string))
                         {
                             if (((param.Data as string) == "CURRENT_TIMESTAMP") || ((param.Data as string) == "CURRENT_DATE"))
                             {
@@ -443,7 +448,11 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                         break;
 
                     case "Byte[]":
-                        if (param.Data.GetType() == typeof(string))
+                        if (param.Data == null)
+                        {
+                            values_.Add("NULL");
+                        }
+                        else if (param.Data.GetType() == typeof(string))
                         {
                             if ((param.Data as string)?.Contains("-") == true)
                             {
@@ -461,27 +470,20 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                             }
                             else
                             {
-                                if ((param.Data as string).Length < 2) continue;
-
-                                byte hexValue = 0;
-                                bool error = false;
-                                try
+                                string hexString = string.Empty;
+                                for (int n = 0; n + 1 < (param.Data as string).Length; n += 2)
                                 {
-                                    hexValue = byte.Parse((param.Data as string).Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
+                                    if (byte.TryParse((param.Data as string).Substring(n, 2), System.Globalization.NumberStyles.HexNumber, null, out byte hexValue))
+                                    {
+                                        hexString += hexValue.ToString("X2");
+                                    }
                                 }
-                                catch
-                                {
-                                    error = true;
-                                }
-                                if (error)
-                                    continue;
-
-                                values_.Add(string.Format("0x{0}", hexValue.ToString("X")));
+                                values_.Add(string.Format("0x{0}", hexString));
                             }
                         }
                         else if (param.Data is Byte[])
                         {
-                            values_.Add("'" + BitConverter.ToString(param.Data as Byte[]) + "'");
+                            values_.Add("0x" + BitConverter.ToString(param.Data as Byte[]).Replace("-", ""));
                         }
                         else
                         {
@@ -491,8 +493,8 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
 
                     case nameof(Boolean):
                         if (param.Data == null
-                            || string.IsNullOrEmpty(param.Data as string)
-                            || ((param.Data as string).ToUpper() == "FALSE"))
+                            || string.IsNullOrEmpty(param.Data.ToString())
+                            || (param.Data.ToString().ToUpper() == "FALSE"))
                         {
                             values_.Add("0");
                         }
@@ -503,14 +505,14 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                         break;
 
                     default:
-                        if (string.IsNullOrEmpty(param.Data as string))
+                        if (string.IsNullOrEmpty(param.Data?.ToString()))
                         {
                             values_.Add("0");
                             break;
                         }
                         else
                         {
-                            values_.Add(param.Data.ToString());
+                            values_.Add(Convert.ToString(param.Data, System.Globalization.CultureInfo.InvariantCulture));
                             break;
                         }
                 }
