@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using TF6420DBSrv.DBTypeDefinition;
@@ -114,7 +115,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                 sb.Append(tab);
                 if (condition.StartsWith(@"WHERE ", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    sb.AppendFormat(condition);
+                    sb.Append(condition);
                 }
                 else
                 {
@@ -370,7 +371,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                 sb.Append(tab);
                 if (condition.StartsWith(@"WHERE ", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    sb.AppendFormat(condition);
+                    sb.Append(condition);
                 }
                 else
                 {
@@ -449,6 +450,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                         ts.Add(cp.Name);
                         tv.Add(cp.Data as string);
                         break;
+                    case "Char":
                     case "String":
                     case "WString":
                         fs.Add(cp.Name);
@@ -463,7 +465,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                         break;
                     default:
                         fs.Add(cp.Name);
-                        fv.Add(cp.Data.ToString());
+                        fv.Add((cp.Data is double || cp.Data is float) ? ((IFormattable)cp.Data).ToString(null, CultureInfo.InvariantCulture) : cp.Data.ToString());
                         break;
                 }
             }
