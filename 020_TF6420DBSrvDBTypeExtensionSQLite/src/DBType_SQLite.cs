@@ -228,9 +228,8 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                                 k++;
                                 // Each full batch advances the start stamp by rows × cycle time in
                                 // 100 ns FileTime ticks, e.g. 10 rows at 5 ms add 10 × 50000 =
-                                // 500000. The sum is cast to uint before adding, so it wraps above
-                                // 4294967295 ticks, about 429 s per batch.
-                                TimeStamp += (uint)(data.Count * (long)(cycleTime_ms * 10000));
+                                // 500000.
+                                TimeStamp += (long)data.Count * cycleTime_ms * 10000;
                                 data.Clear();
                             }
                             // Cancellation is checked only after a row is handled, so a stop takes
