@@ -824,9 +824,8 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                         sampleSum++;
                         // The next batch starts where this one ends at one sample per cycle.
                         // Example: 10 values at 100 ms advance 10 × 100 × 10000 = 10,000,000
-                        // ticks, which is 1 s. The product is computed in uint and wraps for very
-                        // large batches.
-                        notificationStartTicks += values.Count * (cycleTime_ms * 10000);
+                        // ticks, which is 1 s.
+                        notificationStartTicks += values.Count * (cycleTime_ms * 10000L);
 
                         // Check if state changed
                         if (NotificationCts.Token.IsCancellationRequested)
