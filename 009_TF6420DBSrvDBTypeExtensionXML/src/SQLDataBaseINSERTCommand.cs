@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 using System.Xml.XPath;
 
@@ -18,16 +19,19 @@ namespace TF6420DBSrv.DBTypeExtension.XML
 
         /// <summary>
         /// Returns the column names from the parentheses before VALUES, or null when no column list
-        /// is given or the command does not start with upper-case INSERT.
+        /// is given or the command is not an INSERT with a VALUES list, in any casing.
         /// </summary>
         private string[] getInsertColumns()
         {
-            if (SQLCommand.StartsWith("INSERT"))
+            if (SQLCommand.StartsWith("INSERT", StringComparison.OrdinalIgnoreCase))
             {
                 string insertColumns = string.Empty;
 
-                // Requires VALUES in the text; without it the index is -1 and Substring throws.
-                int idx_values = SQLCommand.ToUpper().IndexOf("VALUES");
+                // VALUES counts only as a whole word followed by its parenthesis.
+                Match valuesMatch = Regex.Match(SQLCommand, @"\bVALUES\s*\(", RegexOptions.IgnoreCase);
+                if (!valuesMatch.Success)
+                    return null;
+                int idx_values = valuesMatch.Index;
 
                 string keyPart = this.SQLCommand.Substring(0, idx_values);
                 string valuePart = this.SQLCommand.Substring(idx_values + 6, this.SQLCommand.Length - (idx_values + 6));
@@ -75,15 +79,19 @@ namespace TF6420DBSrv.DBTypeExtension.XML
 
 
                 // Each quoted literal is moved to tmp_ClientList and replaced by a 1-based token,
-                // e.g. ('a b',1) becomes ({1},1) with list {"a b"}. An unmatched quote makes the
-                // end index -1 and the call throws.
+                // e.g. ('a b',1) becomes ({1},1) with list {"a b"}. A doubled quote inside a literal
+                // stays in it as one quote; an unmatched quote ends the scan.
                 while (rline.Contains("'"))
                 {
                     tmp_ClientStart = rline.IndexOfAny(new char[] { '\'' }, 0) + 1;
                     tmp_ClientEnd = tmp_ClientStart;
                     tmp_ClientEnd = rline.IndexOfAny(new char[] { '\'' }, tmp_ClientEnd);
+                    while (tmp_ClientEnd >= 0 && tmp_ClientEnd + 1 < rline.Length && rline[tmp_ClientEnd + 1] == '\'')
+                        tmp_ClientEnd = rline.IndexOfAny(new char[] { '\'' }, tmp_ClientEnd + 2);
+                    if (tmp_ClientEnd < 0)
+                        break;
 
-                    tmp_ClientList.Add(rline.Substring(tmp_ClientStart, tmp_ClientEnd - tmp_ClientStart));
+                    tmp_ClientList.Add(rline.Substring(tmp_ClientStart, tmp_ClientEnd - tmp_ClientStart).Replace("''", "'"));
                     rline = rline.Remove(tmp_ClientStart - 1, tmp_ClientEnd - (tmp_ClientStart - 2));
                     rline = rline.Insert(tmp_ClientStart - 1, "{" + tmp_ClientList.Count.ToString() + "}");
                 }
@@ -129,6 +137,8 @@ namespace TF6420DBSrv.DBTypeExtension.XML
                 string[] values = this.getInsertValues();
 
                 List<ST_InsertValue> result = new List<ST_InsertValue>();
+                if (values == null)
+                    return result.ToArray();
 
                 // Without a column list, values map to schema columns by position, and only when
                 // the counts match; otherwise the result is empty.
