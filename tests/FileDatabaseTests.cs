@@ -148,6 +148,13 @@ namespace TF6420DBSrv.Tests
 
             Assert.Equal(new[] { ("two", 2.5), ("three", 3.5) }, new[] { 0, 32 }.Select(o => (PlcData.ReadString(data, o, 21), BitConverter.ToDouble(data, o + 24))));
             Assert.Equal(3, XmlRows(table).Count);
+
+            // lower-case keywords: the column list is taken in its own order, and select finds its columns
+            handle = await _srv.Open(XML);
+            Status(await _srv.Cmd(handle, $"insert into {table} (Value, ID, Name) values (0.5, 4, 'four')", ADSRDWRT_SQLDBCMDNODATARETURN));
+            data = await _srv.FetchRows(await _srv.Cmd(handle, $"select Name, Value from {table} where Value < 1"), 1, 32);
+            Status(await _srv.Close(handle));
+            Assert.Equal(("four", 0.5), (PlcData.ReadString(data, 0, 21), BitConverter.ToDouble(data, 24)));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 
 using System.Xml.XPath;
 
@@ -13,21 +14,20 @@ namespace TF6420DBSrv.DBTypeExtension.XML
         }
 
         /// <summary>
-        /// The StartsWith check is case-sensitive, so a lower-case "select" gives null. Columns are
-        /// split on commas after removing replaceSymbols, e.g. "SELECT [a], b FROM t" gives
-        /// {"a","b"}.
+        /// Gives null unless the command starts with SELECT in any casing. Columns are split on
+        /// commas after removing replaceSymbols, e.g. "SELECT [a], b FROM t" gives {"a","b"}.
         /// </summary>
         public string[] SelectedColumns
         {
             get
             {
-                if (SQLCommand.StartsWith("SELECT"))
+                if (SQLCommand.StartsWith("SELECT", StringComparison.OrdinalIgnoreCase))
                 {
                     int start = this.SQLCommand.ToUpper().IndexOf("SELECT ") + 7;
-                    int end = this.SQLCommand.ToUpper().IndexOf(" FROM ");
+                    // The column list ends at FROM after any white space, or at the end without FROM.
+                    Match fromMatch = Regex.Match(this.SQLCommand, @"\sFROM\s", RegexOptions.IgnoreCase);
+                    int end = fromMatch.Success ? fromMatch.Index : this.SQLCommand.Length;
 
-                    // Requires " FROM " to follow the column list; without it, end is -1 and
-                    // Substring throws.
                     string cols = SQLCommand.Substring(start, end - start);
                     foreach (string ss in replaceSymbols)
                         cols = cols.Replace(ss, "");
