@@ -45,7 +45,11 @@ namespace TF6420DBSrv.DBTypeExtension.XML
                     if (pre.StartsWith("INSERT"))
                         pre = pre.Replace("INSERT", "").Replace("INTO", "");
                     else if (pre.StartsWith("SELECT") || pre.StartsWith("DELETE"))
-                        pre = pre.Substring(pre.IndexOf("FROM") + 4, pre.Length - (pre.IndexOf("FROM") + 4));
+                    {
+                        // Line breaks are removed, so FROM may touch the text before it.
+                        Match from = Regex.Match(pre, @"\bFROM\b");
+                        pre = pre.Substring((from.Success ? from.Index : pre.IndexOf("FROM")) + 4);
+                    }
                     else if (pre.StartsWith("DROP"))
                         pre = pre.Substring(pre.IndexOf("TABLE") + 5, pre.Length - (pre.IndexOf("TABLE") + 5));
                     else
