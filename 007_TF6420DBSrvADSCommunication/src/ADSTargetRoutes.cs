@@ -88,7 +88,7 @@ namespace TF6420DBSrv.ADSCommunication
 
                     // Port 1 is the AMS router, which answers the route table read at group 3,
                     // offset 1.
-                    tcclient.Connect(new AmsAddress(netID, 1));
+                    tcclient.Connect(new AmsAddress(netID, RouterStatusInfo.AMSPORT_ROUTER));
                     ResultRead result = await tcclient.ReadAsync(3U, 1U, buffer, localCTS.Token);
                     if (result.ErrorCode != AdsErrorCode.NoError)
                         throw new TcTargetRoutesException("Reading target routes failed: " + result.ErrorCode.ToString());
@@ -141,10 +141,7 @@ namespace TF6420DBSrv.ADSCommunication
         /// <param name="byteStream"></param>
         private void CreateTargetRouteList(byte[] byteStream)
         {
-            AmsNetId localNetId = null;
-            localNetId = AmsNetId.Local;
-            
-            this.CreateTargetRouteList(byteStream, localNetId);
+            this.CreateTargetRouteList(byteStream, AmsNetId.Local);
         }
 
         /// <summary>

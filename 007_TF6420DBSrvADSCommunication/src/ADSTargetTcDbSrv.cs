@@ -83,7 +83,7 @@ namespace TF6420DBSrv.ADSCommunication
 
                 try
                 {
-                    adsClient.Connect(targetInfo.netID, 1);
+                    adsClient.Connect(targetInfo.netID, RouterStatusInfo.AMSPORT_ROUTER);
                     // Short 750 ms timeout so unreachable targets fail fast while many routes are
                     // being probed.
                     adsClient.Timeout = 750;
@@ -106,7 +106,7 @@ namespace TF6420DBSrv.ADSCommunication
                         buffer = registerPortsMemory.Span.Slice(i * buffer.Length, buffer.Length).ToArray();
                         AmsRegisterPort port = new AmsRegisterPort(buffer);
 
-                        if (port.m_port == 21372)
+                        if (port.m_port == ADSSrvConstants.ADSSrvPort)
                         {
                             TcDBSrvFound = true;
                             break;
@@ -115,7 +115,7 @@ namespace TF6420DBSrv.ADSCommunication
 
                     // The second Connect on the same client goes to port 10000 for the description
                     // read.
-                    adsClient.Connect(targetInfo.netID, 10000);
+                    adsClient.Connect(targetInfo.netID, (int)AmsPort.SystemService);
                     targetDescriptionMemory = new byte[2048].AsMemory();
                     adsClient.Read(700U, 1U, targetDescriptionMemory);
 
@@ -177,7 +177,7 @@ namespace TF6420DBSrv.ADSCommunication
                 using (AdsClient adsClient = new AdsClient())
                 {
 
-                    adsClient.Connect(tDInfo.TargetNetID, 21372);
+                    adsClient.Connect(tDInfo.TargetNetID, ADSSrvConstants.ADSSrvPort);
                     adsClient.Timeout = 2000;
                     devInfo = adsClient.ReadDeviceInfo();
                     stateInfo = adsClient.ReadState();
@@ -266,7 +266,7 @@ namespace TF6420DBSrv.ADSCommunication
             adsVersion = null;
             using (AdsClient adsClient = new AdsClient())
             {
-                adsClient.Connect(tDInfo.TargetNetID, 21372);
+                adsClient.Connect(tDInfo.TargetNetID, ADSSrvConstants.ADSSrvPort);
                 adsClient.Timeout = 2000;
 
                 adsVersion = GetTcDBSrvVersion(adsClient);
@@ -281,7 +281,7 @@ namespace TF6420DBSrv.ADSCommunication
             System.Version version = null;
             Memory<byte> data = new Memory<byte>(new Byte[16]);
 
-            Int32 bytesRead = client.Read(0x10000002, 0x00000000, data);
+            Int32 bytesRead = client.Read(ADSSrvConstants.ADSREAD_VERSION, 0x00000000, data);
 
             if (bytesRead == 16)
             {
@@ -322,7 +322,7 @@ namespace TF6420DBSrv.ADSCommunication
                 Boolean TcDBSrvFound = false;
                 try
                 {
-                    tcclient.Connect(new AmsAddress(targetInfo.netID, 1));
+                    tcclient.Connect(new AmsAddress(targetInfo.netID, RouterStatusInfo.AMSPORT_ROUTER));
 
                     tcclient.Timeout = 750;
 
@@ -346,7 +346,7 @@ namespace TF6420DBSrv.ADSCommunication
                                 buffer = registerPortsMemory.Span.Slice(i * buffer.Length, buffer.Length).ToArray();
                                 AmsRegisterPort port = new AmsRegisterPort(buffer);
 
-                                if (port.m_port == 21372)
+                                if (port.m_port == ADSSrvConstants.ADSSrvPort)
                                 {
                                     TcDBSrvFound = true;
                                     break;
@@ -356,7 +356,7 @@ namespace TF6420DBSrv.ADSCommunication
 
                         // Disconnect before reconnecting to port 10000 for the description read.
                         tcclient.Disconnect();
-                        tcclient.Connect(new AmsAddress(targetInfo.netID, 10000));
+                        tcclient.Connect(new AmsAddress(targetInfo.netID, AmsPort.SystemService));
 
                         Memory<byte> targetDescriptionMemory = new byte[2048].AsMemory();
                         resultRead = await tcclient.ReadAsync(700U, 1U, targetDescriptionMemory, localCTS.Token);
@@ -429,7 +429,7 @@ namespace TF6420DBSrv.ADSCommunication
                 using (AdsClient tcclient = new AdsClient())
                 {
 
-                    tcclient.Connect(tDInfo.TargetNetID, 21372);
+                    tcclient.Connect(tDInfo.TargetNetID, ADSSrvConstants.ADSSrvPort);
                     tcclient.Timeout = 2000;
 
                     ResultDeviceInfo resultDevInfo = await tcclient.ReadDeviceInfoAsync(localCTS.Token);
@@ -523,7 +523,7 @@ namespace TF6420DBSrv.ADSCommunication
             System.Version version = null;
             using (AdsClient client = new AdsClient())
             {
-                client.Connect(new AmsAddress(tDInfo.TargetNetID, 21372));
+                client.Connect(new AmsAddress(tDInfo.TargetNetID, ADSSrvConstants.ADSSrvPort));
                 client.Timeout = 2000;
 
                 version = await GetTcDbSrvVersionAsync(client, localCTS.Token);
@@ -543,7 +543,7 @@ namespace TF6420DBSrv.ADSCommunication
             System.Version version = null;
 
             Byte[] readMemory = new byte[16]; // 4 * 4 (Int32)
-            ResultRead result = await client.ReadAsync(0x10000002, 0x00000000, readMemory.AsMemory(), localCTS.Token);
+            ResultRead result = await client.ReadAsync(ADSSrvConstants.ADSREAD_VERSION, 0x00000000, readMemory.AsMemory(), localCTS.Token);
 
             if ((result.Succeeded) && (result.ReadBytes == 16))
             {
@@ -599,7 +599,7 @@ namespace TF6420DBSrv.ADSCommunication
                 {
                     using (AdsClient adsClient = new AdsClient())
                     {
-                        adsClient.Connect(TargetNetID, 21372);
+                        adsClient.Connect(TargetNetID, ADSSrvConstants.ADSSrvPort);
                         adsClient.Timeout = 1000;
                         var devInfo = adsClient.ReadDeviceInfo();
 

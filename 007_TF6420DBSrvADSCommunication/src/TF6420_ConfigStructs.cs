@@ -413,7 +413,7 @@ namespace TF6420DBSrv.ADSCommunication
           BitConverter.GetBytes((UInt16)eOdbcSubType).CopyTo(Data, ENUMSIZE + ENUMSIZE);
           // The count is written at offset 6, after the ODBC subtype at 4. The parameter pairs
           // start at 8.
-          BitConverter.GetBytes((UInt16)nParameterCount).CopyTo(Data, ENUMSIZE + ENUMSIZE + sizeof(UInt16));
+          BitConverter.GetBytes(nParameterCount).CopyTo(Data, ENUMSIZE + ENUMSIZE + sizeof(UInt16));
 
           int offset = ENUMSIZE + ENUMSIZE + sizeof(UInt16) + sizeof(UInt16);
           foreach (var parameter in arrParameter)

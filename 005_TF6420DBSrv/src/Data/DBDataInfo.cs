@@ -673,8 +673,7 @@ namespace TF6420DBSrv.Data
             {
               // When DBNull is not allowed, the whole conversion fails with a server error instead
               // of writing zeros.
-              TcDBSrvException ex = new TcDBSrvException(new HRESULT(HRESULT.E_Facility.eTcDBSrv_Internal, true, 1));
-              throw ex;
+              throw new TcDBSrvException(new HRESULT(HRESULT.E_Facility.eTcDBSrv_Internal, true, 1));
             }
           default:
             {
@@ -791,8 +790,7 @@ namespace TF6420DBSrv.Data
         case "SByte":
           output = new byte[1];
           // SByte is stored as its raw bit pattern, the same as in GetValueInfo.
-          byte b = (byte)Convert.ToSByte(value);
-          output[0] = b;
+          output[0] = (byte)Convert.ToSByte(value);
           size = 1;
           break;
         case "Byte":

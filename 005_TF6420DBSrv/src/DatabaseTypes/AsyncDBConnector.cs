@@ -535,8 +535,8 @@ namespace TF6420DBSrv.DatabaseTypes
                         foreach (DataSchemaItem item in schema)
                         {
                             ST_SchemaValue valueSchema = new ST_SchemaValue(item);
-                            byte[] bytes2 = valueSchema.GetNoSQLSchemaBytes();
-                            await memoryStream.WriteAsync(bytes2, 0, bytes2.Length, cancellationToken).ConfigureAwait(false);
+                            byte[] bytes = valueSchema.GetNoSQLSchemaBytes();
+                            await memoryStream.WriteAsync(bytes, 0, bytes.Length, cancellationToken).ConfigureAwait(false);
                         }
                     }
                     return memoryStream;
@@ -749,71 +749,71 @@ namespace TF6420DBSrv.DatabaseTypes
 
                 foreach (var item in parameter.ParameterList)
                 {
-                    PLCDBCmdParameterItem plcDBCmdparax = null;
+                    PLCDBCmdParameterItem cmdPara = null;
 
                     switch (item.ParameterType)
                     {
                         case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.Boolean:
-                            plcDBCmdparax = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.Boolean);
+                            cmdPara = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.Boolean);
                             break;
                         case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.Byte:
-                            plcDBCmdparax = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.Byte);
+                            cmdPara = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.Byte);
                             break;
                         case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.Int16:
-                            plcDBCmdparax = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.Int16);
+                            cmdPara = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.Int16);
                             break;
                         case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.Int32:
-                            plcDBCmdparax = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.Int32);
+                            cmdPara = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.Int32);
                             break;
                         case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.Int64:
-                            plcDBCmdparax = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.Int64);
+                            cmdPara = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.Int64);
                             break;
                         case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.UInt16:
-                            plcDBCmdparax = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt16);
+                            cmdPara = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt16);
                             break;
                         case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.UInt32:
-                            plcDBCmdparax = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt32);
+                            cmdPara = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt32);
                             break;
                         case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.UInt64:
-                            plcDBCmdparax = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt64);
+                            cmdPara = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt64);
                             break;
                         case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.DateTime:
-                            plcDBCmdparax = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.DateTime);
+                            cmdPara = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.DateTime);
                             break;
                         case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.Float32:
-                            plcDBCmdparax = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.Float32);
+                            cmdPara = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.Float32);
                             break;
                         case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.Double64:
-                            plcDBCmdparax = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.Double64);
+                            cmdPara = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.Double64);
                             break;
                         case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.String:
-                            plcDBCmdparax = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.String);
+                            cmdPara = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.String);
                             break;
                         case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.ByteArray:
-                            plcDBCmdparax = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.ByteArray);
+                            cmdPara = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.ByteArray);
                             break;
                         case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.Struct:
-                            plcDBCmdparax = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.Struct);
+                            cmdPara = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.Struct);
                             break;
                         case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.XMLTAGName:
-                            plcDBCmdparax = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.XMLTAGName);
+                            cmdPara = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.XMLTAGName);
                             break;
                         case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.WString:
-                            plcDBCmdparax = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.WString);
+                            cmdPara = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.WString);
                             break;
                         case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.Money:
-                            plcDBCmdparax = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.Money);
+                            cmdPara = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.Money);
                             break;
                         case PLCDBCmdParameterValues.E_PLCDBCmdParameterType.NULL:
                         // Unknown parameter types fall through to Null together with the explicit
                         // NULL case.
                         default:
-                            plcDBCmdparax = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.NULL);
+                            cmdPara = new PLCDBCmdParameterItem(item.ParameterName, item.ParameterSize, PLCDBCmdParameterItem.PLCDBCmdParameterType.NULL);
                             break;
                     }
 
-                    plcDBCmdparax.ParameterValue = item.ParameterValue;
-                    plcDBCmd.Add(plcDBCmdparax);
+                    cmdPara.ParameterValue = item.ParameterValue;
+                    plcDBCmd.Add(cmdPara);
                 }
 
                 var resultTuple = await _TcDbSrvConnectorAsync.FB_PLCDBCmdAsync(sqlcmd, plcDBCmd, cancellationToken).ConfigureAwait(false);
@@ -875,10 +875,10 @@ namespace TF6420DBSrv.DatabaseTypes
                         // at least that long. A shorter expression throws
                         // ArgumentOutOfRangeException, which the catch below does not handle.
                         string sCmd = sExpression.Substring(16);
-                        string tmp = CreateConnectionString();
+                        string connString = CreateConnectionString();
                         // The values 500 and 100 are passed as fixed arguments. The timeout comes
                         // from the caller rather than DBCommandTimeout.
-                        await _DBConnectorAsync.ExecuteQuery_BulkAsync(tmp, sCmd, data, timeout, 500, 100, cancellationToken).ConfigureAwait(false);
+                        await _DBConnectorAsync.ExecuteQuery_BulkAsync(connString, sCmd, data, timeout, 500, 100, cancellationToken).ConfigureAwait(false);
                     }
                 }
                 catch (DBTypeException ex)
@@ -1150,10 +1150,10 @@ namespace TF6420DBSrv.DatabaseTypes
             {
                 _DBConnectorAsync.ConnectionStringBuilder.RemoveEntry("Connection_Database");
 
-                string tmp = _DBConnectorAsync.ConnectionStringBuilder.Build(true);
+                string connString = _DBConnectorAsync.ConnectionStringBuilder.Build(true);
                 if (_TcDbSrvConnectorAsync != null)
                 {
-                    await _TcDbSrvConnectorAsync.FB_PLCDBCreate_DatabaseAsync(tmp, _DB.DatabaseName, cancellationToken).ConfigureAwait(false);
+                    await _TcDbSrvConnectorAsync.FB_PLCDBCreate_DatabaseAsync(connString, _DB.DatabaseName, cancellationToken).ConfigureAwait(false);
                 }
             }
             catch (DBTypeException ex)
@@ -1234,13 +1234,13 @@ namespace TF6420DBSrv.DatabaseTypes
         /// </summary>
         internal protected List<ST_SchemaValue> ConvertSchema(DataSchema schema)
         {
-            List<ST_SchemaValue> item = new List<ST_SchemaValue>();
+            List<ST_SchemaValue> outputList = new List<ST_SchemaValue>();
 
             foreach (var element in schema)
             {
-                item.Add(new ST_SchemaValue(element));
+                outputList.Add(new ST_SchemaValue(element));
             }
-            return item;
+            return outputList;
         }
 
         /// <summary>
@@ -1253,7 +1253,7 @@ namespace TF6420DBSrv.DatabaseTypes
             {
                 return null;
             }
-            DataSchema item = new DataSchema();
+            DataSchema outputSchema = new DataSchema();
 
             foreach (var element in schema)
             {
@@ -1325,14 +1325,14 @@ namespace TF6420DBSrv.DatabaseTypes
                             break;
                         default:
                             // -1 marks a column type that has no TcDBSrv equivalent.
-                            dataSchemaItem.TcDBSrvColumnType = (ColumnType)(-1);
+                            dataSchemaItem.TcDBSrvColumnType = ColumnType.Undefined;
                             break;
                     }
                     dataSchemaItem.DriverType = null;
                 }
                 else
                 {
-                    dataSchemaItem.TcDBSrvColumnType = (ColumnType)(-1);
+                    dataSchemaItem.TcDBSrvColumnType = ColumnType.Undefined;
                     dataSchemaItem.DriverType = element.eDBColumnType;
                 }
 
@@ -1341,9 +1341,9 @@ namespace TF6420DBSrv.DatabaseTypes
                 dataSchemaItem.ColumnName = element.sColumnName;
                 dataSchemaItem.TypeName = element.sType;
 
-                item.Add(dataSchemaItem);
+                outputSchema.Add(dataSchemaItem);
             }
-            return item;
+            return outputSchema;
         }
 
         protected void OnSQLNotification(object notification, long startTicks, DBDataInfo data)

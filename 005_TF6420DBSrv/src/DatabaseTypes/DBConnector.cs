@@ -1050,7 +1050,7 @@ namespace TF6420DBSrv.DatabaseTypes
                         case CFG.E_ColumnType.SmallInt:
                             // Fixed-size types pass Value unchanged; the cast requires Value to
                             // hold a string or null.
-                            parameterList.Add(new TCINT.SQLCommandParameter(item.Name, (int)item.eColumnType, ((System.Object)(string)item.Value) ));
+                            parameterList.Add(new TCINT.SQLCommandParameter(item.Name, (int)item.eColumnType, (string)item.Value ));
                             break;
                         case CFG.E_ColumnType.Char_WStr:
                         case CFG.E_ColumnType.VarChar_WStr:
