@@ -323,7 +323,7 @@ namespace TF6420DBSrv.DBTypeDefinition
 						_writer.UnIndent();
 						AddCharToLine();
 					}
-					else if (!_quoted && IsColon())
+					else if (!_quoted && IsComma())
 					{
 						AddCharToLine();
 						WriteCurrentLine();
@@ -344,14 +344,14 @@ namespace TF6420DBSrv.DBTypeDefinition
 
 				// The toggle runs after advancing, so the opening quote flips _quoted on and the
 				// closing quote flips it off; both are still added to the line.
-				if (IsApostrophe())
+				if (IsQuote())
 				{
 					_quoted = !_quoted;
 				}
 
 				return result;
 			}
-			public bool IsApostrophe()
+			public bool IsQuote()
 			{
 				return (_walker.CurrentChar == '"' && !_walker.IsEscaped);
 			}
@@ -366,7 +366,7 @@ namespace TF6420DBSrv.DBTypeDefinition
 				return (_walker.CurrentChar == '}' || _walker.CurrentChar == ']');
 			}
 
-			public bool IsColon()
+			public bool IsComma()
 			{
 				// Matches ',' as its only character.
 				return (_walker.CurrentChar == ',');

@@ -62,8 +62,7 @@ namespace TF6420DBSrv.DBTypeDefinition
             { 
                 // The name length plus four 4-byte fields plus one byte per array element; a
                 // 6-character name with 3 elements gives 6 + 16 + 3 = 25.
-                int nSize = this.ParameterName.Length + 4 + 4 + 4 + 4 + this.nArrayCount;
-				return nSize;
+                return this.ParameterName.Length + 4 + 4 + 4 + 4 + this.nArrayCount;
             }
         }
     }

@@ -53,23 +53,23 @@ namespace TF6420DBSrv.DBTypeDefinition
                         {
                             var targetSchemaItem = targetSchema.DependentSchemaItems.Single<DataSchemaItem>(schema => sourceSchema.DependentSchemaItems[ic].ColumnName == schema.ColumnName);
                             DataSchemaItem mergedSubSchema;
-                            var hasResult = CompareSchema(sourceSchema.DependentSchemaItems[ic], targetSchemaItem, verifyFlag, out mergedSubSchema);
+                            var childResult = CompareSchema(sourceSchema.DependentSchemaItems[ic], targetSchemaItem, verifyFlag, out mergedSubSchema);
                             // The child's flags are combined into its merged copy before its
                             // sub-fields are swapped for the merged ones, so extra target fields
                             // below this level also show up here.
-                            mergedSchema.DependentSchemaItems[ic].ValidationState |= hasResult;
+                            mergedSchema.DependentSchemaItems[ic].ValidationState |= childResult;
                             mergedSchema.DependentSchemaItems[ic].DependentSchemaItems.Clear();
                             mergedSchema.DependentSchemaItems[ic].DependentSchemaItems.AddRange(mergedSubSchema.DependentSchemaItems);
                             if (verifyFlag.HasFlag(ValidationFlags.e_CheckForRemaining))
                             {
-                                if (hasResult.HasFlag(ValidationResult.ContainsRemaining))
+                                if (childResult.HasFlag(ValidationResult.ContainsRemaining))
                                 {
                                     // When the child has extra target fields, the whole merged
                                     // child replaces the source copy so those appended fields are
                                     // kept.
                                     mergedSchema.DependentSchemaItems[ic] = mergedSubSchema.Copy();
                                 }
-                                if (!hasResult.HasFlag(ValidationResult.Remaining))
+                                if (!childResult.HasFlag(ValidationResult.Remaining))
                                 {
                                     // A target field matched by name is taken off the remaining
                                     // list, so only unmatched target fields are left for the check
@@ -78,16 +78,16 @@ namespace TF6420DBSrv.DBTypeDefinition
                                 }
                             }
                             if (verifyFlag.HasFlag(ValidationFlags.e_CheckForNull) &&
-                                hasResult.HasFlag(ValidationResult.NotFound))
+                                childResult.HasFlag(ValidationResult.NotFound))
                             { 
                                 mergedSchema.DependentSchemaItems[ic].DependentSchemaItems.Clear();
                                 mergedSchema.DependentSchemaItems[ic].DependentSchemaItems.AddRange(mergedSubSchema.DependentSchemaItems);
                                 mergedSchema.ValidationState |= ValidationResult.ContainsNotFound;
                                 // NotFound is cleared from the child's result so it reaches the
                                 // parent only as ContainsNotFound.
-                                hasResult = hasResult ^ ValidationResult.NotFound;
+                                childResult = childResult ^ ValidationResult.NotFound;
                             }
-                            returnVal = returnVal | hasResult;
+                            returnVal = returnVal | childResult;
                             mergedSchema.ValidationState |= returnVal;
                             // Matched fields skip the not-found handling in the else branch.
                             continue;
@@ -132,9 +132,9 @@ namespace TF6420DBSrv.DBTypeDefinition
             }
             // Only the part before '(' is compared, so a type name with a size suffix matches the
             // bare name and length is checked separately.
-            var typeSchema = sourceSchema.TypeName.Split('(').First();
+            var sourceType = sourceSchema.TypeName.Split('(').First();
             var targetType = targetSchema.TypeName.Split('(').First();
-            if (!ValidatedSchemaValue.CheckTypeParity(typeSchema, targetType))
+            if (!ValidatedSchemaValue.CheckTypeParity(sourceType, targetType))
             {
                 returnVal = returnVal | ValidationResult.DifferentType;
                 returnVal = returnVal | ValidationResult.Warning;

@@ -13,7 +13,7 @@ namespace TF6420DBSrv.DBTypeDefinition
                 TimeSpan difference = dt.Subtract(new DateTime(1970,1,1, 0, 0, 0, dt.Millisecond));
                 // Negative or too large results are cast to uint unchecked and are not caught; a
                 // failed subtraction returns 0.
-                return (uint)(difference.Ticks / 10000000L);
+                return (uint)(difference.Ticks / TimeSpan.TicksPerSecond);
             }
             catch
             {
@@ -24,7 +24,7 @@ namespace TF6420DBSrv.DBTypeDefinition
         {
             DateTime dt = new DateTime(1970, 1, 1, 0, 0, 0, 0);
             // Multiplied as long, so the full uint range converts without overflow.
-            long t = ticks * 10000000L;
+            long t = ticks * TimeSpan.TicksPerSecond;
             return dt.AddTicks(t);
         }
     }

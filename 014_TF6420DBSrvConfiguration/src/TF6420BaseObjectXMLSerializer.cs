@@ -112,7 +112,7 @@ namespace TF6420DBSrv.Configuration
         public static I_DBSrvObject Deserialize(string path, E_DBSrvObjType dbSrvType)
         {
             I_DBSrvObject res = null;
-            bool readOk = false;
+            bool wasReadOnly = false;
             FileInfo fileInfo = null;
             try
             {
@@ -121,7 +121,7 @@ namespace TF6420DBSrv.Configuration
                 // reports a missing file as read-only, so setting the flag on a missing file
                 // throws, and the catch swallows that.
                 fileInfo = new FileInfo(path);
-                readOk = fileInfo.IsReadOnly;
+                wasReadOnly = fileInfo.IsReadOnly;
                 fileInfo.IsReadOnly = false;
             }
             catch
@@ -168,7 +168,7 @@ namespace TF6420DBSrv.Configuration
             // writable.
             try
             {
-                if (readOk && (fileInfo != null))
+                if (wasReadOnly && (fileInfo != null))
                 {
                     fileInfo = new FileInfo(path);
                     fileInfo.IsReadOnly = true;

@@ -246,8 +246,8 @@ namespace TF6420DBSrv.Configuration.BaseObjects
                             reader.ReadAttributeValue();
                             // GetAttribute returns null for a missing attribute. The reader must
                             // still be on the Parameter element when this runs.
-                            var report = new AdditionalParameter() { ParameterName = reader.GetAttribute("Name"), ParameterValue = reader.GetAttribute("Value") };
-                            AdditionalSettings.Add(report);
+                            var parameter = new AdditionalParameter() { ParameterName = reader.GetAttribute("Name"), ParameterValue = reader.GetAttribute("Value") };
+                            AdditionalSettings.Add(parameter);
                             // Parameters are written as empty elements, so ReadStartElement moves
                             // past each one completely, with no end tag to read.
                             reader.ReadStartElement();
@@ -264,15 +264,15 @@ namespace TF6420DBSrv.Configuration.BaseObjects
                     {
                         while (reader.IsStartElement("Column"))
                         {
-                            var report = new Column();
+                            var column = new Column();
                             reader.ReadStartElement();      //start at "Column"
                             // The four children are read by position: Name, Type, Mode,
                             // MappedSymbolID, in WriteXml's order.
-                            report.Name = reader.ReadElementString();
-                            report.Type = (E_ColumnType)Enum.Parse(typeof(E_ColumnType), reader.ReadElementString(), true);
-                            report.Mode = (E_ColumnMode)Enum.Parse(typeof(E_ColumnMode), reader.ReadElementString(), true);
-                            report.MappedSymbolID = uint.Parse(reader.ReadElementString());
-                            this.Columns.Add(report);
+                            column.Name = reader.ReadElementString();
+                            column.Type = (E_ColumnType)Enum.Parse(typeof(E_ColumnType), reader.ReadElementString(), true);
+                            column.Mode = (E_ColumnMode)Enum.Parse(typeof(E_ColumnMode), reader.ReadElementString(), true);
+                            column.MappedSymbolID = uint.Parse(reader.ReadElementString());
+                            this.Columns.Add(column);
                             reader.ReadEndElement();    //end at "Column"
                         }
                         reader.ReadEndElement();    //end at "Columns"
