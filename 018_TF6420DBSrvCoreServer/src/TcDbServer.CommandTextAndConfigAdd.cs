@@ -84,7 +84,7 @@ namespace TF6420DBSrv.Core.Server
 
                 // No command builder is registered for the requested database-type ID.
                 if (dBTypeAssembly == null)
-                    throw new TcDBSrvException(ErrorConverter.InternalError_TO_HRESULT(25));
+                    throw new TcDBSrvException(ErrorConverter.InternalError_TO_HRESULT((ushort)ErrorConstants.ERR_UNSUPPORTED_DB_TYPE));
 
                 var cmdBuilder = dBTypeAssembly.CreateCommandBuilder();
                 cmdBuilder.LineBreaks = lineBreaks;
@@ -369,9 +369,9 @@ namespace TF6420DBSrv.Core.Server
 
                 // The object type decides whether a database follows; the ADS device case reads
                 // nothing more.
-                E_DBSrvObjType DBType = (E_DBSrvObjType) Enum.ToObject(typeof(E_DBSrvObjType),
+                E_DBSrvObjType objType = (E_DBSrvObjType) Enum.ToObject(typeof(E_DBSrvObjType),
                     reader.ReadInt16());
-                switch (DBType)
+                switch (objType)
                 {
                     case E_DBSrvObjType.Database:
 

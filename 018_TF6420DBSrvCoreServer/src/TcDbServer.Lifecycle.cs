@@ -28,7 +28,7 @@ namespace TF6420DBSrv.Core.Server
     public partial class TcDbServer : AdsServer, IDisposable
     {
         #region constructor
-        public TcDbServer(ILoggerFactory loggerFactory) : base(21372, "TF6420", loggerFactory)
+        public TcDbServer(ILoggerFactory loggerFactory) : base(TF6420DBSrv.ADSCommunication.ADSSrvConstants.ADSSrvPort, "TF6420", loggerFactory)
         {
             // This check must run first because the logger is created from the factory on the next
             // line. The null check on the logger afterwards guards the result of CreateLogger.
@@ -159,7 +159,7 @@ namespace TF6420DBSrv.Core.Server
                     ResultDeviceInfo deviceInfoLocal = await cAdsClient.ReadDeviceInfoAsync(cancellationToken).ConfigureAwait(false);
 
                     _LocalTcSystemServiceBuild = deviceInfoLocal.Version.ConvertToStandard().Build;
-                    _consoleLogger.LogDebug((string)$"TwinCAT SystemService: {deviceInfoLocal.Version.ConvertToStandard()}");
+                    _consoleLogger.LogDebug($"TwinCAT SystemService: {deviceInfoLocal.Version.ConvertToStandard()}");
                 }
                 catch (Exception ex)
                 {
@@ -304,12 +304,12 @@ namespace TF6420DBSrv.Core.Server
             // The notification is fetched before it is removed, so its timer can still be disposed
             // afterwards. An unknown handle yields null and is skipped, and the request is still
             // answered with NoError.
-            TcDBSrvNotification deleteNotification1 = (TcDBSrvNotification)_NotificationList.GetByHandle(hNotification);
+            TcDBSrvNotification notification = _NotificationList.GetByHandle(hNotification);
             _NotificationList.Remove(hNotification);
-            if (deleteNotification1 != null)
+            if (notification != null)
             {
-                deleteNotification1.Dispose();
-                deleteNotification1 = null;
+                notification.Dispose();
+                notification = null;
             }
             return await DeleteDeviceNotificationResponseAsync(sender, invokeId, returnCode, cancel).ConfigureAwait(false);
         }
@@ -332,7 +332,7 @@ namespace TF6420DBSrv.Core.Server
             _consoleLogger.LogTrace("State requested");
             // The device state field carries this service's own state cast to short next to the
             // ADS state, so a client can read both with one request.
-            return Task.FromResult<ResultReadDeviceState>(ResultReadDeviceState.CreateSuccess(new StateInfo((AdsState)LocalADSState, (short)LocalTcDbSrvState)));
+            return Task.FromResult<ResultReadDeviceState>(ResultReadDeviceState.CreateSuccess(new StateInfo(LocalADSState, (short)LocalTcDbSrvState)));
         }
 
         protected void OnTcMsgErrorEvent(object sender, string error)

@@ -159,7 +159,7 @@ break;
                                                     // The analyzer is looked up from the loaded database
                                                     // type assembly whose DBTypeID is 21. FirstOrDefault
                                                     // returns null if that assembly is not loaded.
-                                                    IBsonAnalyzer analyzer = _dbTypeAssemblies.FirstOrDefault(d => d.DBType.DBTypeID == 21).CreateClassInstance<IBsonAnalyzer>("DBBsonAnalyzer");
+                                                    IBsonAnalyzer analyzer = _dbTypeAssemblies.FirstOrDefault(d => d.DBType.DBTypeID == (int)E_DatabaseType.MongoDb).CreateClassInstance<IBsonAnalyzer>("DBBsonAnalyzer");
                                                     analyzer.JsonWriterSettings = _configurationFile.ApplicationSettings.JsonWriterSettings;
                                                     analyzer.MaxByteArrayLength = _configurationFile.Config.DBSrvSettings.MaxByteArrayLength;
                                                     analyzer.MaxStringLength = _configurationFile.Config.DBSrvSettings.MaxStringLength;
@@ -192,7 +192,7 @@ break;
                                     SchemaBytes = new byte[schemaSize];
                                     using (MemoryStream schemaStream = new MemoryStream(schemaSize))
                                     {
-                                        schemaStream.Write(BitConverter.GetBytes((Int32)valueTable.Count), 0, 4);
+                                        schemaStream.Write(BitConverter.GetBytes(valueTable.Count), 0, 4);
 
                                         foreach (ST_SchemaValue item in valueTable)
                                         {

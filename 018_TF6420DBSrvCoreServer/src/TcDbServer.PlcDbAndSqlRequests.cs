@@ -106,8 +106,8 @@ public partial class TcDbServer : AdsServer, IDisposable
         {
             BinaryMemoryReader memReader = new BinaryMemoryReader(cbInfo.Data, s_adsEncoding);
             string TableName = memReader.ReadString(256);
-            uint DBPortNum = cbInfo.ADSInfo.iOffset;
-            IDatabase config = ConfigurationData.DatabaseList[DBPortNum];
+            uint databaseId = cbInfo.ADSInfo.iOffset;
+            IDatabase config = ConfigurationData.DatabaseList[databaseId];
             List<ST_ColumnInfo> columnInfoList = new List<ST_ColumnInfo>();
 
             while (memReader.RemainingLength >= (51 + 81 + 4 + 2 + 2))
@@ -345,7 +345,7 @@ public partial class TcDbServer : AdsServer, IDisposable
         {
             BinaryMemoryReader memReader = new BinaryMemoryReader(cbInfo.Data, s_adsEncoding);
             string storedPocName = memReader.ReadString(256);
-            uint nPriority = memReader.ReadUInt32();
+            uint dbConnHandle = memReader.ReadUInt32();
             memReader.Skip(4);
 
             while (!memReader.isEndOfMemory)
@@ -359,7 +359,7 @@ public partial class TcDbServer : AdsServer, IDisposable
                 storedProcedureParameterList.Add(storedProcedureParameter);
             }
 
-            BitConverter.GetBytes(SPConfigList.Add(new StoredProcedureConfig(storedPocName, nPriority, storedProcedureParameterList))).CopyTo(result, 0);
+            BitConverter.GetBytes(SPConfigList.Add(new StoredProcedureConfig(storedPocName, dbConnHandle, storedProcedureParameterList))).CopyTo(result, 0);
         }
         catch (Exception ex)
         {
@@ -399,7 +399,7 @@ public partial class TcDbServer : AdsServer, IDisposable
     {
         switch (cbInfo.ADSInfo.iGroup)
         {
-            case 268_440_323:
+            case DBSrvIndexGroup.SQLSTOREDPROCONLY:
                 return await SqlStoredProceduresAsync(cbInfo,
                                                       byteAlign: 1,
                                                       withData: true,
@@ -407,7 +407,7 @@ public partial class TcDbServer : AdsServer, IDisposable
                                                     .ConfigureAwait(false);
 
             // Stored procedure with parameter type check done by PLC
-            case 268_440_320:
+            case DBSrvIndexGroup.SQLSTOREDPROC:
                 return await SqlStoredProceduresAsync(cbInfo,
                                                       byteAlign : 8,
                                                       withData : true ,
@@ -415,7 +415,7 @@ public partial class TcDbServer : AdsServer, IDisposable
                                                     .ConfigureAwait(false);
 
             // Stored procedure with Datakey
-            case 268_440_336:
+            case DBSrvIndexGroup.SQLSTOREDPROCVOID:
                 return await SqlStoredProceduresAsync(cbInfo,
                                                       byteAlign: 8,
                                                       withData: false ,

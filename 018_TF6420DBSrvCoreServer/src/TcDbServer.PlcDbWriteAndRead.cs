@@ -82,8 +82,8 @@ namespace TF6420DBSrv.Core.Server {
                 try {
                     BinaryMemoryReader reader = new BinaryMemoryReader(cbInfo.Data, s_adsEncoding);
                     uint iIndexGrpDataDb = reader.ReadUInt32();
-                    string xCC31NetID = reader.ReadString(24);
-                    int xCC31Port = reader.ReadUInt16();
+                    string plcNetID = reader.ReadString(24);
+                    int plcPort = reader.ReadUInt16();
                     E_ConnectionType eConnectionType = (E_ConnectionType)Enum.ToObject(typeof(E_ConnectionType), reader.ReadInt16());
                     int timeout = (int)reader.ReadUInt32();
                     uint ringBuffPara = reader.ReadUInt32();
@@ -135,11 +135,11 @@ namespace TF6420DBSrv.Core.Server {
 
                     AmsAddress amsAddress;
 
-                    if (String.IsNullOrEmpty(xCC31NetID)) {
-                        amsAddress = new AmsAddress(xCC31Port);
+                    if (String.IsNullOrEmpty(plcNetID)) {
+                        amsAddress = new AmsAddress(plcPort);
                     }
                     else {
-                        amsAddress = new AmsAddress(xCC31NetID, xCC31Port);
+                        amsAddress = new AmsAddress(plcNetID, plcPort);
                     }
 
                     if (asyncDbConnector != null) {

@@ -57,7 +57,7 @@ namespace TF6420DBSrv.Core.Server
                 // Index groups below 0x10000000 go to the Tc2 dispatcher and skip both the licence
                 // check and the run-state check below, so every request in that range is answered
                 // even without a valid licence.
-                if (indexGroup < 0x10000000)
+                if (indexGroup < (uint)E_AdsServiceIndexGroups.CONIDX_FROM)
                 {
                     return await Tc2ReadWriteDispatchAsync(sender, invokeId, indexGroup, indexOffset, readLength, writeData, cancel).ConfigureAwait(false);
                 }
@@ -458,7 +458,7 @@ namespace TF6420DBSrv.Core.Server
             {
                 // Write requests use the same split at 0x10000000 as read-write requests: lower
                 // groups go to the Tc2 write dispatcher.
-                if (indexGroup < 0x10000000)
+                if (indexGroup < (uint)E_AdsServiceIndexGroups.CONIDX_FROM)
                 {
                     return await Tc2WriteDispatchAsync(target, invokeId, indexGroup, indexOffset, writeData, cancel)
                         .ConfigureAwait(false);

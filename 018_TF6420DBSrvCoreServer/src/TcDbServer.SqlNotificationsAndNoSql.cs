@@ -10,7 +10,7 @@ using TwinCAT.TypeSystem;
 namespace TF6420DBSrv.Core.Server;
 
 /// <summary>
-/// Handlers the dispatchers name that had no body: structure verification, SQL change
+/// Handlers the dispatchers name: structure verification, SQL change
 /// notifications, NoSQL commands, reading results as text and the autolog error notification.
 /// Like SqlCmdAsync, a request names an open connection by its handle.
 /// </summary>

@@ -266,7 +266,7 @@ namespace TF6420DBSrv.Core.Server
                         if (addSPValue)
                         {
                             DataAdapter.AddSPValues((uint)sptask.Id, new ST_RecordInfo(sptask.Result.returnValue));
-                            ((AdsStatusReqResponse)adsReqResponse).ThreadKey = (uint)sptask.Id;
+                            adsReqResponse.ThreadKey = (uint)sptask.Id;
                         }
                     }
                     else
@@ -278,17 +278,17 @@ namespace TF6420DBSrv.Core.Server
 
                         adsReqResponse.SetReturnData(ret.ByteStream);
 
-                        ((AdsStatusReqResponse)adsReqResponse).Status = AdsStatusReqResponse.E_Status.Done_WithData;
+                        adsReqResponse.Status = AdsStatusReqResponse.E_Status.Done_WithData;
                     }
                     else // no data found: always sync excecution
                     {
-                        ((AdsStatusReqResponse)adsReqResponse).Status = AdsStatusReqResponse.E_Status.Done;
+                        adsReqResponse.Status = AdsStatusReqResponse.E_Status.Done;
                     }
                 }
                 catch (Exception ex)
                 {
                     OnTcMsgEvent(this, ex);
-                    ((AdsStatusReqResponse)adsReqResponse).SetErrorState(ex);
+                    adsReqResponse.SetErrorState(ex);
                 }
             }
             return adsReqResponse;
@@ -357,8 +357,8 @@ namespace TF6420DBSrv.Core.Server
                         string sCmd = string.Empty;
                         m.Unmarshal<string>(cbInfo.Data.Span.Slice(5, (int)cbInfo.ADSInfo.writeLength - 5), out sCmd);
 
-                        var testdb = ConfigurationData.DatabaseList[index];
-                        connection = CreateAsyncDbConnector(testdb);
+                        var database = ConfigurationData.DatabaseList[index];
+                        connection = CreateAsyncDbConnector(database);
 
                         if (connection != null)
                         {
@@ -483,8 +483,8 @@ namespace TF6420DBSrv.Core.Server
                                 }
                             ParameterList.Add(spPara);
                         }
-                        var testdb = ConfigurationData.DatabaseList[index];
-                        connection = CreateAsyncDbConnector(testdb);
+                        var database = ConfigurationData.DatabaseList[index];
+                        connection = CreateAsyncDbConnector(database);
 
                         if (connection != null)
                         {
@@ -529,7 +529,7 @@ namespace TF6420DBSrv.Core.Server
                 bool dataRelease = false;
                 try
                 {
-                    if (cbInfo.ADSInfo.writeLength >= (int)(uint)E_RequestDataLength.ReadDataLength)
+                    if (cbInfo.ADSInfo.writeLength >= (uint)E_RequestDataLength.ReadDataLength)
                     {
 
                         h_DataSet = BitConverter.ToUInt32(cbInfo.Data.Span.Slice(0, 4));

@@ -22,7 +22,7 @@ namespace TF6420DBSrv.Core.Server
         private byte[] Tc2AddODBCDatabase(byte[] data)
         {
             uint result = 0;
-            uint num = 0U;
+            uint databaseId = 0U;
             try
             {
                 string driver = TcDbServer.s_adsEncoding.GetString(data, 0, 256);
@@ -46,18 +46,18 @@ namespace TF6420DBSrv.Core.Server
                 string password = TcDbServer.s_adsEncoding.GetString(data, 2304, 256);
                 password = password.Substring(0, password.IndexOf('\0'));
                 uint port = BitConverter.ToUInt32(data, 2560);
-                short typ = BitConverter.ToInt16(data, 2564);
-                short num2 = BitConverter.ToInt16(data, 2566);
-                num = 1U;
-                while (this.ConfigurationData.DatabaseList.ContainsKey(num))
+                short dbType = BitConverter.ToInt16(data, 2564);
+                short valueType = BitConverter.ToInt16(data, 2566);
+                databaseId = 1U;
+                while (this.ConfigurationData.DatabaseList.ContainsKey(databaseId))
                 {
-                    num += 1U;
+                    databaseId += 1U;
                 }
                 Database database = new Database
                 {
-                    ID = num,
-                    DBType = (E_DatabaseType)Enum.ToObject(typeof(E_DatabaseType), typ),
-                    DBValueType = (E_ValueType)Enum.ToObject(typeof(E_ValueType), num2),
+                    ID = databaseId,
+                    DBType = (E_DatabaseType)Enum.ToObject(typeof(E_DatabaseType), dbType),
+                    DBValueType = (E_ValueType)Enum.ToObject(typeof(E_ValueType), valueType),
                     Driver = driver,
                     ServerName = serverName,
                     DatabaseName = databaseName,
@@ -75,11 +75,11 @@ namespace TF6420DBSrv.Core.Server
                 if (database.DBType != E_DatabaseType.Database_Odbc)
                 {
                     TF6420ConfigData converted = new TF6420ConfigData();
-                    converted.DatabaseList.Add(num, database);
+                    converted.DatabaseList.Add(databaseId, database);
                     converted.Convert(ConfigurationFile.ConfigurationFileType.FileType1_0, this._configurationFile.ConfigFileType);
-                    database = (Database)converted.DatabaseList[num];
+                    database = (Database)converted.DatabaseList[databaseId];
                     database.TableName = tableName;
-                    database.DBValueType = (E_ValueType)Enum.ToObject(typeof(E_ValueType), num2);
+                    database.DBValueType = (E_ValueType)Enum.ToObject(typeof(E_ValueType), valueType);
                 }
                 this._configurationFile.AddDatabaseConfig(database);
                 this._configurationFile.ReadConfigXML();
@@ -90,7 +90,7 @@ namespace TF6420DBSrv.Core.Server
                 result = 1U;
             }
             byte[] array = new byte[8];
-            BitConverter.GetBytes(num).CopyTo(array, 0);
+            BitConverter.GetBytes(databaseId).CopyTo(array, 0);
             BitConverter.GetBytes(result).CopyTo(array, 4);
             return array;
         }
@@ -98,32 +98,31 @@ namespace TF6420DBSrv.Core.Server
         private byte[] Tc2AddAdsDevice(byte[] data)
         {
             uint result = 0U;
-            int num = 0;
+            int reportedId = 0;
             try
             {
                 string netID = TcDbServer.s_adsEncoding.GetString(data, 0, 24);
                 netID = netID.Substring(0, netID.IndexOf('\0'));
-                string s = PlcOpenTimeConverter.MillisecondsToTimeSpan(BitConverter.ToUInt32(data, 24)).TotalMilliseconds.ToString();
-                string s2 = BitConverter.ToUInt16(data, 28).ToString();
-                uint num2 = 1U;
-                while (this.ConfigurationData.AdsDeviceList.ContainsKey(num2))
+                string timeoutText = PlcOpenTimeConverter.MillisecondsToTimeSpan(BitConverter.ToUInt32(data, 24)).TotalMilliseconds.ToString();
+                string portText = BitConverter.ToUInt16(data, 28).ToString();
+                uint deviceId = 1U;
+                while (this.ConfigurationData.AdsDeviceList.ContainsKey(deviceId))
                 {
-                    num2 += 1U;
+                    deviceId += 1U;
                 }
-                num = (int)num2;
+                reportedId = (int)deviceId;
                 ADSDevice adsdevice = new ADSDevice();
-                adsdevice.ID = num2;
+                adsdevice.ID = deviceId;
                 adsdevice.NetID = netID;
-                adsdevice.Timeout = int.Parse(s);
-                adsdevice.DevicePort = uint.Parse(s2);
-                ADSDevice device = adsdevice;
-                this._configurationFile.AddADSDeviceConfig(device);
+                adsdevice.Timeout = int.Parse(timeoutText);
+                adsdevice.DevicePort = uint.Parse(portText);
+                this._configurationFile.AddADSDeviceConfig(adsdevice);
                 this._configurationFile.ReadConfigXML();
             }
             catch (TcDBSrvException ex)
             {
                 this.OnTcMsgEvent(this, ex);
-                result = (uint)Tc2ErrorCode.ErrorCodeGenerator(Tc2ErrorCode.ErrorTypes.E_ErrorTypes_InternalError, (ushort)ex.BaseError.ErrCode);
+                result = Tc2ErrorCode.ErrorCodeGenerator(Tc2ErrorCode.ErrorTypes.E_ErrorTypes_InternalError, (ushort)ex.BaseError.ErrCode);
             }
             catch (Exception ex2)
             {
@@ -131,7 +130,7 @@ namespace TF6420DBSrv.Core.Server
                 result = 1U;
             }
             byte[] array = new byte[8];
-            BitConverter.GetBytes(num).CopyTo(array, 0);
+            BitConverter.GetBytes(reportedId).CopyTo(array, 0);
             BitConverter.GetBytes(result).CopyTo(array, 4);
             return array;
         }
@@ -140,8 +139,7 @@ namespace TF6420DBSrv.Core.Server
         {
             try
             {
-                uint num = nOffset >> 16;
-                this._DataAdapter.ByteAlignment = (byte)num;
+                this._DataAdapter.ByteAlignment = (byte)(nOffset >> 16);
             }
             catch
             {
@@ -150,35 +148,35 @@ namespace TF6420DBSrv.Core.Server
 
         private bool Tc2GetDBXMLConfig(uint nByteAlign, ref byte[] buffer)
         {
-            bool flag = false;
+            bool failed = false;
             try
             {
                 Database database = null;
                 List<ST_RecordInfo> recordList = new List<ST_RecordInfo>();
-                int num = 0;
+                int recordCount = 0;
                 int i = 0;
-                while (this.ConfigurationData.DatabaseList.Count > num)
+                while (this.ConfigurationData.DatabaseList.Count > recordCount)
                 {
                     if (this.ConfigurationData.DatabaseList.ContainsKey((uint)i))
                     {
-                        List<ST_ValueInfo> list = new List<ST_ValueInfo>();
+                        List<ST_ValueInfo> values = new List<ST_ValueInfo>();
                         database = (Database)this.ConfigurationData.DatabaseList[(uint)i];
-                        byte[] array = new byte[81];
+                        byte[] databaseNameBuffer = new byte[81];
                         if (database.DatabaseName != null)
                         {
-                            AdsProtocolEncoding.CopyEncodedStringToBuffer(database.DatabaseName, array, 0, array.Length - 1);
+                            AdsProtocolEncoding.CopyEncodedStringToBuffer(database.DatabaseName, databaseNameBuffer, 0, databaseNameBuffer.Length - 1);
                         }
-                        list.Add(new ST_ValueInfo(array, E_RecordValueType.e_StringValue));
-                        byte[] array2 = new byte[81];
+                        values.Add(new ST_ValueInfo(databaseNameBuffer, E_RecordValueType.e_StringValue));
+                        byte[] tableNameBuffer = new byte[81];
                         if (database.TableName != null)
                         {
-                            AdsProtocolEncoding.CopyEncodedStringToBuffer(database.TableName, array2, 0, array2.Length - 1);
+                            AdsProtocolEncoding.CopyEncodedStringToBuffer(database.TableName, tableNameBuffer, 0, tableNameBuffer.Length - 1);
                         }
-                        list.Add(new ST_ValueInfo(array2, E_RecordValueType.e_StringValue));
-                        list.Add(new ST_ValueInfo(BitConverter.GetBytes(database.ID), E_RecordValueType.e_StandardDatatype));
-                        list.Add(new ST_ValueInfo(BitConverter.GetBytes((short)database.DBType), E_RecordValueType.e_StandardDatatype));
-                        recordList.Add(new ST_RecordInfo(list));
-                        num++;
+                        values.Add(new ST_ValueInfo(tableNameBuffer, E_RecordValueType.e_StringValue));
+                        values.Add(new ST_ValueInfo(BitConverter.GetBytes(database.ID), E_RecordValueType.e_StandardDatatype));
+                        values.Add(new ST_ValueInfo(BitConverter.GetBytes((short)database.DBType), E_RecordValueType.e_StandardDatatype));
+                        recordList.Add(new ST_RecordInfo(values));
+                        recordCount++;
                     }
                     i++;
                 }
@@ -187,49 +185,49 @@ namespace TF6420DBSrv.Core.Server
             }
             catch (Exception ex)
             {
-                flag = true;
+                failed = true;
                 this.OnTcMsgEvent(this, ex);
             }
-            return flag;
+            return failed;
         }
 
         private bool Tc2GetDBXMLConfigEX(ref byte[] buffer)
         {
-            bool flag = false;
+            bool failed = false;
             try
             {
                 Database database = null;
                 List<ST_RecordInfo> recordList = new List<ST_RecordInfo>();
-                int num = 0;
+                int recordCount = 0;
                 int i = 0;
-                while (this.ConfigurationData.DatabaseList.Count > num)
+                while (this.ConfigurationData.DatabaseList.Count > recordCount)
                 {
                     if (this.ConfigurationData.DatabaseList.ContainsKey((uint)i))
                     {
-                        List<ST_ValueInfo> list = new List<ST_ValueInfo>();
+                        List<ST_ValueInfo> values = new List<ST_ValueInfo>();
                         database = (Database)this.ConfigurationData.DatabaseList[(uint)i];
-                        byte[] array = new byte[81];
+                        byte[] databaseNameBuffer = new byte[81];
                         if (database.DatabaseName != null)
                         {
-                            AdsProtocolEncoding.CopyEncodedStringToBuffer(database.DatabaseName, array, 0, array.Length - 1);
+                            AdsProtocolEncoding.CopyEncodedStringToBuffer(database.DatabaseName, databaseNameBuffer, 0, databaseNameBuffer.Length - 1);
                         }
-                        list.Add(new ST_ValueInfo(array, E_RecordValueType.e_StringValue));
-                        byte[] array2 = new byte[81];
+                        values.Add(new ST_ValueInfo(databaseNameBuffer, E_RecordValueType.e_StringValue));
+                        byte[] schemeBuffer = new byte[81];
                         if (database.Scheme != null)
                         {
-                            AdsProtocolEncoding.CopyEncodedStringToBuffer(database.Scheme, array2, 0, array2.Length - 1);
+                            AdsProtocolEncoding.CopyEncodedStringToBuffer(database.Scheme, schemeBuffer, 0, schemeBuffer.Length - 1);
                         }
-                        list.Add(new ST_ValueInfo(array2, E_RecordValueType.e_StringValue));
-                        byte[] array3 = new byte[81];
+                        values.Add(new ST_ValueInfo(schemeBuffer, E_RecordValueType.e_StringValue));
+                        byte[] tableNameBuffer = new byte[81];
                         if (database.TableName != null)
                         {
-                            AdsProtocolEncoding.CopyEncodedStringToBuffer(database.TableName, array3, 0, array3.Length - 1);
+                            AdsProtocolEncoding.CopyEncodedStringToBuffer(database.TableName, tableNameBuffer, 0, tableNameBuffer.Length - 1);
                         }
-                        list.Add(new ST_ValueInfo(array3, E_RecordValueType.e_StringValue));
-                        list.Add(new ST_ValueInfo(BitConverter.GetBytes(database.ID), E_RecordValueType.e_StandardDatatype));
-                        list.Add(new ST_ValueInfo(BitConverter.GetBytes((short)database.DBType), E_RecordValueType.e_StandardDatatype));
-                        recordList.Add(new ST_RecordInfo(list));
-                        num++;
+                        values.Add(new ST_ValueInfo(tableNameBuffer, E_RecordValueType.e_StringValue));
+                        values.Add(new ST_ValueInfo(BitConverter.GetBytes(database.ID), E_RecordValueType.e_StandardDatatype));
+                        values.Add(new ST_ValueInfo(BitConverter.GetBytes((short)database.DBType), E_RecordValueType.e_StandardDatatype));
+                        recordList.Add(new ST_RecordInfo(values));
+                        recordCount++;
                     }
                     i++;
                 }
@@ -238,34 +236,34 @@ namespace TF6420DBSrv.Core.Server
             }
             catch (Exception ex)
             {
-                flag = true;
+                failed = true;
                 this.OnTcMsgEvent(this, ex);
             }
-            return flag;
+            return failed;
         }
 
         private bool Tc2GetADSDevXMLConfig(uint nByteAlign, ref byte[] buffer)
         {
-            bool flag = false;
+            bool failed = false;
             try
             {
                 List<ST_RecordInfo> recordList = new List<ST_RecordInfo>();
-                int num = 0;
+                int recordCount = 0;
                 int i = 0;
-                while (this.ConfigurationData.AdsDeviceList.Count > num)
+                while (this.ConfigurationData.AdsDeviceList.Count > recordCount)
                 {
                     if (this.ConfigurationData.AdsDeviceList.ContainsKey((uint)i))
                     {
-                        List<ST_ValueInfo> list = new List<ST_ValueInfo>();
+                        List<ST_ValueInfo> values = new List<ST_ValueInfo>();
                         ADSDevice dev = (ADSDevice)this.ConfigurationData.AdsDeviceList[(uint)i];
-                        byte[] array = new byte[24];
-                        AdsProtocolEncoding.CopyEncodedStringToBuffer(dev.DeviceNetID.ToString(), array, 0, array.Length - 1);
-                        list.Add(new ST_ValueInfo(array, E_RecordValueType.e_StringValue));
-                        list.Add(new ST_ValueInfo(BitConverter.GetBytes(dev.Timeout), E_RecordValueType.e_StandardDatatype));
-                        list.Add(new ST_ValueInfo(BitConverter.GetBytes(dev.ID), E_RecordValueType.e_StandardDatatype));
-                        list.Add(new ST_ValueInfo(BitConverter.GetBytes((ushort)dev.DevicePort), E_RecordValueType.e_StandardDatatype));
-                        recordList.Add(new ST_RecordInfo(list));
-                        num++;
+                        byte[] netIdBuffer = new byte[24];
+                        AdsProtocolEncoding.CopyEncodedStringToBuffer(dev.DeviceNetID.ToString(), netIdBuffer, 0, netIdBuffer.Length - 1);
+                        values.Add(new ST_ValueInfo(netIdBuffer, E_RecordValueType.e_StringValue));
+                        values.Add(new ST_ValueInfo(BitConverter.GetBytes(dev.Timeout), E_RecordValueType.e_StandardDatatype));
+                        values.Add(new ST_ValueInfo(BitConverter.GetBytes(dev.ID), E_RecordValueType.e_StandardDatatype));
+                        values.Add(new ST_ValueInfo(BitConverter.GetBytes((ushort)dev.DevicePort), E_RecordValueType.e_StandardDatatype));
+                        recordList.Add(new ST_RecordInfo(values));
+                        recordCount++;
                     }
                     i++;
                 }
@@ -274,10 +272,10 @@ namespace TF6420DBSrv.Core.Server
             }
             catch (Exception ex)
             {
-                flag = true;
+                failed = true;
                 this.OnTcMsgEvent(this, ex);
             }
-            return flag;
+            return failed;
         }
 
         private static SemaphoreSlim threadSemaphore = new SemaphoreSlim(1, 1);

@@ -100,19 +100,19 @@ namespace TF6420DBSrv.Core.Server
                     case E_OdbcSubType.Unknown:
                         break;
                     case E_OdbcSubType.MySQL:
-                        dbTypeID = 4;
+                        dbTypeID = (int)E_DatabaseType.ODBC_MySQL;
                         break;
                     case E_OdbcSubType.Oracle:
-                        dbTypeID = 6;
+                        dbTypeID = (int)E_DatabaseType.ODBC_Oracle;
                         break;
                     case E_OdbcSubType.Postgre:
-                        dbTypeID = 5;
+                        dbTypeID = (int)E_DatabaseType.ODBC_PostgreSQL;
                         break;
                     case E_OdbcSubType.DB2:
-                        dbTypeID = 7;
+                        dbTypeID = (int)E_DatabaseType.ODBC_DB2;
                         break;
                     case E_OdbcSubType.Firebird:
-                        dbTypeID = 9;
+                        dbTypeID = (int)E_DatabaseType.ODBC_Firebird;
                         break;
                     default:
                         break;

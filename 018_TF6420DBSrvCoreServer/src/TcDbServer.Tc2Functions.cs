@@ -38,13 +38,13 @@ namespace TF6420DBSrv.Core.Server
 			{
 				uint ret = 0;
 				bool error = false;
-				OldApi.AdsDeviceTc2? ads_tmp = null;
+				OldApi.AdsDeviceTc2? adsDevice = null;
 				try
 				{
 					if (this.ConfigurationData.AdsDeviceList.ContainsKey(adsDevId))
 					{
 						var device = (ADSDevice)this.ConfigurationData.AdsDeviceList[adsDevId];
-						ads_tmp = new OldApi.AdsDeviceTc2(device.CreateTcClient(), device);
+						adsDevice = new OldApi.AdsDeviceTc2(device.CreateTcClient(), device);
 					}
 					else
 					{
@@ -63,11 +63,11 @@ namespace TF6420DBSrv.Core.Server
 					ret = dBSrvEx.ErrorCode.Code;
 				}
 
-				if (!error && ads_tmp != null)
+				if (!error && adsDevice != null)
 				{
 					try
 					{
-						this._tc2AdsDevConnectionHandleTable.AddConnection(ads_tmp);        //Neuen ADS-Device Handle anlegen
+						this._tc2AdsDevConnectionHandleTable.AddConnection(adsDevice);        //Neuen ADS-Device Handle anlegen
 					}
 					catch (Exception ex)
 					{
@@ -217,9 +217,7 @@ namespace TF6420DBSrv.Core.Server
 
 		private byte[] Tc2ReadXml(uint offset, uint readLength)
 		{
-			byte[] buffer = this._configurationFile.DownloadConfigXML(offset, readLength);
-
-			return buffer;
+			return this._configurationFile.DownloadConfigXML(offset, readLength);
 		}
 
 		private async Task<(byte[], AdsErrorCode)> Tc2StartAsync(CancellationToken cancel)
@@ -276,55 +274,55 @@ namespace TF6420DBSrv.Core.Server
 
 			try
 			{
-				var str = s_adsEncoding.GetString(data, 0, 256);
-				str = str.Substring(0, str.IndexOf('\0'));
-				var symname = s_adsEncoding.GetString(data, 256, 256);
-				symname = symname.Substring(0, symname.IndexOf('\0'));
-				var table = s_adsEncoding.GetString(data, 512, 256);
-				table = table.Substring(0, table.IndexOf('\0'));
+				var symbolName = s_adsEncoding.GetString(data, 0, 256);
+				symbolName = symbolName.Substring(0, symbolName.IndexOf('\0'));
+				var symbolType = s_adsEncoding.GetString(data, 256, 256);
+				symbolType = symbolType.Substring(0, symbolType.IndexOf('\0'));
+				var dbSymbolName = s_adsEncoding.GetString(data, 512, 256);
+				dbSymbolName = dbSymbolName.Substring(0, dbSymbolName.IndexOf('\0'));
 				dbHandle = BitConverter.ToUInt32(data, 768);
 				var adsHandle = BitConverter.ToUInt32(data, 772);
 				var symIndexgroup = BitConverter.ToUInt32(data, 776);
 				var symIndexoffs = BitConverter.ToUInt32(data, 780);
 				var symSizeInByte = BitConverter.ToUInt32(data, 784);
-				var ringBuf = BitConverter.ToUInt32(data, 788);
-				var plcCycleTime = TwinCAT.PlcOpen.PlcOpenTimeConverter.MillisecondsToTimeSpan(BitConverter.ToUInt32(data, 792));
+				var ringBufferCount = BitConverter.ToUInt32(data, 788);
+				var ringBufferTime = TwinCAT.PlcOpen.PlcOpenTimeConverter.MillisecondsToTimeSpan(BitConverter.ToUInt32(data, 792));
 				var writeMode = (E_WriteMode)Enum.ToObject(typeof(E_WriteMode), BitConverter.ToInt16(data, 796));
 
-				var f = (ADSDevice)ConfigurationData.AdsDeviceList[adsHandle];
+				var adsDevice = (ADSDevice)ConfigurationData.AdsDeviceList[adsHandle];
 
 				con = GetOrCreateDbConnection(dbHandle, out newConnection);
 
 				bool adsHandleFound = this._tc2AdsDevConnectionHandleTable.ConnectionExist(adsHandle);
 
-				AdsClient? ads_tmp = null;
+				AdsClient? adsClient = null;
 				if (adsHandleFound)
 				{
-					ads_tmp = this._tc2AdsDevConnectionHandleTable.GetConnection(adsHandle).AdsClient;
+					adsClient = this._tc2AdsDevConnectionHandleTable.GetConnection(adsHandle).AdsClient;
 
 				}
 				else
 				{
-					ads_tmp = f.CreateTcClient();
+					adsClient = adsDevice.CreateTcClient();
 				}
 
 
 				try
 				{
-					if (f.ConnectionType == E_ConnectionType.bySymbolName)
+					if (adsDevice.ConnectionType == E_ConnectionType.bySymbolName)
 					{
-						var symbolData = ads_tmp.ReadSymbol(str);   //Datenpunkt-Daten vom PLC holen
+						var symbolData = adsClient.ReadSymbol(symbolName);   //Datenpunkt-Daten vom PLC holen
 						symSizeInByte = (uint)symbolData.Size;      //Größe des Datenpunktes muss über die ADS-Abfrage ermittelt werden (zuverlässiger Wert)
 						symIndexgroup = symbolData.IndexGroup;      //Indexgruppe & -Offset kann im BC verringert sein
 						symIndexoffs = symbolData.IndexOffset;      //  daher müssen die Werte über die ADS-Abfrage ermittelt werden
-						symname = symbolData.TypeName;
+						symbolType = symbolData.TypeName;
 					}
 
 					var readValue = new byte[symSizeInByte];
 					bool readFailed = false;
 					try
 					{
-						ads_tmp!.Read(symIndexgroup, symIndexoffs, readValue);
+						adsClient!.Read(symIndexgroup, symIndexoffs, readValue);
 					}
 					catch (AdsErrorException exc)
 					{
@@ -334,7 +332,7 @@ namespace TF6420DBSrv.Core.Server
 
 					if (!readFailed)
 					{
-						var value = this.GetSymValue(symname, con.DB.DBValueType, f.DevicePort == 800, readValue);
+						var value = this.GetSymValue(symbolType, con.DB.DBValueType, adsDevice.DevicePort == 800, readValue);
 
 						//Datenbank geöffnet?
 						if (con.State != ConnectionState.Open)
@@ -349,7 +347,7 @@ namespace TF6420DBSrv.Core.Server
 							DBDataInfo recSet = null!;
 							uint dbSize = 0;
 
-							con.PLCDBRead(con.DB.TableName, table, 0, 0, ref recSet, out dbSize);
+							con.PLCDBRead(con.DB.TableName, dbSymbolName, 0, 0, ref recSet, out dbSize);
 							if (dbSize == 0) writeMode = E_WriteMode.APPEND;
 
 							recSet.Clear();
@@ -359,7 +357,7 @@ namespace TF6420DBSrv.Core.Server
 							con.DB.TableName,
 							writeMode,
 							DateTime.Now,
-							table,
+							dbSymbolName,
 							value
 							);
 
@@ -367,10 +365,10 @@ namespace TF6420DBSrv.Core.Server
 						switch (writeMode)
 						{
 							case E_WriteMode.RINGBUFFER_TIME:
-								ringBufVal = (uint)plcCycleTime.TotalSeconds;   // RingBuffer counts the time in seconds
+								ringBufVal = (uint)ringBufferTime.TotalSeconds;   // RingBuffer counts the time in seconds
 								break;
 							case E_WriteMode.RINGBUFFER_COUNT:
-								ringBufVal = ringBuf;
+								ringBufVal = ringBufferCount;
 								break;
 						}
 						con.RingBuffer(con.DB.TableName, writeMode, ringBufVal, writeMode == E_WriteMode.RINGBUFFER_TIME ? RingBuffParaUnit.Seconds : RingBuffParaUnit.Rows);
@@ -380,11 +378,11 @@ namespace TF6420DBSrv.Core.Server
 				{
 					if (adsHandleFound)
 					{
-						_tc2AdsDevConnectionHandleTable.FreeConnection(f.ID);
+						_tc2AdsDevConnectionHandleTable.FreeConnection(adsDevice.ID);
 					}
 					else
 					{
-						ads_tmp?.Dispose();
+						adsClient?.Dispose();
 					}
 				}
 			}
@@ -508,8 +506,8 @@ namespace TF6420DBSrv.Core.Server
 			uint dbHandle = 0;
 			try
 			{
-				var str = s_adsEncoding.GetString(data, 0, 256);
-				str = str.Substring(0, str.IndexOf('\0'));
+				var dbSymbolName = s_adsEncoding.GetString(data, 0, 256);
+				dbSymbolName = dbSymbolName.Substring(0, dbSymbolName.IndexOf('\0'));
 				dbHandle = BitConverter.ToUInt32(data, 256);
 
 				con = GetOrCreateDbConnection(dbHandle, out newConnection);
@@ -521,7 +519,7 @@ namespace TF6420DBSrv.Core.Server
 
 				DBDataInfo recSet = null!;
 				uint dbSize = 0;
-				con.PLCDBRead(con.DB.TableName, str, 0, 0, ref recSet, out dbSize);
+				con.PLCDBRead(con.DB.TableName, dbSymbolName, 0, 0, ref recSet, out dbSize);
 				if (dbSize > 0)
 				{
 					ST_RecordInfo recordInfo = recSet.GetRecordInfoList(0, 1, this.ConfigurationData.DBSrvSettings.MaxStringLength, this.ConfigurationData.DBSrvSettings.MaxByteArrayLength, this.ConfigurationData.DBSrvSettings.DBNULLAllowed)[0];
@@ -668,7 +666,7 @@ namespace TF6420DBSrv.Core.Server
 
 			try
 			{
-				List<DBFunctions.ST_ColumnInfo> db = new List<DBFunctions.ST_ColumnInfo>();
+				List<DBFunctions.ST_ColumnInfo> columns = new List<DBFunctions.ST_ColumnInfo>();
 
 				dbHandle = BitConverter.ToUInt32(stream, 0);
 				string table = s_adsEncoding.GetString(stream, 4, 256);
@@ -677,30 +675,30 @@ namespace TF6420DBSrv.Core.Server
 				int i = 256 + 4;
 				for (int j = 0; j < 256; j++)
 				{
-					DBFunctions.ST_ColumnInfo tmp = new DBFunctions.ST_ColumnInfo();
-					tmp.Name = s_adsEncoding.GetString(stream, i, 60);
-					tmp.Name = tmp.Name.Substring(0, tmp.Name.IndexOf('\0'));
+					DBFunctions.ST_ColumnInfo column = new DBFunctions.ST_ColumnInfo();
+					column.Name = s_adsEncoding.GetString(stream, i, 60);
+					column.Name = column.Name.Substring(0, column.Name.IndexOf('\0'));
 					i += 60;
-					tmp.Value = s_adsEncoding.GetString(stream, i, 60);
-					tmp.Value = ((string)tmp.Value).Substring(0, ((string)tmp.Value).IndexOf('\0'));
+					column.Value = s_adsEncoding.GetString(stream, i, 60);
+					column.Value = ((string)column.Value).Substring(0, ((string)column.Value).IndexOf('\0'));
 					i += 60;
-					tmp.eColumnType = (E_ColumnType)Enum.ToObject(typeof(E_ColumnType), BitConverter.ToInt16(stream, i));
+					column.eColumnType = (E_ColumnType)Enum.ToObject(typeof(E_ColumnType), BitConverter.ToInt16(stream, i));
 
-					if (!string.IsNullOrEmpty((string)tmp.Value))
+					if (!string.IsNullOrEmpty((string)column.Value))
 					{
-						switch (tmp.eColumnType)
+						switch (column.eColumnType)
 						{
 							case E_ColumnType.NChar:
 							case E_ColumnType.NVarChar:
 							case E_ColumnType.Char_WStr:
 							case E_ColumnType.VarChar_WStr:
-								string pattern = (string)tmp.Value;
+								string pattern = (string)column.Value;
 								if (pattern.StartsWith("(") && pattern.Contains(")"))
 								{
 									pattern = pattern.Substring(pattern.IndexOf("(") + 1, pattern.IndexOf(")") - pattern.IndexOf("(") - 1);
 									try
 									{
-										tmp.Length = uint.Parse(pattern);
+										column.Length = uint.Parse(pattern);
 									}
 									catch { }
 								}
@@ -710,9 +708,9 @@ namespace TF6420DBSrv.Core.Server
 					}
 					i += 2;
 
-					if (tmp.Name != "")
+					if (column.Name != "")
 					{
-						db.Add(tmp);
+						columns.Add(column);
 					}
 				}
 
@@ -723,7 +721,7 @@ namespace TF6420DBSrv.Core.Server
 					con.ConnOpen();
 				}
 
-				con.PLCDBTableCreate(table, db);
+				con.PLCDBTableCreate(table, columns);
 			}
 			catch (TcDBSrvException dbEx)
 			{
@@ -759,7 +757,7 @@ namespace TF6420DBSrv.Core.Server
 		{
 			bool result = false;
 			uint ret = 0;
-			uint ret4Buf = 0;
+			uint rowCount = 0;
 
 			bool newConnection = false;
 			DBFunctions? con = null;
@@ -785,8 +783,8 @@ namespace TF6420DBSrv.Core.Server
 				}
 
 				DBDataInfo recSet = null;
-				con.SQL(sqlSrtText, true, ref recSet, out ret4Buf);
-				if (ret4Buf > 0)
+				con.SQL(sqlSrtText, true, ref recSet, out rowCount);
+				if (rowCount > 0)
 				{
 					this._DataAdapter.ReadValuesOLD(recSet.GetRecordInfoList(row, 1, this.ConfigurationData.DBSrvSettings.MaxStringLength, this.ConfigurationData.DBSrvSettings.MaxByteArrayLength - 1, this.ConfigurationData.DBSrvSettings.DBNULLAllowed), maxResultSize, ref retValue);
 				}
@@ -820,7 +818,7 @@ namespace TF6420DBSrv.Core.Server
 			BitConverter.GetBytes(ret).CopyTo(retBuf, 12);
 			if (ret == 0)
 			{
-				BitConverter.GetBytes(ret4Buf).CopyTo(retBuf, 20);
+				BitConverter.GetBytes(rowCount).CopyTo(retBuf, 20);
 			}
 
 			objOutput[0] = retValue!;
@@ -833,7 +831,7 @@ namespace TF6420DBSrv.Core.Server
 		{
 			bool result = false;
 			uint ret = 0;
-			uint ret4Buf = 0;
+			uint rowCount = 0;
 
 			bool newConnection = false;
 			DBFunctions? con = null;
@@ -859,8 +857,8 @@ namespace TF6420DBSrv.Core.Server
 				}
 
 				DBDataInfo recSet = null;
-				con.SQL(sqlSrtText, true, ref recSet, out ret4Buf);
-				if (ret4Buf > 0)
+				con.SQL(sqlSrtText, true, ref recSet, out rowCount);
+				if (rowCount > 0)
 				{
 					this._DataAdapter.ReadValuesOLD(recSet.GetRecordInfoList(row, 1, this.ConfigurationData.DBSrvSettings.MaxStringLength, this.ConfigurationData.DBSrvSettings.MaxByteArrayLength - 1, this.ConfigurationData.DBSrvSettings.DBNULLAllowed), maxResultSize, ref retValue);
 				}
@@ -893,7 +891,7 @@ namespace TF6420DBSrv.Core.Server
 			BitConverter.GetBytes(ret).CopyTo(retBuf, 12);
 			if (ret == 0)
 			{
-				BitConverter.GetBytes(ret4Buf).CopyTo(retBuf, 20);
+				BitConverter.GetBytes(rowCount).CopyTo(retBuf, 20);
 			}
 
 			objOutput[0] = retValue!;

@@ -42,13 +42,13 @@ namespace TF6420DBSrv.Core.Server
             try
             {
                 dbID = BitConverter.ToUInt32(data, 0);
-                uint tc2ColCount = BitConverter.ToUInt32(data, 4);
-                uint PC_DataLength = BitConverter.ToUInt32(data, 8);
-                uint PC_RetColumnCount = BitConverter.ToUInt32(data, 12);
+                uint maxResultSize = BitConverter.ToUInt32(data, 4);
+                uint startIndex = BitConverter.ToUInt32(data, 8);
+                uint recordCount = BitConverter.ToUInt32(data, 12);
                 string sSQL = s_adsEncoding.GetString(data, 16, (int)(cbWriteLength - 16));
                 sSQL = sSQL.Substring(0, sSQL.IndexOf('\0'));
 
-                returnValues = new byte[tc2ColCount];
+                returnValues = new byte[maxResultSize];
 
                 // get or create database connection
                 db = GetOrCreateDbConnection(dbID, out pe_bNewCreatedConnection);
@@ -78,13 +78,13 @@ namespace TF6420DBSrv.Core.Server
                     {
                         _DataAdapter.ReadValuesOLD(
                             stSQLValueInfo.GetRecordInfoList(
-                                PC_DataLength,
-                                PC_RetColumnCount,
+                                startIndex,
+                                recordCount,
                                 ConfigurationData.DBSrvSettings.MaxStringLength,
                                 ConfigurationData.DBSrvSettings.MaxByteArrayLength - 1,
                                 ConfigurationData.DBSrvSettings.DBNULLAllowed
                                 ),
-                            tc2ColCount,
+                            maxResultSize,
                             ref returnValues);
                     }
                     finally
@@ -435,9 +435,9 @@ namespace TF6420DBSrv.Core.Server
                 // Read other DB-Settings
                 dbID = BitConverter.ToUInt32(data, 0);
                 uint tc2SPParameterCount = BitConverter.ToUInt32(data, 4);
-                uint PC_DataLength = BitConverter.ToUInt32(data, 8);
-                uint PC_RetColumnCount = BitConverter.ToUInt32(data, 12);
-                returnValue = new byte[PC_RetColumnCount];
+                uint recordIndex = BitConverter.ToUInt32(data, 8);
+                uint recordSize = BitConverter.ToUInt32(data, 12);
+                returnValue = new byte[recordSize];
                 string sStoredProcedureName = s_adsEncoding.GetString(data, 16, 256);
 
                 //Get the SP_Name
@@ -507,13 +507,13 @@ namespace TF6420DBSrv.Core.Server
                 {
                     _DataAdapter.ReadValuesOLD(
                      stSQLValueInfo.GetRecordInfoList(
-                         PC_DataLength,
+                         recordIndex,
                          1,
                          ConfigurationData.DBSrvSettings.MaxStringLength,
                          ConfigurationData.DBSrvSettings.MaxByteArrayLength - 1,
                          ConfigurationData.DBSrvSettings.DBNULLAllowed
                          ),
-                     PC_RetColumnCount,
+                     recordSize,
                      ref returnValue);
 
                 }
@@ -604,8 +604,8 @@ namespace TF6420DBSrv.Core.Server
                 // Read other DB-Settings
                 dbID = BitConverter.ToUInt32(data, 0);
                 uint tc2SPParameterCount = BitConverter.ToUInt32(data, 4);
-                uint PC_DataLength = BitConverter.ToUInt32(data, 8);
-                uint PC_RetColumnCount = BitConverter.ToUInt32(data, 12);
+                uint startIndex = BitConverter.ToUInt32(data, 8);
+                uint recordCount = BitConverter.ToUInt32(data, 12);
                 uint totalSize = BitConverter.ToUInt32(data, 16);
                 returnValue = new byte[totalSize];
                 string sStoredProcedureName = s_adsEncoding.GetString(data, 20, 256);
@@ -677,8 +677,8 @@ namespace TF6420DBSrv.Core.Server
                 {
                     _DataAdapter.ReadValuesOLD(
                      stSQLValueInfo.GetRecordInfoList(
-                         PC_DataLength,
-                         PC_RetColumnCount,
+                         startIndex,
+                         recordCount,
                          ConfigurationData.DBSrvSettings.MaxStringLength,
                          ConfigurationData.DBSrvSettings.MaxByteArrayLength - 1,
                          ConfigurationData.DBSrvSettings.DBNULLAllowed
@@ -890,8 +890,8 @@ namespace TF6420DBSrv.Core.Server
                 tmpPassword = tmpPassword.Substring(0, tmpPassword.IndexOf('\0'));
 
                 // Read the others values
-                short tmpDBType = (short)BitConverter.ToInt16(data, 1792);
-                short tmpValueType = (short)BitConverter.ToInt16(data, 1794);
+                short tmpDBType = BitConverter.ToInt16(data, 1792);
+                short tmpValueType = BitConverter.ToInt16(data, 1794);
 
                 // Get a free DBID
                 nDatabaseID = 1;

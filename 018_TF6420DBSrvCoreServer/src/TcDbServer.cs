@@ -487,7 +487,7 @@ namespace TF6420DBSrv.Core.Server
             if (dbTypeAssembly == null)
             {
                 // Internal error 25 means no extension is loaded for the resolved type id.
-                throw new TcDBSrvException(ErrorConverter.InternalError_TO_HRESULT(25));
+                throw new TcDBSrvException(ErrorConverter.InternalError_TO_HRESULT((ushort)ErrorConstants.ERR_UNSUPPORTED_DB_TYPE));
             }
             // When an extension declares both interfaces, the asynchronous one is used. A
             // synchronous connector is wrapped and given the shared AsyncSemaphoreSlim.
@@ -639,7 +639,7 @@ namespace TF6420DBSrv.Core.Server
         private Task<AdsReqResponse> GetConfiguratorAssemblyInfos(ReadWriteCallbackInfo cbInfo, CancellationToken cancellationToken)
         {
             AdsStatusReqResponse returnData = new AdsStatusReqResponse(cbInfo.ADSInfo.readLength);
-            byte[] top = new byte[((AdsReqResponse)returnData).ReturnData.Length];
+            byte[] top = new byte[returnData.ReturnData.Length];
             int topOffset = 0;
             string twintAssemblyPath = string.Empty;
             try
@@ -688,7 +688,7 @@ namespace TF6420DBSrv.Core.Server
                 }
 
                 BitConverter.GetBytes(topOffset).CopyTo(top, 0);
-                ((AdsReqResponse)returnData).SetReturnData(top);
+                returnData.SetReturnData(top);
                 // The Done_WithData status is set only on success. The catch path sets the error
                 // state instead.
                 returnData.Status = AdsStatusReqResponse.E_Status.Done_WithData;
@@ -697,7 +697,7 @@ namespace TF6420DBSrv.Core.Server
             {
                 OnTcMsgEvent(this, ex);
                 returnData.SetErrorState(ex);
-                ((AdsReqResponse)returnData).ADSReturnCode = AdsErrorCode.InternalError;
+                returnData.ADSReturnCode = AdsErrorCode.InternalError;
             }
             return Task.FromResult((AdsReqResponse)returnData);
         }

@@ -34,7 +34,7 @@ namespace TwinCAT.TF6420DBSrv.Core.DaemonHost
 
             // The flags are matched exactly, so a value form such as "--umRuntime=host:port" does
             // not set umRuntimeId; that form is checked only in the service constructor.
-            bool withIncomingSrv = args.Contains("--winService");
+            bool withWinService = args.Contains("--winService");
             bool consoleLog = args.Contains("--console");
             bool umRuntimeId = args.Contains("--umRuntime");
             bool withTrace = args.Contains("--trace");

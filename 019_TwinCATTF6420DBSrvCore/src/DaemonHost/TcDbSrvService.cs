@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using TF6420DBSrv.ADSCommunication;
 using TF6420DBSrv.Configuration;
 using TF6420DBSrv.Core.Server;
 using TwinCAT.Ads;
@@ -429,7 +430,7 @@ namespace TwinCAT.TF6420DBSrv.Core.DaemonHost
                     _logger.LogInformation($"Attempting to connect to server (attempt {attempt+1}/{_config.Value.TcRouterConnectAttempts})...");
 
                     // Only this return code counts as connected.
-                    if (_tcDbServer.ConnectServer() == 21372)
+                    if (_tcDbServer.ConnectServer() == ADSSrvConstants.ADSSrvPort)
                     {
                         connected = true;
                         _logger.LogInformation("Successfully connected to server.");

@@ -13,8 +13,7 @@ namespace TwinCAT.TF6420DBSrv.Core.Logging
         {
             // GetDirectoryName of the assembly location gives the program folder, e.g. the log
             // ends up beside the service's DLL.
-            String pathDB = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "TcDbSrvInformationLog.db");
-            this.dbPath = pathDB;
+            this.dbPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "TcDbSrvInformationLog.db");
         }
         public string dbPath { get; set; }
         public int EventId { get; set; }

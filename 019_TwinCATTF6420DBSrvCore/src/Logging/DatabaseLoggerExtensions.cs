@@ -21,9 +21,7 @@ namespace TwinCAT.TF6420DBSrv.Core.Logging
         //Add Db-logger with default constructor
         public static ILoggerFactory AddDatabaseLogger(this ILoggerFactory loggerFactory)
         {
-            DatabaseLoggerConfiguration newConf = new DatabaseLoggerConfiguration();
-
-            return loggerFactory.AddDatabaseLogger(newConf);
+            return loggerFactory.AddDatabaseLogger(new DatabaseLoggerConfiguration());
         }
 
         //Add database logger configured by the given action
@@ -51,9 +49,7 @@ namespace TwinCAT.TF6420DBSrv.Core.Logging
         //Add Db-logger with default constructor
         public static ILoggingBuilder AddDatabaseLogger(this ILoggingBuilder loggerBuilder)
         {
-            DatabaseLoggerConfiguration newConf = new DatabaseLoggerConfiguration();
-
-            return loggerBuilder.AddDatabaseLogger(newConf);
+            return loggerBuilder.AddDatabaseLogger(new DatabaseLoggerConfiguration());
         }
 
         //Add database logger configured by the given action
