@@ -1009,7 +1009,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                         newPara = new SQLCommandParameter(ParameterName, (int)ColumnType.BigInt, para.ParameterValue, 8);
                         break;
                     case PLCDBCmdParameterItem.PLCDBCmdParameterType.Money:
-                        newPara = new SQLCommandParameter(ParameterName, 5, para.ParameterValue, 8);
+                        newPara = new SQLCommandParameter(ParameterName, (int)ColumnType.Money, para.ParameterValue, 8);
                         break;
                     case PLCDBCmdParameterItem.PLCDBCmdParameterType.Double64:
                         newPara = new SQLCommandParameter(ParameterName, (int)ColumnType.Float, para.ParameterValue, 8);
@@ -1018,13 +1018,13 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                         newPara = new SQLCommandParameter(ParameterName, (int)ColumnType.Float, para.ParameterValue, 4);
                         break;
                     case PLCDBCmdParameterItem.PLCDBCmdParameterType.String:
-                        newPara = new SQLCommandParameter(ParameterName, 9, para.ParameterValue, (int)para.ParameterSize);
+                        newPara = new SQLCommandParameter(ParameterName, (int)ColumnType.NText, para.ParameterValue, (int)para.ParameterSize);
                         break;
                     case PLCDBCmdParameterItem.PLCDBCmdParameterType.WString:
-                        newPara = new SQLCommandParameter(ParameterName, 15, para.ParameterValue, (int)para.ParameterSize);
+                        newPara = new SQLCommandParameter(ParameterName, (int)ColumnType.Text_WStr, para.ParameterValue, (int)para.ParameterSize);
                         break;
                     case PLCDBCmdParameterItem.PLCDBCmdParameterType.ByteArray:
-                        newPara = new SQLCommandParameter(ParameterName, 13, para.ParameterValue, (int)para.ParameterSize);
+                        newPara = new SQLCommandParameter(ParameterName, (int)ColumnType.Binary, para.ParameterValue, (int)para.ParameterSize);
                         break;
                     // Unknown types create no parameter, so their placeholder is left in the
                     // expression as literal text.
@@ -1122,7 +1122,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                         // and driver, so each type is unboxed explicitly. A type not listed leaves
                         // samples at 0, and the delete then removes only IDs below the current
                         // minimum.
-                        case "Int32": samples = (int)(Int32)dbVal - (int)ringBuffPara; break;
+                        case "Int32": samples = (Int32)dbVal - (int)ringBuffPara; break;
                         case "Int64": samples = (int)(Int64)dbVal - (int)ringBuffPara; break;
                         case "Decimal": samples = (int)(Decimal)dbVal - (int)ringBuffPara; break;
                         // Here the subtraction happens in unsigned arithmetic before the cast.

@@ -794,7 +794,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                             else if (influxColumnData is Boolean)
                             {
                                 schemaItem.TypeName = "Boolean";
-                                schemaItem.Length = (int)sizeof(Boolean);
+                                schemaItem.Length = sizeof(Boolean);
                                 schemaItem.TcDBSrvColumnType = ColumnType.Bit;
                             }
                             else if (influxColumnData is String)
@@ -912,9 +912,8 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
 
                                 // The value is read as a nanosecond epoch, matching _epochFormat,
                                 // and converted to a UTC FILETIME.
-                                var time1 = ObjectExtensions.FromUnixTime(((IConvertible)columnValue).ToInt64(null), _epochFormat);
-                                var time3 = time1.ToFileTimeUtc();
-                                result.Add(time3);
+                                var timestamp = ObjectExtensions.FromUnixTime(columnValue.ToInt64(null), _epochFormat);
+                                result.Add(timestamp.ToFileTimeUtc());
                             }
                             else
                             {
@@ -932,8 +931,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                             break;
                         case "float":
                         case "double":
-                            double d = columnValue.ToDouble(null);
-                            result.Add(d);
+                            result.Add(columnValue.ToDouble(null));
                             break;
                         default:
                             result.Add(valuepoint[valueIndex]);
@@ -1082,7 +1080,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
             finally
             {
                 if (reader != null)
-                    ((IDisposable)reader).Dispose();
+                    reader.Dispose();
             }
         }
 

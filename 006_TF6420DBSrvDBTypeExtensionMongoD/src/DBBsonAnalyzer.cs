@@ -648,7 +648,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
 
         public bool ConvertFluentFindToRawJson(object fluent, int startIndex, int recordCount, out List<string> JsonOutput)
         {
-            object sender = fluent as object;
+            object sender = fluent;
             JsonOutput = new List<string>();
             if (fluent is IFindFluent<BsonDocument, BsonDocument>)
             {
@@ -680,13 +680,13 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
         /// <param name="schema">Validation schema</param>
         /// <param name="dataSchema">DataSchema of the retrieved data</param>
         /// <param name="data">Data values of the Bson data</param>
-        private void ReadDocuments(List<BsonDocument> bsondocs, int startIndex, int count, ReadDocumentsOptions options, DataSchema schema, out DataSchema schemadDataSchema, out DataSchema dataSchema, out List<object[]> data, out List<string> RemainingRawData)
+        private void ReadDocuments(List<BsonDocument> bsondocs, int startIndex, int count, ReadDocumentsOptions options, DataSchema schema, out DataSchema comparedSchemaList, out DataSchema dataSchema, out List<object[]> data, out List<string> RemainingRawData)
         {
             //create DataSchema
             if (options.HasFlag(ReadDocumentsOptions.ValidateSchema) && schema != null)
-                schemadDataSchema = new DataSchema();
+                comparedSchemaList = new DataSchema();
             else
-                schemadDataSchema = null;
+                comparedSchemaList = null;
 
             dataSchema = new DataSchema();
             data = new List<object[]>();
@@ -732,7 +732,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
 
                         DataSchemaItem comparedSchema;
                         SchemaAnalyzer.CompareSchema(schema[CountCounter], docSchemaItem, SchemaAnalyzer.ValidationFlags.e_CheckForNull | SchemaAnalyzer.ValidationFlags.e_CheckForRemaining, out comparedSchema);
-                        schemadDataSchema.Add(comparedSchema);
+                        comparedSchemaList.Add(comparedSchema);
                     }
                 }
                 else docSchemaItem = null;
@@ -775,9 +775,9 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
             }
 
             // overgive SchemaList with the Validation
-            if (schemadDataSchema != null)
+            if (comparedSchemaList != null)
             {
-                dataSchema = schemadDataSchema;
+                dataSchema = comparedSchemaList;
             }
             else if (schema != null)
             {

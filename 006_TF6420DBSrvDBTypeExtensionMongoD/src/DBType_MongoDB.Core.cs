@@ -1134,10 +1134,10 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
         private bool DeleteCollectionFromMetaData(String collectionName)
         {
             var metaDataCollection = _mongoDatabase.GetCollection<MongoDBCollectionSchema>(TcDbSrvMetadataCollection);
-            var amlTableFilter = Builders<MongoDBCollectionSchema>.Filter.Eq(entry => entry.CollectionName, collectionName);
+            var collectionNameFilter = Builders<MongoDBCollectionSchema>.Filter.Eq(entry => entry.CollectionName, collectionName);
             // DeleteOne removes only the first match, so duplicated metadata entries for one name
             // survive one drop.
-            var deleteResult = metaDataCollection.DeleteOne(amlTableFilter);
+            var deleteResult = metaDataCollection.DeleteOne(collectionNameFilter);
             return deleteResult.IsAcknowledged;
         }
 
@@ -1543,16 +1543,16 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                                                 // Out runs the pipeline immediately and writes the
                                                 // target collection. The count is only the first
                                                 // batch of that output.
-                                                var x = fluent.Out((string)lastElement.Value);
-                                                x.MoveNext();
-                                                rowCount = (uint)x.Current.Count();
+                                                var outCursor = fluent.Out((string)lastElement.Value);
+                                                outCursor.MoveNext();
+                                                rowCount = (uint)outCursor.Current.Count();
                                             }
                                             else
                                             {
                                                 // Count the output --> can be controlled afterwards in a loop.
-                                                var x = fluent.Count().ToCursor();
-                                                x.MoveNext();
-                                                rowCount = (uint)x.Current.First().Count;
+                                                var countCursor = fluent.Count().ToCursor();
+                                                countCursor.MoveNext();
+                                                rowCount = (uint)countCursor.Current.First().Count;
                                             }
 
 
@@ -2037,7 +2037,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     // or Value throws ArgumentOutOfRangeException.
                     var filterNAME = new BsonDocument("Name", (BsonValue)((String)valueList[posNAME]));
                     BsonDateTime valueTIME = (BsonDateTime)((DateTime)valueList[posTIME]);
-                    object objVALUE = (object)valueList[posVALUE];
+                    object objVALUE = valueList[posVALUE];
                     String valueVALUEStr = objVALUE.ToString();
                     double valueVALUEDouble = 0.0;
 
@@ -2109,12 +2109,12 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     // InvalidCastException.
                     for (int j = 0; j < columnList.Count; j++)
                     {
-                        foreach (DataSchemaItem checkNullableFields in schema)
+                        foreach (DataSchemaItem schemaItem in schema)
                         {
-                            if (checkNullableFields.ColumnName == columnList[j])
+                            if (schemaItem.ColumnName == columnList[j])
                             {
                                 BsonElement element = default(BsonElement);
-                                switch ((ColumnType)checkNullableFields.TcDBSrvColumnType)     // C++ enum: eTcAdsSymbolDataType + eTcDBSrvColumnType
+                                switch (schemaItem.TcDBSrvColumnType)     // C++ enum: eTcAdsSymbolDataType + eTcDBSrvColumnType
                                 {
                                     case ColumnType.BigInt:
                                         element = new BsonElement(columnList[j], (long)valueList[j]);
@@ -2304,19 +2304,19 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
             try
             {
                 // iterate through all PLCDBCmdParameterList
-                foreach (PLCDBCmdParameterItem x in paraList)
+                foreach (PLCDBCmdParameterItem paraItem in paraList)
                 {
                     bool withApo = false;
                     string tmpValue = string.Empty;
                     // Placeholders are written as {Name} in the command. Only those present are
                     // replaced, and every occurrence is replaced.
-                    if (tmpSQLCmdString.Contains($"{{{x.ParameterName}}}"))
+                    if (tmpSQLCmdString.Contains($"{{{paraItem.ParameterName}}}"))
                     {
-                        switch (x.ParameterType)
+                        switch (paraItem.ParameterType)
                         {
 
                             case PLCDBCmdParameterItem.PLCDBCmdParameterType.Boolean:
-                                if ((bool)x.ParameterValue == true)
+                                if ((bool)paraItem.ParameterValue == true)
                                     tmpValue = "true";
                                 else
                                     tmpValue = "false";
@@ -2330,50 +2330,50 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                             case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt32:
                             case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt64:
                             case PLCDBCmdParameterItem.PLCDBCmdParameterType.Byte:
-                                tmpValue = x.ParameterValue.ToString();
+                                tmpValue = paraItem.ParameterValue.ToString();
                                 break;
                             case PLCDBCmdParameterItem.PLCDBCmdParameterType.DateTime:
-                                tmpValue = ((System.DateTime)x.ParameterValue).ToString("s");
+                                tmpValue = ((System.DateTime)paraItem.ParameterValue).ToString("s");
                                 break;
                             case PLCDBCmdParameterItem.PLCDBCmdParameterType.Float32:
                                 // ToString uses the current culture and the ',' is then swapped
                                 // for '.', but a culture with ',' as group separator would still
                                 // corrupt larger values.
-                                tmpValue = ((float)x.ParameterValue).ToString().Replace(",", ".");
+                                tmpValue = ((float)paraItem.ParameterValue).ToString().Replace(",", ".");
                                 break;
                             case PLCDBCmdParameterItem.PLCDBCmdParameterType.Double64:
                             case PLCDBCmdParameterItem.PLCDBCmdParameterType.Money:
-                                tmpValue = ((double)x.ParameterValue).ToString().Replace(",", ".");
+                                tmpValue = ((double)paraItem.ParameterValue).ToString().Replace(",", ".");
                                 break;
                             case PLCDBCmdParameterItem.PLCDBCmdParameterType.String:
                             case PLCDBCmdParameterItem.PLCDBCmdParameterType.WString:
                                 withApo = true;
-                                tmpValue = (string)x.ParameterValue;
+                                tmpValue = (string)paraItem.ParameterValue;
                                 break;
                             case PLCDBCmdParameterItem.PLCDBCmdParameterType.ByteArray:
                                 // Decision TF6420DB_Binary conversion from byte[] to string => ByteArrayToStr
-                                tmpValue = MongoDBHelper.ByteArrayToHexString((byte[])x.ParameterValue);
+                                tmpValue = MongoDBHelper.ByteArrayToHexString((byte[])paraItem.ParameterValue);
                                 break;
                             case PLCDBCmdParameterItem.PLCDBCmdParameterType.Struct:
-                                tmpValue = ((object)x.ParameterValue).ToJson();
+                                tmpValue = paraItem.ParameterValue.ToJson();
                                 break;
                         }
                         if (withApo == false)
                         {
-                            tmpSQLCmdString = tmpSQLCmdString.Replace($"{{{x.ParameterName}}}", tmpValue);
+                            tmpSQLCmdString = tmpSQLCmdString.Replace($"{{{paraItem.ParameterName}}}", tmpValue);
                         }
                         else
                         {
                             // Check if String already as double quote
-                            if (tmpSQLCmdString.Contains($"\"{{{x.ParameterName}}}\""))
+                            if (tmpSQLCmdString.Contains($"\"{{{paraItem.ParameterName}}}\""))
                             {
                                 // Values are escaped with BSON's JSON string rules, so quotes or
                                 // backslashes in PLC strings cannot end the literal.
-                                tmpSQLCmdString = tmpSQLCmdString.Replace($"{{{x.ParameterName}}}", EscapeJsonString(tmpValue));
+                                tmpSQLCmdString = tmpSQLCmdString.Replace($"{{{paraItem.ParameterName}}}", EscapeJsonString(tmpValue));
                             }
                             else
                             {
-                                tmpSQLCmdString = tmpSQLCmdString.Replace($"{{{x.ParameterName}}}", "\"" + EscapeJsonString(tmpValue) + "\"");
+                                tmpSQLCmdString = tmpSQLCmdString.Replace($"{{{paraItem.ParameterName}}}", "\"" + EscapeJsonString(tmpValue) + "\"");
                             }
                         }
                     } //if
@@ -2780,41 +2780,41 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
             }
             // Several conditions are joined with $or. The AND operator only emits an equality, so
             // no condition is ever combined with AND.
-            var listCount = conditions.Count > 1;
-            if (listCount)
+            var multiple = conditions.Count > 1;
+            if (multiple)
             {
                 sb.Append("{");
                 sb.Append(" $or : ");
                 sb.Append("[");
             }
-            var IsStarted = true;
-            foreach (SQLConditionParameter x in conditions)
+            var first = true;
+            foreach (SQLConditionParameter cond in conditions)
             {
-                if (IsStarted == true)
+                if (first == true)
                 {
-                    IsStarted = false;
+                    first = false;
                 }
                 else
                 {
                     sb.Append(", ");
                 }
                 // The field name is inserted unquoted, so it must be a valid unquoted JSON key.
-                sb.Append($"{{{x.Name} : ");
+                sb.Append($"{{{cond.Name} : ");
                 String Value = "";
 
-                switch (x.TypeID)
+                switch (cond.TypeID)
                 {
                     case (UInt16)ColumnType.BigInt:
                     case (UInt16)ColumnType.Integer:
                     case (UInt16)ColumnType.SmallInt:
                     case (UInt16)ColumnType.TinyInt:
                     case (UInt16)ColumnType.Bit:
-                        Value = ((object)x.Value).ToString();
+                        Value = cond.Value.ToString();
                         break;
                     case (UInt16)ColumnType.Money:
                     case (UInt16)ColumnType.Float:
                     case (UInt16)ColumnType.Real:
-                        Value = ((object)x.Value).ToString().Replace(",", ".");
+                        Value = cond.Value.ToString().Replace(",", ".");
                         break;
                     case (UInt16)ColumnType.DateTime:
                     case (UInt16)ColumnType.NText:
@@ -2823,13 +2823,13 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     case (UInt16)ColumnType.Text_WStr:
                     case (UInt16)ColumnType.Char_WStr:
                     case (UInt16)ColumnType.VarChar_WStr:
-                        Value = ((object)x.Value).ToString();
+                        Value = cond.Value.ToString();
                         break;
                 }
                 // Every value, numbers and booleans included, is compared as a quoted string. It
                 // matches only fields stored as strings.
                 Value = "\"" + EscapeJsonString(Value) + "\"";
-                switch (x.Operator)
+                switch (cond.Operator)
                 {
                     case SQLConditionParameter.ConditionOperator.GT:
                         sb.Append($"{{$gt :{Value}}}");
@@ -2849,7 +2849,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                 }
                 sb.Append(@"}");
             }
-            if (listCount)
+            if (multiple)
             {
                 sb.Append("]");
                 sb.Append(@"}");

@@ -135,20 +135,20 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     case "DateTime":
                         // CURRENT_TIMESTAMP uses local time here, while the update path uses UTC.
                         // Any other text has to be parseable by DateTime.Parse.
-                        DateTime dateTime = (((object)entry.Data).ToString() == "CURRENT_TIMESTAMP") ? DateTime.Now : DateTime.Parse(((object)entry.Data).ToString());
+                        DateTime dateTime = (entry.Data.ToString() == "CURRENT_TIMESTAMP") ? DateTime.Now : DateTime.Parse(entry.Data.ToString());
                         string value = dateTime.ToString("o");
                         json = string.Format("{1}{0}{2}", value, "ISODate(\"", "\")");
                         break;
                     case "String":
-                        json = string.Format("{1}{0}{2}", jsonEscape(((object)entry.Data).ToString()), "\"", "\"");
+                        json = string.Format("{1}{0}{2}", jsonEscape(entry.Data.ToString()), "\"", "\"");
                         break;
                     case "Byte[]":
                         // Real byte arrays are stored as a quoted hex string. Anything else is
                         // treated as text.
                         if (entry.Data is byte[])
-                            json = string.Format("{1}{0}{2}", MongoDBHelper.ByteArrayToHexString((byte[])(object)entry.Data), "\"", "\"");
+                            json = string.Format("{1}{0}{2}", MongoDBHelper.ByteArrayToHexString((byte[])entry.Data), "\"", "\"");
                         else
-                            json = string.Format("{1}{0}{2}", jsonEscape(((object)entry.Data).ToString()), "\"", "\"");
+                            json = string.Format("{1}{0}{2}", jsonEscape(entry.Data.ToString()), "\"", "\"");
                         break;
                     case "UInt16":
                     case "UInt32":
@@ -156,28 +156,28 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     case "Int32":
                         // Numbers are passed as strings to the shell-style constructors. This
                         // keeps the 32-bit or 64-bit type rather than a plain double.
-                        string number = ((object)entry.Data).ToString();
+                        string number = entry.Data.ToString();
                         json = (long.TryParse(number, out long big) && big > int.MaxValue)
                             ? string.Format("{1}{0}{2}", number, "NumberLong(\"", "\")")
                             : string.Format("{1}{0}{2}", number, "NumberInt(\"", "\")");
                         break;
                     case "UInt64":
                     case "Int64":
-                        json = string.Format("{1}{0}{2}", ((object)entry.Data).ToString(), "NumberLong(\"", "\")");
+                        json = string.Format("{1}{0}{2}", entry.Data.ToString(), "NumberLong(\"", "\")");
                         break;
                     case "Double":
                     case "Single":
                     case "Float":
-                        json = string.Format("{1}{0}{2}", Convert.ToString((object)entry.Data, CultureInfo.InvariantCulture), "NumberDecimal(\"", "\")");
+                        json = string.Format("{1}{0}{2}", Convert.ToString(entry.Data, CultureInfo.InvariantCulture), "NumberDecimal(\"", "\")");
                         break;
                     case "Boolean":
                     case "Bool":
                         // .NET writes bools as "True" or "False". Lowercasing them gives the JSON
                         // literals.
-                        json = ((object)entry.Data).ToString().ToLower();
+                        json = entry.Data.ToString().ToLower();
                         break;
                     default:
-                        json = ((object)entry.Data).ToString();
+                        json = entry.Data.ToString();
                         break;
                 }
                 // Names and values stay at matching positions. The string overload pairs them by
@@ -317,29 +317,29 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                 case "REAL":
                     // An empty textual value is skipped rather than written as an empty number.
                     // The integer, string, date and bool branches do the same.
-                    if (string.IsNullOrEmpty(((Object)commandParameter.Data).ToString())) break;
-                    result.Add(string.Format("{0}':NumberDecimal('{1}')", jsonEscape(commandParameter.Name), Convert.ToString((Object)commandParameter.Data, CultureInfo.InvariantCulture)));
+                    if (string.IsNullOrEmpty(commandParameter.Data.ToString())) break;
+                    result.Add(string.Format("{0}':NumberDecimal('{1}')", jsonEscape(commandParameter.Name), Convert.ToString(commandParameter.Data, CultureInfo.InvariantCulture)));
                     break;
                 case "UDINT":
                 case "UINT":
                 case "DINT":
                 case "INT":
-                    if (string.IsNullOrEmpty(((Object)commandParameter.Data).ToString())) break;
-                    result.Add(string.Format("{0}':{2}({1})", jsonEscape(commandParameter.Name), ((Object)commandParameter.Data).ToString(), (long.TryParse(((Object)commandParameter.Data).ToString(), out long big) && big > int.MaxValue) ? "NumberLong" : "NumberInt"));
+                    if (string.IsNullOrEmpty(commandParameter.Data.ToString())) break;
+                    result.Add(string.Format("{0}':{2}({1})", jsonEscape(commandParameter.Name), commandParameter.Data.ToString(), (long.TryParse(commandParameter.Data.ToString(), out long big) && big > int.MaxValue) ? "NumberLong" : "NumberInt"));
                     break;
                 case "ULINT":
                 case "LINT":
-                    if (string.IsNullOrEmpty(((Object)commandParameter.Data).ToString())) break;
-                    result.Add(string.Format("{0}':NumberLong({1})", jsonEscape(commandParameter.Name), ((Object)commandParameter.Data).ToString()));
+                    if (string.IsNullOrEmpty(commandParameter.Data.ToString())) break;
+                    result.Add(string.Format("{0}':NumberLong({1})", jsonEscape(commandParameter.Name), commandParameter.Data.ToString()));
                     break;
                 case "STRING":
                 case "WSTRING":
-                    if (string.IsNullOrEmpty(((Object)commandParameter.Data).ToString())) break;
-                    result.Add(string.Format("{0}':\"{1}\"", jsonEscape(commandParameter.Name), jsonEscape(((Object)commandParameter.Data).ToString())));
+                    if (string.IsNullOrEmpty(commandParameter.Data.ToString())) break;
+                    result.Add(string.Format("{0}':\"{1}\"", jsonEscape(commandParameter.Name), jsonEscape(commandParameter.Data.ToString())));
                     break;
                 case "DateTime":
                     // Microsoft will only support 7 millisecond digets, yet MongoDB support up to 9 digits, so our microsecond data get lost
-                    string date = ((Object)commandParameter.Data).ToString();
+                    string date = commandParameter.Data.ToString();
                     if (string.IsNullOrEmpty(date)) break;
                     if (date == "CURRENT_TIMESTAMP")
                     {
@@ -354,7 +354,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     result.Add(string.Format("{0}':ISODate(\"{1}\")", jsonEscape(commandParameter.Name), jsonEscape(date)));
                     break;
                 case "BOOL":
-                    string value = ((Object)commandParameter.Data).ToString();
+                    string value = commandParameter.Data.ToString();
                     if (string.IsNullOrEmpty(value)) break;
                     // Controller flags may arrive as 0 or 1, or as True or False; these become JSON
                     // literals. Any other text is written as it stands.
@@ -364,8 +364,8 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     result.Add(string.Format("{0}':{1}", jsonEscape(commandParameter.Name), value));
                     break;
                 default:
-                    if (!string.IsNullOrEmpty(((Object)commandParameter.Data).ToString()))
-                        result.Add(string.Format("{0}':{1}", jsonEscape(commandParameter.Name), ((Object)commandParameter.Data).ToString()));
+                    if (!string.IsNullOrEmpty(commandParameter.Data.ToString()))
+                        result.Add(string.Format("{0}':{1}", jsonEscape(commandParameter.Name), commandParameter.Data.ToString()));
                     break;
 
             }

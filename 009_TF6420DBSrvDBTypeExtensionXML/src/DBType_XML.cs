@@ -1049,7 +1049,7 @@ using System.Collections;
                         }
                         else
                         {
-                            Array.Copy((Byte[])data, 0, (Byte[])retValue, 0, stringByteSize);
+                            Array.Copy(data, 0, (Byte[])retValue, 0, stringByteSize);
                         }
                         break;
                     default:
@@ -1176,12 +1176,10 @@ using System.Collections;
                         xmlValue = sValue.Replace("'", "").Replace(" ", "");
                         break;
                     case "Byte":
-                        Byte val = Byte.Parse(sValue);
-                        xmlValue = val.ToString();
+                        xmlValue = Byte.Parse(sValue).ToString();
                         break;
                     case "Boolean":
-                        Boolean bVal = Boolean.Parse(sValue);
-                        xmlValue = bVal.ToString().ToLower();
+                        xmlValue = Boolean.Parse(sValue).ToString().ToLower();
                         break;
                     case "DateTime":
                         DateTime dateTime;
@@ -1425,11 +1423,11 @@ using System.Collections;
         {
             for (int i = 0; i < paraList.Count; i++)
             {
-                if (paraList[i].TypeID == 9 || paraList[i].TypeID == 15)
+                if (paraList[i].TypeID == (int)ColumnType.NText || paraList[i].TypeID == (int)ColumnType.Text_WStr)
                 {
                     paraList[i].ValueLength = Settings.GetSetting<int>("Helper_MaxStringLength") - 1;
                 }
-                if (paraList[i].TypeID == 11)
+                if (paraList[i].TypeID == (int)ColumnType.Image)
                 {
                     paraList[i].ValueLength = Settings.GetSetting<int>("Helper_MaxByteArrayLength");
                 }
@@ -1474,44 +1472,44 @@ using System.Collections;
                     switch (item.ParameterType)
                     {
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.Boolean:
-                            type = 4;
+                            type = (int)ColumnType.Bit;
                             break;
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.Byte:
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.SByte:
-                            type = 3;
+                            type = (int)ColumnType.TinyInt;
                             break;
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int16:
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt16:
-                            type = 2;
+                            type = (int)ColumnType.SmallInt;
                             break;
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int32:
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt32:
-                            type = 1;
+                            type = (int)ColumnType.Integer;
                             break;
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int64:
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt64:
-                            type = 0;
+                            type = (int)ColumnType.BigInt;
                             break;
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.DateTime:
-                            type = 8;
+                            type = (int)ColumnType.DateTime;
                             break;
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.Float32:
-                            type = 7;
+                            type = (int)ColumnType.Real;
                             break;
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.Double64:
-                            type = 6;
+                            type = (int)ColumnType.Float;
                             break;
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.String:
-                            type = 12;
+                            type = (int)ColumnType.NVarChar;
                             break;
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.ByteArray:
-                            type = 14;
+                            type = (int)ColumnType.VarBinary;
                             break;
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.WString:
-                            type = 17;
+                            type = (int)ColumnType.VarChar_WStr;
                             break;
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.Money:
-                            type = 5;
+                            type = (int)ColumnType.Money;
                             break;
                         default:
                             break;

@@ -70,30 +70,30 @@ namespace TF6420DBSrv.DBTypeExtension.XML
                 int idx_values = SQLCommand.ToUpper().IndexOf(" VALUES");
                 string rline = SQLCommand.Substring(idx_values + 7, SQLCommand.Length - (idx_values + 7));
 
-                int tmp_ClientStart = 0;
-                int tmp_ClientEnd = 0;
+                int literalStart = 0;
+                int literalEnd = 0;
 
 
-                List<string> tmp_ClientList = new List<string>();
+                List<string> literals = new List<string>();
 
 
 
-                // Each quoted literal is moved to tmp_ClientList and replaced by a 1-based token,
+                // Each quoted literal is moved to literals and replaced by a 1-based token,
                 // e.g. ('a b',1) becomes ({1},1) with list {"a b"}. A doubled quote inside a literal
                 // stays in it as one quote; an unmatched quote ends the scan.
                 while (rline.Contains("'"))
                 {
-                    tmp_ClientStart = rline.IndexOfAny(new char[] { '\'' }, 0) + 1;
-                    tmp_ClientEnd = tmp_ClientStart;
-                    tmp_ClientEnd = rline.IndexOfAny(new char[] { '\'' }, tmp_ClientEnd);
-                    while (tmp_ClientEnd >= 0 && tmp_ClientEnd + 1 < rline.Length && rline[tmp_ClientEnd + 1] == '\'')
-                        tmp_ClientEnd = rline.IndexOfAny(new char[] { '\'' }, tmp_ClientEnd + 2);
-                    if (tmp_ClientEnd < 0)
+                    literalStart = rline.IndexOfAny(new char[] { '\'' }, 0) + 1;
+                    literalEnd = literalStart;
+                    literalEnd = rline.IndexOfAny(new char[] { '\'' }, literalEnd);
+                    while (literalEnd >= 0 && literalEnd + 1 < rline.Length && rline[literalEnd + 1] == '\'')
+                        literalEnd = rline.IndexOfAny(new char[] { '\'' }, literalEnd + 2);
+                    if (literalEnd < 0)
                         break;
 
-                    tmp_ClientList.Add(rline.Substring(tmp_ClientStart, tmp_ClientEnd - tmp_ClientStart).Replace("''", "'"));
-                    rline = rline.Remove(tmp_ClientStart - 1, tmp_ClientEnd - (tmp_ClientStart - 2));
-                    rline = rline.Insert(tmp_ClientStart - 1, "{" + tmp_ClientList.Count.ToString() + "}");
+                    literals.Add(rline.Substring(literalStart, literalEnd - literalStart).Replace("''", "'"));
+                    rline = rline.Remove(literalStart - 1, literalEnd - (literalStart - 2));
+                    rline = rline.Insert(literalStart - 1, "{" + literals.Count.ToString() + "}");
                 }
 
                 int valueStart = rline.IndexOf("(") + 1;
@@ -103,24 +103,24 @@ namespace TF6420DBSrv.DBTypeExtension.XML
                 string[] valuesLine = rline.Substring(valueStart, valueEnd - valueStart).Replace(" ", "").Split(new char[] { ',' });
 
 
-                if (tmp_ClientList.Count > 0)
+                if (literals.Count > 0)
                 {
                     for (int k = 0; k < valuesLine.Length; k++)
                     {
-                        for (int j = 0; j < tmp_ClientList.Count; j++)
+                        for (int j = 0; j < literals.Count; j++)
                         {
                             // Each value takes the first token it contains, and the quotes
                             // themselves are not restored.
                             if (valuesLine[k].Contains("{" + (j + 1).ToString() + "}"))
                             {
-                                valuesLine[k] = valuesLine[k].Replace("{" + (j + 1).ToString() + "}", tmp_ClientList[j]);
+                                valuesLine[k] = valuesLine[k].Replace("{" + (j + 1).ToString() + "}", literals[j]);
                                 break;
                             }
                         }
                     }
                 }
 
-                tmp_ClientList.Clear();
+                literals.Clear();
                 return valuesLine;
             }
             else

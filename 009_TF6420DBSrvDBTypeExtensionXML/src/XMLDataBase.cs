@@ -313,9 +313,9 @@ namespace TF6420DBSrv.DBTypeExtension.XML
                     {
                         schema.Items.Add(SimpleType);
                     }
-                    foreach (XmlSchemaComplexType SimpleType in Tables)
+                    foreach (XmlSchemaComplexType TableType in Tables)
                     {
-                        schema.Items.Add(SimpleType);
+                        schema.Items.Add(TableType);
                     }
                     schema.Items.Add(rootElement);
 
@@ -461,11 +461,11 @@ namespace TF6420DBSrv.DBTypeExtension.XML
                     {
                         schema.Items.Add(SimpleType);
                     }
-                    foreach (XmlSchemaComplexType SimpleType in Tables)
+                    foreach (XmlSchemaComplexType TableType in Tables)
                     {
-                        if (SimpleType.Name != sTableName + "_Type")
+                        if (TableType.Name != sTableName + "_Type")
                         {
-                            schema.Items.Add(SimpleType);
+                            schema.Items.Add(TableType);
                         }
                     }
 

@@ -1355,7 +1355,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                                 countRingBuff = (int)(decimal)obj - (int)ringBuffPara;
                                 break;
                             case "UInt32":
-                                countRingBuff = (int)((uint)obj - (uint)ringBuffPara);
+                                countRingBuff = (int)((uint)obj - ringBuffPara);
                                 break;
                             case "UInt64":
                                 countRingBuff = (int)(ulong)obj - (int)ringBuffPara;
@@ -1557,7 +1557,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                         {
                             // Auto-increment columns are marked read-only, so FB_PLCDBWrite does
                             // not write them.
-                            sItem.IsReadOnly |= dataItem.IsAutoIncrement.Value; //See Issue #96
+                            sItem.IsReadOnly |= dataItem.IsAutoIncrement.Value;
                         }
                         _schema.Add(sItem);
                     }
@@ -1904,7 +1904,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 
         private protected string prepareRoutine(string Procedurename, List<SQLStoredProcedureParameter> paraList, string routineType, Npgsql.NpgsqlCommand cmd, int paraIndex)
         {
-            string refScrathpadName = null;
+            string refCursorName = null;
 
             // param procedure or function    
             if (!String.IsNullOrEmpty(routineType))
@@ -1983,12 +1983,12 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                             // process ID. This keeps it distinct per server connection, and it is
                             // returned so the caller can FETCH from it.
                             cmd.Parameters[i].Value = "refCurs_" + cmd.Connection.ProcessID.ToString();
-                            refScrathpadName = cmd.Parameters[i].Value as string;
+                            refCursorName = cmd.Parameters[i].Value as string;
                         }
                         else
                         {
                             cmd.Parameters[i].Value = paraValue;
-                            refScrathpadName = cmd.Parameters[i].Value as string;
+                            refCursorName = cmd.Parameters[i].Value as string;
                         }
                     }
                     else
@@ -2006,7 +2006,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
             }
             cmd.CommandText += ")";
 
-            return refScrathpadName;
+            return refCursorName;
         }
 
         private protected void OnDBTypeExtensionStatus(DBTypeExtensionStatusType status, string msg, string additionalInfo)
@@ -2080,58 +2080,58 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                 SQLCommandParameter para = paraList[i];
 
                 // Get DbTypes
-                NpgsqlTypes.NpgsqlDbType DbType = NpgsqlTypes.NpgsqlDbType.Bytea;
+                NpgsqlTypes.NpgsqlDbType npgsqlDbType = NpgsqlTypes.NpgsqlDbType.Bytea;
                 // A TypeID outside DBTypes falls back to bytea.
                 if (para.TypeID < commandBuilder.DBTypes.Length)
                 {
-                    DbType = commandBuilder.DBTypes[para.TypeID];
+                    npgsqlDbType = commandBuilder.DBTypes[para.TypeID];
                 }
 
                 // Get TypeID
-                ParameterType dbType = ParameterType.ByteArray;
-                switch (DbType)
+                ParameterType cmdParaType = ParameterType.ByteArray;
+                switch (npgsqlDbType)
                 {
                     case NpgsqlDbType.Boolean:
-                        dbType = ParameterType.Boolean;
+                        cmdParaType = ParameterType.Boolean;
                         break;
                     case NpgsqlDbType.Smallint:
-                        dbType = ParameterType.Int16;
+                        cmdParaType = ParameterType.Int16;
                         break;
                     case NpgsqlDbType.Integer:
-                        dbType = ParameterType.Int32;
+                        cmdParaType = ParameterType.Int32;
                         break;
                     case NpgsqlDbType.Bigint:
-                        dbType = ParameterType.Int64;
+                        cmdParaType = ParameterType.Int64;
                         break;
                     case NpgsqlDbType.Real:
-                        dbType = ParameterType.Single32;
+                        cmdParaType = ParameterType.Single32;
                         break;
                     case NpgsqlDbType.Money:
-                        dbType = ParameterType.Double64;
+                        cmdParaType = ParameterType.Double64;
                         break;
                     case NpgsqlDbType.Double:
-                        dbType = ParameterType.Double64;
+                        cmdParaType = ParameterType.Double64;
                         break;
                     case NpgsqlDbType.Date:
                     case NpgsqlDbType.Timestamp:
-                        dbType = ParameterType.DateTime;
+                        cmdParaType = ParameterType.DateTime;
                         break;
                     case NpgsqlDbType.Text:
                     case NpgsqlDbType.Varchar:
-                        dbType = ParameterType.String;
+                        cmdParaType = ParameterType.String;
                         break;
                     case NpgsqlDbType.Char:
-                        dbType = ParameterType.Char;
+                        cmdParaType = ParameterType.Char;
                         break;
                     case NpgsqlDbType.Bytea:
-                        dbType = ParameterType.ByteArray;
+                        cmdParaType = ParameterType.ByteArray;
                         break;
                 }
 
                 // Create SQL Parameter Type
-                ICommandParameterType column_type = commandBuilder.CreateCmdParameterType(dbType,
+                ICommandParameterType column_type = commandBuilder.CreateCmdParameterType(cmdParaType,
                                                                     commandBuilder.ColumnTypes[para.TypeID],
-                                                                      (int)para.ValueLength);
+                                                                      para.ValueLength);
 
                 // Create SQL Parameter
                 columns[i] = commandBuilder.CreateCmdParameter(para.Name, para.Name, column_type, para.Value);

@@ -757,13 +757,9 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
 				string strname = TableNameCheck(tableName);
 				var cmd = commandBuilder.CreateCommand_SELECT("", strname, columnList.ToArray(), filter, orderBy, orderType);
 
-				var data = await ExecuteQueryAsync(cmd.CommandString, null, true, cancellationToken).ConfigureAwait(false);
+				var result = await ExecuteQueryAsync(cmd.CommandString, null, true, cancellationToken).ConfigureAwait(false);
 
-				var Schema = data.schema;
-				var Data = data.data;
-				uint rowCount = data.rowCount;
-
-				return (Schema, Data, rowCount);
+				return (result.schema, result.data, result.rowCount);
 			}
 			catch (DBTypeException)
 			{
