@@ -56,7 +56,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                 // refer to entries by that name.
                 return new XDocument(
                     new XElement("ConnStrEntryScript",
-                        new XAttribute("DBTypeID", (int)cDBTypeID),
+                        new XAttribute("DBTypeID", cDBTypeID),
                         new XAttribute("Version", "1.0.0.0"),
                         new XElement("BuildFormat",
                             new XAttribute("Type", "Standard")),

@@ -1150,43 +1150,43 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.Boolean:
                             // The numbers in this switch are ColumnType values. They index
                             // commandBuilder.DBTypes when the statement runs.
-                            paraType = 4; // Bit
+                            paraType = (int)ColumnType.Bit; // Bit
                             paraLength = 1;
                             break;
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.Byte:
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.SByte:
-                            paraType = 3; // Int8
+                            paraType = (int)ColumnType.TinyInt; // Int8
                             paraLength = 1;
                             break;
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.DateTime:
-                            paraType = 8; // Date
+                            paraType = (int)ColumnType.DateTime; // Date
                             paraLength = 4;
                             break;
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int16:
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt16:
-                            paraType = 2; // Int16
+                            paraType = (int)ColumnType.SmallInt; // Int16
                             paraLength = 2;
                             break;
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int32:
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt32:
-                            paraType = 1; // Int32
+                            paraType = (int)ColumnType.Integer; // Int32
                             paraLength = 4;
                             break;
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.Int64:
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.UInt64:
-                            paraType = 0; // Int64
+                            paraType = (int)ColumnType.BigInt; // Int64
                             paraLength = 8;
                             break;
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.Money:
-                            paraType = 5; // Decimal
+                            paraType = (int)ColumnType.Money; // Decimal
                             paraLength = 8;
                             break;
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.Double64:
-                            paraType = 6; // Double
+                            paraType = (int)ColumnType.Float; // Double
                             paraLength = 8;
                             break;
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.Float32:
-                            paraType = 7; // Single
+                            paraType = (int)ColumnType.Real; // Single
                             paraLength = 4;
                             break;
                         case PLCDBCmdParameterItem.PLCDBCmdParameterType.String:
@@ -1349,7 +1349,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                 int cmdNumberEntries = 0;
                 int cmdIDFirst = 0;
 
-                object schemaItem = null;
+                object value = null;
 
                 using (OdbcCommand cmd = Conn.CreateCommand())
                 {
@@ -1360,29 +1360,29 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                     using (OdbcDataReader dr = cmd.ExecuteReader())
                     {
                         dr.Read();
-                        schemaItem = dr.GetValue(0);
+                        value = dr.GetValue(0);
                         // COUNT(*) and MIN come back in different numeric types depending on the
                         // driver, so each type is unboxed before it is converted to int. Other
                         // types leave the value at 0.
-                        switch (schemaItem.GetType().Name)
+                        switch (value.GetType().Name)
                         {
                             case "Int32":
-                                cmdNumberEntries = (int)schemaItem - (int)ringBuffPara;
+                                cmdNumberEntries = (int)value - (int)ringBuffPara;
                                 break;
                             case "Int64":
-                                cmdNumberEntries = (int)(Int64)schemaItem - (int)ringBuffPara;
+                                cmdNumberEntries = (int)(Int64)value - (int)ringBuffPara;
                                 break;
                             case "Decimal":
-                                cmdNumberEntries = (int)(decimal)schemaItem - (int)ringBuffPara;
+                                cmdNumberEntries = (int)(decimal)value - (int)ringBuffPara;
                                 break;
                             case "UInt32":
-                                cmdNumberEntries = (int)((UInt32)schemaItem - ringBuffPara);
+                                cmdNumberEntries = (int)((UInt32)value - ringBuffPara);
                                 break;
                             case "UInt64":
-                                cmdNumberEntries = (int)(UInt64)schemaItem - (int)ringBuffPara;
+                                cmdNumberEntries = (int)(UInt64)value - (int)ringBuffPara;
                                 break;
                             case "Double":
-                                cmdNumberEntries = (int)(double)schemaItem - (int)ringBuffPara;
+                                cmdNumberEntries = (int)(double)value - (int)ringBuffPara;
                                 break;
                         }
                     }
@@ -1392,26 +1392,26 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                     using (OdbcDataReader dr = cmd.ExecuteReader())
                     {
                         dr.Read();
-                        schemaItem = dr.GetValue(0);
-                        switch (schemaItem.GetType().Name)
+                        value = dr.GetValue(0);
+                        switch (value.GetType().Name)
                         {
                             case "Int32":
-                                cmdIDFirst = (int)schemaItem;
+                                cmdIDFirst = (int)value;
                                 break;
                             case "Int64":
-                                cmdIDFirst = (int)(Int64)schemaItem;
+                                cmdIDFirst = (int)(Int64)value;
                                 break;
                             case "Decimal":
-                                cmdIDFirst = (int)(decimal)schemaItem;
+                                cmdIDFirst = (int)(decimal)value;
                                 break;
                             case "UInt32":
-                                cmdIDFirst = (int)(UInt32)schemaItem;
+                                cmdIDFirst = (int)(UInt32)value;
                                 break;
                             case "UInt64":
-                                cmdIDFirst = (int)(UInt64)schemaItem;
+                                cmdIDFirst = (int)(UInt64)value;
                                 break;
                             case "Double":
-                                cmdIDFirst = (int)(double)schemaItem;
+                                cmdIDFirst = (int)(double)value;
                                 break;
                         }
                     }

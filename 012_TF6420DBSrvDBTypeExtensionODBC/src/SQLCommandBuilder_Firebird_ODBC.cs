@@ -574,8 +574,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
         /// <returns>string for command</returns>
         public override string GetDateTimeString(DateTime dt)
         {
-            string result = base.GetDateTimeString(dt);
-            return result;
+            return base.GetDateTimeString(dt);
         }
 
         /// <summary>
@@ -584,8 +583,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
         /// <returns></returns>
         public override SQLCmdSyntaxItems GetSyntaxItems()
         {
-            SQLCmdSyntaxItems items = new SQLCmdSyntaxItems("\"", "\"", "", "x'{0}'"); // Quoted String Defined by ODBC
-            return items;
+            return new SQLCmdSyntaxItems("\"", "\"", "", "x'{0}'"); // Quoted String Defined by ODBC
         }
 
         /// <summary>

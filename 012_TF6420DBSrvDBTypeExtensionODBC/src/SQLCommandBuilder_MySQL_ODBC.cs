@@ -454,9 +454,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
 
 		public override SQLCmdSyntaxItems GetSyntaxItems()
 		{
-			SQLCmdSyntaxItems item = new SQLCmdSyntaxItems("`", "`", "", "0x{0}");
-
-			return item;
+			return new SQLCmdSyntaxItems("`", "`", "", "0x{0}");
 		}
 
 		protected override void GetColumnsAndValues(ICommandParameter[] parameter, out String[] columns, out String[] values)

@@ -94,7 +94,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
             }
             catch (SqlException ex)
             {
-                throw new DBTypeException((int)ex.Number, ex.State.ToString(), ex.Message, ex);
+                throw new DBTypeException(ex.Number, ex.State.ToString(), ex.Message, ex);
             }
         }
 
@@ -135,9 +135,9 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
         {
             // SELECT TOP 1 with KeyInfo is used only to obtain column metadata, including
             // read-only flags, at the cost of reading one row.
-            string cmd = this.TableNameCheck(tableName);
+            string tableNameChecked = this.TableNameCheck(tableName);
 
-            return this.GetCommandSchema(string.Format("SELECT TOP 1 * FROM [{0}];", cmd));
+            return this.GetCommandSchema(string.Format("SELECT TOP 1 * FROM [{0}];", tableNameChecked));
         }
 
         /// <summary>
@@ -174,7 +174,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
             {
                 this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
 
-                throw new DBTypeException((int)ex.Number, ex.State.ToString(), ex.Message, ex);
+                throw new DBTypeException(ex.Number, ex.State.ToString(), ex.Message, ex);
             }
         }
 
@@ -222,7 +222,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
             }
             catch (SqlException ex)
             {
-                throw new DBTypeException((int)ex.Number, ex.State.ToString(), ex.Message, ex);
+                throw new DBTypeException(ex.Number, ex.State.ToString(), ex.Message, ex);
             }
         }
 
@@ -297,7 +297,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
             {
                 this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
 
-                throw new DBTypeException((int)ex.Number, ex.State.ToString(), ex.Message, ex);
+                throw new DBTypeException(ex.Number, ex.State.ToString(), ex.Message, ex);
             }
         }
 
@@ -392,7 +392,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
             {
                 this.OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed SQL Query", sqlCmd);
 
-                throw new DBTypeException((int)ex.Number, ex.State.ToString(), ex.Message, ex);
+                throw new DBTypeException(ex.Number, ex.State.ToString(), ex.Message, ex);
             }
         }
 
@@ -452,7 +452,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
             }
             catch (SqlException ex)
             {
-                throw new DBTypeException((int)ex.Number, ex.State.ToString(), ex.Message, ex);
+                throw new DBTypeException(ex.Number, ex.State.ToString(), ex.Message, ex);
             }
         }
 
@@ -477,7 +477,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
             }
             catch (SqlException ex)
             {
-                throw new DBTypeException((int)ex.Number, ex.State.ToString(), ex.Message, ex);
+                throw new DBTypeException(ex.Number, ex.State.ToString(), ex.Message, ex);
             }
         }
 
@@ -575,7 +575,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
             }
             catch (SqlException ex)
             {
-                throw new DBTypeException((int)ex.Number, ex.State.ToString(), ex.Message, ex);
+                throw new DBTypeException(ex.Number, ex.State.ToString(), ex.Message, ex);
             }
         }
 
@@ -600,7 +600,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
             }
             catch (SqlException ex)
             {
-                throw new DBTypeException((int)ex.Number, ex.State.ToString(), ex.Message, ex);
+                throw new DBTypeException(ex.Number, ex.State.ToString(), ex.Message, ex);
             }
         }
 
@@ -1210,7 +1210,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
             int iCnt = 1;
             List<SQLCommandParameter> prmList = new List<SQLCommandParameter>();
 
-            foreach (PLCDBCmdParameterItem item in (List<PLCDBCmdParameterItem>)paraList)
+            foreach (PLCDBCmdParameterItem item in paraList)
             {
                 string alias = String.Format("{{{0}}}", item.ParameterName);
                 // Items whose placeholder is not in the expression get no parameter and take no
@@ -1397,7 +1397,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
             }
             catch (SqlException ex)
             {
-                throw new DBTypeException((int)ex.Number, ex.State.ToString(), ex.Message, ex);
+                throw new DBTypeException(ex.Number, ex.State.ToString(), ex.Message, ex);
             }
         }
 
@@ -1464,11 +1464,11 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
                         switch (value.GetType().Name)
                         {
                             case "Int32": ringBufferClean = ((Int32)value); break;
-                            case "Int64": ringBufferClean = ((Int32)((Int32)(Int64)value)); break;
-                            case "Decimal": ringBufferClean = ((Int32)((Int32)(Decimal)value)); break;
-                            case "UInt32": ringBufferClean = ((Int32)((Int32)(UInt32)value)); break;
-                            case "UInt64": ringBufferClean = ((Int32)((Int32)(UInt64)value)); break;
-                            case "Double": ringBufferClean = ((Int32)((Int32)(Double)value)); break;
+                            case "Int64": ringBufferClean = ((Int32)(Int64)value); break;
+                            case "Decimal": ringBufferClean = ((Int32)(Decimal)value); break;
+                            case "UInt32": ringBufferClean = ((Int32)(UInt32)value); break;
+                            case "UInt64": ringBufferClean = ((Int32)(UInt64)value); break;
+                            case "Double": ringBufferClean = ((Int32)(Double)value); break;
                         }
                     }
 
@@ -1484,7 +1484,7 @@ namespace TF6420DBSrv.DBTypeExtension.MsSQL
             }
             catch (SqlException ex)
             {
-                throw new DBTypeException((int)ex.Number, ex.State.ToString(), ex.Message, ex);
+                throw new DBTypeException(ex.Number, ex.State.ToString(), ex.Message, ex);
             }
         }
 

@@ -1859,7 +1859,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
         /// <summary>
         /// Trims the table to at most ringBuffPara rows by deleting the lowest IDs. It assumes an
         /// ID column whose values run contiguously upward from the minimum. Example: 1000 rows,
-        /// ringBuffPara 800 and MIN(ID) 5001 give rowsRemaining 200, and the statement deletes ID
+        /// ringBuffPara 800 and MIN(ID) 5001 give rowsToDelete 200, and the statement deletes ID
         /// &lt; 5201, which is 200 rows if there are no gaps.
         /// </summary>
         public void RingBuffer_Count(string tableName, uint ringBuffPara)
@@ -1869,8 +1869,8 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                 //Check Tablename for SQL compilance
                 string tableName_Checked = TableNameCheck(tableName);
 
-                int rowsRemaining = 0;
-                int rowsTotal = 0;
+                int rowsToDelete = 0;
+                int minID = 0;
                 object o = null;
                 using (OracleCommand cmd = Conn.CreateCommand())
                 {
@@ -1883,29 +1883,29 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                         o = dr.GetValue(0);
                         // COUNT(*) comes back in whatever .NET type the provider chooses, so each
                         // numeric type is unboxed explicitly. A type not listed leaves
-                        // rowsRemaining at 0.
+                        // rowsToDelete at 0.
                         switch (o.GetType().Name)
                         {
                             case "Int32":
                                 // This goes negative when the table holds fewer rows than
                                 // ringBuffPara. The delete threshold then falls below MIN(ID) and
                                 // nothing is removed.
-                                rowsRemaining = (int)o - (int)ringBuffPara;
+                                rowsToDelete = (int)o - (int)ringBuffPara;
                                 break;
                             case "Int64":
-                                rowsRemaining = (int)(Int64)o - (int)ringBuffPara;
+                                rowsToDelete = (int)(Int64)o - (int)ringBuffPara;
                                 break;
                             case "Decimal":
-                                rowsRemaining = (int)(decimal)o - (int)ringBuffPara;
+                                rowsToDelete = (int)(decimal)o - (int)ringBuffPara;
                                 break;
                             case "UInt32":
-                                rowsRemaining = (int)((uint)o - ringBuffPara);
+                                rowsToDelete = (int)((uint)o - ringBuffPara);
                                 break;
                             case "UInt64":
-                                rowsRemaining = (int)(UInt64)o - (int)ringBuffPara;
+                                rowsToDelete = (int)(UInt64)o - (int)ringBuffPara;
                                 break;
                             case "Double":
-                                rowsRemaining = (int)(Double)o - (int)ringBuffPara;
+                                rowsToDelete = (int)(Double)o - (int)ringBuffPara;
                                 break;
                         }
                     }
@@ -1915,27 +1915,27 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                     {
                         dr.Read();
                         o = dr.GetValue(0);
-                        // On an empty table MIN(ID) is DBNull. No case matches, so rowsTotal stays
+                        // On an empty table MIN(ID) is DBNull. No case matches, so minID stays
                         // 0 and the threshold becomes a non-positive number.
                         switch (o.GetType().Name)
                         {
                             case "Int32":
-                                rowsTotal = (int)o;
+                                minID = (int)o;
                                 break;
                             case "Int64":
-                                rowsTotal = (int)(Int64)o;
+                                minID = (int)(Int64)o;
                                 break;
                             case "Decimal":
-                                rowsTotal = (int)(decimal)o;
+                                minID = (int)(decimal)o;
                                 break;
                             case "UInt32":
-                                rowsTotal = (int)(uint)o;
+                                minID = (int)(uint)o;
                                 break;
                             case "UInt64":
-                                rowsTotal = (int)(UInt64)o;
+                                minID = (int)(UInt64)o;
                                 break;
                             case "Double":
-                                rowsTotal = (int)(Double)o;
+                                minID = (int)(Double)o;
                                 break;
                         }
                     }
@@ -1943,7 +1943,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                     // The threshold is a computed integer concatenated into the text, not a bind
                     // variable. Parameters are cleared because the same command object was reused
                     // for the two reads.
-                    cmd.CommandText = commandBuilder.CreateCommand_DELETE("", tableName_Checked, "ID < " + (rowsTotal + rowsRemaining).ToString()).CommandString;
+                    cmd.CommandText = commandBuilder.CreateCommand_DELETE("", tableName_Checked, "ID < " + (minID + rowsToDelete).ToString()).CommandString;
                     cmd.Parameters.Clear();
                     cmd.ExecuteNonQuery();
                 }

@@ -563,8 +563,8 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
 			string tab = TabStops ? "\t" : "";
 			string lb = LineBreaks ? "\n" : "";
 			List<ICommand> temp = new List<ICommand>();
-			bool isIndex = false;
-			string cName = string.Empty;
+			bool foundIdentity = false;
+			string identityCol = string.Empty;
 			StringBuilder sb = new StringBuilder();
 			sb.Append("CREATE TABLE ");
 			if (string.IsNullOrEmpty(nameSpace))
@@ -590,8 +590,8 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
 				if (!string.IsNullOrEmpty(parameter.Data?.ToString()) && ((string)parameter.Data).ToUpper().IndexOf("IDENTITY") > -1)
 				{
 					sb.AppendFormat("\"{0}\" {1} NOT NULL ENABLE", parameter.Name, parameter.Type.ColumnTypeName);
-					isIndex = true;
-					cName = parameter.Name;
+					foundIdentity = true;
+					identityCol = parameter.Name;
 				}
 				else
 				{
@@ -614,7 +614,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
 			sb.AppendLine(")");
 			temp.Add(CreateCommand(sb.ToString()));
 			#region AUTO_INCREMENT
-			if (isIndex)
+			if (foundIdentity)
 			{
 				temp.Add(CreateCommand(
 					$"CREATE SEQUENCE " + table.ToUpper().Replace("\"", "").Replace(".", "_") + "_SEQ " +
@@ -626,11 +626,11 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
 					"NOCYCLE"));
 				string onTable = string.IsNullOrEmpty(nameSpace) ? $"\"{table}\"" : $"\"{nameSpace}\".\"{table}\"";
 				sb.Clear();
-				sb.AppendLine($"CREATE TRIGGER {table.ToUpper().Replace("\"", "").Replace(".", "_")}_{cName.ToUpper()}_TRG BEFORE INSERT ON {onTable}");
+				sb.AppendLine($"CREATE TRIGGER {table.ToUpper().Replace("\"", "").Replace(".", "_")}_{identityCol.ToUpper()}_TRG BEFORE INSERT ON {onTable}");
 				sb.AppendLine($"{tab}FOR EACH ROW ");
 				sb.AppendLine($"{tab}BEGIN");
 				sb.Append($"{tab}{tab}");
-				sb.AppendLine($"SELECT {table.ToUpper().Replace("\"", "").Replace(".", "_")}_SEQ.NEXTVAL INTO :NEW.\"{cName}\" FROM DUAL;");
+				sb.AppendLine($"SELECT {table.ToUpper().Replace("\"", "").Replace(".", "_")}_SEQ.NEXTVAL INTO :NEW.\"{identityCol}\" FROM DUAL;");
 				sb.AppendLine($"{tab}END;");
 
 				temp.Add(CreateCommand(sb.ToString()));

@@ -248,8 +248,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB2
             // Measurement, tags, fields and timestamp are joined by single spaces as line protocol
             // expects. With no timestamp the line still ends in a trailing space.
             wholeCommand = $"{sDisclaimerLine}{lf}{lf}{cLineProtocolIdentifier}{EscapeLineProtocolMeasurement(measurementName)}{strTagsComposition} {strFields} {strTimestamp}";
-            ICommand cmd = CreateCommand(wholeCommand);
-            return cmd;
+            return CreateCommand(wholeCommand);
         }
         public override ICommand CreateCommand_UPDATE(string nameSpace, string table, string[] columns = null, string[] values = null, string condition = null)
         {
@@ -268,16 +267,14 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB2
         {
             // Produces a template only; the predicate must be edited by the user before use.
             string wholeCommand = $"{sDisclaimerLinePredicate}\r{cDeleteIdentifier}{cFieldLabel}= \"insert value for condition here\"";
-            ICommand cmd = CreateCommand(wholeCommand);
-            return cmd;
+            return CreateCommand(wholeCommand);
         }
 
         public override ICommand CreateCommand_DROP_Table(string nameSpace, string table)
         {
             // The table name is escaped inline for a quoted delete predicate on the measurement.
             string wholeCommand = $"{cDeleteIdentifier}{cMeasurementLabel}=\"{table?.Replace("\\", "\\\\").Replace("\"", "\\\"")}\"";
-            ICommand cmd = CreateCommand(wholeCommand);
-            return cmd;
+            return CreateCommand(wholeCommand);
         }
 
         public override ICommand CreateCommand_CREATE_DB(string database, string additionalConfig = null)

@@ -207,25 +207,25 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                         // The first batch is stamped with local time taken after the reader opened
                         // and the schema was read, not with the time the call started.
                         TimeStamp = DateTime.Now.ToFileTime();
-                        uint i = 0, k = 0;
+                        uint sampleCnt = 0, notificationCnt = 0;
                         // An initial status with zero samples is sent before any row is read, so
                         // the receiver sees the query as busy from the start.
-                        OnExecuteQueryStatusNotification(statusNotification, i, false, false, false);
+                        OnExecuteQueryStatusNotification(statusNotification, sampleCnt, false, false, false);
                         while (dataReader.Read())
                         {
                             object[] values = new object[dataReader.FieldCount];
                             dataReader.GetValues(values);
                             ConvertValues(dataReader, schema, values);
                             data.Add(values);
-                            i++;
+                            sampleCnt++;
                             // A batch is sent only when exactly sampleCount rows are buffered.
                             // With sampleCount 0 this never matches, and every row goes out in the
                             // single final notification.
                             if (sampleCount == data.Count)
                             {
-                                OnExecuteQueryStatusNotification(statusNotification, i, false, false, false);
+                                OnExecuteQueryStatusNotification(statusNotification, sampleCnt, false, false, false);
                                 OnExecuteQueryNotification(dataNotification, TimeStamp, schema, data);
-                                k++;
+                                notificationCnt++;
                                 // Each full batch advances the start stamp by rows × cycle time in
                                 // 100 ns FileTime ticks, e.g. 10 rows at 5 ms add 10 × 50000 =
                                 // 500000.
@@ -242,13 +242,13 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                         // with one zero-row data notification.
                         if (!NotificationCts.Token.IsCancellationRequested)
                         {
-                            k++;
+                            notificationCnt++;
                             OnExecuteQueryNotification(dataNotification, TimeStamp, schema, data);
                         }
                         // This is the closing status. It reports the total rows read and whether a
                         // stop was requested. Earlier status calls pass done = false, so they
                         // report the query as still busy.
-                        OnExecuteQueryStatusNotification(statusNotification, i, NotificationCts.Token.IsCancellationRequested, true, false);
+                        OnExecuteQueryStatusNotification(statusNotification, sampleCnt, NotificationCts.Token.IsCancellationRequested, true, false);
                     }
                 }
 
@@ -972,8 +972,7 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                 using (Microsoft.Data.Sqlite.SqliteCommand dbCmd = Conn.CreateCommand())
                 {
                     dbCmd.CommandTimeout = this.CommandTimeout;
-                    string cmdStr = commandBuilder.CreateCommand_DELETE("", tableName, "Timestamp < @1").CommandString;
-                    dbCmd.CommandText = cmdStr;
+                    dbCmd.CommandText = commandBuilder.CreateCommand_DELETE("", tableName, "Timestamp < @1").CommandString;
                     dbCmd.Parameters.Clear();
                     // The cutoff is bound as Text, so the comparison is a string comparison
                     // against the stored Timestamp values. It holds only if both use the same

@@ -223,46 +223,46 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
 
         protected override void GetColumnsAndValues(ICommandParameter[] parameter, out string[] columns, out string[] values)
         {
-            List<string> Cs = new List<string>();
-            List<string> Vs = new List<string>();
+            List<string> cols = new List<string>();
+            List<string> vals = new List<string>();
 
             foreach (var p in parameter)
             {
-                Cs.Add(p.Name);
+                cols.Add(p.Name);
 
                 switch (p.Type.DataType)
                 {
                     case "Char":
                     case "String":
-                        Vs.Add("'" + (p.Data as string)?.Replace("'", "''") + "'");
+                        vals.Add("'" + (p.Data as string)?.Replace("'", "''") + "'");
                         continue;
                     case "DateTime":
                         if (p.Data == null)
                         {
-                            Vs.Add("NULL");
+                            vals.Add("NULL");
                         }
                         else if (p.Data.GetType() == typeof(string))
                         {
                             if ((p.Data as string) != "CURRENT_TIMESTAMP" && (p.Data as string) != "CURRENT_DATE")
                             {
-                                Vs.Add("'" + (p.Data as string).Replace("'", "''") + "'");
+                                vals.Add("'" + (p.Data as string).Replace("'", "''") + "'");
                             }
                             else
                             {
-                                Vs.Add("" + ((string)p.Data) + "");
+                                vals.Add("" + ((string)p.Data) + "");
                             }
                         }
                         else if (p.Data is DateTime?)
                         {
                             var dt = (DateTime?)p.Data;
-                            Vs.Add("'" + dt.Value.ToString("yyyy-MM-dd HH:mm:ss") + "'");
+                            vals.Add("'" + dt.Value.ToString("yyyy-MM-dd HH:mm:ss") + "'");
                         }
                         continue;
                     case "Byte[]":
 
                         if (p.Data == null)
                         {
-                            Vs.Add("NULL");
+                            vals.Add("NULL");
                         }
                         else if (p.Data.GetType() == typeof(string))
                         {
@@ -280,7 +280,7 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                                     }
                                 }
 
-                                Vs.Add(string.Format("X'{0}'", hex_string));
+                                vals.Add(string.Format("X'{0}'", hex_string));
                             }
                             else
                             {
@@ -294,31 +294,31 @@ namespace TF6420DBSrv.DBTypeExtension.SQLite
                                             hex_string += v.ToString("X2");
                                         }
                                     }
-                                    Vs.Add(string.Format("X'{0}'", hex_string));
+                                    vals.Add(string.Format("X'{0}'", hex_string));
                                 }
                             }
                         }
                         else if (p.Data is byte[])
                         {
                             var hex_data = BitConverter.ToString(p.Data as byte[]).Replace("-", "");
-                            Vs.Add(string.Format("X'{0}'", hex_data));
+                            vals.Add(string.Format("X'{0}'", hex_data));
                         }
                         continue;
                     default:
                         if (string.IsNullOrEmpty(p.Data?.ToString()))
                         {
-                            Vs.Add("0");
+                            vals.Add("0");
                         }
                         else
                         {
-                            Vs.Add(Convert.ToString(p.Data, System.Globalization.CultureInfo.InvariantCulture));
+                            vals.Add(Convert.ToString(p.Data, System.Globalization.CultureInfo.InvariantCulture));
                         }
                         continue;
                 }
             }
 
-            columns = Cs.ToArray();
-            values = Vs.ToArray();
+            columns = cols.ToArray();
+            values = vals.ToArray();
         }
 
         public override SQLCmdSyntaxItems GetSyntaxItems()
