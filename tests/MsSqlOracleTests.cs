@@ -91,7 +91,7 @@ namespace TF6420DBSrv.Tests
                 var response = Status(await _server.Call("SQLDBConOpenAsync", ADSRDWRT_SQLDBCONOPEN, 0, Bytes(database), 14), AdsStatusReqResponse.E_Status.Error);
 
                 Assert.Equal(TF6420DBSrv.Errors.TcDBSrvException.E_ErrorType.DataBaseError, response.ErrorType);
-                Assert.Equal(0x80000000u | (1892u << 16), (uint)response.ErrorID.Value & 0xFFFF0000u);   // database facility
+                Assert.Equal(0x80000000u | ((uint)TF6420DBSrv.Errors.HRESULT.E_Facility.eTcDBSrv_DB << 16), (uint)response.ErrorID.Value & 0xFFFF0000u);   // database facility
             }
         }
 

@@ -13,6 +13,7 @@
 //     --route    adds an entry NAME/NETID to the route table (repeatable; none by default)
 using System.Net;
 using AdsRuntime;
+using TwinCAT.Ads;
 
 var listen = new IPEndPoint(IPAddress.Loopback, 48898);
 string netId = "127.0.0.1.1.1";
@@ -37,7 +38,7 @@ foreach (string arg in args)
 var plc = PlcModel.Load(symbolFile);
 var router = new Router(listen, Router.ParseNetId(netId), routes);
 router.AddLocalPort(1, "Router", router.HandleRouterRequest);
-router.AddLocalPort(10000, "SystemService", new SystemService().Handle);
+router.AddLocalPort((ushort)AmsPort.SystemService, "SystemService", new SystemService().Handle);
 router.AddLocalPort(30, "LicenseService", LicenseService.Handle);
 router.AddLocalPort(851, "PlcRuntime", new PlcRuntime(plc).Handle);
 
