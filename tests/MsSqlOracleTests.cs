@@ -13,7 +13,7 @@ using static TF6420DBSrv.Tests.SqlRequests;
 namespace TF6420DBSrv.Tests
 {
     /// <summary>
-    /// The SQL Server (013) and Oracle (015) plug-ins in a server started in this process. No such
+    /// The SQL Server (MsSQL) and Oracle plug-ins in a server started in this process. No such
     /// database server is at hand, so the databases added as a controller adds them point at a
     /// loopback port where nothing listens.
     /// </summary>

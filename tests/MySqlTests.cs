@@ -33,7 +33,7 @@ namespace TF6420DBSrv.Tests
     }
 
     /// <summary>
-    /// The licensed jobs behind the licence check on a MySQL-type database (plug-in 001): the
+    /// The licensed jobs behind the licence check on a MySQL-type database (MySql plug-in): the
     /// handlers are called with the bytes a controller sends.
     /// </summary>
     [Collection("Server")]
@@ -50,7 +50,7 @@ namespace TF6420DBSrv.Tests
                 Query(statement);
         }
 
-        private static readonly Type ConnectionType = DriverConnection("001_TF6420DBSrvDBTypeExtensionMySql", "MySqlConnector.dll", "MySqlConnector.MySqlConnection");
+        private static readonly Type ConnectionType = DriverConnection("TF6420DBSrv.DBTypeExtension.MySql", "MySqlConnector.dll", "MySqlConnector.MySqlConnection");
 
         /// <summary>
         /// Runs SQL on the test database with the driver the plug-in ships; values as parameters @p0, @p1, ...

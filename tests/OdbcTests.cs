@@ -11,8 +11,8 @@ using static TF6420DBSrv.Tests.SqlRequests;
 namespace TF6420DBSrv.Tests
 {
     /// <summary>
-    /// A runtime stand-in and an in-process server whose configuration has ODBC databases (014
-    /// type Database_Odbc): DBID 1 the generic connector on the MariaDB driver, 2 the MySQL flavour
+    /// A runtime stand-in and an in-process server whose configuration has ODBC databases
+    /// (configuration type Database_Odbc): DBID 1 the generic connector on the MariaDB driver, 2 the MySQL flavour
     /// on MariaDB (TCDBSRV_MYSQL), 3 the PostgreSQL flavour on PostgreSQL (TCDBSRV_PG), and 4 to 6
     /// the Oracle, DB2 and Firebird flavours, whose drivers are not installed.
     /// </summary>
@@ -54,7 +54,7 @@ namespace TF6420DBSrv.Tests
     }
 
     /// <summary>
-    /// The licensed jobs behind the licence check on ODBC databases (plug-ins 012: the generic
+    /// The licensed jobs behind the licence check on ODBC databases (ODBC plug-ins: the generic
     /// connector and its flavours, one DLL each): the handlers are called with the bytes a
     /// controller sends.
     /// </summary>
@@ -72,7 +72,7 @@ namespace TF6420DBSrv.Tests
                 Query(dbId, statement);
         }
 
-        private static readonly Type ConnectionType = DriverConnection("012_TF6420DBSrvDBTypeExtensionODBC", Path.Combine("runtimes", "unix", "lib", "net10.0", "System.Data.Odbc.dll"), "System.Data.Odbc.OdbcConnection");
+        private static readonly Type ConnectionType = DriverConnection("TF6420DBSrv.DBTypeExtension.ODBC", Path.Combine("runtimes", "unix", "lib", "net10.0", "System.Data.Odbc.dll"), "System.Data.Odbc.OdbcConnection");
 
         /// <summary>
         /// Runs SQL on the database of the DBID through ODBC; values as positional parameters (?).

@@ -13,7 +13,7 @@ namespace TF6420DBSrv.Tests
 {
     /// <summary>
     /// A runtime stand-in and an in-process server whose configuration has the PostgreSQL database
-    /// of TCDBSRV_PG (DBID 1, plug-in 010) and the same database with a wrong password (DBID 2).
+    /// of TCDBSRV_PG (DBID 1, PostgreSQL plug-in) and the same database with a wrong password (DBID 2).
     /// </summary>
     public sealed class PostgreSqlServerFixture : IAsyncLifetime
     {
@@ -36,7 +36,7 @@ namespace TF6420DBSrv.Tests
     }
 
     /// <summary>
-    /// The licensed jobs behind the licence check on a PostgreSQL-type database (plug-in 010, its
+    /// The licensed jobs behind the licence check on a PostgreSQL-type database (PostgreSQL plug-in, its
     /// asynchronous class): the handlers are called with the bytes a controller sends.
     /// </summary>
     [Collection("Server")]
@@ -54,7 +54,7 @@ namespace TF6420DBSrv.Tests
                 Query(statement);
         }
 
-        private static readonly Type ConnectionType = DriverConnection("010_TF6420DBSrvDBTypeExtensionPostgr", "Npgsql.dll", "Npgsql.NpgsqlConnection");
+        private static readonly Type ConnectionType = DriverConnection("TF6420DBSrv.DBTypeExtension.PostgreSQL", "Npgsql.dll", "Npgsql.NpgsqlConnection");
 
         /// <summary>
         /// Runs SQL on the test database with the driver the plug-in ships; values as parameters @p0, @p1, ...

@@ -344,7 +344,7 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public void Loader_takes_the_most_derived_database_type_of_a_plugin()
         {
-            string dll = Path.Combine(ServerPaths.PluginDir, "010_TF6420DBSrvDBTypeExtensionPostgr", "TF6420DBSrv.DBTypeExtension.PostgreSQL.dll");
+            string dll = Path.Combine(ServerPaths.PluginDir, "TF6420DBSrv.DBTypeExtension.PostgreSQL", "TF6420DBSrv.DBTypeExtension.PostgreSQL.dll");
 
             var plugin = new TF6420DBSrv.Core.Server.DBTypeExtension(dll);
 

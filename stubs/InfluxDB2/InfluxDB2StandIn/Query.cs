@@ -1,4 +1,4 @@
-// Stand-in for the query engine of the version-2 time-series database server that plug-in 017
+// Stand-in for the query engine of the version-2 time-series database server that the InfluxDB2 plug-in
 // talks to, which cannot be had on this machine. It runs the subset of the server's pipe-forward
 // query scripts that the plug-in's command builder and connector produce, on the points kept by
 // Store.cs, and answers in the server's annotated CSV (#datatype, #group, #default, header row,

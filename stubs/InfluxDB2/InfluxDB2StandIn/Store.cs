@@ -1,4 +1,4 @@
-// Stand-in for the storage of the version-2 time-series database server that plug-in 017 talks
+// Stand-in for the storage of the version-2 time-series database server that the InfluxDB2 plug-in talks
 // to, which cannot be had on this machine: keeps the points written in line protocol per bucket
 // in memory, one entry per field value, and deletes them by time range and predicate.
 //

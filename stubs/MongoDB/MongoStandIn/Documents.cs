@@ -1,4 +1,4 @@
-// Stand-in for the document database server that plug-in 006 talks to (see Program.cs): query
+// Stand-in for the document database server that the MongoDB plug-in talks to (see Program.cs): query
 // filters, sort order, projections and update operators on BSON documents.
 using MongoDB.Bson;
 

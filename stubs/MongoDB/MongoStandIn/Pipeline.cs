@@ -1,4 +1,4 @@
-// Stand-in for the document database server that plug-in 006 talks to (see Program.cs): the
+// Stand-in for the document database server that the MongoDB plug-in talks to (see Program.cs): the
 // aggregation pipeline stages and expressions.
 using MongoDB.Bson;
 

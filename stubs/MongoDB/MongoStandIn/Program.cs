@@ -1,7 +1,7 @@
-// Stand-in for the document database server that plug-in 006 talks to, which cannot be had on
+// Stand-in for the document database server that the MongoDB plug-in talks to, which cannot be had on
 // this machine. An in-memory server on the loopback address that speaks the server's wire
 // protocol (OP_MSG, and OP_QUERY/OP_REPLY for the legacy hello that opens a connection) with
-// BSON documents, and answers the commands the client driver sends for the calls plug-in 006
+// BSON documents, and answers the commands the client driver sends for the calls the MongoDB plug-in
 // makes. Nothing is written to disk; the data lives as long as the process.
 //
 // Command line: MongoStandIn [--port N]   (default 27017; 0 picks a free port). The line
