@@ -61,6 +61,22 @@ namespace TF6420DBSrv.Tests
             Assert.True(result.Succeded);
             Assert.Equal(version, result.strVersion);
             Assert.Equal(serverVersion, await TF6420Target.GetTcDbSrvVersionAsync(target, CancellationToken.None));
+
+            // the state is polled by one loop, also when the notification is added twice, and
+            // none arrives once it is removed
+            var watcher = new TF6420Target();
+            int states = 0;
+            watcher.TcDBSeverStateChanged += (s, e) => Interlocked.Increment(ref states);
+            watcher.AddTcDBSrvStateNotification(local.netID);
+            watcher.AddTcDBSrvStateNotification(local.netID);
+            for (int i = 0; i < 50 && Volatile.Read(ref states) == 0; i++)
+                await Task.Delay(100);
+            watcher.RemoveTcDBSrvStateNotification();
+            await Task.Delay(1000);
+            int removed = Volatile.Read(ref states);
+            await Task.Delay(2000);
+            Assert.True(removed > 0);
+            Assert.Equal(removed, Volatile.Read(ref states));
         }
     }
 }

@@ -101,8 +101,15 @@ namespace TF6420DBSrv.Tests
                 logger.InitLogFileBinary();
                 logger.Log(LogLevel.Error, new EventId(7, "cat"), "state", Thrown("broken"), (s, e) => s);
                 logger.Log(LogLevel.Debug, new EventId(8, "cat"), "state", Thrown("dropped"), (s, e) => s);
+                // an event id without a name, an exception never thrown (no stack trace), and a
+                // message of fewer than 400 characters but more than 400 bytes
+                logger.Log(LogLevel.Warning, new EventId(9), "state", new InvalidOperationException("unthrown"), (s, e) => s);
+                logger.Log(LogLevel.Error, new EventId(10, "category"), "state", Thrown(new string('ä', 300)), (s, e) => s);
             }
             byte[] log = File.ReadAllBytes(Path.Combine(dir, "TcDBSrvErrorLog.log"));
+            // every entry fills its 1174-byte slot; the message starts 24 bytes into it
+            Assert.Equal(128 + 3 * 1174, log.Length);
+            Assert.Equal("unthrown", Encoding.UTF8.GetString(log, 128 + 1174 + 24, 400).TrimEnd('\0'));
             Assert.Equal((int)LogLevel.Error, BitConverter.ToInt32(log, 128 + 8));
             Assert.Contains("broken", Encoding.UTF8.GetString(log));
             Assert.DoesNotContain("dropped", Encoding.UTF8.GetString(log));

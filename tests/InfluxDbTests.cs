@@ -40,6 +40,12 @@ namespace TF6420DBSrv.Tests
 
             Assert.Equal("[[\"2024-01-02T03:04:05Z\",true,7,\"hall1\",1.5],[\"2024-01-02T03:04:06Z\",false,8,\"hall2\",2.5]]",
                 Values(await QueryAsync("SELECT * FROM plcdata", _db)));
+
+            // a symbol named time gives the point its time, a FILETIME like the sample's
+            byte[] timed = Symbol("stTimed", "ST_Timed", 0, 16, null, Symbol("time", "ULINT", 0, 8, null), Symbol("fValue", "LREAL", 8, 8, null));
+            byte[] sample = Bytes(new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc).ToFileTimeUtc(), 16, new DateTime(2024, 1, 2, 3, 4, 9, DateTimeKind.Utc).ToFileTimeUtc(), 4.5);
+            Status(await Server.Call("NoSqlCmdAsync", ADSRDWRT_NOSQLCMD, Connection, Bytes((short)2, ("timed", 256), timed.Length, timed, sample), 64), Done);
+            Assert.Equal("[[\"2024-01-02T03:04:09Z\",4.5]]", Values(await QueryAsync("SELECT * FROM timed", _db)));
         }
 
         [Fact]

@@ -142,14 +142,15 @@ namespace TF6420DBSrv.Tests
         public async Task Parameterised_command_runs_per_value_row_and_bulk_insert_loads_all_rows()
         {
             string command = Table("A INT, B DOUBLE, C VARCHAR(20)"), bulk = Table("a INT, b DOUBLE, c VARCHAR(20)");
-            byte[] rows = Bytes(CmdRow(1, 1.5, "one"), CmdRow(2, 2.5, "two"));
+            // the third text holds the bulk file's separator and a line break
+            byte[] rows = Bytes(CmdRow(1, 1.5, "one"), CmdRow(2, 2.5, "two"), CmdRow(3, 3.5, "th;r\nee"));
 
             // placeholders in another order than the parameters, a quoted one among them
             Status(await _srv.Command(await _srv.AddParameters(1, rows, CmdParameters), $"INSERT INTO `{command}` (C, A, B) VALUES ('{{c}}', {{a}}, {{b}})"));
             Status(await _srv.Command(await _srv.AddParameters(1, rows, CmdParameters), "SQLBULK<INSERT>#" + bulk));
 
             foreach (string table in new[] { command, bulk })
-                Assert.Equal(new[] { (1, 1.5, "one"), (2, 2.5, "two") }, Query($"SELECT A, B, C FROM `{table}` ORDER BY A").Select(r => ((int)r[0], (double)r[1], (string)r[2])));
+                Assert.Equal(new[] { (1, 1.5, "one"), (2, 2.5, "two"), (3, 3.5, "th;r\nee") }, Query($"SELECT A, B, C FROM `{table}` ORDER BY A").Select(r => ((int)r[0], (double)r[1], (string)r[2])));
         }
 
         [Fact]
@@ -211,6 +212,22 @@ namespace TF6420DBSrv.Tests
                 Assert.Equal((3, 4.5), (BitConverter.ToInt32(rows, 0), BitConverter.ToDouble(rows, 8)));
             Assert.Equal((3, 4.5, "n3"), (BitConverter.ToInt32(values, 0), BitConverter.ToDouble(values, b), PlcData.ReadString(values, c, 21)));
             Assert.Null(_srv.Server.SPConfigList.GetValue(sp));
+        }
+
+        [Fact]
+        public async Task Stored_procedure_returns_a_negative_tinyint_output()
+        {
+            string procedure = UniqueName("p");
+            Query($"CREATE PROCEDURE `{procedure}` (OUT t TINYINT) BEGIN SET t = -5; END");
+            _drop.Add($"DROP PROCEDURE IF EXISTS `{procedure}`");
+            uint sp = await _srv.SpConfig(procedure, await _srv.Open(1), SpParameters((Output, TinyInt, 1, "t")));
+
+            AdsReqResponse r = await _srv.Call("SqlStoredProceduresAsync", ADSRDWRT_SQLDBSPNODATARETURN, sp, new byte[8], 18);
+            byte[] values = (await _srv.Call("SQLSPGetValuesAsync", ADSRDWRT_SQLDBSPRETURNVALUES, 0, Bytes(U32(r, 4), (byte)8), 8)).GetBytes();
+            await _srv.SpRelease(sp);
+
+            Status(r);
+            Assert.Equal(-5, (sbyte)values[0]);
         }
 
         [Fact]

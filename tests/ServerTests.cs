@@ -39,7 +39,7 @@ namespace TF6420DBSrv.Tests
     [Collection("Server")]
     public class ServerTests : IClassFixture<DaemonFixture>, IDisposable
     {
-        private const uint SQLiteTypeId = 18;
+        private const uint SQLiteTypeId = 18, FirebirdOdbcTypeId = 9;
 
         private readonly DaemonFixture _fixture;
         private readonly ControllerClient _controller;
@@ -135,6 +135,9 @@ namespace TF6420DBSrv.Tests
             Assert.Equal("SQLite", PlcData.ReadString(extensions.Data, ids.IndexOf((int)SQLiteTypeId) * 341 + 4, 81));
             Assert.Equal(AdsErrorCode.NoError, script.Error);
             Assert.True(new BinaryReader(new MemoryStream(script.Data)).ReadString().Length > 0);
+            // the Firebird ODBC form asks for the user name as text
+            var firebird = XDocument.Parse(new BinaryReader(new MemoryStream(_controller.Read(ADSREAD_CONNSTRINGSCRIPT, FirebirdOdbcTypeId, 8192).Data)).ReadString());
+            Assert.Equal("Standard", firebird.Descendants("Entry").Single(e => (string)e.Attribute("Setting") == "Uid").Attribute("Type").Value);
             Assert.Equal(0u, BitConverter.ToUInt32(odbc.Data));
             Assert.Equal(0u, BitConverter.ToUInt32(oledb.Data));
         }

@@ -580,8 +580,8 @@ namespace TF6420DBSrv.ADSCommunication
 
         public void AddTcDBSrvStateNotification(AmsNetId TargetNetID)
         {
-            // Each call replaces cts without cancelling the previous loop; that loop can then no
-            // longer be stopped through RemoveTcDBSrvStateNotification.
+            // A previous loop is cancelled before its source is replaced, so only one loop polls.
+            this.cts?.Cancel();
             this.cts = new CancellationTokenSource();
             System.Threading.ThreadPool.QueueUserWorkItem(new WaitCallback(this.ReadState), new object[] { TargetNetID, cts.Token });
         }

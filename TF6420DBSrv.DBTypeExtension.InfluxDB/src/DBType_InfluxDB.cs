@@ -1180,10 +1180,11 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                     columnName = symbol.ShortName;
                 }
 
-                // A symbol named time sets the point timestamp instead of adding a field.
+                // A symbol named time sets the point timestamp instead of adding a field; like
+                // the sample timestamp, its integer value is a FILETIME.
                 if(columnName == "time")
                 {
-                    point.Timestamp = (DateTime)CreateDataField(sample, symbol);
+                    point.Timestamp = DateTime.FromFileTimeUtc((long)CreateDataField(sample, symbol));
                 }
                 else
                 {

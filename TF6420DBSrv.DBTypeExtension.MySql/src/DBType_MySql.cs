@@ -379,12 +379,13 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                 int iColCount = dtable.Columns.Count;
                 foreach (DataRow drow in dtable.Rows) {
                     for (int i = 0; i < iColCount; i++) {
-                        // DBNull is written as an empty field. Values are not quoted or escaped,
-                        // so a ';' or a line break inside a value shifts the columns of that row.
+                        // DBNull is written as an empty field. The loader's escape character '\'
+                        // goes before each '\', ';' and line break inside a value, so it reads
+                        // them as part of the value.
                         if (!System.Convert.IsDBNull(drow[i])) {
                             // ToString uses the current culture, so a decimal comma or a local
                             // date format ends up in the file as is.
-                            sw.Write(drow[i].ToString());
+                            sw.Write(System.Text.RegularExpressions.Regex.Replace(drow[i].ToString()!, @"[\\;\r\n]", @"\$0"));
                         }
                         if (i < iColCount - 1) {
                             sw.Write(";");
@@ -734,7 +735,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql {
                         break;
                     case MySqlDbType.Byte:              /*  SByte  = AdsDataTypeId.         ADST_INT8   (16)    */
                         if (ParaList[i].Value.GetType() != typeof(System.DBNull))
-                            bytes = new byte[1] { System.Convert.ToByte((SByte)ParaList[i].Value) };
+                            bytes = new byte[1] { (byte)(SByte)ParaList[i].Value };
                         valueType = ParameterValueInfo.ValueType.e_OneByteValue;
                         break;
                     case MySqlDbType.UByte:

@@ -96,7 +96,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                                     "Database"), 
                                 new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Browsable_File), new System.Xml.Linq.XAttribute("Setting", "Client"), new System.Xml.Linq.XAttribute("BrowserFilter", OperatingSystem.IsWindows() ? "fbclient.dll (*.dll)|*.dll" : "libfbclient.so (libfbclient.so*)|libfbclient.so*"), // Linux: libfbclient.so.2 (libfbclient2)
                                     "Client"), 
-                                new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Browsable_File), new System.Xml.Linq.XAttribute("Setting", "Uid"),
+                                new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Standard), new System.Xml.Linq.XAttribute("Setting", "Uid"),
                                     "Uid"), 
                                 new System.Xml.Linq.XElement("Entry", new System.Xml.Linq.XAttribute("Type", ConnStringEntryType.Password), new System.Xml.Linq.XAttribute("Setting", "Pwd"), 
                                     "Pwd")

@@ -827,9 +827,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                             paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int16)paraList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case "SByte":
-                            // A signed byte goes through Convert.ToByte, which accepts only values
-                            // from 0 to 127.
-                            paraValueList.Add(new ParameterValueInfo(new byte[] { Convert.ToByte((sbyte)paraList[i].Value) }, ParameterValueInfo.ValueType.e_OneByteValue));
+                            paraValueList.Add(new ParameterValueInfo(new byte[] { (byte)(sbyte)paraList[i].Value }, ParameterValueInfo.ValueType.e_OneByteValue));
                             break;
                         case "Byte":
                             paraValueList.Add(new ParameterValueInfo(new byte[] { (byte)paraList[i].Value }, ParameterValueInfo.ValueType.e_OneByteValue));
@@ -899,7 +897,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                         case OdbcType.TinyInt:
                             // A TinyInt output value is expected to arrive boxed as Int16 and is
                             // narrowed to a signed byte before the conversion.
-                            paraValueList.Add(new ParameterValueInfo(new byte[] { Convert.ToByte((sbyte)(Int16)paraList[i].Value) }, ParameterValueInfo.ValueType.e_OneByteValue));
+                            paraValueList.Add(new ParameterValueInfo(new byte[] { (byte)(sbyte)(Int16)paraList[i].Value }, ParameterValueInfo.ValueType.e_OneByteValue));
                             break;
                         case OdbcType.Decimal:
                             // A decimal is sent back as an 8-byte double, so precision beyond

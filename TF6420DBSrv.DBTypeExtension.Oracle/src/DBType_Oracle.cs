@@ -1247,7 +1247,7 @@ namespace TF6420DBSrv.DBTypeExtension.Oracle
                                 break;
 
                             case "SByte":
-                                paraValueList.Add(new ParameterValueInfo(new byte[] { Convert.ToByte((SByte)ParaList[i].Value) }, ParameterValueInfo.ValueType.e_OneByteValue));
+                                paraValueList.Add(new ParameterValueInfo(new byte[] { (byte)(SByte)ParaList[i].Value }, ParameterValueInfo.ValueType.e_OneByteValue));
                                 break;
 
                             case "Byte":

@@ -1651,8 +1651,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                             break;
                         case "SByte":
                             // Signed bytes are reported with the Boolean value type.
-                            // Convert.ToByte throws for negative values.
-                            paraValueList.Add(new ParameterValueInfo(new byte[] { System.Convert.ToByte((sbyte)ParaList[i].Value) }, ParameterValueInfo.ValueType.e_OneByteValue));
+                            paraValueList.Add(new ParameterValueInfo(new byte[] { (byte)(sbyte)ParaList[i].Value }, ParameterValueInfo.ValueType.e_OneByteValue));
                             break;
                         case "Boolean":
                             paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Boolean)ParaList[i].Value), ParameterValueInfo.ValueType.e_OneByteValue));

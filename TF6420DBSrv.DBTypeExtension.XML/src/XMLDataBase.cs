@@ -455,7 +455,6 @@ namespace TF6420DBSrv.DBTypeExtension.XML
                     }
 
                     //coppy items to the schema
-                    fileStream.SetLength(0);
                     schema.Items.Clear();
                     foreach (XmlSchemaSimpleType SimpleType in DBTypes)
                     {
@@ -484,7 +483,8 @@ namespace TF6420DBSrv.DBTypeExtension.XML
 
                     schema.Items.Add(rootElement);
 
-                    //Save schema file
+                    //Save schema file; truncated only now, so a failure above leaves it as it was
+                    fileStream.SetLength(0);
                     schema.Write(fileStream);
                 }
                 #endregion [ modify schema ]

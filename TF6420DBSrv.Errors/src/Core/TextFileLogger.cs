@@ -97,19 +97,27 @@ namespace TF6420DBSrv.Errors.Core
 
                     LoggerBinary.Write(DateTime.Now.Ticks);  // ID (unique, timestamp)
                     LoggerBinary.Write((int)logLevel);       // type of entry
-                    // BinaryWriter writes the name as a length-prefixed string.
-                    LoggerBinary.Write(eventId.Name);           // category of entry
+                    // The name goes into a fixed, zero-padded 8-byte field (cut if longer), so
+                    // every entry keeps EntryLength bytes; a null name leaves the field empty.
+                    byte[] category = new byte[8];
+                    if (eventId.Name != null)
+                    {
+                        byte[] nameBytes = AdsProtocolEncoding.Encoding.GetBytes(eventId.Name);
+                        Array.Copy(nameBytes, category, Math.Min(nameBytes.Length, category.Length));
+                    }
+                    LoggerBinary.Write(category);           // category of entry
 
                     LoggerBinary.Write(eventId.Id);          // event ID of entry
 
                     string msg = exception.Message;
-                    string stackTrace = exception.StackTrace;
+                    // An exception that was never thrown has no stack trace.
+                    string stackTrace = exception.StackTrace ?? string.Empty;
 
                     // description line buffer
                     byte[] buffer = new byte[cMsgBuffer];
-                    // Text longer than the field is cut to cMsgBuffer bytes; shorter text is
-                    // zero-padded.
-                    if (msg.Length < cMsgBuffer)
+                    // Text whose encoded bytes exceed the field is cut to cMsgBuffer bytes;
+                    // shorter text is zero-padded.
+                    if (AdsProtocolEncoding.Encoding.GetByteCount(msg) < cMsgBuffer)
                     {
                         AdsProtocolEncoding.Encoding.GetBytes(msg).CopyTo(buffer, 0);
                     }
@@ -121,7 +129,7 @@ namespace TF6420DBSrv.Errors.Core
 
                     // stack strace buffer
                     buffer = new byte[cStackMsgBuffer];
-                    if (stackTrace.Length < cStackMsgBuffer)
+                    if (AdsProtocolEncoding.Encoding.GetByteCount(stackTrace) < cStackMsgBuffer)
                     {
                         AdsProtocolEncoding.Encoding.GetBytes(stackTrace).CopyTo(buffer, 0);
                     }
