@@ -23,20 +23,21 @@ namespace TF6420DBSrv.Tests
         public string OldAscii => Path.Combine(Dir, "old.txt");
         public string NewAscii => Path.Combine(Dir, "new.csv");
         public string AutologAscii => Path.Combine(Dir, "autolog.txt");
+        public string OtherXml => Path.Combine(Dir, "other.xml");
         public string OtherXsd => Path.Combine(Dir, "other.xsd");
 
         public async Task InitializeAsync() => (Runtime, Server) = await StartAsync(() =>
         {
             File.WriteAllText(XmlFile, @"<?xml version=""1.0"" encoding=""utf-8""?><XmlDB />");
             File.WriteAllText(XsdFile, @"<xs:schema xmlns:xs=""http://www.w3.org/2001/XMLSchema""><xs:element name=""XmlDB""><xs:complexType><xs:sequence minOccurs=""1"" maxOccurs=""1"" /></xs:complexType></xs:element></xs:schema>");
-            File.WriteAllText(Path.Combine(Dir, "other.xml"), @"<?xml version=""1.0"" encoding=""utf-8""?><XmlOther><measures /></XmlOther>");
+            File.WriteAllText(OtherXml, @"<?xml version=""1.0"" encoding=""utf-8""?><XmlOther><measures /></XmlOther>");
             File.WriteAllText(OtherXsd, @"<xs:schema xmlns:xs=""http://www.w3.org/2001/XMLSchema""><xs:complexType name=""measures_Type""><xs:sequence><xs:element name=""row"" minOccurs=""0"" maxOccurs=""unbounded""><xs:complexType><xs:attribute name=""ID"" type=""xs:long"" /></xs:complexType></xs:element></xs:sequence></xs:complexType><xs:element name=""Data""><xs:complexType><xs:sequence><xs:element name=""measures"" type=""measures_Type"" /></xs:sequence></xs:complexType></xs:element></xs:schema>");
             File.WriteAllText(ServerPaths.ConfigFile, ConfigXml(Dir, $@"
 		<Database Type=""10"" Name=""Xml""><DBId>1</DBId><DBServer>{XmlFile}</DBServer><DBDatabase>XmlDB</DBDatabase><DBScheme>{XsdFile}</DBScheme></Database>
 		<Database Type=""3"" Name=""AsciiOld""><DBId>2</DBId><DBServer>{OldAscii}</DBServer><OLDASCIIFormat>true</OLDASCIIFormat><ASCIISeparator>|</ASCIISeparator><DBValueType>Double</DBValueType></Database>
 		<Database Type=""3"" Name=""AsciiNew""><DBId>3</DBId><DBServer>{NewAscii}</DBServer><OLDASCIIFormat>false</OLDASCIIFormat><ASCIISeparator>,</ASCIISeparator></Database>
 		<Database Type=""3"" Name=""AsciiLog""><DBId>4</DBId><DBServer>{AutologAscii}</DBServer><OLDASCIIFormat>true</OLDASCIIFormat><ASCIISeparator>;</ASCIISeparator><DBValueType>Double</DBValueType></Database>
-		<Database Type=""10"" Name=""XmlOther""><DBId>5</DBId><DBServer>{Path.Combine(Dir, "other.xml")}</DBServer><DBDatabase>XmlOther</DBDatabase><DBScheme>{OtherXsd}</DBScheme></Database>",
+		<Database Type=""10"" Name=""XmlOther""><DBId>5</DBId><DBServer>{OtherXml}</DBServer><DBDatabase>XmlOther</DBDatabase><DBScheme>{OtherXsd}</DBScheme></Database>",
 	@"<Devices><AdsDevice Name=""PLC""><DeviceId>1</DeviceId><NetID>127.0.0.1.1.1</NetID><Port>851</Port><ADSReadWriteSetting>2</ADSReadWriteSetting><Timeout>2000</Timeout></AdsDevice></Devices>
 	<AutoLogGroups><AutoLogGroup Name=""G1""><AutoLogGrpID>1</AutoLogGrpID><StartUp>MANUAL</StartUp><Direction>DeviceAsSource</Direction>
 		<WriteSettings><WriteMode>APPEND</WriteMode></WriteSettings><SamplingSettings><SamplingMode>CYCLIC</SamplingMode><SamplingRate>40</SamplingRate></SamplingSettings>
