@@ -32,7 +32,8 @@ namespace TF6420DBSrv.Tests
             Assert.True(target.Available);
             Assert.False(target.TcDBSrvAvailable);
             Assert.Equal("4026", target.TCTargetVersion.Build);
-            Assert.False((await TF6420Target.CheckTcDBSrvRouteAsync(Local, CancellationToken.None)).TcDBSrvAvailable);
+            TargetDeviceInfo asyncTarget = await TF6420Target.CheckTcDBSrvRouteAsync(Local, CancellationToken.None);
+            Assert.Equal((true, false), (asyncTarget.Available, asyncTarget.TcDBSrvAvailable));
 
             TF6420Target.CheckTcDBSrvState(ref target, out string version, out string state, out TF6420Target.TcDBSrvState eState);
             Assert.Equal((string.Empty, string.Empty, TF6420Target.TcDBSrvState.none), (version, state, eState));

@@ -113,6 +113,35 @@ namespace TF6420DBSrv.Tests
             Assert.Equal((int)LogLevel.Error, BitConverter.ToInt32(log, 128 + 8));
             Assert.Contains("broken", Encoding.UTF8.GetString(log));
             Assert.DoesNotContain("dropped", Encoding.UTF8.GetString(log));
+
+            // a log path that cannot be created drops the entries
+            using (var blocked = new TextFileLogger("test") { LogPath = Path.Combine(dir, "TcDBSrvErrorLog.log", "sub") })
+            {
+                blocked.InitLogFileBinary();
+                blocked.Log(LogLevel.Error, new EventId(7, "cat"), "state", Thrown("lost"), (s, e) => s);
+            }
+        }
+
+        [Fact]
+        public void TextFileLogger_OverwritesTheFirstEntryOfAFullLogWhoseNewestEntryIsTheLast()
+        {
+            string dir = TestPaths.NewTempDir();
+            string file = Path.Combine(dir, "TcDBSrvErrorLog.log");
+            // a full 10 MB log whose entries are numbered by their ticks, the newest in the last slot
+            const int entries = (10 * 1024 * 1024 - 128) / 1174;
+            byte[] full = new byte[128 + entries * 1174];
+            for (int i = 0; i < entries; i++)
+                BitConverter.GetBytes((long)i + 1).CopyTo(full, 128 + i * 1174);
+            File.WriteAllBytes(file, full);
+
+            using (var logger = new TextFileLogger("test") { LogPath = dir, AppVersion = "1.0" })
+            {
+                logger.InitLogFileBinary();
+                logger.Log(LogLevel.Error, new EventId(7, "cat"), "state", Thrown("wrapped"), (s, e) => s);
+            }
+            byte[] log = File.ReadAllBytes(file);
+            Assert.Equal(full.Length, log.Length);
+            Assert.Equal("wrapped", Encoding.UTF8.GetString(log, 128 + 24, 400).TrimEnd('\0'));
         }
     }
 }

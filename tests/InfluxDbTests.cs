@@ -21,7 +21,8 @@ namespace TF6420DBSrv.Tests
         public override async Task InitializeAsync()
         {
             await QueryAsync($"CREATE DATABASE \"{_db}\"");
-            await StartAsync($@"<Database Type=""23"" Name=""Influx""><DBId>1</DBId><DBServer>{Influx.Host}</DBServer><DBDatabase>{_db}</DBDatabase><DBPort>{Influx.Port}</DBPort></Database>");
+            await StartAsync($@"<Database Type=""23"" Name=""Influx""><DBId>1</DBId><DBServer>{Influx.Host}</DBServer><DBDatabase>{_db}</DBDatabase><DBPort>{Influx.Port}</DBPort></Database>"
+                + $@"<Database Type=""23"" Name=""Closed""><DBId>2</DBId><DBServer>{Influx.Host}</DBServer><DBDatabase>{_db}</DBDatabase><DBPort>{ServerPaths.FreeTcpPort()}</DBPort></Database>");
         }
 
         public override async Task DisposeAsync()
@@ -83,6 +84,17 @@ namespace TF6420DBSrv.Tests
         public async Task InfluxQL_error_reaches_the_controller_as_error_state()
         {
             AssertDatabaseError(await Server.Call("NoSqlCmdAsync", ADSRDWRT_NOSQLCMD, Connection, Query("SELEC v FROM m"), 64), "error parsing query");
+        }
+
+        [Fact]
+        public async Task Connection_to_a_closed_port_fails_and_reads_as_broken()
+        {
+            var server = Server.Server;
+            var connector = (TF6420DBSrv.DatabaseTypes.AsyncDBConnector)typeof(TF6420DBSrv.Core.Server.TcDbServer).GetMethod("CreateAsyncDbConnector", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(server, new object[] { server.ConfigurationData.DatabaseList[2] });
+
+            await Assert.ThrowsAnyAsync<Exception>(() => connector.ConnOpenAsync());
+            Assert.Equal(System.Data.ConnectionState.Broken, connector.State);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System.Text;
 using TF6420DBSrv.ADSCommunication.Core;
+using TwinCAT.Ads;
 using Xunit;
 using static TF6420DBSrv.ADSCommunication.ADSSrvConstants;
 using static TF6420DBSrv.Tests.SqlRequests;
@@ -135,6 +136,39 @@ namespace TF6420DBSrv.Tests
             byte[] info = (await Server.Call("SQLGetTableSchemaAsync", ADSRDWRT_SQLGETTABLESCHEMA, 0, Bytes(1u, true, ("tbl", 4)), 3 * 149)).GetBytes();
             Assert.Equal(new[] { "ID:Int32:4", "Name:String:21", "Value:Double:8" },
                 Enumerable.Range(0, 3).Select(i => new DBFunctions.ST_SchemaValue(info.Skip(149 * i).Take(149).ToArray())).Select(s => $"{s.sColumnName}:{s.sType}:{s.nLength}"));
+        }
+
+        [Fact]
+        public async Task Bytes_written_into_a_binary_value_column_are_found_as_bytes()
+        {
+            // Timestamp, Name, Value as binary (column type Binary)
+            Status(await Server.CreateTable(1, "tbl", Bytes(Column("Timestamp", 8), Column("Name", 12, 20), Column("Value", 13, 4))), Done);
+
+            // the update mode writes by the value column's type, here as hex text
+            await Server.WriteByVar(1, "tbl", "MAIN.nDint", new byte[] { 1, 2, 3, 4 }, UPDATE);
+
+            byte[] row = await Server.FetchRows(await Server.Cmd(Connection, "{\"find\":\"tbl\",\"projection\":{\"_id\":0,\"Value\":1}}"), 1, 4);
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, row);
+        }
+
+        [Fact]
+        public async Task Query_notification_streams_a_find_without_skip_and_limit()
+        {
+            await InsertRecordsAsync();
+            using var port = new AmsTestPort(Runtime);
+            uint handle = U32(Status(await Server.Call("SqlSelectNotificationConnectAsync", ADSRDWRT_SELECTNotification, 0, Bytes(1u), 14), AdsStatusReqResponse.E_Status.Running), 10);
+            var (error, hStatus) = port.AddDeviceNotification(ADSNOTIFI_SELECTNotificationStatus, handle, 8, 0);
+            Assert.Equal(AdsErrorCode.NoError, error);
+
+            // connection handle, documents per sample, cycle time in ms, query
+            Status(await Server.Call("SqlSelectNotificationStartAsync", ADSRDWRT_SELECTNotification, 1, Bytes(handle, 3u, 10u, "{\"find\":\"c\"}")), AdsStatusReqResponse.E_Status.Running);
+            // status: sample count, running, cancel, done, error; up to the one that is done
+            byte[] status;
+            do status = Next(port).Data; while (status[6] == 0);
+            Status(await Server.Call("SqlSelectNotificationStopAsync", ADSRDWRT_SELECTNotification, 2, Bytes(handle)));
+            port.DeleteDeviceNotification(hStatus);
+
+            Assert.Equal(new byte[] { 3, 0, 0, 0, 0, 0, 1, 0 }, status);
         }
 
         private Task<AdsReqResponse> Cmd(short type, string collection, string filter = "", string sort = "", string project = "", string json = "")

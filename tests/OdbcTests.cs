@@ -200,6 +200,28 @@ namespace TF6420DBSrv.Tests
             Assert.Equal(0u, BitConverter.ToUInt32(reply, 4));
             Assert.Equal(new byte[16], (byte[])Call("Tc2OpenDBConnection", dbId, 16));
             Call("Tc2CloseDBConnection", dbId);
+
+            // a failed select on a database of type ODBC carries the ODBC source bit
+            object[] select = { Bytes(("SELECT * FROM no_such_table", 256), 2u, 8u, 0u), 24u, new object[2] };
+            Call("Tc2SelectValues", select);
+            Assert.Equal(0x80000001u, BitConverter.ToUInt32((byte[])((object[])select[2])[1], 12));
+        }
+
+        [Fact]
+        public async Task Stored_procedure_returns_a_tinyint_output()
+        {
+            // the call marks only parameters that take a value, so the output is an INOUT one
+            string procedure = UniqueName("p");
+            Query(2, $"CREATE PROCEDURE {procedure} (INOUT t TINYINT) BEGIN SET t = 7; END");
+            _drop.Add((2, $"DROP PROCEDURE IF EXISTS {procedure}"));
+            uint sp = await _srv.SpConfig(procedure, await _srv.Open(2), SpParameters((InputOutput, TinyInt, 1, "t")));
+
+            AdsReqResponse r = await _srv.Call("SqlStoredProceduresAsync", ADSRDWRT_SQLDBSPNODATARETURN, sp, new byte[8], 18);
+            byte[] values = (await _srv.Call("SQLSPGetValuesAsync", ADSRDWRT_SQLDBSPRETURNVALUES, 0, Bytes(U32(r, 4), (byte)8), 8)).GetBytes();
+            await _srv.SpRelease(sp);
+
+            Status(r);
+            Assert.Equal(7, values[0]);
         }
 
         // The ODBC error of a database of type ODBC is turned into a database error by its SQLSTATE.

@@ -84,10 +84,14 @@ namespace TF6420DBSrv.Tests
             Status(await _srv.Cmd(handle, $"INSERT INTO \"{table}\" VALUES (1, 'one', 1.5), (2, 'two', 2.5)", ADSRDWRT_SQLDBCMDNODATARETURN));
             // record with byte alignment 1: ID DINT, Name STRING(20), Value LREAL
             byte[] rows = await _srv.FetchRows(await _srv.Cmd(handle, $"SELECT \"ID\", \"Name\", \"Value\" FROM \"{table}\" ORDER BY 1"), 2, 2 * 33, 1);
+            // a value of a type the controller has none for, such as a uuid, does not stop the
+            // row from being read; its schema length is 0 here
+            byte[] uuidRow = await _srv.FetchRows(await _srv.Cmd(handle, "SELECT 7, 'a0eebc99-9c0b-4ef8-bb6d-6bb9bd380a11'::uuid"), 1, 4, 1);
             string connector = _srv.Server.DBConnList.GetAsyncDbConnector(handle).GetType().Name;
             Status(await _srv.Close(handle));
 
             Assert.Equal(new[] { (1, "one", 1.5), (2, "two", 2.5) }, new[] { 0, 33 }.Select(o => (BitConverter.ToInt32(rows, o), PlcData.ReadString(rows, o + 4, 21), BitConverter.ToDouble(rows, o + 25))));
+            Assert.Equal(7, BitConverter.ToInt32(uuidRow));
             Assert.Equal("AsyncDBConnector", connector);
             Assert.Null(_srv.Server.DBConnList.GetAsyncDbConnector(handle));
         }

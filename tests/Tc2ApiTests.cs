@@ -168,7 +168,7 @@ namespace TF6420DBSrv.Tests
         };
 
         [Fact]
-        public void Database_and_device_connections_are_opened_and_closed()
+        public async Task Database_and_device_connections_are_opened_and_closed()
         {
             object dbPool = Field("_tc2DbConnectionHandleTable");
             object adsPool = Field("_tc2AdsDevConnectionHandleTable");
@@ -184,6 +184,20 @@ namespace TF6420DBSrv.Tests
             Assert.False((bool)Member(dbPool, "ConnectionExist", 1u));
             Assert.False((bool)Member(adsPool, "ConnectionExist", 1u));
             Assert.Equal(1u, BitConverter.ToUInt32((byte[])Call("Tc2OpenADSDevConnection", 9u, 4)));
+
+            // a caller waiting for a connection in use is released when the connection is closed
+            // before its holder frees it
+            foreach (var (pool, kind) in new[] { (dbPool, "DB"), (adsPool, "ADSDev") })
+            {
+                Call($"Tc2Open{kind}Connection", 1u, kind == "DB" ? 16 : 4);
+                Assert.NotNull(Member(pool, "GetConnection", 1u));
+                Task<object> waiter = Task.Run(() => Member(pool, "GetConnection", 1u));
+                await Task.Delay(500);
+                Call($"Tc2Close{kind}Connection", 1u);
+                Member(pool, "FreeConnection", 1u);
+                Assert.Same(waiter, await Task.WhenAny(waiter, Task.Delay(5000)));
+                Assert.Null(await waiter);
+            }
         }
 
         [Fact]

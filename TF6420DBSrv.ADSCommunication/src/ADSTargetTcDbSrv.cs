@@ -310,8 +310,9 @@ namespace TF6420DBSrv.ADSCommunication
 
         #region Async / Await ADS communication
         /// <summary>
-        /// Async form of CheckTcDBSrvRoute. It returns the updated info only when the state query
-        /// succeeds; every other path returns an unreachable info.
+        /// Async form of CheckTcDBSrvRoute. A target whose description was read is returned as
+        /// reachable, updated by the state query when that succeeds; every other path returns an
+        /// unreachable info.
         /// </summary>
         public static async Task<TargetDeviceInfo> CheckTcDBSrvRouteAsync(TargetRouteInfo targetInfo, CancellationToken cancel)
         {
@@ -377,14 +378,13 @@ namespace TF6420DBSrv.ADSCommunication
 
                             if (tInfo.TcDBSrvAvailable)
                             {
-                                // If the state check fails, control falls through to the last
-                                // return, so a reachable target is reported as unreachable.
                                 var resultTcDBSrvState = await TF6420Target.CheckTcDBSrvStateAsync(tInfo, localCTS.Token);
                                 if (resultTcDBSrvState.Succeded)
                                 {
                                     return resultTcDBSrvState.TargetDeviceInfo;
                                 }
                             }
+                            return tInfo;
                         }
 
                     }

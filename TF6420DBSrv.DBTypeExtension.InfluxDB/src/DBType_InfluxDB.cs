@@ -137,7 +137,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                 var pingResult = pingTask.Result;
 
                 // The batch writer is created only when batching is enabled. Its OnError handler
-                // throws on the writer's own thread.
+                // reports a failed write through the status event.
                 if (_batching == true)
                 {
                     BatchWriter = _client.Serie.CreateBatchWriter(Settings.GetSetting<string>("Connection_Database"), null, _epochFormat);
@@ -168,16 +168,20 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
         {
             get
             {
-                if (_client != null)
+                try
                 {
-                    var pingTask = _client.Diagnostics.PingAsync();
-                    WaitForTaskResultOrTimeout(pingTask);
-                    var pingResult = pingTask.Result;
-                    if (pingResult.Success == true)
+                    if (_client != null)
                     {
-                        return ConnectionState.Open;
+                        var pingTask = _client.Diagnostics.PingAsync();
+                        WaitForTaskResultOrTimeout(pingTask);
+                        var pingResult = pingTask.Result;
+                        if (pingResult.Success == true)
+                        {
+                            return ConnectionState.Open;
+                        }
                     }
                 }
+                catch { }
 
                 return ConnectionState.Broken;
             }
@@ -1688,12 +1692,12 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
         }
 
         /// <summary>
-        /// The exception is raised inside the batch writer's error callback, not in the caller of
-        /// FB_PLCDBWrite.
+        /// A failed batch write is reported on the batch writer's thread, after FB_PLCDBWrite has
+        /// returned, so it goes to the status event.
         /// </summary>
         private void batchWriter_OnError(object sender, Exception e)
         {
-            throw new DBTypeException(e.HResult, "", e.Message, e);
+            OnDBTypeExtensionStatus(DBTypeExtensionStatusType.ErrorInfo, "Failed batch write", e.Message);
         }
         #region Exception handling
 

@@ -89,7 +89,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                     sb.AppendFormat(@"""{0}"", ", columns[i]);
                     sb.Append(lineBrk);
                 }
-                sb.Remove(sb.Length - 2, 2);
+                sb.Remove(sb.Length - 2 - lineBrk.Length, 2);
             }
             else
             {
@@ -209,18 +209,18 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                     case (int)ParameterType.Int64:
                     case (int)ParameterType.UInt16:
                     case (int)ParameterType.UInt32:
+                    case (int)ParameterType.UInt64:
+                    case (int)ParameterType.Single32:
+                    case (int)ParameterType.Double64:
                         sb.Append(cond.Value.ToString().Replace(",", "."));
                         break;
-                    case (int)ParameterType.UInt64:
                     case (int)ParameterType.DateTime:
                     case (int)ParameterType.DateTime2:
                     case (int)ParameterType.Char:
                     case (int)ParameterType.String:
                     case (int)ParameterType.Text:
-                    case (int)ParameterType.Single32:
-                        sb.Append($"'{EscapeStringLiteral(Convert.ToString(cond.Value))}'");
-                        break;
                     case (int)ParameterType.WString:
+                        sb.Append($"'{EscapeStringLiteral(Convert.ToString(cond.Value))}'");
                         break;
                     case (int)ParameterType.Pointer:
                         break;
@@ -454,7 +454,7 @@ namespace TF6420DBSrv.DBTypeExtension.InfluxDB
                     case "String":
                     case "WString":
                         fs.Add(cp.Name);
-                        fv.Add(@"""" + (cp.Data as string) + @"""");
+                        fv.Add(@"""" + (cp.Data as string)?.Replace(@"\", @"\\").Replace(@"""", @"\""") + @"""");
                         break;
                     case "Int16":
                     case "Int32":

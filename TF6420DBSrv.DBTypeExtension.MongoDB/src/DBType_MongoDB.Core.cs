@@ -672,9 +672,8 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                                 if (schema.Exists((DataSchemaItem s) => s.ColumnName == element.Name))
                                 {
                                     // The schema TypeName values come from columnTypeDictionary,
-                                    // which uses "Byte[]" with a capital B, so this case-sensitive
-                                    // comparison never matches and hex strings stay strings here.
-                                    values.Add(ConvertToNeutralValue(element.Value, schema.Find((DataSchemaItem s) => s.ColumnName == element.Name).TypeName == "byte[]"));
+                                    // which uses "Byte[]" with a capital B.
+                                    values.Add(ConvertToNeutralValue(element.Value, schema.Find((DataSchemaItem s) => s.ColumnName == element.Name).TypeName == "Byte[]"));
                                 }
                                 else
                                 {
@@ -776,18 +775,17 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     }
                     if (!command.TryGetValue("limit", out limitNewTcDbSrv))
                     {
-                        // The limit default is the string "{ }", not a number, so AsInt32 throws
-                        // when the command has no "limit". The same applies to skip ("0" is a
-                        // string) and to filter, sort and projection unless they are given as
-                        // strings.
-                        limitNewTcDbSrv = BsonValue.Create("{ }");
+                        // Skip and limit defaults are the string "0", as in ExecuteQuery. Limit 0
+                        // means no limit and is left out, since the count below refuses it.
+                        // Filter, sort and projection must be given as strings.
+                        limitNewTcDbSrv = BsonValue.Create("0");
                     }
 
                     // Unlike ExecuteQuery, this path reads filter, sort and projection with
                     // AsString, so they must be JSON strings inside the command rather than nested
                     // documents.
                     fluent = _mongoDatabase.GetCollection<BsonDocument>(find.AsString).Find(filterNewTcDbSrv.AsString).Sort(sortNewTcDbSrv.AsString).Project(projectionNewTcDbSrv.AsString)
-                        .Skip(skipNewTcDbSrv.AsInt32).Limit(limitNewTcDbSrv.AsInt32);
+                        .Skip(skipNewTcDbSrv.ToInt32()).Limit(limitNewTcDbSrv.ToInt32() == 0 ? null : limitNewTcDbSrv.ToInt32());
 
                     // The total is counted once before streaming. Documents inserted or deleted
                     // meanwhile do not change the number of batches.
@@ -2486,7 +2484,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                         {
                             if (schema.Exists((DataSchemaItem s) => s.ColumnName == element.Name))
                             {
-                                values.Add(ConvertToNeutralValue(element.Value, schema.Find((DataSchemaItem s) => s.ColumnName == element.Name).TypeName == "byte[]"));
+                                values.Add(ConvertToNeutralValue(element.Value, schema.Find((DataSchemaItem s) => s.ColumnName == element.Name).TypeName == "Byte[]"));
                             }
                             else
                             {
@@ -2738,9 +2736,8 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     {
                         if (attribute.ColumnName.ToUpper() == "VALUE")
                         {
-                            // Schema type names come from columnTypeDictionary ("Byte[]"), never
-                            // "Binary", so this always selects Alphanumeric.
-                            if (attribute.TypeName == BsonType.Binary.ToString())
+                            // Schema type names come from columnTypeDictionary ("Byte[]").
+                            if (attribute.TypeName == "Byte[]")
                             {
                                 _ValueType = StandardTableValueType.ByteStream;
                             }

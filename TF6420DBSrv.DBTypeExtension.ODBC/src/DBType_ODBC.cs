@@ -895,9 +895,8 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                             paraValueList.Add(new ParameterValueInfo(BitConverter.GetBytes((Int16)paraList[i].Value), ParameterValueInfo.ValueType.e_StandardDatatype));
                             break;
                         case OdbcType.TinyInt:
-                            // A TinyInt output value is expected to arrive boxed as Int16 and is
-                            // narrowed to a signed byte before the conversion.
-                            paraValueList.Add(new ParameterValueInfo(new byte[] { (byte)(sbyte)(Int16)paraList[i].Value }, ParameterValueInfo.ValueType.e_OneByteValue));
+                            // The driver returns a TinyInt output value boxed as Byte.
+                            paraValueList.Add(new ParameterValueInfo(new byte[] { (byte)paraList[i].Value }, ParameterValueInfo.ValueType.e_OneByteValue));
                             break;
                         case OdbcType.Decimal:
                             // A decimal is sent back as an 8-byte double, so precision beyond

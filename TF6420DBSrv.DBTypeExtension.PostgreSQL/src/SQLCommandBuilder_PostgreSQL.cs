@@ -195,6 +195,7 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                     case (int)ParameterType.Int64:
                     case (int)ParameterType.UInt16:
                     case (int)ParameterType.UInt32:
+                    case (int)ParameterType.Double64:
                         sb.Append(QuoteLiteral(condition.Value.ToString().Replace(",", ".")));
                         break;
                     case (int)ParameterType.UInt64:
@@ -204,7 +205,12 @@ namespace TF6420DBSrv.DBTypeExtension.PostgreSQL
                     case (int)ParameterType.String:
                     case (int)ParameterType.Text:
                     case (int)ParameterType.Char:
+                    case (int)ParameterType.WString:
                         sb.Append($"'{condition.Value?.ToString().Replace("'", "''")}'");
+                        break;
+                    case (int)ParameterType.ByteArray:
+                    case (int)ParameterType.VariableByteArray:
+                        sb.Append(string.Format("decode('{0}','hex')", BitConverter.ToString(condition.Value as byte[]).Replace("-", "")));
                         break;
                 }
 

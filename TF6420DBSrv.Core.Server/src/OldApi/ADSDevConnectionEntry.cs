@@ -127,8 +127,8 @@ internal sealed class ADSDevConnectionEntry
     }
 
     /// <summary>
-    /// Close is deferred while callers wait: Wait releases them one by one, and the last one raises
-    /// OnSafeRemove.
+    /// Close is deferred while callers wait: the first is woken here, Wait releases the others one
+    /// by one, and the last one raises OnSafeRemove.
     /// </summary>
     public void Remove()
     {
@@ -138,6 +138,10 @@ internal sealed class ADSDevConnectionEntry
         if (WaitCount == 0)
         {
             OnSafeRemove?.Invoke(this, new ADSDevConnSafeRemoveEventArgs(_adsDev));
+        }
+        else
+        {
+            _autoReset.Set();
         }
     }
 

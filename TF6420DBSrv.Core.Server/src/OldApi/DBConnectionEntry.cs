@@ -102,10 +102,12 @@ sealed class DBConnectionEntry
         if (_connectionCount <= 0)
         {
             _removed = true;
-            // With waiters still blocked, closing is deferred; the last waiter to wake calls
-            // Remove again and then raises the event.
+            // With waiters still blocked, closing is deferred: the first is woken here, and the
+            // last waiter to wake calls Remove again and then raises the event.
             if (WaitCount == 0)
                 OnSafeRemove?.Invoke(this, new DBConnSafeRemoveEventArgs(_db));
+            else
+                _ = _autoReset.Set();
         }
     }
 

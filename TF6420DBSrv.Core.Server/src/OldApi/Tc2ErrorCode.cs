@@ -34,8 +34,7 @@ namespace TF6420DBSrv.Core.Server.OldApi
         /// </summary>
         public static uint ErrorCodeGenerator(ErrorTypes type, ushort nErrorCode)
         {
-            // OleDB and ODBC have no case, so they, like any unlisted type, yield 0 with the
-            // detail code dropped.
+            // An unlisted type yields 0 with the detail code dropped.
             var retVal = (uint)0;
             switch (type)
             {
@@ -80,6 +79,12 @@ namespace TF6420DBSrv.Core.Server.OldApi
                     break;
                 case ErrorTypes.E_ErrorTypes_MSExcel:
                     retVal = (uint)(0x20000000 | nErrorCode);
+                    break;
+                case ErrorTypes.E_ErrorTypes_OleDBError:
+                    retVal = (uint)(0x40000000 | nErrorCode);
+                    break;
+                case ErrorTypes.E_ErrorTypes_OdbcError:
+                    retVal = (uint)(0x80000000 | nErrorCode);
                     break;
             }
 
@@ -126,7 +131,6 @@ namespace TF6420DBSrv.Core.Server.OldApi
                     return ErrorCodeGenerator(ErrorTypes.E_ErrorTypes_MSExcel, 1);
                 case E_DatabaseType.Database_OleDB:
                     return ErrorCodeGenerator(ErrorTypes.E_ErrorTypes_OleDBError, 1);
-                // Always results in 0, as the generator has no case for ODBC.
                 case E_DatabaseType.Database_Odbc:
                     return ErrorCodeGenerator(ErrorTypes.E_ErrorTypes_OdbcError, 1);
                 default:

@@ -8,8 +8,8 @@ using TF6420DBSrv.Errors;
 namespace TF6420DBSrv.Errors.Core
 {
     /// <summary>
-    /// ILogger writing the same binary layout; InitLogFileBinary must run before the first Log
-    /// call, since Log uses LoggerBinary without checking it.
+    /// ILogger writing the same binary layout; Log drops entries until InitLogFileBinary has
+    /// opened the file.
     /// </summary>
     public class TextFileLogger : ILogger, IDisposable
     {
@@ -88,7 +88,7 @@ namespace TF6420DBSrv.Errors.Core
             }
             lock (locker)
             {
-                if (!string.IsNullOrEmpty(Path.Combine(LogPath, "TcDBSrvErrorLog.log")))
+                if (LoggerBinary != null)
                 {
                     if (LoggerBinary.BaseStream.Length == 0)
                     {
@@ -201,7 +201,8 @@ namespace TF6420DBSrv.Errors.Core
             }
 
             // Full file: the writer goes just after the entry with the highest tick count, so the
-            // next write overwrites the slot that follows the newest one.
+            // next write overwrites the slot that follows the newest one, or the first slot when
+            // the newest one is the last.
             long TimeStamp, PositionStamp;
             long LastTimestampPosition = 0;
             LastTimestampTicks = 0;
@@ -225,7 +226,7 @@ namespace TF6420DBSrv.Errors.Core
                     }
                     LogReader.BaseStream.Position += EntryLength - 8;
                 }
-                LogBinaryStream.Seek(LastTimestampPosition + EntryLength, SeekOrigin.Begin);
+                LogBinaryStream.Seek(LastTimestampPosition + EntryLength < LogBinaryStream.Length ? LastTimestampPosition + EntryLength : HeaderLength, SeekOrigin.Begin);
             }
         }
 

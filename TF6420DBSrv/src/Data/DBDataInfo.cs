@@ -677,8 +677,8 @@ namespace TF6420DBSrv.Data
             }
           default:
             {
-              // unknown type or byte stream
-              byte[] buffer = (byte[])obj;
+              // an unknown type, such as Guid or TimeSpan, goes as the bytes of its text
+              byte[] buffer = AdsProtocolEncoding.Encoding.GetBytes(Convert.ToString(obj, System.Globalization.CultureInfo.InvariantCulture));
               if (maxSize < 0) {
                 maxSize = MaxByteArrayLength;
               }
