@@ -320,40 +320,35 @@ namespace TF6420DBSrv.Tests
         [Fact]
         public async Task Insert_text_is_built_without_column_types_and_with_a_hex_blob()
         {
-            async Task<string> InsertText(byte[] request)
-            {
-                var (error, data) = _controller.ReadWrite(ADSRDWRT_CREATESQLCMD, SQLiteTypeId, request, 64);
-                Assert.Equal(AdsErrorCode.NoError, error);
-                Assert.Equal(4, BitConverter.ToInt16(data, 8));            // Done_WithData
-                int textLength = BitConverter.ToInt32(data, 18);
-                var rows = await _server.Call("ReadDataAsync", ADSRDWRT_SQLDBREADDATA, 0, Bytes(BitConverter.ToUInt32(data, 10), 0, 1, (byte)8, true), (uint)textLength);
-                return PlcData.ReadString(rows.GetBytes(), 0, textLength);
-            }
-
             // INSERT with values and no types: the values are taken as text
-            string text = await InsertText(Bytes(1, new byte[] { 0, 0, 0, 1 }, 0, 2, ("", 256), ("tbl_data", 256), ("id", 51), ("value", 51), ("1", 256), ("abc", 256)));
+            string text = await CommandText(SQLiteTypeId, Bytes(1, new byte[] { 0, 0, 0, 1 }, 0, 2, ("", 256), ("tbl_data", 256), ("id", 51), ("value", 51), ("1", 256), ("abc", 256)));
             Assert.StartsWith("INSERT", text);
             Assert.Contains("'abc'", text);
             // a BYTE[] value given as hex without dashes keeps all its bytes
-            Assert.Contains("X'0A0B0C'", await InsertText(Bytes(1, new byte[] { 0, 0, 1, 1 }, 0, 1, ("", 256), ("tbl_data", 256), ("b", 51), ("BYTE[]", 11), ("0A0B0C", 256))));
+            Assert.Contains("X'0A0B0C'", await CommandText(SQLiteTypeId, Bytes(1, new byte[] { 0, 0, 1, 1 }, 0, 1, ("", 256), ("tbl_data", 256), ("b", 51), ("BYTE[]", 11), ("0A0B0C", 256))));
         }
 
         [Fact]
         public async Task Influx_text_keeps_its_line_breaks_and_escapes_string_fields()
         {
-            async Task<string> Text(byte[] request)
-            {
-                var (error, data) = _controller.ReadWrite(ADSRDWRT_CREATESQLCMD, 23, request, 64);
-                Assert.Equal(AdsErrorCode.NoError, error);
-                int textLength = BitConverter.ToInt32(data, 18);
-                var rows = await _server.Call("ReadDataAsync", ADSRDWRT_SQLDBREADDATA, 0, Bytes(BitConverter.ToUInt32(data, 10), 0, 1, (byte)8, true), (uint)textLength);
-                return PlcData.ReadString(rows.GetBytes(), 0, textLength);
-            }
-
             // SELECT with line breaks: the last column keeps its line break and loses its comma
-            Assert.StartsWith("SELECT \n\"id\", \n\"value\"\n FROM ", await Text(Bytes(0, new byte[] { 1, 0, 0, 0 }, 0, 2, ("", 256), ("m", 256), ("id", 51), ("value", 51))));
+            Assert.StartsWith("SELECT \n\"id\", \n\"value\"\n FROM ", await CommandText(23, Bytes(0, new byte[] { 1, 0, 0, 0 }, 0, 2, ("", 256), ("m", 256), ("id", 51), ("value", 51))));
             // a quote and a backslash in a string field are escaped for the line protocol
-            Assert.EndsWith("s=\"a\\\"b\\\\c\" ", await Text(Bytes(1, new byte[] { 0, 0, 1, 1 }, 0, 1, ("", 256), ("m", 256), ("s", 51), ("STRING", 11), ("a\"b\\c", 256))));
+            Assert.EndsWith("s=\"a\\\"b\\\\c\" ", await CommandText(23, Bytes(1, new byte[] { 0, 0, 1, 1 }, 0, 1, ("", 256), ("m", 256), ("s", 51), ("STRING", 11), ("a\"b\\c", 256))));
+        }
+
+        /// <summary>
+        /// The command text the plug-in of the type builds for the request, read as the controller
+        /// reads a result.
+        /// </summary>
+        private async Task<string> CommandText(uint typeId, byte[] request)
+        {
+            var (error, data) = _controller.ReadWrite(ADSRDWRT_CREATESQLCMD, typeId, request, 64);
+            Assert.Equal(AdsErrorCode.NoError, error);
+            Assert.Equal(4, BitConverter.ToInt16(data, 8));            // Done_WithData
+            int textLength = BitConverter.ToInt32(data, 18);
+            var rows = await _server.Call("ReadDataAsync", ADSRDWRT_SQLDBREADDATA, 0, Bytes(BitConverter.ToUInt32(data, 10), 0, 1, (byte)8, true), (uint)textLength);
+            return PlcData.ReadString(rows.GetBytes(), 0, textLength);
         }
     }
 
