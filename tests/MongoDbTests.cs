@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using TF6420DBSrv.ADSCommunication.Core;
 using TwinCAT.Ads;
@@ -95,6 +96,9 @@ namespace TF6420DBSrv.Tests
             Status(result, DoneWithData);
             Assert.Equal(2u, BitConverter.ToUInt32(result.GetBytes(), DataAt + 4));
             Assert.Equal(new[] { "{ \"_id\" : \"a\", \"sum\" : 4 }", "{ \"_id\" : \"b\", \"sum\" : 2 }" }, await JsonAsync(BitConverter.ToUInt32(result.GetBytes(), DataAt), 0, 5));
+
+            // a pipeline whose output is empty counts no documents
+            Status(await Cmd(Aggregation, "c", filter: "[{\"$match\":{\"v\":{\"$gt\":100}}}]"), Done);
         }
 
         [Fact]
@@ -149,6 +153,50 @@ namespace TF6420DBSrv.Tests
 
             byte[] row = await Server.FetchRows(await Server.Cmd(Connection, "{\"find\":\"tbl\",\"projection\":{\"_id\":0,\"Value\":1}}"), 1, 4);
             Assert.Equal(new byte[] { 1, 2, 3, 4 }, row);
+        }
+
+        [Fact]
+        public async Task Binary_field_of_a_found_document_is_read_as_json()
+        {
+            Status(await Server.CreateTable(1, "bin", Bytes(Column("Name", 12, 80))), Done);
+            Status(await Cmd(InsertMany, "bin", json: "[{\"Name\":{\"$binary\":{\"base64\":\"AQID\",\"subType\":\"00\"}}}]"), Done);
+
+            byte[] row = await Server.FetchRows(await Server.Cmd(Connection, "{\"find\":\"bin\",\"projection\":{\"_id\":0}}"), 1, 81);
+            // a string of the configuration's MaxStringLength (32)
+            Assert.StartsWith("{ \"$binary\" : { \"base64\" : \"AQ", PlcData.ReadString(row, 0, 81));
+        }
+
+        [Fact]
+        public async Task Double_written_in_update_mode_keeps_its_fraction_under_a_comma_culture()
+        {
+            Status(await Server.CreateTable(1, "tbl", Bytes(Column("Timestamp", 8), Column("Name", 12, 20), Column("Value", 6))), Done);
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            (comma.NumberFormat.NumberDecimalSeparator, comma.NumberFormat.NumberGroupSeparator) = (",", ".");
+            CultureInfo previous = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = comma;
+            try
+            {
+                await Server.WriteByVar(1, "tbl", "MAIN.fValue", BitConverter.GetBytes(1.5), UPDATE);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = previous;
+            }
+
+            var found = await Cmd(Find, "tbl", filter: "{}", project: "{\"_id\":0,\"Value\":1}");
+            Assert.Equal(new[] { "{ \"Value\" : 1.5 }" }, await JsonAsync(BitConverter.ToUInt32(found.GetBytes(), DataAt), 0, 5));
+        }
+
+        [Fact]
+        public async Task Structure_members_of_the_other_number_types_are_written_as_numbers()
+        {
+            // ST_Values: nDint DINT @0, nUdint UDINT @4, fReal REAL @8, 12 bytes; one document a sample
+            byte[] symbols = Symbol("stValues", "ST_Values", 0, 12, null, Symbol("nDint", "DINT", 0, 4, null), Symbol("nUdint", "UDINT", 4, 4, null), Symbol("fReal", "REAL", 8, 4, null));
+            byte[] image = Bytes(-5, 7u, BitConverter.GetBytes(2.5f));
+            Status(await Server.Call("NoSqlCmdAsync", ADSRDWRT_NOSQLCMD, Connection, Bytes((short)2, ("v", 256), symbols.Length, symbols, DateTime.UtcNow.ToFileTimeUtc(), image.Length, image), 64), Done);
+
+            var found = await Cmd(Find, "v", filter: "{}", project: "{\"_id\":0}");
+            Assert.Equal(new[] { "{ \"nDint\" : -5, \"nUdint\" : 7, \"fReal\" : 2.5 }" }, await JsonAsync(BitConverter.ToUInt32(found.GetBytes(), DataAt), 0, 5));
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System.Data.Common;
 using System.Reflection;
 using TF6420DBSrv.Core.Server;
 using TF6420DBSrv.ADSCommunication.Core;
+using TF6420DBSrv.Configuration;
 using TF6420DBSrv.Configuration.BaseObjects;
 using TF6420DBSrv.Errors;
 using Xunit;
@@ -222,6 +223,32 @@ namespace TF6420DBSrv.Tests
 
             Status(r);
             Assert.Equal(7, values[0]);
+        }
+
+        [Fact]
+        public async Task Null_output_of_a_stored_procedure_is_returned_as_zero_when_nulls_are_allowed()
+        {
+            // PostgreSQL's driver returns the null of an INOUT parameter, MariaDB's keeps the input
+            string procedure = UniqueName("p");
+            Query(3, $"CREATE PROCEDURE {procedure} (INOUT t INTEGER) LANGUAGE plpgsql AS $$ BEGIN t := NULL; END $$");
+            _drop.Add((3, $"DROP PROCEDURE IF EXISTS {procedure}"));
+            // the configuration's DBNULLAllowed, read when the connection opens
+            var settings = ((ConfigurationFile)typeof(TcDbServer).GetField("_configurationFile", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(_srv.Server)).Config.DBSrvSettings;
+            settings.DBNULLAllowed = true;
+            try
+            {
+                uint sp = await _srv.SpConfig(procedure, await _srv.Open(3), SpParameters((InputOutput, Integer, 4, "t")));
+                AdsReqResponse r = await _srv.Call("SqlStoredProceduresAsync", ADSRDWRT_SQLDBSPNODATARETURN, sp, new byte[] { 5, 0, 0, 0 }, 18);
+                byte[] values = (await _srv.Call("SQLSPGetValuesAsync", ADSRDWRT_SQLDBSPRETURNVALUES, 0, Bytes(U32(r, 4), (byte)8), 8)).GetBytes();
+                await _srv.SpRelease(sp);
+
+                Status(r);
+                Assert.Equal(0, BitConverter.ToInt32(values));
+            }
+            finally
+            {
+                settings.DBNULLAllowed = false;
+            }
         }
 
         // The ODBC error of a database of type ODBC is turned into a database error by its SQLSTATE.

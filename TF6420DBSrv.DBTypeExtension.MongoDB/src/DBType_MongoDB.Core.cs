@@ -7,6 +7,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -1079,9 +1080,8 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                 case BsonType.JavaScript:
                 case BsonType.Symbol:
                 case BsonType.JavaScriptWithScope:
-                    // AsBsonDocument throws for these types because none of them is a document.
-                    // The value then reaches the caller's catch rather than being returned.
-                    return value.AsBsonDocument.ToJson(jsonWriterSettings);
+                    // None of these types is a document; the value itself is written as JSON.
+                    return value.ToJson(jsonWriterSettings);
 
                 case BsonType.Document:      // Nested sub-element
                     return value.AsBsonDocument.ToJson(jsonWriterSettings);
@@ -1550,7 +1550,8 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                                                 // Count the output --> can be controlled afterwards in a loop.
                                                 var countCursor = fluent.Count().ToCursor();
                                                 countCursor.MoveNext();
-                                                rowCount = (uint)countCursor.Current.First().Count;
+                                                // An empty output gives no count document.
+                                                rowCount = (uint)(countCursor.Current.FirstOrDefault()?.Count ?? 0);
                                             }
 
 
@@ -1780,8 +1781,17 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
             switch (symbolDataType)
             {
                 case "ULINT":
+                case "LWORD":
                 case "LINT":
+                case "UDINT":
+                case "DWORD":
+                case "DINT":
+                case "UINT":
+                case "WORD":
                 case "INT":
+                case "USINT":
+                case "BYTE":
+                case "SINT":
                     // ULINT is read as Int64, so values above Int64.MaxValue cannot be
                     // represented.
                     valueBsonValue = BsonValue.Create(sample.GetValue<Int64>(symbol));
@@ -1798,6 +1808,7 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     }
                     valueBsonValue = BsonValue.Create(strValue);
                     break;
+                case "REAL":
                 case "LREAL":
                     valueBsonValue = BsonValue.Create(sample.GetValue<double>(symbol));
                     break;
@@ -2043,12 +2054,11 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     {
                         if ((objVALUE.GetType().Name == "Double") || (objVALUE.GetType().Name == "Single"))
                         {
-                            // Normalises the decimal separator to '.'. double.Parse then uses the
-                            // current culture; in a ',' culture "1.5" is read with '.' as a group
-                            // separator.
+                            // Normalises the decimal separator to '.', which the invariant parse
+                            // below reads.
                             valueVALUEStr = objVALUE.ToString().Replace(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator, ".");
                         }
-                        valueVALUEDouble = double.Parse(valueVALUEStr);
+                        valueVALUEDouble = double.Parse(valueVALUEStr, System.Globalization.CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -2805,13 +2815,15 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     case (UInt16)ColumnType.Integer:
                     case (UInt16)ColumnType.SmallInt:
                     case (UInt16)ColumnType.TinyInt:
+                        Value = Convert.ToInt64(cond.Value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
+                        break;
                     case (UInt16)ColumnType.Bit:
-                        Value = cond.Value.ToString();
+                        Value = Convert.ToBoolean(cond.Value, CultureInfo.InvariantCulture) ? "true" : "false";
                         break;
                     case (UInt16)ColumnType.Money:
                     case (UInt16)ColumnType.Float:
                     case (UInt16)ColumnType.Real:
-                        Value = cond.Value.ToString().Replace(",", ".");
+                        Value = double.Parse(cond.Value.ToString().Replace(",", "."), CultureInfo.InvariantCulture).ToString("R", CultureInfo.InvariantCulture);
                         break;
                     case (UInt16)ColumnType.DateTime:
                     case (UInt16)ColumnType.NText:
@@ -2820,12 +2832,11 @@ namespace TF6420DBSrv.DBTypeExtension.MongoDB
                     case (UInt16)ColumnType.Text_WStr:
                     case (UInt16)ColumnType.Char_WStr:
                     case (UInt16)ColumnType.VarChar_WStr:
-                        Value = cond.Value.ToString();
+                        // Text and dates are compared as quoted strings, numbers and booleans as
+                        // JSON numbers and booleans.
+                        Value = "\"" + EscapeJsonString(cond.Value.ToString()) + "\"";
                         break;
                 }
-                // Every value, numbers and booleans included, is compared as a quoted string. It
-                // matches only fields stored as strings.
-                Value = "\"" + EscapeJsonString(Value) + "\"";
                 switch (cond.Operator)
                 {
                     case SQLConditionParameter.ConditionOperator.GT:

@@ -66,7 +66,7 @@ namespace TF6420DBSrv.DBTypeExtension.MySql
                     return CreateCmdParameterType(type, "TINYINT(1)");
 
                 case ParameterType.Byte:
-                    return CreateCmdParameterType(type, "tinyint");
+                    return CreateCmdParameterType(type, "TINYINT UNSIGNED");
 
                 case ParameterType.SByte:
                     return CreateCmdParameterType(type, "TINYINT");
@@ -81,13 +81,13 @@ namespace TF6420DBSrv.DBTypeExtension.MySql
                     return CreateCmdParameterType(type, "BIGINT");
 
                 case ParameterType.UInt16:
-                    return CreateCmdParameterType(type, "SMALLINT");
+                    return CreateCmdParameterType(type, "SMALLINT UNSIGNED");
 
                 case ParameterType.UInt32:
-                    return CreateCmdParameterType(type, "INT");
+                    return CreateCmdParameterType(type, "INT UNSIGNED");
 
                 case ParameterType.UInt64:
-                    return CreateCmdParameterType(type, "BIGINT");
+                    return CreateCmdParameterType(type, "BIGINT UNSIGNED");
 
                 case ParameterType.DateTime:
                     return CreateCmdParameterType(type, "DATETIME");

@@ -561,7 +561,7 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                         }
                         // Replaced on every call, so the caller receives the parameter values of
                         // the last array element only.
-                        GetParameterValues(cmd.Parameters, out paraValueList);
+                        GetParameterValues(cmd.Parameters, dbNullAllowed, out paraValueList);
                     }
                 }
             }
@@ -805,9 +805,10 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
         /// Converts parameter values into byte buffers for the caller. Input parameters are
         /// converted by the runtime type of their value, all other directions by their declared
         /// OdbcType. Unmatched types add no entry, so the result can be shorter than the parameter
-        /// list, and its positions then no longer match.
+        /// list, and its positions then no longer match. With dbNullAllowed a null value of the
+        /// other directions becomes a zeroed buffer of the parameter's Size.
         /// </summary>
-        private void GetParameterValues(OdbcParameterCollection paraList, out List<ParameterValueInfo> paraValueList)
+        private void GetParameterValues(OdbcParameterCollection paraList, bool dbNullAllowed, out List<ParameterValueInfo> paraValueList)
         {
             paraValueList = new List<ParameterValueInfo>();
             for (int i = 0; i < paraList.Count; i++)
@@ -880,6 +881,16 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
                             buffer = null;
                             break;
                     }
+                }
+                else if (dbNullAllowed && paraList[i].Value is DBNull)
+                {
+                    paraValueList.Add(new ParameterValueInfo(new byte[paraList[i].Size], paraList[i].OdbcType switch
+                    {
+                        OdbcType.TinyInt => ParameterValueInfo.ValueType.e_OneByteValue,
+                        OdbcType.Char or OdbcType.VarChar => ParameterValueInfo.ValueType.e_StringValue,
+                        OdbcType.Binary or OdbcType.VarBinary => ParameterValueInfo.ValueType.e_ByteStreamValue,
+                        _ => ParameterValueInfo.ValueType.e_StandardDatatype
+                    }));
                 }
                 else
                 {

@@ -196,7 +196,10 @@ namespace TF6420DBSrv.DBTypeExtension.ODBC
         private static string FormatNumericValue(object value)
         {
             string text = value.ToString().Replace(",", ".");
-            if (text.Length == 0 || bool.TryParse(text, out _) || double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+            // A boolean is compared as 1 or 0, the form INSERT writes into the CHAR(1) column.
+            if (bool.TryParse(text, out bool flag))
+                return flag ? "1" : "0";
+            if (text.Length == 0 || double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
                 return text;
             throw new ArgumentException($"Invalid numeric value '{text}'.", nameof(value));
         }
